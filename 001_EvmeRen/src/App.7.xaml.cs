@@ -1,0 +1,412 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Runtime;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using System.Windows;
+using EvmeRen.Models;
+using EvmeRen.Services;
+
+namespace EvmeRen
+{
+    public partial class App : Application
+    {
+        private sealed partial class gk
+        {
+            /// <summary>
+            /// Startup continuation: registers achievement sources, loads credentials and
+            /// preferences, seeds the library, then starts the watchers and deferred sync jobs.
+            /// Each step has its own empty catch, so one failing service never stops the steps
+            /// after it.
+            /// </summary>
+            internal async Task mqc()
+            {
+                // Sources are registered before any sync job below starts. GOG needs both the
+                // achievement service and the progress client; the other stores need only the
+                // service.
+                try
+                {
+                    // GetService can return null. Every use below is guarded, so a missing
+                    // registration skips that step instead of throwing.
+                    var __gachEarly = App.Services.GetService<EvmeRen.Services.Achievements.GameAchievementService>();
+                    var __gogClientEarly = App.Services.GetService<EvmeRen.Services.Platform.GOG.GogAchievementProgressClient>();
+                    if (__gachEarly != null && __gogClientEarly != null)
+                        __gachEarly.Register(new EvmeRen.Services.Achievements.GogGameAchievementSource(__gogClientEarly, mmh ?? (mmh = GetFreshGogCredsAsync)));
+                    if (__gachEarly != null)
+                        __gachEarly.Register(new EvmeRen.Services.Achievements.XboxGameAchievementSource(mmj ?? (mmj = ReadXboxCreds), null));
+                    if (__gachEarly != null)
+                        __gachEarly.Register(new EvmeRen.Services.Achievements.ValdemexGameAchievementSource(mml ?? (mml = ReadValdemexCreds)));
+                    if (__gachEarly != null)
+                        __gachEarly.Register(new EvmeRen.Services.Achievements.EaGameAchievementSource(mmn ?? (mmn = ReadEaCreds)));
+                    if (__gachEarly != null) __gachEarly.Register(new EvmeRen.Services.Achievements.BattlenetGameAchievementSource());
+                    if (__gachEarly != null) __gachEarly.Register(new EvmeRen.Services.Achievements.PsnGameAchievementSource());
+                }
+                catch { }
+
+                try
+                {
+                    // InvokeAsync on a Task-returning delegate yields a nested task. The outer
+                    // await waits for the dispatcher to start the call, and the inner await waits
+                    // for the credential pull itself. Credentials are loaded before seeding so the
+                    // seed can use them.
+                    await await mainWindow.Dispatcher.InvokeAsync(mmo ?? (mmo = PullServerPlatformCredentialsSafeAsync));
+                    // The games page is shown first so the user sees the library while the account
+                    // sync is still running.
+                    try { mainWindow.ShowGamesPageWhileAccountSyncsIfSignedIn(); } catch { }
+                    // The seed is awaited because the placeholder cleanup and the scan fold-in
+                    // further down work on the seeded collection.
+                    try { await mainWindow.SeedLibraryFromServerAsync(0); } catch { }
+                    // These Task.Run calls are fire-and-forget. Each wrapped method catches its
+                    // own errors, so an unobserved fault cannot escape from them.
+                    Task.Run(mmp ?? (mmp = CleanupPlaceholderSeedRowsAsync));
+                    Task.Run(mmq ?? (mmq = PullLocalGamePlaytimeSafeAsync));
+                    // Preferences are pulled before the push starts, so the push sends state that
+                    // already includes what the server returned.
+                    try { await mainWindow.PullUserGamePrefsAsync(); } catch { }
+                    Task.Run(mmr ?? (mmr = PushUserGamePrefsSafeAsync));
+                    Task.Run(mms ?? (mms = RunSeedMetadataFillDelayedAsync));
+                    Task.Run(mmt ?? (mmt = RunLaunchNewGamesCheckSafeAsync));
+                }
+                catch { }
+
+                try
+                {
+                    // The warmer reads the library through a dispatcher snapshot, so its
+                    // background work never touches the live UI collection.
+                    var __warmSvc = App.Services.GetService<EvmeRen.Services.Achievements.GameAchievementService>();
+                    if (__warmSvc != null)
+                        EvmeRen.Services.Achievements.AchievementTileCacheWarmer.Start(
+                            __warmSvc,
+                            mmv ?? (mmv = SnapshotLibraryForWarmer));
+                }
+                catch { }
+
+                // Shrink existing oversize achievement icons.
+                try { EvmeRen.Services.Achievements.AchievementIconStore.StartExistingIconShrinkWalk(); } catch { }
+
+                try
+                {
+                    Task.Run(mmw ?? (mmw = EnsureValdemexSessionAsync));
+                }
+                catch { }
+
+                // Scanned candidates are folded in before the folder watcher starts. Otherwise the
+                // watcher could react to folders that the fold-in is about to add.
+                try { await App.FoldInScannedCandidatesAsync(mainWindow, false, null, null); } catch { }
+                // Start the folder watcher now that library seeding is settled.
+                try { App.StartGameFolderWatcher(mainWindow); } catch { }
+                try
+                {
+                    // Background priority delays the owned-games poll until the dispatcher has
+                    // finished layout and input work.
+                    mainWindow.Dispatcher.BeginInvoke(
+                        System.Windows.Threading.DispatcherPriority.Background,
+                        mmx ?? (mmx = new Action(StartOwnedGamesPoll)));
+                }
+                catch { }
+
+                // InstallState foundation. The watcher reconciles install state
+                // and exposes a stream of install-state transitions:
+                //   - On startup, await the full reconcile so the visible library
+                //     reflects on-disk truth.
+                //   - Subscribe LibraryInstallStateChanged so a flip to installed
+                //     re-sorts the Games page immediately.
+                //   - Forward App.MainWindowActivated so installs that happen
+                //     while the app is backgrounded get picked up when the user
+                //     returns to the window.
+                try
+                {
+                    var __probe = App.Services.GetService<EvmeRen.Services.Platform.InstallStateProbe>();
+                    var __uninstall = App.Services.GetService<EvmeRen.Services.Platform.UninstallService>();
+                    var __watcher = App.Services.GetService<EvmeRen.Services.Platform.InstallStateWatcher>();
+                    // All three install services must resolve. If any one is missing, the whole
+                    // install-state block is skipped, including the subscriptions.
+                    if (__watcher != null && __probe != null && __uninstall != null)
+                    {
+                        __watcher.Configure(mainWindow, __probe, __uninstall);
+                        __watcher.Start();
+                        // Subscribing after Start() means transitions raised during Start are not
+                        // routed to the sort.
+                        __watcher.LibraryInstallStateChanged += mainWindow.ApplyPcGamesSort;
+                        MainWindowActivated += __watcher.NotifyAppActivatedReconcile;
+                        // Await the startup reconcile before the deferred passes.
+                        await __watcher.ReconcileAllAsync();
+                        __watcher.StartDeepReconcileSchedule();
+                        // These deferred runs and TriggerAsync are not awaited, so startup
+                        // continues while they run.
+                        __watcher.RunInitialDeepReconcileDeferredAsync();
+                        __watcher.RunInitialSizeHealDeferredAsync();
+                        try
+                        {
+                            var installedCountsReporterStartup = App.Services?.GetService<EvmeRen.Services.Server.InstalledCountsReporter>();
+                            if (installedCountsReporterStartup != null)
+                                installedCountsReporterStartup.TriggerAsync(mmz ?? (mmz = SnapshotLibraryForInstalledCounts), 5000);
+                        }
+                        catch { }
+                    }
+                }
+                catch { }
+
+                try { mainWindow.RunBacklogStatusMigration(); } catch { }
+
+                // HLTB playtime backfill.
+                try { mainWindow.StartHltbBackfill(); } catch { }
+
+                // Completed-history backfill.
+                try
+                {
+                    var __cbf = App.Services.GetService<EvmeRen.Services.Completion.CompletedHistoryBackfillService>();
+                    if (__cbf != null)
+                        __cbf.RunOnceDeferredAsync(mnb ?? (mnb = SnapshotLibraryList), mnd ?? (mnd = SnapshotHistoricalList));
+                }
+                catch { }
+
+                try
+                {
+                    EvmeRen.Services.Platform.Steam.SteamPrivacyWatchdog.Start(mnf ?? (mnf = ReadBaseDir), mainWindow);
+                }
+                catch { }
+
+                try
+                {
+                    var __cdh = App.Services.GetService<EvmeRen.Services.Completion.CompletedDateHealService>();
+                    if (__cdh != null)
+                        __cdh.RunOnceDeferredAsync(mnh ?? (mnh = mrc), mnj ?? (mnj = mre));
+                }
+                catch { }
+
+                try
+                {
+                    var __csh = App.Services.GetService<EvmeRen.Services.Completion.CompletedSystemHealService>();
+                    __csh?.RunOnceDeferredAsync();
+                }
+                catch { }
+
+                try
+                {
+                    var __sas = App.Services.GetService<EvmeRen.Services.Completion.SteamAchievementSyncService>();
+                    // mainWindow.Dispatcher.Invoke here runs mrj once, right now, on the UI
+                    // thread, and passes its result. The other arguments are passed as delegates,
+                    // so the service calls them later itself.
+                    if (__sas != null) __sas.RunOnceDeferredAsync(mnl ?? (mnl = mrg), mnm ?? (mnm = mri), mainWindow.Dispatcher.Invoke(mnn ?? (mnn = mrj)));
+                }
+                catch { }
+
+                try
+                {
+                    var __gas = App.Services.GetService<EvmeRen.Services.Completion.GogAchievementSyncService>();
+                    if (__gas != null) __gas.RunOnceDeferredAsync(mnp ?? (mnp = mrk), mnq ?? (mnq = mrm), mnr ?? (mnr = mrn));
+                }
+                catch { }
+
+                try
+                {
+                    var __gps = App.Services.GetService<EvmeRen.Services.Completion.GogPlaytimeSyncService>();
+                    if (__gps != null) __gps.RunOnceDeferredAsync(mnt ?? (mnt = mro), mnu ?? (mnu = mrq), mnv ?? (mnv = mrr));
+                }
+                catch { }
+
+                try
+                {
+                    var __eps = App.Services.GetService<EvmeRen.Services.Completion.EpicPlaytimeSyncService>();
+                    if (__eps != null) __eps.RunOnceDeferredAsync(mnx ?? (mnx = mrs), mny ?? (mny = mru), moa ?? (moa = mrv));
+                }
+                catch { }
+
+                try
+                {
+                    var __sps = App.Services.GetService<EvmeRen.Services.Completion.SteamPlaytimeSyncService>();
+                    if (__sps != null) __sps.RunOnceDeferredAsync(moc ?? (moc = mrx), moe ?? (moe = mrz));
+                }
+                catch { }
+
+                try
+                {
+                    var __xas = App.Services.GetService<EvmeRen.Services.Completion.XboxAchievementSyncService>();
+                    if (__xas != null) __xas.RunOnceDeferredAsync(mog ?? (mog = msa), moh ?? (moh = msc), moj ?? (moj = msd));
+                }
+                catch { }
+
+                try
+                {
+                    var __xps = App.Services.GetService<EvmeRen.Services.Completion.XboxPlaytimeSyncService>();
+                    if (__xps != null) __xps.RunOnceDeferredAsync(mol ?? (mol = msf), mom ?? (mom = msi), moo ?? (moo = msj));
+                }
+                catch { }
+
+                try
+                {
+                    var __eas = App.Services.GetService<EvmeRen.Services.Completion.EaAchievementSyncService>();
+                    if (__eas != null) __eas.RunOnceDeferredAsync(moq ?? (moq = msl), mor ?? (mor = msn), mot ?? (mot = mso));
+                }
+                catch { }
+
+                try
+                {
+                    var __uas = App.Services.GetService<EvmeRen.Services.Completion.ValdemexAchievementSyncService>();
+                    if (__uas != null) __uas.RunOnceDeferredAsync(mov ?? (mov = msq), mow ?? (mow = mss), moy ?? (moy = mst));
+                }
+                catch { }
+
+                try
+                {
+                    var __rep = App.Services.GetService<EvmeRen.Services.Server.PlatformAchievementReporter>();
+                    // The achievement report is triggered about 120 s after startup and the
+                    // playtime report at 150 s, so the two uploads do not start together.
+                    __rep?.TriggerAsync(mpa ?? (mpa = msv), 120_000);
+                }
+                catch { }
+
+                // Playtime report.
+                try
+                {
+                    var __ptr = App.Services.GetService<EvmeRen.Services.Server.PlaytimeReportClient>();
+                    __ptr?.TriggerAsync(mpc ?? (mpc = msx), 150_000);
+                }
+                catch { }
+
+                // EA playtime.
+                try
+                {
+                    // This block declares its own `__eps`, separate from the Epic one above. Both
+                    // are scoped to their own try blocks.
+                    var __eps = App.Services.GetService<EvmeRen.Services.Completion.EaPlaytimeSyncService>();
+                    if (__eps != null)
+                        __eps.RunOnceDeferredAsync(
+                            mpe ?? (mpe = msz),
+                            mpf ?? (mpf = mtb),
+                            mph ?? (mph = mtc));
+                }
+                catch { }
+
+                // Valdemex playtime.
+                try
+                {
+                    var __ups = App.Services.GetService<EvmeRen.Services.Completion.ValdemexPlaytimeSyncService>();
+                    if (__ups != null)
+                        __ups.RunOnceDeferredAsync(
+                            mpj ?? (mpj = mte),
+                            mpk ?? (mpk = mtg),
+                            mpm ?? (mpm = mth));
+                }
+                catch { }
+
+                {
+                    try
+                    {
+                        // gp and gq hold the resolved services, and the Task.Run bodies (mty, mtz)
+                        // read them from there.
+                        var completedGameScope = new App.gp();
+                        completedGameScope.__cgr = App.Services.GetService<EvmeRen.Services.Completion.CompletedGameService>();
+                        if (completedGameScope.__cgr != null)
+                            _ = Task.Run(new Func<Task>(completedGameScope.mty));
+                    }
+                    catch { }
+
+                    try
+                    {
+                        var valueHistoryScope = new App.gq();
+                        valueHistoryScope.__cvh = App.Services.GetService<EvmeRen.Services.Data.CompletedValueHistoryService>();
+                        valueHistoryScope.__cgs = App.Services.GetService<EvmeRen.Services.Completion.CompletedGameService>();
+                        // Value history needs both services. If either is missing, the job does
+                        // not start.
+                        if (valueHistoryScope.__cvh != null && valueHistoryScope.__cgs != null)
+                            _ = System.Threading.Tasks.Task.Run(new Func<Task>(valueHistoryScope.mtz));
+                    }
+                    catch { }
+                }
+            }
+            internal Task<(string clientId, string clientSecret)> GetFreshGogCredsAsync() => mainWindow.GetFreshGogGalaxyCredsAsync();
+            /// <summary>
+            /// The Read* methods marshal onto the UI thread because AuthViewModel is owned by the
+            /// dispatcher. The sources call them from background work.
+            /// </summary>
+            internal (string userId, string authHeader) ReadXboxCreds() => mainWindow.Dispatcher.Invoke(mmi ?? (mmi = BuildXboxCreds));
+            /// <summary>
+            /// The auth header is built only when both the user hash and the XSTS token are
+            /// non-empty; otherwise it is empty. A missing Xbox credential gives ("", ""), not
+            /// null.
+            /// </summary>
+            internal (string userId, string authHeader) BuildXboxCreds() { var xc = mainWindow.AuthViewModel.XboxCredentials; var id = xc?.UserId ?? string.Empty; var hdr = (xc != null && !string.IsNullOrEmpty(xc.XblUserHash) && !string.IsNullOrEmpty(xc.XstsToken)) ? EvmeRen.Helpers.XboxAuthHelper.BuildAuthHeader(xc.XblUserHash, xc.XstsToken) : string.Empty; return (id, hdr); }
+            internal (string ticket, string sessionId) ReadValdemexCreds() => mainWindow.Dispatcher.Invoke(mmk ?? (mmk = BuildValdemexCreds));
+            /// <summary>
+            /// Missing Valdemex or EA credentials give empty strings, never nulls, so callers can
+            /// test with IsNullOrEmpty.
+            /// </summary>
+            internal (string ticket, string sessionId) BuildValdemexCreds() { var uc = mainWindow.AuthViewModel.ValdemexCredentials; return (uc?.Ticket ?? string.Empty, uc?.SessionId ?? string.Empty); }
+            internal (string accessToken, string personaId) ReadEaCreds() => mainWindow.Dispatcher.Invoke(mmm ?? (mmm = BuildEaCreds));
+            internal (string accessToken, string personaId) BuildEaCreds() { var ec = mainWindow.AuthViewModel.EaCredentials; return (ec?.AccessToken ?? string.Empty, ec?.PersonaId ?? string.Empty); }
+            /// <summary>
+            /// The call is wrapped so a failed pull completes normally. The nested await at the
+            /// call site then never throws and the rest of the try block still runs.
+            /// </summary>
+            internal async Task PullServerPlatformCredentialsSafeAsync()
+            {
+                try { await mainWindow.PullServerPlatformCredentialsAsync(false); }
+                catch { }
+            }
+            internal async Task CleanupPlaceholderSeedRowsAsync()
+            {
+                try
+                {
+                    // The 5 s delay lets the seed and the first saves settle before placeholder
+                    // rows are removed. The save callback lets the cleanup persist its changes.
+                    await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(5)).ConfigureAwait(false);
+                    await EvmeRen.Services.Data.PlaceholderSeedRowCleanup.RunOnceAsync(mainWindow.ViewModel.Games, mainWindow.ViewModel.CareerStats, mainWindow.Dispatcher, new Func<Task>(mainWindow.SaveGamesAsync)).ConfigureAwait(false);
+                }
+                catch { }
+            }
+            internal async Task PullLocalGamePlaytimeSafeAsync()
+            {
+                try { await mainWindow.PullLocalGamePlaytimeAsync().ConfigureAwait(false); }
+                catch { }
+            }
+            internal async Task PushUserGamePrefsSafeAsync()
+            {
+                try { await mainWindow.PushUserGamePrefsAsync().ConfigureAwait(false); }
+                catch { }
+            }
+            internal async Task RunSeedMetadataFillDelayedAsync()
+            {
+                try
+                {
+                    // Metadata fill waits for SeedMetadataFillDelay so it does not compete with
+                    // startup I/O.
+                    await System.Threading.Tasks.Task.Delay(SeedMetadataFillDelay).ConfigureAwait(false);
+                    await mainWindow.RunSeedMetadataFillAsync().ConfigureAwait(false);
+                }
+                catch { }
+            }
+            internal async Task RunLaunchNewGamesCheckSafeAsync()
+            {
+                try { await mainWindow.RunLaunchNewGamesCheckAsync(LaunchSweepDelay).ConfigureAwait(false); }
+                catch { }
+            }
+            internal IReadOnlyList<GameData> SnapshotLibraryForWarmer() => mainWindow.Dispatcher.Invoke(mmu ?? (mmu = CopyLibraryForWarmer));
+            /// <summary>
+            /// A copy is taken on the UI thread. Background readers get a stable list that later
+            /// collection changes cannot invalidate while they iterate.
+            /// </summary>
+            internal IReadOnlyList<GameData> CopyLibraryForWarmer() => new List<GameData>(mainWindow.ViewModel.LibraryGames);
+            internal async Task EnsureValdemexSessionAsync()
+            {
+                try { await EvmeRen.Services.Platform.Valdemex.ValdemexSessionKeeper.EnsureAndApplyAsync(mainWindow); }
+                catch { }
+            }
+            internal void StartOwnedGamesPoll() => mainWindow.StartOwnedGamesPoll();
+            internal IReadOnlyList<GameData> SnapshotLibraryForInstalledCounts() => mainWindow.Dispatcher.Invoke(mmy ?? (mmy = CopyLibraryForInstalledCounts));
+            internal IReadOnlyList<GameData> CopyLibraryForInstalledCounts() => new List<GameData>(mainWindow.ViewModel.LibraryGames);
+            internal List<GameData> SnapshotLibraryList() => mainWindow.Dispatcher.Invoke(mna ?? (mna = CopyLibraryList));
+            internal List<GameData> CopyLibraryList() => new List<GameData>(mainWindow.ViewModel.LibraryGames);
+            /// <summary>
+            /// Historical games are copied separately from the library list. The backfill takes
+            /// both lists as separate snapshots.
+            /// </summary>
+            internal List<GameData> SnapshotHistoricalList() => mainWindow.Dispatcher.Invoke(mnc ?? (mnc = CopyHistoricalList));
+            internal List<GameData> CopyHistoricalList() => new List<GameData>(mainWindow.ViewModel.HistoricalGames);
+            internal string ReadBaseDir() => mainWindow.Dispatcher.Invoke(mne ?? (mne = mrb));
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using EvmeRen.Models.Speedrun;
+
+namespace EvmeRen.Services.Speedrun;
+
+public interface ISpeedrunSubmissionTarget
+{
+    string Key { get; }
+    string DisplayName { get; }
+    Task<SubmissionTargetResult> SubmitAsync(SubmissionPackage package);
+}
