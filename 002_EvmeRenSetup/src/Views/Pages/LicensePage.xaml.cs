@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace EvmeRenSetup.Views.Pages;
+
+/// <summary>
+/// Binds to the WizardViewModel that MainWindow sets as its DataContext.
+/// </summary>
+public partial class LicensePage : UserControl
+{
+    public LicensePage()
+    {
+        InitializeComponent();
+    }
+}
