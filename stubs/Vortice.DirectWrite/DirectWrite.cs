@@ -1,7 +1,6 @@
-// Stand-in for the DirectWrite bindings (Vortice.DirectWrite), kept in the Vortice.Direct2D1
-// stand-in since no registry here serves them. Text rendering is not rebuilt: creating the factory fails
+// Stand-in for the DirectWrite bindings (Vortice.DirectWrite), which
+// no registry here serves. Text rendering is not rebuilt: creating the factory fails
 // with NotSupportedException, which the project's callers catch.
-using Vortice.Direct2D1;
 
 namespace Vortice.DirectWrite;
 
@@ -33,4 +32,12 @@ public class IDWriteTextFormat : StandIn
 {
     public TextAlignment TextAlignment { get; set; }
     public ParagraphAlignment ParagraphAlignment { get; set; }
+}
+
+public abstract class StandIn : IDisposable
+{
+    public void Dispose() { }
+
+    internal static NotSupportedException NotAvailable(string api) =>
+        new(api + " is not available: Vortice.DirectWrite here is a stand-in that draws nothing.");
 }

@@ -1,9 +1,8 @@
-// Stand-in for the Windows Imaging Component bindings (Vortice.WIC), kept in the Vortice.Direct2D1
-// stand-in since no registry here serves them. Image decoding for Direct2D is not rebuilt: the
+// Stand-in for the Windows Imaging Component bindings (Vortice.WIC), which no registry here
+// serves. Image decoding for Direct2D is not rebuilt: the
 // factory can be created, and each call on it fails with NotSupportedException, which the
 // project's callers catch (CompositorImageCache then caches the image as missing).
 using System.IO;
-using Vortice.Direct2D1;
 using Vortice.Mathematics;
 
 namespace Vortice.WIC;
@@ -42,4 +41,12 @@ public class IWICBitmapDecoder : StandIn
 public class IWICFormatConverter : IWICBitmapSource
 {
     public void Initialize(IWICBitmapSource source, PixelFormat destinationFormat) => throw NotAvailable("WIC");
+}
+
+public abstract class StandIn : IDisposable
+{
+    public void Dispose() { }
+
+    internal static NotSupportedException NotAvailable(string api) =>
+        new(api + " is not available: Vortice.WIC here is a stand-in that decodes nothing.");
 }
