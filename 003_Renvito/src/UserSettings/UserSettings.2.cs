@@ -8,9 +8,8 @@ using scg = global::System.Collections.Generic;
 namespace Renvito.UserSettings {
 
   [global::System.Diagnostics.DebuggerDisplay("{ToString(),nq}")]
-  public sealed class UserSettings : pb::IMessage<UserSettings>, pb::IBufferMessage {
+  public sealed partial class UserSettings : pb::IMessage<UserSettings>, pb::IBufferMessage {
     private static readonly pb::MessageParser<UserSettings> _parser = new pb::MessageParser<UserSettings>(() => new UserSettings());
-    private pb::UnknownFieldSet _unknownFields;
     private int _hasBits0;
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
@@ -75,485 +74,116 @@ namespace Renvito.UserSettings {
     /// <summary>Field number for the "favourite_games" field.</summary>
     public const int FavouriteGamesFieldNumber = 1;
     private global::Renvito.UserSettings.FavouriteGames favouriteGames_;
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public global::Renvito.UserSettings.FavouriteGames FavouriteGames {
-      get { return favouriteGames_; }
-      set {
-        favouriteGames_ = value;
-      }
-    }
 
     /// <summary>Field number for the "hidden_games" field.</summary>
     public const int HiddenGamesFieldNumber = 2;
     private global::Renvito.UserSettings.HiddenGames hiddenGames_;
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public global::Renvito.UserSettings.HiddenGames HiddenGames {
-      get { return hiddenGames_; }
-      set {
-        hiddenGames_ = value;
-      }
-    }
 
     /// <summary>Field number for the "last_played_games" field.</summary>
     public const int LastPlayedGamesFieldNumber = 4;
     private global::Renvito.UserSettings.PlayedGames lastPlayedGames_;
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public global::Renvito.UserSettings.PlayedGames LastPlayedGames {
-      get { return lastPlayedGames_; }
-      set {
-        lastPlayedGames_ = value;
-      }
-    }
 
     /// <summary>Field number for the "product_branches" field.</summary>
     public const int ProductBranchesFieldNumber = 5;
     private global::Renvito.UserSettings.ProductBranches productBranches_;
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public global::Renvito.UserSettings.ProductBranches ProductBranches {
-      get { return productBranches_; }
-      set {
-        productBranches_ = value;
-      }
-    }
 
     /// <summary>Field number for the "known_branches" field.</summary>
     public const int KnownBranchesFieldNumber = 6;
     private global::Renvito.UserSettings.KnownBranches knownBranches_;
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public global::Renvito.UserSettings.KnownBranches KnownBranches {
-      get { return knownBranches_; }
-      set {
-        knownBranches_ = value;
-      }
-    }
 
     /// <summary>Field number for the "dont_upload_crash_reports" field.</summary>
     public const int DontUploadCrashReportsFieldNumber = 7;
     private static readonly bool DontUploadCrashReportsDefaultValue = false;
 
     private bool dontUploadCrashReports_;
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public bool DontUploadCrashReports {
-      get { if ((_hasBits0 & 1) != 0) { return dontUploadCrashReports_; } else { return DontUploadCrashReportsDefaultValue; } }
-      set {
-        _hasBits0 |= 1;
-        dontUploadCrashReports_ = value;
-      }
-    }
-    /// <summary>Gets whether the "dont_upload_crash_reports" field is set</summary>
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public bool HasDontUploadCrashReports {
-      get { return (_hasBits0 & 1) != 0; }
-    }
-    /// <summary>Clears the value of the "dont_upload_crash_reports" field</summary>
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public void ClearDontUploadCrashReports() {
-      _hasBits0 &= ~1;
-    }
 
     /// <summary>Field number for the "auto_patching" field.</summary>
     public const int AutoPatchingFieldNumber = 8;
     private global::Renvito.UserSettings.AutoPatching autoPatching_;
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public global::Renvito.UserSettings.AutoPatching AutoPatching {
-      get { return autoPatching_; }
-      set {
-        autoPatching_ = value;
-      }
-    }
 
     /// <summary>Field number for the "activity_status" field.</summary>
     public const int ActivityStatusFieldNumber = 9;
     private static readonly string ActivityStatusDefaultValue = "";
 
     private string activityStatus_;
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public string ActivityStatus {
-      get { return activityStatus_ ?? ActivityStatusDefaultValue; }
-      set {
-        activityStatus_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
-      }
-    }
-    /// <summary>Gets whether the "activity_status" field is set</summary>
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public bool HasActivityStatus {
-      get { return activityStatus_ != null; }
-    }
-    /// <summary>Clears the value of the "activity_status" field</summary>
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public void ClearActivityStatus() {
-      activityStatus_ = null;
-    }
 
     /// <summary>Field number for the "remind_me_of_steam_linking" field.</summary>
     public const int RemindMeOfSteamLinkingFieldNumber = 13;
     private static readonly bool RemindMeOfSteamLinkingDefaultValue = false;
 
     private bool remindMeOfSteamLinking_;
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public bool RemindMeOfSteamLinking {
-      get { if ((_hasBits0 & 2) != 0) { return remindMeOfSteamLinking_; } else { return RemindMeOfSteamLinkingDefaultValue; } }
-      set {
-        _hasBits0 |= 2;
-        remindMeOfSteamLinking_ = value;
-      }
-    }
-    /// <summary>Gets whether the "remind_me_of_steam_linking" field is set</summary>
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public bool HasRemindMeOfSteamLinking {
-      get { return (_hasBits0 & 2) != 0; }
-    }
-    /// <summary>Clears the value of the "remind_me_of_steam_linking" field</summary>
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public void ClearRemindMeOfSteamLinking() {
-      _hasBits0 &= ~2;
-    }
 
     /// <summary>Field number for the "game_library" field.</summary>
     public const int GameLibraryFieldNumber = 14;
     private global::Renvito.UserSettings.GameLibrary gameLibrary_;
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public global::Renvito.UserSettings.GameLibrary GameLibrary {
-      get { return gameLibrary_; }
-      set {
-        gameLibrary_ = value;
-      }
-    }
 
     /// <summary>Field number for the "games_start_arguments" field.</summary>
     public const int GamesStartArgumentsFieldNumber = 16;
     private global::Renvito.UserSettings.GamesStartArguments gamesStartArguments_;
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public global::Renvito.UserSettings.GamesStartArguments GamesStartArguments {
-      get { return gamesStartArguments_; }
-      set {
-        gamesStartArguments_ = value;
-      }
-    }
 
     /// <summary>Field number for the "expired_security_prompt_timestamp" field.</summary>
     public const int ExpiredSecurityPromptTimestampFieldNumber = 17;
     private static readonly ulong ExpiredSecurityPromptTimestampDefaultValue = 0UL;
 
     private ulong expiredSecurityPromptTimestamp_;
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public ulong ExpiredSecurityPromptTimestamp {
-      get { if ((_hasBits0 & 4) != 0) { return expiredSecurityPromptTimestamp_; } else { return ExpiredSecurityPromptTimestampDefaultValue; } }
-      set {
-        _hasBits0 |= 4;
-        expiredSecurityPromptTimestamp_ = value;
-      }
-    }
-    /// <summary>Gets whether the "expired_security_prompt_timestamp" field is set</summary>
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public bool HasExpiredSecurityPromptTimestamp {
-      get { return (_hasBits0 & 4) != 0; }
-    }
-    /// <summary>Clears the value of the "expired_security_prompt_timestamp" field</summary>
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public void ClearExpiredSecurityPromptTimestamp() {
-      _hasBits0 &= ~4;
-    }
 
     /// <summary>Field number for the "last_dismissed_promo_bubble_id" field.</summary>
     public const int LastDismissedPromoBubbleIdFieldNumber = 18;
     private static readonly string LastDismissedPromoBubbleIdDefaultValue = "";
 
     private string lastDismissedPromoBubbleId_;
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public string LastDismissedPromoBubbleId {
-      get { return lastDismissedPromoBubbleId_ ?? LastDismissedPromoBubbleIdDefaultValue; }
-      set {
-        lastDismissedPromoBubbleId_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
-      }
-    }
-    /// <summary>Gets whether the "last_dismissed_promo_bubble_id" field is set</summary>
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public bool HasLastDismissedPromoBubbleId {
-      get { return lastDismissedPromoBubbleId_ != null; }
-    }
-    /// <summary>Clears the value of the "last_dismissed_promo_bubble_id" field</summary>
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public void ClearLastDismissedPromoBubbleId() {
-      lastDismissedPromoBubbleId_ = null;
-    }
 
     /// <summary>Field number for the "news" field.</summary>
     public const int NewsFieldNumber = 19;
     private global::Renvito.UserSettings.News news_;
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public global::Renvito.UserSettings.News News {
-      get { return news_; }
-      set {
-        news_ = value;
-      }
-    }
 
     /// <summary>Field number for the "last_security_prompt_state" field.</summary>
     public const int LastSecurityPromptStateFieldNumber = 20;
-    private static readonly global::Renvito.UserSettings.SecurityPromptState LastSecurityPromptStateDefaultValue = global::Renvito.UserSettings.SecurityPromptState.None;
+    private static readonly global::Renvito.UserSettings.SecurityPromptState LastSecurityPromptStateDefaultValue = global::Renvito.UserSettings.SecurityPromptState.SecurityPromptState_None;
 
     private global::Renvito.UserSettings.SecurityPromptState lastSecurityPromptState_;
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public global::Renvito.UserSettings.SecurityPromptState LastSecurityPromptState {
-      get { if ((_hasBits0 & 8) != 0) { return lastSecurityPromptState_; } else { return LastSecurityPromptStateDefaultValue; } }
-      set {
-        _hasBits0 |= 8;
-        lastSecurityPromptState_ = value;
-      }
-    }
-    /// <summary>Gets whether the "last_security_prompt_state" field is set</summary>
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public bool HasLastSecurityPromptState {
-      get { return (_hasBits0 & 8) != 0; }
-    }
-    /// <summary>Clears the value of the "last_security_prompt_state" field</summary>
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public void ClearLastSecurityPromptState() {
-      _hasBits0 &= ~8;
-    }
 
     /// <summary>Field number for the "last_email_verific_prompt_timestamp" field.</summary>
     public const int LastEmailVerificPromptTimestampFieldNumber = 21;
     private static readonly ulong LastEmailVerificPromptTimestampDefaultValue = 0UL;
 
     private ulong lastEmailVerificPromptTimestamp_;
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public ulong LastEmailVerificPromptTimestamp {
-      get { if ((_hasBits0 & 16) != 0) { return lastEmailVerificPromptTimestamp_; } else { return LastEmailVerificPromptTimestampDefaultValue; } }
-      set {
-        _hasBits0 |= 16;
-        lastEmailVerificPromptTimestamp_ = value;
-      }
-    }
-    /// <summary>Gets whether the "last_email_verific_prompt_timestamp" field is set</summary>
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public bool HasLastEmailVerificPromptTimestamp {
-      get { return (_hasBits0 & 16) != 0; }
-    }
-    /// <summary>Clears the value of the "last_email_verific_prompt_timestamp" field</summary>
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public void ClearLastEmailVerificPromptTimestamp() {
-      _hasBits0 &= ~16;
-    }
 
     /// <summary>Field number for the "lastdissmisseduplayplusbubbleid" field.</summary>
     public const int LastdissmisseduplayplusbubbleidFieldNumber = 22;
     private static readonly string LastdissmisseduplayplusbubbleidDefaultValue = "";
 
     private string lastdissmisseduplayplusbubbleid_;
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public string Lastdissmisseduplayplusbubbleid {
-      get { return lastdissmisseduplayplusbubbleid_ ?? LastdissmisseduplayplusbubbleidDefaultValue; }
-      set {
-        lastdissmisseduplayplusbubbleid_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
-      }
-    }
-    /// <summary>Gets whether the "lastdissmisseduplayplusbubbleid" field is set</summary>
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public bool HasLastdissmisseduplayplusbubbleid {
-      get { return lastdissmisseduplayplusbubbleid_ != null; }
-    }
-    /// <summary>Clears the value of the "lastdissmisseduplayplusbubbleid" field</summary>
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public void ClearLastdissmisseduplayplusbubbleid() {
-      lastdissmisseduplayplusbubbleid_ = null;
-    }
 
     /// <summary>Field number for the "isexpirationbannerdisabled" field.</summary>
     public const int IsexpirationbannerdisabledFieldNumber = 23;
     private static readonly bool IsexpirationbannerdisabledDefaultValue = false;
 
     private bool isexpirationbannerdisabled_;
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public bool Isexpirationbannerdisabled {
-      get { if ((_hasBits0 & 32) != 0) { return isexpirationbannerdisabled_; } else { return IsexpirationbannerdisabledDefaultValue; } }
-      set {
-        _hasBits0 |= 32;
-        isexpirationbannerdisabled_ = value;
-      }
-    }
-    /// <summary>Gets whether the "isexpirationbannerdisabled" field is set</summary>
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public bool HasIsexpirationbannerdisabled {
-      get { return (_hasBits0 & 32) != 0; }
-    }
-    /// <summary>Clears the value of the "isexpirationbannerdisabled" field</summary>
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public void ClearIsexpirationbannerdisabled() {
-      _hasBits0 &= ~32;
-    }
 
     /// <summary>Field number for the "seen_promo_tabs" field.</summary>
     public const int SeenPromoTabsFieldNumber = 24;
     private global::Renvito.UserSettings.SeenPromoTabs seenPromoTabs_;
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public global::Renvito.UserSettings.SeenPromoTabs SeenPromoTabs {
-      get { return seenPromoTabs_; }
-      set {
-        seenPromoTabs_ = value;
-      }
-    }
 
     /// <summary>Field number for the "isunavailablebannerdisabled" field.</summary>
     public const int IsunavailablebannerdisabledFieldNumber = 25;
     private static readonly bool IsunavailablebannerdisabledDefaultValue = false;
 
     private bool isunavailablebannerdisabled_;
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public bool Isunavailablebannerdisabled {
-      get { if ((_hasBits0 & 64) != 0) { return isunavailablebannerdisabled_; } else { return IsunavailablebannerdisabledDefaultValue; } }
-      set {
-        _hasBits0 |= 64;
-        isunavailablebannerdisabled_ = value;
-      }
-    }
-    /// <summary>Gets whether the "isunavailablebannerdisabled" field is set</summary>
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public bool HasIsunavailablebannerdisabled {
-      get { return (_hasBits0 & 64) != 0; }
-    }
-    /// <summary>Clears the value of the "isunavailablebannerdisabled" field</summary>
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public void ClearIsunavailablebannerdisabled() {
-      _hasBits0 &= ~64;
-    }
 
     /// <summary>Field number for the "spotlight_shown_timestamps" field.</summary>
     public const int SpotlightShownTimestampsFieldNumber = 26;
     private global::Renvito.UserSettings.SpotlightShownTimestamps spotlightShownTimestamps_;
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public global::Renvito.UserSettings.SpotlightShownTimestamps SpotlightShownTimestamps {
-      get { return spotlightShownTimestamps_; }
-      set {
-        spotlightShownTimestamps_ = value;
-      }
-    }
 
     /// <summary>Field number for the "connect_beta_promo_dismissed" field.</summary>
     public const int ConnectBetaPromoDismissedFieldNumber = 27;
     private static readonly bool ConnectBetaPromoDismissedDefaultValue = false;
 
     private bool connectBetaPromoDismissed_;
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public bool ConnectBetaPromoDismissed {
-      get { if ((_hasBits0 & 128) != 0) { return connectBetaPromoDismissed_; } else { return ConnectBetaPromoDismissedDefaultValue; } }
-      set {
-        _hasBits0 |= 128;
-        connectBetaPromoDismissed_ = value;
-      }
-    }
-    /// <summary>Gets whether the "connect_beta_promo_dismissed" field is set</summary>
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public bool HasConnectBetaPromoDismissed {
-      get { return (_hasBits0 & 128) != 0; }
-    }
-    /// <summary>Clears the value of the "connect_beta_promo_dismissed" field</summary>
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public void ClearConnectBetaPromoDismissed() {
-      _hasBits0 &= ~128;
-    }
 
     /// <summary>Field number for the "steam_games" field.</summary>
     public const int SteamGamesFieldNumber = 28;
     private global::Renvito.UserSettings.SteamGames steamGames_;
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-    [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0079:Remove unnecessary suppression", Justification = "required by tools in future versions")]
-    public global::Renvito.UserSettings.SteamGames SteamGames {
-      get { return steamGames_; }
-      set {
-        steamGames_ = value;
-      }
-    }
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
