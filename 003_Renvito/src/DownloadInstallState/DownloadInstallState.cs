@@ -40,9 +40,9 @@ namespace Renvito.DownloadInstallState {
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute, global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public static pbr::MessageDescriptor Descriptor {
-      // Index 7 is this message's position among the messages of the file that declares it. The
+      // Index 6 is this message's position among the messages of the file that declares it. The
       // index has to match that order.
-      get { return global::Renvito.DownloadInstallState.DownloadInstallStateReflection.Descriptor.MessageTypes[7]; }
+      get { return global::Renvito.DownloadInstallState.DownloadInstallStateReflection.Descriptor.MessageTypes[6]; }
     }
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute, global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]

@@ -34,7 +34,7 @@ namespace Renvito.Renvito {
         public static global::Google.Protobuf.Reflection.MessageDescriptor Descriptor {
             // This is the index into the file's message list. It shifts if messages are added or
             // reordered ahead of this one in the schema.
-            get { return global::Renvito.Renvito.RenvitoReflection.Descriptor.MessageTypes[10]; }
+            get { return global::Renvito.Renvito.RenvitoReflection.Descriptor.MessageTypes[3]; }
         }
 
         [System.Diagnostics.DebuggerNonUserCode]
@@ -288,7 +288,7 @@ namespace Renvito.Renvito {
         public static global::Google.Protobuf.Reflection.MessageDescriptor Descriptor {
             // The position in the file's message list, which shifts if earlier messages in the
             // schema change.
-            get { return global::Renvito.Renvito.RenvitoReflection.Descriptor.MessageTypes[11]; }
+            get { return global::Renvito.Renvito.RenvitoReflection.Descriptor.MessageTypes[4]; }
         }
 
         [System.Diagnostics.DebuggerNonUserCode]
@@ -512,7 +512,7 @@ namespace Renvito.Renvito {
         public static global::Google.Protobuf.Reflection.MessageDescriptor Descriptor {
             // The position in the file's message list, which must track the schema's message
             // order.
-            get { return global::Renvito.Renvito.RenvitoReflection.Descriptor.MessageTypes[9]; }
+            get { return global::Renvito.Renvito.RenvitoReflection.Descriptor.MessageTypes[2]; }
         }
 
         [System.Diagnostics.DebuggerNonUserCode]

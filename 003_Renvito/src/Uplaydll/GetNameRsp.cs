@@ -24,7 +24,7 @@ public sealed partial class GetNameRsp : pb::IMessage<GetNameRsp>
     [global::System.Diagnostics.DebuggerNonUserCode]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public static pbr::MessageDescriptor Descriptor {
-      get { return global::Renvito.Uplaydll.RenvitoDllReflection.Descriptor.MessageTypes[92]; }
+      get { return global::Renvito.Uplaydll.RenvitoDllReflection.Descriptor.MessageTypes[0]; }
     }
 
     [global::System.Diagnostics.DebuggerNonUserCode]

@@ -24,7 +24,7 @@ namespace Renvito.Uplaydll {
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute, global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public static pbr::MessageDescriptor Descriptor {
-      get { return global::Renvito.Uplaydll.RenvitoDllReflection.Descriptor.MessageTypes[162]; }
+      get { return global::Renvito.Uplaydll.RenvitoDllReflection.Descriptor.MessageTypes[16]; }
     }
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute, global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]

@@ -24,7 +24,7 @@ public sealed partial class Presence : pb::IMessage<Presence>
     [global::System.Diagnostics.DebuggerNonUserCode]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public static pbr::MessageDescriptor Descriptor {
-      get { return global::Renvito.Uplaydll.RenvitoDllReflection.Descriptor.MessageTypes[93]; }
+      get { return global::Renvito.Uplaydll.RenvitoDllReflection.Descriptor.MessageTypes[1]; }
     }
 
     [global::System.Diagnostics.DebuggerNonUserCode]

@@ -13,7 +13,7 @@ namespace Renvito.Uplaydll
 		/// <summary>
 		/// The index must match this message's position in the file descriptor's message list.
 		/// </summary>
-		public static Google.Protobuf.Reflection.MessageDescriptor Descriptor => RenvitoDllReflection.Descriptor.MessageTypes[113] ;
+		public static Google.Protobuf.Reflection.MessageDescriptor Descriptor => RenvitoDllReflection.Descriptor.MessageTypes[7] ;
 
 		Google.Protobuf.Reflection.MessageDescriptor Google.Protobuf.IMessage.Descriptor => Descriptor ;
 

@@ -27,7 +27,7 @@ namespace Renvito.Uplaydll {
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute, global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public static pbr::MessageDescriptor Descriptor {
-      get { return global::Renvito.Uplaydll.RenvitoDllReflection.Descriptor.MessageTypes[163]; }
+      get { return global::Renvito.Uplaydll.RenvitoDllReflection.Descriptor.MessageTypes[17]; }
     }
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute, global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
