@@ -59,7 +59,6 @@ namespace Renvito.UserSettings {
 
     /// <summary>Field number for the "productId" field.</summary>
     public const int ProductIdFieldNumber = 1;
-    private readonly static uint ProductIdDefaultValue = 0;
 
     private uint productId_;
 

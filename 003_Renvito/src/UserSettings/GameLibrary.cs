@@ -66,49 +66,41 @@ namespace Renvito.UserSettings {
 
     /// <summary>Field number for the "style" field.</summary>
     public const int StyleFieldNumber = 1;
-    private readonly static global::Renvito.UserSettings.GameLibraryStyle StyleDefaultValue = global::Renvito.UserSettings.GameLibraryStyle.GameLibraryStyle_Thumbs;
 
     private global::Renvito.UserSettings.GameLibraryStyle style_;
 
     /// <summary>Field number for the "thumbSize" field.</summary>
     public const int ThumbSizeFieldNumber = 2;
-    private readonly static global::Renvito.UserSettings.GameLibraryThumbSize ThumbSizeDefaultValue = global::Renvito.UserSettings.GameLibraryThumbSize.GameLibraryThumbSize_Medium;
 
     private global::Renvito.UserSettings.GameLibraryThumbSize thumbSize_;
 
     /// <summary>Field number for the "listStyle" field.</summary>
     public const int ListStyleFieldNumber = 3;
-    private readonly static global::Renvito.UserSettings.GameLibraryListStyle ListStyleDefaultValue = global::Renvito.UserSettings.GameLibraryListStyle.GameLibraryListStyle_Wide;
 
     private global::Renvito.UserSettings.GameLibraryListStyle listStyle_;
 
     /// <summary>Field number for the "show_favorite_games" field.</summary>
     public const int ShowFavoriteGamesFieldNumber = 4;
-    private readonly static bool ShowFavoriteGamesDefaultValue = true;
 
     private bool showFavoriteGames_;
 
     /// <summary>Field number for the "show_owned_games" field.</summary>
     public const int ShowOwnedGamesFieldNumber = 5;
-    private readonly static bool ShowOwnedGamesDefaultValue = true;
 
     private bool showOwnedGames_;
 
     /// <summary>Field number for the "show_installed_games" field.</summary>
     public const int ShowInstalledGamesFieldNumber = 6;
-    private readonly static bool ShowInstalledGamesDefaultValue = true;
 
     private bool showInstalledGames_;
 
     /// <summary>Field number for the "show_free_games" field.</summary>
     public const int ShowFreeGamesFieldNumber = 7;
-    private readonly static bool ShowFreeGamesDefaultValue = true;
 
     private bool showFreeGames_;
 
     /// <summary>Field number for the "show_other_games" field.</summary>
     public const int ShowOtherGamesFieldNumber = 8;
-    private readonly static bool ShowOtherGamesDefaultValue = true;
 
     private bool showOtherGames_;
 

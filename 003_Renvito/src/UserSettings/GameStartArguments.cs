@@ -60,13 +60,11 @@ namespace Renvito.UserSettings {
 
     /// <summary>Field number for the "gameid" field.</summary>
     public const int GameidFieldNumber = 1;
-    private readonly static uint GameidDefaultValue = 0;
 
     private uint gameid_;
 
     /// <summary>Field number for the "arguments" field.</summary>
     public const int ArgumentsFieldNumber = 2;
-    private readonly static string ArgumentsDefaultValue = "";
 
     private string arguments_;
 

@@ -65,43 +65,36 @@ namespace Renvito.UserSettings {
 
     /// <summary>Field number for the "productId" field.</summary>
     public const int ProductIdFieldNumber = 1;
-    private readonly static uint ProductIdDefaultValue = 0;
 
     private uint productId_;
 
     /// <summary>Field number for the "branchId" field.</summary>
     public const int BranchIdFieldNumber = 2;
-    private readonly static uint BranchIdDefaultValue = 0;
 
     private uint branchId_;
 
     /// <summary>Field number for the "branchName" field.</summary>
     public const int BranchNameFieldNumber = 3;
-    private readonly static string BranchNameDefaultValue = "";
 
     private string branchName_;
 
     /// <summary>Field number for the "password" field.</summary>
     public const int PasswordFieldNumber = 4;
-    private readonly static string PasswordDefaultValue = "";
 
     private string password_;
 
     /// <summary>Field number for the "branchIdStr" field.</summary>
     public const int BranchIdStrFieldNumber = 5;
-    private readonly static string BranchIdStrDefaultValue = "";
 
     private string branchIdStr_;
 
     /// <summary>Field number for the "branchUuid" field.</summary>
     public const int BranchUuidFieldNumber = 6;
-    private readonly static string BranchUuidDefaultValue = "";
 
     private string branchUuid_;
 
     /// <summary>Field number for the "isDefault" field.</summary>
     public const int IsDefaultFieldNumber = 7;
-    private readonly static bool IsDefaultDefaultValue = false;
 
     private bool isDefault_;
 

@@ -58,7 +58,6 @@ namespace Renvito.UserSettings {
 
     /// <summary>Field number for the "display_mode" field.</summary>
     public const int DisplayModeFieldNumber = 1;
-    private readonly static string DisplayModeDefaultValue = "";
 
     private string displayMode_;
 

@@ -62,25 +62,21 @@ namespace Renvito.UserSettings {
 
     /// <summary>Field number for the "productId" field.</summary>
     public const int ProductIdFieldNumber = 1;
-    private readonly static uint ProductIdDefaultValue = 0;
 
     private uint productId_;
 
     /// <summary>Field number for the "exeIndex" field.</summary>
     public const int ExeIndexFieldNumber = 2;
-    private readonly static uint ExeIndexDefaultValue = 0;
 
     private uint exeIndex_;
 
     /// <summary>Field number for the "timestamp" field.</summary>
     public const int TimestampFieldNumber = 3;
-    private readonly static uint TimestampDefaultValue = 0;
 
     private uint timestamp_;
 
     /// <summary>Field number for the "playTime" field.</summary>
     public const int PlayTimeFieldNumber = 4;
-    private readonly static uint PlayTimeDefaultValue = 0;
 
     private uint playTime_;
 

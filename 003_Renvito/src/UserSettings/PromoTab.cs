@@ -59,7 +59,6 @@ namespace Renvito.UserSettings {
 
     /// <summary>Field number for the "promo_tab_id" field.</summary>
     public const int PromoTabIdFieldNumber = 1;
-    private readonly static uint PromoTabIdDefaultValue = 0;
 
     private uint promoTabId_;
 
