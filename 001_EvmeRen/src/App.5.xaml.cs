@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Threading;
 using EvmeRen.Helpers;
 using EvmeRen.Helpers.Localization;
-using EvmeRen.Helpers.System;
 using EvmeRen.Services;
 using EvmeRen.Services.Analytics;
 using EvmeRen.Services.BackgroundTasks;
@@ -48,7 +47,7 @@ namespace EvmeRen
             // Fallback for legacy / non-Velopack installs: if dependencies marker absent
             // and VC++ runtime is missing, extract the bundled redist in-process.
             RedistributableInstaller.EnsureInstalled();
-            EvmeRen.Helpers.System.LogConfig.Initialize();
+            EvmeRen.Helpers.LogConfig.Initialize();
             Log.Information("EvmeRen launches");
             OwnerProcessWatchdog.WatchParentProcess();
             WireInvisibleProcessWatchdog();
@@ -688,7 +687,7 @@ namespace EvmeRen
             {
                 try
                 {
-                    var gsLauncherPath = EvmeRen.Helpers.System.ResourceHelper.GetOverridePath("Assets\\Exclusive (PC-ONLY)\\GSLauncher.exe");
+                    var gsLauncherPath = EvmeRen.Helpers.ResourceHelper.GetOverridePath("Assets\\Exclusive (PC-ONLY)\\GSLauncher.exe");
                     if (System.IO.File.Exists(gsLauncherPath))
                     {
                         var psi = new ProcessStartInfo(gsLauncherPath, GSLauncherBrowserService.BuildMainModeArguments()) { UseShellExecute = true };
@@ -956,7 +955,7 @@ namespace EvmeRen
                 Services!.RegisterService<StoreService>(new StoreService());
 
                 // Mod support service
-                var modDir = EvmeRen.Helpers.System.ResourceHelper.GetOverridePath("Assets\\Mod\\");
+                var modDir = EvmeRen.Helpers.ResourceHelper.GetOverridePath("Assets\\Mod\\");
                 var modSvc = new ModSupportService(modDir);
                 Services!.RegisterService<ModSupportService>(modSvc);
 
@@ -1292,7 +1291,7 @@ namespace EvmeRen
                                 if (!string.IsNullOrEmpty(sc.Key) && isClaimToastSuppressed(sc.Key))
                                     suppressed++;
                             }
-                            EvmeRen.Helpers.System.DebugHelper.Notice(
+                            EvmeRen.Helpers.DebugHelper.Notice(
                                 $"[GCM] claim-toast filter: {suppressed}/{newClaims.Count} suppressed by per-user store-lock",
                                 $"New: {newClaims.Count}, suppressed: {suppressed}"
                             );

@@ -22,7 +22,6 @@ using ValveKeyValue;
 using EvmeRen.Helpers;
 using EvmeRen.Helpers.Localization;
 using EvmeRen.Helpers.Platform;
-using EvmeRen.Helpers.System;
 using EvmeRen.Managers;
 using EvmeRen.Helpers.Playnite;
 using Microsoft.Data.Sqlite;

@@ -9,7 +9,6 @@ using System.Text.RegularExpressions;
 using Microsoft.Toolkit.Uwp.Notifications;
 using EvmeRen.Helpers;
 using EvmeRen.Helpers.Localization;
-using EvmeRen.Helpers.System;
 
 namespace EvmeRen.Services.Core;
 
