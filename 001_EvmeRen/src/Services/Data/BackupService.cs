@@ -11,7 +11,6 @@ using EvmeRen.Helpers.Imaging;
 using EvmeRen.Services.Security;
 using System.Text;
 using System.Text.Json;
-using EvmeRen.Models.Gamification;
 
 
 namespace EvmeRen.Services.Data
