@@ -4,7 +4,6 @@ using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using EvmeRen.Core.Diagnostics;
 using EvmeRen.Models.Social;
 using NetHttp = System.Net.Http;
 

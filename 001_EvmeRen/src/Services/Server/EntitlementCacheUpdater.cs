@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using EvmeRen.Core.Diagnostics;
 
 namespace EvmeRen.Services.Server;
 

@@ -7,7 +7,7 @@ public interface ISystemMessageClient
     /// <summary>
     /// A null result is distinct from an empty list; the int is returned next to the messages.
     /// </summary>
-    Task<(IReadOnlyList<SystemMessage>, int)?> GetAsync(CancellationToken ct = default);
+    Task<(IReadOnlyList<SystemMessage> messages, int unread)?> GetAsync(CancellationToken ct = default);
     /// <summary>
     /// A null id is allowed, and kind defaults to "user".
     /// </summary>

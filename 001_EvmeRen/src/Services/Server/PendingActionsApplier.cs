@@ -197,7 +197,7 @@ public sealed class PendingActionsApplier
                     if (payload.TryGetProperty("leaderboardScore", out var ls)) current.LeaderboardScore = ls.GetInt64();
                     // JSON null clears the rank; a missing field leaves it as it is.
                     if (payload.TryGetProperty("leaderboardRank", out var lr)) current.LeaderboardRank = lr.ValueKind == JsonValueKind.Null ? null : lr.GetInt64();
-                    _cache.Update(current, isMoneyPush: false, isRankUpdate: true);
+                    _cache.Update(current, false, true);
                 }
                 ProgressionUpdated?.Invoke(payload);
                 break;
@@ -388,7 +388,7 @@ public sealed class PendingActionsApplier
                         current.LeaderboardScore = ls.GetInt64();
                     // Written with the same flags as progression_update, so it is not treated as a
                     // money push.
-                    _cache.Update(current, isMoneyPush: false, isRankUpdate: true);
+                    _cache.Update(current, false, true);
                 }
                 RankUpdated?.Invoke(payload);
                 break;

@@ -165,7 +165,7 @@ public sealed class PublicProfileClient
                 // and the stats are zeroed. Keep the positional order in line with the
                 // PublicProfile constructor.
                 return new PublicProfile(pid, name, avatar, country, false, 0, 0L, 0L, 0L, 0L, 0, 0L, null,
-                    EquippedTitle: null, EquippedRing: null, IsAllTimeNo1: false,
+                    EquippedTitle: null, TierRingKey: null, IsAllTimeNo1: false,
                     Legacy: Array.Empty<LeaderboardLegacyAward>(),
                     Platforms: Array.Empty<string>(), Presence: "offline",
                     Restricted: true, RestrictedReason: restrictedReason);
@@ -176,7 +176,7 @@ public sealed class PublicProfileClient
                 // For an opted-out profile, only the identity fields and the true flag are kept.
                 // Everything else is zeroed or empty, and presence is forced to "offline".
                 return new PublicProfile(pid, name, avatar, country, true, 0, 0L, 0L, 0L, 0L, 0, 0L, null,
-                    EquippedTitle: null, EquippedRing: null, IsAllTimeNo1: false,
+                    EquippedTitle: null, TierRingKey: null, IsAllTimeNo1: false,
                     Legacy: Array.Empty<LeaderboardLegacyAward>(),
                     Platforms: Array.Empty<string>(), Presence: "offline");
             }
@@ -321,11 +321,11 @@ public sealed class PublicProfileClient
                 GameScoreSeasonal: gameScoreSeasonal,
                 Cr: cr,
                 Xp: xp,
-                CompletedGameCount: completedCount,
+                CompletedCount: completedCount,
                 LeaderboardScore: leaderboardScore,
                 LeaderboardRank: leaderboardRank,
                 EquippedTitle: equippedTitle,
-                EquippedRing: ring,
+                TierRingKey: ring,
                 IsAllTimeNo1: no1,
                 Legacy: legacy,
                 IsPro: isPro,
@@ -335,7 +335,7 @@ public sealed class PublicProfileClient
                 TotalGames: totalGames,
                 Prestige: prestige,
                 Rig: rig,
-                Customization: customization,
+                CustomizationJson: customization,
                 Platforms: platforms,
                 Presence: presence,
                 PrestigeXpBase: prestigeXpBase,

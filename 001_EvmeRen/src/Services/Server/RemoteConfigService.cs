@@ -1,4 +1,3 @@
-using EvmeRen.Infrastructure;
 using EvmeRen.Models;
 using System;
 using System.Net.Http;

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Net.Http;
 using EvmeRen.Models;
 using System.Net.Http.Headers;
 using System.Runtime.InteropServices;

@@ -85,7 +85,7 @@ public sealed class ServerActivityClient
         {
             // With no idempotency key the queue is asked to dedup; a keyed event is left to
             // server-side dedup by its key.
-            if (!string.IsNullOrEmpty(_auth.RefreshToken)) _queue.Enqueue(EventPath, form, dedup: string.IsNullOrEmpty(idempotencyKey));
+            if (!string.IsNullOrEmpty(_auth.RefreshToken)) _queue.Enqueue(EventPath, form, allowDuplicates: !string.IsNullOrEmpty(idempotencyKey));
             return false;
         }
         return await PostEventAsync(form, token, retryOn401: true, ct);
@@ -125,7 +125,7 @@ public sealed class ServerActivityClient
             if (!ok && worthRetrying
                 && form.TryGetValue("eventType", out var droppedType)
                 && droppedType != "game_added")
-                _queue.Enqueue(EventPath, form, dedup: !form.ContainsKey("idempotencyKey"));
+                _queue.Enqueue(EventPath, form, allowDuplicates: form.ContainsKey("idempotencyKey"));
 
             // A successful response may carry a progression snapshot; hand it to
             // PendingActionsApplier.
@@ -140,7 +140,7 @@ public sealed class ServerActivityClient
         {
             // Timeouts, cancellation and network errors all land here, so every event type is
             // queued, unlike the status-code path above.
-            _queue.Enqueue(EventPath, form, dedup: !form.ContainsKey("idempotencyKey"));
+            _queue.Enqueue(EventPath, form, allowDuplicates: form.ContainsKey("idempotencyKey"));
             return false;
         }
     }

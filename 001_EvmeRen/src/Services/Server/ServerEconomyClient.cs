@@ -602,7 +602,7 @@ public sealed class ServerEconomyClient
             snap.DailyCapRemainingToday = r.RemainingDailyCap;
             // The snapshot is changed in place and then handed back; apply is false, and
             // setSaveHash is true.
-            _cache.Update(snap, apply: false, setSaveHash: true);
+            _cache.Update(snap, false, true);
         }
     }
 }
