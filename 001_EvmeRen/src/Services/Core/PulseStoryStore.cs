@@ -9,6 +9,7 @@ using EvmeRen.Models;
 using EvmeRen.Services.Security;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Net.Http;
 
 namespace EvmeRen.Services.Core;
 

@@ -3,8 +3,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using EvmeRen.Constants;
-using EvmeRen.Core;
 using EvmeRen.Services.Profile;
 using EvmeRen.Services.Security;
 

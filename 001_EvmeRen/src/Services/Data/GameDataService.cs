@@ -4,7 +4,6 @@ using System.Text.Json;
 using EvmeRen.Helpers;
 using EvmeRen.Helpers.Imaging;
 using EvmeRen.Models;
-using EvmeRen.Models.Save;
 using EvmeRen.Services.Core;
 using EvmeRen.Services.Platform;
 

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
+using System.IO.Compression;
 using EvmeRen;
 using EvmeRen.Helpers.Imaging;
 using EvmeRen.Models;
