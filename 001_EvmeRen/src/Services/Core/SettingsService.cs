@@ -291,7 +291,7 @@ namespace EvmeRen.Services.Core
                 {
                     // Primary, then the auto-created .bak, so a settings rewrite that hit an
                     // I/O hiccup does not drop every key at once.
-                    string? resolved = EvmeRen.Services.Security.SecureFileService.ReadDecryptedWithBackup(SettingsFilePath);
+                    string? resolved = EvmeRen.Services.Core.SecureFileService.ReadDecryptedWithBackup(SettingsFilePath);
                     if (resolved != null)
                     {
                         using (JsonDocument doc = JsonDocument.Parse(resolved))
@@ -434,7 +434,7 @@ namespace EvmeRen.Services.Core
 
                 // Atomic write: a crash or power loss mid-write must never leave the settings
                 // file empty or truncated.
-                EvmeRen.Services.Security.SecureFileService.AtomicWriteAllText(SettingsFilePath, encryptedJson);
+                EvmeRen.Services.Core.SecureFileService.AtomicWriteAllText(SettingsFilePath, encryptedJson);
 
                 // Invalidate so next LoadSettings picks up the new content.
                 InvalidateSettingsCache();
