@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
+using EvmeRen.Helpers;
 using EvmeRen.Models;
 using EvmeRen.Services.Core;
 using EvmeRen.Services.Security;
