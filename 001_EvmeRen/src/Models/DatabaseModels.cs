@@ -1,4 +1,3 @@
-using EvmeRen.Core.Contracts;
 using System;
 using System.Collections.Generic;
 using System.Windows.Media;
