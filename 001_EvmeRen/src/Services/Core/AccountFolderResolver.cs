@@ -46,6 +46,8 @@ public sealed class AccountFolderResolver
             SettingsService.SetCurrentAccount(userId);
         }
         catch { /* never block startup; worst case this session stays global */ }
+        // Unresolved, the session stays on the global root: release the AccountResolvedTask waiters.
+        finally { SettingsService.ResolveToGlobalRootIfUnresolved(); }
     }
 
     private static long? TryGetCachedUserId()
