@@ -19,7 +19,7 @@ public sealed class IsolatedSettingsStore
     private Dictionary<string, object?>? _cache;
     private readonly object _lock = new();
 
-    public IsolatedSettingsStore(string fileName, string[] migrateKeys)
+    public IsolatedSettingsStore(string fileName, params string[] migrateKeys)
     {
         _fileName = fileName;
         _migrateKeys = migrateKeys ?? Array.Empty<string>();
