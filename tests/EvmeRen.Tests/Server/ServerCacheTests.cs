@@ -1,20 +1,12 @@
-using EvmeRen.Services.Core;
 using EvmeRen.Services.Server;
+using EvmeRen.Tests.Services;
 using Xunit;
 
 namespace EvmeRen.Tests.Server;
 
-/// <summary>Tests that read and write the data folder's server files run one at a time.</summary>
-[CollectionDefinition(Name)]
-public class ServerDataFolder
-{
-    public const string Name = "server data folder";
-}
-
-[Collection(ServerDataFolder.Name)]
+[Collection(DataFolderCollection.Name)]
 public class ServerCacheTests
 {
-    private static string CachePath => Path.Combine(SettingsService.GetDataFolderPath(), "L6DB2.sysdat");
 
     private static L6DB2Cache.Snapshot Snap(long gs = 500, int level = 10, int prestige = 1, long version = 7, long cr = 100) => new()
     {
@@ -25,6 +17,8 @@ public class ServerCacheTests
     [Fact]
     public void Snapshot_survives_a_restart_but_paid_state_waits_for_the_server_and_an_altered_file_is_refused()
     {
+        using var data = new TempDataFolder();
+        var cachePath = data.DataPath("L6DB2.sysdat");
         var snap = Snap();
         snap.IsProActive = true;
         snap.ProPlan = "annual";
@@ -40,20 +34,21 @@ public class ServerCacheTests
         Assert.Null(loaded.ProPlan);
         Assert.Null(loaded.ProUntilUtc);
         Assert.False(restarted.HasServerSnapshot);
-        Assert.Equal(42, L6DB2Cache.TryReadUserIdFromFile(CachePath));
+        Assert.Equal(42, L6DB2Cache.TryReadUserIdFromFile(cachePath));
 
-        var bytes = File.ReadAllBytes(CachePath);
+        var bytes = File.ReadAllBytes(cachePath);
         bytes[^1] ^= 0x5A;
-        File.WriteAllBytes(CachePath, bytes);
+        File.WriteAllBytes(cachePath, bytes);
         var afterTamper = new L6DB2Cache();
         Assert.Null(afterTamper.LoadFromDisk());
         Assert.Null(afterTamper.Current);
-        Assert.Null(L6DB2Cache.TryReadUserIdFromFile(CachePath));
+        Assert.Null(L6DB2Cache.TryReadUserIdFromFile(cachePath));
     }
 
     [Fact]
     public void Stale_money_push_is_judged_against_the_hydrated_snapshot_only()
     {
+        using var data = new TempDataFolder();
         var cache = new L6DB2Cache();
         Assert.False(cache.IsStaleMoneyPush(0, 1, 0, 1));   // nothing authoritative yet
 
@@ -74,6 +69,7 @@ public class ServerCacheTests
     [Fact]
     public void Money_moves_only_by_a_server_confirmed_write()
     {
+        using var data = new TempDataFolder();
         var cache = new L6DB2Cache();
         L6DB2Cache.Snapshot? raised = null;
         cache.SnapshotChanged += s => raised = s;

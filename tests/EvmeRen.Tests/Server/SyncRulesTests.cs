@@ -3,14 +3,14 @@
 // #if and #endif lines when src/Services/Server/ServerAuthBridge.cs is off Excluded.props.
 #if SERVER_AUTH_BRIDGE_BUILDS
 using System.Text.Json;
-using EvmeRen.Services.Core;
 using EvmeRen.Services.Security;
 using EvmeRen.Services.Server;
+using EvmeRen.Tests.Services;
 using Xunit;
 
 namespace EvmeRen.Tests.Server;
 
-[Collection(ServerDataFolder.Name)]
+[Collection(DataFolderCollection.Name)]
 public class SyncRulesTests
 {
     private static (ServerAuthBridge Auth, L6DB2Cache Cache) SignedIn(long userId)
@@ -27,7 +27,8 @@ public class SyncRulesTests
     [Fact]
     public async Task Sealed_file_opens_only_for_its_account_and_feature_and_refuses_an_altered_file()
     {
-        var path = Path.Combine(Path.GetTempPath(), "evmeren-sealed-" + Guid.NewGuid().ToString("N"), "TJ6HB.sysdat");
+        using var data = new TempDataFolder();
+        var path = data.DataPath("TJ6HB.sysdat");
         var (auth, cache) = SignedIn(42);
         var sealedFile = new ServerSealedFile(new VaultKeyService(auth, cache));
 
@@ -63,12 +64,10 @@ public class SyncRulesTests
     [Fact]
     public async Task Action_queue_dedups_resends_keeps_awards_and_survives_a_restart_while_signed_out()
     {
+        using var data = new TempDataFolder();
         var auth = new ServerAuthBridge();
         var cache = new L6DB2Cache();
         var queue = new ActionQueue(auth, cache);
-        queue.TakeMatching("/api/event");
-        queue.TakeMatching("/api/store/purchase");
-        queue.TakeMatching("/api/award");
 
         var ev = new Dictionary<string, string> { ["eventType"] = "search", ["eventDetail"] = "zelda" };
         queue.Enqueue("/api/event", ev);
@@ -91,9 +90,6 @@ public class SyncRulesTests
         Assert.Equal(4, restarted.Count);
         restarted.EnqueueRange(purchases);
         Assert.Equal(6, restarted.Count);
-        restarted.TakeMatching("/api/event");
-        restarted.TakeMatching("/api/store/purchase");
-        restarted.TakeMatching("/api/award");
     }
 
     [Fact]
