@@ -70,7 +70,7 @@ namespace EvmeRen.Services.Server
             {
                 // Fire-and-forget: the refresh swallows its own errors, so nothing is awaited or
                 // observed here.
-                applier.HelpUpdated += _ =>
+                applier.HelpUpdated += _payload =>
                 {
                     _ = RefreshAsync();
                 };
