@@ -8,7 +8,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using EvmeRen.Helpers;
 using EvmeRen.Helpers.Localization;
-using EvmeRen.Helpers.RankIconResolver;
 using EvmeRen.Resources.Converters;
 using EvmeRen.ViewModels;
 

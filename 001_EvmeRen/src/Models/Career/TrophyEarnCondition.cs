@@ -1,21 +1,5 @@
 namespace EvmeRen.Models.Career
 {
-    // Qué se mide para decidir si un trofeo se gana.
-    public enum TrophyEarnMetric
-    {
-        None,
-        FortifyOn,
-        VelocityMax,
-        DifficultyCustom,
-        KitTimeSpent,
-        SpawnArmored,
-        SpawnRiot,
-        RiotMeleeOn,
-        ArmoryOn,
-        VariantNonBakalaret,
-        NotYetTracked,
-    }
-
     public sealed record TrophyEarnCondition(TrophyEarnMetric Metric, double Threshold)
     {
         /// <summary>

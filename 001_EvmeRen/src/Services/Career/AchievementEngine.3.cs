@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using EvmeRen.Models;
 using EvmeRen.Services.Platform;
 using EvmeRen.ViewModels;
-using EvmeRen.Windows;
 
 namespace EvmeRen.Services.Career
 {

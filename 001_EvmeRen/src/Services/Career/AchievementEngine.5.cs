@@ -1,7 +1,5 @@
 using EvmeRen.Models;
 using EvmeRen.Models.StatsInsights;
-using EvmeRen.Services.Core.Events;
-using EvmeRen.Services.Notifications;
 
 namespace EvmeRen.Services.Career;
 

@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using EvmeRen.Models;
 using EvmeRen.Services.Core;
-using EvmeRen.Services.Notifications;
 using EvmeRen.ViewModels;
 using Microsoft.Win32;
 

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Text.Json;
 using EvmeRen.Services.Economy;
-using EvmeRen.Services.Xbox;
 using EvmeRen.Services.Core;
 using EvmeRen.Helpers;
 

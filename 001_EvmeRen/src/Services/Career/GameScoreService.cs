@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using EvmeRen.Models;
-using EvmeRen.Models.Store;
 using EvmeRen.Services.Server;
 
 namespace EvmeRen.Services.Career

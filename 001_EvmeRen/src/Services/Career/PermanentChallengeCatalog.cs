@@ -10,7 +10,6 @@ public static partial class PermanentChallengeCatalog
 {
     // Lazy singleton: built on first All access.
     private static IReadOnlyList<PermanentChallenge>? _all;
-    private static readonly object _allLock = new();
 
     /// <summary>
     /// Family order here is the order of All; the breadcrumb logs the total, 0 when every family is
@@ -57,27 +56,4 @@ public static partial class PermanentChallengeCatalog
 
     /// <summary>Total challenge count. Reads from the built list — O(1).</summary>
     public static int Count => All.Count;
-
-    // ——— Family lists ———
-
-    internal static IReadOnlyList<PermanentChallenge> PlayAndSession { get; } =
-        new List<PermanentChallenge>();
-
-    /// <summary>
-    /// Family lists are initialised with the class, so BuildAll never sees a null here.
-    /// </summary>
-    internal static IReadOnlyList<PermanentChallenge> CompletionAndBacklog { get; } =
-        new List<PermanentChallenge>();
-
-    internal static IReadOnlyList<PermanentChallenge> LibraryAndCollection { get; } =
-        new List<PermanentChallenge>();
-
-    internal static IReadOnlyList<PermanentChallenge> CurateAndCreate { get; } =
-        new List<PermanentChallenge>();
-
-    internal static IReadOnlyList<PermanentChallenge> CompeteAndEngage { get; } =
-        new List<PermanentChallenge>();
-
-    internal static IReadOnlyList<PermanentChallenge> AchievementsAndMastery { get; } =
-        new List<PermanentChallenge>();
 }

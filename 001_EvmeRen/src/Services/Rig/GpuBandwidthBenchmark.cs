@@ -294,7 +294,7 @@ public static class GpuBandwidthBenchmark
     private static void Drain(ID3D11DeviceContext context, ID3D11Texture2D staging, ID3D11Texture2D source)
     {
         context.CopyResource(staging, source);
-        context.Map(staging, 0, MapMode.Read, MapFlags.None);
+        context.Map(staging, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
         context.Unmap(staging, 0);
     }
 

@@ -8,7 +8,6 @@ using System.Windows;
 using EvmeRen.Commands;
 using EvmeRen.Models.Career;
 using EvmeRen.Services.Career;
-using EvmeRen.ViewModels.Services;
 using EvmeRen.Helpers.Localization;
 using LiveChartsCore;
 using LiveChartsCore.Kernel.Sketches;

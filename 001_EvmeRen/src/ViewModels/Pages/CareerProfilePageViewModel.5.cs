@@ -9,7 +9,6 @@ using Services = EvmeRen.Services;
 using EvmeRen.Commands;
 using EvmeRen.Helpers;
 using EvmeRen.Helpers.Imaging;
-using EvmeRen.Helpers.Notifications;
 using EvmeRen.Helpers.Platform;
 using EvmeRen.Views.Dialogs;
 using EvmeRen.Services.Career;

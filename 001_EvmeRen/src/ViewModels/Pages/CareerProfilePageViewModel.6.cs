@@ -10,15 +10,9 @@ using EvmeRen.Helpers.Imaging;
 using EvmeRen.Models;
 using EvmeRen.Services.Core;
 using EvmeRen.Services.Profile;
-using EvmeRen.Services.Community;
 using Microsoft.Win32;
 using EvmeRen.Services.Server;
-using EvmeRen.Services.Session;
-using EvmeRen.Services.State;
-using EvmeRen.Services.Tray;
-using EvmeRen.ViewModels.Bases;
 using EvmeRen.ViewModels.Dialogs;
-using EvmeRen.ViewModels.Lists;
 
 namespace EvmeRen.ViewModels.Pages;
 

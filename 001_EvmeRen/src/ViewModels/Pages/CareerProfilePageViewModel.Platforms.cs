@@ -1,12 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Windows;
 using EvmeRen.Commands;
-using EvmeRen.Config;
-using EvmeRen.Helpers.Epic;
 using EvmeRen.Helpers.Platform;
-using EvmeRen.Helpers.Ryujinx;
-using EvmeRen.Helpers.Steam;
-using EvmeRen.Helpers.Xbox;
 using EvmeRen.Services.Career;
 using EvmeRen.Services.Core;
 using EvmeRen.Services.Retro;

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Input;
-using EvmeRen.Services.Cloud;
 using EvmeRen.Services.Core;
 
 namespace EvmeRen.ViewModels.Pages;

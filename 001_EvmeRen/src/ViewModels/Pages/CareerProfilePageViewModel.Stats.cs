@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Windows;
 using EvmeRen.Commands;
-using EvmeRen.Config;
 using EvmeRen.Helpers;
 using EvmeRen.Models.Career;
 using EvmeRen.Models.Playtime;

@@ -9,7 +9,6 @@ using EvmeRen.Helpers.Imaging;
 using EvmeRen.Services.Career;
 using EvmeRen.Services.Retro;
 using EvmeRen.Services.Server;
-using EvmeRen.Services.Xeth;
 
 namespace EvmeRen.ViewModels.Pages
 {

@@ -24,7 +24,6 @@ using EvmeRen.Helpers.Imaging;
 using EvmeRen.Helpers.Localization;
 using EvmeRen.Services.Core;
 using EvmeRen.Services.Data;
-using EvmeRen.Services.Identity;
 using EvmeRen.Services.Server;
 
 namespace EvmeRen.ViewModels.Pages;
