@@ -1,0 +1,19 @@
+namespace EvmeRen.Models.Playtime;
+
+/// <summary>
+/// One finished play session of a game, as the session coordinator closes it and
+/// <see cref="EvmeRen.Services.Career.GamePlaytimeService"/> stores it.
+/// </summary>
+public class GamePlaySession
+{
+    public string Id { get; set; } = "";
+    public string GameId { get; set; } = "";
+    public DateTime StartedUtc { get; set; }
+    public DateTime EndedUtc { get; set; }
+    /// <summary>Wall-clock seconds the game ran.</summary>
+    public long TotalSeconds { get; set; }
+    /// <summary>Seconds the game was in the foreground and the user not idle.</summary>
+    public long ActiveSeconds { get; set; }
+    public string? ExePath { get; set; }
+    public string? Platform { get; set; }
+}
