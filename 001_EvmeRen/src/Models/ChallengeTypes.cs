@@ -18,6 +18,7 @@ namespace EvmeRen.Models
         public long RewardXp { get; set; }
         public long RewardGs { get; set; }
         public string? RequiresEntitlementKey { get; set; }
+        public bool IsConfidential { get; set; }
     }
 
     /// <summary>A challenge toast waiting for the server's award, replayed with the real numbers.</summary>
