@@ -146,7 +146,7 @@ public static class HeroContrast
     /// middle half of its rows is sampled. <see langword="null"/> on an empty
     /// path, a missing file or an undecodable image.
     /// </summary>
-    public static double[]? SampleImage(string path, double dim)
+    public static double[]? SampleImage(string path, double dim = 0)
     {
         if (string.IsNullOrWhiteSpace(path))
             return null;

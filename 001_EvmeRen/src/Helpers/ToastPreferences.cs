@@ -31,7 +31,7 @@ public static class ToastPreferences
         _pullAttempted = true;
 
         Sync.SyncedStoreBridge.PullIfLocalMissing(DocKey,
-            localMissing: () => File.Exists(SyncFilePath),
+            localFileExists: () => File.Exists(SyncFilePath),
             apply: values =>
             {
                 _store.SetMany(values);

@@ -200,7 +200,8 @@ public static class Motion
         UIElement element,
         TimeSpan? duration = null,
         bool expressive = false,
-        TimeSpan? delay = null)
+        TimeSpan? delay = null,
+        bool withOpacity = true)
     {
         if (scale == null || element == null) return;
 
@@ -221,7 +222,8 @@ public static class Motion
 
         DeclareFrameRate(element);
         RunScale(scale, fromScale, 1, dur, spring, delay);
-        RunOpacity(element, 0, 1, dur, MotionTokens.Decelerate(), delay);
+        if (withOpacity) RunOpacity(element, 0, 1, dur, MotionTokens.Decelerate(), delay);
+        else element.Opacity = 1;
 
         if (translate != null)
             RunTranslateY(translate, liftOffset, 0, dur, spring, delay);
