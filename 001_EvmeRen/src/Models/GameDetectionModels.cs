@@ -45,5 +45,8 @@ namespace EvmeRen.Models
         NotSignedIn,
         Unavailable,
         NotTracked,
+        NotOwned,
+        Protected,
+        Unsupported,
     }
 }
