@@ -107,4 +107,12 @@ namespace EvmeRen.Models
         public double? TopRatedValue { get; set; }
         public string TopRatedCover { get; set; } = string.Empty;
     }
+
+    /// <summary>The completions file: every finished game, and the dedupe keys already paid a completion award.</summary>
+    public class CompletedGameData
+    {
+        public List<CompletedGame> Games { get; set; } = new List<CompletedGame>();
+        public HashSet<string> AwardedCompletionIds { get; set; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        public DateTime LastModifiedAt { get; set; } = DateTime.UtcNow;
+    }
 }
