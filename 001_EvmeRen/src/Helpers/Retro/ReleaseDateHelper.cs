@@ -13,7 +13,7 @@ public static class ReleaseDateHelper
     /// </summary>
     private static readonly Regex YearRegex = new(@"(?<!\d)(\d{4})(?!\d)", RegexOptions.Compiled);
 
-    public static int? GetYear(string? releaseDate)
+    public static int? GetYear(this string? releaseDate)
     {
         if (string.IsNullOrWhiteSpace(releaseDate)) return null;
 

@@ -223,15 +223,14 @@ public class BezelService : IBezelService
                 }
 
                 var destPath = Path.Combine(destDir, fileName);
-                // Route through the shared image downloader, with at most 8 concurrent bezel downloads.
+                // Route through the shared image downloader.
                 try
                 {
                     var result = await Platform.CachedImageDownloader.EnsureAsync(
-                        downloadUrl, destPath, label: "bezel", skipExistingHash: false, ct, maxConcurrent: 8).ConfigureAwait(false);
+                        downloadUrl, destPath, scope: "bezel", revalidate: false, ct).ConfigureAwait(false);
 
                     if (result is Platform.CachedImageDownloader.ImageFetchResult.Failed
-                        or Platform.CachedImageDownloader.ImageFetchResult.RejectedContent
-                        or Platform.CachedImageDownloader.ImageFetchResult.TooLarge)
+                        or Platform.CachedImageDownloader.ImageFetchResult.Rejected)
                     {
                         LogDebug($"Bezel failed/rejected: {fileName} for {platform.Id}");
                         continue;

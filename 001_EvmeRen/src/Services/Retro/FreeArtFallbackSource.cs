@@ -191,10 +191,10 @@ namespace EvmeRen.Services.Retro
                 // minBytes: 100 makes files smaller than that count as failures, which keeps empty
                 // or error bodies from being saved as images.
                 var result = await CachedImageDownloader.EnsureAsync(
-                    candidate.Url, filePath, "freeart", force: false, ct, minBytes: 100).ConfigureAwait(false);
+                    candidate.Url, filePath, "freeart", revalidate: false, ct, minimumBytes: 100).ConfigureAwait(false);
 
-                if (result == CachedImageDownloader.ImageFetchResult.OkDownloaded ||
-                    result == CachedImageDownloader.ImageFetchResult.OkCached)
+                if (result == CachedImageDownloader.ImageFetchResult.Written ||
+                    result == CachedImageDownloader.ImageFetchResult.Skipped)
                 {
                     LogDebug($"{type} ready for '{candidate.GameTitle}' from libretro-thumbnails ({result})");
                     return filePath;

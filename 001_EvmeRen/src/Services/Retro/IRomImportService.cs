@@ -13,5 +13,5 @@ public interface IRomImportService
     /// <summary>
     /// Returns a count, and progress carries two ints and a string.
     /// </summary>
-    Task<int> ReverifyAllByHashAsync(IProgress<(int, int, string)> progress, CancellationToken ct);
+    Task<int> ReverifyAllByHashAsync(IProgress<(int done, int total, string current)> progress, CancellationToken ct);
 }

@@ -283,7 +283,7 @@ public sealed class RetroMetadataRefreshService
         {
             // Errors from the enricher are swallowed so artwork and achievements still run;
             // cancellation is rethrown.
-            if (await _enricher.EnrichOneAsync(game, deepWikipedia: true, ct, true, false).ConfigureAwait(false)) changed = true;
+            if (await _enricher.EnrichOneAsync(game, includeDescription: true, ct, true, false).ConfigureAwait(false)) changed = true;
         }
         catch (OperationCanceledException) { throw; }
         catch { }
@@ -334,7 +334,7 @@ public sealed class RetroMetadataRefreshService
 
                 // Ok needs a front cover; Partial means some other art exists. The status is
                 // recomputed and saved only when it differs.
-                var status = game.Media?.HasBoxFront == true ? ScrapeStatus.Ok
+                var status = game.Media?.HasBoxFront == true ? ScrapeStatus.Complete
                                : HasAnyArt(game) ? ScrapeStatus.Partial
                                : ScrapeStatus.Failed;
                 if (game.ScrapeStatus != status)

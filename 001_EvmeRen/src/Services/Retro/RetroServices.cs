@@ -67,7 +67,7 @@ namespace EvmeRen.Services.Retro
         ///
         /// Concurrent calls for the same platform coalesce on a single in-flight task.
         /// </summary>
-        public Task<bool> EnsureDatForPlatformAsync(string platformId, CancellationToken ct)
+        public Task<bool> EnsureDatForPlatformAsync(string platformId, CancellationToken ct = default)
         {
             // Short-circuit: already cached and non-empty.
             var pid = (platformId ?? string.Empty).Trim().ToLowerInvariant();

@@ -73,7 +73,7 @@ namespace EvmeRen.Services.Retro
             }
         }
 
-        public DatMatch? Match(string? crc32, string? md5, string? sha1)
+        public DatMatch? Match(string? crc32 = null, string? md5 = null, string? sha1 = null)
         {
             EnsureLoaded();
             if (!_loaded) return null;

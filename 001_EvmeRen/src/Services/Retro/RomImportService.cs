@@ -491,7 +491,7 @@ public class RomImportService : IRomImportService
             try
             {
                 var desc = await EvmeRen.Helpers.Retro.WikipediaDescriptions.FetchAsync(
-                    game.Title, game.Developer, game.ReleaseDate);
+                    game.Title, game.Developer, game.ReleaseDate, CancellationToken.None);
                 if (!string.IsNullOrWhiteSpace(desc)) game.Description = desc;
                 TraceLog($"  Wikipedia description len={game.Description?.Length ?? 0}");
             }
@@ -538,7 +538,7 @@ public class RomImportService : IRomImportService
 
         try
         {
-            var match = _datService.Match(crc: crc);
+            var match = _datService.Match(crc32: crc);
             if (match != null)
             {
                 ApplyDatMatch(game, match, platformLocked);

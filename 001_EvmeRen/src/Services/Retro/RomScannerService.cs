@@ -1,3 +1,4 @@
+using System.IO;
 using EvmeRen.Helpers;
 using EvmeRen.Helpers.Retro;
 using EvmeRen.Models.Retro;

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Net.Http;
 using System.Text.Json;
 using EvmeRen.Helpers;
+using EvmeRen.Models.Retro;
 using EvmeRen.Services.Platform;
 using EvmeRen.Services.Server;
 
@@ -225,9 +226,9 @@ public sealed class ScreenScraperClient
 
         // Only a fresh download, a cache hit or a refreshed stale file return the path. Every
         // other outcome returns null.
-        return result == CachedImageDownloader.ImageFetchResult.Downloaded
-                  || result == CachedImageDownloader.ImageFetchResult.CachedHit
-                  || result == CachedImageDownloader.ImageFetchResult.RefreshedStale
+        return result == CachedImageDownloader.ImageFetchResult.Written
+                  || result == CachedImageDownloader.ImageFetchResult.Skipped
+                  || result == CachedImageDownloader.ImageFetchResult.Unchanged
             ? destinationPath
             : null;
     }

@@ -261,9 +261,9 @@ public class TheGamesDbSource : IRetroMediaSource, IRetroMetadataService
             var result = await CachedImageDownloader.EnsureAsync(candidate.Url, fullPath, "thegamesdb", false, ct).ConfigureAwait(false);
             // Success, NotModified and FromCache all mean a usable file is on disk; any other
             // result counts as a failed download.
-            if (result != CachedImageDownloader.ImageFetchResult.Success &&
-                result != CachedImageDownloader.ImageFetchResult.NotModified &&
-                result != CachedImageDownloader.ImageFetchResult.FromCache)
+            if (result != CachedImageDownloader.ImageFetchResult.Written &&
+                result != CachedImageDownloader.ImageFetchResult.Unchanged &&
+                result != CachedImageDownloader.ImageFetchResult.Skipped)
             {
                 return null;
             }

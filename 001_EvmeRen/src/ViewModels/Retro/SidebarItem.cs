@@ -1,0 +1,58 @@
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+
+namespace EvmeRen.ViewModels.Retro;
+
+/// <summary>
+/// One row of the retro sidebar: a library shelf ("all", "favorites", ...), a console
+/// ("system"), the hidden-ROMs row, the hidden-systems section or a playlist. ShelfType says
+/// which; Id is the shelf key, the platform id or the playlist id.
+/// </summary>
+public class SidebarItem : INotifyPropertyChanged
+{
+    private string _displayName = string.Empty;
+    private int _count;
+    private bool _isActive;
+    private bool _isSectionExpanded;
+    private bool _isDragging;
+
+    public string Id { get; set; } = string.Empty;
+    public string ShelfType { get; set; } = string.Empty;
+    public string? IconPath { get; set; }
+
+    public string DisplayName
+    {
+        get => _displayName;
+        set { _displayName = value; OnPropertyChanged(); }
+    }
+
+    public int Count
+    {
+        get => _count;
+        set { _count = value; OnPropertyChanged(); }
+    }
+
+    public bool IsActive
+    {
+        get => _isActive;
+        set { _isActive = value; OnPropertyChanged(); }
+    }
+
+    public bool IsSectionExpanded
+    {
+        get => _isSectionExpanded;
+        set { _isSectionExpanded = value; OnPropertyChanged(); }
+    }
+
+    /// <summary>True while the row is being dragged to a new place in the console list.</summary>
+    public bool IsDragging
+    {
+        get => _isDragging;
+        set { _isDragging = value; OnPropertyChanged(); }
+    }
+
+    public event PropertyChangedEventHandler? PropertyChanged;
+
+    protected void OnPropertyChanged([CallerMemberName] string? name = null)
+        => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+}
