@@ -1,3 +1,4 @@
+using System.IO;
 namespace EvmeRen.Controls.Retro;
 
 using System.Windows;

@@ -15,6 +15,8 @@ public class EmulatorConfig
     /// <summary>Folder the emulator starts in; null is the executable's folder.</summary>
     public string? WorkingDirectory { get; set; }
     public bool IsDefault { get; set; }
+    /// <summary>True for the portable RetroArch that EvmeRen installed and configures itself.</summary>
+    public bool IsPortableManaged { get; set; }
     /// <summary>Close the emulator when its game session is stopped.</summary>
     public bool KillOnExit { get; set; }
     /// <summary>RetroArch core per platform id.</summary>

@@ -79,9 +79,30 @@ public class RetroGame : INotifyPropertyChanged
     /// <summary>Null until the compatibility check has an answer.</summary>
     public bool? RaCompatible { get; set; }
     public DateTime? RaCompatibilityCheckedUtc { get; set; }
+    /// <summary>When the achievement sweep last read this game's progress.</summary>
+    public DateTime? RaProgressCheckedUtc { get; set; }
     public int AchievementsEarned { get; set; }
     public int AchievementsTotal { get; set; }
     public bool RaHardcore { get; set; }
+
+    private bool _isBulkSelected;
+
+    /// <summary>Checked in the page's bulk-select mode; never stored.</summary>
+    [JsonIgnore]
+    public bool IsBulkSelected
+    {
+        get => _isBulkSelected;
+        set
+        {
+            if (_isBulkSelected == value) return;
+            _isBulkSelected = value;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsBulkSelected)));
+        }
+    }
+
+    /// <summary>The group header the page's current group-by puts the game under; never stored.</summary>
+    [JsonIgnore]
+    public string? GroupLabel { get; set; }
 
     [JsonIgnore]
     public bool HasBox => !string.IsNullOrEmpty(Media?.BoxFront);

@@ -67,7 +67,7 @@ namespace EvmeRen.Services.Retro
         /// Returns true when a RetroArch entry whose exe still exists is registered on exit. The
         /// full drive scan runs at most once per instance, even if it found nothing.
         /// </summary>
-        public async Task<bool> EnsureConfiguredAsync(bool scanDrives, CancellationToken ct = default)
+        public async Task<bool> EnsureConfiguredAsync(bool scanDrives = true, CancellationToken ct = default)
         {
             await _gate.WaitAsync(ct).ConfigureAwait(false);
             try

@@ -76,7 +76,7 @@ public class RomImportService : IRomImportService
         try
         {
             var svc = App.Services?.GetService<Services.Completion.RetroAchievementSyncService>();
-            if (svc != null) _ = svc.TriggerAsync(debounceMs: 3000, alsoPull: false);
+            if (svc != null) _ = svc.TriggerAsync(deferMs: 3000);
         }
         catch (Exception ex) { CrashLogger.Breadcrumb($"[import] KickOffRetroCompletionSweep (suppressed): {ex.Message}"); }
     }

@@ -15,6 +15,7 @@ public class SidebarItem : INotifyPropertyChanged
     private bool _isActive;
     private bool _isSectionExpanded;
     private bool _isDragging;
+    private string _playtimeText = string.Empty;
 
     public string Id { get; set; } = string.Empty;
     public string ShelfType { get; set; } = string.Empty;
@@ -42,6 +43,13 @@ public class SidebarItem : INotifyPropertyChanged
     {
         get => _isSectionExpanded;
         set { _isSectionExpanded = value; OnPropertyChanged(); }
+    }
+
+    /// <summary>Total playtime of a console row ("12h 30m"); empty under one minute.</summary>
+    public string PlaytimeText
+    {
+        get => _playtimeText;
+        set { _playtimeText = value; OnPropertyChanged(); }
     }
 
     /// <summary>True while the row is being dragged to a new place in the console list.</summary>

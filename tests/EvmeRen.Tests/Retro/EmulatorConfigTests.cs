@@ -1,0 +1,57 @@
+using EvmeRen.Models.Retro;
+using EvmeRen.Services.Retro;
+using Xunit;
+
+namespace EvmeRen.Tests.Retro;
+
+/// <summary>Configuring RetroArch: the portable keys are merged into the retroarch.cfg beside the exe.</summary>
+public class EmulatorConfigTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("evmeren-retroarch").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    private EmulatorConfig RetroArch() => new() { Type = EmulatorType.RetroArch, ExecutablePath = Path.Combine(_dir, "retroarch.exe") };
+
+    [Fact]
+    public void WritingThePortableConfig_MergesItsKeys_KeepsTheUsersOwn_AndFillsTheFolders()
+    {
+        var cfg = Path.Combine(_dir, "retroarch.cfg");
+        File.WriteAllLines(cfg, new[]
+        {
+            "# user settings",
+            "video_driver = \"gl\"",
+            "input_player1_a = \"x\"",
+        });
+        var emulator = RetroArch();
+        emulator.RetroArchSavesDir = @"D:\MySaves";
+
+        var service = new RetroArchConfigService();
+        service.WritePortableConfig(emulator);
+
+        var lines = File.ReadAllLines(cfg);
+        Assert.Equal("# user settings", lines[0]);
+        Assert.Contains("video_driver = \"d3d11\"", lines);
+        Assert.Contains("input_player1_a = \"x\"", lines);
+        Assert.Contains("system_directory = \":\\system\"", lines);
+        Assert.Single(lines, l => l.StartsWith("video_driver"));
+        // The file as it was before is kept beside it.
+        Assert.Contains("video_driver = \"gl\"", File.ReadAllLines(cfg + ".bak"));
+        // Unset folders point into the install; a folder the user chose stays.
+        Assert.Equal(Path.Combine(_dir, "cores"), emulator.RetroArchCoresDir);
+        Assert.Equal(@"D:\MySaves", emulator.RetroArchSavesDir);
+        Assert.True(Directory.Exists(Path.Combine(_dir, "system")));
+        Assert.Equal(cfg, service.GetCfgPath(emulator));
+    }
+
+    [Fact]
+    public void AStandaloneEmulator_OrOneWithoutExe_IsLeftAlone()
+    {
+        var service = new RetroArchConfigService();
+        service.WritePortableConfig(new EmulatorConfig { Type = EmulatorType.Standalone, ExecutablePath = Path.Combine(_dir, "dolphin.exe") });
+        service.EnableControllerAutoconfig(new EmulatorConfig { Type = EmulatorType.RetroArch });
+
+        Assert.Empty(Directory.EnumerateFileSystemEntries(_dir));
+        Assert.Equal(string.Empty, service.GetCfgPath(new EmulatorConfig()));
+    }
+}

@@ -1,0 +1,95 @@
+using EvmeRen.Models.Retro;
+using EvmeRen.Services.Core;
+using EvmeRen.Services.Retro;
+using EvmeRen.Tests.Services;
+using Xunit;
+
+namespace EvmeRen.Tests.Retro;
+
+/// <summary>The retro library's files: the encrypted library snapshot, the removed-ROM blocklist and the watched folders.</summary>
+[Collection(DataFolderCollection.Name)]
+public class RetroStoreTests
+{
+    [Fact]
+    public async Task TheLibrarySnapshot_RoundTripsEncrypted_WithoutItsTransientState()
+    {
+        using var data = new TempDataFolder();
+        var path = data.DataPath("RL5MK.sysdat");
+        var game = new RetroGame
+        {
+            Title = "Secret of Mana", PlatformId = "snes", RomPath = @"C:\Roms\Secret of Mana (USA).sfc",
+            Region = RegionCode.USA, Genres = { "RPG" }, CustomTags = { "co-op" }, PlaylistIds = { "p1" },
+            IsFavorite = true, PersonalRating = 4, TotalPlaytimeMinutes = 95.5, LastPlayed = new DateTime(2024, 5, 1, 0, 0, 0, DateTimeKind.Utc),
+            RetroAchievementsGameId = 1234, RaCompatible = true, Box3DAngle = 30,
+            Media = { BoxFront = @"C:\Images\box.png", Screenshots = { "s1.png" }, SourceByType = { [MediaType.BoxFront] = "screenscraper" } },
+            IsBulkSelected = true, GroupLabel = "RPG",
+        };
+        var emulator = new EmulatorConfig { Name = "RetroArch", ExecutablePath = @"C:\RA\retroarch.exe", DefaultCoresByPlatform = { ["snes"] = "snes9x" } };
+        var snapshot = new RetroLibrarySnapshot
+        {
+            Games = { game }, Emulators = { emulator },
+            Playlists = { new RetroPlaylist { Id = "p1", Name = "Co-op night", GameIds = { game.Id } } },
+            Settings = { ViewMode = RetroViewMode.Coverflow, ScrapeConcurrency = 5 },
+        };
+
+        var files = new SecureFileService();
+        await files.WriteSecure(path, snapshot);
+        Assert.DoesNotContain("Secret of Mana", File.ReadAllText(path));
+        var loaded = (await files.ReadSecure<RetroLibrarySnapshot>(path))!;
+
+        var g = Assert.Single(loaded.Games);
+        Assert.Equal((game.Id, game.Title, game.RomPath, RegionCode.USA), (g.Id, g.Title, g.RomPath, g.Region));
+        Assert.Equal(new[] { "RPG" }, g.Genres);
+        Assert.Equal(new[] { "co-op" }, g.CustomTags);
+        Assert.True(g.IsFavorite);
+        Assert.Equal(4, g.PersonalRating);
+        Assert.Equal(95.5, g.TotalPlaytimeMinutes);
+        Assert.Equal(game.LastPlayed, g.LastPlayed);
+        Assert.Equal((1234, true, 30d), (g.RetroAchievementsGameId, g.RaCompatible, g.Box3DAngle));
+        Assert.Equal(@"C:\Images\box.png", g.Media.BoxFront);
+        Assert.True(g.HasBox);
+        Assert.Equal("screenscraper", g.Media.SourceByType[MediaType.BoxFront]);
+        // Selection and grouping belong to the page, not to the file.
+        Assert.False(g.IsBulkSelected);
+        Assert.Null(g.GroupLabel);
+        Assert.Equal("snes9x", Assert.Single(loaded.Emulators).DefaultCoresByPlatform["snes"]);
+        Assert.Equal(new[] { game.Id }, Assert.Single(loaded.Playlists).GameIds);
+        Assert.Equal((RetroViewMode.Coverflow, 5), (loaded.Settings.ViewMode, loaded.Settings.ScrapeConcurrency));
+    }
+
+    [Fact]
+    public async Task RemovedRoms_StayBlocklistedAfterARestart_ByPathAndByHash()
+    {
+        using var data = new TempDataFolder();
+        var removed = new RemovedRomService(new SecureFileService());
+        await removed.AddAsync(@"C:\Roms\Contra (USA).nes");
+        await removed.AddHashesAsync(new[] { "AB12CD34" });
+
+        var afterRestart = new RemovedRomService(new SecureFileService());
+        await afterRestart.EnsureLoadedAsync();
+        Assert.True(afterRestart.Contains(@"c:\roms\contra (usa).nes"));
+        Assert.True(afterRestart.ContainsHash("ab12cd34"));
+        Assert.False(afterRestart.Contains(@"C:\Roms\Gradius (USA).nes"));
+
+        // Importing the ROM again on purpose takes it off the list.
+        await afterRestart.RemoveAsync(@"C:\Roms\Contra (USA).nes");
+        var third = new RemovedRomService(new SecureFileService());
+        Assert.False(third.Contains(@"C:\Roms\Contra (USA).nes"));
+        Assert.True(third.ContainsHash("AB12CD34"));
+    }
+
+    [Fact]
+    public void WatchedFolders_AreKeptOncePerFolder()
+    {
+        using var data = new TempDataFolder();
+        var store = new WatchedFolderStore();
+        store.Add(new WatchedFolderRecord { FolderPath = @"D:\Roms\SNES", PlatformId = "snes" });
+        store.Add(new WatchedFolderRecord { FolderPath = @"d:\roms\snes", PlatformId = null });
+        store.Add(new WatchedFolderRecord { FolderPath = @"D:\Roms\GBA", PlatformId = "gba" });
+        store.Remove(@"D:\ROMS\GBA");
+
+        var record = Assert.Single(new WatchedFolderStore().Load());
+        Assert.Equal(@"d:\roms\snes", record.FolderPath);
+        Assert.Null(record.PlatformId);
+    }
+}
