@@ -1,5 +1,6 @@
 using EvmeRen.Models.Retro;
 using EvmeRen.Services.Retro;
+using EvmeRen.ViewModels.Retro;
 using Xunit;
 
 namespace EvmeRen.Tests.Retro;
@@ -53,5 +54,43 @@ public class EmulatorConfigTests : IDisposable
 
         Assert.Empty(Directory.EnumerateFileSystemEntries(_dir));
         Assert.Equal(string.Empty, service.GetCfgPath(new EmulatorConfig()));
+    }
+}
+
+/// <summary>Choosing an emulator executable for a console builds the entry that runs it.</summary>
+public class ChangeEmulatorTests
+{
+    private static readonly RetroPlatformCatalog Catalog = new();
+    private static readonly string Root = Path.Combine(Path.GetTempPath(), "Emulators");
+
+    private static string Exe(string folder, string name) => Path.Combine(Root, folder, name);
+
+    [Fact]
+    public void RetroArch_GetsItsFoldersAndTheConsolesDefaultCore()
+    {
+        var snes = Catalog.GetById("snes")!;
+        var ra = ChangeEmulatorViewModel.BuildForExecutable(Exe("RetroArch", "retroarch.exe"), snes, Array.Empty<EmulatorConfig>());
+
+        Assert.Equal(EmulatorType.RetroArch, ra.Type);
+        Assert.Equal(snes.DefaultCore, ra.DefaultCoresByPlatform["snes"]);
+        Assert.Equal(Path.Combine(Root, "RetroArch", "cores"), ra.RetroArchCoresDir);
+
+        // Picking the same executable for another console adds it to that entry.
+        var again = ChangeEmulatorViewModel.BuildForExecutable(Exe("RetroArch", "RetroArch.EXE"), Catalog.GetById("nes")!, new[] { ra });
+        Assert.Same(ra, again);
+        Assert.Equal(new[] { "nes", "snes" }, again.DefaultCoresByPlatform.Keys.OrderBy(k => k));
+    }
+
+    [Fact]
+    public void StandaloneEmulators_UseTheirProfile_OrTheRomAsTheOnlyArgument()
+    {
+        var known = ChangeEmulatorViewModel.BuildForExecutable(Exe("Emu", "Dolphin.exe"), Catalog.GetById("gc")!, Array.Empty<EmulatorConfig>());
+        var unknown = ChangeEmulatorViewModel.BuildForExecutable(Exe("Emu", "mednafen.exe"), Catalog.GetById("pcfx")!, Array.Empty<EmulatorConfig>());
+
+        Assert.Equal(("standalone_dolphin", EmulatorType.Standalone, "Dolphin.exe"), (known.Id, known.Type, Path.GetFileName(known.ExecutablePath)));
+        Assert.Contains("{rom}", known.ArgsTemplate);
+        Assert.Equal("dolphin", known.DefaultCoresByPlatform["gc"]);
+        Assert.Equal(("mednafen", EmulatorType.Standalone, "\"{rom}\""), (unknown.Name, unknown.Type, unknown.ArgsTemplate));
+        Assert.True(unknown.DefaultCoresByPlatform.ContainsKey("pcfx"));
     }
 }

@@ -1,3 +1,4 @@
+using EvmeRen.Helpers.Retro;
 using EvmeRen.Models.Retro;
 using EvmeRen.Services.Core;
 using EvmeRen.Services.Retro;
@@ -58,24 +59,24 @@ public class RetroStoreTests
     }
 
     [Fact]
-    public async Task RemovedRoms_StayBlocklistedAfterARestart_ByPathAndByHash()
+    public async Task ARemovedRom_StaysBlocklistedAfterARestart_ByPathAndByHash()
     {
         using var data = new TempDataFolder();
-        var removed = new RemovedRomService(new SecureFileService());
-        await removed.AddAsync(@"C:\Roms\Contra (USA).nes");
-        await removed.AddHashesAsync(new[] { "AB12CD34" });
+        var contra = new RetroGame { Title = "Contra", RomPath = @"C:\Roms\Contra (USA).nes", Crc32 = "AB12CD34", Md5 = null };
+        await RemovedRomBlocklist.BlockAsync(new RemovedRomService(new SecureFileService()), contra);
 
         var afterRestart = new RemovedRomService(new SecureFileService());
         await afterRestart.EnsureLoadedAsync();
         Assert.True(afterRestart.Contains(@"c:\roms\contra (usa).nes"));
+        // Moved or renamed, the file is still known by its hash.
         Assert.True(afterRestart.ContainsHash("ab12cd34"));
         Assert.False(afterRestart.Contains(@"C:\Roms\Gradius (USA).nes"));
 
         // Importing the ROM again on purpose takes it off the list.
-        await afterRestart.RemoveAsync(@"C:\Roms\Contra (USA).nes");
+        await RemovedRomBlocklist.UnblockAsync(afterRestart, contra);
         var third = new RemovedRomService(new SecureFileService());
-        Assert.False(third.Contains(@"C:\Roms\Contra (USA).nes"));
-        Assert.True(third.ContainsHash("AB12CD34"));
+        Assert.False(third.Contains(contra.RomPath));
+        Assert.False(third.ContainsHash("AB12CD34"));
     }
 
     [Fact]

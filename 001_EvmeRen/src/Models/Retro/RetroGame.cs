@@ -41,6 +41,7 @@ public class RetroGame : INotifyPropertyChanged
     public double? CommunityRating { get; set; }
     public int MaxPlayers { get; set; }
     public string? Series { get; set; }
+    public string? EsrbRating { get; set; }
     /// <summary>Id of the source that first filled the metadata.</summary>
     public string? MetadataSource { get; set; }
     public ScrapeStatus ScrapeStatus { get; set; } = ScrapeStatus.None;
@@ -62,6 +63,8 @@ public class RetroGame : INotifyPropertyChanged
     public string? LaunchArgsOverride { get; set; }
     public string? PreLaunchScript { get; set; }
     public string? PostLaunchScript { get; set; }
+    /// <summary>Other programs to start with the game (manuals, trainers, save tools).</summary>
+    public List<AdditionalApp> AdditionalApps { get; set; } = new();
     /// <summary>Opening angle of the 3D box; null is the resting angle.</summary>
     public double? Box3DAngle { get; set; }
 

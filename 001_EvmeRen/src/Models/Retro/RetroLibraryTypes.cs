@@ -121,6 +121,9 @@ public class RetroRefreshProgress
     public bool IsPaused { get; set; }
     public bool IsFinished { get; set; }
     public bool WasCancelled { get; set; }
+
+    /// <summary>Done as a share of Total, 0 to 100.</summary>
+    public int Percent => Total > 0 ? Math.Clamp(Done * 100 / Total, 0, 100) : 0;
 }
 
 /// <summary>A library backup file: the games and the order of the console rows.</summary>
@@ -145,4 +148,13 @@ public class RemovedRomData
 {
     public List<string> BlocklistedPaths { get; set; } = new();
     public List<string> BlocklistedHashes { get; set; } = new();
+}
+
+/// <summary>Another program started with a retro game, before it or beside it.</summary>
+public class AdditionalApp
+{
+    public string Name { get; set; } = string.Empty;
+    public string Path { get; set; } = string.Empty;
+    public string? Arguments { get; set; }
+    public bool RunBefore { get; set; }
 }

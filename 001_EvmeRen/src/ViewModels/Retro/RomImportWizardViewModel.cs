@@ -110,7 +110,9 @@ public class RomImportWizardViewModel : INotifyPropertyChanged
 
     public string ScanStatusText => string.Format(LocalizationManager.Tr("{0:N0} game files found so far…"), _scanFoundCount);
     public bool IsImporting { get => _isImporting; set { _isImporting = value; OnPropertyChanged(); } }
-    public int ImportProgress { get => _importProgress; set { _importProgress = value; OnPropertyChanged(); } }
+    public int ImportProgress { get => _importProgress; set { _importProgress = value; OnPropertyChanged(); OnPropertyChanged(nameof(ImportPercent)); } }
+    /// <summary>Share of ImportTotal done, 0 to 100.</summary>
+    public int ImportPercent => ImportTotal > 0 ? Math.Clamp(ImportProgress * 100 / ImportTotal, 0, 100) : 0;
     public int ImportTotal { get => _importTotal; set { _importTotal = value; OnPropertyChanged(); } }
     public string ImportStatus { get => _importStatus; set { _importStatus = value; OnPropertyChanged(); } }
 
@@ -251,6 +253,17 @@ public class RomImportWizardViewModel : INotifyPropertyChanged
     /// Imports the checked files that are not duplicates. It returns at once when there are none,
     /// without touching the import state or the saved resume state.
     /// </summary>
+    /// <summary>
+    /// Runs the import through the import services: the files picked in the wizard, or else the
+    /// interrupted import left to resume.
+    /// </summary>
+    public Task RunImportWithNewServicesAsync()
+    {
+        if (SelectedCount > 0) return ImportSelectedAsync(null);
+        var pending = RomImportResumeService.LoadState();
+        return pending != null ? ResumeImportAsync(pending, null) : Task.CompletedTask;
+    }
+
     public async Task ImportSelectedAsync(Action<RetroGame>? onGameReady)
     {
         var selected = DetectedFiles.Where(f => f.IsSelected && !f.IsDuplicate).ToList();

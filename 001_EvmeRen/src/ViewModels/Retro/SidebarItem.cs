@@ -20,6 +20,8 @@ public class SidebarItem : INotifyPropertyChanged
     public string Id { get; set; } = string.Empty;
     public string ShelfType { get; set; } = string.Empty;
     public string? IconPath { get; set; }
+    /// <summary>The console of a "system" row; null for every other row.</summary>
+    public string? PlatformId => ShelfType == "system" ? Id : null;
 
     public string DisplayName
     {

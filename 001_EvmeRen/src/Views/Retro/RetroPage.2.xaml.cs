@@ -605,7 +605,7 @@ namespace EvmeRen.Views.Retro
                 // the selection is not updated from here.
                 _ = System.Threading.Tasks.Task.Run(async () =>
                 {
-                    try { await vm.FetchMetadataForAsync(game); }
+                    try { await vm.EnrichMetadataAsync(game); }
                     catch (Exception ex) { EvmeRen.Helpers.CrashLogger.Breadcrumb("FetchMetadataForAsync (suppressed): " + ex.Message); }
                 });
             }
@@ -677,7 +677,7 @@ namespace EvmeRen.Views.Retro
                 _ = System.Threading.Tasks.Task.Run(async () =>
                 {
                     // A null platformId refreshes every platform, which is why the log says "all".
-                    try { await svc.RunRefreshAsync(platformId); }
+                    try { await svc.RunAsync(platformId); }
                     catch (Exception ex)
                     {
                         EvmeRen.App.Log($"[Retro] metadata refresh failed (platform={platformId ?? "all"}): {ex.Message}");

@@ -29,8 +29,6 @@ namespace EvmeRen.Views.Retro
     /// </summary>
     public partial class RetroPage : UserControl
     {
-        private int _bulkAnchor = -1;
-
         private readonly List<Border> _coverflowItems = new List<Border>();
 
         private readonly BoxArtConverter _bannerThumbConverter = new BoxArtConverter { DecodeWidth = 48 };
@@ -662,7 +660,7 @@ namespace EvmeRen.Views.Retro
                 SessionLogOverlay.Visibility = Visibility.Visible;
                 // The log is filled without awaiting, so the overlay opens immediately and its
                 // contents appear once loading finishes.
-                _ = PopulateSessionLogAsync();
+                _ = RefreshStats();
             }
         }
 

@@ -1,0 +1,84 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
+using EvmeRen.Helpers.Localization;
+using EvmeRen.Models.Retro;
+using EvmeRen.Services.Retro;
+using EvmeRen.ViewModels.Retro;
+
+namespace EvmeRen.Views.Windows;
+
+/// <summary>
+/// The emulator manager: the emulators of the library, the portable RetroArch setup with its
+/// progress, and the actions on the selected emulator (make default, remove), plus the
+/// controllers found.
+/// </summary>
+public class EmulatorManagerWindow : Window
+{
+    private readonly EmulatorManagerViewModel? _vm;
+
+    public EmulatorManagerWindow()
+    {
+        Title = LocalizationManager.Tr("Emulator Manager");
+        Width = 640;
+        Height = 480;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+
+        var config = App.Services.GetService<IEmulatorConfigService>() as EmulatorConfigService;
+        var installer = App.Services.GetService<IRetroArchInstaller>();
+        var retroArchConfig = App.Services.GetService<IRetroArchConfigService>();
+        var controllers = App.Services.GetService<IControllerStatusService>();
+        var catalog = App.Services.GetService<RetroPlatformCatalog>();
+        if (config == null || installer == null || retroArchConfig == null || controllers == null || catalog == null)
+        {
+            Content = new TextBlock { Text = LocalizationManager.Tr("The emulator services are not available."), Margin = new Thickness(16) };
+            return;
+        }
+        _vm = new EmulatorManagerViewModel(config, installer, retroArchConfig, controllers, catalog);
+        DataContext = _vm;
+
+        var list = new ListBox { DisplayMemberPath = nameof(EmulatorConfig.Name) };
+        list.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(EmulatorManagerViewModel.Emulators)));
+        list.SetBinding(System.Windows.Controls.Primitives.Selector.SelectedItemProperty, new Binding(nameof(EmulatorManagerViewModel.SelectedEmulator)) { Mode = BindingMode.TwoWay });
+        var pads = new ItemsControl { Margin = new Thickness(0, 8, 0, 0) };
+        pads.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(EmulatorManagerViewModel.DetectedControllers)));
+        var status = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
+        status.SetBinding(TextBlock.TextProperty, new Binding(nameof(EmulatorManagerViewModel.InstallStatus)));
+        var progress = new ProgressBar { Height = 6, Maximum = 100, Margin = new Thickness(0, 4, 0, 0) };
+        progress.SetBinding(System.Windows.Controls.Primitives.RangeBase.ValueProperty, new Binding(nameof(EmulatorManagerViewModel.InstallProgress)));
+
+        var buttons = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
+        buttons.Children.Add(Action("Set Up RetroArch", () => _vm.SetupRetroArchAsync()));
+        buttons.Children.Add(Action("Make Default", () => _vm.SelectedEmulator is { } e ? _vm.SetDefaultAsync(e) : Task.CompletedTask));
+        buttons.Children.Add(Action("Remove", () => _vm.SelectedEmulator is { } e ? _vm.DeleteEmulatorAsync(e.Id) : Task.CompletedTask));
+        buttons.Children.Add(Action("Update Controller Profiles", () => _vm.UpdateControllerProfilesAsync()));
+        buttons.Children.Add(Action("Refresh Controllers", () => { _vm.RefreshControllers(); return Task.CompletedTask; }));
+
+        var panel = new DockPanel { Margin = new Thickness(16) };
+        var bottom = new StackPanel();
+        bottom.Children.Add(status);
+        bottom.Children.Add(progress);
+        bottom.Children.Add(buttons);
+        bottom.Children.Add(pads);
+        DockPanel.SetDock(bottom, Dock.Bottom);
+        panel.Children.Add(bottom);
+        panel.Children.Add(list);
+        Content = panel;
+        Loaded += async (_, _) =>
+        {
+            try { await _vm.LoadAsync(); }
+            catch (Exception ex) { Helpers.CrashLogger.Breadcrumb("EmulatorManagerWindow.Load (suppressed): " + ex.Message); }
+        };
+    }
+
+    private static Button Action(string label, Func<Task> run)
+    {
+        var button = new Button { Content = LocalizationManager.Tr(label), Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(0, 0, 8, 8) };
+        button.Click += async (_, _) =>
+        {
+            try { await run(); }
+            catch (Exception ex) { Helpers.CrashLogger.Breadcrumb($"EmulatorManagerWindow.{label} (suppressed): " + ex.Message); }
+        };
+        return button;
+    }
+}
