@@ -77,6 +77,21 @@ public class RetroGame : INotifyPropertyChanged
     public double TotalPlaytimeMinutes { get; set; }
     public double BestSessionMinutes { get; set; }
 
+    // Backlog (mirrored from the backlog row the library keeps for the ROM)
+    /// <summary>"SINGLE-PLAYER" or "MULTIPLAYER" while the ROM is on the backlog; null when it is not.</summary>
+    public string? BacklogType { get; set; }
+    public DateTime? BacklogDateAdded { get; set; }
+    public int? BacklogPriority { get; set; }
+    public bool BacklogCompleted { get; set; }
+    public DateTime? BacklogCompletedUtc { get; set; }
+    public string? BacklogNotes { get; set; }
+    public string? BacklogStatus { get; set; }
+    public int? BacklogProgressPercent { get; set; }
+    public DateTime? BacklogDeadline { get; set; }
+    public double? MainStoryHours { get; set; }
+    public double? CompletionistHours { get; set; }
+    public string? CustomBackgroundImagePath { get; set; }
+
     // RetroAchievements
     public int? RetroAchievementsGameId { get; set; }
     /// <summary>Null until the compatibility check has an answer.</summary>
