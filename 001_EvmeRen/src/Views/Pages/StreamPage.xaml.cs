@@ -18,7 +18,6 @@ using EvmeRen.Models.Speedrun;
 using EvmeRen.Services.Speedrun;
 using EvmeRen.Views.Dialogs;
 using EvmeRen.ViewModels.Stream;
-using SrPath = EvmeRen.Services.Speedrun.SpeedrunPathHelper;
 
 namespace EvmeRen.Views.Pages
 {
