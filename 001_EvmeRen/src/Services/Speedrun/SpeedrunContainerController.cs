@@ -293,7 +293,7 @@ public sealed class SpeedrunContainerController
             // foreground window is used, excluding this app's own process.
             nint gHwnd = _expectedExe.Count > 0
                 ? GameWindowResolver.FindGameWindow(_expectedExe, _ownPid)
-                : ForegroundGameWindow.TryGetForegroundGameWindowHandle(_ownPid);
+                : GameWindowProbe.TryGetForegroundGameWindowHandle(_ownPid);
             if (gHwnd != IntPtr.Zero)
             {
                 _gameHwnd = gHwnd;
@@ -345,7 +345,7 @@ public sealed class SpeedrunContainerController
         // Not embedded yet (or the window went away): look for the game window.
         var hwnd = _expectedExe.Count > 0
             ? GameWindowResolver.FindGameWindow(_expectedExe, _ownPid)
-            : ForegroundGameWindow.TryGetForegroundGameWindowHandle(_ownPid);
+            : GameWindowProbe.TryGetForegroundGameWindowHandle(_ownPid);
         if (hwnd != IntPtr.Zero)
         {
             _gameHwnd = hwnd;

@@ -308,7 +308,7 @@ public sealed class SpeedrunStreamService
 
         // Always transcodes at a fixed 4.5 Mbps for this path.
         bool ok = await StreamCompositorHost.Instance
-            .StartEncodeAsync(url, forceTranscode: true, bitrateBps: 4_500_000)
+            .StartEncodeAsync(url, isRtmp: true, bitrateBitsPerSecond: 4_500_000)
             .ConfigureAwait(false);
 
         return ok
