@@ -26,6 +26,9 @@ public sealed class SpeedrunCategory
 
     public List<SpeedrunVariable> Variables { get; set; } = new();
 
+    /// <summary>The run's own stage look; null uses the global look.</summary>
+    public StageLayoutTheme? Look { get; set; }
+
     public override string ToString() => Name;
 }
 

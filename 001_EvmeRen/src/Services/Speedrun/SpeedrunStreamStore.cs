@@ -1,3 +1,4 @@
+using System.IO;
 using EvmeRen.Models.Speedrun;
 using EvmeRen.Services.Core;
 

@@ -579,8 +579,8 @@ public sealed class SpeedrunTimerEngine : IDisposable
         // An equal delta, or no previous delta, counts as improving. A previous delta of -2000
         // followed by -1500 gives AheadLosing.
         var improving = !prevDelta.HasValue || delta.Value <= prevDelta.Value;
-        if (ahead) return improving ? SpeedrunDeltaKind.AheadImproving : SpeedrunDeltaKind.AheadLosing;
-        return improving ? SpeedrunDeltaKind.BehindImproving : SpeedrunDeltaKind.BehindLosing;
+        if (ahead) return improving ? SpeedrunDeltaKind.AheadGaining : SpeedrunDeltaKind.AheadLosing;
+        return improving ? SpeedrunDeltaKind.BehindGaining : SpeedrunDeltaKind.BehindLosing;
     }
 
     private long? ComparisonCumulativeLocked(int index)

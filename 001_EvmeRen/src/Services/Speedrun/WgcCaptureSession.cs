@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.InteropServices;
 using EvmeRen.Services.Speedrun.Compositor;
 

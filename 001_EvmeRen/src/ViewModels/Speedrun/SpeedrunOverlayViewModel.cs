@@ -590,7 +590,7 @@ namespace EvmeRen.ViewModels.Speedrun
             // Segment time is RTA minus the latest split. For example, RTA 72450 with a last split
             // at 48400 gives 24050 (0:24.05). It is clamped at 0 in case a cumulative time runs
             // ahead of RTA.
-            SegmentTimerText = snap.Phase == SpeedrunEnginePhase.Idle
+            SegmentTimerText = snap.Phase == SpeedrunRunPhase.Idle
                 ? "—"
                 : SpeedrunTimeFormat.Format(Math.Max(0L, snap.RtaMs - prevCumulative));
 

@@ -62,7 +62,7 @@ namespace EvmeRen.Views.Pages
                     MessageBoxButton.YesNo, MessageBoxImage.Question);
                 // Yes is the left button, Discard; No still confirms the reset but keeps the
                 // attempt.
-                _viewModel.Dashboard.ConfirmReset(discardAttempt: result == MessageBoxResult.Yes);
+                _viewModel.Dashboard.ConfirmReset(saveAttempt: result != MessageBoxResult.Yes);
             });
         }
 

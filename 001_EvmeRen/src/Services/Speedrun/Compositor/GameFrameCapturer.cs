@@ -69,7 +69,7 @@ namespace EvmeRen.Services.Speedrun.Compositor
                 if (_device is not null) return true;
                 try
                 {
-                    var r = D3D11.D3D11CreateDevice(null, DriverType.Hardware, DeviceCreationFlags.BgraSupport,
+                    var r = D3D11.D3D11CreateDevice((IDXGIAdapter?)null, DriverType.Hardware, DeviceCreationFlags.BgraSupport,
                         new[] { FeatureLevel.Level_11_1, FeatureLevel.Level_11_0 }, out var device, out var context);
                     if (r.Failure || device is null || context is null) return false;
                     // Frames arrive on a pool thread while readback runs elsewhere.

@@ -1,3 +1,4 @@
+using System.IO;
 using EvmeRen.Models.Speedrun;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
