@@ -70,7 +70,7 @@ namespace EvmeRen.Services.Speedrun.Compositor
                 try
                 {
                     var r = D3D11.D3D11CreateDevice((IDXGIAdapter?)null, DriverType.Hardware, DeviceCreationFlags.BgraSupport,
-                        new[] { FeatureLevel.Level_11_1, FeatureLevel.Level_11_0 }, out var device, out var context);
+                        new[] { FeatureLevel.Level_11_1, FeatureLevel.Level_11_0 }, out ID3D11Device device, out ID3D11DeviceContext context);
                     if (r.Failure || device is null || context is null) return false;
                     // Frames arrive on a pool thread while readback runs elsewhere.
                     using (var mt = device.QueryInterface<ID3D11Multithread>()) mt.SetMultithreadProtected(true);
