@@ -15,6 +15,13 @@ public sealed class SpeedrunComClient : ISpeedrunComClient
 {
     private const string Api = "https://www.speedrun.com/api/v1";
 
+    private readonly string _api;
+
+    public SpeedrunComClient() : this(Api) { }
+
+    /// <summary>Points the client at another API root (a mirror or a local test server).</summary>
+    public SpeedrunComClient(string apiBase) => _api = (apiBase ?? Api).TrimEnd('/');
+
     private static HttpClient NewClient(string? apiKey = null)
     {
         // Each call builds and disposes its own client, so the API key set as a default header
@@ -37,7 +44,7 @@ public sealed class SpeedrunComClient : ISpeedrunComClient
         try
         {
             using var http = NewClient(apiKey);
-            var resp = await http.GetAsync(Api + "/profile").ConfigureAwait(false);
+            var resp = await http.GetAsync(_api + "/profile").ConfigureAwait(false);
             // Any non-success status, such as an invalid or revoked key, reports the key as
             // unusable.
             if (!resp.IsSuccessStatusCode) return new SpeedrunComKeyCheck { Ok = false };
@@ -65,7 +72,7 @@ public sealed class SpeedrunComClient : ISpeedrunComClient
             using var http = NewClient();
             // The query is escaped so spaces or ampersands in a game name cannot break the query
             // string. The results are capped at 20 entries.
-            var resp = await http.GetAsync(Api + "/games?name=" + Uri.EscapeDataString(query) + "&max=20").ConfigureAwait(false);
+            var resp = await http.GetAsync(_api + "/games?name=" + Uri.EscapeDataString(query) + "&max=20").ConfigureAwait(false);
             if (!resp.IsSuccessStatusCode) return list;
             var json = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
             using var doc = JsonDocument.Parse(json);
@@ -102,7 +109,7 @@ public sealed class SpeedrunComClient : ISpeedrunComClient
             using var http = NewClient();
 
             // 1) Game (with platforms embedded) + its ruleset in one request.
-            var gResp = await http.GetAsync(Api + "/games/" + Uri.EscapeDataString(gameId) + "?embed=platforms").ConfigureAwait(false);
+            var gResp = await http.GetAsync(_api + "/games/" + Uri.EscapeDataString(gameId) + "?embed=platforms").ConfigureAwait(false);
             // Details are built up even when the first request fails, so categories and variables
             // can still come back with GameName left unset.
             var details = new SpeedrunComGameDetails { GameId = gameId };
@@ -146,7 +153,7 @@ public sealed class SpeedrunComClient : ISpeedrunComClient
             }
 
             // 2) Categories
-            var cResp = await http.GetAsync(Api + "/games/" + Uri.EscapeDataString(gameId) + "/categories").ConfigureAwait(false);
+            var cResp = await http.GetAsync(_api + "/games/" + Uri.EscapeDataString(gameId) + "/categories").ConfigureAwait(false);
             if (cResp.IsSuccessStatusCode)
             {
                 var json = await cResp.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -164,7 +171,7 @@ public sealed class SpeedrunComClient : ISpeedrunComClient
             }
 
             // 3) Variables (subcategories and other run variables)
-            var vResp = await http.GetAsync(Api + "/games/" + Uri.EscapeDataString(gameId) + "/variables").ConfigureAwait(false);
+            var vResp = await http.GetAsync(_api + "/games/" + Uri.EscapeDataString(gameId) + "/variables").ConfigureAwait(false);
             if (vResp.IsSuccessStatusCode)
             {
                 var json = await vResp.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -248,7 +255,7 @@ public sealed class SpeedrunComClient : ISpeedrunComClient
 
             var json = JsonSerializer.Serialize(body);
             using var http = NewClient(apiKey);
-            var resp = await http.PostAsync(Api + "/runs", new StringContent(json, Encoding.UTF8, "application/json")).ConfigureAwait(false);
+            var resp = await http.PostAsync(_api + "/runs", new StringContent(json, Encoding.UTF8, "application/json")).ConfigureAwait(false);
             var respBody = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
 
             if (resp.IsSuccessStatusCode)
@@ -294,7 +301,7 @@ public sealed class SpeedrunComClient : ISpeedrunComClient
         try
         {
             using var http = NewClient();
-            var resp = await http.GetAsync(Api + "/runs/" + Uri.EscapeDataString(runId)).ConfigureAwait(false);
+            var resp = await http.GetAsync(_api + "/runs/" + Uri.EscapeDataString(runId)).ConfigureAwait(false);
             if (!resp.IsSuccessStatusCode) return new SpeedrunComRunStatus { Found = false };
             var json = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
             using var doc = JsonDocument.Parse(json);
