@@ -67,7 +67,7 @@ public sealed class SpeedrunLaunchService
                 // Clear any existing instance of this emulator before starting;
                 // a second concurrent emulator instance is never what's wanted.
                 await KillExistingRetroBeforeLaunchAsync(rom.Id, emulator.ExecutablePath).ConfigureAwait(false);
-                var ok = await _retroLaunch.LaunchAsync(rom, emulator, speedrunMode: true).ConfigureAwait(false);
+                var ok = await _retroLaunch.LaunchAsync(rom, emulator, forceOverlayMode: true).ConfigureAwait(false);
                 if (!ok)
                 {
                     var reason = _retroLaunch.LastLaunchError ?? string.Empty;
