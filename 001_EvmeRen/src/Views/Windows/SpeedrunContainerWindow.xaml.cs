@@ -72,6 +72,8 @@ namespace EvmeRen.Views.Windows
                 await store.EnsureLoadedAsync().ConfigureAwait(true);
                 if (store.Active is { } layout) ApplyLiveLayoutSnapshot(layout);
             }
+            // The shared camera is opened by whichever view shows it first; here when the layout shows it.
+            if (WebcamView.Visibility == Visibility.Visible) _ = StreamMediaHub.Instance.Webcam.InitializeAsync();
         }
 
         public void SetExpectedExecutables(IReadOnlyList<string> executables) =>
