@@ -18,6 +18,7 @@ using EvmeRen.Services.Pulse;
 using EvmeRen.Services.Server;
 using EvmeRen.ViewModels.Pages;
 using Microsoft.Web.WebView2.Core;
+using PulseStoryCard = EvmeRen.Models.Pulse.PulseStoryCard;
 
 namespace EvmeRen.Views
 {

@@ -17,19 +17,16 @@ using EvmeRen.Helpers.Animations;
 using EvmeRen.Helpers.Pulse;
 using EvmeRen.Models;
 using EvmeRen.Models.Pulse;
-using EvmeRen.Renderer.Controls;
 using EvmeRen.Services;
 using EvmeRen.Services.Pulse;
 using EvmeRen.Services.Server;
-using EvmeRen.Services.Themes;
-using EvmeRen.Services.Tracking;
 using Microsoft.Web.WebView2.Core;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using LiveChartsCore.SkiaSharpView.WPF;
-using FluentIcons.Wpf;
 using Image = System.Windows.Controls.Image;
+using PulseStoryCard = EvmeRen.Models.Pulse.PulseStoryCard;
 
 namespace EvmeRen.Views;
 

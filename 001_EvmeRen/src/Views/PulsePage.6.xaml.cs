@@ -12,7 +12,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using EvmeRen.Helpers;
 using EvmeRen.Helpers.Pulse;
-using EvmeRen.Localization;
 using EvmeRen.Models;
 using EvmeRen.Models.Pulse;
 using EvmeRen.Services.Core;

@@ -18,7 +18,6 @@ using EvmeRen.Helpers.Pulse;
 using EvmeRen.Models;
 using EvmeRen.Models.Pulse;
 using EvmeRen.Models.Retro;
-using EvmeRen.Properties;
 using EvmeRen.Services.Core;
 using EvmeRen.Services.Data;
 using EvmeRen.Services.Pulse;

@@ -17,7 +17,6 @@ using EvmeRen.Resources.Converters;
 using EvmeRen.Services.Data;
 using EvmeRen.Services.Pulse;
 using EvmeRen.Services.Server;
-using ThemeControls = EvmeRen.Controls.Shared;
 using BindingOperations = System.Windows.Data.BindingOperations;
 
 namespace EvmeRen.Controls.Pulse
@@ -619,7 +618,7 @@ namespace EvmeRen.Controls.Pulse
                 ArtIndex = PulseArtPalette.IndexForTitle(title),
                 OwnershipLabel = OwnershipSentence(result),
                 // Any ownership reads as a success; no ownership is neutral.
-                OwnershipTone = result.Ownership == PulseOwnership.None
+                OwnershipTone = result.Ownership == PulseOwnership.NotOwned
                     ? PulseChipTone.Neutral
                     : PulseChipTone.Success,
                 Facts = _facts.Build(result, pending: willFill),

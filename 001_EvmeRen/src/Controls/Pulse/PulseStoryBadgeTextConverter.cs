@@ -9,7 +9,7 @@ namespace EvmeRen.Controls.Pulse
 {
     /// <summary>
     /// Decides which badge text the story strip card paints. Cards with
-    /// <see cref="PulseStoryCard.HasLiveLocalizedText"/> resolve their badge
+    /// <see cref="Models.Pulse.PulseStoryCard.HasLiveLocalizedText"/> resolve their badge
     /// at render time; everything else keeps the pre-resolved text the
     /// card shipped with.
     /// </summary>
@@ -17,7 +17,7 @@ namespace EvmeRen.Controls.Pulse
     {
         public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
         {
-            if (value is not PulseStoryCard card) return string.Empty;
+            if (value is not Models.Pulse.PulseStoryCard card) return string.Empty;
             // Cards without live text keep the badge text they were built with, even after a
             // language change.
             if (!card.HasLiveLocalizedText) return card.BadgeText;

@@ -15,13 +15,13 @@ namespace EvmeRen.Controls.Pulse;
 public partial class PulseStoryGrid : UserControl
 {
     public static readonly DependencyProperty ItemsProperty = DependencyProperty.Register(
-        nameof(Items), typeof(IReadOnlyList<PulseStoryCard>), typeof(PulseStoryGrid),
+        nameof(Items), typeof(IReadOnlyList<Models.Pulse.PulseStoryCard>), typeof(PulseStoryGrid),
         new PropertyMetadata(null, OnItemsChanged));
 
     private bool _isExpanded;
     private bool _isFetchingMore;
     private bool _isRefreshing;
-    private IReadOnlyList<PulseStoryCard> _collapsedItems = Array.Empty<PulseStoryCard>();
+    private IReadOnlyList<Models.Pulse.PulseStoryCard> _collapsedItems = Array.Empty<Models.Pulse.PulseStoryCard>();
 
     public PulseStoryGrid()
     {
@@ -31,9 +31,9 @@ public partial class PulseStoryGrid : UserControl
         LocalizationRefresh.OnLanguageChanged(this, UpdateMoreStoriesLabel);
     }
 
-    public IReadOnlyList<PulseStoryCard> Items
+    public IReadOnlyList<Models.Pulse.PulseStoryCard> Items
     {
-        get => (IReadOnlyList<PulseStoryCard>)GetValue(ItemsProperty);
+        get => (IReadOnlyList<Models.Pulse.PulseStoryCard>)GetValue(ItemsProperty);
         set => SetValue(ItemsProperty, value);
     }
 
@@ -68,7 +68,7 @@ public partial class PulseStoryGrid : UserControl
     private void Card_Click(object sender, RoutedEventArgs e)
     {
         // Cards without an id still raise the event, with an empty string.
-        if (sender is Button button && button.DataContext is PulseStoryCard card)
+        if (sender is Button button && button.DataContext is Models.Pulse.PulseStoryCard card)
             StoryActivated?.Invoke(this, card.Id ?? string.Empty);
     }
 
@@ -112,7 +112,7 @@ public partial class PulseStoryGrid : UserControl
         else
         {
             // Keep the current batch so VIEW LESS can restore it later.
-            _collapsedItems = Items ?? Array.Empty<PulseStoryCard>();
+            _collapsedItems = Items ?? Array.Empty<Models.Pulse.PulseStoryCard>();
             // Held until the host calls ConfirmMoreStoriesExpanded or CancelMoreStoriesExpand;
             // while set, further toggle clicks are ignored, and a new Items value drops it, which
             // makes a late confirm return false.
@@ -122,7 +122,7 @@ public partial class PulseStoryGrid : UserControl
     }
 
     /// <summary>Called by the host once the expanded batch is ready; returns false if the grid cancelled in the meantime.</summary>
-    public bool ConfirmMoreStoriesExpanded(IReadOnlyList<PulseStoryCard> shown)
+    public bool ConfirmMoreStoriesExpanded(IReadOnlyList<Models.Pulse.PulseStoryCard> shown)
     {
         if (!_isFetchingMore) return false;
         // Items is assigned before the flags because OnItemsChanged resets them; setting
@@ -157,7 +157,7 @@ public partial class PulseStoryGrid : UserControl
 
     private void CardWishlist_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is MenuItem item && item.DataContext is PulseStoryCard card)
+        if (sender is MenuItem item && item.DataContext is Models.Pulse.PulseStoryCard card)
         {
             // Prefer the resolved game title when there is one,
             // so the wishlist search targets the actual game rather than a headline string.

@@ -53,14 +53,14 @@ public partial class PulseYourGamesList : UserControl
         catch { }
     }
 
-    public IReadOnlyList<PulseStoryCard>? Items
+    public IReadOnlyList<Models.Pulse.PulseStoryCard>? Items
     {
-        get => (IReadOnlyList<PulseStoryCard>?)GetValue(ItemsProperty);
+        get => (IReadOnlyList<Models.Pulse.PulseStoryCard>?)GetValue(ItemsProperty);
         set => SetValue(ItemsProperty, value);
     }
 
     public static readonly DependencyProperty ItemsProperty =
-        DependencyProperty.Register(nameof(Items), typeof(IReadOnlyList<PulseStoryCard>), typeof(PulseYourGamesList),
+        DependencyProperty.Register(nameof(Items), typeof(IReadOnlyList<Models.Pulse.PulseStoryCard>), typeof(PulseYourGamesList),
             new PropertyMetadata(null, OnItemsChanged));
 
     public event EventHandler<string>? RowActivated;
@@ -92,14 +92,14 @@ public partial class PulseYourGamesList : UserControl
 
     private void Row_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is Button { DataContext: PulseStoryCard sc })
+        if (sender is Button { DataContext: Models.Pulse.PulseStoryCard sc })
             RowActivated?.Invoke(this, sc.Id ?? string.Empty);
     }
 
     private void RowWishlist_Click(object sender, RoutedEventArgs e)
     {
-        // MenuItem inside the row's ContextMenu — its DataContext is the same PulseStoryCard the Button is
-        if (sender is MenuItem { DataContext: PulseStoryCard sc })
+        // MenuItem inside the row's ContextMenu — its DataContext is the same Models.Pulse.PulseStoryCard the Button is
+        if (sender is MenuItem { DataContext: Models.Pulse.PulseStoryCard sc })
         {
             // Prefers the art title and falls back to the display title. If both are null,
             // handlers receive an empty string.
@@ -161,7 +161,7 @@ public partial class PulseYourGamesList : UserControl
         MoreStoriesRequested?.Invoke(this, EventArgs.Empty);
     }
 
-    public bool ConfirmMoreStoriesExpanded(IReadOnlyList<PulseStoryCard> shown)
+    public bool ConfirmMoreStoriesExpanded(IReadOnlyList<Models.Pulse.PulseStoryCard> shown)
     {
         // only act if we're actually mid-expand; ignores stray back-calls
         if (!_isLoadingMore) return false;

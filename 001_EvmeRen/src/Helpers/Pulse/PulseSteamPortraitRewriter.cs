@@ -117,7 +117,7 @@ public static class PulseSteamPortraitRewriter
     /// process.</para>
     /// </summary>
     /// <returns>The portrait URL string, or null if neither variant answered a HEAD request successfully.</returns>
-    public static async Task<string?> TryGetVerifiedPortraitUrlAsync(string host, int appId, CancellationToken ct)
+    public static async Task<string?> TryGetVerifiedPortraitUrlAsync(string host, int appId, CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(host) || appId <= 0)
         {

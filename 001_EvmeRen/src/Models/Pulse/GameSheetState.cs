@@ -1,10 +1,5 @@
 using System.Collections.Generic;
 using EvmeRen.Helpers.Localization;
-using EvmeRen.Models.Aggregation;
-using EvmeRen.Models.Import;
-using EvmeRen.Models.IntroOut;
-using EvmeRen.Models.RoomMap;
-using EvmeRen.Models.Steam;
 using EvmeRen.Services;
 using EvmeRen.Services.Platform;
 using EvmeRen.Services.Platform.Psn;

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using EvmeRen.Models.IntroOut;
 
 namespace EvmeRen.Models.Pulse;
 

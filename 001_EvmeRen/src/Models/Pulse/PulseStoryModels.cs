@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using EvmeRen.Models.IntroOut;
 
 namespace EvmeRen.Models.Pulse;
 

@@ -26,7 +26,7 @@ namespace EvmeRen.Models.Pulse
     /// <summary>
     /// Color tones for Pulse chips.
     /// </summary>
-    public enum PulseChipTone { Neutral, Green, Red, Gold, Teal, Violet, Blue }
+    public enum PulseChipTone { Neutral, Green, Red, Gold, Teal, Violet, Blue, Positive = Green, Success = Green, Live = Green, Soft = Neutral }
 
     /// <summary>
     /// Colors for stat values; Cr, Gs and Xp stand for Credits, Game Score and XP.

@@ -16,7 +16,12 @@ namespace EvmeRen.Services.Pulse
         Task<bool> OpenAndTryClickAsync(string url, string clickScript, int giveUpMs, CancellationToken ct);
     }
     /// <summary>
-    /// Opened means the page loaded but no click was reported.
+    /// Opened means the page loaded but no click was reported. The service and the view model
+    /// name some outcomes differently; those names stand for the same values.
     /// </summary>
-    public enum PulseClaimOutcome { NoUrl, NoBrowser, Opened, Clicked, ControlNotFound }
+    public enum PulseClaimOutcome
+    {
+        NoUrl, NoBrowser, Opened, Clicked, ControlNotFound,
+        AutoClicked = Clicked, ButtonNotFound = ControlNotFound, MissingUrl = NoUrl, LaunchFailed = NoBrowser,
+    }
 }

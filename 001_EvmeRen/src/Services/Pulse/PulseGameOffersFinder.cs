@@ -115,7 +115,7 @@ namespace EvmeRen.Services.Pulse
                 // The server list is passed through the aggregator before tiles are built.
                 // forceRefresh false lets it reuse what it already holds.
                 var all = await PulseFreeGameAggregator.Instance
-                    .BuildAsync(serverAll, ct, forceRefresh: false)
+                    .BuildAsync(serverAll, ct, force: false)
                     .ConfigureAwait(true);
                 if (ct.IsCancellationRequested) return new List<PulseFreeGameTile>();
 

@@ -34,7 +34,7 @@ public static class PulseTopSellersCoverArtResolver
     /// <summary>
     /// Returns an absolute image URL for the best IGDB name match, or null.
     /// </summary>
-    public static async Task<string?> ResolveAsync(string title, CancellationToken ct)
+    public static async Task<string?> ResolveAsync(string title, CancellationToken ct = default)
     {
         var key = NormalizeTitle(title);
         if (key.Length == 0)

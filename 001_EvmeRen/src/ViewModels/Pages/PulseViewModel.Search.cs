@@ -314,7 +314,7 @@ namespace EvmeRen.ViewModels.Pages
                     ThumbnailPath = s.ImagePath,
                     InitialLetter = FirstLetter(s.Title),
                     Target = s.Id,
-                    ReadTimeText = s.Kind == PulseStoryKind.Featured
+                    ReadTimeText = s.Kind == PulseStoryCardKind.Story
                         ? s.BadgeText
                         : Helpers.Pulse.PulseReadTimeFormatter.Estimate(s.Title, s.Dek)
                 });
