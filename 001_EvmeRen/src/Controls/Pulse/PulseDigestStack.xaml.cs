@@ -1,4 +1,4 @@
-using System;
+﻿using System;
 using System.Windows.Controls;
 
 namespace EvmeRen.Controls.Pulse;
@@ -14,6 +14,17 @@ public partial class PulseDigestStack : UserControl
         InitializeComponent();
         // Hooked once for the lifetime of the stack; there is no matching unsubscribe.
         TrendingSection.GenreActivated += OnTrendingGenreActivated;
+    }
+
+    /// <summary>
+    /// Fills the three cards from the current front page: the week's stats, the trending
+    /// genres and the coupons.
+    /// </summary>
+    public void ShowPage(EvmeRen.Models.Pulse.PulseFrontPageSnapshot? page)
+    {
+        WeekStatsSection.Items = page?.WeekStats;
+        TrendingSection.Items = page?.GenreTrends;
+        CouponsSection.Items = page?.Coupons;
     }
 
     /// <summary>

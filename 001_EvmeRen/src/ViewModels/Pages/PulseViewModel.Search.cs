@@ -7,6 +7,8 @@ using EvmeRen.Commands;
 using EvmeRen.Models;
 using EvmeRen.Models.Pulse;
 using EvmeRen.Services.Pulse;
+using EvmeRen.Services.Data;
+using EvmeRen.Services.Server;
 using EvmeRen.Models.Retro; 
 namespace EvmeRen.ViewModels.Pages
 {
