@@ -45,7 +45,7 @@ namespace EvmeRen.Services.Pulse
         }
 
         /// <summary>Picks the app's "data" out of an app-details body; null when success is false.</summary>
-        internal static JsonElement? AppData(string body, string appId)
+        public static JsonElement? AppData(string body, string appId)
         {
             using var doc = JsonDocument.Parse(body);
             if (!doc.RootElement.TryGetProperty(appId, out var app)) return null;
@@ -53,7 +53,7 @@ namespace EvmeRen.Services.Pulse
             return app.TryGetProperty("data", out var data) ? data.Clone() : null;
         }
 
-        internal static PulseGameDetails ParseDetails(string appId, JsonElement data)
+        public static PulseGameDetails ParseDetails(string appId, JsonElement data)
         {
             var details = new PulseGameDetails
             {

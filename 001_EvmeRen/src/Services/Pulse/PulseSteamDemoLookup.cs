@@ -82,7 +82,7 @@ namespace EvmeRen.Services.Pulse
         }
 
         /// <summary>The first demo's app id of a store record; null when it lists none.</summary>
-        internal static int? DemoOf(JsonElement data)
+        public static int? DemoOf(JsonElement data)
         {
             if (!data.TryGetProperty("demos", out var demos) || demos.ValueKind != JsonValueKind.Array) return null;
             foreach (var d in demos.EnumerateArray())

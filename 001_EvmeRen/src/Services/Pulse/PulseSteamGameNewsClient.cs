@@ -30,7 +30,7 @@ namespace EvmeRen.Services.Pulse
         }
 
         /// <summary>Parses appnews.newsitems: {gid, title, url, contents, feedlabel, date (unix seconds)}.</summary>
-        internal static List<PulseSteamNewsItem> Parse(string body, int max)
+        public static List<PulseSteamNewsItem> Parse(string body, int max)
         {
             var list = new List<PulseSteamNewsItem>();
             using var doc = JsonDocument.Parse(body);

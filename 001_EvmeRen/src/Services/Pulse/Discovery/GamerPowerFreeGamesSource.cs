@@ -43,7 +43,7 @@ namespace EvmeRen.Services.Pulse.Discovery
         /// open_giveaway_url, platforms ("PC, Epic Games Store"), end_date ("yyyy-MM-dd HH:mm:ss"
         /// UTC or "N/A"), type, status}.
         /// </summary>
-        internal static List<PulseFreeGame> Parse(string body)
+        public static List<PulseFreeGame> Parse(string body)
         {
             var list = new List<PulseFreeGame>();
             using var doc = JsonDocument.Parse(body);

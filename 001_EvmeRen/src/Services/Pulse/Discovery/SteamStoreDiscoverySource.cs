@@ -83,7 +83,7 @@ namespace EvmeRen.Services.Pulse.Discovery
         /// sections, each with an "items" array of {id, name, final_price, discount_percent,
         /// header_image, large_capsule_image, discount_expiration}.
         /// </summary>
-        internal static (Dictionary<SteamDiscoveryPool, List<PulseDiscoveredGame>> Pools, Dictionary<string, DateTime> Deadlines)
+        public static (Dictionary<SteamDiscoveryPool, List<PulseDiscoveredGame>> Pools, Dictionary<string, DateTime> Deadlines)
             ParseFeatured(string body)
         {
             var pools = new Dictionary<SteamDiscoveryPool, List<PulseDiscoveredGame>>();
