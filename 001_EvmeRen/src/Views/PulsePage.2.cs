@@ -181,7 +181,7 @@ namespace EvmeRen.Views
                 {
                     // Suppresses background error UI, so reopening a tab offline does not flash a
                     // connection error.
-                    NavigateReader(tab.Url, suppressBackgroundError: true);
+                    NavigateReader(tab.Url);
                 }
             }
             catch { /* a failed tab switch must never crash Pulse */ }

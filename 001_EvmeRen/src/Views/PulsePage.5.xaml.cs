@@ -766,11 +766,11 @@ public partial class PulsePage : UserControl, IPulseClaimBrowser
             }
 
             var candidates = BuildCandidates();
-            var rows = _recommender.Build(candidates, profile, excluded, requireUnoverlappedGenre: true);
+            var rows = _recommender.Build(candidates, profile, excluded, requireTasteMatch: true);
             var strict = rows.Count > 0;
             // When the strict build, which requires a genre not already covered, finds nothing,
             // the relaxed build runs and strict is false.
-            if (!strict) rows = _recommender.Build(candidates, profile, excluded, requireUnoverlappedGenre: false);
+            if (!strict) rows = _recommender.Build(candidates, profile, excluded, requireTasteMatch: false);
 
             CheckItOut.HeadingText = BuildRotatingHeading(profile, strict, rows);
             CheckItOut.Items = rows;

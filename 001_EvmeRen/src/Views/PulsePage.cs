@@ -411,7 +411,7 @@ namespace EvmeRen.Views
                         item.Link,
                         FirstFilled(item.LandscapeImagePath, item.HeaderImagePath, item.HeroImagePath, item.CoverImagePath),
                         item.Source,
-                        gameId: null,
+                        whenText: null,
                         gameName: item.GameName);
                     return;
                 }
@@ -430,7 +430,7 @@ namespace EvmeRen.Views
                     return;
                 }
 
-                PulseStoryShare.Share(title, url, null, siteLabel, gameId: null, gameName: null);
+                PulseStoryShare.Share(title, url, null, siteLabel, whenText: null, gameName: null);
             }
             catch
             {

@@ -24,7 +24,7 @@ public partial class PulsePage : System.Windows.Controls.UserControl, IPulseClai
     private void OnFreeGamesVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
     {
         if (e.NewValue is bool value && value)
-            RefreshFreeGamesFromAllSources(saveSettings: false);
+            RefreshFreeGamesFromAllSources(force: false);
     }
 
     private void OnRecommendationsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
@@ -242,6 +242,12 @@ public partial class PulsePage : System.Windows.Controls.UserControl, IPulseClai
 
     private readonly struct ClaimNavigationResult
     {
+        public ClaimNavigationResult(bool loaded, int httpStatusCode)
+        {
+            Loaded = loaded;
+            HttpStatusCode = httpStatusCode;
+        }
+
         public bool Loaded { get; init; }
         public int HttpStatusCode { get; init; }
     }
@@ -266,7 +272,21 @@ public partial class PulsePage : System.Windows.Controls.UserControl, IPulseClai
         {
             Weight = weight;
             DisplayName = displayName;
+            Index = 0;
+            Coolness = 0;
         }
+
+        /// <summary>A game's entry with its position in its source list and its coolness.</summary>
+        public YourGamesMatch(int index, string displayName, DateTime? lastPlayedUtc, DateTime? addedUtc,
+            double effectiveMinutes, double coolness)
+            : this(new YourGamesWeight(lastPlayedUtc, effectiveMinutes, addedUtc), displayName)
+        {
+            Index = index;
+            Coolness = coolness;
+        }
+
+        public int Index { get; }
+        public double Coolness { get; }
 
         public YourGamesWeight Weight { get; }
         public string DisplayName { get; }

@@ -15,7 +15,7 @@ public sealed class PulseFrontPageSnapshot
     public PulseHeroStory? Hero { get; set; }
     public IReadOnlyList<PulseTopStory> TopStories { get; set; } = new List<PulseTopStory>();
     public List<PulseStoryCard> YourGames { get; set; } = new();
-    public List<PulseStoryCard> Latest { get; set; } = new();
+    public IReadOnlyList<PulseStoryCard> Latest { get; set; } = new List<PulseStoryCard>();
     public List<PulseFreeGameTile> FreeGames { get; set; } = new();
     public List<PulseDealTile> Deals { get; set; } = new();
     public List<PulseCouponRow> Coupons { get; set; } = new();
@@ -161,4 +161,9 @@ public sealed class PulseBrowserTab : INotifyPropertyChanged
     /// <summary>The front-page tab is pinned: it never closes and never holds a web page.</summary>
     public bool IsPinned { get; set; }
     public bool CanClose => !IsPinned;
+
+    /// <summary>The story whose read reward this tab's page may earn, with its outlet and host; empty when none.</summary>
+    public string RewardArticleId { get; set; } = string.Empty;
+    public string RewardSourceName { get; set; } = string.Empty;
+    public string RewardHost { get; set; } = string.Empty;
 }

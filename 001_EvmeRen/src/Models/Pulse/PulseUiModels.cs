@@ -21,7 +21,7 @@ namespace EvmeRen.Models.Pulse
     /// <summary>
     /// How a Pulse game relates to the user's library.
     /// </summary>
-    public enum PulseOwnership { Owned, InHistory, NotOwned, RetroRom }
+    public enum PulseOwnership { Owned, InHistory, NotOwned, RetroRom, Available = NotOwned, OwnershipUnknown = NotOwned }
 
     /// <summary>
     /// Color tones for Pulse chips.

@@ -38,6 +38,17 @@ namespace EvmeRen.Services.Pulse
 
         private static string Tr(string s) => EvmeRen.Helpers.Localization.LocalizationManager.Instance[s];
 
+        /// <summary>Playtime that counts for the your-games weighting; a negative or non-finite total counts as none.</summary>
+        public static double EffectiveMinutes(double totalMinutesPlayed) =>
+            double.IsFinite(totalMinutesPlayed) && totalMinutesPlayed > 0 ? totalMinutesPlayed : 0;
+
+        /// <summary>
+        /// How far a game has cooled: the days since it was added, divided down by the hours played,
+        /// so an old, barely played game is the coolest.
+        /// </summary>
+        public static double CoolnessScore(double addedDays, double effectiveMinutes) =>
+            Math.Max(0, addedDays) / (1 + EffectiveMinutes(effectiveMinutes) / 60.0);
+
         public List<PulseRecommendation> Build(IEnumerable<Candidate> candidates,
                                                PulseTasteProfile profile,
                                                ISet<string> excluded,

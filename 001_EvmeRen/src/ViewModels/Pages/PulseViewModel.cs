@@ -92,7 +92,7 @@ namespace EvmeRen.ViewModels.Pages
             ApplyFrontPageResult(page, ranked, client, currentFeed);
         }
 
-        public async Task LoadFrontPageAsync()
+        public async Task<PulseFrontPageSnapshot> LoadFrontPageAsync()
         {
             var client = PulseFeedClient.Current;
             var currentFeed = client?.Snapshot;
@@ -114,8 +114,9 @@ namespace EvmeRen.ViewModels.Pages
 
             // A newer call to LoadFrontPage or LoadFrontPageAsync made while this one awaited
             // replaces it; the stale page is thrown away rather than applied over the newer one.
-            if (myToken != _frontPageBuildToken) return; 
+            if (myToken != _frontPageBuildToken) return FrontPage;
             ApplyFrontPageResult(page, ranked, client, currentFeed);
+            return FrontPage;
         }
 
         /// <summary>
