@@ -17,19 +17,16 @@ using EvmeRen.Helpers.Animations;
 using EvmeRen.Helpers.Pulse;
 using EvmeRen.Models;
 using EvmeRen.Models.Pulse;
-using EvmeRen.Renderer.Controls;
 using EvmeRen.Services;
 using EvmeRen.Services.Pulse;
 using EvmeRen.Services.Server;
-using EvmeRen.Services.Themes;
-using EvmeRen.Services.Tracking;
 using Microsoft.Web.WebView2.Core;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using LiveChartsCore.SkiaSharpView.WPF;
-using FluentIcons.Wpf;
 using Image = System.Windows.Controls.Image;
+using PulseStoryCard = EvmeRen.Models.Pulse.PulseStoryCard;
 
 namespace EvmeRen.Views;
 
@@ -769,11 +766,11 @@ public partial class PulsePage : UserControl, IPulseClaimBrowser
             }
 
             var candidates = BuildCandidates();
-            var rows = _recommender.Build(candidates, profile, excluded, requireUnoverlappedGenre: true);
+            var rows = _recommender.Build(candidates, profile, excluded, requireTasteMatch: true);
             var strict = rows.Count > 0;
             // When the strict build, which requires a genre not already covered, finds nothing,
             // the relaxed build runs and strict is false.
-            if (!strict) rows = _recommender.Build(candidates, profile, excluded, requireUnoverlappedGenre: false);
+            if (!strict) rows = _recommender.Build(candidates, profile, excluded, requireTasteMatch: false);
 
             CheckItOut.HeadingText = BuildRotatingHeading(profile, strict, rows);
             CheckItOut.Items = rows;

@@ -7,6 +7,8 @@ using EvmeRen.Commands;
 using EvmeRen.Models;
 using EvmeRen.Models.Pulse;
 using EvmeRen.Services.Pulse;
+using EvmeRen.Services.Data;
+using EvmeRen.Services.Server;
 using EvmeRen.Models.Retro; 
 namespace EvmeRen.ViewModels.Pages
 {
@@ -314,7 +316,7 @@ namespace EvmeRen.ViewModels.Pages
                     ThumbnailPath = s.ImagePath,
                     InitialLetter = FirstLetter(s.Title),
                     Target = s.Id,
-                    ReadTimeText = s.Kind == PulseStoryKind.Featured
+                    ReadTimeText = s.Kind == PulseStoryCardKind.Story
                         ? s.BadgeText
                         : Helpers.Pulse.PulseReadTimeFormatter.Estimate(s.Title, s.Dek)
                 });
