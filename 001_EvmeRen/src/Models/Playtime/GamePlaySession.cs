@@ -1,19 +1,22 @@
-namespace EvmeRen.Models.Playtime;
-
-/// <summary>
-/// One finished play session of a game, as the session coordinator closes it and
-/// <see cref="EvmeRen.Services.Career.GamePlaytimeService"/> stores it.
-/// </summary>
-public class GamePlaySession
+namespace EvmeRen.Models.Playtime
 {
-    public string Id { get; set; } = "";
-    public string GameId { get; set; } = "";
-    public DateTime StartedUtc { get; set; }
-    public DateTime EndedUtc { get; set; }
-    /// <summary>Wall-clock seconds the game ran.</summary>
-    public long TotalSeconds { get; set; }
-    /// <summary>Seconds the game was in the foreground and the user not idle.</summary>
-    public long ActiveSeconds { get; set; }
-    public string? ExePath { get; set; }
-    public string? Platform { get; set; }
+    /// <summary>
+    /// One play session of a library game, as the session coordinator raises it on start and end
+    /// and the playtime store keeps it. Seconds are whole seconds; times are UTC.
+    /// </summary>
+    public class GamePlaySession
+    {
+        public string Id { get; set; } = string.Empty;
+        public string GameId { get; set; } = string.Empty;
+        public DateTime StartedUtc { get; set; }
+        public DateTime EndedUtc { get; set; }
+        public long TotalSeconds { get; set; }
+        public long ActiveSeconds { get; set; }
+        public string ExePath { get; set; } = string.Empty;
+        public string Platform { get; set; } = string.Empty;
+        /// <summary>True when the start continues a session resumed from a checkpoint, not a fresh launch.</summary>
+        public bool ResumedStart { get; set; }
+        public string LibraryId { get; set; } = string.Empty;
+        public string DisplayName { get; set; } = string.Empty;
+    }
 }
