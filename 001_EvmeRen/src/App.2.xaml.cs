@@ -20,7 +20,7 @@ namespace EvmeRen
         /// is the dependency contract. If any step throws, the outer catch ends the whole method,
         /// and every service after that point stays unregistered.
         /// </summary>
-        private async Task InitializeServicesAsync()
+        private async Task InitializeLayeredServicesAsync()
         {
             try
             {

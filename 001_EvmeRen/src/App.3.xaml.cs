@@ -7,13 +7,10 @@ using System.Diagnostics;
 using System.Linq;
 using EvmeRen.Helpers;
 using EvmeRen.Services;
-using EvmeRen.Services.Appearance;
-using EvmeRen.Services.Authentication;
 using EvmeRen.Services.Career;
 using EvmeRen.Services.Core;
 using EvmeRen.Services.Platform;
 using EvmeRen.Services.Social;
-using EvmeRen.Services.Version;
 using EvmeRen.Views.Windows;
 using Microsoft.Toolkit.Uwp.Notifications;
 

@@ -11,10 +11,8 @@ using EvmeRen.Helpers;
 using EvmeRen.Helpers.Localization;
 using EvmeRen.Services;
 using EvmeRen.Services.Analytics;
-using EvmeRen.Services.BackgroundTasks;
 using EvmeRen.Services.Career;
 using EvmeRen.Services.Core;
-using EvmeRen.Services.Discord;
 using EvmeRen.Services.Economy;
 using EvmeRen.Services.GameAdding;
 using EvmeRen.Services.Platform;
@@ -756,6 +754,7 @@ namespace EvmeRen
             // Every later GetService call depends on this order. A service resolved in a
             // constructor argument must be registered above it, or it resolves to null.
             Services = new ServiceLocator();
+            await InitializeLayeredServicesAsync();
 
             // Global exception logger — single source of truth so timestamps align
             Services!.RegisterService<DebugLoggerService>(new DebugLoggerService());

@@ -12,7 +12,6 @@ using EvmeRen.Services.Server;
 using EvmeRen.Services.Retro;
 using EvmeRen.Services.Social;
 using EvmeRen.Services.Data.SaveBackup;
-using EvmeRen.Helpers.DeepLink;
 using System.Windows;
 using EvmeRen.Models;
 using EvmeRen.Services.Data;

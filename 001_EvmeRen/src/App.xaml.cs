@@ -117,6 +117,14 @@ public partial class App : System.Windows.Application
     }
 
     /// <summary>
+    /// The program's service registry, created at the start of InitializeServicesAsync.
+    /// </summary>
+    public static ServiceLocator Services { get; private set; } = null!;
+
+    /// <summary>Whether this process is a marker-isolated verify instance (read once).</summary>
+    internal static bool IsIsolatedVerifyInstance { get; } = ComputeIsIsolatedVerifyInstance();
+
+    /// <summary>
     /// Dismisses the loading window.
     /// </summary>
     public static System.Action? DismissLoadingWindow { get; set; }

@@ -483,7 +483,7 @@ public static class SoundAssetProvider
                 // Any mismatch, missing file or decrypt failure leaves stale true, which deletes
                 // and rewrites every synthetic .wav.
                 if (File.Exists(markerPath) &&
-                    (Services.Security.EncryptionService.DecryptString(File.ReadAllText(markerPath)) ?? "").Trim() == CatalogVersion.ToString())
+                    (EvmeRen.Services.Security.EncryptionService.DecryptString(File.ReadAllText(markerPath)) ?? "").Trim() == CatalogVersion.ToString())
                     stale = false;
             }
             catch
@@ -531,7 +531,7 @@ public static class SoundAssetProvider
             {
                 // The marker is written even when some files failed, since every write above
                 // swallows its own errors.
-                File.WriteAllText(markerPath, Services.Security.EncryptionService.EncryptString(CatalogVersion.ToString()));
+                File.WriteAllText(markerPath, EvmeRen.Services.Security.EncryptionService.EncryptString(CatalogVersion.ToString()));
             }
             catch
             {

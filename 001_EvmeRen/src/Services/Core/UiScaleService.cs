@@ -170,7 +170,7 @@ public sealed class UiScaleService : INotifyPropertyChanged
             {
                 var dir = System.IO.Path.GetDirectoryName(ScaleFilePath);
                 if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
-                File.WriteAllText(ScaleFilePath, Services.Security.EncryptionService.EncryptString(payload));
+                File.WriteAllText(ScaleFilePath, EvmeRen.Services.Security.EncryptionService.EncryptString(payload));
             }
             catch { }
             // Cloud push only for a numeric value — the Automatic sentinel (0) is
@@ -193,7 +193,7 @@ public sealed class UiScaleService : INotifyPropertyChanged
             if (File.Exists(ScaleFilePath))
             {
                 string encrypted = File.ReadAllText(ScaleFilePath);
-                string decrypted = Services.Security.EncryptionService.DecryptString(encrypted);
+                string decrypted = EvmeRen.Services.Security.EncryptionService.DecryptString(encrypted);
                 if (!string.IsNullOrWhiteSpace(decrypted)
                     && int.TryParse(decrypted.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out int stored)
                     && stored >= 0)

@@ -8,7 +8,7 @@ namespace EvmeRen.Services.Core;
 /// Type-keyed registry, with no locking. A factory runs on first GetService, and its result is then
 /// cached as a singleton.
 /// </summary>
-public class ServiceContainer
+public class ServiceLocator
 {
     private readonly Dictionary<Type, object> _services = new();
     private readonly Dictionary<Type, Func<object>> _factories = new();
@@ -49,6 +49,24 @@ public class ServiceContainer
             // counted twice by ServiceCount from here on.
             _services[type] = newService;
             return newService as T;
+        }
+
+        return null;
+    }
+
+    /// <summary>The same lookup by a runtime type: the registered instance, or the factory's result.</summary>
+    public object? GetService(Type type)
+    {
+        if (_services.TryGetValue(type, out var service))
+        {
+            return service;
+        }
+
+        if (_factories.TryGetValue(type, out var factory))
+        {
+            var newService = factory();
+            _services[type] = newService;
+            return newService;
         }
 
         return null;
