@@ -28,6 +28,9 @@ namespace EvmeRen
     {
         protected override void OnStartup(StartupEventArgs e)
         {
+            // One instance at a time: a second start wakes the running one and ends here.
+            if (!AcquireSingleInstance()) { Shutdown(); return; }
+
             // On a restart we are the fresh instance — switch back to Application when LauncherWindow closes.
             if (TabShutdownCoordinator.RestartInProgress)
             {
@@ -510,6 +513,8 @@ namespace EvmeRen
                 loadingDispatcher?.Invoke(() => loadingWindow?.ShowStarting());
             }
 
+            WireStartupParts();
+
             // === PHASE 3: Initialize services while the loading screen is visible ===
             // Install handlers for UI-thread exceptions, plus a write-through header so even
             // a hard kill leaves a trace in the on-disk crash log.
@@ -709,7 +714,12 @@ namespace EvmeRen
             // Show main window immediately
             if (EvmeRen.Helpers.Input.UiRenderDiagnostics.IsActive())
                 EvmeRen.Helpers.Input.UiRenderDiagnostics.Capture(EvmeRen.Helpers.Input.UiRenderDiagnostics.State.ShellWindow());
-            var mainWindow = new MainWindow();
+            mainWindow = new MainWindow();
+            startMinimizedToTaskicon = WindowStartupPreferences.StartMinimizedToTaskicon;
+            mainWindow.Loaded += MainWindow_Loaded;
+            // The start-up continuation (library seed, watchers, deferred syncs) runs once the window is up.
+            var continuation = new gk { mainWindow = mainWindow };
+            mainWindow.Loaded += (_, _) => _ = Task.Run(continuation.mqc);
             // Called before Show.
             mainWindow.OnExplicitShutdown();
             mainWindow.Show();

@@ -58,46 +58,8 @@ public partial class App : System.Windows.Application
             return false;
         }
     }
-    private static string ResolveMutexName()
-    {
-        if (!IsIsolatedVerifyInstance)
-        {
-            return MutexName;
-        }
-
-        // Isolated verify instance: a DISTINCT, path-keyed name. Keying on
-        // AppDomain.BaseDirectory (FNV-1a hash of the uppercased path) means two
-        // different test-copy folders never collide with each other, and the name
-        // never falls through to the real app's own instance.
-        try
-        {
-            string baseDir = AppDomain.CurrentDomain.BaseDirectory ?? string.Empty;
-            unchecked
-            {
-                // FNV-1a 32-bit offset basis and prime; the unchecked block lets the multiply wrap
-                // around as the hash requires.
-                uint hash = 2166136261u;
-                // Uppercased so the same folder spelled with different letter case yields the same
-                // name, as Windows paths are case-insensitive.
-                string upper = baseDir.ToUpperInvariant();
-                for (int i = 0; i < upper.Length; i++)
-                {
-                    hash ^= upper[i];
-                    hash *= 16777619u;
-                }
-
-                // X8 gives a fixed eight hex digits, so each distinct folder hash gives its own
-                // mutex name.
-                return $"Global\\EvmeRen_SingleInstance_A7F2C9E1_VERIFY_{hash:X8}";
-            }
-        }
-        catch
-        {
-            // Still distinct from the normal name, so a failure here never takes the real app's
-            // single-instance slot.
-            return MutexName + "_VERIFY";
-        }
-    }
+    private static string ResolveMutexName() =>
+        SingleInstanceName.Resolve(MutexName, IsIsolatedVerifyInstance, AppDomain.CurrentDomain.BaseDirectory);
 
     private static int _psnTokenReadFailures;
     private const int MaxPsnTokenReadFailureBreadcrumbs = 5;
