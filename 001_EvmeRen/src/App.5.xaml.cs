@@ -102,7 +102,7 @@ namespace EvmeRen
                         CrashLogger.LogFatal(
                             "DispatcherUnhandledException (loading-window thread, recovered)",
                             args.Exception,
-                            shutDown: false);
+                            isTerminating: false);
                         WriteCrashLog("DispatcherUnhandledException (loading window, recovered)", args.Exception);
                     }
                     catch
@@ -587,7 +587,7 @@ namespace EvmeRen
             catch (Exception ex)
             {
                 Debug.WriteLine($"Service initialization failed: {ex.GetType().Name}: {ex.Message}");
-                CrashLogger.LogFatal("ServiceInit / Phase3 BeginInvoke", ex, shutDown: false);
+                CrashLogger.LogFatal("ServiceInit / Phase3 BeginInvoke", ex, isTerminating: false);
             }
 
             // Live PC achievement toasts: over the running game when the overlay is active,
@@ -678,7 +678,7 @@ namespace EvmeRen
 
             try
             {
-                SettingsService.Instance.RefreshCachedAfterLogin();
+                SettingsService.InvalidateCache();
             }
             catch (Exception ex)
             {

@@ -337,7 +337,7 @@ namespace EvmeRen
             {
                 _backgroundUpdateChecker = new EvmeRen.Services.Core.BackgroundUpdateChecker(
                     new EvmeRen.Services.Core.UpdateService(),
-                    showReleaseNotes: (latest, releaseBody) =>
+                    onUpdateDownloaded: (latest, releaseBody) =>
                     {
                         try
                         {

@@ -141,6 +141,50 @@ public partial class App
     }
 
     /// <summary>
+    /// Adds the game folder a root holds: a Steam library's steamapps\common, a GOG Galaxy
+    /// install's Games folder, or else the root itself. Each folder is added once.
+    /// </summary>
+    private static void AddDetectedGameDirectories(string root, List<string> detected)
+    {
+        if (string.IsNullOrWhiteSpace(root) || !System.IO.Directory.Exists(root)) return;
+        string folder = root;
+        string steamCommon = System.IO.Path.Combine(root, "steamapps", "common");
+        string galaxyGames = System.IO.Path.Combine(root, "Games");
+        if (System.IO.Directory.Exists(steamCommon)) folder = steamCommon;
+        else if (System.IO.Directory.Exists(galaxyGames)) folder = galaxyGames;
+        foreach (var known in detected)
+            if (string.Equals(known, folder, StringComparison.OrdinalIgnoreCase)) return;
+        detected.Add(folder);
+    }
+
+    /// <summary>
+    /// Maps each Steam app id to its install folder, from the app manifests of every Steam
+    /// library among the directories (a steamapps\common folder, or a library root).
+    /// </summary>
+    private static Dictionary<int, string> ParseSteamManifests(List<string> directories)
+    {
+        var map = new Dictionary<int, string>();
+        foreach (var dir in directories)
+        {
+            try
+            {
+                string steamapps = string.Equals(System.IO.Path.GetFileName(dir.TrimEnd('\\', '/')), "common", StringComparison.OrdinalIgnoreCase)
+                    ? System.IO.Path.GetDirectoryName(dir.TrimEnd('\\', '/')) ?? dir
+                    : System.IO.Path.Combine(dir, "steamapps");
+                if (!System.IO.Directory.Exists(steamapps)) continue;
+                string common = System.IO.Path.Combine(steamapps, "common");
+                foreach (var pair in EvmeRen.Services.Platform.SteamLibraryLocator.GetInstallDirToAppIdMap(steamapps))
+                {
+                    if (int.TryParse(pair.Value, out int appId) && !map.ContainsKey(appId))
+                        map[appId] = System.IO.Path.Combine(common, pair.Key);
+                }
+            }
+            catch { }
+        }
+        return map;
+    }
+
+    /// <summary>
     /// Start-up parts nothing else starts: child-window scaling, the one-time marker migration,
     /// the start-up hang watchdog and the session timer.
     /// </summary>

@@ -23,7 +23,7 @@ namespace EvmeRen.Helpers
     /// proof on the next launch.
     /// </para>
     /// </summary>
-    public static class CrashLogger
+    public static partial class CrashLogger
     {
         // Crash logs share the same diagnostic-looking filename family as
         // the rest of the data folder; the legacy "crashlog.txt" is

@@ -10,7 +10,7 @@ namespace EvmeRen.Services.Core;
 /// Talks to the server's sign-in endpoint (<c>POST /api/auth/login</c>) and keeps the
 /// encrypted "remember me" record on disk.
 /// </summary>
-public class SignInService
+public partial class SignInService
 {
     private const string BaseUrl = "https://sync.example";
 

@@ -12,7 +12,7 @@ using EvmeRen.Helpers.Localization;
 
 namespace EvmeRen.Services.Core;
 
-public class UpdateService
+public partial class UpdateService
 {
     // Plain GETs against the fixed update endpoints (version.txt, changelog.txt).
     // The URLs are constant — never derive them from any saved setting.
