@@ -2,7 +2,6 @@ using EvmeRen.Helpers;
 using EvmeRen.Models;
 using EvmeRen.Services.Platform.Battlenet;
 using EvmeRen.Services.Platform;
-using EvmeRen.MVVM.View;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -8,7 +8,6 @@ using EvmeRen.Models;
 using EvmeRen.Services.Platform;
 using EvmeRen.Services.Platform.Ea;
 using EvmeRen.ViewModels;
-using EvmeRen.Views.GameAdding;
 
 namespace EvmeRen.Services.GameAdding;
 
@@ -47,7 +46,7 @@ public class EaGameProvider : IPlatformGameProvider
 
     public bool HasMore { get => _currentIndex < _gameQueue.Count; }
 
-    public IReadOnlyList<(string Title, string Id)> FetchedIdentities
+    public IReadOnlyList<(string Name, string Id)> FetchedIdentities
     {
         get
         {

@@ -53,7 +53,7 @@ namespace EvmeRen.Services.GameAdding
         /// The process name is always empty and the "title" is the app name, not the display title.
         /// It reflects the deduplicated order built by FetchGameListAsync.
         /// </summary>
-        public IReadOnlyList<(string ProcessName, string Title)> FetchedIdentities
+        public IReadOnlyList<(string Name, string Id)> FetchedIdentities
         {
             get
             {

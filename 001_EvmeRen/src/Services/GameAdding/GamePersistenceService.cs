@@ -4,9 +4,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using EvmeRen.Models;
-using EvmeRen.Services.Database;
 using EvmeRen.Services.Career;
-using EvmeRen.Services.Debug;
 using EvmeRen.ViewModels;
 
 namespace EvmeRen.Services.GameAdding

@@ -38,7 +38,7 @@ namespace EvmeRen.Services.GameAdding
         bool HasMore { get; }
 
         /// <summary>Every platform id and name captured during FetchGameListAsync.</summary>
-        IReadOnlyList<(string Id, string Name)> FetchedIdentities { get; }
+        IReadOnlyList<(string Name, string Id)> FetchedIdentities { get; }
 
     }
 }

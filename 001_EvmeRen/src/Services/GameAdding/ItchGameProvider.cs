@@ -98,7 +98,7 @@ namespace EvmeRen.Services.GameAdding
         /// Title + itch game ID for every installed and owned game in this
         /// provider's queue.
         /// </summary>
-        public IReadOnlyList<(string Title, string GameId)> FetchedIdentities
+        public IReadOnlyList<(string Name, string Id)> FetchedIdentities
         {
             get
             {

@@ -45,7 +45,7 @@ namespace EvmeRen.Services.GameAdding
         /// <summary>
         /// Name and title id of each fetched title.
         /// </summary>
-        public IReadOnlyList<(string name, string platformId)> FetchedIdentities =>
+        public IReadOnlyList<(string Name, string Id)> FetchedIdentities =>
             _games.Select(g => (g.Name, g.TitleId)).ToList();
 
         public PlatformCredentials Credentials { get; }

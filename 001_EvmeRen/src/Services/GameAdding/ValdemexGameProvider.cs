@@ -40,7 +40,7 @@ namespace EvmeRen.Services.GameAdding
         /// <summary>
         /// Returns a new snapshot on each call. Missing names or ids become empty strings.
         /// </summary>
-        public IReadOnlyList<(string Title, string Id)> FetchedIdentities
+        public IReadOnlyList<(string Name, string Id)> FetchedIdentities
         {
             get
             {

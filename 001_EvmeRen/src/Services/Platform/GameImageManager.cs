@@ -19,7 +19,6 @@ using EvmeRen.Helpers.Imaging;
 using EvmeRen.Models;
 using EvmeRen.Services.Core;
 using EvmeRen.Services.Security;
-using EvmeRen.Services.UI;
 
 namespace EvmeRen.Services.Platform
 {

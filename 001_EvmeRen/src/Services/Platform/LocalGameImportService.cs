@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using EvmeRen.Core.Services;
 using EvmeRen.Helpers;
 using EvmeRen.Helpers.Localization;
 using EvmeRen.Models;
@@ -12,7 +11,6 @@ using EvmeRen.Models.Platform;
 using EvmeRen.Services.Core;
 using EvmeRen.Services.Economy;
 using EvmeRen.Services.GameAdding;
-using EvmeRen.Services.Logging;
 using EvmeRen.Services.Platform.Executables;
 
 namespace EvmeRen.Services.Platform

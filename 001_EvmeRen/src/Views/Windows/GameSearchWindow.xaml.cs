@@ -6,7 +6,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using EvmeRen.Models;
 using System.Windows.Threading;
-using EvmeRen.Services.RPC;
 using EvmeRen.Services.Completion;
 using EvmeRen.Services.GameAdding.Search;
 using EvmeRen.ViewModels.GameSearch;

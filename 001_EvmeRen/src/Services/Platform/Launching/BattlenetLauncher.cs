@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
 using EvmeRen.Models;
-using EvmeRen.Services.Platform.Detection;
 using Microsoft.Win32;
 
 namespace EvmeRen.Services.Platform.Launching;
