@@ -82,7 +82,7 @@ namespace EvmeRen.Services.Platform
             double num = double.MinValue;
             try
             {
-                string[] heroArtworkCandidates = ImageStorageService.GetHeroArtworkCandidates(gameName);
+                List<string> heroArtworkCandidates = ImageStorageService.GetHeroArtworkCandidates(gameName);
                 foreach (string path in heroArtworkCandidates)
                 {
                     var readPixelSize = ReadPixelSize(path);

@@ -1,3 +1,4 @@
+using System.IO;
 using EvmeRen.Helpers;
 using EvmeRen.Services.Core;
 using Microsoft.Win32;

@@ -54,7 +54,6 @@ namespace EvmeRen.Services.Data.SaveBackup
             var manifest = new SaveBackupManifest
             {
                 SchemaVersion = 2,
-                GameId = Services.Economy.InternalIdHelper.ComputeInternalId(game),
                 GameName = game.Name ?? string.Empty,
                 CreatedUtc = DateTime.UtcNow,
                 SourcePath = resolved.SourceDisplayPath ?? resolved.RootPath,

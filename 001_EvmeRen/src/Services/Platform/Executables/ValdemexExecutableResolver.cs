@@ -1,3 +1,4 @@
+using System.IO;
 using EvmeRen.Models;
 using EvmeRen.Models.Platform;
 

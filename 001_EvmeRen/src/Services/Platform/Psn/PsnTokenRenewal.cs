@@ -33,7 +33,7 @@ public static class PsnTokenRenewal
                 return null;
             var outcome = await repair(ct).ConfigureAwait(false);
             // A token is only re-read when repair reports UpToDate or Deferred.
-            if (outcome != TokenRenewalOutcome.UpToDate && outcome != TokenRenewalOutcome.Deferred)
+            if (outcome != TokenRenewalOutcome.Renewed && outcome != TokenRenewalOutcome.Deferred)
                 return null;
             var fresh = provider();
             if (string.IsNullOrWhiteSpace(fresh))
