@@ -1,182 +1,222 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
-using System.Net;
+using System.Net.Http;
 using System.Text.Json;
-using System.Text.RegularExpressions;
-using System.Threading;
 using System.Threading.Tasks;
-using EvmeRen.Services.Core;
 
 namespace EvmeRen.Helpers
 {
     /// <summary>
-    /// Store metadata for a game title from Steam's public store API: the title is looked up with
-    /// the store search, then the app's details (genre, studios, description, modes, price,
-    /// Metacritic score) and its latest news are read. Any failure gives null or leaves the field
-    /// blank, so callers fall back to other sources.
+    /// Store details and news for a Steam app from Steam's public (keyless) endpoints: the store
+    /// search to find an app by title, appdetails for the store page facts and GetNewsForApp for
+    /// the latest announcement and press article.
     /// </summary>
     public static class SteamMetadataHelper
     {
-        private const string SearchUrl = "https://store.steampowered.com/api/storesearch/?term={0}&l=english&cc=US";
-        private const string DetailsUrl = "https://store.steampowered.com/api/appdetails?appids={0}&l=english&cc=us";
-        private const string NewsUrl = "https://api.steampowered.com/ISteamNews/GetNewsForApp/v0002/?appid={0}&count=10&maxlength=300&format=json";
+        private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
 
-        /// <summary>What the store knows about one game; strings are blank when Steam has nothing.</summary>
+        /// <summary>What the store and news feeds say about one app. Blank strings and default dates mean unknown.</summary>
         public sealed class SteamGameDetails
         {
             public string AppId { get; set; } = string.Empty;
-            public string Genre { get; set; } = string.Empty;
+            public string Name { get; set; } = string.Empty;
+            public string Type { get; set; } = string.Empty;
+            public string Description { get; set; } = string.Empty;
             public string Developer { get; set; } = string.Empty;
             public string Publisher { get; set; } = string.Empty;
-            public string Description { get; set; } = string.Empty;
+            public string Genre { get; set; } = string.Empty;
             public string ReleaseDate { get; set; } = string.Empty;
             public string MetacriticScore { get; set; } = string.Empty;
+            public string MetacriticUrl { get; set; } = string.Empty;
             public string GamePrice { get; set; } = string.Empty;
             public string GameWebsite { get; set; } = string.Empty;
             public string ControllerSupport { get; set; } = string.Empty;
-            /// <summary>The single mode badge (GameModeFacts.ToDisplayToken).</summary>
             public string GameMode { get; set; } = string.Empty;
-            /// <summary>All mode tokens, comma-joined (GameModeFacts.ToDetailTokens).</summary>
             public string GameModes { get; set; } = string.Empty;
             public bool SupportsPlayingTogether { get; set; }
-            /// <summary>Latest developer announcement.</summary>
+            public string HeaderImageUrl { get; set; } = string.Empty;
+            public string BackgroundImageUrl { get; set; } = string.Empty;
+            public int TotalAchievements { get; set; }
             public string NewsHeadline { get; set; } = string.Empty;
             public string NewsLink { get; set; } = string.Empty;
             public string LatestNewsDescription { get; set; } = string.Empty;
             public DateTime NewsDate { get; set; }
-            /// <summary>Latest press article about the game.</summary>
             public string LatestArticleHeadline { get; set; } = string.Empty;
             public string LatestArticleLink { get; set; } = string.Empty;
             public string LatestArticleDescription { get; set; } = string.Empty;
             public DateTime LatestArticleDate { get; set; }
         }
 
-        public static async Task<SteamGameDetails?> FetchSteamDetailsAsync(string? gameTitle, CancellationToken ct = default)
+        /// <summary>
+        /// Finds the app whose store name best matches the title and returns its details with
+        /// news; null for a blank title, no store hit or a failed lookup.
+        /// </summary>
+        public static async Task<SteamGameDetails?> FetchSteamDetailsAsync(string? gameTitle)
         {
             if (string.IsNullOrWhiteSpace(gameTitle)) return null;
-            string? appId = await FindAppIdAsync(gameTitle, ct).ConfigureAwait(false);
-            if (appId == null) return null;
-
-            string detailsJson = await HttpClientService.Client
-                .GetStringAsync(string.Format(DetailsUrl, appId), ct).ConfigureAwait(false);
-            using var doc = JsonDocument.Parse(detailsJson);
-            if (!doc.RootElement.TryGetProperty(appId, out var entry)
-                || !entry.TryGetProperty("success", out var ok) || ok.ValueKind != JsonValueKind.True
-                || !entry.TryGetProperty("data", out var data))
-                return null;
-
-            var details = ReadDetails(data);
-            details.AppId = appId;
-            try { await ReadNewsAsync(appId, details, ct).ConfigureAwait(false); }
-            catch { /* news is optional */ }
+            string? appId = await FindAppIdAsync(gameTitle).ConfigureAwait(false);
+            if (string.IsNullOrEmpty(appId)) return null;
+            var details = await FetchByAppIdAsync(appId).ConfigureAwait(false);
+            if (details != null) await FillNewsAsync(appId, details).ConfigureAwait(false);
             return details;
         }
 
-        /// <summary>The id of the search hit whose name equals the title (letters and digits only), else the first hit.</summary>
-        private static async Task<string?> FindAppIdAsync(string title, CancellationToken ct)
+        /// <summary>The app id of the store search hit whose name matches the title best; null when none is close.</summary>
+        public static async Task<string?> FindAppIdAsync(string gameTitle)
         {
-            string json = await HttpClientService.Client
-                .GetStringAsync(string.Format(SearchUrl, Uri.EscapeDataString(title)), ct).ConfigureAwait(false);
-            using var doc = JsonDocument.Parse(json);
-            if (!doc.RootElement.TryGetProperty("items", out var items) || items.ValueKind != JsonValueKind.Array)
-                return null;
-            string wanted = Normalize(title);
-            string? first = null;
-            foreach (var item in items.EnumerateArray())
+            try
             {
-                if (!item.TryGetProperty("id", out var idEl)) continue;
-                string id = idEl.ToString();
-                first ??= id;
-                if (item.TryGetProperty("name", out var name) && Normalize(name.GetString()) == wanted) return id;
+                string url = "https://store.steampowered.com/api/storesearch/?term=" + Uri.EscapeDataString(gameTitle.Trim()) + "&l=english&cc=US";
+                string json = await Http.GetStringAsync(url).ConfigureAwait(false);
+                using var doc = JsonDocument.Parse(json);
+                if (!doc.RootElement.TryGetProperty("items", out var items) || items.ValueKind != JsonValueKind.Array) return null;
+                string wanted = Compact(gameTitle);
+                string? prefix = null;
+                foreach (var item in items.EnumerateArray())
+                {
+                    if (!item.TryGetProperty("id", out var idEl) || !item.TryGetProperty("name", out var nameEl)) continue;
+                    string id = idEl.ValueKind == JsonValueKind.Number ? idEl.GetInt64().ToString(CultureInfo.InvariantCulture) : idEl.GetString() ?? string.Empty;
+                    string name = Compact(nameEl.GetString());
+                    if (id.Length == 0 || name.Length == 0) continue;
+                    if (name == wanted) return id;
+                    if (prefix == null && (name.StartsWith(wanted, StringComparison.Ordinal) || wanted.StartsWith(name, StringComparison.Ordinal))) prefix = id;
+                }
+                return prefix;
             }
-            return first;
+            catch { return null; }
         }
 
-        private static SteamGameDetails ReadDetails(JsonElement data)
+        /// <summary>appdetails for one app, parsed; null when the store has no entry.</summary>
+        public static async Task<SteamGameDetails?> FetchByAppIdAsync(string appId)
         {
-            var d = new SteamGameDetails
+            if (string.IsNullOrWhiteSpace(appId)) return null;
+            try
             {
-                Genre = JoinDescriptions(data, "genres"),
-                Developer = JoinStrings(data, "developers"),
-                Publisher = JoinStrings(data, "publishers"),
-                Description = PlainText(Str(data, "short_description")),
-                GameWebsite = Str(data, "website"),
-                ControllerSupport = Str(data, "controller_support"),
-            };
-            if (data.TryGetProperty("release_date", out var rd)) d.ReleaseDate = Str(rd, "date");
-            if (data.TryGetProperty("metacritic", out var mc) && mc.TryGetProperty("score", out var score))
-                d.MetacriticScore = score.ToString();
-            if (data.TryGetProperty("is_free", out var free) && free.ValueKind == JsonValueKind.True)
-                d.GamePrice = "Free";
-            else if (data.TryGetProperty("price_overview", out var price))
-                d.GamePrice = Str(price, "final_formatted");
+                string url = "https://store.steampowered.com/api/appdetails?appids=" + Uri.EscapeDataString(appId.Trim()) + "&l=english&cc=us";
+                string json = await Http.GetStringAsync(url).ConfigureAwait(false);
+                return ParseAppDetails(json, appId.Trim());
+            }
+            catch { return null; }
+        }
 
-            var facts = new GameModeFacts();
+        /// <summary>Parses an appdetails response body for the app id; null when it reports no success.</summary>
+        public static SteamGameDetails? ParseAppDetails(string json, string appId)
+        {
+            using var doc = JsonDocument.Parse(json);
+            if (!doc.RootElement.TryGetProperty(appId, out var entry)) return null;
+            if (!entry.TryGetProperty("success", out var ok) || ok.ValueKind != JsonValueKind.True) return null;
+            if (!entry.TryGetProperty("data", out var data) || data.ValueKind != JsonValueKind.Object) return null;
+
+            var d = new SteamGameDetails { AppId = appId };
+            d.Name = Str(data, "name");
+            d.Type = Str(data, "type");
+            d.Description = UtilityHelpers.StripHtmlTags(Str(data, "short_description"));
+            d.Developer = JoinStrings(data, "developers");
+            d.Publisher = JoinStrings(data, "publishers");
+            d.Genre = JoinDescriptions(data, "genres");
+            d.GameWebsite = Str(data, "website");
+            d.HeaderImageUrl = Str(data, "header_image");
+            d.BackgroundImageUrl = Str(data, "background_raw") is { Length: > 0 } raw ? raw : Str(data, "background");
+            if (data.TryGetProperty("release_date", out var rd) && rd.ValueKind == JsonValueKind.Object)
+            {
+                string date = Str(rd, "date");
+                if (date.Length > 0) d.ReleaseDate = UtilityHelpers.NormalizeDateFormat(date);
+            }
+            if (data.TryGetProperty("metacritic", out var mc) && mc.ValueKind == JsonValueKind.Object)
+            {
+                if (mc.TryGetProperty("score", out var score) && score.ValueKind == JsonValueKind.Number)
+                    d.MetacriticScore = score.GetInt32().ToString(CultureInfo.InvariantCulture);
+                d.MetacriticUrl = Str(mc, "url");
+            }
+            if (data.TryGetProperty("is_free", out var free) && free.ValueKind == JsonValueKind.True) d.GamePrice = "Free";
+            else if (data.TryGetProperty("price_overview", out var price) && price.ValueKind == JsonValueKind.Object)
+                d.GamePrice = Str(price, "final_formatted");
+            string controller = Str(data, "controller_support");
+            d.ControllerSupport = controller == "full" ? "FULL" : controller == "partial" ? "PARTIAL" : string.Empty;
             if (data.TryGetProperty("categories", out var cats) && cats.ValueKind == JsonValueKind.Array)
             {
-                foreach (var c in cats.EnumerateArray())
+                var facts = new GameModeFacts();
+                foreach (var cat in cats.EnumerateArray())
                 {
-                    int id = c.TryGetProperty("id", out var idEl) && idEl.TryGetInt32(out var n) ? n : 0;
-                    facts.ReadSteamCategory(id, Str(c, "description"));
+                    if (!cat.TryGetProperty("id", out var idEl) || idEl.ValueKind != JsonValueKind.Number) continue;
+                    facts.ReadSteamCategory(idEl.GetInt32(), Str(cat, "description"));
+                }
+                if (!facts.IsEmpty)
+                {
+                    d.GameMode = facts.ToDisplayToken();
+                    d.GameModes = facts.ToDetailTokens();
+                    d.SupportsPlayingTogether = facts.PlaysTogether;
                 }
             }
-            if (!facts.IsEmpty)
-            {
-                d.GameMode = facts.ToDisplayToken();
-                d.GameModes = facts.ToDetailTokens();
-                d.SupportsPlayingTogether = facts.PlaysTogether;
-            }
+            if (data.TryGetProperty("achievements", out var ach) && ach.ValueKind == JsonValueKind.Object
+                && ach.TryGetProperty("total", out var total) && total.ValueKind == JsonValueKind.Number)
+                d.TotalAchievements = total.GetInt32();
             return d;
         }
 
-        /// <summary>Steam feed_type 1 items are the developer's announcements; the others are press articles.</summary>
-        private static async Task ReadNewsAsync(string appId, SteamGameDetails d, CancellationToken ct)
+        /// <summary>
+        /// Fills the latest official announcement (News*) and the latest outside article
+        /// (LatestArticle*) from GetNewsForApp. Failures leave the fields as they were.
+        /// </summary>
+        public static async Task FillNewsAsync(string appId, SteamGameDetails details)
         {
-            string json = await HttpClientService.Client
-                .GetStringAsync(string.Format(NewsUrl, appId), ct).ConfigureAwait(false);
-            using var doc = JsonDocument.Parse(json);
-            if (!doc.RootElement.TryGetProperty("appnews", out var news)
-                || !news.TryGetProperty("newsitems", out var items) || items.ValueKind != JsonValueKind.Array)
-                return;
-            foreach (var item in items.EnumerateArray().OrderByDescending(i => i.TryGetProperty("date", out var t) ? t.GetInt64() : 0))
+            if (string.IsNullOrWhiteSpace(appId) || details == null) return;
+            try
             {
-                bool announcement = item.TryGetProperty("feed_type", out var ft) && ft.TryGetInt32(out var f) && f == 1;
-                DateTime date = item.TryGetProperty("date", out var t) ? DateTimeOffset.FromUnixTimeSeconds(t.GetInt64()).UtcDateTime : default;
-                if (announcement && d.NewsHeadline.Length == 0)
+                string url = "https://api.steampowered.com/ISteamNews/GetNewsForApp/v2/?appid=" + Uri.EscapeDataString(appId.Trim()) + "&count=10&maxlength=400&format=json";
+                string json = await Http.GetStringAsync(url).ConfigureAwait(false);
+                ParseNews(json, details);
+            }
+            catch { }
+        }
+
+        public static void ParseNews(string json, SteamGameDetails details)
+        {
+            using var doc = JsonDocument.Parse(json);
+            if (!doc.RootElement.TryGetProperty("appnews", out var appnews)
+                || !appnews.TryGetProperty("newsitems", out var items) || items.ValueKind != JsonValueKind.Array) return;
+            bool haveNews = false, haveArticle = false;
+            foreach (var item in items.EnumerateArray())
+            {
+                bool external = item.TryGetProperty("is_external_url", out var ext) && ext.ValueKind == JsonValueKind.True
+                                && !string.Equals(Str(item, "feedname"), "steam_community_announcements", StringComparison.OrdinalIgnoreCase);
+                DateTime date = item.TryGetProperty("date", out var dt) && dt.ValueKind == JsonValueKind.Number
+                    ? DateTimeOffset.FromUnixTimeSeconds(dt.GetInt64()).UtcDateTime : default;
+                string title = Str(item, "title"), link = Str(item, "url"), text = UtilityHelpers.StripHtmlTags(Str(item, "contents"));
+                if (!external && !haveNews)
                 {
-                    d.NewsHeadline = Str(item, "title");
-                    d.NewsLink = Str(item, "url");
-                    d.LatestNewsDescription = PlainText(Str(item, "contents"));
-                    d.NewsDate = date;
+                    details.NewsHeadline = title; details.NewsLink = link; details.LatestNewsDescription = text; details.NewsDate = date;
+                    haveNews = true;
                 }
-                else if (!announcement && d.LatestArticleHeadline.Length == 0)
+                else if (external && !haveArticle)
                 {
-                    d.LatestArticleHeadline = Str(item, "title");
-                    d.LatestArticleLink = Str(item, "url");
-                    d.LatestArticleDescription = PlainText(Str(item, "contents"));
-                    d.LatestArticleDate = date;
+                    details.LatestArticleHeadline = title; details.LatestArticleLink = link; details.LatestArticleDescription = text; details.LatestArticleDate = date;
+                    haveArticle = true;
                 }
+                if (haveNews && haveArticle) break;
             }
         }
 
-        private static string Str(JsonElement el, string name)
-            => el.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? string.Empty : string.Empty;
+        private static string Str(JsonElement obj, string name)
+            => obj.TryGetProperty(name, out var p) && p.ValueKind == JsonValueKind.String ? (p.GetString() ?? string.Empty).Trim() : string.Empty;
 
-        private static string JoinStrings(JsonElement el, string name)
-            => el.TryGetProperty(name, out var arr) && arr.ValueKind == JsonValueKind.Array
-                ? string.Join(", ", arr.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString()))
+        private static string JoinStrings(JsonElement obj, string name)
+            => obj.TryGetProperty(name, out var arr) && arr.ValueKind == JsonValueKind.Array
+                ? string.Join(", ", arr.EnumerateArray().Where(e => e.ValueKind == JsonValueKind.String).Select(e => e.GetString()).Where(s => !string.IsNullOrWhiteSpace(s)))
                 : string.Empty;
 
-        private static string JoinDescriptions(JsonElement el, string name)
-            => el.TryGetProperty(name, out var arr) && arr.ValueKind == JsonValueKind.Array
-                ? string.Join(", ", arr.EnumerateArray().Select(x => Str(x, "description")).Where(s => s.Length > 0))
+        private static string JoinDescriptions(JsonElement obj, string name)
+            => obj.TryGetProperty(name, out var arr) && arr.ValueKind == JsonValueKind.Array
+                ? string.Join(", ", arr.EnumerateArray().Select(e => Str(e, "description")).Where(s => s.Length > 0))
                 : string.Empty;
 
-        private static string PlainText(string html)
-            => string.IsNullOrEmpty(html) ? string.Empty : WebUtility.HtmlDecode(Regex.Replace(html, "<[^>]+>", " ")).Trim();
-
-        private static string Normalize(string? value)
-            => new string((value ?? string.Empty).Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
+        private static string Compact(string? s)
+        {
+            if (string.IsNullOrEmpty(s)) return string.Empty;
+            var chars = s.Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray();
+            return new string(chars);
+        }
     }
 }
