@@ -717,6 +717,7 @@ namespace EvmeRen
             mainWindow = new MainWindow();
             startMinimizedToTaskicon = WindowStartupPreferences.StartMinimizedToTaskicon;
             mainWindow.Loaded += MainWindow_Loaded;
+            mainWindow.Activated += (_, _) => RaiseMainWindowActivated();
             // The start-up continuation (library seed, watchers, deferred syncs) runs once the window is up.
             var continuation = new gk { mainWindow = mainWindow };
             mainWindow.Loaded += (_, _) => _ = Task.Run(continuation.mqc);

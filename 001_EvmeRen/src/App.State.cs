@@ -185,8 +185,8 @@ public partial class App
     }
 
     /// <summary>
-    /// Start-up parts nothing else starts: child-window scaling, the one-time marker migration,
-    /// the start-up hang watchdog and the session timer.
+    /// Start-up parts nothing else starts: child-window scaling, the reduced-effects optimizer,
+    /// the one-time marker migration, the start-up hang watchdog and the session timer.
     /// </summary>
     private static void WireStartupParts()
     {
@@ -196,6 +196,8 @@ public partial class App
                 new RoutedEventHandler(OnChildWindowLoaded));
         }
         catch (Exception ex) { CrashLogger.Breadcrumb($"child-window scaling hook (suppressed): {ex.Message}"); }
+        try { PerformanceVisualOptimizer.Initialize(); }
+        catch (Exception ex) { CrashLogger.Breadcrumb($"visual optimizer (suppressed): {ex.Message}"); }
         RunPR8KVMigration();
         StartupWatchdog.Arm();
         _sessionTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
