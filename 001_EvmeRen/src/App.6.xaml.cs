@@ -12,7 +12,6 @@ using EvmeRen.Services.Server;
 using EvmeRen.Services.Retro;
 using EvmeRen.Services.Social;
 using EvmeRen.Services.Data.SaveBackup;
-using EvmeRen.Helpers.DeepLink;
 using System.Windows;
 using EvmeRen.Models;
 using EvmeRen.Services.Data;
@@ -338,7 +337,7 @@ namespace EvmeRen
             {
                 _backgroundUpdateChecker = new EvmeRen.Services.Core.BackgroundUpdateChecker(
                     new EvmeRen.Services.Core.UpdateService(),
-                    showReleaseNotes: (latest, releaseBody) =>
+                    onUpdateDownloaded: (latest, releaseBody) =>
                     {
                         try
                         {

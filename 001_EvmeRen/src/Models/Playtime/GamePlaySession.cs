@@ -16,4 +16,8 @@ public class GamePlaySession
     public long ActiveSeconds { get; set; }
     public string? ExePath { get; set; }
     public string? Platform { get; set; }
+    /// <summary>True when the start continues a session resumed from a checkpoint, not a fresh launch.</summary>
+    public bool ResumedStart { get; set; }
+    public string LibraryId { get; set; } = "";
+    public string DisplayName { get; set; } = "";
 }
