@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using EvmeRen.ViewModels.Social;
+using FriendListItemKind = EvmeRen.ViewModels.Social.FriendListItemViewModel.RowKind;
 
 namespace EvmeRen.Helpers.Social;
 

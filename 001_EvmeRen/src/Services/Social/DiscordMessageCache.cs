@@ -59,7 +59,7 @@ namespace EvmeRen.Services.Social
         {
             try
             {
-                var rows = await _client.FetchMessagesAsync(sinceUtc: null, ct);
+                var rows = await _client.FetchMessagesAsync(since: null, ct);
                 lock (_gate)
                 {
                     // A seed replaces the whole cache; live messages appended before the reply are

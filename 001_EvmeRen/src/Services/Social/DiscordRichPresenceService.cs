@@ -163,7 +163,7 @@ namespace EvmeRen.Services.Social
                 {
                     Details = Trim(details, 128),
                     State = string.IsNullOrEmpty(state) ? null : Trim(state, 128),
-                    Type = ActivityType.Playing,
+                    Type = DiscordRPC.ActivityType.Playing,
                     Timestamps = new Timestamps(_currentStartUtc.ToUniversalTime()),
                     Assets = new Assets
                     {

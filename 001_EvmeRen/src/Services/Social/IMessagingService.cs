@@ -29,7 +29,7 @@ public interface IMessagingService
     /// <summary>
     /// Older history is paged by beforeId, 50 per page by default.
     /// </summary>
-    Task<(IReadOnlyList<DirectMessage>, bool)> GetHistoryAsync(string withPublicId, long? beforeId = null, int take = 50, CancellationToken ct = default);
+    Task<(IReadOnlyList<DirectMessage> Messages, bool HasMore)> GetHistoryAsync(string withPublicId, long? beforeId = null, int take = 50, CancellationToken ct = default);
     Task<SocialActionResult> SendAsync(string toPublicId, string plaintext, long? replyToMessageId = null, CancellationToken ct = default);
     Task MarkConversationReadAsync(string withPublicId, long upToMessageId, CancellationToken ct = default);
     Task<MessageReactionResult> ReactAsync(long messageId, string emoji, CancellationToken ct = default);

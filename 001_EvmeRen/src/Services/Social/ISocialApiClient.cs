@@ -22,7 +22,7 @@ public interface ISocialApiClient
     Task<bool> SendPresenceHeartbeatAsync(CancellationToken ct = default);
     Task<bool> SendPresenceOfflineAsync(CancellationToken ct = default);
     Task<IReadOnlyList<Conversation>> GetConversationsAsync(CancellationToken ct = default);
-    Task<(IReadOnlyList<DirectMessage>, bool)> GetMessagesAsync(string withPublicId, long? beforeId = null, int take = 50, CancellationToken ct = default);
+    Task<(IReadOnlyList<DirectMessage> Messages, bool HasMore)> GetMessagesAsync(string withPublicId, long? beforeId = null, int take = 50, CancellationToken ct = default);
     Task<SocialActionResult> SendMessageAsync(string toPublicId, string wireContent, long? replyToMessageId = null, CancellationToken ct = default);
     Task<bool> MarkReadAsync(string withPublicId, long upToMessageId, CancellationToken ct = default);
     Task<bool> MarkDeliveredAsync(string withPublicId, long upToMessageId, CancellationToken ct = default);

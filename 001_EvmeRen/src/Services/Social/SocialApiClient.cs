@@ -27,7 +27,7 @@ public sealed class SocialApiClient : ISocialApiClient
         _auth = auth;
     }
 
-    private async Task<JsonDocument?> SendAsync(HttpMethod method, string path, object? jsonBody, CancellationToken ct)
+    internal async Task<JsonDocument?> SendAsync(HttpMethod method, string path, object? jsonBody, CancellationToken ct)
     {
         // Two passes at most: a 401 on the first pass triggers one token refresh and a retry,
         // while a 401 on the second pass falls through and its body is parsed like any other
@@ -87,7 +87,7 @@ public sealed class SocialApiClient : ISocialApiClient
     /// Shared POST path for actions that return only ok, error, status and optional ids. A null
     /// document becomes Error "network", so callers never get a null result.
     /// </summary>
-    private async Task<SocialActionResult> PostActionAsync(string path, object? body, CancellationToken ct)
+    internal async Task<SocialActionResult> PostActionAsync(string path, object? body, CancellationToken ct)
     {
         using var doc = await SendAsync(HttpMethod.Post, path, body, ct);
         if (doc is null) return new SocialActionResult { Ok = false, Error = "network" };

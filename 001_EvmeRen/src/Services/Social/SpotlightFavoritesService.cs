@@ -147,7 +147,7 @@ public class SpotlightFavoritesService
         var favorites = new List<string>(_favorites);
 
         var ok = await sealedFile
-            .WriteSealedAsync(_favoritesFilePath, favorites, FeatureKey, default)
+            .WriteSealedAsync(_favoritesFilePath, favorites, FeatureKey)
             .ConfigureAwait(false);
 
         if (ok)

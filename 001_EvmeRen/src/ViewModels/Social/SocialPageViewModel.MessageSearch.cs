@@ -123,7 +123,7 @@ namespace EvmeRen.ViewModels.Social
 
                 IsMessageSearching = true;
                 var result = await _messaging.SearchMessagesAsync(
-                    query, friendPublicId: null, MessageSearchPageSize, cursor: null, cts.Token);
+                    query, withPublicId: null, MessageSearchPageSize, beforeId: null, cts.Token);
                 // A superseded response is dropped so it cannot overwrite newer results.
                 if (cts.IsCancellationRequested) return;
 

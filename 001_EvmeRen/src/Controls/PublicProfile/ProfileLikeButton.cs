@@ -1,0 +1,5 @@
+namespace EvmeRen.Controls.PublicProfile;
+
+public class ProfileLikeButton
+{
+}

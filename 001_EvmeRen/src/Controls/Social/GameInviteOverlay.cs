@@ -1,0 +1,5 @@
+namespace EvmeRen.Controls.Social;
+
+public class GameInviteOverlay
+{
+}
