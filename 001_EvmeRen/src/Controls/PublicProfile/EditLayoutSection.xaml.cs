@@ -139,8 +139,8 @@ public partial class EditLayoutSection
 	{
 		PickOne(sender, BannerNone, BannerAccent, BannerGame);
 		EvmeRen.Models.Profile.PublicProfileCustomization.Current.BannerStyle =
-			  BannerAccent.IsChecked is true ? EvmeRen.Models.Profile.ProfileBannerStyle.Accent
-			: BannerGame.IsChecked   is true ? EvmeRen.Models.Profile.ProfileBannerStyle.Game
+			  BannerAccent.IsChecked is true ? EvmeRen.Models.Profile.ProfileBannerStyle.AccentWash
+			: BannerGame.IsChecked   is true ? EvmeRen.Models.Profile.ProfileBannerStyle.GameArt
 			:                                  EvmeRen.Models.Profile.ProfileBannerStyle.None;
 	}
 
@@ -148,7 +148,7 @@ public partial class EditLayoutSection
 	{
 		PickOne(sender, PrivacyEveryone, PrivacyFriends, PrivacyHidden);
 		EvmeRen.Models.Profile.PublicProfileCustomization.Current.Privacy =
-			  PrivacyFriends.IsChecked is true ? EvmeRen.Models.Profile.ProfilePrivacy.Friends
+			  PrivacyFriends.IsChecked is true ? EvmeRen.Models.Profile.ProfilePrivacy.FriendsOnly
 			: PrivacyHidden.IsChecked  is true ? EvmeRen.Models.Profile.ProfilePrivacy.Hidden
 			:                                    EvmeRen.Models.Profile.ProfilePrivacy.Everyone;
 	}

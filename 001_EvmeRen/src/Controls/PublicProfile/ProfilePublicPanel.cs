@@ -1679,7 +1679,7 @@ public sealed class ProfilePublicPanel : UserControl
             // The pull is all-time and global, at most BestRigLookupDepth rows. The plate can only
             // find a player whose place is within that depth. For example, a player ranked 501st
             // never gets a plate.
-            var board = await client.FetchBoardAsync(BestRigBoardKey, "all", "global", BestRigLookupDepth);
+            var board = await client.FetchBoardAsync(BestRigBoardKey, "all", "global", BestRigLookupDepth, null);
             var rows = board?.Top;
             if (rows is null || rows.Count == 0) return;
 

@@ -1,14 +1,5 @@
 namespace EvmeRen.Models.Social;
 
-/// <summary>What kind of post the user is about to share to social media.</summary>
-public enum ShareCardKind
-{
-    Achievement,
-    Game,
-    Platform,
-    Profile
-}
-
 /// <summary>
 /// Bag of data used to build the share card image + caption.
 /// </summary>

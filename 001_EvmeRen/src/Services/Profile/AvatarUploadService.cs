@@ -167,7 +167,7 @@ public sealed class AvatarUploadService
                     snap.AvatarCanUploadAtUtc   = DateTime.UtcNow.AddHours(5);
                     // Both flags are false so an avatar change neither counts as a launch nor
                     // moves the last-activity time.
-                    _cache.Update(snap, bumpLaunchCount: false, touchLastActivity: false);
+                    _cache.Update(snap, false, false);
                 }
                 return new UploadResult(ok, err, path, DateTime.UtcNow.AddHours(5), (int)resp.StatusCode);
             }
@@ -178,7 +178,7 @@ public sealed class AvatarUploadService
                 // If retryAfter was missing or unparseable, the previously stored cooldown is kept
                 // rather than cleared.
                 snap.AvatarCanUploadAtUtc = retry ?? snap.AvatarCanUploadAtUtc;
-                _cache.Update(snap, bumpLaunchCount: false, touchLastActivity: false);
+                _cache.Update(snap, false, false);
             }
 
             // A failed reply that is still JSON lands here. Ok comes only from a literal JSON

@@ -7,6 +7,7 @@ using System.Windows.Threading;
 using EvmeRen.Models.Profile;
 using EvmeRen.Services.Core;
 using EvmeRen.Services.Security;
+using EvmeRen.Services.Server;
 
 namespace EvmeRen.Services.Profile
 {

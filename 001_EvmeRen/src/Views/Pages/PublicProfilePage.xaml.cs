@@ -494,7 +494,7 @@ namespace EvmeRen.Views.Pages
                 ViewPanelHost.Columns = 1;
                 ViewPanelHost.Children.Add(BuildPanelShell(
                     new ProfilePublicPanel(ProfilePanelKind.Identity, profile, design, null,
-                                           restricted: true, ownView: _viewingSelf),
+                                           visitorView: true, isSelf: _viewingSelf),
                     ProfilePanelKind.Identity, design, interactive: false));
                 return;
             }
@@ -514,7 +514,7 @@ namespace EvmeRen.Views.Pages
                 ViewPanelHost.Columns = 1;
                 ViewPanelHost.Children.Add(BuildPanelShell(
                     new ProfilePublicPanel(ProfilePanelKind.Identity, profile, design, null,
-                                           restricted: true, ownView: _viewingSelf),
+                                           visitorView: true, isSelf: _viewingSelf),
                     ProfilePanelKind.Identity, design, interactive: false));
                 return;
             }
@@ -524,7 +524,7 @@ namespace EvmeRen.Views.Pages
             foreach (ProfilePanelKind kind in visible)
             {
                 var panel = new ProfilePublicPanel(kind, profile, design, null,
-                                                   restricted: true, ownView: _viewingSelf);
+                                                   visitorView: true, isSelf: _viewingSelf);
                 ViewPanelHost.Children.Add(BuildPanelShell(panel, kind, design, interactive: false));
             }
         }
@@ -596,7 +596,7 @@ namespace EvmeRen.Views.Pages
             // takes priority over the general reporting-disabled state.
             bool alreadyReported = Services.Social.ReportGate.Instance.HasReported(
                 EvmeRen.Models.Social.ReportTargetKind.ProfileBackground,
-                publicId: reportedPublicId, imageUrl: imageUrl);
+                publicId: reportedPublicId, contentUrl: imageUrl);
             if (alreadyReported)
             {
                 item.Header = "🚩  " + Services.Social.ReportGate.AlreadyReportedLabel(

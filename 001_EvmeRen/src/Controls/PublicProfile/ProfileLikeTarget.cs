@@ -1,5 +1,0 @@
-namespace EvmeRen.Controls.PublicProfile;
-
-public enum ProfileLikeTarget
-{
-}
