@@ -103,7 +103,7 @@ public sealed class ReportGate
         Apply(snap);
     }
 
-    internal void Apply(ReportGateSnapshot snap)
+    public void Apply(ReportGateSnapshot snap)
     {
         lock (_gate)
         {
