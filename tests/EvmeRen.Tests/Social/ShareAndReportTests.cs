@@ -1,50 +1,30 @@
+using EvmeRen.Helpers.Social;
 using EvmeRen.Models.Social;
 using EvmeRen.Services.Social;
 using Xunit;
 
 namespace EvmeRen.Tests.Social;
 
-/// <summary>Share a card: what the rendered card prints for a page's share content.</summary>
-public class ShareCardTests
+/// <summary>
+/// Share a card to a site: the dialog opens the site's compose page carrying the card's caption.
+/// </summary>
+public class SharePlatformTests
 {
     [Fact]
-    public void LeaderboardCard_PrintsBannerTitleStatsAndPlayer()
+    public void ComposePages_CarryTheEscapedCaptionWhereTheSiteTakesText()
     {
-        var content = new ShareContent
-        {
-            Kind = ShareCardKind.LeaderboardRank,
-            Title = "  #4  ",
-            Subtitle = "Friend board",
-            PlayerName = "Nova",
-            AccentColorHex = "#FFD54A",
-        };
-        content.Stats.Add(new ShareStatLine("GameScore", "12,400"));
-        content.Stats.Add(new ShareStatLine("Percentile", "Top 3%"));
+        const string caption = "I'm #4 on my friend board & climbing! playdeck.example";
+        var escaped = Uri.EscapeDataString(caption);
 
-        var card = ShareCardText.From(content);
-
-        Assert.Equal("LEADERBOARD RANK", card.Banner);
-        Assert.Equal("#4", card.Title);
-        Assert.Equal("Friend board", card.Subtitle);
-        Assert.Equal(new[] { ("GAMESCORE", "12,400"), ("PERCENTILE", "Top 3%") }, card.Stats.Select(s => (s.Label, s.Value)));
-        Assert.Equal("Nova  ·  EvmeRen", card.Footer);
-        Assert.Equal("#FFD54A", card.AccentHex);
-    }
-
-    [Fact]
-    public void Card_DropsBlankStatsKeepsFourShortensLongTitlesAndFallsBackOnABadAccent()
-    {
-        var content = new ShareContent { Kind = ShareCardKind.NewsStory, Title = new string('a', 120), AccentColorHex = "green", PlayerName = " " };
-        content.Stats.Add(new ShareStatLine("GAME", " "));
-        for (int i = 0; i < 6; i++) content.Stats.Add(new ShareStatLine("S" + i, "v" + i));
-
-        var card = ShareCardText.From(content);
-
-        Assert.Equal(ShareCardText.MaxTitleLength, card.Title.Length);
-        Assert.EndsWith("…", card.Title);
-        Assert.Equal(new[] { "S0", "S1", "S2", "S3" }, card.Stats.Select(s => s.Label));
-        Assert.Equal("EvmeRen", card.Footer);
-        Assert.Equal(ShareCardText.DefaultAccent, card.AccentHex);
+        Assert.Equal("https://twitter.com/intent/tweet?text=" + escaped, SharePlatformUrlBuilder.BuildComposeUrl(SharePlatform.X, caption));
+        Assert.Equal("https://www.reddit.com/submit?title=" + escaped, SharePlatformUrlBuilder.BuildComposeUrl(SharePlatform.Reddit, caption));
+        Assert.EndsWith("&quote=" + escaped, SharePlatformUrlBuilder.BuildComposeUrl(SharePlatform.Facebook, caption));
+        // Image-only sites open their upload page; the image goes by hand.
+        Assert.Equal("https://www.instagram.com/", SharePlatformUrlBuilder.BuildComposeUrl(SharePlatform.Instagram, caption));
+        Assert.Equal("https://www.tiktok.com/upload", SharePlatformUrlBuilder.BuildComposeUrl(SharePlatform.TikTok, caption));
+        // Discord has no compose page; the card is posted through the program instead.
+        Assert.Null(SharePlatformUrlBuilder.BuildComposeUrl(SharePlatform.Discord, caption));
+        Assert.Equal("https://twitter.com/intent/tweet?text=", SharePlatformUrlBuilder.BuildComposeUrl(SharePlatform.X, null!));
     }
 }
 
