@@ -21,12 +21,12 @@ namespace EvmeRen.Models.Pulse
     /// <summary>
     /// How a Pulse game relates to the user's library.
     /// </summary>
-    public enum PulseOwnership { Owned, InHistory, NotOwned, RetroRom }
+    public enum PulseOwnership { Owned, InHistory, NotOwned, RetroRom, Available = NotOwned, OwnershipUnknown = NotOwned }
 
     /// <summary>
     /// Color tones for Pulse chips.
     /// </summary>
-    public enum PulseChipTone { Neutral, Green, Red, Gold, Teal, Violet, Blue }
+    public enum PulseChipTone { Neutral, Green, Red, Gold, Teal, Violet, Blue, Positive = Green, Success = Green, Live = Green, Soft = Neutral }
 
     /// <summary>
     /// Colors for stat values; Cr, Gs and Xp stand for Credits, Game Score and XP.
