@@ -34,9 +34,6 @@ namespace EvmeRen.Helpers.Win32
         [DllImport("user32.dll")] private static extern bool EnumWindows(EnumWindowsProc callback, IntPtr lParam);
         [DllImport("user32.dll")] private static extern bool IsWindowVisible(IntPtr hWnd);
         [DllImport("user32.dll")] private static extern IntPtr GetWindow(IntPtr hWnd, uint cmd);
-        [DllImport("kernel32.dll", SetLastError = true)] private static extern IntPtr OpenProcess(uint access, bool inherit, int pid);
-        [DllImport("kernel32.dll")] private static extern bool CloseHandle(IntPtr handle);
-        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] private static extern int GetPackageFamilyName(IntPtr process, ref uint length, StringBuilder? name);
 
         public static int GetForegroundProcessId()
         {
@@ -59,7 +56,7 @@ namespace EvmeRen.Helpers.Win32
             {
                 Pid = pid,
                 ImagePath = ProcessImagePath.Get(pid) ?? string.Empty,
-                ForegroundWindowPfn = PackageFamilyNameOf(pid),
+                ForegroundWindowPfn = ProcessPackageFamily.Get(pid),
             };
         }
 
@@ -78,9 +75,18 @@ namespace EvmeRen.Helpers.Win32
             }, IntPtr.Zero);
             return pids;
         }
+    }
 
-        private static string PackageFamilyNameOf(int pid)
+    /// <summary>The package family name of a packaged (Store / Xbox app) process; empty for a plain desktop process.</summary>
+    public static class ProcessPackageFamily
+    {
+        [DllImport("kernel32.dll", SetLastError = true)] private static extern IntPtr OpenProcess(uint access, bool inherit, int pid);
+        [DllImport("kernel32.dll")] private static extern bool CloseHandle(IntPtr handle);
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] private static extern int GetPackageFamilyName(IntPtr process, ref uint length, StringBuilder? name);
+
+        public static string Get(int pid)
         {
+            if (pid <= 0 || !OperatingSystem.IsWindows()) return string.Empty;
             IntPtr handle = IntPtr.Zero;
             try
             {

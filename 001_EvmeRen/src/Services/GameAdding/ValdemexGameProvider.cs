@@ -780,7 +780,7 @@ namespace EvmeRen.Services.GameAdding
                 }
 
                 var result = await EvmeRen.Services.Platform.CachedImageDownloader
-                    .EnsureAsync(url, filePath, "valdemex-art", force: false, maxWidth: 1024)
+                    .EnsureAsync(url, filePath, "valdemex-art", revalidate: false)
                     .ConfigureAwait(false);
 
                 // A default result, Written or Unchanged all count as success. Any other result

@@ -29,7 +29,7 @@ public sealed class PsnLegacyConsoleClient
     /// skipped. When a page fails, paging stops and the titles collected so far
     /// are returned.</summary>
     public async Task<List<PsnLibraryClient.PsnTitle>> GetLegacyConsoleTitlesAsync(
-        string accessToken, CancellationToken ct)
+        string accessToken, CancellationToken ct = default)
     {
         var result = new List<PsnLibraryClient.PsnTitle>();
         // With no token, no request is made at all and the result is simply an empty list.

@@ -88,7 +88,7 @@ namespace EvmeRen.Services.Platform.Psn
         /// Complete ends false after any transport error, read error or non-success status that is
         /// not recovered, and on a whitespace token no request is made at all.
         /// </summary>
-        public async Task<PsnLibrary> GetLibraryAsync(string accessToken, CancellationToken ct)
+        public async Task<PsnLibrary> GetLibraryAsync(string accessToken, CancellationToken ct = default)
         {
             var library = new PsnLibrary();
             // No token means nothing could be read, so the result is flagged partial rather than
