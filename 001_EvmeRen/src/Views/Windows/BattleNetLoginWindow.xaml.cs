@@ -12,6 +12,7 @@ using EvmeRen.Helpers.Localization;
 using EvmeRen.Services.Core;
 using EvmeRen.Services.Platform.Battlenet;
 using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.Wpf;
 
 namespace EvmeRen.Views.Windows
 {
