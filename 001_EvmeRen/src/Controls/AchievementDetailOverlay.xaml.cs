@@ -151,7 +151,7 @@ public partial class AchievementDetailOverlay : UserControl
         var scaleAnim = new DoubleAnimation(0.88, 1.0, TimeSpan.FromMilliseconds(150)) { EasingFunction = ease };
 
         // The hold call runs before the opacity animation starts.
-        SmoothMotion.HoldFor(Card, 150, targetOpacity: 1.0);
+        SmoothMotion.HoldFor(Card, 150, 1.0);
 
         Card.BeginAnimation(UIElement.OpacityProperty, opacityAnim);
         CardScale.BeginAnimation(ScaleTransform.ScaleXProperty, scaleAnim);

@@ -62,6 +62,10 @@ namespace EvmeRen.Models
         [System.Text.Json.Serialization.JsonIgnore]
         public bool HasKnownReleaseDate => ReleaseDate != default;
 
+        /// <summary>Years late for display: null while the release date is unknown.</summary>
+        [System.Text.Json.Serialization.JsonIgnore]
+        public int? YearsLateDisplay => HasKnownReleaseDate ? YearsLate : null;
+
         /// <summary>Whole days from starting the game to finishing it; null when the start is unknown.</summary>
         [System.Text.Json.Serialization.JsonIgnore]
         public int? DaysOnPile => StartedUtc is DateTime started
@@ -106,6 +110,8 @@ namespace EvmeRen.Models
         public string TopRatedTitle { get; set; } = string.Empty;
         public double? TopRatedValue { get; set; }
         public string TopRatedCover { get; set; } = string.Empty;
+        /// <summary>False for a year without completions (only Year is set).</summary>
+        public bool HasData => GamesFinished > 0;
     }
 
     /// <summary>The completions file: every finished game, and the dedupe keys already paid a completion award.</summary>

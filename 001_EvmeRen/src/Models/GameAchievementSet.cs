@@ -15,7 +15,7 @@ namespace EvmeRen.Models
         public int TotalCount { get; set; }
 
         /// <summary>A set with no achievements, carrying why there are none.</summary>
-        public static GameAchievementSet Empty(string platform, GameAchievementStatus status)
+        public static GameAchievementSet Empty(string platform, GameAchievementStatus status = default)
             => new GameAchievementSet { Platform = platform, Status = status };
     }
 

@@ -519,6 +519,8 @@ namespace EvmeRen.Models
         Vr,
         Retro,
         CouchCoOp,
+        Standard,
+        HomeConsole,
     }
 
     /// <summary>

@@ -56,7 +56,7 @@ public static class LedgerStoreItemNames
             // still produces a name.
             try
             {
-                var display = EvmeRen.Services.Economy.Store.StoreActionDisplayNames.Resolve(key);
+                var display = EvmeRen.Services.Economy.Store.StoreActionDisplayNames.Resolve(key, null);
                 // A lookup that only echoes the key back counts as a miss.
                 if (!string.IsNullOrWhiteSpace(display)
                     && !string.Equals(display, key, StringComparison.OrdinalIgnoreCase))

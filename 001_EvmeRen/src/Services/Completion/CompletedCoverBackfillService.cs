@@ -9,7 +9,6 @@ using EvmeRen.Helpers;
 using EvmeRen.Helpers.Localization;
 using EvmeRen.Models;
 using EvmeRen.Models.Retro;
-using EvmeRen.Models.UI;
 using EvmeRen.Services.Platform;
 using EvmeRen.Services.Retro;
 

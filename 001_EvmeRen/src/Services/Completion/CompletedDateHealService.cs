@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using EvmeRen.Helpers;
 using EvmeRen.Models;
-using EvmeRen.Models.UI;
 using EvmeRen.Models.Retro;
 using EvmeRen.Services.Core;
 

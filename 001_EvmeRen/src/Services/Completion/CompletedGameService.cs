@@ -122,9 +122,11 @@ namespace EvmeRen.Services.Completion
         }
 
         /// <summary>
-        /// Add a new completed game entry (award Economy points by default).
+        /// Add a new completed game entry (award Economy points by default). With saveNow false the
+        /// entry goes into the cache at once and the file write is left to a quiet background save,
+        /// so a sweep adding many games doesn't wait on the disk for each.
         /// </summary>
-        public async Task<bool> AddAsync(CompletedGame game, bool awardEconomy = true)
+        public async Task<bool> AddAsync(CompletedGame game, bool awardEconomy = true, bool saveNow = true)
         {
             await _semaphore.WaitAsync();
             try
@@ -143,12 +145,13 @@ namespace EvmeRen.Services.Completion
                 game.DateRecorded = DateTime.UtcNow;
                 game.ComputeYearsLate();
                 data.Games.Add(game);
-                await SaveAsync(data);
+                if (saveNow) await SaveAsync(data);
             }
             finally
             {
                 _semaphore.Release();
             }
+            if (!saveNow) _ = PersistQuietlyAsync();
 
             // Points are awarded outside the lock, and only after a successful insert, so a
             // rejected duplicate never awards.

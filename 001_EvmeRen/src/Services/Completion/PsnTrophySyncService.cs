@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using EvmeRen.Helpers;
-using EvmeRen.Managers;
 using EvmeRen.Models;
 using EvmeRen.Services.Career;
 using EvmeRen.Services.Platform.Psn;

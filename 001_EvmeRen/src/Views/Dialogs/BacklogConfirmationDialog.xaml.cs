@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Windows;
 using EvmeRen.Helpers.Localization;
-using EvmeRen.Helpers.Windows;
 
 namespace EvmeRen.Views.Dialogs
 {

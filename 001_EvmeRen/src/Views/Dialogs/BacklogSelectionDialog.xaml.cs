@@ -2,7 +2,6 @@ using EvmeRen.Models;
 using System;
 using System.IO;
 using System.Windows;
-using EvmeRen.Helpers.Windows;
 
 namespace EvmeRen.Views.Dialogs
 {
