@@ -18,7 +18,6 @@ using EvmeRen.Helpers.Pulse;
 using EvmeRen.Models;
 using EvmeRen.Models.Pulse;
 using EvmeRen.Models.Retro;
-using EvmeRen.Properties;
 using EvmeRen.Services.Core;
 using EvmeRen.Services.Data;
 using EvmeRen.Services.Pulse;
@@ -412,7 +411,7 @@ namespace EvmeRen.Views
                         item.Link,
                         FirstFilled(item.LandscapeImagePath, item.HeaderImagePath, item.HeroImagePath, item.CoverImagePath),
                         item.Source,
-                        gameId: null,
+                        whenText: null,
                         gameName: item.GameName);
                     return;
                 }
@@ -431,7 +430,7 @@ namespace EvmeRen.Views
                     return;
                 }
 
-                PulseStoryShare.Share(title, url, null, siteLabel, gameId: null, gameName: null);
+                PulseStoryShare.Share(title, url, null, siteLabel, whenText: null, gameName: null);
             }
             catch
             {

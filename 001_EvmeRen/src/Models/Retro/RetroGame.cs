@@ -41,6 +41,7 @@ public class RetroGame : INotifyPropertyChanged
     public double? CommunityRating { get; set; }
     public int MaxPlayers { get; set; }
     public string? Series { get; set; }
+    public string? EsrbRating { get; set; }
     /// <summary>Id of the source that first filled the metadata.</summary>
     public string? MetadataSource { get; set; }
     public ScrapeStatus ScrapeStatus { get; set; } = ScrapeStatus.None;
@@ -62,6 +63,8 @@ public class RetroGame : INotifyPropertyChanged
     public string? LaunchArgsOverride { get; set; }
     public string? PreLaunchScript { get; set; }
     public string? PostLaunchScript { get; set; }
+    /// <summary>Other programs to start with the game (manuals, trainers, save tools).</summary>
+    public List<AdditionalApp> AdditionalApps { get; set; } = new();
     /// <summary>Opening angle of the 3D box; null is the resting angle.</summary>
     public double? Box3DAngle { get; set; }
 
@@ -73,6 +76,21 @@ public class RetroGame : INotifyPropertyChanged
     public int PlayCount { get; set; }
     public double TotalPlaytimeMinutes { get; set; }
     public double BestSessionMinutes { get; set; }
+
+    // Backlog (mirrored from the backlog row the library keeps for the ROM)
+    /// <summary>"SINGLE-PLAYER" or "MULTIPLAYER" while the ROM is on the backlog; null when it is not.</summary>
+    public string? BacklogType { get; set; }
+    public DateTime? BacklogDateAdded { get; set; }
+    public int? BacklogPriority { get; set; }
+    public bool BacklogCompleted { get; set; }
+    public DateTime? BacklogCompletedUtc { get; set; }
+    public string? BacklogNotes { get; set; }
+    public string? BacklogStatus { get; set; }
+    public int? BacklogProgressPercent { get; set; }
+    public DateTime? BacklogDeadline { get; set; }
+    public double? MainStoryHours { get; set; }
+    public double? CompletionistHours { get; set; }
+    public string? CustomBackgroundImagePath { get; set; }
 
     // RetroAchievements
     public int? RetroAchievementsGameId { get; set; }
