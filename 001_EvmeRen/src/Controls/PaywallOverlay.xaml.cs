@@ -555,7 +555,7 @@ namespace EvmeRen.Controls
         {
             try
             {
-                SmoothMotion.HoldFor(this, durationMs: 350, opacity: 1);
+                SmoothMotion.HoldFor(this, 350, 1);
                 
                 var fadeInStoryboard = (Storyboard)FindResource("FadeInAnimation");
                 fadeInStoryboard.Begin(this);

@@ -52,11 +52,11 @@ public sealed class StoreImageService
 
         // Download into the cache with a single attempt.
         var result = await CachedImageDownloader.EnsureAsync(
-            imageUrl, cachePath, "store-image", false, ct, maxRetries: 1)
+            imageUrl, cachePath, "store-image", false, ct)
             .ConfigureAwait(false);
-        // Missing is accepted along with Unchanged and Written, so cachePath can be returned even
+        // Skipped (already cached) is accepted along with Unchanged and Written, so cachePath can be returned even
         // when no file was written. Any other result gives null.
-        if (result != CachedImageDownloader.ImageFetchResult.Missing
+        if (result != CachedImageDownloader.ImageFetchResult.Skipped
             && result != CachedImageDownloader.ImageFetchResult.Unchanged
             && result != CachedImageDownloader.ImageFetchResult.Written)
         {
