@@ -105,7 +105,7 @@ public partial class NowPlayingBackdrop : UserControl
             catch { /* priority notification must not block the visual transition */ }
             PriorityMotion.FadeTo(
                 ArtHost, 1, PriorityMotion.BackdropIn, PriorityMotion.EaseInOut(),
-                onCompleted: () =>
+                onComplete: () =>
                 {
                     // A Hide that came in during the fade-in suppresses the completion notice.
                     if (_showing)
@@ -144,7 +144,7 @@ public partial class NowPlayingBackdrop : UserControl
             // Fade art out; Clear on completion.
             PriorityMotion.FadeTo(
                 ArtHost, 0, PriorityMotion.BackdropOut, PriorityMotion.EaseInOut(),
-                onCompleted: () =>
+                onComplete: () =>
                 {
                     if (_showing) return; // a new game took over
                     Clear();

@@ -16,12 +16,10 @@ using Microsoft.Web.WebView2.Core;
 using EvmeRen.Helpers.Imaging;
 using EvmeRen.Helpers.Localization;
 using EvmeRen.Helpers.Animations;
-using EvmeRen.Helpers.Animations.Presets;
 using EvmeRen.Services.Core;
 using EvmeRen.Services.Economy;
 using EvmeRen.Services.Platform;
 using EvmeRen.Services.Social;
-using EvmeRen.Views.Modals;
 using SysControl = System.Windows.Controls.Control;
 
 namespace EvmeRen.Views

@@ -58,7 +58,7 @@ public partial class NowPlayingHudPill : UserControl
         if (e.NewValue is true)
         {
             ApplyInitialPosition();
-            try { Motion.PopIn(PillScale); } catch { /* motion is eye-candy */ }
+            try { Motion.PopIn(PillScale, PillTranslate, this); } catch { /* motion is eye-candy */ }
         }
     }
     #region Position

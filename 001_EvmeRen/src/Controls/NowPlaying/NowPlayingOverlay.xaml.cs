@@ -93,7 +93,7 @@ public partial class NowPlayingOverlay : UserControl
         try
         {
             EvmeRen.Helpers.Animations.Motion.PopOut(CardScale, CardTranslate, OverlayCard,
-                completed: () => Dispatcher.BeginInvoke(removeOnce));
+                onComplete: () => Dispatcher.BeginInvoke(removeOnce));
         }
         catch { removeOnce(); /* motion is eye-candy */ }
 

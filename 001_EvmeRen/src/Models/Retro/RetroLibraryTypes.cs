@@ -47,6 +47,8 @@ public class RaProgress
     public int AchievementsTotal { get; set; }
     public int PointsEarned { get; set; }
     public int PointsTotal { get; set; }
+    /// <summary>Share of the game's achievements earned, 0–100; 0 when the game has none.</summary>
+    public double CompletionPercent => AchievementsTotal <= 0 ? 0 : AchievementsEarned * 100.0 / AchievementsTotal;
 }
 
 /// <summary>One RetroAchievements achievement of a game, earned or not.</summary>

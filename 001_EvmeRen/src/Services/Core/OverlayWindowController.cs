@@ -97,7 +97,7 @@ namespace EvmeRen.Services.Core
                 // The local preference must be on, and the remote "ingameoverlay.master" flag can
                 // also turn it off. A missing provider or key counts as enabled. If the lookup
                 // throws, only the local preference decides.
-                return remote?.GetBool("ingameoverlay.master", defaultValue: true) ?? true;
+                return remote?.GetBool("ingameoverlay.master", true) ?? true;
             }
             catch { return OverlayPreferences.Enabled; }
         }
@@ -164,6 +164,30 @@ namespace EvmeRen.Services.Core
             // Exceptions from the handler are swallowed, so a failing toggle does nothing visible.
             try { ToggleHandler?.Invoke(); }
             catch { }
+        }
+
+        /// <summary>
+        /// After another topmost window (the GS Launcher) shows or closes, put the in-game overlay
+        /// back at the top of the topmost band and the crosshair windows directly below it.
+        /// </summary>
+        public static void RebindZOrder()
+        {
+            var app = Application.Current;
+            if (app is null) return;
+            void Rebind()
+            {
+                try
+                {
+                    IntPtr hud = Views.Windows.OverlayWindow.CurrentHandle;
+                    foreach (Window w in app.Windows)
+                        if (w is Views.Windows.OverlayWindow) Helpers.Win32.OverlayWindowInterop.ReassertTopmost(w);
+                    foreach (Window w in app.Windows)
+                        if (w is Views.Windows.CrosshairOverlayWindow) Helpers.Win32.OverlayWindowInterop.ReassertBelow(w, hud);
+                }
+                catch { }
+            }
+            if (app.Dispatcher.CheckAccess()) Rebind();
+            else app.Dispatcher.BeginInvoke(new Action(Rebind));
         }
     }
 }

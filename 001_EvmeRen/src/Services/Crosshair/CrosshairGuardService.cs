@@ -24,7 +24,7 @@ namespace EvmeRen.Services.Crosshair
     /// override — SetTier3Override, and IsOverrideAllowed which must be
     /// consulted before disabling suppression. The override is stored per-title.
     /// </summary>
-    public sealed class CrosshairGuardService
+    public sealed partial class CrosshairGuardService
     {
         private const int PollMs = 1000;
 
@@ -220,7 +220,7 @@ namespace EvmeRen.Services.Crosshair
                 if (string.IsNullOrWhiteSpace(exe)) continue;
                 if (running.Contains(exe)) return true;
             }
-            return false;
+            return IsRunningFromLibrary(title, running);
         }
     }
 }

@@ -243,7 +243,7 @@ public sealed class NowPlayingViewModel : System.ComponentModel.INotifyPropertyC
     /// A missing remote config or missing key shows the block by default.
     /// </summary>
     private bool OverlayBlockEnabled(string key) =>
-        _remoteConfig?.GetBool(key, defaultValue: true) ?? true;
+        _remoteConfig?.GetBool(key, true) ?? true;
 
     public Visibility TimerBlockVisible          => IsAnyGameRunning && OverlayBlockEnabled("nowplaying.overlay.timer")          ? Visibility.Visible : Visibility.Collapsed;
     public Visibility RecordsBlockVisible        => IsAnyGameRunning && OverlayBlockEnabled("nowplaying.overlay.records")        ? Visibility.Visible : Visibility.Collapsed;
@@ -252,7 +252,7 @@ public sealed class NowPlayingViewModel : System.ComponentModel.INotifyPropertyC
     public Visibility AllTimeBlockVisible        => IsAnyGameRunning && OverlayBlockEnabled("nowplaying.overlay.alltime")        ? Visibility.Visible : Visibility.Collapsed;
 
     public bool IsNowPlayingFeatureEnabled =>
-        _remoteConfig?.GetBool("feature.now_playing", defaultValue: true) ?? true;
+        _remoteConfig?.GetBool("feature.now_playing", true) ?? true;
 
     public string IndicatorStyle
     {

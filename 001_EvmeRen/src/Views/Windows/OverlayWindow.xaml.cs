@@ -141,7 +141,7 @@ namespace EvmeRen.Views.Windows
                             title: "Overlay needs Borderless mode",
                             message: "This game is running in exclusive fullscreen, so the overlay can't draw over it. " +
                                      "Set the game's display mode to Borderless / Windowed Fullscreen, then press " + shortcut + " again.  (Click to dismiss)",
-                            loopUntilDismissed: true));
+                            persistent: true));
                     }
                     catch { }
                     return;
@@ -407,7 +407,7 @@ namespace EvmeRen.Views.Windows
                             title: "Overlay needs Borderless mode",
                             message: "This game is running in exclusive fullscreen, so the overlay can't draw over it. " +
                                      "Set the game's display mode to Borderless / Windowed Fullscreen, then press " + shortcut + " again.  (Click to dismiss)",
-                            loopUntilDismissed: true));
+                            persistent: true));
                     }
                     catch { }
                 };
