@@ -40,7 +40,7 @@ namespace EvmeRen.Services.GameAdding
         /// <summary>
         /// Returns a new snapshot on each call. Missing names or ids become empty strings.
         /// </summary>
-        public IReadOnlyList<(string Title, string Id)> FetchedIdentities
+        public IReadOnlyList<(string Name, string Id)> FetchedIdentities
         {
             get
             {
@@ -780,7 +780,7 @@ namespace EvmeRen.Services.GameAdding
                 }
 
                 var result = await EvmeRen.Services.Platform.CachedImageDownloader
-                    .EnsureAsync(url, filePath, "valdemex-art", force: false, maxWidth: 1024)
+                    .EnsureAsync(url, filePath, "valdemex-art", revalidate: false)
                     .ConfigureAwait(false);
 
                 // A default result, Written or Unchanged all count as success. Any other result
