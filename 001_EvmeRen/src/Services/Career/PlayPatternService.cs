@@ -58,7 +58,9 @@ public class PlayPatternService
         string? longestGame = null;
 
         // Session-length buckets by ACTIVE minutes.
-        int b0 = 0, b1 = 0, b2 = 0, b3 = 0, b4 = 0;
+        // Edges in minutes of the chart's columns: <30m, 30-60m, then hourly to 6h+.
+        int[] edges = { 30, 60, 120, 180, 240, 300, 360 };
+        var counts = new int[edges.Length + 1];
 
         foreach (var s in sessions)
         {
@@ -87,11 +89,9 @@ public class PlayPatternService
 
             double mins = s.ActiveSeconds / 60.0;
             // Bucket edges are lower-inclusive, e.g. exactly 60 active minutes lands in 1-2h.
-            if      (mins <  15) b0++;
-            else if (mins <  60) b1++;
-            else if (mins < 120) b2++;
-            else if (mins < 240) b3++;
-            else                 b4++;
+            int bucket = 0;
+            while (bucket < edges.Length && mins >= edges[bucket]) bucket++;
+            counts[bucket]++;
         }
 
         result.HourHistogram = hour;
@@ -102,11 +102,14 @@ public class PlayPatternService
 
         result.SessionDistribution = new List<PlayPatterns.SessionLengthBucket>
         {
-            new("<15m",   b0),
-            new("15-60m", b1),
-            new("1-2h",   b2),
-            new("2-4h",   b3),
-            new("4h+",    b4),
+            new(PlayPatterns.SessionLengthBucket.UnderThirtyMin, counts[0]),
+            new(PlayPatterns.SessionLengthBucket.ThirtyMinToOne, counts[1]),
+            new(PlayPatterns.SessionLengthBucket.OneToTwo,       counts[2]),
+            new(PlayPatterns.SessionLengthBucket.TwoToThree,     counts[3]),
+            new(PlayPatterns.SessionLengthBucket.ThreeToFour,    counts[4]),
+            new(PlayPatterns.SessionLengthBucket.FourToFive,     counts[5]),
+            new(PlayPatterns.SessionLengthBucket.FiveToSix,      counts[6]),
+            new(PlayPatterns.SessionLengthBucket.SixPlus,        counts[7]),
         };
 
         double thisWk = ActiveHoursBetween(sessions, now.AddDays(-7),  now);

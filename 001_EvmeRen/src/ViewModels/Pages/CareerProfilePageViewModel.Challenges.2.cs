@@ -190,7 +190,6 @@ public sealed partial class CareerProfilePageViewModel
         OnChanged(nameof(WeeklyChallengePercent));
     }
 
-    private string _platformsViewMode = PlatformView.List;
     public string PlatformsViewMode
     {
         get => _platformsViewMode;

@@ -11,8 +11,6 @@ using EvmeRen.Services.Core;
 using EvmeRen.Services.Server;
 using Microsoft.Win32;
 using Services = EvmeRen.Services;
-using UpdateHelper = EvmeRen.Services.Updates.Updates_Helper;
-using ClientUpdateModel = EvmeRen.Services.Updates.Updates_Helper.GitHubReleaseModel;
 
 namespace EvmeRen.ViewModels.Pages
 {

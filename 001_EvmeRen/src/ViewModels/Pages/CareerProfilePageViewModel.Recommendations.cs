@@ -10,7 +10,6 @@ using EvmeRen.Models.Career;
 using EvmeRen.Models.Playtime;
 using EvmeRen.Services.Career;
 using EvmeRen.Services.Core;
-using EvmeRen.Services.Playtime;
 
 namespace EvmeRen.ViewModels.Pages
 {

@@ -6,7 +6,6 @@ using EvmeRen.Models.Career;
 using EvmeRen.Models.Playtime;
 using EvmeRen.Services.Career;
 using EvmeRen.Services.Core;
-using EvmeRen.Services.Playtime;
 using EvmeRen.Services.Server;
 using Microsoft.Win32;
 using AppServices = EvmeRen.Services;

@@ -32,16 +32,8 @@ using EvmeRen.Services.Help;
 using EvmeRen.Services.Retro;
 using EvmeRen.ViewModels.Windows;
 using EvmeRen.Views.Pages;
-using PlaytimePattern = EvmeRen.Models.Playtime.PlayPatterns.Pattern;
-using PlaytimeHealthState = EvmeRen.Models.Playtime.PlayPatterns.HealthState;
-using PlaytimeBadgeColor = EvmeRen.Models.Playtime.PlayPatterns.BadgeColor;
-using PlaytimeDayPoint = EvmeRen.Models.Playtime.PlayPatterns.DayPoint;
-using PlaytimeGameWeight = EvmeRen.Models.Playtime.PlayPatterns.GameWeight;
-using PlaytimeShelf = EvmeRen.Models.Playtime.PlayPatterns.Shelf;
 using ScreenRecorderLib;
-using EvmeRen.Services.Playtime;
 using EvmeRen.Models.Playtime;
-using AppPlaytimeSource = EvmeRen.Services.Playtime.PlaytimeSource;
 using AppGamePlaytimeService = EvmeRen.Services.Career.GamePlaytimeService;
 
 namespace EvmeRen.ViewModels.Pages;
