@@ -98,5 +98,6 @@ namespace EvmeRen.Models
         RolloverBankPayout,
         SpeedrunRunCompleted,
         AccentColorChanged,
+        Unknown,
     }
 }

@@ -879,7 +879,7 @@ public partial class BenchmarkOverlay : UserControl
             {
                 await Task.Delay(attempt == 0 ? 700 : 2000);
                 if (_closing) return 0;
-                var board = await lb.FetchBoardAsync("best_rig", "all", "global", 10);
+                var board = await lb.FetchBoardAsync("best_rig", "all", "global", 10, null);
                 var rk = board?.YourRank ?? 0;
                 // The last positive rank seen is kept, so a run of misses still returns that rank
                 // even if the board never catches up with this score.

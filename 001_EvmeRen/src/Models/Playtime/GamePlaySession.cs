@@ -20,4 +20,6 @@ public class GamePlaySession
     public bool ResumedStart { get; set; }
     public string LibraryId { get; set; } = "";
     public string DisplayName { get; set; } = "";
+    /// <summary>The game's launch count before this session, read when it started (0 = first launch).</summary>
+    public int PriorLaunchCount { get; set; }
 }

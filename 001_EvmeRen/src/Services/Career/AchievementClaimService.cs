@@ -68,7 +68,7 @@ namespace EvmeRen.Services.Career
                     // Recorded activity must reach the server before the proof
                     // resync, so the resynced snapshot includes it.
                     try { await _activity.FlushPendingEventsAsync(ct); } catch { }
-                    try { await _proof.ResyncLibraryAsync(ct, flush: true); } catch { }
+                    try { await _proof.ResyncLibraryAsync(ct, force: true); } catch { }
                     var unlock2 = await _server.UnlockAchievementAsync(achievementKey, ct);
                     Log(achievementKey, "UnlockAfterProofResync", unlock2.Ok.ToString(), unlock2.Error ?? "null");
                     if (unlock2.Ok)

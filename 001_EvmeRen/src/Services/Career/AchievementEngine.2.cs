@@ -261,7 +261,7 @@ namespace EvmeRen.Services.Career
                 int maxLaunch = gameLaunchCount;
 
                 long totalActiveMin = 0;
-                var ps = App.Services?.GetService<EvmeRen.Services.GamePlaytimeService>();
+                var ps = App.Services?.GetService<EvmeRen.Services.Career.GamePlaytimeService>();
                 if (ps != null)
                 {
                     var allRecords = ps.GetAllRecords();
@@ -403,7 +403,7 @@ namespace EvmeRen.Services.Career
         {
             try
             {
-                var journal = App.Services?.GetService<Services.JournalService>();
+                var journal = App.Services?.GetService<Services.Career.JournalService>();
                 if (journal is null) return;
                 var data = await journal.LoadAsync();
                 

@@ -277,7 +277,7 @@ public sealed class ArtifactOwnershipService
                 Cr: only.Cr,
                 Gs: only.Gs,
                 Xp: only.Xp,
-                PendingCount: after.PendingCount));
+                PendingRemaining: after.PendingCount));
         }
         else
         {
@@ -313,7 +313,7 @@ public sealed class ArtifactOwnershipService
         var client = App.Services?.GetService<ArtifactServerClient>();
         if (client == null)
             return new ArtifactServerClient.ArtifactGrant(
-                Granted: false, Reason: "unavailable", Key: "", Tier: 0, Cr: 0, Gs: 0, Xp: 0, PendingCount: 0);
+                Granted: false, Reason: "unavailable", Key: "", Tier: 0, Cr: 0, Gs: 0, Xp: 0, PendingRemaining: 0);
 
         var grant = await client.PurchaseAsync(artifactKey, ct);
         if (grant.Granted)

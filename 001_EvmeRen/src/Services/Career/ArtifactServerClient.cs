@@ -55,7 +55,7 @@ public sealed class ArtifactServerClient
             return null;   // not signed in -> nothing to ask about
 
         // Base and path are joined as plain strings, so each path must begin with "/".
-        var req = new HttpRequestMessage( method, ServerAuthBridge.Base + path );
+        var req = new HttpRequestMessage( method, ServerAuthBridge.BaseUrl + path );
         req.Headers.Authorization = new AuthenticationHeaderValue( "Bearer", token );
         // The GET calls pass no body and send no Content. The POST calls always pass "{}" or a
         // serialized object.

@@ -70,7 +70,7 @@ public static class GameLaunchRecorder
             {
                 App.Services?.GetService<ActivityTracker>()?.Track(
                     ActivityType.GameLaunched,
-                    subject: t,
+                    context: t,
                     platform: platform);
             }
             catch { }

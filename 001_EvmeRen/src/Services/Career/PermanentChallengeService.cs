@@ -300,7 +300,7 @@ public class PermanentChallengeService
                 {
                     var result = await serverClient.ChallengeCompleteAsync(
                         challenge.Tier, challenge.Key, "challenge:" + challenge.Key,
-                        title: LocResolved(challenge.Title),
+                        name: LocResolved(challenge.Title),
                         description: LocResolved(challenge.Description));
                     // Queued is read even when Ok is false, so a queued request is still recorded
                     // as a completion.

@@ -141,12 +141,12 @@ public class PlaytimeRewardService
         {
             for (int i = 0; i < owedTicks; i++)
             {
-                await tracker.Track(ActivityType.GamePlaytimeTickHour, gameId, minutes: MinutesPerHourTick, displayName: displayName);
+                await tracker.Track(ActivityType.GamePlaytimeTickHour, gameId, playtimeMinutes: MinutesPerHourTick, displayName: displayName);
             }
 
             if (previousLifetime < MinutesPerHourTick && newLifetime >= MinutesPerHourTick)
             {
-                await tracker.Track(ActivityType.FirstHourPlayedNewGame, gameId, minutes: MinutesPerHourTick, displayName: displayName);
+                await tracker.Track(ActivityType.FirstHourPlayedNewGame, gameId, playtimeMinutes: MinutesPerHourTick, displayName: displayName);
             }
 
             foreach (var tier in crossedTiers)
@@ -226,8 +226,8 @@ public class PlaytimeRewardService
                     ActivityType.GameActivePlayTick5Min,
                     spoken,
                     idempotencyKey: $"activeplay5:{gameId}:{today}:{chunkIndex}",
-                    minutes: MinutesPerActiveChunk,
-                    store: store);
+                    playtimeMinutes: MinutesPerActiveChunk,
+                    platform: store);
             }
         }
 
@@ -246,8 +246,8 @@ public class PlaytimeRewardService
                     ActivityType.GameActivePlayTick10Min,
                     spoken,
                     idempotencyKey: $"activeplay10:{gameId}:{today}:{chunkIndex10}",
-                    minutes: MinutesPerActiveChunk10,
-                    store: store);
+                    playtimeMinutes: MinutesPerActiveChunk10,
+                    platform: store);
             }
         }
 

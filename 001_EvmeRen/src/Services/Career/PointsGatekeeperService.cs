@@ -473,7 +473,7 @@ namespace EvmeRen.Services.Career
                         // Deterministic per type+game+day so a retry of the same action
                         // can't double-award.
                         $"mc:{activityType}:{context ?? "unknown_game"}:{today}", default,
-                        completionKind: completionKind, platformHint: displayName);
+                        completionKind: completionKind, gameName: displayName);
                 }
                 case ActivityType.GameActivePlayTickHour:
                     // Without an override there is one active-hour key per game per day, so only
@@ -481,7 +481,7 @@ namespace EvmeRen.Services.Career
                     return await _server.MarkCompleteAsync(
                         context ?? "unknown_game", "client",
                         checked((int)Math.Clamp(playtimeMinutes, 0, int.MaxValue)),
-                        idempotencyKeyOverride ?? $"activeplay:{context ?? "unknown_game"}:{today}:0", default, completionKind: "playtime_hour", platformHint: displayName);
+                        idempotencyKeyOverride ?? $"activeplay:{context ?? "unknown_game"}:{today}:0", default, completionKind: "playtime_hour", gameName: displayName);
                 case ActivityType.GameActivePlayTick5Min:
                 case ActivityType.GameActivePlayTick10Min:
                 {
@@ -501,7 +501,7 @@ namespace EvmeRen.Services.Career
                     // milestone awards only once.
                     return await _server.MarkCompleteAsync(
                         context ?? "unknown_game", "client", 0,
-                        idempotencyKeyOverride ?? $"playtime:0:{context ?? "unknown_game"}", default, completionKind: "playtime_milestone", platformHint: displayName);
+                        idempotencyKeyOverride ?? $"playtime:0:{context ?? "unknown_game"}", default, completionKind: "playtime_milestone", gameName: displayName);
                 case ActivityType.SettingChanged:
                     // A single fixed key is shared by every setting change, so repeats can collide
                     // on the server.

@@ -70,7 +70,7 @@ namespace EvmeRen.Services.Career
                 var serverClient = global::EvmeRen.App.Services?.GetService(typeof(global::EvmeRen.Services.Server.ServerEconomyClient)) as global::EvmeRen.Services.Server.ServerEconomyClient;
                 // The period key doubles as the server reference, so a retried award for the same
                 // period carries the same reference.
-                var result = serverClient == null ? null : await serverClient.ActivityAsync("WeeklyActiveBonus", weekKey, reference: $"retention:weekly:{weekKey}");
+                var result = serverClient == null ? null : await serverClient.ActivityAsync("WeeklyActiveBonus", weekKey, idempotencyKey: $"retention:weekly:{weekKey}");
                 if (result != null && (result.Ok || result.Queued))
                 {
                     // Marked awarded only when the server accepted or queued it; a missing client
@@ -100,7 +100,7 @@ namespace EvmeRen.Services.Career
             {
                 // Server-authoritative monthly activity bonus with the canonical key.
                 var serverClient = global::EvmeRen.App.Services?.GetService(typeof(global::EvmeRen.Services.Server.ServerEconomyClient)) as global::EvmeRen.Services.Server.ServerEconomyClient;
-                var result = serverClient == null ? null : await serverClient.ActivityAsync("MonthlyActiveBonus", monthKey, reference: $"retention:monthly:{monthKey}");
+                var result = serverClient == null ? null : await serverClient.ActivityAsync("MonthlyActiveBonus", monthKey, idempotencyKey: $"retention:monthly:{monthKey}");
                 if (result != null && (result.Ok || result.Queued))
                 {
                     data.AwardedMonths.Add(monthKey);
@@ -133,7 +133,7 @@ namespace EvmeRen.Services.Career
             {
                 // Server-authoritative quarterly activity bonus with the canonical key.
                 var serverClient = global::EvmeRen.App.Services?.GetService(typeof(global::EvmeRen.Services.Server.ServerEconomyClient)) as global::EvmeRen.Services.Server.ServerEconomyClient;
-                var result = serverClient == null ? null : await serverClient.ActivityAsync("QuarterlyActiveBonus", quarterKey, reference: $"retention:quarterly:{quarterKey}");
+                var result = serverClient == null ? null : await serverClient.ActivityAsync("QuarterlyActiveBonus", quarterKey, idempotencyKey: $"retention:quarterly:{quarterKey}");
                 if (result != null && (result.Ok || result.Queued))
                 {
                     data.AwardedQuarters.Add(quarterKey);

@@ -341,7 +341,8 @@ namespace EvmeRen.Services.Career
 
                 // A set is persisted as celebrated only when the overlay is dismissed; until then
                 // only the in-run queue stops repeats.
-                EvmeRen.Controls.SetCompleteOverlay.Show(set.Title, pieces, onDismiss: () => MarkCelebrated(set.Id), sealName: seal);
+                EvmeRen.Controls.SetCompleteOverlay.Show(set.Title, pieces, sharePercent: null, cr: 0, gs: 0, xp: 0,
+                    achievementName: seal, rank: null, onRecorded: () => MarkCelebrated(set.Id));
             }
             catch
             {

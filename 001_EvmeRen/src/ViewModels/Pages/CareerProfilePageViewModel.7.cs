@@ -317,10 +317,10 @@ public sealed partial class CareerProfilePageViewModel : INotifyPropertyChanged,
             var client = App.Services?.GetService<LeaderboardsClient>();
             if (client == null) return;
 
-            var gsTask       = client.FetchBoardAsync("gs_alltime", "all", "global", 100);
-            var wealthTask   = client.FetchBoardAsync("cr_current", "all", "global", 5);
-            var gamesTask    = client.FetchBoardAsync("completed", "all", "global", 5);
-            var friendsTask  = client.FetchBoardAsync("gs_alltime", "all", "friends", 5);
+            var gsTask       = client.FetchBoardAsync("gs_alltime", "all", "global", 100, null);
+            var wealthTask   = client.FetchBoardAsync("cr_current", "all", "global", 5, null);
+            var gamesTask    = client.FetchBoardAsync("completed", "all", "global", 5, null);
+            var friendsTask  = client.FetchBoardAsync("gs_alltime", "all", "friends", 5, null);
             var regionalTask = client.FetchBoardAsync("gs_alltime", "all", "regional", 5,
                 string.IsNullOrWhiteSpace(CountryCode) ? null : CountryCode);
 

@@ -402,7 +402,7 @@ public sealed class MyRigViewModel : INotifyPropertyChanged
             if (client == null) return;
             // Fetches only the top 10 entries; the board's YourRank field is what supplies the
             // machine's own rank.
-            var snap = await client.FetchBoardAsync(BestRigBoardKey, "all", "global", 10);
+            var snap = await client.FetchBoardAsync(BestRigBoardKey, "all", "global", 10, null);
             var rank = snap?.YourRank ?? 0;
             // Change notifications are raised only when the rank actually changes, so steady ticks
             // cause no rebinding.
