@@ -14,8 +14,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
-using EvmeRen.Theme;
-using MessageBox = EvmeRen.Controls.ThemedMessageBox;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -33,7 +31,6 @@ using LiveChartsCore.SkiaSharpView.Painting;
 using LiveChartsCore.SkiaSharpView.WPF;
 using EvmeRen.Models;
 using EvmeRen.Controls;
-using EvmeRen.Windows;
 using EvmeRen.Helpers;
 using EvmeRen.Helpers.Localization;
 using EvmeRen.Services;
@@ -45,7 +42,6 @@ using Forms = System.Windows.Forms;
 using Label = System.Windows.Controls.Label;
 using ListView = System.Windows.Controls.ListView;
 using RadioButton = System.Windows.Controls.RadioButton;
-using Splitter = System.Windows.Controls.Splitter;
 using Path = System.IO.Path;
 
 namespace EvmeRen

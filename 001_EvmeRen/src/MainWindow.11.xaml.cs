@@ -14,34 +14,16 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
-using EvmeRen.Controls.Dashboard;
 using EvmeRen.Controls.Onboarding;
-using EvmeRen.Controls.Presets;
-using EvmeRen.Controls.Settings;
 using EvmeRen.Helpers;
 using EvmeRen.Helpers.Animations;
-using EvmeRen.Helpers.Assets;
 using EvmeRen.Helpers.Localization;
-using EvmeRen.Models.Backup;
 using EvmeRen.Models.Career;
-using EvmeRen.Models.Common;
-using EvmeRen.Services.Backup;
 using EvmeRen.Services.Career;
-using EvmeRen.Services.Cloud.Managers;
-using EvmeRen.Services.Cloud.Spaces;
-using EvmeRen.Services.Cloud.Storage;
 using EvmeRen.Services.Core;
-using EvmeRen.Services.Download;
-using EvmeRen.Services.Game;
-using EvmeRen.Services.Network;
-using EvmeRen.Services.Notification;
-using EvmeRen.Services.Privacy;
-using EvmeRen.Utils;
-using EvmeRen.Services.System;
 using EvmeRen.ViewModels;
 using EvmeRen.Views.Dialogs;
 using EvmeRen.Views.Windows;
-using EvmeRen.Services.Recording;
 
 namespace EvmeRen
 {

@@ -16,25 +16,17 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using QRCoder;
 using EvmeRen.Models;
-using EvmeRen.Database;
 using System.Windows.Data;
 using System.Windows.Media.Animation;
 using EvmeRen.Controls;
-using EvmeRen.Controls.Common;
-using EvmeRen.Controls.Discovery;
 using EvmeRen.Controls.Games;
-using EvmeRen.Controls.Library;
 using EvmeRen.Controls.NowPlaying;
 using EvmeRen.Controls.Onboarding;
 using EvmeRen.Controls.Social;
-using EvmeRen.Controls.Stats;
-using EvmeRen.Controls.Updates;
 using EvmeRen.Helpers;
 using EvmeRen.Helpers.Animations;
 using EvmeRen.Helpers.Imaging;
 using EvmeRen.Helpers.Localization;
-using EvmeRen.Helpers.Logging;
-using EvmeRen.Helpers.Steam;
 using EvmeRen.Views.Windows;
 
 namespace EvmeRen

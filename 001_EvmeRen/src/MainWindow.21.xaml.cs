@@ -4,11 +4,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using EvmeRen.Helpers;
-using EvmeRen.Helpers.Audio;
 using EvmeRen.Models;
 using EvmeRen.Services.Data;
 using EvmeRen.Services.Core;
-using EvmeRen.Services.Networking;
 using EvmeRen.Services.Server;
 using EvmeRen.Services.Social;
 using EvmeRen.ViewModels;
@@ -16,7 +14,6 @@ using EvmeRen.ViewModels.Pages;
 using EvmeRen.Views.Pages;
 using EvmeRen.Views.Windows;
 using System.Linq;
-using EvmeRen.Services.Media;
 
 namespace EvmeRen
 {

@@ -40,44 +40,19 @@ using WpfColors = System.Windows.Media.Colors;
 using DrawingSize = System.Drawing.Size;
 using DrawingImage = System.Drawing.Image;
 using SecurityCryptography = System.Security.Cryptography;
-using EvmeRen.Models.Xbox;
-using EvmeRen.Models.Epic;
-using EvmeRen.Models.Gog;
 using EvmeRen.Models.Platform;
 using EvmeRen.Services;
-using EvmeRen.Services.Xbox;
 using EvmeRen.ViewModels;
 using EvmeRen.Controls;
-using EvmeRen.Services.Steam;
-using EvmeRen.Services.Epic;
-using EvmeRen.Services.Gog;
-using EvmeRen.Services.Ea;
-using EvmeRen.Services.Xbox;
-using EvmeRen.Services.Battlenet;
-using XboxPresence = EvmeRen.Services.Platform.Xbox.XboxPresence;
-using EvmeRen.Services.Psn;
-using EvmeRen.Services.Valdemex;
 using EvmeRen.Resources;
 using EvmeRen.Helpers.Localization;
 using EvmeRen;
 using EvmeRen.Resources.Converters;
 using Render = System.Windows.Media.RenderOptions;
 using TextRenderingMode = System.Windows.Media.TextRenderingMode;
-using AppDataFolders = EvmeRen.Services.Core.AppDataFolders;
-using AppSettings = EvmeRen.Infrastructure.Settings.AppSettings;
-using AssistantSection = EvmeRen.Services.Core.AssistantSection;
-using AuthService = EvmeRen.Services.Data.AuthService;
-using BacklogGame = EvmeRen.Services.Core.BacklogGame;
-using BacklogService = EvmeRen.Services.Data.BacklogService;
-using ClickOnceHelper = EvmeRen.Helpers.ClickOnceHelper;
-using GameBanannaService = EvmeRen.Services.Platform.GameBanannaService;
 using GameData = EvmeRen.Models.GameData;
 using GameImageManager = EvmeRen.Services.Platform.GameImageManager;
-using GameLauncher = EvmeRen.Services.GameAdding.GameLauncher;
-using EvmeRenDetector = EvmeRen.Services.GameAdding.EvmeRenDetector;
-using GameScanner = EvmeRen.Services.GameAdding.GameScanner;
 using HttpClientService = EvmeRen.Services.Core.HttpClientService;
-using LibraryServices = EvmeRen.Services.GameAdding.LibraryServices;
 using NotificationService = EvmeRen.Services.Social.NotificationService;
 using Orientation = System.Windows.Controls.Orientation;
 using Path = System.IO.Path;
@@ -572,8 +547,6 @@ namespace EvmeRen
 
         private DateTime _lastSilentCredPullUtc = DateTime.MinValue;
 
-        // Guards against multiple concurrent LoadMissingMetadata() calls for the same game.
-        private readonly HashSet<string> _fetchingMetadataIds = new();
 
         // ======================================================================
         // IMAGE LIFECYCLE CONTROL - SINGLE SOURCE OF TRUTH

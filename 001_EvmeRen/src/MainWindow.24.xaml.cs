@@ -22,11 +22,7 @@ using EvmeRen.Models;
 using EvmeRen.ViewModels;
 using EvmeRen.Services.Core;
 using EvmeRen.Services.Data;
-using EvmeRen.Services.External;
 using EvmeRen.Services.Platform;
-using EvmeRen.Services.Stats;
-using EvmeRen.Services.UI;
-using EvmeRen.Services.VR;
 using EvmeRen.Services.Economy;
 using EvmeRen.Views.Dialogs;
 #pragma warning disable CA1416
