@@ -152,7 +152,7 @@ namespace EvmeRen
                 // Start the serverside reads NOW, behind the local disk scan, so their round
                 // trips overlap it instead of queueing after it.
                 var credsPull = PullServerPlatformCredentialsAsync(force: true);
-                var accountSync = SyncAccountEverythingAsync("manual refresh", forceLibrary: true);
+                var accountSync = SyncAccountEverythingAsync("manual refresh", true);
 
                 // ---- Phase 1: find games on disk (local, fast). ----
                 ViewModel.RefreshStatusText = LocalizationManager.Tr("Checking your game folders");
@@ -180,11 +180,7 @@ namespace EvmeRen
                 Interlocked.Exchange(ref _deferredNewCopyAdds, null);
                 try
                 {
-                    platformAdded = await SyncOwnedGamesFromLinkedPlatformsAsync(
-                        showNoNewMessage: true, skipIfCloudSyncedRecently: true,
-                        log: null,
-                        includeSteam: true,
-                        includeLibraryShelves: true, ignoreRecentCloudMarker: true);
+                    platformAdded = await SyncOwnedGamesFromLinkedPlatformsAsync(true, true, null, true, true, true);
                 }
                 catch { }
 

@@ -211,7 +211,7 @@ public partial class MainWindow : System.Windows.Window
         HistoryPageViewControl.Effect = null;
         ViewModel.IsHistoryPaywallActive = false;
         HistoryPageViewControl.LoadData(ViewModel.HistoricalGames, ViewModel.Games);
-        _ = LoadHistoryThumbnailsAsync();
+        LoadHistoryThumbnailsAsync();
     }
 
     private void HistoryPaywallOverlay_Dismissed(object? sender, EventArgs e) => DismissPaywallToPCGames();

@@ -443,7 +443,7 @@ namespace EvmeRen
                     linkedRows.Add(new PlatformAccountFilterOption(platformKey, display,
                         display2, kv.Value.Count, kv.Key, isAllRow: false,
                         avatarUrl: ResolveGroupAvatar(platformKey, kv.Key, kv.Value),
-                        avatarFallbackPack: FallbackAvatarPackFor(platformKey),
+                        avatarFallbackPack: LogoPackForPlatform(platformKey),
                         evmeRenAccountImage: ResolveEvmeRenAccountImage(platformKey, kv.Key, display2)));
                     linkedKeys.Add(kv.Key);
                 }
@@ -467,7 +467,7 @@ namespace EvmeRen
                         string? rowAvatar = FirstNonBlankOrNull(cred.AvatarUrl,
                                 (IsSteam(platformKey) ? Helpers.Platform.SteamAccountNameCache.TryGetAvatar(credStamp) : null));
                         linkedRows.Add(new PlatformAccountFilterOption(platformKey, display, rowName, 0,
-                            credKey, isAllRow: false, avatarUrl: rowAvatar, avatarFallbackPack: FallbackAvatarPackFor(platformKey),
+                            credKey, isAllRow: false, avatarUrl: rowAvatar, avatarFallbackPack: LogoPackForPlatform(platformKey),
                             evmeRenAccountImage: null));
                     }
                 }
@@ -478,7 +478,7 @@ namespace EvmeRen
                 {
                     options.Add(new PlatformAccountFilterOption(platformKey, display,
                         string.Format(Tr("All {0} Games"), display), rows.Count, string.Empty, isAllRow: true,
-                        avatarUrl: null, avatarFallbackPack: PlatformLogoPack(platformKey), evmeRenAccountImage: null));
+                        avatarUrl: null, avatarFallbackPack: LogoPackForPlatform(platformKey), evmeRenAccountImage: null));
                 }
                 options.AddRange(linkedRows);
             }
@@ -560,7 +560,7 @@ namespace EvmeRen
             {
                 // Healing is wired before seeding so later account changes can take part in it;
                 // the effect of WireAccountHealing itself is not shown here.
-                WireAccountHealing();
+                WireAccountHeal();
                 if (ViewModel?.Games != null)
                 {
                     foreach (var g in ViewModel.Games)

@@ -651,7 +651,7 @@ public partial class MainWindow : Window
             BeginLocalGamePreparation();
             // The orchestrator runs on a pool thread; the token source is never cancelled here, so
             // the import runs to completion.
-            await Task.Run(() => orchestrator.AddGamesWithSplitDetailViewAsync(providers, cts.Token));
+            await Task.Run(() => orchestrator.RunAsync(providers, cts.Token));
             // Marked only after the import returns without throwing, so a failed import can be
             // retried from the switch above.
             AuthViewModel.MarkGamesAdded(platformName);
@@ -667,7 +667,7 @@ public partial class MainWindow : Window
             ReportLeaderboardDataAfterLink(new[] { platformName });
 
             // Show the results for the selected games.
-            await orchestrator.ShowResultsWithCustomGamesAsync();
+            await orchestrator.ShowResultsWithCustomGamesAsync(null);
             await OfferLocalGamesAfterStoreLinkAsync(new[] { platformName });
 
             await EvaluateSteamProfileVisibilityAsync(providers);

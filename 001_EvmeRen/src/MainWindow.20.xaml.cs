@@ -301,15 +301,15 @@ public partial class MainWindow
         if (steam)
         {
             // Steam syncs are not forced, unlike the GOG and Epic per-game refreshes below.
-            try { App.Services?.GetService<SteamAchievementSyncService>()?.TriggerAsync(gamesSnapshot, AddSteamGameToCollectionCoreAsync, ViewModel.Steam64Id, 0, force: false); } catch { }
-            try { App.Services?.GetService<SteamPlaytimeSyncService>()?.TriggerAsync(gamesSnapshot, AddSteamGameToCollectionCoreAsync, 0, includeReceipts: true); } catch { }
+            try { App.Services?.GetService<SteamAchievementSyncService>()?.TriggerAsync(gamesSnapshot, SaveGamesAsync, ViewModel.Steam64Id, 0, force: false); } catch { }
+            try { App.Services?.GetService<SteamPlaytimeSyncService>()?.TriggerAsync(gamesSnapshot, SaveGamesAsync, 0, includeReceipts: true); } catch { }
         }
         else if (string.Equals(platform, "GOG", StringComparison.OrdinalIgnoreCase))
         {
             // Manual refresh forces a full re-sync of this game.
-            try { App.Services?.GetService<GogAchievementSyncService>()?.TriggerAsync(gamesSnapshot, AddGogGameToCollectionCoreAsync, GetGogCredentialsAsync, 0, force: true); } catch { }
+            try { App.Services?.GetService<GogAchievementSyncService>()?.TriggerAsync(gamesSnapshot, SaveGamesAsync, GetFreshGogGalaxyCredsAsync, 0, force: true); } catch { }
             // Manual per-game refresh: a forced full sync (last-seen date + total).
-            try { App.Services?.GetService<GogPlaytimeSyncService>()?.TriggerAsync(gamesSnapshot, AddGogGameToCollectionCoreAsync, GetGogCredentialsAsync, 0, true); } catch { }
+            try { App.Services?.GetService<GogPlaytimeSyncService>()?.TriggerAsync(gamesSnapshot, SaveGamesAsync, GetFreshGogGalaxyCredsAsync, 0, true); } catch { }
         }
         else if (xbox)
         {
@@ -317,24 +317,24 @@ public partial class MainWindow
             // resolves to empty strings instead of throwing into the service.
             Func<(string Xuid, string Auth)> xboxCreds = () =>
             {
-                try { return GetXboxSyncCredentials(); } catch { return (string.Empty, string.Empty); }
+                try { return GetXboxAuth(); } catch { return (string.Empty, string.Empty); }
             };
-            try { App.Services?.GetService<XboxAchievementSyncService>()?.TriggerAsync(gamesSnapshot, AddXboxGameToCollectionCoreAsync, xboxCreds, 0); } catch { }
-            try { App.Services?.GetService<XboxPlaytimeSyncService>()?.TriggerAsync(gamesSnapshot, AddXboxGameToCollectionCoreAsync, xboxCreds, 0); } catch { }
+            try { App.Services?.GetService<XboxAchievementSyncService>()?.TriggerAsync(gamesSnapshot, SaveGamesAsync, xboxCreds, 0); } catch { }
+            try { App.Services?.GetService<XboxPlaytimeSyncService>()?.TriggerAsync(gamesSnapshot, SaveGamesAsync, xboxCreds, 0); } catch { }
         }
         else if (string.Equals(platform, "Epic", StringComparison.OrdinalIgnoreCase))
         {
             // Manual per-game refresh: force a run, since a per-game refresh click is an
             // explicit request.
-            try { App.Services?.GetService<EpicPlaytimeSyncService>()?.TriggerAsync(gamesSnapshot, AddEpicGameToCollectionCoreAsync, GetEpicCredentialsAsync, 0, true); } catch { }
+            try { App.Services?.GetService<EpicPlaytimeSyncService>()?.TriggerAsync(gamesSnapshot, SaveGamesAsync, GetEpicCredentialsAsync, 0, true); } catch { }
         }
         else if (string.Equals(platform, "EA", StringComparison.OrdinalIgnoreCase))
         {
             Func<(string DefensePlayerId, string UserId)> eaCreds = () =>
             {
-                try { return GetEaAchievementCredentials(); } catch { return (string.Empty, string.Empty); }
+                try { return GetEaCredentials(); } catch { return (string.Empty, string.Empty); }
             };
-            try { App.Services?.GetService<EaAchievementSyncService>()?.TriggerAsync(gamesSnapshot, AddEaGameToCollectionCoreAsync, eaCreds, 0); } catch { }
+            try { App.Services?.GetService<EaAchievementSyncService>()?.TriggerAsync(gamesSnapshot, SaveGamesAsync, eaCreds, 0); } catch { }
             // When the library has no EA games yet, the persona ID is first read from the Lanyard
             // source. Otherwise, or when that read yields nothing, the blocking resolver is used.
             Func<string> eaId = () =>
@@ -342,22 +342,22 @@ public partial class MainWindow
                 try
                 {
                     bool hasEa = false;
-                    try { hasEa = GetCurrentGames().Any(g => string.Equals(g.Platform, "EA", StringComparison.OrdinalIgnoreCase)); } catch { }
+                    try { hasEa = SnapshotGamesOnDispatcher().Any(g => string.Equals(g.Platform, "EA", StringComparison.OrdinalIgnoreCase)); } catch { }
                     if (!hasEa)
                     {
-                        string? lan = GetEaPersonaIdFromLanyard();
+                        string? lan = GetEaAccessToken();
                         if (!string.IsNullOrWhiteSpace(lan)) return lan!;
                     }
-                    return ResolveEaPersonaIdBlocking();
+                    return GetEaAccessToken();
                 }
                 catch { return string.Empty; }
             };
-            try { App.Services?.GetService<EaPlaytimeSyncService>()?.TriggerAsync(gamesSnapshot, AddEaGameToCollectionCoreAsync, eaId, 0); } catch { }
+            try { App.Services?.GetService<EaPlaytimeSyncService>()?.TriggerAsync(gamesSnapshot, SaveGamesAsync, eaId, 0); } catch { }
         }
         else if (string.Equals(platform, "PSN", StringComparison.OrdinalIgnoreCase))
         {
             // Re-pull this game's trophies (not forced).
-            try { EvmeRen.Services.Completion.PsnTrophySyncService.Instance.TriggerAsync(gamesSnapshot, AddPsnGameToCollectionCoreAsync, GetPsnCredentialsAsync, 0, false); } catch { }
+            try { EvmeRen.Services.Completion.PsnTrophySyncService.Instance.TriggerAsync(gamesSnapshot, SaveGamesAsync, GetPsnAccessToken, 0, false); } catch { }
         }
         else if (string.Equals(platform, "Valdemex", StringComparison.OrdinalIgnoreCase))
         {
@@ -638,14 +638,14 @@ public partial class MainWindow
                 BeginLocalGamePreparation();
                 await Task.Run(async () =>
                 {
-                    await orchestrator.OrchestrateGameAddingAsync(providers, cts.Token);
+                    await orchestrator.RunAsync(providers, cts.Token);
                 });
                 AuthViewModel.MarkGamesAdded("Steam");
                 // Each follow-up step is isolated, so a failure in one does not block the results
                 // window or the visibility re-check.
                 try { await ReconcileLibraryDuplicatesAsync(); } catch { }
                 try { await Task.Run(BuildOfflineArtworkForCollectedGamesAsync); } catch { }
-                await orchestrator.ShowResultsWithCustomGamesAsync();
+                await orchestrator.ShowResultsWithCustomGamesAsync(null);
                 try { await OfferLocalGamesAfterStoreLinkAsync(new[] { "Steam" }); } catch { }
                 // Re-evaluate visibility without offering the guide again.
                 await EvaluateSteamProfileVisibilityCoreAsync(provider, allowGuide: false);

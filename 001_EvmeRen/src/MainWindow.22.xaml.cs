@@ -909,8 +909,8 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
 
         private static bool MatchesFullscreenGesture(System.Windows.Input.Key key) {
             var gesture = EvmeRen.Helpers.KeybindingStore.GetGesture("window.fullscreen");
-            var required = gesture.Modifiers;
-            var bind = gesture.Key;
+            var required = gesture.mods;
+            var bind = gesture.key;
             // An unbound gesture (Key.None) never matches, so the fullscreen key can be turned
             // off.
             if (bind == System.Windows.Input.Key.None || key != bind) return false;
@@ -925,10 +925,10 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
         // Display string for the current fullscreen binding ("F11" by default).
         internal static string FullscreenGestureText() {
             var gesture = EvmeRen.Helpers.KeybindingStore.GetGesture("window.fullscreen");
-            var bind = gesture.Key;
+            var bind = gesture.key;
             // When no key is bound, the text falls back to "F11".
             if (bind == System.Windows.Input.Key.None) return "F11";
-            return EvmeRen.Helpers.Input.KeyGestureText.Describe(gesture.Modifiers, bind).ToUpperInvariant();
+            return EvmeRen.Helpers.Input.KeyGestureText.Describe(gesture.mods, bind).ToUpperInvariant();
         }
 
         protected override void OnKeyDown(System.Windows.Input.KeyEventArgs e) {
