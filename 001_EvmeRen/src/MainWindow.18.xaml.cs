@@ -21,6 +21,7 @@ using EvmeRen.Services.Data;
 using EvmeRen.Services.Platform;
 using EvmeRen.Services.GameAdding;
 using EvmeRen.Views.Windows;
+using EvmeRen.Services.Platform.Steam;
 using EvmeRen.Controls;
 using Microsoft.Win32;
 using System.Text.Json;

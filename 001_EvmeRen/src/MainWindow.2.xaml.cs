@@ -36,6 +36,7 @@ using EvmeRen.Services.Security;
 using EvmeRen.Services.Career;
 using EvmeRen.Services.GameAdding;
 using EvmeRen.Views.Dialogs;
+using EvmeRen.Views.Windows;
 using EvmeRen.Controls;
 using EvmeRen.Controls.Onboarding;
 using EvmeRen.Models;

@@ -98,7 +98,7 @@ namespace EvmeRen
         private EvmeRen.Services.Career.ActivityTracker _activityTracker;
         private EvmeRen.Services.Economy.ViewAsService? _viewAsService;
         private EvmeRen.Services.Server.L6DB2Cache? _paywallAutoClearCache;
-        private EvmeRen.Services.Core.GlobalHotkeyService? _globalHotkeyService;
+        private EvmeRen.Helpers.GlobalHotkeyService? _globalHotkeyService;
         private readonly CancellationTokenSource _shutdownCancellationTokenSource = new();
         private CancellationTokenSource? _activationCts;
 
