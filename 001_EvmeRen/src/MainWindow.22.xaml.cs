@@ -1,47 +1,11 @@
 using EvmeRen.Helpers;
 using EvmeRen.Helpers.Achievements;
-using EvmeRen.Services.GameDetection;
-using EvmeRen.Helpers.Context;
 using EvmeRen.Helpers.Input;
-using EvmeRen.Helpers.Rendering;
-using EvmeRen.Helpers.Secrets;
-using EvmeRen.Helpers.Ui;
-using EvmeRen.Helpers.Window;
-using EvmeRen.Helpers.Window.PositionPersistence;
 using EvmeRen.Models;
-using EvmeRen.Models.Emulation;
-using EvmeRen.Models.InputManager;
-using EvmeRen.Models.Settings;
-using EvmeRen.Models.Handhelds;
-using EvmeRen.Services.Controllers.ControllerDetection;
-using EvmeRen.Services.Controllers.HotkeyProfile;
-using EvmeRen.Services.ControllerInput;
-using EvmeRen.Services.ControllerInput.Hotkey;
 using EvmeRen.Services.Core;
-using EvmeRen.Services.Custom.CustomGame;
-using EvmeRen.Services.Io.ExePicker;
-using EvmeRen.Services.Io.ZipArchive;
-using EvmeRen.Services.Io;
-using EvmeRen.Services.Library;
-using EvmeRen.Services.Managers.SuccessStory;
-using EvmeRen.Services.Media;
-using EvmeRen.Services.Network;
-using EvmeRen.Services.Platform.GameDetection;
-using EvmeRen.Services.Platform.GameOrchestration;
-using EvmeRen.Services.Platform.PlatformHandlers;
-using EvmeRen.Services.Repacks;
 using EvmeRen.Services.Retro;
-using EvmeRen.Services.Retro.Emu;
-using EvmeRen.Services.Retro.EmuLaunch;
-using EvmeRen.Services.Retro.Metadata;
 using EvmeRen.Services.Social;
-using EvmeRen.Services.System;
-using EvmeRen.Services.Ui.Resolution;
-using EvmeRen.Themes;
 using EvmeRen.ViewModels;
-using EvmeRen.ViewModels.NowPlaying;
-using EvmeRen.Views.NowPlaying;
-using EvmeRen.Views.Notifications;
 using EvmeRen.Views.Windows;
 using Microsoft.Win32;
 using Microsoft.Toolkit.Uwp.Notifications;
@@ -70,7 +34,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using Point = System.Windows.Point;
-using ControllerSegment = EvmeRen.Services.ControllerInput.ControllerHotkeyConfigurationService.ControllerSegment;
 using DiscordRPC;
 using Rect = System.Windows.Rect;
 using Cursors = System.Windows.Input.Cursors;
@@ -82,51 +45,11 @@ using WpfColor = System.Windows.Media.Color;
 using WpfColorConverter = System.Windows.Media.ColorConverter;
 using Button = System.Windows.Controls.Button;
 using EvmeRen.Models.Server;
-using EvmeRen.Helpers.Analytics;
-using EvmeRen.Services.Analytics;
-using EvmeRen.Services.ControllerInput.Actions;
-using EvmeRen.Services.Marketplace;
-using EvmeRen.Services.Lan;
 using EvmeRen.Services.Achievements;
-using EvmeRen.Services.Platform.GameLibraryManagement;
-using EvmeRen.Services.RomGames;
 using EvmeRen.Services.Server;
-using EvmeRen.Services.Sync;
-using EvmeRen.Services.System.DiscordRPCService;
-using EvmeRen.Services.System.HotplugDetection;
-using EvmeRen.Services.Themes;
-using EvmeRen.Services.Storage;
-using EvmeRen.Services.Storage.Preload;
-using EvmeRen.Services.Storage.HeroResolutionLadder;
-using EvmeRen.Services.Startup;
 using Windows.UI.Notifications;
 using Windows.Data.Xml.Dom;
-using EvmeRen.Helpers.Dialogs;
-using EvmeRen.Models.Integrations;
-using EvmeRen.Services.Achievements.GameAchievements;
-using EvmeRen.Services.AppManagement;
-using EvmeRen.Services.Audio;
-using EvmeRen.Services.Auth;
-using EvmeRen.Services.Core.Haptics;
-using EvmeRen.Services.Core.MusicMute;
-using EvmeRen.Services.Core.Updating;
-using EvmeRen.Services.Data.Database;
-using EvmeRen.Services.Discord;
-using EvmeRen.Services.GameUtilities;
 using EvmeRen.Services.Platform;
-using EvmeRen.Services.Platform.GameDetection.Ryujinx;
-using EvmeRen.Services.Platform.Paths;
-using EvmeRen.Services.Platform.PlatformDetection;
-using EvmeRen.Services.Platform.PlatformDetection.BuiltinRecognizer;
-using EvmeRen.Services.Retro.Cheats;
-using EvmeRen.Services.Retro.Emulation;
-using EvmeRen.Services.Server.AiNative;
-using EvmeRen.Services.Server.Client;
-using EvmeRen.Services.Settings;
-using EvmeRen.Services.Storage.Artwork;
-using EvmeRen.Services.System.DialogService;
-using EvmeRen.ViewModels.NowPlaying.Card;
-using EvmeRen.ViewModels.PCGames;
 
 namespace EvmeRen;
 
@@ -986,8 +909,8 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
 
         private static bool MatchesFullscreenGesture(System.Windows.Input.Key key) {
             var gesture = EvmeRen.Helpers.KeybindingStore.GetGesture("window.fullscreen");
-            var required = gesture.Modifiers;
-            var bind = gesture.Key;
+            var required = gesture.mods;
+            var bind = gesture.key;
             // An unbound gesture (Key.None) never matches, so the fullscreen key can be turned
             // off.
             if (bind == System.Windows.Input.Key.None || key != bind) return false;
@@ -1002,10 +925,10 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
         // Display string for the current fullscreen binding ("F11" by default).
         internal static string FullscreenGestureText() {
             var gesture = EvmeRen.Helpers.KeybindingStore.GetGesture("window.fullscreen");
-            var bind = gesture.Key;
+            var bind = gesture.key;
             // When no key is bound, the text falls back to "F11".
             if (bind == System.Windows.Input.Key.None) return "F11";
-            return EvmeRen.Helpers.Input.KeyGestureText.Describe(gesture.Modifiers, bind).ToUpperInvariant();
+            return EvmeRen.Helpers.Input.KeyGestureText.Describe(gesture.mods, bind).ToUpperInvariant();
         }
 
         protected override void OnKeyDown(System.Windows.Input.KeyEventArgs e) {
