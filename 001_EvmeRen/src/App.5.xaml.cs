@@ -577,7 +577,7 @@ namespace EvmeRen
                 // Start Discord Rich Presence
                 try
                 {
-                    DiscordPresenceManager.Instance.Start();
+                    Services?.GetService<EvmeRen.Services.Social.DiscordRichPresenceService>()?.Start();
                 }
                 catch (Exception ex)
                 {
@@ -772,7 +772,7 @@ namespace EvmeRen
 
             // Core services
             Services!.RegisterService<ShortcutScanner>(new ShortcutScanner());
-            Services!.RegisterService<ImageCacheService>(new ImageCacheService());
+            Services!.RegisterService<EvmeRen.Services.Data.ImageCacheService>(new EvmeRen.Services.Data.ImageCacheService());
             Services!.RegisterService<DatabaseService>(new DatabaseService());
             Services!.RegisterService<SyncService>(new SyncService(Services!));
             Services!.RegisterService<WatcherService>(new WatcherService(Services!));
@@ -784,13 +784,13 @@ namespace EvmeRen
             Services!.RegisterService<WindowManager>(new WindowManager());
             var handler = new DirectStoreHandler();
             Services!.RegisterService<DirectStoreHandler>(handler);
-            Services!.RegisterService<RomLibraryService>(new RomLibraryService());
+            Services!.RegisterService<RomLibraryService>((RomLibraryService)Services!.GetService<IRomLibraryService>()!);
             Services!.RegisterService<GeminiRomMetadataService>(new GeminiRomMetadataService());
             var retroImportActivity = new RetroImportActivity();
             Services!.RegisterService<RetroImportActivity>(retroImportActivity);
-            Services!.RegisterService<ScreenScraperAuthService>(new ScreenScraperAuthService());
+            Services!.RegisterService<ScreenScraperAuthService>((ScreenScraperAuthService)Services!.GetService<IScreenScraperAuthService>()!);
             Services!.RegisterService<RetroAchievementsService>(
-                new RetroAchievementsService(Services!.GetService<RomLibraryService>()!));
+                (RetroAchievementsService)Services!.GetService<IRetroAchievementsService>()!);
             Services!.RegisterService<RetroArchDownloadService>(new RetroArchDownloadService());
             Services!.RegisterService<RetroArchInstallDetectionService>(new RetroArchInstallDetectionService());
             Services!.RegisterService<RetroArchPatchDownloadService>(new RetroArchPatchDownloadService());
@@ -798,10 +798,7 @@ namespace EvmeRen
             Services!.RegisterService<PlayStation2CoreDownloadService>(new PlayStation2CoreDownloadService());
             Services!.RegisterService<WiiUCoreDownloadService>(new WiiUCoreDownloadService());
             Services!.RegisterService<WiiUPanel>(new WiiUPanel());
-            Services!.RegisterService<RetroMetadataEnricher>(new RetroMetadataEnricher(
-                Services!.GetService<RomLibraryService>()!,
-                Services!.GetService<GeminiRomMetadataService>()!,
-                Services!.GetService<ScreenScraperAuthService>()!));
+            Services!.RegisterService<RetroMetadataEnricher>(Services!.GetService<RetroMetadataEnricher>()!);
             var romLibSvcForEnricher = Services!.GetService<RomLibraryService>()!;
             var enricher = Services!.GetService<RetroMetadataEnricher>()!;
             // Fire-and-forget enrichment per imported image; its exceptions are not observed.
@@ -850,8 +847,8 @@ namespace EvmeRen
             Services!.RegisterService<GSBridgeWindowController>(new GSBridgeWindowController());
             Services!.RegisterService<EvmeRen.Services.PlaySound.PlaySoundService>(new EvmeRen.Services.PlaySound.PlaySoundService());
             Services!.RegisterService<InstalledGamesDriveScanner>(new InstalledGamesDriveScanner());
-            Services!.RegisterService<ServerMeFetcher>(new ServerMeFetcher());
-            Services!.RegisterService<GameEarningsService>(new GameEarningsService());
+            Services!.RegisterService<ServerMeFetcher>(Services!.GetService<ServerMeFetcher>()!);
+            Services!.RegisterService<GameEarningsService>(Services!.GetService<GameEarningsService>()!);
             Services!.RegisterService<PsnPlaytimeScoreSource>(new PsnPlaytimeScoreSource());
             Services!.RegisterService<PlatformIdleScoreCollector>(new PlatformIdleScoreCollector());
             Services!.RegisterService<PlaytimeAutoHarvestService>(new PlaytimeAutoHarvestService());
@@ -859,7 +856,7 @@ namespace EvmeRen
 
             // Game status check service
             Services!.RegisterService<GameStatusCheckService>(new GameStatusCheckService());
-            Services!.RegisterService<EvmeRenTimeClient>(new EvmeRenTimeClient());
+            Services!.RegisterService<EvmeRenTimeClient>(Services!.GetService<EvmeRenTimeClient>()!);
             Services!.RegisterService<NonGameBlocklistClient>(new NonGameBlocklistClient());
 
             Services!.RegisterService<EvmeRen.Services.Monetization.MoneyDisclaimerService>(new EvmeRen.Services.Monetization.MoneyDisclaimerService());
@@ -928,13 +925,13 @@ namespace EvmeRen
                     IsStoreLaunchBlocked(this, raw);
 
                 // Each step is wrapped separately so one failing refresh does not stop the others.
-                L6DB2Cache.Snapshot.Changed += (snapshot) =>
+                Services.GetService<L6DB2Cache>()!.SnapshotChanged += (snapshot) =>
                 {
                     try { sessionTracker.RefreshStoreLockedFeatureSet(); } catch { }
                     try { this.Dispatcher?.BeginInvoke(new Action(() => RefreshActiveKeyStay())); } catch { }
                     try { EvmeRen.MainWindow.MergedRolodexState.RefreshStoreLock(); } catch { }
                     try { EvmeRen.Services.Polling.RcapHashGSActionService.NotifyDeferralComplete("snapshot_changed"); } catch { }
-                    try { EvmeRen.Services.Gating.RuntimeIdleGate.NotifyChange($"SNAPSHOT_CHANGED|groups={string.Join(",", snapshot.Groups.Keys)}"); } catch { }
+                    try { EvmeRen.Services.Gating.RuntimeIdleGate.NotifyChange($"SNAPSHOT_CHANGED|groups={string.Join(",", snapshot.EntitlementKeys)}"); } catch { }
                 };
 
                 // STR-3 accelerated-harvest badge state: everything off until a purchase activates one.
@@ -1067,7 +1064,7 @@ namespace EvmeRen
                 var pulseFeedClient = Services!.GetService<EvmeRen.Services.Server.PulseFeedClient>();
                 if (pulseFeedClient != null)
                 {
-                    EvmeRen.Services.Server.L6DB2Cache.Snapshot.Changed += snapshot =>
+                    Services!.GetService<EvmeRen.Services.Server.L6DB2Cache>()!.SnapshotChanged += snapshot =>
                     { if (pulseFeedClient.IsStale) pulseFeedClient.RefreshAsync(); };
                 }
             }
@@ -1079,7 +1076,7 @@ namespace EvmeRen
                 var pulseWishlistClient = Services!.GetService<EvmeRen.Services.Server.PulseWishlistClient>();
                 if (pulseWishlistClient != null)
                 {
-                    EvmeRen.Services.Server.L6DB2Cache.Snapshot.Changed += snapshot =>
+                    Services!.GetService<EvmeRen.Services.Server.L6DB2Cache>()!.SnapshotChanged += snapshot =>
                     { pulseWishlistClient.SyncAsync(); };
                 }
             }
