@@ -81,7 +81,7 @@ namespace EvmeRen
                 ach = App.Services.GetService<EvmeRen.Services.Career.AchievementEngine>();
                 // The achievement update is fire-and-forget on the thread pool, so navigation
                 // never waits on it and its exceptions never reach this handler.
-                if (ach != null) _ = Task.Run(async () => await ach.OnStoreVisited());
+                if (ach != null) _ = Task.Run(async () => await TriggerFirstStoreVisitAsync(ach));
                 // The check runs before ActivePage is overwritten, because afterwards the page
                 // being left can no longer be identified.
                 if (ViewModel.ActivePage == "History") DisposeHistoryThumbnails(); // leaving History - halt its GIF tiles.
@@ -395,7 +395,7 @@ namespace EvmeRen
                 EvmeRen.Helpers.Sfx.Navigation();
                 var achievementEngine = App.Services.GetService<AchievementEngine>();
                 if (achievementEngine != null)
-                    _ = Task.Run(async () => await achievementEngine.OnCareerProfileVisited());
+                    _ = Task.Run(async () => await TriggerFirstCareerPageAsync(achievementEngine));
 
                 CollapseAllPages();
                 ViewModel.ActivePage = "CareerProfile";
@@ -422,7 +422,7 @@ namespace EvmeRen
                             try { CareerProfilePageContent?.SetCameraGamepadState(CamServerHost.Shared != null); } catch { }
                             // Optional deep link (Ranks button on the achievements album).
                             if (!string.IsNullOrWhiteSpace(targetTab))
-                                CareerProfilePageContent?.RequestTab(targetTab);
+                                CareerProfilePageContent?.SelectTab(targetTab);
                         });
                     }), System.Windows.Threading.DispatcherPriority.Background);
                 }
@@ -432,7 +432,7 @@ namespace EvmeRen
                     {
                         try { CareerProfilePageContent?.SetCameraGamepadState(CamServerHost.Shared != null); } catch { }
                         if (!string.IsNullOrWhiteSpace(targetTab))
-                            CareerProfilePageContent?.RequestTab(targetTab);
+                            CareerProfilePageContent?.SelectTab(targetTab);
                     });
                 }
             }

@@ -395,7 +395,7 @@ namespace EvmeRen
             try
             {
                 var providerKey = (platformKey ?? string.Empty).Trim().ToLowerInvariant();
-                var linked = await LinkPlatformFromCareerAsync(providerKey, allowInteractive: true)
+                var linked = await LinkPlatformFromCareerAsync(providerKey, true)
                     .ConfigureAwait(true);
                 // Nothing is imported when the login was cancelled or failed.
                 if (!linked) return;
@@ -533,9 +533,9 @@ namespace EvmeRen
             {
                 if (ViewModel == null) return;
                 if (Dispatcher.CheckAccess())
-                    ViewModel.PlatformFetchStatusLabel = detail ?? string.Empty;
+                    ViewModel.PlatformFetchNowLabel = detail ?? string.Empty;
                 else
-                    Dispatcher.Invoke(() => ViewModel.PlatformFetchStatusLabel = detail ?? string.Empty);
+                    Dispatcher.Invoke(() => ViewModel.PlatformFetchNowLabel = detail ?? string.Empty);
             }
             catch { }
         }
@@ -549,9 +549,9 @@ namespace EvmeRen
             {
                 if (ViewModel == null) return;
                 if (Dispatcher.CheckAccess())
-                    ViewModel.PlatformFetchStatusLabel = message ?? string.Empty;
+                    ViewModel.PlatformFetchNowLabel = message ?? string.Empty;
                 else
-                    Dispatcher.Invoke(() => ViewModel.PlatformFetchStatusLabel = message ?? string.Empty);
+                    Dispatcher.Invoke(() => ViewModel.PlatformFetchNowLabel = message ?? string.Empty);
             }
             catch { }
         }
@@ -564,8 +564,8 @@ namespace EvmeRen
                 // The label is cleared only if no new fetch started during the 3.5 s wait;
                 // otherwise the running fetch keeps its own status on screen.
                 if (ViewModel == null || ViewModel.IsPlatformFetching) return;
-                if (Dispatcher.CheckAccess()) ViewModel.PlatformFetchStatusLabel = string.Empty;
-                else Dispatcher.Invoke(() => ViewModel.PlatformFetchStatusLabel = string.Empty);
+                if (Dispatcher.CheckAccess()) ViewModel.PlatformFetchNowLabel = string.Empty;
+                else Dispatcher.Invoke(() => ViewModel.PlatformFetchNowLabel = string.Empty);
             }
             catch { }
         }
@@ -597,24 +597,24 @@ namespace EvmeRen
                         // A cooldown of 0 runs the sweep now because the user asked for it.
                         // Passing false for allowWhenUserActive keeps the usual rule that the
                         // sweep holds off while the user is active.
-                        sync?.TriggerAsync(games, save, ViewModel.Steam64Id, cooldownMs: 0, allowWhenUserActive: false);
+                        sync?.TriggerAsync(games, save, ViewModel.Steam64Id, 0, false);
                     });
                     Guarded(() =>
                     {
                         var sync = App.Services?.GetService<Services.Completion.SteamPlaytimeSyncService>();
-                        sync?.TriggerAsync(games, save, cooldownMs: 0, allowWhenUserActive: false);
+                        sync?.TriggerAsync(games, save, 0, false);
                     });
                     break;
                 case "GOG":
                     Guarded(() =>
                     {
                         var sync = App.Services?.GetService<Services.Completion.GogAchievementSyncService>();
-                        sync?.TriggerAsync(games, save, () => GetFreshGogGalaxyCredsAsync(), cooldownMs: 0, allowWhenUserActive: false);
+                        sync?.TriggerAsync(games, save, () => GetFreshGogGalaxyCredsAsync(), 0, false);
                     });
                     Guarded(() =>
                     {
                         var sync = App.Services?.GetService<Services.Completion.GogPlaytimeSyncService>();
-                        sync?.TriggerAsync(games, save, () => GetFreshGogGalaxyCredsAsync(), cooldownMs: 0, allowWhenUserActive: false);
+                        sync?.TriggerAsync(games, save, () => GetFreshGogGalaxyCredsAsync(), 0, false);
                     });
                     break;
                 case "EPIC":
@@ -628,19 +628,19 @@ namespace EvmeRen
                         {
                             var c = AuthViewModel.EpicCredentials;
                             return Task.FromResult((c?.AccountId ?? string.Empty, c?.AccessToken ?? string.Empty));
-                        }), cooldownMs: 0, allowWhenUserActive: false);
+                        }), 0, false);
                     });
                     break;
                 case "XBOX":
                     Guarded(() =>
                     {
                         var sync = App.Services?.GetService<Services.Completion.XboxAchievementSyncService>();
-                        sync?.TriggerAsync(games, save, XboxAuthForSweep, cooldownMs: 0);
+                        sync?.TriggerAsync(games, save, XboxAuthForSweep, 0);
                     });
                     Guarded(() =>
                     {
                         var sync = App.Services?.GetService<Services.Completion.XboxPlaytimeSyncService>();
-                        sync?.TriggerAsync(games, save, XboxAuthForSweep, cooldownMs: 0);
+                        sync?.TriggerAsync(games, save, XboxAuthForSweep, 0);
                     });
                     break;
                 case "EA":
@@ -654,8 +654,8 @@ namespace EvmeRen
                         foreach (var account in AuthViewModel.GetAccounts("EA"))
                         {
                             var acct = account;
-                            achSvc?.TriggerAsync(games, save, () => (acct.AccessToken ?? string.Empty, acct.PersonaId ?? string.Empty), cooldownMs: 0);
-                            playSvc?.TriggerAsync(games, save, () => acct.AccessToken ?? string.Empty, cooldownMs: 0);
+                            achSvc?.TriggerAsync(games, save, () => (acct.AccessToken ?? string.Empty, acct.PersonaId ?? string.Empty), 0);
+                            playSvc?.TriggerAsync(games, save, () => acct.AccessToken ?? string.Empty, 0);
                         }
                     });
                     break;
@@ -665,7 +665,7 @@ namespace EvmeRen
                         Services.Completion.PsnTrophySyncService.Instance.TriggerAsync(
                             games, save,
                             () => Dispatcher.Invoke(() => AuthViewModel.PsnCredentials?.AccessToken ?? string.Empty),
-                            cooldownMs: 0, allowWhenUserActive: false);
+                            0, false);
                     });
                     break;
             }

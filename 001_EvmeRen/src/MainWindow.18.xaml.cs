@@ -735,7 +735,7 @@ namespace EvmeRen
                     HomePlatformLogo,
                     "pack://application:,,,/img/console_xbox.png",
                     "pack://application:,,,/img/console_xbox360.png",
-                    pairWidthRatio: 0.639);
+                    0.639);
             }
             catch { /* decorative — never interrupt hover */ }
             _lastHoveredHomeLibraryPlatform = "Xbox";

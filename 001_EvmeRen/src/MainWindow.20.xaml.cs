@@ -107,7 +107,7 @@ public partial class MainWindow
                 var videoService = GameVideoMetadataService.Current;
                 // Explicit manual refresh: re-arm so the videos re-download.
                 videoService.RearmVideoFill(game);
-                _ = videoService.EnsureVideosAsync(game, force: false, onDownloaded: null, ct: System.Threading.CancellationToken.None, idAlreadyResolved: true);
+                _ = videoService.EnsureVideosAsync(game, false, null, System.Threading.CancellationToken.None, true);
             }
             catch { }
 
@@ -301,8 +301,8 @@ public partial class MainWindow
         if (steam)
         {
             // Steam syncs are not forced, unlike the GOG and Epic per-game refreshes below.
-            try { App.Services?.GetService<SteamAchievementSyncService>()?.TriggerAsync(gamesSnapshot, SaveGamesAsync, ViewModel.Steam64Id, 0, force: false); } catch { }
-            try { App.Services?.GetService<SteamPlaytimeSyncService>()?.TriggerAsync(gamesSnapshot, SaveGamesAsync, 0, includeReceipts: true); } catch { }
+            try { App.Services?.GetService<SteamAchievementSyncService>()?.TriggerAsync(gamesSnapshot, SaveGamesAsync, ViewModel.Steam64Id, 0, false); } catch { }
+            try { App.Services?.GetService<SteamPlaytimeSyncService>()?.TriggerAsync(gamesSnapshot, SaveGamesAsync, 0); } catch { }
         }
         else if (string.Equals(platform, "GOG", StringComparison.OrdinalIgnoreCase))
         {
@@ -376,9 +376,9 @@ public partial class MainWindow
         if (ViewModel == null) return;
         _statsInsights = new StatsInsightsViewModel(
             ViewModel,
-            selectGame: OnInsightsSelectGame,
-            openAchievements: OnInsightsOpenAchievements,
-            openFullConversation: OnInsightsOpenFullConversation);
+            OnInsightsSelectGame,
+            OnInsightsOpenAchievements,
+            OnInsightsOpenFullConversation);
 
         // Insights is embedded as an in-page dashboard inside StatsInsightsHostGrid.
         if (StatsInsightsHostGrid != null)
@@ -667,7 +667,7 @@ public partial class MainWindow
             // The login window is modeless, so its Closed handler completes this source. Every
             // path in the handler sets a result, which keeps the awaiting caller from hanging.
             var tcs = new TaskCompletionSource<bool>();
-            var win = new SteamLoginWindow(showModeChoice: false) { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+            var win = new SteamLoginWindow(false) { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner };
             win.Closed += async (s, e) =>
             {
                 try
