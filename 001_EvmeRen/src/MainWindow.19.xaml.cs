@@ -400,13 +400,13 @@ namespace EvmeRen
                 projection.Name,
                 string.Format(L.Tr("Added to {0} backlog"), L.Instance["SINGLE-PLAYER"]),
                 "#4CAF50",
-                displayDurationMs: 0,
-                priority: 0,
-                category: L.Tr("ADDED TO BACKLOG"),
-                hoursToAchieve: 0,
-                gamesToAchieve: "",
-                ownedGamesInfo: "",
-                rewardIconPath: Helpers.Achievements.AchievementIconMapper.FirstUsableCover(
+                0,
+                0,
+                L.Tr("ADDED TO BACKLOG"),
+                0,
+                "",
+                "",
+                Helpers.Achievements.AchievementIconMapper.FirstUsableCover(
                     projection.RowThumbnailPath, projection.CoverImagePath));
         }
 

@@ -358,7 +358,7 @@ namespace EvmeRen
             // element, so a null element is skipped.
             if (AccountLevelText == null) return;
             AccountLevelText.Foreground = EvmeRen.Resources.Converters.LevelMetalBrushConverter.BrushForLevel(
-                EvmeRen.Resources.Converters.LevelMetalBrushConverter.LevelFromText(levelText), premium: true);
+                EvmeRen.Resources.Converters.LevelMetalBrushConverter.LevelFromText(levelText), true);
         }
 
         /// <summary>

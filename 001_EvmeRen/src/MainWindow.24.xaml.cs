@@ -349,7 +349,7 @@ namespace EvmeRen
             BuildDiscoveryChips();
             BacklogDiscoveryOverlay.Visibility = Visibility.Visible;
             RefreshTonightRecommendations();
-            PopulateReturnPanel(DiscoveryReturnPanel, returnLimit: 6);
+            PopulateReturnPanel(DiscoveryReturnPanel, 6);
         }
 
         private void BuildDiscoveryChips()
@@ -594,7 +594,7 @@ namespace EvmeRen
             }
             // The random pick costs an action fee. If the charge fails, the method returns without
             // picking anything.
-            if (!await ActionFeeService.TryChargeAsync(ActionFeeService.PickRandomBacklog, action: "backlog_pick_random", reason: "Picked random backlog game (Surprise Me)")) return;
+            if (!await ActionFeeService.TryChargeAsync(ActionFeeService.PickRandomBacklog, "backlog_pick_random", "Picked random backlog game (Surprise Me)")) return;
             var installed = all.Where(g => string.Equals(g.Status, "INSTALLED", StringComparison.OrdinalIgnoreCase)).ToList();
             // Installed games are preferred. The whole backlog is used only when none is
             // installed.
