@@ -15,6 +15,8 @@ namespace EvmeRen.Services.Platform
         public string SteamId { get; set; } = string.Empty;
         public string ProfileName { get; set; } = string.Empty;
         public string AvatarUrl { get; set; } = string.Empty;
+        /// <summary>The community profile page: the custom /id/ address when the profile has one.</summary>
+        public string ProfileUrl { get; set; } = string.Empty;
         public string CountryCode { get; set; } = string.Empty;
         public string CountryFlagUrl { get; set; } = string.Empty;
         public string MemberSince { get; set; } = string.Empty;
@@ -138,6 +140,7 @@ namespace EvmeRen.Services.Platform
                     SteamId = steamId,
                     ProfileName = Str(p, "personaname"),
                     AvatarUrl = Str(p, "avatarfull"),
+                    ProfileUrl = Str(p, "profileurl"),
                     CountryCode = Str(p, "loccountrycode").ToUpperInvariant(),
                 };
                 if (p.TryGetProperty("communityvisibilitystate", out var vis) && vis.ValueKind == JsonValueKind.Number)
@@ -171,6 +174,9 @@ namespace EvmeRen.Services.Platform
                 SteamId = steamId,
                 ProfileName = Value("steamID"),
                 AvatarUrl = Value("avatarFull"),
+                ProfileUrl = Value("customURL").Length > 0
+                    ? "https://steamcommunity.com/id/" + Value("customURL") + "/"
+                    : "https://steamcommunity.com/profiles/" + steamId + "/",
                 MemberSince = Value("memberSince"),
                 PrivacyState = Value("privacyState").ToLowerInvariant(),
             };
