@@ -16,13 +16,8 @@ using EvmeRen.Helpers;
 using EvmeRen.Helpers.Imaging;
 using EvmeRen.Models;
 using EvmeRen.Services.Data;
-using EvmeRen.Services.Metadata.Igdb;
-using EvmeRen.Services.Metadata.Protondb;
-using EvmeRen.Services.Metadata.Steam;
 using EvmeRen.Services.Platform;
-using EvmeRen.ViewModels.Managers;
 using EvmeRen.Views.Dialogs;
-using EvmeRen.Updater;
 using Microsoft.Toolkit.Uwp.Notifications;
 
 namespace EvmeRen;

@@ -15,33 +15,16 @@ using EvmeRen.ViewModels;
 using EvmeRen.ViewModels.NowPlaying;
 using EvmeRen.Models;
 using EvmeRen.Services;
-using EvmeRen.Services.Data.Compatibility;
-using EvmeRen.Services.Config;
 using EvmeRen.Services.Platform;
-using EvmeRen.Services.Backup;
-using EvmeRen.Services.Sharing;
 using EvmeRen.Services.GameAdding;
-using EvmeRen.Services.GameAdding.Parsers;
-using EvmeRen.Services.GameAdding.ThirdParty;
-using EvmeRen.Services.Media;
-using EvmeRen.Services.Integration;
-using EvmeRen.Services.ManualPath;
 using EvmeRen.Services.Server;
-using EvmeRen.Services.Helpers;
-using EvmeRen.Services.Engine;
-using EvmeRen.Services.Engine.Catalog;
-using EvmeRen.Services.Windows;
 using EvmeRen.Services.Core;
 using EvmeRen.Services.Data;
 using EvmeRen.Services.Career;
 using EvmeRen.Services.Social;
-using EvmeRen.Services.Providers;
-using EvmeRen.Services.Launch;
-using EvmeRen.Core.Bootstrap;
 using EvmeRen.Helpers.Localization;
 using EvmeRen.Models.Playtime;
 using EvmeRen.Helpers.UI;
-using EvmeRen.Helpers.Compatibility;
 using System.Windows.Interop;
 
 namespace EvmeRen;
@@ -123,7 +106,7 @@ public partial class MainWindow
                     // Profile mode is left only when this device has no games yet.
                     if (!deviceOwnsGames)
                         AccountBarTransition.ExitProfileMode();
-                    ApplyPlatformFilter(ViewModel?.SelectedPlatform);
+                    ApplyGamesFilter();
                     if (ownsGames && ViewModel != null)
                     {
                         ViewModel.CurrentPlatform = EvmeRen.Helpers.Localization.LocalizationManager.Tr("Your Library");

@@ -11,7 +11,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using EvmeRen.Helpers.Localization;
-using EvmeRen.Helpers.UserContextMenu;
 using EvmeRen.Helpers.Help;
 using EvmeRen.Helpers;
 using EvmeRen.Models;

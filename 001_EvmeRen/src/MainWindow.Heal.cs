@@ -1,5 +1,4 @@
 using EvmeRen.Helpers.Imaging;
-using EvmeRen.Helpers.Metadata;
 using EvmeRen.Models;
 using System;
 using System.ComponentModel;

@@ -263,11 +263,9 @@ public partial class MainWindow
         // Accent at alpha 204 (80%) for the tile edge.
         var brandEdge = new SolidColorBrush(Color.FromArgb(204, s.Accent.R, s.Accent.G, s.Accent.B));
         brandEdge.Freeze();
-        System.Windows.Controls.Image hoverArt = art;
-        bool running = false;
-        EventHandler selfStop = null;
-        tile.MouseEnter += OnTileMouseEnter;
-        tile.MouseLeave += OnTileMouseLeave;
+        var hover = new AddGamesTileHoverScope { owner = this, tile = tile, wash = wash, sheen = sheen, sheenSlide = sheenSlide, artScale = artScale, artDrift = artDrift, hoverArt = art, brandEdge = brandEdge };
+        tile.MouseEnter += hover.OnMouseEnter;
+        tile.MouseLeave += hover.OnMouseLeave;
         return tile;
     }
 
@@ -402,6 +400,7 @@ public partial class MainWindow
         // flashing forever.
         var beat = new DoubleAnimationUsingKeyFrames { FillBehavior = FillBehavior.Stop };
         var ease = new CubicEase { EasingMode = EasingMode.EaseInOut };
+        void Hold(double value, double ms) => beat.KeyFrames.Add(new EasingDoubleKeyFrame(value, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(ms)), ease));
         // Opacity keyframes at 0, 220, 620, 1000, 1400, 1700 and 2050 ms: three peaks that shrink
         // (0.95, 0.80, 0.55) with dips between, ending at 0 so the card settles unlit.
         Hold(0.00, 0);
@@ -430,6 +429,15 @@ public partial class MainWindow
         var ease = new CubicEase { EasingMode = EasingMode.EaseOut };
         var fade = new DoubleAnimationUsingKeyFrames { FillBehavior = FillBehavior.Stop };
         var grow = new DoubleAnimationUsingKeyFrames { FillBehavior = FillBehavior.Stop };
+        void Halo(double startMs, double lengthMs, double peak)
+        {
+            var start = KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(startMs));
+            var end = KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(startMs + lengthMs));
+            fade.KeyFrames.Add(new DiscreteDoubleKeyFrame(peak, start));
+            fade.KeyFrames.Add(new EasingDoubleKeyFrame(0, end, ease));
+            grow.KeyFrames.Add(new DiscreteDoubleKeyFrame(1, start));
+            grow.KeyFrames.Add(new EasingDoubleKeyFrame(1.35, end, ease));
+        }
         // Three passes start at 0, 700 and 1400 ms, each 700 ms long, with peak opacity falling
         // 0.95, 0.75, 0.55; the whole halo runs 2100 ms, close to the chip beat's 2050 ms.
         Halo(0, 700, 0.95);

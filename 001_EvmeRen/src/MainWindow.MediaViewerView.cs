@@ -15,7 +15,6 @@ using EvmeRen.Controls.PublicProfile;
 using EvmeRen.Helpers;
 using EvmeRen.Helpers.Diagnostics;
 using EvmeRen.Models;
-using EvmeRen.Services.Infrastructure;
 using EvmeRen.Services.Platform;
 using EvmeRen.Models.Profile;
 using EvmeRen.Models.Pulse;

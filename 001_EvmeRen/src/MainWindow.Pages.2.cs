@@ -278,9 +278,6 @@ namespace EvmeRen
             }
         }
 
-        private static string Tr(string valueKey)
-            => EvmeRen.Helpers.Localization.LocalizationManager.Tr(valueKey);
-
         // --- PAYWALL RESET HELPER ---
         private void ResetPaywallFlags()
         {

@@ -10,18 +10,13 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
-using EvmeRen.Controls.Game;
-using EvmeRen.Handlers.Detail;
 using EvmeRen.Models;
 using EvmeRen.Services;
 using EvmeRen.Services.Core;
 using EvmeRen.Services.GameAdding;
-using EvmeRen.Services.Hidden;
-using EvmeRen.Services.Notifications;
 using EvmeRen.Services.Platform;
 using EvmeRen.Services.Platform.Riot;
 using EvmeRen.Services.Server;
-using EvmeRen.Utils;
 using EvmeRen.ViewModels;
 
 namespace EvmeRen;

@@ -255,34 +255,6 @@ namespace EvmeRen
         }
 
         /// <summary>
-        /// Tells the server how many games this PlayStation account has. Fire-and-forget; a failure
-        /// is only logged.
-        /// </summary>
-        private void BeginPsnLibrarySizeReport(string accountId, string accessToken, string refreshToken)
-        {
-            if (string.IsNullOrWhiteSpace(accountId) || string.IsNullOrWhiteSpace(accessToken)) return;
-            _ = Task.Run(async () =>
-            {
-                try
-                {
-                    var link = ResolvePlatformLinkClient();
-                    if (link == null) return;
-                    // Runs on a pool thread. TryReadPsnLibrarySizeAsync goes back to the
-                    // dispatcher itself when it needs to count the collection.
-                    int count = await TryReadPsnLibrarySizeAsync().ConfigureAwait(false);
-                    // Zero or failure means there is nothing to report. An empty library is never
-                    // sent.
-                    if (count <= 0) return;
-                    await link.LinkPsnAsync(accountId, accessToken, refreshToken, count).ConfigureAwait(false);
-                }
-                catch (Exception ex)
-                {
-                    try { Helpers.CrashLogger.Breadcrumb("PSN library-size report (suppressed): " + ex.Message); } catch { }
-                }
-            });
-        }
-
-        /// <summary>
         /// The number to report. Prefers the titles the PlayStation fetch returned and falls back to
         /// the PlayStation games in the collection.
         /// </summary>

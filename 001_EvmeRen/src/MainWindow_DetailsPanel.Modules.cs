@@ -18,7 +18,6 @@ using EvmeRen.Models.Platform;
 using EvmeRen.Services.Core;
 using EvmeRen.Services.Data;
 using EvmeRen.Services.Economy;
-using EvmeRen.Services.Notifications;
 using EvmeRen.Services.Platform;
 using EvmeRen.Services.Social;
 
@@ -154,14 +153,14 @@ namespace EvmeRen
             OpenInPulseBrowser(e.Uri.AbsoluteUri, LocalizationManager.Tr("News"));
             // The click is recorded off the UI thread and not awaited; a failure there does not
             // affect opening the link.
-            _ = Task.Run(async () => await _newsService.RecordNewsClickAsync(e.Uri.AbsoluteUri));
+            _ = Task.Run(new NewsLinkTrackingScope { owner = this, e = e }.TrackAsync);
         }
 
         private void DetailArticleLink_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
             e.Handled = true;
             OpenInPulseBrowser(e.Uri.AbsoluteUri, LocalizationManager.Tr("Article"));
-            _ = Task.Run(async () => await _newsService.RecordTextClickAsync(e.Uri.AbsoluteUri));
+            _ = Task.Run(new NewsHeadlineTrackingScope { owner = this, e = e }.TrackAsync);
         }
 
         private void DetailPlatformLogo_Click(object sender, MouseButtonEventArgs e)

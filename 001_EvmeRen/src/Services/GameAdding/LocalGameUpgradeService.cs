@@ -7,7 +7,7 @@ namespace EvmeRen.Services.GameAdding
     /// Rules for upgrading a locally added game row ("EvmeRen" platform) to the store copy of the
     /// same game when that store's library is imported.
     /// </summary>
-    public static class LocalGameUpgradeService
+    public partial class LocalGameUpgradeService
     {
         private static readonly HashSet<string> RealStores = new(StringComparer.OrdinalIgnoreCase)
         {
