@@ -189,7 +189,7 @@ namespace EvmeRen
                     // Skips a tick while any refresh is running, so slow ticks never overlap. The
                     // run scope below marks this tick as active until the handler exits.
                     if (ViewModel == null || ViewModel.IsLibraryRefreshing || IsLibraryRefreshRunActive) return;
-                    using var __pollRun = BeginLibraryRefreshRun(logAfter: false);
+                    using var __pollRun = BeginLibraryRefreshRun(false);
 
                     // Snapshot Games once so every closure below can capture it.
                     var __pollSnapshot = ViewModel?.Games != null
@@ -235,7 +235,7 @@ namespace EvmeRen
                     System.Threading.Interlocked.Exchange(ref _deferredNewCopyAdds, null);
                     // Metadata-only import: owned games are refreshed without adding entries here.
                     // Adding is left to the offer step.
-                    try { await System.Threading.Tasks.Task.Run(() => SyncOwnedGamesAtLaunchAsync("poll", importMetadataOnly: true)); } catch { }
+                    try { await System.Threading.Tasks.Task.Run(() => SyncOwnedGamesAtLaunchAsync("poll", deferAnnounce: true)); } catch { }
                     if (IsLibraryRefreshStopped) return;
                     // Silent offer: no feedback is shown during a background poll.
                     try { await OfferNewLocalGamesIfEnabledAsync(

@@ -312,7 +312,7 @@ namespace EvmeRen
                     || string.IsNullOrWhiteSpace(FirstNonEmpty(game.PlatformAvatar, AccountScopedStamp(game, platformKey, g => g.PlatformAvatar)))
                     || string.IsNullOrWhiteSpace(FirstNonEmpty(game.PlatformMemberSince, AccountScopedStamp(game, platformKey, g => g.PlatformMemberSince)));
                 if (wantsBackfill)
-                    TryBackfillPlatformAccountAsync(game);
+                    _ = BackfillGameOrdering(game);
             }
 
             SyncPlatformAccountElements();

@@ -89,7 +89,7 @@ namespace EvmeRen
                     RefreshShownGameActionButton();
                     return true;
                 }
-                if (state != GameCloseState.Idle) return true;
+                if (state != GameCloseState.NotClosing) return true;
                 // Returning false only when the game is idle and not running lets the caller treat
                 // the button as a normal play/install action.
                 if (!coordinator.IsGameRunning(id)) return false;
