@@ -82,7 +82,7 @@ public partial class MainWindow
                     if (ViewModel != null)
                         ViewModel.PropertyChanged += (s, e) =>
                         {
-                            if (e.PropertyName == nameof(MainWindowViewModel.ActivePage))
+                            if (e.PropertyName == nameof(MainViewModel.ActivePage))
                                 NowPlayingVm.SetActivePage(ViewModel.ActivePage);
                         };
                 }

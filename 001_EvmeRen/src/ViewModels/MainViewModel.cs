@@ -16,7 +16,6 @@ using System.IO;
 using EvmeRen.Services.Media;
 using EvmeRen.Services.Sharing;
 using EvmeRen.Helpers.Diagnostics;
-using EvmeRen.ViewModels.Career;
 
 namespace EvmeRen.ViewModels
 {
@@ -1995,6 +1994,14 @@ namespace EvmeRen.ViewModels
 
         #region Home Page State
 
+
+        // The page hero's platform label, title and subtitle while the account's games come down.
+        private string _currentPlatform, _heroTitle, _heroSubtitle;
+        public string CurrentPlatform { get => _currentPlatform; set { if (_currentPlatform != value) { _currentPlatform = value; OnPropertyChanged(nameof(CurrentPlatform)); } } }
+        public string HeroTitle { get => _heroTitle; set { if (_heroTitle != value) { _heroTitle = value; OnPropertyChanged(nameof(HeroTitle)); } } }
+        public string HeroSubtitle { get => _heroSubtitle; set { if (_heroSubtitle != value) { _heroSubtitle = value; OnPropertyChanged(nameof(HeroSubtitle)); } } }
+        // The page art follows the library, so it is re-chosen once games arrive.
+        public void RefreshPageHeroArtwork() => UpdateThemeBackgrounds();
 
         private string _homeLibraryHeading = "WELCOME TO EVMEREN";
         public string HomeLibraryHeading
