@@ -19,15 +19,10 @@ using Microsoft.Web.WebView2.Wpf;
 using EvmeRen.Services.Core;
 using EvmeRen.Services.Platform;
 using EvmeRen.Services.Data;
-using EvmeRen.Services.External;
-using EvmeRen.Services.System;
-using EvmeRen.Services.UI;
-using EvmeRen.Services.Updates;
 using EvmeRen.Models;
 using EvmeRen.ViewModels;
 using EvmeRen.Views;
 using EvmeRen.Helpers;
-using EvmeRen.Helpers.Converters;
 using EvmeRen.Helpers.Localization;
 using EvmeRen.Controls;
 

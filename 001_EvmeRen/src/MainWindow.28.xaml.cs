@@ -19,11 +19,9 @@ using EvmeRen.Helpers.Achievements;
 using EvmeRen.Helpers.Localization;
 using EvmeRen.Models;
 using EvmeRen.Services;
-using EvmeRen.Services.Store;
 using EvmeRen.Services.Achievements;
 using EvmeRen.Services.GameAdding;
 using EvmeRen.ViewModels;
-using EvmeRen.Windows;
 
 namespace EvmeRen
 {

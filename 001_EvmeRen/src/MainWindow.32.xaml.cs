@@ -11,7 +11,6 @@ using EvmeRen.Models;
 using EvmeRen.Models.Pulse;
 using EvmeRen.Models.Retro;
 using EvmeRen.Services.Platform;
-using EvmeRen.Services.Video;
 using EvmeRen.ViewModels.Retro;
 
 

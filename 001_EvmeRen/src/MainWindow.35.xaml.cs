@@ -1,12 +1,7 @@
 using EvmeRen.Helpers;
-using EvmeRen.Helpers.Infrastructure;
-using EvmeRen.Helpers.Navigation;
 using EvmeRen.Helpers.Platform;
-using EvmeRen.Helpers.Ui;
 using EvmeRen.Services;
 using EvmeRen.Services.Platform;
-using EvmeRen.Services.Sharing;
-using EvmeRen.Tray;
 using EvmeRen.ViewModels;
 using EvmeRen.Views.Pages;
 using EvmeRen.Views.Windows;

@@ -47,23 +47,15 @@ using EvmeRen.Resources;
 
 using EvmeRen.Services;
 
-using EvmeRen.Services.Backup;
 
 using EvmeRen.Services.Core;
 
-using EvmeRen.Services.Hardware;
 
-using EvmeRen.Services.Launcher;
 
-using EvmeRen.Services.Library;
 
-using EvmeRen.Services.Recommendations;
 
-using EvmeRen.Services.Stats;
 
-using EvmeRen.Services.Onboarding;
 
-using EvmeRen.Services.System;
 
 using EvmeRen.ViewModels;
 

@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using EvmeRen.Models;
 using EvmeRen.Models.Retro;
 using EvmeRen.Helpers.Achievements;
-using EvmeRen.Services.Backup;
 using EvmeRen.Services.Platform;
 using EvmeRen.Views.Dialogs;
 

@@ -1,8 +1,6 @@
 using EvmeRen.Helpers;
-using EvmeRen.Helpers.Backlog;
 using EvmeRen.Helpers.Imaging;
 using EvmeRen.Helpers.Localization;
-using EvmeRen.Helpers.Metadata;
 using EvmeRen.Helpers.UI;
 using EvmeRen.Models;
 using EvmeRen.Models.Pulse;
