@@ -15,7 +15,6 @@ using EvmeRen.Controls.Social;
 using EvmeRen.Helpers;
 using EvmeRen.Helpers.Imaging;
 using EvmeRen.Helpers.Localization;
-using EvmeRen.Helpers.Overlays;
 using EvmeRen.Models;
 using EvmeRen.Models.Platform;
 using EvmeRen.Models.Social;

@@ -1,5 +1,4 @@
 using System.Windows.Media;
-using EvmeRen.Core;
 
 namespace EvmeRen.ViewModels.Pages;
 

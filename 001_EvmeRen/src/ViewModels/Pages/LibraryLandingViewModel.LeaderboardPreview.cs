@@ -1,16 +1,6 @@
 using System.Windows;
-using EvmeRen.Models.Community;
 using EvmeRen.Models.History;
-using EvmeRen.Models.Sync;
 using EvmeRen.Helpers;
-using EvmeRen.ViewModels.Base;
-using EvmeRen.Services.Cache;
-using EvmeRen.Services.Community;
-using GSAppPath = EvmeRen.Services.AppPath;
-using EvmeRen.Services.History;
-using EvmeRen.Services.System;
-using EvmeRen.Services.Sync;
-using EvmeRen.Services.Games;
 
 namespace EvmeRen.ViewModels.Pages
 {

@@ -1,6 +1,5 @@
 using System.Windows;
 using EvmeRen.Helpers;
-using EvmeRen.ViewModels.Base;
 
 namespace EvmeRen.ViewModels.Pages
 {

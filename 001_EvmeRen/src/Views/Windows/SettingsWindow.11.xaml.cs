@@ -1,9 +1,5 @@
-using EvmeRen.Core.Interfaces;
-using EvmeRen.Core.Services;
 using EvmeRen.Models;
-using EvmeRen.Utils;
 using EvmeRen.ViewModels;
-using EvmeRen.Views.UserControls;
 using System.Windows;
 using System.Windows.Controls;
 using Application = System.Windows.Application;

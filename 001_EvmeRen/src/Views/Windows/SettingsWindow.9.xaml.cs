@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using EvmeRen.Helpers.Localization;
 using EvmeRen.ViewModels;
-using EvmeRen.Helpers.Ui;
 using EvmeRen.Services.Core;
 
 namespace EvmeRen.Views.Windows;

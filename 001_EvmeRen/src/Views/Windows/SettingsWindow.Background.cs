@@ -8,8 +8,6 @@ using System.Windows.Threading;
 using EvmeRen.Services.Core;
 using EvmeRen.Services.Career;
 using EvmeRen.Services.Data;
-using EvmeRen.Services.Notifications;
-using EvmeRen.Services.System;
 using EvmeRen.Models;
 using EvmeRen.Models.Overlay;
 using System.Linq;
@@ -22,7 +20,6 @@ using System.IO;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using System.Text.Json;
-using EvmeRen.Helpers.Services;
 using System.Net.Http;
 using System.Windows.Media.Effects;
 using LiveChartsCore.SkiaSharpView.WPF;
@@ -30,7 +27,6 @@ using SkiaSharp;
 using LiveChartsCore.SkiaSharpView;
 using EvmeRen.Helpers.Localization;
 using EvmeRen.Helpers;
-using EvmeRen.Services.Integrations.Steam;
 using EvmeRen.Helpers.Imaging;
 
 namespace EvmeRen.Views.Windows

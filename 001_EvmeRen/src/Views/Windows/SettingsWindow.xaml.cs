@@ -9,15 +9,9 @@ using System.Windows.Controls.Primitives;
 using EvmeRen.Services;
 using EvmeRen.Services.Core;
 using EvmeRen.Services.Data;
-using EvmeRen.Services.Observability;
 using EvmeRen.Services.Server;
-using EvmeRen.Services.Sound;
-using EvmeRen.Services.ThemeAndColor;
-using EvmeRen.Services.System;
 using EvmeRen.Helpers;
 using EvmeRen.Models;
-using EvmeRen.ViewModels.Core;
-using EvmeRen.Services.Gamification;
 
 namespace EvmeRen.Views.Windows
 {
