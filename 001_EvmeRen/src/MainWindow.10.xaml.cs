@@ -14,8 +14,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
-using EvmeRen.Theme;
-using MessageBox = EvmeRen.Controls.ThemedMessageBox;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -33,7 +31,6 @@ using LiveChartsCore.SkiaSharpView.Painting;
 using LiveChartsCore.SkiaSharpView.WPF;
 using EvmeRen.Models;
 using EvmeRen.Controls;
-using EvmeRen.Windows;
 using EvmeRen.Helpers;
 using EvmeRen.Helpers.Localization;
 using EvmeRen.Services;
@@ -45,7 +42,6 @@ using Forms = System.Windows.Forms;
 using Label = System.Windows.Controls.Label;
 using ListView = System.Windows.Controls.ListView;
 using RadioButton = System.Windows.Controls.RadioButton;
-using Splitter = System.Windows.Controls.Splitter;
 using Path = System.IO.Path;
 
 namespace EvmeRen
@@ -156,7 +152,7 @@ namespace EvmeRen
                 // Start the serverside reads NOW, behind the local disk scan, so their round
                 // trips overlap it instead of queueing after it.
                 var credsPull = PullServerPlatformCredentialsAsync(force: true);
-                var accountSync = SyncAccountEverythingAsync("manual refresh", forceLibrary: true);
+                var accountSync = SyncAccountEverythingAsync("manual refresh", true);
 
                 // ---- Phase 1: find games on disk (local, fast). ----
                 ViewModel.RefreshStatusText = LocalizationManager.Tr("Checking your game folders");
@@ -184,11 +180,7 @@ namespace EvmeRen
                 Interlocked.Exchange(ref _deferredNewCopyAdds, null);
                 try
                 {
-                    platformAdded = await SyncOwnedGamesFromLinkedPlatformsAsync(
-                        showNoNewMessage: true, skipIfCloudSyncedRecently: true,
-                        log: null,
-                        includeSteam: true,
-                        includeLibraryShelves: true, ignoreRecentCloudMarker: true);
+                    platformAdded = await SyncOwnedGamesFromLinkedPlatformsAsync(true, true, null, true, true, true);
                 }
                 catch { }
 

@@ -1,262 +1,237 @@
 using System.IO;
-using System.Linq;
 using System.Text.RegularExpressions;
 using EvmeRen.Services.Platform;
 
 namespace EvmeRen.Services.Social;
 
-/// <summary>One screenshot or video found in a capture folder.</summary>
-public sealed class SpotlightMediaItem
-{
-    public string FilePath { get; set; } = "";
-    public string GameName { get; set; } = "";
-    public SpotlightMediaType MediaType { get; set; }
-    public DateTime CaptureDate { get; set; }
-    public long FileSize { get; set; }
-    /// <summary>Pixel size, 0 until the viewer has read it from the file.</summary>
-    public int Width { get; set; }
-    public int Height { get; set; }
-}
-
-/// <summary>The captures of one game.</summary>
-public sealed class SpotlightAlbum
-{
-    public string GameName { get; set; } = "";
-    public List<SpotlightMediaItem> Items { get; set; } = new();
-    public int ItemCount => Items.Count;
-    public DateTime LatestCapture => Items.Count == 0 ? default : Items.Max(i => i.CaptureDate);
-}
-
 /// <summary>
-/// The Spotlight library: every screenshot and video in the capture folders the discovery service
-/// found (GeForce, Game Bar, Steam, OBS and the rest), grouped by game. A scan reads the folders
-/// (a shallow folder only at its top level), and file watchers report captures added or removed
-/// between scans.
+/// The Spotlight page's media library: every screenshot and clip in the capture folders that
+/// <see cref="CaptureDiscoveryService"/> found, grouped into one album per game.
+///
+/// <para>A capture's game is the first folder between the capture root and the file (capture
+/// tools file clips as <c>&lt;root&gt;\&lt;Game&gt;\clip.mp4</c>), skipping generic folder
+/// names such as "Screenshots". A file directly in the root belongs to the tool's own album,
+/// except for the Windows Game Bar, which names files "&lt;Game&gt; &lt;date&gt; &lt;time&gt;".</para>
+///
+/// <para>Lists come back newest first; albums are ordered by their newest capture.</para>
 /// </summary>
-public sealed class SpotlightService : IDisposable
+public class SpotlightService
 {
-    private const int MaxDepth = 4;
-    private static readonly string[] ImageExtensions = { ".png", ".jpg", ".jpeg", ".bmp", ".gif", ".webp", ".jxr", ".tga", ".tiff" };
-    private static readonly string[] VideoExtensions = { ".mp4", ".mkv", ".mov", ".webm", ".avi", ".wmv", ".flv", ".m4v" };
+    private static readonly HashSet<string> ImageExtensions = new(StringComparer.OrdinalIgnoreCase)
+        { ".png", ".jpg", ".jpeg", ".bmp", ".tiff", ".tga", ".gif", ".webp" };
+    private static readonly HashSet<string> VideoExtensions = new(StringComparer.OrdinalIgnoreCase)
+        { ".mp4", ".avi", ".mkv", ".wmv", ".mov", ".webm", ".flv", ".m4v" };
+
+    /// <summary>Folder names that say what a folder holds rather than which game.</summary>
     private static readonly HashSet<string> GenericFolders = new(StringComparer.OrdinalIgnoreCase)
-        { "screenshots", "screenshot", "captures", "capture", "videos", "video", "recordings", "clips", "thumbnails", "output", "movies", "remote" };
-    private static readonly Regex DatedName = new(@"^(.*?)[\s_\-]*\(?\d{4}[-_.]\d{2}[-_.]\d{2}", RegexOptions.Compiled);
+        { "screenshots", "screenshot", "recordings", "clips", "captures", "videos", "replays", "highlights", "snaps" };
 
-    private readonly object _gate = new();
-    private readonly SemaphoreSlim _scanLock = new(1, 1);
-    private readonly List<FileSystemWatcher> _watchers = new();
-    private Dictionary<string, SpotlightMediaItem> _items = new(StringComparer.OrdinalIgnoreCase);
-    private List<DiscoveredCapturePath> _roots = new();
+    /// <summary>The date and time a Game Bar capture's file name ends with.</summary>
+    private static readonly Regex DatedSuffix = new(@"\s+\d{1,4}[-_.]\d{1,2}[-_.]\d{1,4}(\s.*)?$", RegexOptions.Compiled);
+
+    private readonly object _lock = new();
+    private Dictionary<string, SpotlightMediaItem> _media = new(StringComparer.OrdinalIgnoreCase);
     private CaptureDiscoveryService? _discovery;
+    private Task? _scanTask;
 
+    /// <summary>True once the first scan has finished.</summary>
     public bool IsReady { get; private set; }
 
+    /// <summary>A capture that appeared since the previous scan (not raised by the first scan).</summary>
     public event EventHandler<SpotlightMediaItem>? MediaAdded;
+    /// <summary>The path of a capture that is gone since the previous scan.</summary>
     public event EventHandler<string>? MediaRemoved;
     public event EventHandler? ScanCompleted;
 
-    /// <summary>The folders come from this discovery service; its own scans trigger a rescan.</summary>
-    public void SetDiscoveryService(CaptureDiscoveryService discovery)
-    {
-        if (discovery == null || ReferenceEquals(discovery, _discovery)) return;
-        if (_discovery != null) _discovery.ScanCompleted -= OnDiscoveryScanned;
-        _discovery = discovery;
-        _discovery.ScanCompleted += OnDiscoveryScanned;
-    }
+    public void SetDiscoveryService(CaptureDiscoveryService discovery) => _discovery = discovery;
 
-    /// <summary>Finds the capture folders, then reads them, off the UI thread.</summary>
+    /// <summary>
+    /// Fire-and-forget start-up pass: refresh the discovered folders, then scan them.
+    /// </summary>
     public void StartBackgroundScan()
     {
         _ = Task.Run(async () =>
         {
-            try { if (_discovery != null) await _discovery.InitializeAsync().ConfigureAwait(false); }
-            catch { /* the known folders are still scanned */ }
-            await ScanAllCaptureDirectoriesAsync().ConfigureAwait(false);
+            try
+            {
+                if (_discovery != null) await _discovery.InitializeAsync().ConfigureAwait(false);
+                await ScanAllCaptureDirectoriesAsync().ConfigureAwait(false);
+            }
+            catch (Exception ex) { Helpers.CrashLogger.Breadcrumb($"SpotlightService background scan: {ex.Message}"); }
         });
     }
 
-    private void OnDiscoveryScanned(object? sender, EventArgs e) => _ = ScanAllCaptureDirectoriesAsync();
-
-    /// <summary>Rereads every capture folder; one scan at a time.</summary>
-    public async Task ScanAllCaptureDirectoriesAsync()
+    /// <summary>Scan every folder the discovery service knows.</summary>
+    public Task ScanAllCaptureDirectoriesAsync()
     {
-        await _scanLock.WaitAsync().ConfigureAwait(false);
-        try
+        IEnumerable<DiscoveredCapturePath> roots;
+        try { roots = _discovery?.GetDiscoveredPaths() ?? new List<DiscoveredCapturePath>(); }
+        catch { roots = new List<DiscoveredCapturePath>(); }
+        return ScanAsync(roots);
+    }
+
+    /// <summary>
+    /// Scan the given capture folders and replace the library with what they hold. A scan that
+    /// is still running is returned instead of starting a second one.
+    /// </summary>
+    public Task ScanAsync(IEnumerable<DiscoveredCapturePath> roots)
+    {
+        var list = roots?.Where(r => r != null && !string.IsNullOrWhiteSpace(r.Path)).ToList() ?? new();
+        lock (_lock)
         {
-            var roots = (_discovery?.GetDiscoveredPaths() ?? new List<DiscoveredCapturePath>())
-                .Where(r => !string.IsNullOrWhiteSpace(r.Path) && Directory.Exists(r.Path))
-                .GroupBy(r => Path.GetFullPath(r.Path).TrimEnd(Path.DirectorySeparatorChar), StringComparer.OrdinalIgnoreCase)
-                .Select(g => g.First())
-                .ToList();
-            var found = await Task.Run(() =>
-            {
-                var map = new Dictionary<string, SpotlightMediaItem>(StringComparer.OrdinalIgnoreCase);
-                foreach (var root in roots)
-                    foreach (var file in Enumerate(root.Path, root.ShallowScan ? 0 : MaxDepth))
-                        if (!map.ContainsKey(file) && TryRead(root.Path, file) is { } item) map[file] = item;
-                return map;
-            }).ConfigureAwait(false);
-            lock (_gate)
-            {
-                _items = found;
-                _roots = roots;
-            }
-            Watch(roots);
+            if (_scanTask != null && !_scanTask.IsCompleted) return _scanTask;
+            _scanTask = RunScanAsync(list);
+            return _scanTask;
+        }
+    }
+
+    private async Task RunScanAsync(List<DiscoveredCapturePath> roots)
+    {
+        var found = await Task.Run(() => Collect(roots)).ConfigureAwait(false);
+
+        List<SpotlightMediaItem> added;
+        List<string> removed;
+        bool wasReady;
+        lock (_lock)
+        {
+            wasReady = IsReady;
+            added = found.Values.Where(i => !_media.ContainsKey(i.FilePath)).ToList();
+            removed = _media.Keys.Where(k => !found.ContainsKey(k)).ToList();
+            // Dimensions already learnt from the preview are kept for files still there.
+            foreach (var item in found.Values)
+                if (_media.TryGetValue(item.FilePath, out var old) && old.FileSize == item.FileSize)
+                { item.Width = old.Width; item.Height = old.Height; }
+            _media = found;
             IsReady = true;
         }
-        finally { _scanLock.Release(); }
-        try { ScanCompleted?.Invoke(this, EventArgs.Empty); } catch { /* page handler */ }
-    }
 
-    /// <summary>Newest capture first.</summary>
-    public Task<List<SpotlightMediaItem>> GetAllMediaAsync()
-    {
-        lock (_gate) return Task.FromResult(_items.Values.OrderByDescending(i => i.CaptureDate).ToList());
-    }
-
-    /// <summary>One album per game, each newest first, the most recently captured game first.</summary>
-    public Task<List<SpotlightAlbum>> GetAlbumsByGameAsync()
-    {
-        lock (_gate)
+        if (wasReady)
         {
-            return Task.FromResult(_items.Values
-                .GroupBy(i => i.GameName, StringComparer.OrdinalIgnoreCase)
-                .Select(g => new SpotlightAlbum { GameName = g.First().GameName, Items = g.OrderByDescending(i => i.CaptureDate).ToList() })
-                .OrderByDescending(a => a.LatestCapture)
-                .ToList());
+            foreach (var item in added) { try { MediaAdded?.Invoke(this, item); } catch { } }
+            foreach (var path in removed) { try { MediaRemoved?.Invoke(this, path); } catch { } }
         }
+        try { ScanCompleted?.Invoke(this, EventArgs.Empty); } catch { }
     }
 
-    public Task<SpotlightStorageInsight> GetStorageInsightAsync()
+    private static Dictionary<string, SpotlightMediaItem> Collect(List<DiscoveredCapturePath> roots)
     {
-        lock (_gate)
+        var found = new Dictionary<string, SpotlightMediaItem>(StringComparer.OrdinalIgnoreCase);
+        // Specific tool folders first, so a file also reached through a shallow Videos/Pictures
+        // root keeps the tool's game and source.
+        foreach (var root in roots.OrderBy(r => r.ShallowScan))
         {
-            var all = _items.Values;
-            return Task.FromResult(new SpotlightStorageInsight
+            if (!Directory.Exists(root.Path)) continue;
+            foreach (var file in EnumerateCaptureFiles(root))
             {
-                TotalCaptures = all.Count,
-                TotalGames = all.Select(i => i.GameName).Distinct(StringComparer.OrdinalIgnoreCase).Count(),
-                TotalSizeBytes = all.Sum(i => i.FileSize),
-                ScreenshotCount = all.Count(i => i.MediaType == SpotlightMediaType.Screenshot),
-                VideoCount = all.Count(i => i.MediaType == SpotlightMediaType.Video),
-            });
+                if (found.ContainsKey(file)) continue;
+                var item = TryMakeItem(root, file);
+                if (item != null) found[file] = item;
+            }
+        }
+        return found;
+    }
+
+    /// <summary>
+    /// A shallow root (the whole Videos or Pictures folder) gives only the files one folder down,
+    /// in the folders users make per game; any other root is searched to the bottom.
+    /// </summary>
+    private static IEnumerable<string> EnumerateCaptureFiles(DiscoveredCapturePath root)
+    {
+        var opts = new EnumerationOptions { IgnoreInaccessible = true, RecurseSubdirectories = !root.ShallowScan };
+        IEnumerable<string> folders = root.ShallowScan
+            ? SafeDirectories(root.Path)
+            : new[] { root.Path };
+        foreach (var folder in folders)
+        {
+            IEnumerable<string> files;
+            try { files = Directory.EnumerateFiles(folder, "*", opts).ToList(); }
+            catch { continue; }
+            foreach (var f in files)
+            {
+                var ext = Path.GetExtension(f);
+                if (ImageExtensions.Contains(ext) || VideoExtensions.Contains(ext)) yield return f;
+            }
         }
     }
 
-    private static IEnumerable<string> Enumerate(string dir, int depth)
+    private static IEnumerable<string> SafeDirectories(string path)
     {
-        string[] files;
-        try { files = Directory.GetFiles(dir); }
-        catch { yield break; }
-        foreach (var f in files) yield return f;
-        if (depth <= 0) yield break;
-        string[] subs;
-        try { subs = Directory.GetDirectories(dir); }
-        catch { yield break; }
-        foreach (var s in subs)
-            foreach (var f in Enumerate(s, depth - 1))
-                yield return f;
+        try { return Directory.GetDirectories(path); }
+        catch { return Array.Empty<string>(); }
     }
 
-    /// <summary>A media file as an item; null for other files and unreadable ones.</summary>
-    internal static SpotlightMediaItem? TryRead(string root, string file)
+    private static SpotlightMediaItem? TryMakeItem(DiscoveredCapturePath root, string file)
     {
-        var ext = Path.GetExtension(file);
-        SpotlightMediaType type;
-        if (ImageExtensions.Contains(ext, StringComparer.OrdinalIgnoreCase)) type = SpotlightMediaType.Screenshot;
-        else if (VideoExtensions.Contains(ext, StringComparer.OrdinalIgnoreCase)) type = SpotlightMediaType.Video;
-        else return null;
         try
         {
             var info = new FileInfo(file);
-            if (!info.Exists || info.Length == 0) return null;
             return new SpotlightMediaItem
             {
                 FilePath = info.FullName,
-                GameName = GameNameFor(root, info.FullName),
-                MediaType = type,
-                CaptureDate = info.CreationTime < info.LastWriteTime ? info.CreationTime : info.LastWriteTime,
+                GameName = ResolveGameName(root, info.FullName),
+                MediaType = VideoExtensions.Contains(info.Extension) ? SpotlightMediaType.Video : SpotlightMediaType.Screenshot,
+                CaptureDate = info.LastWriteTime,
                 FileSize = info.Length,
+                Source = root.Source ?? string.Empty,
             };
         }
         catch { return null; }
     }
 
+    /// <summary>The game a capture belongs to, from where it sits under its root.</summary>
+    public static string ResolveGameName(DiscoveredCapturePath root, string filePath)
+    {
+        var rel = Path.GetRelativePath(root.Path, filePath);
+        var parts = rel.Split(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
+        for (int i = 0; i < parts.Length - 1; i++)
+            if (!GenericFolders.Contains(parts[i])) return parts[i];
+
+        if (root.Source is "Windows Game Bar" or "Windows Game DVR")
+        {
+            var stem = DatedSuffix.Replace(Path.GetFileNameWithoutExtension(filePath), string.Empty).Trim();
+            if (stem.Length > 0) return stem;
+        }
+        return string.IsNullOrWhiteSpace(root.Source) ? Helpers.Localization.LocalizationManager.Tr("Unknown") : root.Source;
+    }
+
+    private List<SpotlightMediaItem> Snapshot()
+    {
+        lock (_lock) return _media.Values.ToList();
+    }
+
+    /// <summary>Every capture, newest first.</summary>
+    public Task<List<SpotlightMediaItem>> GetAllMediaAsync()
+        => Task.FromResult(Snapshot().OrderByDescending(i => i.CaptureDate).ThenBy(i => i.FilePath, StringComparer.OrdinalIgnoreCase).ToList());
+
     /// <summary>
-    /// Capture tools keep a folder per game (NVIDIA\Game\shot.png), so the first folder under the
-    /// capture root names the game unless it is a generic one (Screenshots, Captures…); otherwise
-    /// the file name's text before its date does ("Game 2024-05-01 20-14-03.png"). "Other" when
-    /// neither gives a name.
+    /// One album per game (names compared ignoring case), captures newest first; the album with
+    /// the newest capture comes first, ties by name.
     /// </summary>
-    internal static string GameNameFor(string root, string file)
+    public Task<List<SpotlightAlbum>> GetAlbumsByGameAsync()
     {
-        try
-        {
-            var rel = Path.GetRelativePath(root, Path.GetDirectoryName(file) ?? root);
-            if (rel != "." && !rel.StartsWith("..", StringComparison.Ordinal))
+        var albums = Snapshot()
+            .GroupBy(i => i.GameName, StringComparer.OrdinalIgnoreCase)
+            .Select(g => new SpotlightAlbum
             {
-                foreach (var part in rel.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))
-                    if (part.Length > 0 && !GenericFolders.Contains(part) && !part.All(char.IsDigit)) return part;
-            }
-        }
-        catch { }
-        var m = DatedName.Match(Path.GetFileNameWithoutExtension(file));
-        var fromName = m.Success ? m.Groups[1].Value.Trim(' ', '_', '-', '(') : "";
-        return fromName.Length > 0 && !fromName.All(char.IsDigit) ? fromName : "Other";
+                GameName = g.First().GameName,
+                Items = g.OrderByDescending(i => i.CaptureDate).ThenBy(i => i.FilePath, StringComparer.OrdinalIgnoreCase).ToList(),
+            })
+            .OrderByDescending(a => a.LatestCapture)
+            .ThenBy(a => a.GameName, StringComparer.OrdinalIgnoreCase)
+            .ToList();
+        return Task.FromResult(albums);
     }
 
-    private void Watch(List<DiscoveredCapturePath> roots)
+    public Task<SpotlightStorageInsight> GetStorageInsightAsync()
     {
-        lock (_gate)
+        var all = Snapshot();
+        return Task.FromResult(new SpotlightStorageInsight
         {
-            foreach (var w in _watchers) w.Dispose();
-            _watchers.Clear();
-            foreach (var root in roots)
-            {
-                try
-                {
-                    var w = new FileSystemWatcher(root.Path) { IncludeSubdirectories = !root.ShallowScan, EnableRaisingEvents = false };
-                    w.Created += (_, e) => _ = OnCreatedAsync(root.Path, e.FullPath);
-                    w.Deleted += (_, e) => OnDeleted(e.FullPath);
-                    w.Renamed += (_, e) => { OnDeleted(e.OldFullPath); _ = OnCreatedAsync(root.Path, e.FullPath); };
-                    w.EnableRaisingEvents = true;
-                    _watchers.Add(w);
-                }
-                catch { /* a folder that can't be watched is still rescanned */ }
-            }
-        }
-    }
-
-    private async Task OnCreatedAsync(string root, string path)
-    {
-        // The capture tool is usually still writing; give it a moment before reading the size.
-        await Task.Delay(1500).ConfigureAwait(false);
-        if (TryRead(root, path) is not { } item) return;
-        lock (_gate)
-        {
-            if (_items.ContainsKey(item.FilePath)) return;
-            _items[item.FilePath] = item;
-        }
-        try { MediaAdded?.Invoke(this, item); } catch { }
-    }
-
-    private void OnDeleted(string path)
-    {
-        bool removed;
-        lock (_gate) removed = _items.Remove(path);
-        if (removed)
-        {
-            try { MediaRemoved?.Invoke(this, path); } catch { }
-        }
-    }
-
-    public void Dispose()
-    {
-        lock (_gate)
-        {
-            foreach (var w in _watchers) w.Dispose();
-            _watchers.Clear();
-        }
-        if (_discovery != null) _discovery.ScanCompleted -= OnDiscoveryScanned;
+            TotalCaptures = all.Count,
+            TotalGames = all.Select(i => i.GameName).Distinct(StringComparer.OrdinalIgnoreCase).Count(),
+            TotalSizeBytes = all.Sum(i => i.FileSize),
+            ScreenshotCount = all.Count(i => i.MediaType == SpotlightMediaType.Screenshot),
+            VideoCount = all.Count(i => i.MediaType == SpotlightMediaType.Video),
+        });
     }
 }
