@@ -13,10 +13,7 @@ using EvmeRen.Services.Data;
 using System.Collections.ObjectModel;
 using System.Windows.Threading;
 using System.IO;
-using EvmeRen.Services.Media;
-using EvmeRen.Services.Sharing;
 using EvmeRen.Helpers.Diagnostics;
-using EvmeRen.ViewModels.Career;
 
 namespace EvmeRen.ViewModels
 {
