@@ -8,10 +8,8 @@ using System.Windows.Threading;
 using EvmeRen.Helpers;
 using EvmeRen.Helpers.Localization;
 using EvmeRen.Models;
-using EvmeRen.Models.UI;
 using EvmeRen.ViewModels;
 using EvmeRen.Views.Windows;
-using EvmeRen.Views.Controls;
 
 namespace EvmeRen.Services.Core
 {

@@ -12,7 +12,6 @@ using EvmeRen.Services.Platform.Executables;
 using EvmeRen.Services.Platform.Launching;
 using EvmeRen.Services.Server;
 using EvmeRen.Views.Dialogs;
-using EvmeRen.Windows;
 using Microsoft.Win32;
 
 namespace EvmeRen.Services.Data;
