@@ -18,22 +18,16 @@ using EvmeRen.Controls;
 using EvmeRen.Helpers;
 using EvmeRen.Helpers.Platform;
 using EvmeRen.Models;
-using EvmeRen.Models.AutoBackup;
 using EvmeRen.Services.Core;
 using EvmeRen.Services.Data;
-using EvmeRen.Services.Export;
-using EvmeRen.Services.Integration;
 using EvmeRen.Services.Platform;
-using EvmeRen.Services.Platform.Auth;
 using EvmeRen.Services.Platform.Ea;
 using EvmeRen.Services.Platform.Epic;
-using EvmeRen.Services.Platform.Gog;
 using EvmeRen.Services.Platform.Psn;
 using EvmeRen.Services.Platform.Riot;
 using EvmeRen.Services.Platform.Steam;
 using EvmeRen.Services.Social;
 using EvmeRen.ViewModels;
-using Xbox = EvmeRen.Xbox;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 using System.Windows.Media.Animation;
@@ -47,10 +41,6 @@ using System.Security.Principal;
 using EvmeRen.Services.GameAdding;
 using EvmeRen.Helpers.Localization;
 using Vortice.DXGI;
-using SYRIVEL.Updater.Services;
-using EvmeRen.Services.Export.UnifiedExport;
-using EvmeRen.Services.Export.UnifiedExport.Targets;
-using EvmeRen.Services.Integration.SecondaryStorageMigration;
 using Windows.Media.Control;
 
 namespace EvmeRen
@@ -322,7 +312,7 @@ namespace EvmeRen
                     || string.IsNullOrWhiteSpace(FirstNonEmpty(game.PlatformAvatar, AccountScopedStamp(game, platformKey, g => g.PlatformAvatar)))
                     || string.IsNullOrWhiteSpace(FirstNonEmpty(game.PlatformMemberSince, AccountScopedStamp(game, platformKey, g => g.PlatformMemberSince)));
                 if (wantsBackfill)
-                    TryBackfillPlatformAccountAsync(game);
+                    _ = BackfillGameOrdering(game);
             }
 
             SyncPlatformAccountElements();
