@@ -1292,7 +1292,7 @@ namespace EvmeRen
                 // ScreenScraper client.
                 var screenScraperClient = new EvmeRen.Services.Retro.ScreenScraperClient(
                     EvmeRen.Services.Core.Services.GetService<EvmeRen.Services.Server.IRemoteConfigProvider>(),
-                    () => screenScraperAuth.Session);
+                    () => screenScraperAuth.Current);
                 // Auth and client refer to each other. The client needs auth's session at
                 // construction, so auth receives the client afterwards.
                 screenScraperAuth.AttachClient(screenScraperClient);
@@ -1458,7 +1458,7 @@ namespace EvmeRen
                 spotlightService.StartBackgroundScan();
 
                 // Spotlight favorites.
-                var spotlightFavorites = new EvmeRen.Services.Economy.SpotlightFavoritesService();
+                var spotlightFavorites = new EvmeRen.Services.Social.SpotlightFavoritesService();
                 EvmeRen.Services.Core.Services.RegisterService(spotlightFavorites);
 
                 // This runs after every service above exists, so cross-service subscriptions can

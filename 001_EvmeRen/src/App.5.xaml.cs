@@ -772,7 +772,6 @@ namespace EvmeRen
 
             // Core services
             Services!.RegisterService<ShortcutScanner>(new ShortcutScanner());
-            Services!.RegisterService<EvmeRen.Services.Data.ImageCacheService>(new EvmeRen.Services.Data.ImageCacheService());
             Services!.RegisterService<DatabaseService>(new DatabaseService());
             Services!.RegisterService<SyncService>(new SyncService(Services!));
             Services!.RegisterService<WatcherService>(new WatcherService(Services!));
