@@ -452,12 +452,12 @@ public partial class MainWindow : Window
         // Steps appear in the order they are added here.
         var list = new List<CoachMarkStep>();
         var page = RankingsPageContent;
-        AddCoachMarkStep(list, page?.BoardSelectorRail, "CoachMark_Rankings_Boards_Title", "CoachMark_Rankings_Boards_Body");
-        AddCoachMarkStep(list, page?.DesignSwitcherRow, "CoachMark_Rankings_View_Title", "CoachMark_Rankings_View_Body");
-        AddCoachMarkStep(list, page?.ScopePeriodChips, "CoachMark_Rankings_Header_Title", "CoachMark_Rankings_Header_Body");
-        AddCoachMarkStep(list, page?.YourPositionStrip, "CoachMark_Rankings_You_Title", "CoachMark_Rankings_You_Body");
-        AddCoachMarkStep(list, page?.LeaderboardTableBody, "CoachMark_Rankings_Table_Title", "CoachMark_Rankings_Table_Body");
-        AddCoachMarkStep(list, page?.PlayerProfilePanel, "CoachMark_Rankings_Profile_Title", "CoachMark_Rankings_Profile_Body");
+        AddCoachStep(list, page?.BoardSelectorRail, "CoachMark_Rankings_Boards_Title", "CoachMark_Rankings_Boards_Body");
+        AddCoachStep(list, page?.DesignSwitcherRow, "CoachMark_Rankings_View_Title", "CoachMark_Rankings_View_Body");
+        AddCoachStep(list, page?.ScopePeriodChips, "CoachMark_Rankings_Header_Title", "CoachMark_Rankings_Header_Body");
+        AddCoachStep(list, page?.YourPositionStrip, "CoachMark_Rankings_You_Title", "CoachMark_Rankings_You_Body");
+        AddCoachStep(list, page?.LeaderboardTableBody, "CoachMark_Rankings_Table_Title", "CoachMark_Rankings_Table_Body");
+        AddCoachStep(list, page?.PlayerProfilePanel, "CoachMark_Rankings_Profile_Title", "CoachMark_Rankings_Profile_Body");
         return list;
     }
 
@@ -465,12 +465,12 @@ public partial class MainWindow : Window
     {
         var list = new List<CoachMarkStep>();
         var page = FriendsPageContent;
-        AddCoachMarkStep(list, page?.FriendsTabBar, "CoachMark_Friends_Tabs_Title", "CoachMark_Friends_Tabs_Body");
-        AddCoachMarkStep(list, page?.FriendsListPanel, "CoachMark_Friends_List_Title", "CoachMark_Friends_List_Body");
-        AddCoachMarkStep(list, page?.AddFriendSearchBox, "CoachMark_Friends_Add_Title", "CoachMark_Friends_Add_Body");
-        AddCoachMarkStep(list, page?.ConversationHeader, "CoachMark_Friends_Convo_Title", "CoachMark_Friends_Convo_Body");
-        AddCoachMarkStep(list, page?.MessageThread, "CoachMark_Friends_Thread_Title", "CoachMark_Friends_Thread_Body");
-        AddCoachMarkStep(list, page?.MessageComposer, "CoachMark_Friends_Composer_Title", "CoachMark_Friends_Composer_Body");
+        AddCoachStep(list, page?.FriendsTabBar, "CoachMark_Friends_Tabs_Title", "CoachMark_Friends_Tabs_Body");
+        AddCoachStep(list, page?.FriendsListPanel, "CoachMark_Friends_List_Title", "CoachMark_Friends_List_Body");
+        AddCoachStep(list, page?.AddFriendSearchBox, "CoachMark_Friends_Add_Title", "CoachMark_Friends_Add_Body");
+        AddCoachStep(list, page?.ConversationHeader, "CoachMark_Friends_Convo_Title", "CoachMark_Friends_Convo_Body");
+        AddCoachStep(list, page?.MessageThread, "CoachMark_Friends_Thread_Title", "CoachMark_Friends_Thread_Body");
+        AddCoachStep(list, page?.MessageComposer, "CoachMark_Friends_Composer_Title", "CoachMark_Friends_Composer_Body");
         return list;
     }
 
@@ -478,9 +478,9 @@ public partial class MainWindow : Window
     {
         var list = new List<CoachMarkStep>();
         var page = SocialPageContent;
-        AddCoachMarkStep(list, page?.SocialFriendsPanel, "CoachMark_Social_Friends_Title", "CoachMark_Social_Friends_Body");
-        AddCoachMarkStep(list, page?.SocialFeedPanel, "CoachMark_Social_Feed_Title", "CoachMark_Social_Feed_Body");
-        AddCoachMarkStep(list, page?.SocialBoardPanel, "CoachMark_Social_Board_Title", "CoachMark_Social_Board_Body");
+        AddCoachStep(list, page?.SocialFriendsPanel, "CoachMark_Social_Friends_Title", "CoachMark_Social_Friends_Body");
+        AddCoachStep(list, page?.SocialFeedPanel, "CoachMark_Social_Feed_Title", "CoachMark_Social_Feed_Body");
+        AddCoachStep(list, page?.SocialBoardPanel, "CoachMark_Social_Board_Title", "CoachMark_Social_Board_Body");
         return list;
     }
 
@@ -488,13 +488,13 @@ public partial class MainWindow : Window
     {
         var list = new List<CoachMarkStep>();
         var page = CrosshairPageContent;
-        AddCoachMarkStep(list, page?.MasterToggleRow, "Turn your crosshair on or off", "Flip this switch to show or hide your on-screen crosshair instantly. The keyboard shortcut and Settings control the very same toggle.");
-        AddCoachMarkStep(list, page?.MyCrosshairsPanel, "Your saved crosshairs", "Every crosshair you build is saved in this column. Pick one with the dot on its right to make it active, or hit + NEW CROSSHAIR to start a fresh one.");
-        AddCoachMarkStep(list, page?.ReticleGalleryList, "134 ready-made shapes", "Browse a huge gallery of reticles - dots, crosses, rings, chevrons and more. Search by name or filter by type, then click one to load it.");
-        AddCoachMarkStep(list, page?.CustomizePanel, "Fine-tune the look", "Set the thickness, length, gap, colour, rotation, opacity and outline - and switch between a solid colour, a gradient or a colour cycle.");
-        AddCoachMarkStep(list, page?.OptionsPanel, "Placement and your hotkey", "Choose when and where it shows - only while you are in a game, or following your mouse across displays - and set the keyboard shortcut that toggles it on and off.");
-        AddCoachMarkStep(list, page?.LivePreviewPanel, "See it at real size", "A true-to-size preview of your crosshair exactly as it will sit over your game, so there are no surprises in the heat of the moment.");
-        AddCoachMarkStep(list, page?.DisplaysPanel, "Pick your monitor", "On a multi-monitor setup, click the display you want the crosshair on, or turn on Show on all monitors to put it on every screen.");
+        AddCoachStep(list, page?.MasterToggleRow, "Turn your crosshair on or off", "Flip this switch to show or hide your on-screen crosshair instantly. The keyboard shortcut and Settings control the very same toggle.");
+        AddCoachStep(list, page?.MyCrosshairsPanel, "Your saved crosshairs", "Every crosshair you build is saved in this column. Pick one with the dot on its right to make it active, or hit + NEW CROSSHAIR to start a fresh one.");
+        AddCoachStep(list, page?.ReticleGalleryList, "134 ready-made shapes", "Browse a huge gallery of reticles - dots, crosses, rings, chevrons and more. Search by name or filter by type, then click one to load it.");
+        AddCoachStep(list, page?.CustomizePanel, "Fine-tune the look", "Set the thickness, length, gap, colour, rotation, opacity and outline - and switch between a solid colour, a gradient or a colour cycle.");
+        AddCoachStep(list, page?.OptionsPanel, "Placement and your hotkey", "Choose when and where it shows - only while you are in a game, or following your mouse across displays - and set the keyboard shortcut that toggles it on and off.");
+        AddCoachStep(list, page?.LivePreviewPanel, "See it at real size", "A true-to-size preview of your crosshair exactly as it will sit over your game, so there are no surprises in the heat of the moment.");
+        AddCoachStep(list, page?.DisplaysPanel, "Pick your monitor", "On a multi-monitor setup, click the display you want the crosshair on, or turn on Show on all monitors to put it on every screen.");
         return list;
     }
 
@@ -591,18 +591,18 @@ public partial class MainWindow : Window
         FrameworkElement searchTarget = page?.StoreSearchBoxBorder;
         if (searchTarget == null)
             searchTarget = page?.SearchBox;
-        AddCoachMarkStep(list, searchTarget, "CoachMark_Store_Search_Title", "CoachMark_Store_Search_Body");
-        AddCoachMarkStep(list, page?.AllItemsButton, "CoachMark_Store_Categories_Title", "CoachMark_Store_Categories_Body");
-        AddCoachMarkStep(list, page?.FeaturesButton, "Features", "Unlockable app features you can buy with CR - extra saved layouts, higher limits and other tools that stay unlocked on your account.");
-        AddCoachMarkStep(list, page?.PagesButton, "CoachMark_Store_Pages_Title", "CoachMark_Store_Pages_Body");
-        AddCoachMarkStep(list, page?.BackgroundsButton, "Backgrounds", "Wallpapers for the app itself. Buy one and it becomes the backdrop behind your library.");
-        AddCoachMarkStep(list, page?.CosmeticsButton, "CoachMark_Store_Cosmetics_Title", "CoachMark_Store_Cosmetics_Body");
-        AddCoachMarkStep(list, page?.PrestigeButton, "Prestige rewards", "Exclusive items you unlock with the tokens you earn each time you prestige your account.");
-        AddCoachMarkStep(list, page?.WalletBalanceText, "CoachMark_Store_Wallet_Title", "CoachMark_Store_Wallet_Body");
-        AddCoachMarkStep(list, page?.FeaturedBanner, "CoachMark_Store_Featured_Title", "CoachMark_Store_Featured_Body");
-        AddCoachMarkStep(list, page?.StoreItemsGrid, "CoachMark_Store_Grid_Title", "CoachMark_Store_Grid_Body");
-        AddCoachMarkStep(list, page?.PurchaseHistoryPanel, "Your purchase history", "Everything you've bought is listed here with its date, so you can always check what you own.");
-        AddCoachMarkStep(list, page?.ProblemsWithPurchasesLink, "CoachMark_Store_Support_Title", "CoachMark_Store_Support_Body");
+        AddCoachStep(list, searchTarget, "CoachMark_Store_Search_Title", "CoachMark_Store_Search_Body");
+        AddCoachStep(list, page?.AllItemsButton, "CoachMark_Store_Categories_Title", "CoachMark_Store_Categories_Body");
+        AddCoachStep(list, page?.FeaturesButton, "Features", "Unlockable app features you can buy with CR - extra saved layouts, higher limits and other tools that stay unlocked on your account.");
+        AddCoachStep(list, page?.PagesButton, "CoachMark_Store_Pages_Title", "CoachMark_Store_Pages_Body");
+        AddCoachStep(list, page?.BackgroundsButton, "Backgrounds", "Wallpapers for the app itself. Buy one and it becomes the backdrop behind your library.");
+        AddCoachStep(list, page?.CosmeticsButton, "CoachMark_Store_Cosmetics_Title", "CoachMark_Store_Cosmetics_Body");
+        AddCoachStep(list, page?.PrestigeButton, "Prestige rewards", "Exclusive items you unlock with the tokens you earn each time you prestige your account.");
+        AddCoachStep(list, page?.WalletBalanceText, "CoachMark_Store_Wallet_Title", "CoachMark_Store_Wallet_Body");
+        AddCoachStep(list, page?.FeaturedBanner, "CoachMark_Store_Featured_Title", "CoachMark_Store_Featured_Body");
+        AddCoachStep(list, page?.StoreItemsGrid, "CoachMark_Store_Grid_Title", "CoachMark_Store_Grid_Body");
+        AddCoachStep(list, page?.PurchaseHistoryPanel, "Your purchase history", "Everything you've bought is listed here with its date, so you can always check what you own.");
+        AddCoachStep(list, page?.ProblemsWithPurchasesLink, "CoachMark_Store_Support_Title", "CoachMark_Store_Support_Body");
         return list;
     }
 
@@ -610,46 +610,46 @@ public partial class MainWindow : Window
     {
         var list = new List<CoachMarkStep>();
         var page = RetroPageContent;
-        AddCoachMarkStep(list, page?.SearchBox, "CoachMark_Retro_Search_Title", "CoachMark_Retro_Search_Body");
-        AddCoachMarkStep(list, page?.SortCombo, "CoachMark_Retro_Sort_Title", "CoachMark_Retro_Sort_Body");
-        AddCoachMarkStep(list, page?.ViewBoxesBtn, "CoachMark_Retro_Views_Title", "CoachMark_Retro_Views_Body");
-        AddCoachMarkStep(list, page?.ScaleSlider, "CoachMark_Retro_Scale_Title", "CoachMark_Retro_Scale_Body");
-        AddCoachMarkStep(list, page?.AddGameBtn, "CoachMark_Retro_AddGame_Title", "CoachMark_Retro_AddGame_Body");
-        AddCoachMarkStep(list, page?.AddFolderBtn, "CoachMark_Retro_AddFolder_Title", "CoachMark_Retro_AddFolder_Body");
-        AddCoachMarkStep(list, page?.SelectModeBtn, "Select several at once", "Turn on Select mode to tag, hide or manage many games at once instead of one at a time.");
-        AddCoachMarkStep(list, page?.RaStatusBtn, "CoachMark_Retro_RA_Title", "CoachMark_Retro_RA_Body");
-        AddCoachMarkStep(list, page?.ScreenScraperStatusBtn, "Connect ScreenScraper", "Link a free ScreenScraper.fr account to pull matching box art, logos and screenshots for your ROMs automatically.");
-        AddCoachMarkStep(list, page?.SessionLogBtn, "CoachMark_Retro_SessionLog_Title", "CoachMark_Retro_SessionLog_Body");
-        AddCoachMarkStep(list, page?.SettingsBtn, "CoachMark_Retro_Settings_Title", "CoachMark_Retro_Settings_Body");
-        AddCoachMarkStep(list, page?.FilterBar, "CoachMark_Retro_Filter_Title", "CoachMark_Retro_Filter_Body");
-        AddCoachMarkStep(list, page?.LibraryShelfList, "CoachMark_Retro_Shelves_Title", "CoachMark_Retro_Shelves_Body");
-        AddCoachMarkStep(list, page?.SystemShelfList, "CoachMark_Retro_Systems_Title", "CoachMark_Retro_Systems_Body");
-        AddCoachMarkStep(list, page?.PlaylistShelfList, "Smart playlists", "Build auto-updating collections with your own rules - tap + to make one.");
-        AddCoachMarkStep(list, page?.BoxesViewScroller, "Your retro library", "Every ROM you've added shows here - click one to select it, or double-click to play.");
-        AddCoachMarkStep(list, page?.AchievementShowcasePanel, "CoachMark_Retro_Showcase_Title", "CoachMark_Retro_Showcase_Body");
-        AddCoachMarkStep(list, page?.RetroActionBar, "CoachMark_Retro_ActionBar_Title", "CoachMark_Retro_ActionBar_Body");
-        AddCoachMarkStep(list, page?.DetailsRegion, "Game details", "Box art, description, playtime and achievements for the game you've selected.");
+        AddCoachStep(list, page?.SearchBox, "CoachMark_Retro_Search_Title", "CoachMark_Retro_Search_Body");
+        AddCoachStep(list, page?.SortCombo, "CoachMark_Retro_Sort_Title", "CoachMark_Retro_Sort_Body");
+        AddCoachStep(list, page?.ViewBoxesBtn, "CoachMark_Retro_Views_Title", "CoachMark_Retro_Views_Body");
+        AddCoachStep(list, page?.ScaleSlider, "CoachMark_Retro_Scale_Title", "CoachMark_Retro_Scale_Body");
+        AddCoachStep(list, page?.AddGameBtn, "CoachMark_Retro_AddGame_Title", "CoachMark_Retro_AddGame_Body");
+        AddCoachStep(list, page?.AddFolderBtn, "CoachMark_Retro_AddFolder_Title", "CoachMark_Retro_AddFolder_Body");
+        AddCoachStep(list, page?.SelectModeBtn, "Select several at once", "Turn on Select mode to tag, hide or manage many games at once instead of one at a time.");
+        AddCoachStep(list, page?.RaStatusBtn, "CoachMark_Retro_RA_Title", "CoachMark_Retro_RA_Body");
+        AddCoachStep(list, page?.ScreenScraperStatusBtn, "Connect ScreenScraper", "Link a free ScreenScraper.fr account to pull matching box art, logos and screenshots for your ROMs automatically.");
+        AddCoachStep(list, page?.SessionLogBtn, "CoachMark_Retro_SessionLog_Title", "CoachMark_Retro_SessionLog_Body");
+        AddCoachStep(list, page?.SettingsBtn, "CoachMark_Retro_Settings_Title", "CoachMark_Retro_Settings_Body");
+        AddCoachStep(list, page?.FilterBar, "CoachMark_Retro_Filter_Title", "CoachMark_Retro_Filter_Body");
+        AddCoachStep(list, page?.LibraryShelfList, "CoachMark_Retro_Shelves_Title", "CoachMark_Retro_Shelves_Body");
+        AddCoachStep(list, page?.SystemShelfList, "CoachMark_Retro_Systems_Title", "CoachMark_Retro_Systems_Body");
+        AddCoachStep(list, page?.PlaylistShelfList, "Smart playlists", "Build auto-updating collections with your own rules - tap + to make one.");
+        AddCoachStep(list, page?.BoxesViewScroller, "Your retro library", "Every ROM you've added shows here - click one to select it, or double-click to play.");
+        AddCoachStep(list, page?.AchievementShowcasePanel, "CoachMark_Retro_Showcase_Title", "CoachMark_Retro_Showcase_Body");
+        AddCoachStep(list, page?.RetroActionBar, "CoachMark_Retro_ActionBar_Title", "CoachMark_Retro_ActionBar_Body");
+        AddCoachStep(list, page?.DetailsRegion, "Game details", "Box art, description, playtime and achievements for the game you've selected.");
         return list;
     }
 
     private List<CoachMarkStep> BuildBacklogSteps()
     {
         var list = new List<CoachMarkStep>();
-        AddCoachMarkStep(list, BacklogGoalsBtn, "CoachMark_Backlog_Goals_Title", "CoachMark_Backlog_Goals_Body");
-        AddCoachMarkStep(list, BacklogWishlistBtn, "CoachMark_Backlog_Wishlist_Title", "CoachMark_Backlog_Wishlist_Body");
-        AddCoachMarkStep(list, BacklogBulkToggleBtn, "CoachMark_Backlog_Bulk_Title", "CoachMark_Backlog_Bulk_Body");
-        AddCoachMarkStep(list, BacklogSortBtn, "CoachMark_Backlog_Sort_Title", "CoachMark_Backlog_Sort_Body");
-        AddCoachMarkStep(list, BacklogViewToggleBtn, "CoachMark_Backlog_Board_Title", "CoachMark_Backlog_Board_Body");
-        AddCoachMarkStep(list, BacklogDiscoverBtn, "CoachMark_Backlog_Discover_Title", "CoachMark_Backlog_Discover_Body");
-        AddCoachMarkStep(list, SinglePlayerBacklogSearchBox, "CoachMark_Backlog_Search_Title", "CoachMark_Backlog_Search_Body");
+        AddCoachStep(list, BacklogGoalsBtn, "CoachMark_Backlog_Goals_Title", "CoachMark_Backlog_Goals_Body");
+        AddCoachStep(list, BacklogWishlistBtn, "CoachMark_Backlog_Wishlist_Title", "CoachMark_Backlog_Wishlist_Body");
+        AddCoachStep(list, BacklogBulkToggleBtn, "CoachMark_Backlog_Bulk_Title", "CoachMark_Backlog_Bulk_Body");
+        AddCoachStep(list, BacklogSortBtn, "CoachMark_Backlog_Sort_Title", "CoachMark_Backlog_Sort_Body");
+        AddCoachStep(list, BacklogViewToggleBtn, "CoachMark_Backlog_Board_Title", "CoachMark_Backlog_Board_Body");
+        AddCoachStep(list, BacklogDiscoverBtn, "CoachMark_Backlog_Discover_Title", "CoachMark_Backlog_Discover_Body");
+        AddCoachStep(list, SinglePlayerBacklogSearchBox, "CoachMark_Backlog_Search_Title", "CoachMark_Backlog_Search_Body");
         // The Installed and Not installed buttons are passed along with the All button, so the
         // filter step covers the whole row of filter buttons.
-        AddCoachMarkStep(list, SinglePlayerBacklogFilterAllButton, "CoachMark_Backlog_Filter_Title", "CoachMark_Backlog_Filter_Body",
+        AddCoachStep(list, SinglePlayerBacklogFilterAllButton, "CoachMark_Backlog_Filter_Title", "CoachMark_Backlog_Filter_Body",
             new FrameworkElement[] { SinglePlayerBacklogFilterInstalledButton, SinglePlayerBacklogFilterNotInstalledButton });
-        AddCoachMarkStep(list, SinglePlayerBacklogListControl, "CoachMark_Backlog_List_Title", "CoachMark_Backlog_List_Body");
-        AddCoachMarkStep(list, BacklogDetailContainer, "CoachMark_Backlog_Detail_Title", "CoachMark_Backlog_Detail_Body");
-        AddCoachMarkStep(list, MultiPlayerBacklogListControl, "CoachMark_Backlog_MP_Title", "CoachMark_Backlog_MP_Body");
-        AddCoachMarkStep(list, BacklogBottomContainer, "CoachMark_Backlog_Stats_Title", "CoachMark_Backlog_Stats_Body");
+        AddCoachStep(list, SinglePlayerBacklogListControl, "CoachMark_Backlog_List_Title", "CoachMark_Backlog_List_Body");
+        AddCoachStep(list, BacklogDetailContainer, "CoachMark_Backlog_Detail_Title", "CoachMark_Backlog_Detail_Body");
+        AddCoachStep(list, MultiPlayerBacklogListControl, "CoachMark_Backlog_MP_Title", "CoachMark_Backlog_MP_Body");
+        AddCoachStep(list, BacklogBottomContainer, "CoachMark_Backlog_Stats_Title", "CoachMark_Backlog_Stats_Body");
         return list;
     }
 }

@@ -2,7 +2,6 @@ using CoreServices = EvmeRen.Services.Core;
 using DataServices = EvmeRen.Services.Data;
 using PlatformServices = EvmeRen.Services.Platform;
 using RetroCoreServices = EvmeRen.Services.Retro;
-using ScanningServices = EvmeRen.Services.Scanning;
 using SocialServices = EvmeRen.Services.Social;
 using System;
 using System.Collections.Concurrent;
@@ -32,7 +31,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using ToastButtonStyle = Microsoft.Toolkit.Uwp.Notifications.ToastButtonStyle;
 
 using EvmeRen.Helpers;
 using EvmeRen.Helpers.Achievements;
@@ -57,7 +55,6 @@ using EvmeRen.Views.Windows;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using ScreenRecorderLib;
-using TimeDateMenuItem = EvmeRen.Models.TimeDateMenuItem;
 
 namespace EvmeRen
 {

@@ -63,7 +63,6 @@ using EvmeRen.Views.Dialogs;
 
 using EvmeRen.ViewModels.Pages;
 
-using LibraryGame = EvmeRen.Models.Library.LibraryGame;
 
 using Microsoft.Web.WebView2.Core;
 
@@ -462,9 +461,9 @@ public partial class MainWindow : Window
 
             TargetPartName = "HelpPill",
 
-            OnShow = EnableHelpPillHoverPreview,
+            OnShow = ShowHelpReveal,
 
-            OnLeave = DisableHelpPillHoverPreview
+            OnLeave = HideHelpReveal
 
         });
 

@@ -370,8 +370,8 @@ namespace EvmeRen
             var result = await EvmeRen.Services.Platform.ImageStorageService.ProcessSelectedHeaderImage(game, path);
             if (result.HasValue)
             {
-                game.HeaderImagePath = result.Value.headerPath;
-                if (result.Value.artSource != null) ViewModel.DetailGameArtSource = result.Value.artSource;
+                game.HeaderImagePath = result.Value.SavedPath;
+                if (result.Value.NewImage != null) ViewModel.DetailGameArtSource = result.Value.NewImage;
                 await SaveGamesAsync();
                 RefreshListItems();
             }
@@ -399,8 +399,8 @@ namespace EvmeRen
                 // No result means nothing was stored, so the game's row image and the saved
                 // library are left as they were.
                 if (!result.HasValue) return;
-                game.RowThumbnailPath = result.Value.rowPath;
-                game.RowThumbnail = result.Value.rowThumbnail;
+                game.RowThumbnailPath = result.Value.RelativePath;
+                game.RowThumbnail = result.Value.Image;
                 await SaveGamesAsync();
                 ShowNotificationText(string.Format(EvmeRen.Helpers.Localization.LocalizationManager.Tr("Row image updated for {0}"), game.Name));
             }

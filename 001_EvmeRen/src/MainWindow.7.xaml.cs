@@ -244,10 +244,10 @@ namespace EvmeRen
             try
             {
                 ShowPaywallOverlay(
-                    itemId: "poweruser_kb_control_unlocked",
-                    titleKey: "PowerUser_Unlock_Title",
-                    descKey: "PowerUser_Unlock_Desc",
-                    previewRelPath: "img/Demo_Feature_PowerUserKB.jpg");
+                    featureId: "poweruser_kb_control_unlocked",
+                    title: Tr("PowerUser_Unlock_Title"),
+                    description: Tr("PowerUser_Unlock_Desc"),
+                    previewImagePath: "img/Demo_Feature_PowerUserKB.jpg");
             }
             catch { }
         }

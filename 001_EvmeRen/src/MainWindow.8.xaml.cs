@@ -735,12 +735,8 @@ namespace EvmeRen
             try
             {
                 await SyncOwnedGamesFromLinkedPlatformsAsync(
-                    userInitiated: false,
-                    forceRefresh: false,
-                    onlyGameKeys: null,
-                    deferAnnounce: deferAnnounce,
-                    includeStoreUnowned: false,
-                    refreshFastArtwork: false);
+                    interactive: false,
+                    deferAnnounce: deferAnnounce);
             }
             catch
             {

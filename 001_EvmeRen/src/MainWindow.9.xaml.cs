@@ -47,7 +47,7 @@ namespace EvmeRen
             {
                 var gogAchievementSync = App.Services?.GetService<EvmeRen.Services.Completion.GogAchievementSyncService>();
                 if (gogAchievementSync != null)
-                    gogAchievementSync.TriggerAsync(GamesSnapshot, () => SaveGamesAsync(), () => GetFreshGogGalaxyCredsAsync(), forceRescan: true);
+                    gogAchievementSync.TriggerAsync(GamesSnapshot, () => SaveGamesAsync(), () => GetFreshGogGalaxyCredsAsync(), force: true);
             }
             catch { }
 
@@ -56,7 +56,7 @@ namespace EvmeRen
             {
                 var gogPlaytimeSync = App.Services?.GetService<EvmeRen.Services.Completion.GogPlaytimeSyncService>();
                 if (gogPlaytimeSync != null)
-                    gogPlaytimeSync.TriggerAsync(GamesSnapshot, () => SaveGamesAsync(), () => GetFreshGogGalaxyCredsAsync(), forceRescan: true);
+                    gogPlaytimeSync.TriggerAsync(GamesSnapshot, () => SaveGamesAsync(), () => GetFreshGogGalaxyCredsAsync(), force: true);
             }
             catch { }
 
@@ -71,7 +71,7 @@ namespace EvmeRen
                         {
                             var c = AuthViewModel.EpicCredentials;
                             return Task.FromResult((c?.AccountId ?? string.Empty, c?.AccessToken ?? string.Empty));
-                        }), forceRescan: true);
+                        }), force: true);
                 }
             }
             catch { }
@@ -118,7 +118,7 @@ namespace EvmeRen
                 if (xboxPlaytimeSync != null)
                 {
                     xboxPlaytimeSync.TriggerAsync(GamesSnapshot, () => SaveGamesAsync(),
-                        getCreds: () => Dispatcher.Invoke(() =>
+                        getAuth: () => Dispatcher.Invoke(() =>
                         {
                             var x = AuthViewModel.XboxCredentials;
                             string uhs = x?.UserId ?? string.Empty;
@@ -324,10 +324,10 @@ namespace EvmeRen
             {
                 var relinkNeeded = new List<string>();
                 if (OwnedSyncMayNarrate) ViewModel.RefreshStatusText = EvmeRen.Helpers.Localization.LocalizationManager.Tr("Checking for new games");
-                var providers = await BuildSessionLibraryProvidersAsync(relinkNeeded, interactive);
+                var providers = await BuildProvidersForRefreshAsync(relinkNeeded, interactive);
                 if (!string.IsNullOrWhiteSpace(onlyPlatform))
                 {
-                    providers = providers.Where(p => string.Equals(p.Platform, onlyPlatform, StringComparison.OrdinalIgnoreCase)).ToList();
+                    providers = providers.Where(p => string.Equals(p.PlatformName, onlyPlatform, StringComparison.OrdinalIgnoreCase)).ToList();
                     // The relink list is narrowed to the same platform, so the toast never names
                     // platforms that were not part of this run.
                     relinkNeeded.RemoveAll(r => !string.Equals(r, onlyPlatform, StringComparison.OrdinalIgnoreCase));
@@ -575,7 +575,7 @@ namespace EvmeRen
         {
             try
             {
-                var win = new GogLoginWindow(isReauth: false);
+                var win = new GogLoginWindow(clearSession: false);
                 try { win.Owner = this; } catch { }
                 win.WindowStartupLocation = WindowStartupLocation.CenterOwner;
                 win.ShowDialog();

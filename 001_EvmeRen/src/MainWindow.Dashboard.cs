@@ -18,7 +18,6 @@ using System.Windows.Threading;
 using DiscordRPC;
 using EvmeRen.Helpers;
 using EvmeRen.Services.Overlay;
-using MessageBox = EvmeRen.Helpers.ThemedMessageBox;
 using EvmeRen.Services.Social;
 using EvmeRen.Models;
 using EvmeRen.ViewModels;
@@ -52,7 +51,6 @@ using EvmeRen.Controls.Games;
 using EvmeRen.Controls.PublicProfile;
 using EvmeRen.Helpers.Imaging;
 using EvmeRen.Models.Speedrun;
-using EvmeRen.Models.Achievement;
 using Microsoft.Extensions.DependencyInjection;
 using ScreenRecorderLib;
 using EvmeRen.Views.Pages;
@@ -97,7 +95,7 @@ namespace EvmeRen
                     }
                     foreach (VideoQualityOption option in options)
                     {
-                        MenuItem qualityItem = new() { Header = $"{option.Label} - {option.SizeMB} MB" };
+                        MenuItem qualityItem = new() { Header = option.Label };
                         // Each click handler captures its own copy of the option, so every item
                         // queues the quality it shows.
                         VideoQualityOption localOption = option;
@@ -305,7 +303,7 @@ namespace EvmeRen
             {
                 // The install is recorded against the entry that is actually in the library: the
                 // existing one when found, otherwise the replayed game.
-                GameHistoryEventStore.RecordInstall(existing ?? game, fresh: true);
+                GameHistoryEventStore.RecordInstall(existing ?? game, forceReinstall: true);
             }
             catch { }
 
@@ -456,7 +454,7 @@ namespace EvmeRen
         /// so the gold side button doesn't feel like a different control.
         /// </summary>
         private void InviteFriendButton_MouseEnter(object? sender, MouseEventArgs e) =>
-            AnimateNavReveal(InviteFriendButton, expand: true);
+            AnimateNavReveal(InviteFriendButton, show: true);
 
         /// <summary>
         /// This is the counterpart of MouseEnter. The label retracts unless the invite sheet is
@@ -467,7 +465,7 @@ namespace EvmeRen
             // When the overlay is open the button stays expanded so the
             // user keeps a clear anchor point while sharing a code.
             if (_inviteModalOpen) return;
-            AnimateNavReveal(InviteFriendButton, expand: false);
+            AnimateNavReveal(InviteFriendButton, show: false);
         }
 
         internal void InviteFriend_Click(object sender, RoutedEventArgs e)
@@ -528,7 +526,7 @@ namespace EvmeRen
                                 ?? new SolidColorBrush(Color.FromRgb(0xFF, 0xD5, 0x4A));
                 if (InviteFriendButton != null)
                     InviteFriendButton.Foreground = goldBrush;
-                AnimateNavReveal(InviteFriendButton, expand: true);
+                AnimateNavReveal(InviteFriendButton, show: true);
 
                 // Pulse on the icon halo: 900 ms each way, sine in/out.
                 // We animate the DropShadowEffect's BlurRadius and Opacity independently of
@@ -573,7 +571,7 @@ namespace EvmeRen
                 // When the button isn't hovered, retract back to circle form. Without this
                 // the label would stay open after the user closes the sheet.
                 if (InviteFriendButton != null && !InviteFriendButton.IsMouseOver)
-                    AnimateNavReveal(InviteFriendButton, expand: false);
+                    AnimateNavReveal(InviteFriendButton, show: false);
             }
         }
         #endregion
