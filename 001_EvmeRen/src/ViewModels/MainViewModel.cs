@@ -13,8 +13,6 @@ using EvmeRen.Services.Data;
 using System.Collections.ObjectModel;
 using System.Windows.Threading;
 using System.IO;
-using EvmeRen.Services.Media;
-using EvmeRen.Services.Sharing;
 using EvmeRen.Helpers.Diagnostics;
 
 namespace EvmeRen.ViewModels
