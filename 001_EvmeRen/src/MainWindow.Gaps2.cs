@@ -578,11 +578,12 @@ namespace EvmeRen
                 if (FeatureBlocked("feature.crosshair", "Crosshair")) return;
                 _previousPage = ViewModel.ActivePage;
                 if (ViewModel.ActivePage == "History") DisposeHistoryThumbnails();
+                // The page's own unlock or Pro lifts the paywall; no entitlements means locked.
                 var ents = App.Services.GetService<EvmeRen.Services.Economy.EntitlementsService>();
-                bool unlocked = true;
-                if (ents != null && ents.IsSnapshotLoaded)
+                bool unlocked = false;
+                if (ents != null)
                 {
-                    try { unlocked = await ents.IsOwnedAsync("crosshair") || ents.IsPro; } catch { unlocked = true; }
+                    try { unlocked = await ents.IsOwnedAsync("crosshair") || ents.IsPro; } catch { unlocked = false; }
                 }
                 EnsureCrosshairPageLoaded();
                 ViewModel.IsCrosshairPaywallActive = !unlocked;
