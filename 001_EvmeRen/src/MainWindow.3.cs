@@ -256,6 +256,7 @@ namespace EvmeRen
                 if (owesPlatform) SyncPlatformAccountElements();
             }
             catch { /* best-effort */ }
+            RunAfterDetailHealBatch();
         }
 
         // Bridge between the VM and the detail panel's hand-populated elements:

@@ -271,7 +271,7 @@ namespace EvmeRen
         private bool _syncingPcGamesViewFilter;
         private DispatcherTimer _searchRewardTimer;
         private string _runningTourPageKey;
-        private bool _isDarkTheme = true;
+        private bool _isDarkTheme;
         private bool _groupRefilterQueued;
         private int _localOfferBusy;
 
@@ -353,7 +353,7 @@ namespace EvmeRen
         // ---- Detail panel ----
 
         /// <summary>
-        /// Runs the action now, or once the outermost heal batch ends when one is open.
+        /// Runs the action now, or when EndDetailPanelHealBatch closes the outermost open batch.
         /// </summary>
         private void DeferUntilDetailHealBatchEnded(Action action)
         {
@@ -361,20 +361,14 @@ namespace EvmeRen
             if (_detailHealBatchDepth > 0 && Dispatcher.CheckAccess())
             {
                 _afterDetailHealBatch.Add(action);
-                Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(RunAfterDetailHealBatch));
                 return;
             }
             action();
         }
 
+        // Runs the work that waited for the heal batch, in the order it was deferred.
         private void RunAfterDetailHealBatch()
         {
-            if (_detailHealBatchDepth > 0)
-            {
-                // Still batched: look again once the dispatcher is idle.
-                Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(RunAfterDetailHealBatch));
-                return;
-            }
             var pending = _afterDetailHealBatch.ToArray();
             _afterDetailHealBatch.Clear();
             foreach (var a in pending)
