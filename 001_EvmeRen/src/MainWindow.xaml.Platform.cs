@@ -176,7 +176,7 @@ namespace EvmeRen
             }
 
             // The server link below keys on the account id.
-            var profile = await new Services.Platform.Psn.PsnProfileClient().GetMyProfileAsync(tokens.AccessToken);
+            var profile = await new Services.Platform.Psn.PsnProfileClient().GetMyProfileAsync(tokens.AccessToken, System.Threading.CancellationToken.None);
             // Falls back to the account id the token exchange returned when the profile lookup
             // gives none. The result may still be empty, and then the server link below is skipped
             // and recorded as "NoAccountIdFromSony".
