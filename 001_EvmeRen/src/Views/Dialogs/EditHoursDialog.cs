@@ -1,4 +1,3 @@
-using System;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
@@ -8,13 +7,12 @@ using EvmeRen.Helpers.Localization;
 namespace EvmeRen.Views.Dialogs
 {
     /// <summary>
-    /// Lets the player set how long a backlog game takes: main story and completionist hours. A
-    /// blank box clears that figure; OK is refused while a box holds something that is not a
-    /// number of zero or more. The values are read after ShowDialog returns true.
+    /// Edits how long a game takes: main story and completionist hours. A blank box clears the
+    /// value; text that is not a number of zero or more keeps SAVE from closing.
     /// </summary>
-    public sealed class EditHoursDialog : Window
+    public class EditHoursDialog : Window
     {
-        private readonly TextBox _main;
+        private readonly TextBox _mainStory;
         private readonly TextBox _completionist;
         private readonly TextBlock _error;
 
@@ -23,63 +21,66 @@ namespace EvmeRen.Views.Dialogs
 
         public EditHoursDialog(string gameName, double? mainStoryHours, double? completionistHours)
         {
+            MainStoryHours = mainStoryHours;
+            CompletionistHours = completionistHours;
             Title = LocalizationManager.Tr("EDIT HOURS");
-            WindowStyle = WindowStyle.ToolWindow;
+            Width = 380;
+            SizeToContent = SizeToContent.Height;
             ResizeMode = ResizeMode.NoResize;
-            SizeToContent = SizeToContent.WidthAndHeight;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            ShowInTaskbar = false;
             Background = new SolidColorBrush(Color.FromRgb(0x14, 0x14, 0x14));
+            Foreground = Brushes.White;
 
-            var panel = new StackPanel { Margin = new Thickness(20), Width = 320 };
-            panel.Children.Add(Label(string.Format(LocalizationManager.Tr("How long does {0} take?"), gameName), 14, FontWeights.Bold));
-            panel.Children.Add(Label(LocalizationManager.Tr("Main story (hours)"), 12, FontWeights.Normal));
-            _main = Box(mainStoryHours);
-            panel.Children.Add(_main);
-            panel.Children.Add(Label(LocalizationManager.Tr("Completionist (hours)"), 12, FontWeights.Normal));
-            _completionist = Box(completionistHours);
-            panel.Children.Add(_completionist);
-            _error = new TextBlock { Foreground = Brushes.OrangeRed, FontSize = 12, Visibility = Visibility.Collapsed, Margin = new Thickness(0, 6, 0, 0) };
-            panel.Children.Add(_error);
+            var root = new StackPanel { Margin = new Thickness(20) };
+            root.Children.Add(new TextBlock { Text = gameName, FontWeight = FontWeights.Bold, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 12) });
+            root.Children.Add(new TextBlock { Text = LocalizationManager.Tr("Main story (hours)") });
+            _mainStory = new TextBox { Text = Format(mainStoryHours), Margin = new Thickness(0, 2, 0, 10) };
+            root.Children.Add(_mainStory);
+            root.Children.Add(new TextBlock { Text = LocalizationManager.Tr("Completionist (hours)") });
+            _completionist = new TextBox { Text = Format(completionistHours), Margin = new Thickness(0, 2, 0, 10) };
+            root.Children.Add(_completionist);
+            _error = new TextBlock { Foreground = Brushes.IndianRed, Visibility = Visibility.Collapsed, Text = LocalizationManager.Tr("Enter a number of hours, or leave it blank.") };
+            root.Children.Add(_error);
 
-            var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 16, 0, 0) };
-            var ok = new Button { Content = LocalizationManager.Tr("OK"), MinWidth = 80, IsDefault = true };
-            ok.Click += (_, _) => Accept();
-            var cancel = new Button { Content = LocalizationManager.Tr("Cancel"), MinWidth = 80, IsCancel = true, Margin = new Thickness(8, 0, 0, 0) };
-            buttons.Children.Add(ok);
-            buttons.Children.Add(cancel);
-            panel.Children.Add(buttons);
-            Content = panel;
+            var footer = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
+            var cancel = new Button { Content = LocalizationManager.Tr("CANCEL"), MinWidth = 90, Margin = new Thickness(0, 0, 8, 0), IsCancel = true };
+            var save = new Button { Content = LocalizationManager.Tr("SAVE"), MinWidth = 90, IsDefault = true };
+            save.Click += (_, _) => Save();
+            footer.Children.Add(cancel);
+            footer.Children.Add(save);
+            root.Children.Add(footer);
+            Content = root;
         }
 
-        private static TextBlock Label(string text, double size, FontWeight weight)
-            => new TextBlock { Text = text, FontSize = size, FontWeight = weight, Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 4) };
+        private static string Format(double? hours) =>
+            hours.HasValue ? hours.Value.ToString("0.#", CultureInfo.CurrentCulture) : string.Empty;
 
-        private static TextBox Box(double? hours)
-            => new TextBox { Text = hours?.ToString("0.#", CultureInfo.CurrentCulture) ?? string.Empty, Padding = new Thickness(4) };
-
-        /// <summary>Blank is no value; otherwise a number of zero or more in the current culture.</summary>
-        private static bool TryReadHours(string? text, out double? hours)
+        private void Save()
         {
-            hours = null;
-            var t = (text ?? string.Empty).Trim();
-            if (t.Length == 0) return true;
-            if (!double.TryParse(t, NumberStyles.Float, CultureInfo.CurrentCulture, out var value) || value < 0 || double.IsNaN(value) || double.IsInfinity(value)) return false;
-            hours = value;
-            return true;
-        }
-
-        private void Accept()
-        {
-            if (!TryReadHours(_main.Text, out var main) || !TryReadHours(_completionist.Text, out var completionist))
+            if (!TryParseHours(_mainStory.Text, out var main) || !TryParseHours(_completionist.Text, out var full))
             {
-                _error.Text = LocalizationManager.Tr("Enter hours as a number, or leave the box empty.");
                 _error.Visibility = Visibility.Visible;
                 return;
             }
             MainStoryHours = main;
-            CompletionistHours = completionist;
+            CompletionistHours = full;
             DialogResult = true;
+        }
+
+        // Blank is "no value"; otherwise a number of zero or more in the user's or the invariant
+        // format.
+        internal static bool TryParseHours(string? text, out double? hours)
+        {
+            hours = null;
+            string t = text?.Trim() ?? string.Empty;
+            if (t.Length == 0) return true;
+            if ((double.TryParse(t, NumberStyles.Float, CultureInfo.CurrentCulture, out double v)
+                 || double.TryParse(t, NumberStyles.Float, CultureInfo.InvariantCulture, out v)) && v >= 0)
+            {
+                hours = v;
+                return true;
+            }
+            return false;
         }
     }
 }
