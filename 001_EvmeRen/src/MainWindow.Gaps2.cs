@@ -158,7 +158,8 @@ namespace EvmeRen
 
         // ---- Constants ----
         private const string TourTurnId = "PageTour";
-        private const int ForeignNameHealDelayMs = 250;
+        // Paces the Steam store lookups of the name heal; the Completed page's unlock price reads it too.
+        private const int ForeignNameHealDelayMs = 1250;
         private const int HeroReelPreloadStartDelayMs = 1500;
         private const int HeroReelPreloadGapMs = 250;
         private const int HeroVideoDownloadCardZIndex = 99003;
