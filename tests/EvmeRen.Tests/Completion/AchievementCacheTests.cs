@@ -44,7 +44,21 @@ public class AchievementCacheTests
         Assert.Contains("First Blood", written);
         Assert.DoesNotContain("NPWR00001", written);
         Assert.Same(xbox, AchievementTileCacheStore.TryGet("xbox:9NBLGGH4R315"));
+
+        // A refetched list keeps the icon already downloaded for the same achievement, unless the
+        // merge is strict.
+        var remote = "https://cdn.example/ach_wake_up.jpg";
+        AchievementTileCacheStore.Put("steam:620", Refetched(remote), scheduleFlush: false);
+        Assert.Equal("data/img/Portal/achievements/ACH_WAKE_UP_e.png", AchievementTileCacheStore.TryGet("steam:620").Entries[0].EarnedIconUrl);
+        AchievementTileCacheStore.Put("steam:620", Refetched(remote), scheduleFlush: false, strictMerge: true);
+        Assert.Equal(remote, AchievementTileCacheStore.TryGet("steam:620").Entries[0].EarnedIconUrl);
     }
+
+    private static GameAchievementSet Refetched(string iconUrl) => new()
+    {
+        Platform = "Steam", EarnedCount = 1, TotalCount = 1,
+        Entries = { new GameAchievementEntry { Id = "ACH_WAKE_UP", Name = "Wake Up", IsEarned = true, EarnedIconUrl = iconUrl } },
+    };
 
     private static string ReadSample([CallerFilePath] string here = "")
         => File.ReadAllText(Path.Combine(Path.GetDirectoryName(here)!, "achievement-cache.json"));

@@ -28,7 +28,7 @@ namespace EvmeRen.Services.Achievements
         /// stores the set under cacheKey. Empty sets or blank names do nothing, and every failure
         /// is swallowed.
         /// </summary>
-        public static async Task LocalizeAndPersistAsync(string gameName, string cacheKey, GameAchievementSet set, bool scheduleFlush = true)
+        public static async Task LocalizeAndPersistAsync(string gameName, string cacheKey, GameAchievementSet set, bool scheduleFlush = true, bool strictMerge = false)
         {
             if (set?.Entries == null || set.Entries.Count == 0) return;
             if (string.IsNullOrWhiteSpace(gameName) || string.IsNullOrWhiteSpace(cacheKey)) return;
@@ -78,7 +78,7 @@ namespace EvmeRen.Services.Achievements
                 // When scheduleFlush is false, the caller is expected to flush the tile cache
                 // itself.
                 if (anyChanged)
-                    AchievementTileCacheStore.Put(cacheKey, set, scheduleFlush);
+                    AchievementTileCacheStore.Put(cacheKey, set, scheduleFlush, strictMerge);
             }
             catch { }
         }

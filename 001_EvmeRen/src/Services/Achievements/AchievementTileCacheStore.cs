@@ -76,14 +76,34 @@ namespace EvmeRen.Services.Achievements
             return _cache.TryGetValue(key, out var v) ? v : null;
         }
 
-        public static void Put(string key, GameAchievementSet set, bool scheduleFlush = true)
+        public static void Put(string key, GameAchievementSet set, bool scheduleFlush = true, bool strictMerge = false)
         {
             if (string.IsNullOrWhiteSpace(key) || set?.Entries == null || set.Entries.Count == 0) return;
             EnsureLoaded();
+            // A strict merge takes the new set as it is. Otherwise an entry whose icon arrives as
+            // a remote URL keeps the icon already downloaded for the same achievement id.
+            if (!strictMerge && _cache.TryGetValue(key, out var cached) && cached?.Entries != null)
+                KeepLocalIcons(set, cached);
             _cache[key] = set;
             if (scheduleFlush)
                 ScheduleFlush();
         }
+
+        private static void KeepLocalIcons(GameAchievementSet set, GameAchievementSet cached)
+        {
+            var byId = new Dictionary<string, GameAchievementEntry>(StringComparer.OrdinalIgnoreCase);
+            foreach (var e in cached.Entries)
+                if (e != null && !string.IsNullOrEmpty(e.Id)) byId[e.Id] = e;
+            foreach (var e in set.Entries)
+            {
+                if (e == null || string.IsNullOrEmpty(e.Id) || !byId.TryGetValue(e.Id, out var old)) continue;
+                if (IsRemote(e.EarnedIconUrl) && IsLocal(old.EarnedIconUrl)) e.EarnedIconUrl = old.EarnedIconUrl;
+                if (IsRemote(e.LockedIconUrl) && IsLocal(old.LockedIconUrl)) e.LockedIconUrl = old.LockedIconUrl;
+            }
+        }
+
+        private static bool IsRemote(string url) => url != null && url.StartsWith("http", StringComparison.OrdinalIgnoreCase);
+        private static bool IsLocal(string url) => !string.IsNullOrWhiteSpace(url) && !IsRemote(url);
 
         private static void ScheduleFlush()
         {

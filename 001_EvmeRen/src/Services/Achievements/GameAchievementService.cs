@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using EvmeRen.Models;
-using EvmeRen.Services.GameAdding;
 
 namespace EvmeRen.Services.Achievements
 {
