@@ -11,10 +11,8 @@ using EvmeRen.Helpers;
 using EvmeRen.Helpers.Localization;
 using EvmeRen.Services;
 using EvmeRen.Services.Analytics;
-using EvmeRen.Services.BackgroundTasks;
 using EvmeRen.Services.Career;
 using EvmeRen.Services.Core;
-using EvmeRen.Services.Discord;
 using EvmeRen.Services.Economy;
 using EvmeRen.Services.GameAdding;
 using EvmeRen.Services.Platform;
@@ -30,6 +28,9 @@ namespace EvmeRen
     {
         protected override void OnStartup(StartupEventArgs e)
         {
+            // One instance at a time: a second start wakes the running one and ends here.
+            if (!AcquireSingleInstance()) { Shutdown(); return; }
+
             // On a restart we are the fresh instance — switch back to Application when LauncherWindow closes.
             if (TabShutdownCoordinator.RestartInProgress)
             {
@@ -101,7 +102,7 @@ namespace EvmeRen
                         CrashLogger.LogFatal(
                             "DispatcherUnhandledException (loading-window thread, recovered)",
                             args.Exception,
-                            shutDown: false);
+                            isTerminating: false);
                         WriteCrashLog("DispatcherUnhandledException (loading window, recovered)", args.Exception);
                     }
                     catch
@@ -512,6 +513,8 @@ namespace EvmeRen
                 loadingDispatcher?.Invoke(() => loadingWindow?.ShowStarting());
             }
 
+            WireStartupParts();
+
             // === PHASE 3: Initialize services while the loading screen is visible ===
             // Install handlers for UI-thread exceptions, plus a write-through header so even
             // a hard kill leaves a trace in the on-disk crash log.
@@ -584,7 +587,7 @@ namespace EvmeRen
             catch (Exception ex)
             {
                 Debug.WriteLine($"Service initialization failed: {ex.GetType().Name}: {ex.Message}");
-                CrashLogger.LogFatal("ServiceInit / Phase3 BeginInvoke", ex, shutDown: false);
+                CrashLogger.LogFatal("ServiceInit / Phase3 BeginInvoke", ex, isTerminating: false);
             }
 
             // Live PC achievement toasts: over the running game when the overlay is active,
@@ -675,7 +678,7 @@ namespace EvmeRen
 
             try
             {
-                SettingsService.Instance.RefreshCachedAfterLogin();
+                SettingsService.InvalidateCache();
             }
             catch (Exception ex)
             {
@@ -711,7 +714,13 @@ namespace EvmeRen
             // Show main window immediately
             if (EvmeRen.Helpers.Input.UiRenderDiagnostics.IsActive())
                 EvmeRen.Helpers.Input.UiRenderDiagnostics.Capture(EvmeRen.Helpers.Input.UiRenderDiagnostics.State.ShellWindow());
-            var mainWindow = new MainWindow();
+            mainWindow = new MainWindow();
+            startMinimizedToTaskicon = WindowStartupPreferences.StartMinimizedToTaskicon;
+            mainWindow.Loaded += MainWindow_Loaded;
+            mainWindow.Activated += (_, _) => RaiseMainWindowActivated();
+            // The start-up continuation (library seed, watchers, deferred syncs) runs once the window is up.
+            var continuation = new gk { mainWindow = mainWindow };
+            mainWindow.Loaded += (_, _) => _ = Task.Run(continuation.mqc);
             // Called before Show.
             mainWindow.OnExplicitShutdown();
             mainWindow.Show();
@@ -756,6 +765,7 @@ namespace EvmeRen
             // Every later GetService call depends on this order. A service resolved in a
             // constructor argument must be registered above it, or it resolves to null.
             Services = new ServiceLocator();
+            await InitializeLayeredServicesAsync();
 
             // Global exception logger — single source of truth so timestamps align
             Services!.RegisterService<DebugLoggerService>(new DebugLoggerService());

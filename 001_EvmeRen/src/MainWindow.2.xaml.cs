@@ -22,41 +22,25 @@ using ValveKeyValue;
 using EvmeRen.Helpers;
 using EvmeRen.Helpers.Localization;
 using EvmeRen.Helpers.Platform;
-using EvmeRen.Managers;
-using EvmeRen.Helpers.Playnite;
 using Microsoft.Data.Sqlite;
 using Microsoft.Toolkit.Uwp.Notifications;
-using EvmeRen.Services.Input;
-using EvmeRen.Services.Playnite;
-using EvmeRen.Services.Recording;
 using EvmeRen.Services.Social;
-using EvmeRen.Services.Notifications;
 using EvmeRen.Services.Platform;
 using EvmeRen.Services.Platform.Epic;
-using EvmeRen.Services.Platform.Origin;
 using EvmeRen.Services.Platform.Steam;
 using EvmeRen.Services.Overlay;
 using EvmeRen.Services.Core;
 using EvmeRen.Services.Server;
 using EvmeRen.Services.Data;
 using EvmeRen.Services.Security;
-using EvmeRen.Services.System;
 using EvmeRen.Services.Career;
-using EvmeRen.Relay.Services.Streaming;
-using EvmeRen.Services.Community;
 using EvmeRen.Services.GameAdding;
-using EvmeRen.Services.Playtime;
-using EvmeRen.Views.Controls;
 using EvmeRen.Views.Dialogs;
-using EvmeRen.Views.Popups;
+using EvmeRen.Views.Windows;
 using EvmeRen.Controls;
 using EvmeRen.Controls.Onboarding;
-using EvmeRen.Controls.Overlay;
-using EvmeRen.Controls.Playtime;
 using EvmeRen.Models;
 using EvmeRen.Models.Playtime;
-using EvmeRen.Models.Settings;
-using EvmeRen.Themes;
 using EvmeRen.ViewModels;
 using WpfAp = System.Windows.Application;
 using WpfBrush = System.Windows.Media.Brush;
@@ -668,7 +652,7 @@ public partial class MainWindow : Window
             BeginLocalGamePreparation();
             // The orchestrator runs on a pool thread; the token source is never cancelled here, so
             // the import runs to completion.
-            await Task.Run(() => orchestrator.AddGamesWithSplitDetailViewAsync(providers, cts.Token));
+            await Task.Run(() => orchestrator.RunAsync(providers, cts.Token));
             // Marked only after the import returns without throwing, so a failed import can be
             // retried from the switch above.
             AuthViewModel.MarkGamesAdded(platformName);
@@ -684,7 +668,7 @@ public partial class MainWindow : Window
             ReportLeaderboardDataAfterLink(new[] { platformName });
 
             // Show the results for the selected games.
-            await orchestrator.ShowResultsWithCustomGamesAsync();
+            await orchestrator.ShowResultsWithCustomGamesAsync(null);
             await OfferLocalGamesAfterStoreLinkAsync(new[] { platformName });
 
             await EvaluateSteamProfileVisibilityAsync(providers);

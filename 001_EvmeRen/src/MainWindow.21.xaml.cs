@@ -4,11 +4,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using EvmeRen.Helpers;
-using EvmeRen.Helpers.Audio;
 using EvmeRen.Models;
 using EvmeRen.Services.Data;
 using EvmeRen.Services.Core;
-using EvmeRen.Services.Networking;
 using EvmeRen.Services.Server;
 using EvmeRen.Services.Social;
 using EvmeRen.ViewModels;
@@ -16,7 +14,6 @@ using EvmeRen.ViewModels.Pages;
 using EvmeRen.Views.Pages;
 using EvmeRen.Views.Windows;
 using System.Linq;
-using EvmeRen.Services.Media;
 
 namespace EvmeRen
 {
@@ -58,18 +55,18 @@ namespace EvmeRen
             TrayNav(menu, "\uD83C\uDFAE  " + MTranslate("GO TO GAMES"), NavigateToPCGamesSplitView);
             TrayNav(menu, "\uD83D\uDD79  " + MTranslate("OPEN RETRO"), Retro_Click);
             menu.Items.Add(new Separator { Style = (Style)System.Windows.Application.Current.FindResource("CtxSep") });
-            TrayNav(menu, "\uD83D\uDCCB  " + MTranslate("OPEN BACKLOG"), () => OpenCollection("Backlog"));
-            TrayNav(menu, "\u2705  " + MTranslate("OPEN COMPLETED"), () => OpenCollection("Completed"));
-            TrayNav(menu, "\uD83D\uDCDA  " + MTranslate("OPEN HISTORY"), Profile_Click);
-            TrayNav(menu, "\uD83D\uDCD3  " + MTranslate("OPEN JOURNAL"), () => OpenProfileCategory("Journal"));
+            TrayNav(menu, "\uD83D\uDCCB  " + MTranslate("OPEN BACKLOG"), () => Backlog_Click(this, null));
+            TrayNav(menu, "\u2705  " + MTranslate("OPEN COMPLETED"), () => Completed_Click(this, null));
+            TrayNav(menu, "\uD83D\uDCDA  " + MTranslate("OPEN HISTORY"), History_Click);
+            TrayNav(menu, "\uD83D\uDCD3  " + MTranslate("OPEN JOURNAL"), () => Journal_Click(this, null));
             TrayNav(menu, "\uD83D\uDD26  " + MTranslate("OPEN SPOTLIGHT"), Spotlight_Click);
             menu.Items.Add(new Separator { Style = (Style)System.Windows.Application.Current.FindResource("CtxSep") });
             TrayNav(menu, "\uD83C\uDFC6  " + MTranslate("OPEN CAREER"), Career_Click);
-            TrayNav(menu, "\uD83E\uDD47  " + MTranslate("OPEN RANKINGS"), () => OpenRankings());
-            TrayNav(menu, "\uD83D\uDC65  " + MTranslate("OPEN FRIENDS"), () => OpenFriends("All"));
+            TrayNav(menu, "\uD83E\uDD47  " + MTranslate("OPEN RANKINGS"), () => OpenRankings(null));
+            TrayNav(menu, "\uD83D\uDC65  " + MTranslate("OPEN FRIENDS"), () => OpenFriendsPage(tab: "All"));
             TrayNav(menu, "\uD83D\uDC93  " + MTranslate("OPEN PULSE"), Pulse_Click);
             TrayNav(menu, "\u23F1  " + MTranslate("OPEN SPEEDRUN"), Speedrun_Click);
-            TrayNav(menu, "\uD83D\uDCF9  " + MTranslate("OPEN STREAM"), Big_Playn_Stream_Click);
+            TrayNav(menu, "\uD83D\uDCF9  " + MTranslate("OPEN STREAM"), Stream_Click);
             menu.Items.Add(new Separator { Style = (Style)System.Windows.Application.Current.FindResource("CtxSep") });
             TrayNav(menu, "\uD83D\uDED2  " + MTranslate("OPEN STORE"), Store_Click);
             menu.Items.Add(new Separator { Style = (Style)System.Windows.Application.Current.FindResource("CtxSep") });

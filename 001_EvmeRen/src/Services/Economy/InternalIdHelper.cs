@@ -5,57 +5,64 @@ using EvmeRen.Models;
 namespace EvmeRen.Services.Economy
 {
     /// <summary>
-    /// The stable internal id of a library game, "{provider}:{key}": the provider from the
-    /// platform ("steam", "epic", "xbox", "evmeren" for custom games, ...) and the key from the
-    /// row's own id, else its store app id, else its executable or install folder, else its name.
-    /// Playtime, earnings, save backups and sessions are all keyed by it. Empty when the row has
-    /// nothing to key on.
+    /// A library game's internal id, "&lt;provider&gt;:&lt;key&gt;", the key under which its
+    /// playtime, earnings, sessions, goals and backups are kept (e.g. "steam:65980",
+    /// "xbox:Foo.Bar_abc", "retro:abc").
+    ///
+    /// Retro rows use the ROM id. Xbox rows use the package family name (the AppId when none is
+    /// known). Epic and GOG rows, whose identity comes from their ID field, and custom games use
+    /// the row's ID; every other store uses its AppId. Each falls back to the other field when
+    /// its own is blank. Empty when the game has no platform or no usable key; callers then fall
+    /// back to an id of their own.
     /// </summary>
     public static class InternalIdHelper
     {
-        private static readonly Dictionary<string, string> ProviderByPlatform = new(StringComparer.OrdinalIgnoreCase)
+        /// <summary>Platforms whose identity is the row's ID, not its AppId.</summary>
+        private static readonly HashSet<string> IdKeyedPlatforms = new(StringComparer.OrdinalIgnoreCase)
         {
-            ["Steam"] = "steam",
-            ["Epic"] = "epic",
-            ["GOG"] = "gog",
-            ["Xbox"] = "xbox",
-            ["EA"] = "ea",
-            ["Valdemex"] = "valdemex",
-            ["itch"] = "itch",
-            ["Battlenet"] = "battlenet",
-            ["Riot"] = "riot",
-            ["PSN"] = "psn",
-            ["EvmeRen"] = "evmeren",
+            "Epic", "GOG", "EvmeRen", "Custom",
         };
 
         public static string ComputeInternalId(GameData? game)
         {
             if (game == null) return string.Empty;
-            string key = FirstNonBlank(game.ID, game.AppId);
-            if (key.Length == 0)
-            {
-                // Rows with no store identity are keyed by where they live on disk.
-                key = FirstNonBlank(game.PrimaryExecutablePath, game.Path, game.Name).ToLowerInvariant();
-                if (string.Equals(key, "n/a", StringComparison.Ordinal)) key = (game.Name ?? string.Empty).Trim().ToLowerInvariant();
-            }
-            if (key.Length == 0) return string.Empty;
-            return ProviderFor(game.Platform) + ":" + key;
-        }
 
-        /// <summary>The provider prefix for a platform name; "generic" for a blank one.</summary>
-        public static string ProviderFor(string? platform)
-        {
-            if (string.IsNullOrWhiteSpace(platform)) return "generic";
-            string p = platform.Trim();
-            return ProviderByPlatform.TryGetValue(p, out var provider) ? provider : p.Replace(" ", string.Empty).ToLowerInvariant();
+            if (game.IsRetro || !string.IsNullOrWhiteSpace(game.RetroId))
+            {
+                string romKey = !string.IsNullOrWhiteSpace(game.RetroId)
+                    ? game.RetroId.Trim()
+                    : StripPrefix(game.ID, "retro:");
+                return string.IsNullOrEmpty(romKey) ? string.Empty : "retro:" + romKey;
+            }
+
+            string platform = (game.Platform ?? string.Empty).Trim();
+            if (platform.Length == 0) return string.Empty;
+            string provider = platform.Replace(" ", string.Empty).Replace(".", string.Empty).ToLowerInvariant();
+
+            string id = (game.ID ?? string.Empty).Trim();
+            string appId = (game.AppId ?? string.Empty).Trim();
+            string key;
+            if (string.Equals(platform, "Xbox", StringComparison.OrdinalIgnoreCase))
+                key = FirstNonBlank(game.PackageFamilyName, appId, id);
+            else if (IdKeyedPlatforms.Contains(platform))
+                key = FirstNonBlank(id, appId);
+            else
+                key = FirstNonBlank(appId, id);
+
+            return key.Length == 0 ? string.Empty : provider + ":" + key;
         }
 
         private static string FirstNonBlank(params string?[] values)
         {
             foreach (var v in values)
-                if (!string.IsNullOrWhiteSpace(v) && !string.Equals(v.Trim(), "N/A", StringComparison.OrdinalIgnoreCase))
-                    return v.Trim();
+                if (!string.IsNullOrWhiteSpace(v)) return v.Trim();
             return string.Empty;
+        }
+
+        private static string StripPrefix(string? value, string prefix)
+        {
+            string v = (value ?? string.Empty).Trim();
+            return v.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) ? v.Substring(prefix.Length) : v;
         }
     }
 }
