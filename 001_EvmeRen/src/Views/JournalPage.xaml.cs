@@ -9,6 +9,7 @@ using System.Windows.Media;
 using EvmeRen.Models;
 using EvmeRen.Helpers;
 using EvmeRen.Helpers.Achievements;
+using EvmeRen.Helpers.Dev;
 using EvmeRen.Helpers.Ledger;
 using EvmeRen.Helpers.Localization;
 using EvmeRen.Controls;

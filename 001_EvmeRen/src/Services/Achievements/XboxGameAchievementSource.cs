@@ -62,7 +62,7 @@ public sealed class XboxGameAchievementSource : IGameAchievementSource
             {
                 // Ok with no entries is shown as None, so the UI does not show an empty Ok list.
                 case Xbox360AchievementListClient.FetchStatus.Ok:
-                    var entries360 = legacy.Entries;
+                    var entries360 = legacy.Entries.ToList();
                     return new GameAchievementSet
                     {
                         Platform = "Xbox",
@@ -86,7 +86,7 @@ public sealed class XboxGameAchievementSource : IGameAchievementSource
         {
             // Same rule as the 360 path: an empty Ok list becomes None.
             case XboxAchievementListClient.FetchStatus.Ok:
-                var entries = result.Entries;
+                var entries = result.Entries.ToList();
                 var earned = entries.Count(e => e.IsEarned);
                 return new GameAchievementSet
                 {
