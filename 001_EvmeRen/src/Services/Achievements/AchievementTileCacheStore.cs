@@ -76,13 +76,13 @@ namespace EvmeRen.Services.Achievements
             return _cache.TryGetValue(key, out var v) ? v : null;
         }
 
-        public static void Put(string key, GameAchievementSet set, bool scheduleFlush = true, bool strictMerge = false)
+        public static void Put(string key, GameAchievementSet set, bool scheduleFlush = true, bool strictMerge = false, bool isComplete = false)
         {
             if (string.IsNullOrWhiteSpace(key) || set?.Entries == null || set.Entries.Count == 0) return;
             EnsureLoaded();
-            // A strict merge takes the new set as it is. Otherwise an entry whose icon arrives as
-            // a remote URL keeps the icon already downloaded for the same achievement id.
-            if (!strictMerge && _cache.TryGetValue(key, out var cached) && cached?.Entries != null)
+            // A strict merge, or a complete live list, takes the new set as it is. Otherwise an entry
+            // whose icon arrives as a remote URL keeps the icon already downloaded for the same id.
+            if (!strictMerge && !isComplete && _cache.TryGetValue(key, out var cached) && cached?.Entries != null)
                 KeepLocalIcons(set, cached);
             _cache[key] = set;
             if (scheduleFlush)
