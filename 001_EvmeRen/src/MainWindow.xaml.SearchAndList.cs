@@ -206,7 +206,7 @@ namespace EvmeRen
             {
                 // The search has to stay unchanged for 800 ms before it counts as earning input.
                 _searchRewardTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(800) };
-                _searchRewardTimer.Tick += (_, _) => OnSearchBecameEarningInput();
+                _searchRewardTimer.Tick += SearchRewardTimer_Tick;
             }
 
             _searchRewardTimer.Stop();
