@@ -458,7 +458,7 @@ public partial class MainWindow
         try
         {
             var found = await EvmeRen.Services.Pulse.PulseGameVideoResolver.Current
-                .GetDifferentAlternativesAsync(title, kind, excluded).ConfigureAwait(true);
+                .GetDifferentAlternativesAsync(title, kind, excluded, System.Threading.CancellationToken.None).ConfigureAwait(true);
             if (found == null || found.Count == 0)
             {
                 ShowNotificationText(LocalizationManager.Tr("No different videos found"));
