@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using EvmeRen.Helpers;
 using EvmeRen.Helpers.Localization;
@@ -140,29 +139,6 @@ namespace EvmeRen
         private bool _updateReadyClosedHooked;
 
         private static string isb(string key) => LocalizationManager.Tr(key);
-
-        // The Xbox card's picture, decoded once per address and reused while the address stays the same.
-        private string? _cachedXboxAvatarUrl;
-        private ImageSource? _cachedXboxAvatar;
-
-        private ImageSource? GetCachedXboxAvatar(string? url)
-        {
-            if (string.IsNullOrWhiteSpace(url)) return null;
-            if (_cachedXboxAvatar != null && string.Equals(url, _cachedXboxAvatarUrl, StringComparison.Ordinal)) return _cachedXboxAvatar;
-            try
-            {
-                var bmp = new BitmapImage();
-                bmp.BeginInit();
-                bmp.CacheOption = BitmapCacheOption.OnLoad;
-                bmp.DecodePixelWidth = 128;
-                bmp.UriSource = new Uri(url, UriKind.RelativeOrAbsolute);
-                bmp.EndInit();
-                _cachedXboxAvatarUrl = url;
-                _cachedXboxAvatar = bmp;
-                return bmp;
-            }
-            catch { return null; }
-        }
 
         // ---- Pop-up blockers: an overlay blocks while it is built and shown. The peeks never build one. ----
         private static bool IsShown(object? overlay) => overlay is UIElement { Visibility: Visibility.Visible };

@@ -305,7 +305,7 @@ namespace EvmeRen
                 // The row thumbnail is preferred over the full cover. The loaders below are asked
                 // for both, so a blank slot fills in later through the property-change handler.
                 if (DetailActionCover != null) DetailActionCover.Source = g?.RowThumbnail ?? g?.Cover;
-                RowThumbnailLoader.Request(g);
+                if (g != null) EvmeRen.Services.Platform.ImageStorageService.LoadCoverImageForRow(g);
                 EnsureGameCoverLoaded(g);
             }
             catch { }

@@ -211,7 +211,7 @@ namespace EvmeRen
                     // be reset while a load is pending.
                     if (generation != _heroReelGeneration) break;
                     BitmapImage bmp;
-                    try { bmp = await CachedImageLoader.GetCachedImageAwaitCompleteAsync(kv.Value).ConfigureAwait(false); }
+                    try { bmp = TryLoadBitmap(kv.Value, HeroReelDecodeWidth); }
                     catch { bmp = null; }
                     if (generation != _heroReelGeneration) break;
                     if (bmp == null) continue;
@@ -527,7 +527,7 @@ namespace EvmeRen
             BitmapImage picture = null;
             try
             {
-                picture = await Task.Run(() => CachedImageLoader.GetCachedImageAwaitCompleteAsync(absolutePath));
+                picture = await Task.Run(() => TryLoadBitmap(absolutePath, HeroReelDecodeWidth));
             }
             catch { picture = null; }
             if (picture == null) return;

@@ -201,7 +201,7 @@ namespace EvmeRen
                 // to parse leaves the previous XboxGamerscore in place rather than resetting it.
                 if (int.TryParse(gamerscore.Replace(",", ""), out int _gs))
                     ViewModel.XboxGamerscore = _gs;
-                XboxAvatarImage.Source = GetCachedXboxAvatar(FirstNonEmpty(
+                AccountImageLoader.SetSource(XboxAvatarImage, FirstNonEmpty(
                     game.PlatformAvatar, AccountScopedStamp(game, "Xbox", g => g.PlatformAvatar)));
             } else if (platform == "EA") {
                 ViewModel.IsEaAccountVisible = true;

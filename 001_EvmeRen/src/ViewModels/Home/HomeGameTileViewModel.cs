@@ -1,5 +1,5 @@
-using EvmeRen.Helpers.Imaging;
 using EvmeRen.Models;
+using EvmeRen.Services.Platform;
 
 namespace EvmeRen.ViewModels.Home;
 
@@ -22,5 +22,8 @@ public sealed class HomeGameTileViewModel
     public string Name => Game?.Name ?? string.Empty;
 
     /// <summary>Loads this tile's art only; the rest of the library is left alone.</summary>
-    public void LoadArt() => RowThumbnailLoader.Request(Game);
+    public void LoadArt()
+    {
+        if (Game != null) ImageStorageService.LoadCoverImageForRow(Game);
+    }
 }
