@@ -105,7 +105,7 @@ public partial class MainWindow
                     var deviceOwnsGames = ViewModel != null && ViewModel.HasGames;
                     // Profile mode is left only when this device has no games yet.
                     if (!deviceOwnsGames)
-                        AccountBarTransition.ExitProfileMode();
+                        ResolveAccountLibraryAnswer(ownsGames);
                     ApplyGamesFilter();
                     if (ownsGames && ViewModel != null)
                     {
