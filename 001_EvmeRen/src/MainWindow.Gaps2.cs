@@ -143,6 +143,7 @@ namespace EvmeRen
         private static readonly HashSet<string> _celebrationInFlight;
         private static readonly (string Key, string Label, bool Enabled, string Logo)[] _psnConsoleCatalog;
         private static readonly (string Key, string Label, bool Enabled, string Logo)[] _xboxConsoleCatalog;
+        private static readonly Lazy<BitmapImage> _cachedSteamSmallLogo;
         private static readonly Lazy<BitmapImage> _cachedGogSmallLogo;
         private static readonly Lazy<BitmapImage> _cachedEpicSmallLogo;
         private static readonly Lazy<BitmapImage> _cachedXboxSmallLogo;
