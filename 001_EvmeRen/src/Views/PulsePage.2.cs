@@ -400,10 +400,10 @@ namespace EvmeRen.Views
                 Interval = FeaturedRotationEvery
             };
             _featuredRotationTimer.Tick += (s, e) => RotateFeaturedTopStory();
-            this.IsVisibleChanged += OnIsVisible;
+            this.IsVisibleChanged += OnFeaturedRotationVisibleChanged;
 
             // "More stories" sits at the base of the rail, outside ItemsControl - wire it directly.
-            try { if (TopStoriesRail != null) TopStoriesRail.MoreStoriesRequested += OnTopStoriesMoreRequested; }
+            try { if (TopStoriesRail != null) TopStoriesRail.MoreStoriesRequested += OnTopStoriesLoadMoreRequested; }
             catch (Exception ex) { CrashLogger.Breadcrumb("Pulse top stories more link (suppressed): " + ex.Message); }
         }
 

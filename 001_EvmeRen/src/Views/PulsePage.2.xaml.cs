@@ -191,7 +191,7 @@ namespace EvmeRen.Views
             {
                 if (e.NewValue is bool visible) OnPulseVisibilityChangedForSeenTracking(visible);
             };
-            IsVisibleChanged += OnPageVisibilityChanged;
+            IsVisibleChanged += OnCheckItOutEnabledChanged;
             InitializeDealsSeenTracking();
         }
 
@@ -236,7 +236,7 @@ namespace EvmeRen.Views
                 {
                     var expandedTiles = _vm.BuildDealTiles(_widerDeals);
                     if (expandedTiles.Count > 20) expandedTiles = expandedTiles.Take(20).ToList();
-                    DealStrip.SetDealsAnimated(expandedTiles, animatedWidth: true);
+                    DealStrip.SetDealsAnimated(expandedTiles, expanded: true);
                     _pageOwnsDealItems = true;
                 }
 
@@ -455,7 +455,7 @@ namespace EvmeRen.Views
                     _showingAllDeals = false;
 
                     // `animatedWidth` is false on collapse and true on expand.
-                    DealStrip.SetDealsAnimated(CollapsedDeals(), animatedWidth: false);
+                    DealStrip.SetDealsAnimated(CollapsedDeals(), expanded: false);
                     _pageOwnsDealItems = true;
 
                     UpdateCollapsedDealsLabel();
@@ -484,7 +484,7 @@ namespace EvmeRen.Views
                 var expandedTiles = _vm.BuildDealTiles(all);
                 // The expanded row shows at most 20 tiles. For example, 37 deals render as 20.
                 if (expandedTiles.Count > 20) expandedTiles = expandedTiles.Take(20).ToList();
-                DealStrip.SetDealsAnimated(expandedTiles, animatedWidth: true);
+                DealStrip.SetDealsAnimated(expandedTiles, expanded: true);
                 _pageOwnsDealItems = true;
                 DealStrip.SeeAllLabel = TrFree("SHOW FEWER");
             }
@@ -521,7 +521,7 @@ namespace EvmeRen.Views
             var previous = DealStrip.Items;   // for the header change-pulse
             var snapshot = await _vm.LoadFrontPageAsync();
             // Never overwrite an expanded row with the collapsed set.
-            if (!DealStrip.Expanded)
+            if (!DealStrip.IsExpanded)
             {
                 var deals = snapshot.Deals.ToList();
 

@@ -169,7 +169,7 @@ namespace EvmeRen.Views
             if (_freeDiscoveryHooked) return;
             _freeDiscoveryHooked = true;
             FreeGamesStrip.RefreshRequested += OnFreeGamesRefreshRequested;
-            IsVisibleChanged += OnDiscoveryVisibilityChanged;
+            IsVisibleChanged += OnFreeGamesVisibleChanged;
             RefreshFreeGamesFromAllSources(false);
         }
 

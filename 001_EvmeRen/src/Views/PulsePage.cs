@@ -461,7 +461,7 @@ namespace EvmeRen.Views
         {
             try
             {
-                IsVisibleChanged += OnPulseVisibilityChangedForSimilarGames;
+                IsVisibleChanged += OnSimilarGamesVisibleChanged;
             }
             catch
             {
@@ -846,7 +846,7 @@ namespace EvmeRen.Views
                 // The item count is read before asking for more, so WaitForGrowthAsync can report
                 // how many were added. For example, 12 before and 15 after gives 3.
                 var before = rail.ShownStories?.Count ?? 0;
-                OnTopStoriesMoreRequested(this, EventArgs.Empty);
+                OnTopStoriesLoadMoreRequested(this, EventArgs.Empty);
                 var added = await WaitForGrowthAsync(() => rail.ShownStories?.Count ?? 0, before).ConfigureAwait(true);
                 rail.SwapRefreshBubble(DescribeStoryRefreshResult(added));
             }

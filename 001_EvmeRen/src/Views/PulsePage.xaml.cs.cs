@@ -510,7 +510,7 @@ namespace EvmeRen.Views
             // The returned task is discarded. RefreshFeedFromServerAsync catches everything, so no
             // fault escapes onto the dispatcher.
             _feedTimer.Tick += (s, e) => RefreshFeedFromServerAsync();
-            IsVisibleChanged += ivp;
+            IsVisibleChanged += OnFeedRefreshVisibleChanged;
         }
 
         /// <summary>

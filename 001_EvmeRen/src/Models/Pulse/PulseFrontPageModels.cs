@@ -18,6 +18,8 @@ public sealed class PulseFrontPageSnapshot
     public IReadOnlyList<PulseStoryCard> Latest { get; set; } = new List<PulseStoryCard>();
     public List<PulseFreeGameTile> FreeGames { get; set; } = new();
     public List<PulseDealTile> Deals { get; set; } = new();
+    /// <summary>How many of the deals carry a reported sale price (the strip's status chip).</summary>
+    public int PricesReported { get; set; }
     public List<PulseCouponRow> Coupons { get; set; } = new();
     public bool DealsAreTargeted { get; set; }
     public string DealsTitle { get; set; } = string.Empty;

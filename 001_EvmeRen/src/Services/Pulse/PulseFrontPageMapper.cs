@@ -214,6 +214,7 @@ public sealed class PulseFrontPageMapper
         _ownership.Load(library, history);
         snap.FreeGames = FreeGames(feed.FreeGames, library, history);
         snap.Deals = Deals(feed.Deals);
+        snap.PricesReported = snap.Deals.Count(d => d.SalePriceCents > 0);
         snap.Coupons = (feed.Coupons ?? new List<PulseCoupon>()).Select(Coupon).ToList();
 
         snap.DealsAreTargeted = feed.Targeted;
