@@ -340,7 +340,7 @@ public partial class PulsePage : UserControl, IPulseClaimBrowser
         // path clears it.
         _readerAnimating = true;
         Motion.SlideIn(ReaderTranslate, ReaderPanel, SlideDirection.Right,
-            MotionTokens.Expressive, MotionTokens.Spring(), from: panelWidth);
+            MotionTokens.Expressive, MotionTokens.Spring(), distance: panelWidth);
 
         if (Motion.Enabled)
         {

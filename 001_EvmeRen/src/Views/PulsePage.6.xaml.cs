@@ -157,7 +157,7 @@ namespace EvmeRen.Views
                         // Handled must be set before opening the tab. Otherwise WebView2 opens its
                         // own popup window as well.
                         args.Handled = true;
-                        OpenInNewTab(args.Uri);
+                        OpenInNewTab(args.Uri, null);
                     }
                     catch { }
                 };
