@@ -320,5 +320,5 @@ public partial class PulsePage
     }
 
     private static void ApplyDealsSortInPlace(List<PulseDealTile> deals, string sortId) =>
-        EvmeRen.Controls.Pulse.PulseDealStrip.SortInPlace(deals, sortId);
+        PulseDealRowRules.SortInPlace(deals, sortId);
 }

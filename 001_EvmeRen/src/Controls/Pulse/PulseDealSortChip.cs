@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
+using EvmeRen.Helpers.Pulse;
 
 namespace EvmeRen.Controls.Pulse;
 
@@ -11,10 +12,6 @@ namespace EvmeRen.Controls.Pulse;
 /// </summary>
 public sealed class PulseDealSortChip : ComboBox
 {
-    public const string RecommendedId = "recommended";
-    public const string DiscountId = "discount";
-    public const string PriceId = "price";
-
     private sealed record Option(string Id, string Label)
     {
         public override string ToString() => Label;
@@ -22,17 +19,17 @@ public sealed class PulseDealSortChip : ComboBox
 
     public PulseDealSortChip()
     {
-        Items.Add(new Option(RecommendedId, Tr("Best deal")));
-        Items.Add(new Option(DiscountId, Tr("Biggest discount")));
-        Items.Add(new Option(PriceId, Tr("Lowest price")));
+        Items.Add(new Option(PulseDealRowRules.RecommendedId, Tr("Best deal")));
+        Items.Add(new Option(PulseDealRowRules.DiscountId, Tr("Biggest discount")));
+        Items.Add(new Option(PulseDealRowRules.PriceId, Tr("Lowest price")));
         SelectedIndex = 0;
     }
 
     public bool HasOptions => Items.Count > 1;
 
-    public string SelectedId => (SelectedItem as Option)?.Id ?? RecommendedId;
+    public string SelectedId => (SelectedItem as Option)?.Id ?? PulseDealRowRules.RecommendedId;
 
-    public bool IsRecommended => string.Equals(SelectedId, RecommendedId, StringComparison.Ordinal);
+    public bool IsRecommended => string.Equals(SelectedId, PulseDealRowRules.RecommendedId, StringComparison.Ordinal);
 
     /// <summary>A short fade that shows the pick was kept for a refreshed set.</summary>
     public void PulseSelection()

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
+using EvmeRen.Helpers.Pulse;
 using EvmeRen.Models.Pulse;
 
 namespace EvmeRen.Controls.Pulse;
@@ -48,21 +49,6 @@ public partial class PulseDealStrip
         }
     }
 
-    /// <summary>Sorts deal tiles in place by a sort id; the recommended order is left as it is.</summary>
-    public static void SortInPlace(List<PulseDealTile> deals, string sortId)
-    {
-        if (deals == null || deals.Count < 2) return;
-        List<PulseDealTile> sorted = sortId switch
-        {
-            PulseDealSortChip.DiscountId => deals.OrderByDescending(d => d.SavingsPercent).ToList(),
-            PulseDealSortChip.PriceId => deals.OrderBy(d => d.SalePriceCents).ToList(),
-            _ => deals,
-        };
-        if (ReferenceEquals(sorted, deals)) return;
-        deals.Clear();
-        deals.AddRange(sorted);
-    }
-
     /// <summary>Fades in at most <paramref name="max"/> tiles that were not in the previous set.</summary>
     public void PulseChangedTiles(IReadOnlyList<PulseDealTile>? previous, int max)
     {
@@ -87,7 +73,7 @@ public partial class PulseDealStrip
     {
         if (Items == null || Items.Count < 2) return;
         var resorted = Items.ToList();
-        SortInPlace(resorted, SortPicker.SelectedId);
+        PulseDealRowRules.SortInPlace(resorted, SortPicker.SelectedId);
         Items = resorted;
     }
 }

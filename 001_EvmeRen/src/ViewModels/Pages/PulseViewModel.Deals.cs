@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using EvmeRen.Helpers.Localization;
+using EvmeRen.Helpers.Pulse;
 using EvmeRen.Models.Pulse;
 
 namespace EvmeRen.ViewModels.Pages
@@ -22,17 +22,7 @@ namespace EvmeRen.ViewModels.Pages
             int total = widerDeals != null && DateTime.UtcNow - widerFetchedUtc < WiderDealsCountMaxAge
                 ? widerDeals.Count
                 : (await GetAllDealsAsync().ConfigureAwait(true)).Count;
-            return MoreDealsLabel(snapshot.Deals?.Count ?? 0, total);
-        }
-
-        /// <summary>"+N more deals" for the deals past the shown ones; empty when none are.</summary>
-        public static string MoreDealsLabel(int shown, int total)
-        {
-            int more = total - shown;
-            if (more <= 0) return string.Empty;
-            return more == 1
-                ? LocalizationManager.Tr("+1 more deal")
-                : string.Format(LocalizationManager.Tr("+{0} more deals"), more);
+            return PulseDealRowRules.MoreDealsLabel(snapshot.Deals?.Count ?? 0, total);
         }
     }
 }
