@@ -475,6 +475,9 @@ namespace EvmeRen
             WishlistOverlay.Visibility = Visibility.Visible;
         }
 
+        /// <summary>The pulse page's wishlist card opens the same overlay as the backlog's wishlist button.</summary>
+        internal void OpenWishlistOverlayFromPulse() => BacklogWishlistOpen_Click(this, new RoutedEventArgs());
+
         private void WishlistClose_Click(object sender, RoutedEventArgs e) => WishlistOverlay.Visibility = Visibility.Collapsed;
 
         private void BacklogWishlistAdd_Click(object sender, RoutedEventArgs e)
