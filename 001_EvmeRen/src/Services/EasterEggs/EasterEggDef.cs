@@ -31,8 +31,16 @@ public sealed record EasterEggDef(
     long Xp,
     bool Confidential,
     EggModalStyle Style,
-    string ModalTitle,
-    string ModalBody,
-    string ModalDismiss,
-    string TriggerKind,
-    string MapHint);
+    string codeLabel,
+    string modalFlavor,
+    string modalAction,
+    string trigger,
+    string hunt)
+{
+    // The catalog names these by their parts (code label, flavour, action, trigger, hunt hint).
+    public string ModalTitle { get; init; } = codeLabel;
+    public string ModalBody { get; init; } = modalFlavor;
+    public string ModalDismiss { get; init; } = modalAction;
+    public string TriggerKind { get; init; } = trigger;
+    public string MapHint { get; init; } = hunt;
+}

@@ -382,12 +382,12 @@ namespace EvmeRen.ViewModels.Pages
                         if (changed)
                         {
                             // Replace the on-disk tile cache with the freshest set.
-                            AchievementTileCacheStore.Put(key!, set, strictMerge: true);
+                            AchievementTileCacheStore.Put(key!, set);
                             ApplySet(set, preShown: false);
                         }
 
                         // Fire-and-forget icon localization pass (writes straight to disk).
-                        AchievementIconStore.LocalizeAndPersistAsync(game.Name ?? string.Empty, key, set, strictMerge: true);
+                        AchievementIconStore.LocalizeAndPersistAsync(game.Name ?? string.Empty, key, set);
 
                         if (!string.IsNullOrEmpty(key))
                         {

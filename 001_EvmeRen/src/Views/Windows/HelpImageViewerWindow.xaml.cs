@@ -151,8 +151,8 @@ namespace EvmeRen.Views.Windows
 
             _isMarquee = true;
             _dragStart = e.GetPosition(Viewport);
-            Controls.Canvas.SetLeft(MarqueeBox, _dragStart.X);
-            Controls.Canvas.SetTop(MarqueeBox, _dragStart.Y);
+            System.Windows.Controls.Canvas.SetLeft(MarqueeBox, _dragStart.X);
+            System.Windows.Controls.Canvas.SetTop(MarqueeBox, _dragStart.Y);
             MarqueeBox.Width = 0;
             MarqueeBox.Height = 0;
             MarqueeBox.Visibility = Visibility.Visible;
@@ -256,8 +256,8 @@ namespace EvmeRen.Views.Windows
                 double w = Math.Abs(clamped.X - _dragStart.X);
                 double h = Math.Abs(clamped.Y - _dragStart.Y);
 
-                Controls.Canvas.SetLeft(MarqueeBox, x);
-                Controls.Canvas.SetTop(MarqueeBox, y);
+                System.Windows.Controls.Canvas.SetLeft(MarqueeBox, x);
+                System.Windows.Controls.Canvas.SetTop(MarqueeBox, y);
                 MarqueeBox.Width = w;
                 MarqueeBox.Height = h;
             }

@@ -44,8 +44,10 @@ public static class HelpDiagramPrimitives
         return c;
     }
 
-    public static Border AddBox(Canvas c, double x, double y, double w, double h, string? label = null, bool accent = false, bool gold = false)
+    public static Border AddBox(Canvas c, double x, double y, double w, double h, string? label = null, bool accent = false, bool gold = false,
+        bool emphasized = false, bool hi = false, bool highlight = false, bool muted = false)
     {
+        accent |= emphasized || hi || highlight;
         var box = new Border
         {
             Width = w, Height = h,
@@ -60,7 +62,7 @@ public static class HelpDiagramPrimitives
         {
             box.Child = new TextBlock
             {
-                Text = label, Foreground = B(FgMuted), FontSize = FontScaleService.Scaled(11),
+                Text = label, Foreground = B(muted ? FgDim : FgMuted), FontSize = FontScaleService.Scaled(11),
                 Margin = new Thickness(8, 4, 8, 4), TextWrapping = TextWrapping.Wrap,
                 VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center,
                 TextAlignment = TextAlignment.Center,
@@ -71,8 +73,9 @@ public static class HelpDiagramPrimitives
         return box;
     }
 
-    public static Border AddPill(Canvas c, double x, double y, string text, bool accent = true)
+    public static Border AddPill(Canvas c, double x, double y, string text, bool accent = true, bool? raised = null, bool? isActive = null)
     {
+        accent = raised ?? isActive ?? accent;
         var pill = new Border
         {
             Background = accent ? B(Accent) : B(SurfaceHi),
@@ -89,8 +92,11 @@ public static class HelpDiagramPrimitives
         return pill;
     }
 
-    public static TextBlock AddLabel(Canvas c, double x, double y, string text, double size = 11, bool bold = false, bool dim = false)
+    public static TextBlock AddLabel(Canvas c, double x, double y, string text, double size = 11, bool bold = false, bool dim = false,
+        bool muted = false, double? fontSize = null)
     {
+        size = fontSize ?? size;
+        dim |= muted;
         // The size given here is used as is and is not passed through FontScaleService.Scaled,
         // unlike the box, pill and marker text.
         var t = new TextBlock { Text = text, Foreground = B(dim ? FgDim : FgMuted), FontSize = size, FontWeight = bold ? FontWeights.Bold : FontWeights.Normal };
@@ -100,8 +106,9 @@ public static class HelpDiagramPrimitives
     }
 
     /// <summary>A small progress bar filled to the given fraction (0 to 1).</summary>
-    public static void AddBar(Canvas c, double x, double y, double w, double fill01, bool gold = false)
+    public static void AddBar(Canvas c, double x, double y, double w, double fill01, bool gold = false, bool useAccent = true)
     {
+        gold |= !useAccent;
         var track = new Border { Width = w, Height = 8, Background = B(SurfaceHi), CornerRadius = new CornerRadius(4) };
         // The track goes in before the fill, so the fill draws on top of it. With equal z-index,
         // Canvas paints children in the order they were added.
