@@ -280,7 +280,7 @@ namespace EvmeRen.Controls
                     ?? System.Windows.Application.Current?.Windows
                         .OfType<MainWindow>().FirstOrDefault();
                 Hide();
-                main?.RestoreAndRevealTrophyObject();
+                main?.RestoreAndRevealTrophyObject(string.Empty);
             }
             catch { }
         }

@@ -290,7 +290,7 @@ namespace EvmeRen.Controls
                 try
                 {
                     if (_windowManager != null)
-                        await _windowManager.OpenNoteAsync(note, focus: false);
+                        await _windowManager.OpenNoteAsync(note, bringToFront: false);
                 }
                 catch { }
             };

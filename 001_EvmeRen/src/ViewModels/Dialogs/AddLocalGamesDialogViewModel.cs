@@ -265,7 +265,7 @@ namespace EvmeRen.ViewModels.Dialogs
         public event EventHandler? IdentifyManuallyRequested;
 
         public IdentifyGameDialogViewModel CreateIdentifyViewModel(string folderPath)
-            => new IdentifyGameDialogViewModel(folderPath, addLocal: null, addGame: _addGame);
+            => new IdentifyGameDialogViewModel(folderPath, initialName: null, addGame: _addGame);
 
         /// <summary>
         /// Lets games imported through the identify dialog count toward the close result, so the

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
@@ -15,6 +16,7 @@ using EvmeRen.Helpers.Localization;
 using EvmeRen.Models;
 using EvmeRen.Services.Core;
 using EvmeRen.Services.Social;
+using StickyNoteType = EvmeRen.Models.StickyNoteType;
 
 namespace EvmeRen.Views.Windows;
 
