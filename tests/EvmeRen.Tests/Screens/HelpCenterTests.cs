@@ -83,4 +83,35 @@ public class HelpCenterTests
         Assert.Equal(HelpContextMap.Resolve("career"), HelpContextMap.Resolve("career.newtab"));
         Assert.Empty(HelpContextMap.Resolve(".theme"));
     }
+
+    [Fact]
+    public void HelpContent_ServerCopyReplacesArticlesById_AddsNewOnes_AndAnEmptyCopyIsIgnored()
+    {
+        var help = HelpContentService.Instance;
+        string? remote = null;
+        help.RemoteJsonProvider = _ => remote;
+        try
+        {
+            remote = """
+                {"articles": [
+                  {"id": "settings.theme", "categoryId": "settings", "titleKey": "Colours and backgrounds"},
+                  {"id": "howto.export", "categoryId": "features", "titleKey": "Export your library", "keywords": ["spreadsheet"]}
+                ]}
+                """;
+            help.Reload();
+            Assert.Equal("Colours and backgrounds", help.GetById("settings.theme")?.TitleKey);
+            Assert.Equal("howto.export", Assert.Single(HelpSearchService.Instance.Search("spreadsheet")).ArticleId);
+            Assert.NotNull(help.GetById("settings.backup"));
+
+            remote = "{}";
+            help.Reload();
+            Assert.Equal("Theme", help.GetById("settings.theme")?.TitleKey);
+            Assert.Null(help.GetById("howto.export"));
+        }
+        finally
+        {
+            help.RemoteJsonProvider = null;
+            help.Reload();
+        }
+    }
 }

@@ -382,12 +382,12 @@ namespace EvmeRen.ViewModels.Pages
                         if (changed)
                         {
                             // Replace the on-disk tile cache with the freshest set.
-                            AchievementTileCacheStore.Put(key!, set);
+                            AchievementTileCacheStore.Put(key!, set, strictMerge: true);
                             ApplySet(set, preShown: false);
                         }
 
                         // Fire-and-forget icon localization pass (writes straight to disk).
-                        AchievementIconStore.LocalizeAndPersistAsync(game.Name ?? string.Empty, key, set);
+                        AchievementIconStore.LocalizeAndPersistAsync(game.Name ?? string.Empty, key, set, strictMerge: true);
 
                         if (!string.IsNullOrEmpty(key))
                         {
