@@ -145,7 +145,7 @@ namespace EvmeRen.Controls
             if (e.OriginalSource is DependencyObject src && IsWithinClose(src)) return;
             try
             {
-                var details = new EvmeRen.Views.Windows.GameDetailsWindow(_game);
+                var details = new GameDetailsDialog(_game);
                 if (System.Windows.Application.Current.MainWindow is MainWindow owner)
                 {
                     try { details.Owner = owner; } catch { }
