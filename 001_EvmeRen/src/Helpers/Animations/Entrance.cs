@@ -94,7 +94,7 @@ public static class Entrance
             Motion.PopIn(scale, shift, child,
                 duration: MotionTokens.Reveal,
                 withOpacity: false,
-                beginDelay: delay);
+                delay: delay);
         }
     }
 
