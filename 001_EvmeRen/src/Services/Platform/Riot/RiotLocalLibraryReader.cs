@@ -3,18 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using EvmeRen.Models;
 
 namespace EvmeRen.Services.Platform.Riot
 {
-    /// <summary>A Riot game the Riot Client has installed.</summary>
-    public sealed class RiotLocalGame
-    {
-        public string ProductId { get; init; } = string.Empty;
-        public string Patchline { get; init; } = "live";
-        public string Name { get; init; } = string.Empty;
-        public string InstallPath { get; init; } = string.Empty;
-    }
-
     /// <summary>
     /// Reads the Riot Client's own records in ProgramData\Riot Games: RiotClientInstalls.json for
     /// the client's path, and Metadata\&lt;product&gt;.&lt;patchline&gt;\*.product_settings.yaml for
