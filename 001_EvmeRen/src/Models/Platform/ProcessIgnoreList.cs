@@ -812,7 +812,7 @@ public static class ProcessIgnoreList
     /// non-game Steam App ID, a utility token in the name, or a utility
     /// install folder.
     /// </summary>
-    public static bool IsNonGameUtility(string? appId, string? name, string? installPathOrExe)
+    public static bool IsNonGameUtility(string? appId, string? name, string? installPathOrExe = null)
     {
         // Non-numeric ids fail TryParse and simply skip this check. Surrounding spaces are trimmed
         // first.

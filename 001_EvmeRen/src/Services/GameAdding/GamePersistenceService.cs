@@ -20,7 +20,13 @@ namespace EvmeRen.Services.GameAdding
         }
 
         
-        public async Task<bool> AddGameAsync(GameData gameData, bool deferKpiRefresh = false)
+        /// <summary>
+        /// Callers name the form they need: an interactive add passes silentDuplicateReject: false
+        /// to hear about a duplicate; an import passes suppressNotification: true. The defaults
+        /// (no navigation, not an import) are what every caller asks for.
+        /// </summary>
+        public async Task<bool> AddGameAsync(GameData gameData, bool deferKpiRefresh = false, bool silentDuplicateReject = true,
+            bool suppressNotification = false, bool navigateToInstalled = false, bool isFromImport = false)
         {
             
             // Anything the not-a-game gate rejects is never added, art is not generated and the
@@ -66,7 +72,12 @@ namespace EvmeRen.Services.GameAdding
 
             // Returns false for duplicates without saving or pushing history.
             bool added = _mainWindow.TryAddGameDeduped(gameData);
-            if (!added) return false;
+            if (!added)
+            {
+                if (!silentDuplicateReject && !suppressNotification && gameData != null)
+                    _mainWindow.ShowNotificationText(string.Format(Helpers.Localization.LocalizationManager.Tr("{0} is already in your library."), gameData.Name));
+                return false;
+            }
 
             await _mainWindow.SaveGamesAsync();
             App.Services.GetService<EvmeRen.Services.Server.ServerHistoryClient>()?.PushOne(gameData);
