@@ -191,8 +191,7 @@ namespace EvmeRen.Services.GameAdding
             ActivityType.PlatformConnected,
             platformName,
             idempotencyKey,
-            pointsAwarded: 0,
-            entityName: platformName,
+            displayName: platformName,
             platform: null);
     }
     }

@@ -119,9 +119,10 @@ namespace EvmeRen.Services.Platform
         /// </summary>
         public async Task EnsureVideosAsync(GameData? game,
                                             bool force,
-                                            IProgress<PulseGameVideo>? onFound,
-                                            CancellationToken ct,
-                                            bool userInitiated = false)
+                                            IProgress<PulseGameVideo>? onFound = null,
+                                            CancellationToken ct = default,
+                                            bool userInitiated = false,
+                                            bool notifySave = true)
         {
             try
             {
@@ -171,8 +172,8 @@ namespace EvmeRen.Services.Platform
                         game.VideosFetchedUtc = DateTime.UtcNow;
                     }
                     // Not forced, so a steady stream of finds causes at most one save request per
-                    // 90 seconds.
-                    RaiseSaveRequestedThrottled(false);
+                    // 90 seconds. A sweep that saves once at its end turns this off.
+                    if (notifySave) RaiseSaveRequestedThrottled(false);
                 }
 
                 // Another concurrent search can also move this global counter, so a change here
