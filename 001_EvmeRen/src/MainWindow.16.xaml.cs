@@ -365,7 +365,7 @@ namespace EvmeRen
         /// Game count, dominant username and first avatar of the games that belong to a login.
         /// With a single login on the platform every game of the platform counts.
         /// </summary>
-        internal (int, string?, string?) DescribeAccountGames(string platformKey, EvmeRen.Services.GameAdding.PlatformCredentials? cred)
+        internal (int Count, string? ProfileName, string? AvatarUrl) DescribeAccountGames(string platformKey, EvmeRen.Services.GameAdding.PlatformCredentials? cred)
         {
             try
             {

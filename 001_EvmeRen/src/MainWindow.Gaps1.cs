@@ -120,9 +120,9 @@ namespace EvmeRen
         private List<GameData>? _deferredAnnounceAdds;
         private List<NewPlatformCopy>? _deferredNewCopyAdds;
         private bool shouldStopAdding;
-        private string selectedTimezone = TimeZoneInfo.Local.Id;
+        internal TimeZoneInfo selectedTimezone = TimeZoneInfo.Local;
         private CancellationTokenSource? _gameAddingCts;
-        private bool _gameAddingPaused;
+        internal bool _gameAddingPaused;
         private DispatcherTimer? _pausedFlashTimer;
         private bool _pausedFlashShowingPaused;
         private int _fetchNowRunning;
@@ -163,7 +163,7 @@ namespace EvmeRen
         private int _dragOrigZIndex;
         private TranslateTransform? _dragTranslate;
         private bool _navDragging;
-        private bool _waveNavigationActive;
+        internal bool _waveNavigationActive;
         private bool _lockRedirectInFlight;
         private bool _activePageWatchHooked;
         private bool _pageVisibilityEnforcementWired;
@@ -367,7 +367,7 @@ namespace EvmeRen
 
         // ---- Detail panel ----
         /// <summary>Fills the detail panel with one game: art, metadata, playtime, account and buttons.</summary>
-        private void PopulateDetailPanel(GameData game)
+        internal void PopulateDetailPanel(GameData game)
         {
             if (game == null) { ResetDetailPanelToEmpty(); return; }
 
