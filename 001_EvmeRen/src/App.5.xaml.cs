@@ -803,7 +803,7 @@ namespace EvmeRen
             // Fire-and-forget enrichment per imported image; its exceptions are not observed.
             romLibSvcForEnricher.ImageImported += (_, e) => { _ = enricher.EnrichImageAsync(e.RomPath); };
             romLibSvcForEnricher.SetMetadataTagger(async (rom, ct) =>
-                await enricher.TryEnrichAsync(rom, ct));
+                await enricher.EnrichOneAsync(rom, ct: ct, persist: false));
 
             // Retro mastery: once every achievement is earned, add the game as completed
             // and show the 100% summary window.
@@ -1188,7 +1188,7 @@ namespace EvmeRen
             try
             {
                 var romLibraryService = Services!.GetService<RomLibraryService>()!;
-                var romWatchReconciler = new RomWatchReconciliationService(screenScraperAuth);
+                var romWatchReconciler = (RomWatchReconciliationService)Services!.GetService<IRomWatchReconciliationService>()!;
                 romWatchReconciler.AttachLibrary(romLibraryService);
                 var serverAuthBridge = Services!.GetService<ServerAuthBridge>();
                 var retroImportActivityForReport = Services!.GetService<RetroImportActivity>();

@@ -211,7 +211,7 @@ namespace EvmeRen
                 {
                     var retroForReconcile = App.Services.GetService<IRetroLaunchService>();
                     if (retroForReconcile is not null)
-                        _ = Task.Run(async () => await retroForReconcile.ReconcileOrphanedSessionsAsync());
+                        _ = Task.Run(async () => await retroForReconcile.ReconcileRunningRomsAsync());
                 }
                 catch { /* best effort */ }
 

@@ -177,6 +177,7 @@ namespace EvmeRen.Services.Retro
                         // Primeiro poll do launch ⇒ conquistas já feitas (sessões anteriores)
                         // viram o baseline: seria "re-spam" ver cada uma como conquista nova.
                         session.EarnedSeen.Add(a.Id);
+                        session.BaselineCount = session.EarnedSeen.Count;
                         continue;
                     }
 
@@ -229,7 +230,9 @@ namespace EvmeRen.Services.Retro
                     {
                         GameId = session.Game.Id,
                         GameTitle = session.Game.Title,
-                        RaGameId = raGameId
+                        RaGameId = raGameId,
+                        EarnedGain = session.EarnedSeen.Count - session.BaselineCount,
+                        ElapsedMinutes = (int)(DateTime.UtcNow - session.StartedUtc).TotalMinutes
                     });
                     LogDebug($"Live RA MASTERY (100%) reached in {session.Game.Title}");
                 }
@@ -250,6 +253,8 @@ namespace EvmeRen.Services.Retro
             public readonly object Gate = new();
             public bool BaselineDone;
             public bool MasterySignaled;
+            public int BaselineCount;
+            public readonly DateTime StartedUtc = DateTime.UtcNow;
 
             public RetroGame Game { get; }
             public CancellationTokenSource Cts { get; }
@@ -271,6 +276,8 @@ namespace EvmeRen.Services.Retro
         /// <summary>RA (AchievementSet) game id — estável por jogo, ≠ GameId (guid da lib).</summary>
         public int RaGameId { get; init; }
         public RaAchievement Achievement { get; init; } = new();
+        public string GameName => GameTitle;
+        public string AchievementName => Achievement.Title;
     }
 
     public class RetroSessionMasteredEventArgs : EventArgs
@@ -279,5 +286,10 @@ namespace EvmeRen.Services.Retro
         public string GameTitle { get; init; } = string.Empty;
         /// <summary>RA (AchievementSet) game id — estável por jogo, ≠ GameId (guid da lib).</summary>
         public int RaGameId { get; init; }
+        public string GameName => GameTitle;
+        /// <summary>Achievements earned during the session, beyond the launch baseline.</summary>
+        public int EarnedGain { get; init; }
+        /// <summary>Null when the session's length is not known.</summary>
+        public int? ElapsedMinutes { get; init; }
     }
 }

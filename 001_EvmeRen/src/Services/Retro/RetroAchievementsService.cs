@@ -27,6 +27,8 @@ public class RetroAchievementsService : IRetroAchievementsService
     private readonly object _consoleCacheLock = new();
 
     public event EventHandler? SessionChanged;
+    /// <summary>Raised when a play session earns the last achievements of a game's set.</summary>
+    public event EventHandler<RetroSessionMasteredEventArgs>? SessionMastered;
 
     public RaSession Current => _current;
     public bool IsSignedIn => _current.IsValid;
@@ -489,6 +491,8 @@ public class RetroAchievementsService : IRetroAchievementsService
         if (progress != null && progress.AchievementsEarned > oldEarned)
         {
             LogDebug($"RA: {game.Title} earned {progress.AchievementsEarned - oldEarned} new achievements during play session");
+            if (progress.AchievementsTotal > 0 && progress.AchievementsEarned >= progress.AchievementsTotal)
+                SessionMastered?.Invoke(this, new RetroSessionMasteredEventArgs { GameId = game.Id, GameTitle = game.Title, RaGameId = game.RetroAchievementsGameId.Value, EarnedGain = progress.AchievementsEarned - oldEarned });
         }
     }
 

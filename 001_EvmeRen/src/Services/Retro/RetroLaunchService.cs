@@ -687,6 +687,13 @@ namespace EvmeRen.Services.Retro
             }
         }
 
+        /// <summary>Enriches the library game whose ROM image is at <paramref name="romPath"/>.</summary>
+        public Task<bool> EnrichImageAsync(string romPath)
+        {
+            var game = _library.Games.FirstOrDefault(g => string.Equals(g.RomPath, romPath, StringComparison.OrdinalIgnoreCase));
+            return game == null ? Task.FromResult(false) : EnrichOneAsync(game);
+        }
+
         public async Task BackfillLibraryAsync(CancellationToken ct = default)
         {
             // Only the first call on an instance ever backfills; later calls return at once even

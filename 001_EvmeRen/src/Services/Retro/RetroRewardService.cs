@@ -132,6 +132,7 @@ namespace EvmeRen.Services.Retro
                                     RewardGranted?.Invoke(this, new RetroRewardEventArgs
                                     {
                                         Reason = $"First launch on {e.PlatformId}",
+                                        GameName = e.GameTitle,
                                         GameScoreAwarded = result.AwardedGs,
                                         CreditsAwarded = result.AwardedCr,
                                         XpAwarded = result.AwardedXp,
@@ -219,6 +220,7 @@ namespace EvmeRen.Services.Retro
                                         RewardGranted?.Invoke(this, new RetroRewardEventArgs
                                         {
                                             Reason = $"{milestone} hours of retro gaming",
+                                            GameName = e.GameTitle,
                                             GameScoreAwarded = result.AwardedGs,
                                             CreditsAwarded = result.AwardedCr,
                                             XpAwarded = result.AwardedXp,
@@ -268,6 +270,7 @@ namespace EvmeRen.Services.Retro
                                         RewardGranted?.Invoke(this, new RetroRewardEventArgs
                                         {
                                             Reason = $"Earned {newCount} RA achievement(s) in {game.Title}",
+                                            GameName = game.Title,
                                             GameScoreAwarded = result.AwardedGs,
                                             CreditsAwarded = result.AwardedCr,
                                             XpAwarded = result.AwardedXp,
@@ -296,6 +299,7 @@ namespace EvmeRen.Services.Retro
                                                     RewardGranted?.Invoke(this, new RetroRewardEventArgs
                                                     {
                                                         Reason = $"Mastered {game.Title} (100% achievements)",
+                                                        GameName = game.Title,
                                                         GameScoreAwarded = masteryResult.AwardedGs,
                                                         CreditsAwarded = masteryResult.AwardedCr,
                                                         XpAwarded = masteryResult.AwardedXp,

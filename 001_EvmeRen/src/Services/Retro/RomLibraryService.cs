@@ -73,6 +73,12 @@ public class RomLibraryService : IRomLibraryService
     private bool _libraryReadFailedNoSave;
 
     public event EventHandler? LibraryChanged;
+    /// <summary>Raised after a ROM image new to the library has been added.</summary>
+    public event EventHandler<RomImageImportedEventArgs>? ImageImported;
+    private Func<RetroGame, CancellationToken, Task<bool>>? _metadataTagger;
+
+    /// <summary>Sets what fills the metadata of a ROM image before it enters the library.</summary>
+    public void SetMetadataTagger(Func<RetroGame, CancellationToken, Task<bool>> tagger) => _metadataTagger = tagger;
 
     public IReadOnlyList<RetroGame> Games
     {
@@ -331,6 +337,11 @@ public class RomLibraryService : IRomLibraryService
     {
         // Apply any pulled curation for this game before taking the lock; it only mutates `game`.
         ApplyPulledCurationIfMatching(game);
+        bool isNew = Games.All(g => g.Id != game.Id);
+        if (isNew && _metadataTagger != null)
+        {
+            try { await _metadataTagger(game, CancellationToken.None); } catch { /* untagged games are backfilled later */ }
+        }
 
         await _lock.WaitAsync();
         int gameCountAfterWrite;
@@ -350,6 +361,7 @@ public class RomLibraryService : IRomLibraryService
         }
         finally { _ = _lock.Release(); }
         LibraryChanged?.Invoke(this, EventArgs.Empty);
+        if (isNew) ImageImported?.Invoke(this, new RomImageImportedEventArgs { RomPath = game.RomPath });
         TryCompleteOnboardingOnNonEmptyLibrary(gameCountAfterWrite);
     }
 
@@ -1414,4 +1426,9 @@ public class RomLibraryService : IRomLibraryService
             ? source
             : source.Where(g => terms.MatchesAny(field(g)));
     }
+}
+
+public class RomImageImportedEventArgs : EventArgs
+{
+    public string RomPath { get; init; } = string.Empty;
 }

@@ -31,7 +31,7 @@ public class RomWatchReconciliationService : IRomWatchReconciliationService
 
     private readonly IAutoImportWatcher _autoWatcher;
     private readonly WatchedFolderStore _store;
-    private readonly IRomLibraryService _library;
+    private IRomLibraryService _library;
     private readonly IRomImportService _import;
     private readonly RetroPlatformCatalog _catalog;
     private readonly IPlatformDetector _detector;
@@ -69,6 +69,9 @@ public class RomWatchReconciliationService : IRomWatchReconciliationService
         _catalog = catalog;
         _detector = detector;
     }
+
+    /// <summary>Points the reconciler at the library instance the caller has loaded.</summary>
+    public void AttachLibrary(IRomLibraryService library) => _library = library;
 
     public void Start()
     {
