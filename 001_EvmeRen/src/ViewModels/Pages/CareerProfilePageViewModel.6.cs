@@ -357,7 +357,7 @@ public sealed partial class CareerProfilePageViewModel : INotifyPropertyChanged,
                     var sign = row.Amount >= 0 ? "+" : "";
                     var label = EvmeRen.Helpers.LedgerReasonHumanizer.Humanize(row.Reason, row.ReasonDetail);
                     var display = $"{sign}{row.Amount:N0} {row.Type.ToUpperInvariant()} — {label}";
-                    var rel     = RelativeTimeFormatter.Format(row.CreatedUtc);
+                    var rel     = RelativeTimeHelper.ToRelative(row.CreatedUtc);
                     var item = new ActivityEntry(row.CreatedUtc, display, rel, row.Type ?? "", row.Amount, row.Reason ?? "", label);
                     if (!seen.Add($"{item.CreatedUtc.Ticks}|{item.Amount}|{item.Reason}|{item.Type}")) continue;
                     ActivityEntries.Add(item);
@@ -398,7 +398,7 @@ public sealed partial class CareerProfilePageViewModel : INotifyPropertyChanged,
                     var sign  = row.Amount >= 0 ? "+" : "";
                     var label = EvmeRen.Helpers.LedgerReasonHumanizer.Humanize(row.Reason, row.ReasonDetail);
                     var display = $"{sign}{row.Amount:N0} {row.Type.ToUpperInvariant()} — {label}";
-                    var rel = RelativeTimeFormatter.Format(row.CreatedUtc);
+                    var rel = RelativeTimeHelper.ToRelative(row.CreatedUtc);
                     RecentActivityEntries.Add(new ActivityEntry(row.CreatedUtc, display, rel, row.Type ?? "", row.Amount, row.Reason ?? "", label));
                 }
             });

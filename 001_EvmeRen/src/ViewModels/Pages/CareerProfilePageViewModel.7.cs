@@ -522,7 +522,7 @@ public sealed partial class CareerProfilePageViewModel : INotifyPropertyChanged,
                     : (topGame.BacklogCompleted ? 100 : 0);
                 var last = ResolveLastPlayedUtc(topGame);
                 TopPlayed = new TopPlayedSummary(topGame.Name ?? "—", topGame.CoverImagePath,
-                    topMinutes / 60.0, pct, string.Format(L("Last played {0}"), last.HasValue ? RelativeTimeFormatter.Format(last.Value) : "—"));
+                    topMinutes / 60.0, pct, string.Format(L("Last played {0}"), last.HasValue ? RelativeTimeHelper.ToRelative(last.Value) : "—"));
             }
 
             PlaytimeByPlatform.Clear();
