@@ -14,34 +14,16 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
-using EvmeRen.Controls.Dashboard;
 using EvmeRen.Controls.Onboarding;
-using EvmeRen.Controls.Presets;
-using EvmeRen.Controls.Settings;
 using EvmeRen.Helpers;
 using EvmeRen.Helpers.Animations;
-using EvmeRen.Helpers.Assets;
 using EvmeRen.Helpers.Localization;
-using EvmeRen.Models.Backup;
 using EvmeRen.Models.Career;
-using EvmeRen.Models.Common;
-using EvmeRen.Services.Backup;
 using EvmeRen.Services.Career;
-using EvmeRen.Services.Cloud.Managers;
-using EvmeRen.Services.Cloud.Spaces;
-using EvmeRen.Services.Cloud.Storage;
 using EvmeRen.Services.Core;
-using EvmeRen.Services.Download;
-using EvmeRen.Services.Game;
-using EvmeRen.Services.Network;
-using EvmeRen.Services.Notification;
-using EvmeRen.Services.Privacy;
-using EvmeRen.Utils;
-using EvmeRen.Services.System;
 using EvmeRen.ViewModels;
 using EvmeRen.Views.Dialogs;
 using EvmeRen.Views.Windows;
-using EvmeRen.Services.Recording;
 
 namespace EvmeRen
 {
@@ -99,7 +81,7 @@ namespace EvmeRen
                 ach = App.Services.GetService<EvmeRen.Services.Career.AchievementEngine>();
                 // The achievement update is fire-and-forget on the thread pool, so navigation
                 // never waits on it and its exceptions never reach this handler.
-                if (ach != null) _ = Task.Run(async () => await ach.OnStoreVisited());
+                if (ach != null) _ = Task.Run(async () => await TriggerFirstStoreVisitAsync(ach));
                 // The check runs before ActivePage is overwritten, because afterwards the page
                 // being left can no longer be identified.
                 if (ViewModel.ActivePage == "History") DisposeHistoryThumbnails(); // leaving History - halt its GIF tiles.
@@ -413,7 +395,7 @@ namespace EvmeRen
                 EvmeRen.Helpers.Sfx.Navigation();
                 var achievementEngine = App.Services.GetService<AchievementEngine>();
                 if (achievementEngine != null)
-                    _ = Task.Run(async () => await achievementEngine.OnCareerProfileVisited());
+                    _ = Task.Run(async () => await TriggerFirstCareerPageAsync(achievementEngine));
 
                 CollapseAllPages();
                 ViewModel.ActivePage = "CareerProfile";
@@ -440,7 +422,7 @@ namespace EvmeRen
                             try { CareerProfilePageContent?.SetCameraGamepadState(CamServerHost.Shared != null); } catch { }
                             // Optional deep link (Ranks button on the achievements album).
                             if (!string.IsNullOrWhiteSpace(targetTab))
-                                CareerProfilePageContent?.RequestTab(targetTab);
+                                CareerProfilePageContent?.SelectTab(targetTab);
                         });
                     }), System.Windows.Threading.DispatcherPriority.Background);
                 }
@@ -450,7 +432,7 @@ namespace EvmeRen
                     {
                         try { CareerProfilePageContent?.SetCameraGamepadState(CamServerHost.Shared != null); } catch { }
                         if (!string.IsNullOrWhiteSpace(targetTab))
-                            CareerProfilePageContent?.RequestTab(targetTab);
+                            CareerProfilePageContent?.SelectTab(targetTab);
                     });
                 }
             }

@@ -21,14 +21,12 @@ using EvmeRen.Services.Data;
 using EvmeRen.Services.Platform;
 using EvmeRen.Services.GameAdding;
 using EvmeRen.Views.Windows;
-using EvmeRen.Views.Controls;
+using EvmeRen.Services.Platform.Steam;
 using EvmeRen.Controls;
 using Microsoft.Win32;
 using System.Text.Json;
 using Windows.System;
-using EvmeRen.Services.Launchers;
 using EvmeRen.Helpers;
-using EvmeRen.Helpers.Enums;
 using EvmeRen.Helpers.Imaging;
 using EvmeRen.Helpers.Localization;
 using EvmeRen.Helpers.Platform;
@@ -737,7 +735,7 @@ namespace EvmeRen
                     HomePlatformLogo,
                     "pack://application:,,,/img/console_xbox.png",
                     "pack://application:,,,/img/console_xbox360.png",
-                    pairWidthRatio: 0.639);
+                    0.639);
             }
             catch { /* decorative — never interrupt hover */ }
             _lastHoveredHomeLibraryPlatform = "Xbox";

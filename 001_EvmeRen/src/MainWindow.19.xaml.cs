@@ -18,35 +18,26 @@ using System.Windows.Threading;
 using EvmeRen.Controls;
 using EvmeRen.Helpers;
 using EvmeRen.Helpers.Imaging;
-using EvmeRen.Models.Xbox;
 using EvmeRen.Models;
-using EvmeRen.PlatformSpecific.Steam;
 using EvmeRen.Services;
 using EvmeRen.Services.GameAdding;
 using EvmeRen.Services.Core;
-using EvmeRen.Services.Games;
 using EvmeRen.Services.Platform;
 using EvmeRen.Services.Platform.Epic;
 using EvmeRen.Services.Platform.Riot;
 using EvmeRen.Services.Platform.Steam;
 using EvmeRen.Services.Platform.Xbox;
 using EvmeRen.Services.Server;
-using EvmeRen.Services.Sessions;
-using EvmeRen.Services.Ui;
-using EvmeRen.Services.Xbox;
-using EvmeRen.Services.Xbox.Automation;
 using EvmeRen.Views;
 using EvmeRen.Views.Dialogs;
 using L = EvmeRen.Helpers.Localization.LocalizationManager;
 using LiveChartsCore;
 using LiveChartsCore.Defaults;
-using LiveChartsCore.MeasureUnits;
 using LiveChartsCore.SkiaSharpView;
 using LiveChartsCore.SkiaSharpView.Painting;
 using LiveChartsCore.SkiaSharpView.WPF;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
-using Notification = EvmeRen.Services.Core.AppNotification;
 using QRCoder;
 using SkiaSharp;
 using static ScreenRecorderLib.Recorder;
@@ -409,13 +400,13 @@ namespace EvmeRen
                 projection.Name,
                 string.Format(L.Tr("Added to {0} backlog"), L.Instance["SINGLE-PLAYER"]),
                 "#4CAF50",
-                displayDurationMs: 0,
-                priority: 0,
-                category: L.Tr("ADDED TO BACKLOG"),
-                hoursToAchieve: 0,
-                gamesToAchieve: "",
-                ownedGamesInfo: "",
-                rewardIconPath: Helpers.Achievements.AchievementIconMapper.FirstUsableCover(
+                0,
+                0,
+                L.Tr("ADDED TO BACKLOG"),
+                0,
+                "",
+                "",
+                Helpers.Achievements.AchievementIconMapper.FirstUsableCover(
                     projection.RowThumbnailPath, projection.CoverImagePath));
         }
 

@@ -21,19 +21,10 @@ using HttpResponseMessage = System.Net.Http.HttpResponseMessage;
 using EvmeRen.Models;
 using EvmeRen.Services.Core;
 using EvmeRen.Services.Data;
-using EvmeRen.Services.Integration;
 using EvmeRen.Services.EasterEggs;
 using EvmeRen.Services.Server;
 using EvmeRen.Controls;
 using EvmeRen.Helpers;
-using EvmeRen.Helpers.Launch;
-using EvmeRen.Helpers.Reporting;
-using EvmeRen.Helpers.Controls;
-using EvmeRen.Helpers.Data;
-using EvmeRen.Helpers.Scanning;
-using EvmeRen.Helpers.Sessions;
-using EvmeRen.Helpers.Scanning.Detection;
-using EvmeRen.Helpers.Launch.Platforms;
 using EvmeRen.Helpers.Social;
 using EvmeRen.Resources.Converters;
 using EvmeRen.Services;
@@ -265,6 +256,7 @@ namespace EvmeRen
                 if (owesPlatform) SyncPlatformAccountElements();
             }
             catch { /* best-effort */ }
+            RunAfterDetailHealBatch();
         }
 
         // Bridge between the VM and the detail panel's hand-populated elements:

@@ -47,23 +47,15 @@ using EvmeRen.Resources;
 
 using EvmeRen.Services;
 
-using EvmeRen.Services.Backup;
 
 using EvmeRen.Services.Core;
 
-using EvmeRen.Services.Hardware;
 
-using EvmeRen.Services.Launcher;
 
-using EvmeRen.Services.Library;
 
-using EvmeRen.Services.Recommendations;
 
-using EvmeRen.Services.Stats;
 
-using EvmeRen.Services.Onboarding;
 
-using EvmeRen.Services.System;
 
 using EvmeRen.ViewModels;
 
@@ -71,7 +63,6 @@ using EvmeRen.Views.Dialogs;
 
 using EvmeRen.ViewModels.Pages;
 
-using LibraryGame = EvmeRen.Models.Library.LibraryGame;
 
 using Microsoft.Web.WebView2.Core;
 
@@ -470,9 +461,9 @@ public partial class MainWindow : Window
 
             TargetPartName = "HelpPill",
 
-            OnShow = EnableHelpPillHoverPreview,
+            OnShow = ShowHelpReveal,
 
-            OnLeave = DisableHelpPillHoverPreview
+            OnLeave = HideHelpReveal
 
         });
 

@@ -1,7 +1,5 @@
 using EvmeRen.Commands;
 using EvmeRen.Helpers;
-using EvmeRen.Helpers.Journal;
-using EvmeRen.Helpers.Network;
 using EvmeRen.Helpers.Social;
 using EvmeRen.Models;
 using EvmeRen.Models.Profile;
@@ -9,14 +7,10 @@ using EvmeRen.Services;
 using EvmeRen.Services.Career;
 using EvmeRen.Services.Core;
 using EvmeRen.Services.Economy;
-using EvmeRen.Services.Play;
 using EvmeRen.Services.Profile;
 using EvmeRen.Services.Social;
-using EvmeRen.Services.Storage;
 using EvmeRen.ViewModels;
-using EvmeRen.ViewModels.Controls;
 using EvmeRen.Views;
-using EvmeRen.Views.Badges;
 using EvmeRen.Views.Pages;
 using EvmeRen.Views.Retro;
 using Microsoft.Toolkit.Uwp.Notifications;
@@ -250,10 +244,10 @@ namespace EvmeRen
             try
             {
                 ShowPaywallOverlay(
-                    itemId: "poweruser_kb_control_unlocked",
-                    titleKey: "PowerUser_Unlock_Title",
-                    descKey: "PowerUser_Unlock_Desc",
-                    previewRelPath: "img/Demo_Feature_PowerUserKB.jpg");
+                    featureId: "poweruser_kb_control_unlocked",
+                    title: Tr("PowerUser_Unlock_Title"),
+                    description: Tr("PowerUser_Unlock_Desc"),
+                    previewImagePath: "img/Demo_Feature_PowerUserKB.jpg");
             }
             catch { }
         }

@@ -20,49 +20,13 @@ using EvmeRen.Helpers.Imaging;
 using EvmeRen.Helpers.Localization;
 using EvmeRen.Models;
 using EvmeRen.Models.Platform;
-using EvmeRen.Models.Validation;
-using EvmeRen.Services.Automation;
-using EvmeRen.Services.Utilities;
-using EvmeRen.Services.Gaming;
-using EvmeRen.Services.Playtime;
 using EvmeRen.Services.GameAdding;
-using EvmeRen.Services.Explorer;
-using EvmeRen.Services.Networking;
 using EvmeRen.Services.Data;
-using EvmeRen.Services.P2P;
-using EvmeRen.Services.Validation;
-using EvmeRen.Services.ScreenRecord;
-using EvmeRen.Services.Maintenance;
-using EvmeRen.Services.Automation.OneSync;
-using EvmeRen.Services.Launch;
-using EvmeRen.Services.Directory;
-using EvmeRen.Services.Storage;
-using EvmeRen.Services.Diagnostics;
 using EvmeRen.Services.Core;
-using EvmeRen.Services.Discord;
 using System.Windows.Automation;
 using EvmeRen.Services.Platform;
 using EvmeRen.ViewModels;
-using EvmeRen.ViewModels.AddGamePopup;
-using EvmeRen.ViewModels.Menus;
-using EvmeRen.ViewModels.Services;
-using EvmeRen.ViewModels.Settings;
-using EvmeRen.ViewModels.Achievements;
 using EvmeRen.ViewModels.Windows;
-using EvmeRen.ViewModels.Revert;
-using EvmeRen.ViewModels.Presence;
-using EvmeRen.ViewModels.Playtime;
-using EvmeRen.ViewModels.Development;
-using EvmeRen.Controls.AchievementsSidebar;
-using EvmeRen.Controls.Backup;
-using EvmeRen.Controls.BackupAgent;
-using EvmeRen.Controls.GamePage;
-using EvmeRen.Controls.Profile;
-using EvmeRen.Controls.Remote;
-using EvmeRen.Controls.Remote.Sections;
-using EvmeRen.Controls.SettingsPage;
-using EvmeRen.Controls.SettingsPage.Sections;
-using EvmeRen.Controls.SettingsWindow;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Wpf;
 using Microsoft.Web.WebView2.Core;
@@ -771,12 +735,8 @@ namespace EvmeRen
             try
             {
                 await SyncOwnedGamesFromLinkedPlatformsAsync(
-                    userInitiated: false,
-                    forceRefresh: false,
-                    onlyGameKeys: null,
-                    deferAnnounce: deferAnnounce,
-                    includeStoreUnowned: false,
-                    refreshFastArtwork: false);
+                    interactive: false,
+                    deferAnnounce: deferAnnounce);
             }
             catch
             {

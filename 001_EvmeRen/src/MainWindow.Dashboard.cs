@@ -17,11 +17,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using DiscordRPC;
 using EvmeRen.Helpers;
-using EvmeRen.Services.Cloud;
-using EvmeRen.Services.Football;
-using EvmeRen.Services.Game;
 using EvmeRen.Services.Overlay;
-using MessageBox = EvmeRen.Helpers.ThemedMessageBox;
 using EvmeRen.Services.Social;
 using EvmeRen.Models;
 using EvmeRen.ViewModels;
@@ -33,96 +29,31 @@ using LiveChartsCore;
 using LiveChartsCore.SkiaSharpView.Painting;
 using LiveChartsCore.SkiaSharpView.WPF;
 using EvmeRen.Services.Profile;
-using EvmeRen.Services.Auth;
 using EvmeRen.Services.Core;
-using EvmeRen.Services.Api;
-using EvmeRen.Services.Rendering;
-using EvmeRen.Services.League;
-using EvmeRen.Services.Lol;
-using EvmeRen.Services.Storage;
-using EvmeRen.Services.Integrations;
-using EvmeRen.Services.Discord;
 using EvmeRen.Services.Career;
-using EvmeRen.Services.Common;
-using EvmeRen.Services.Community;
-using EvmeRen.Services.FPS;
-using EvmeRen.Services.Battlefield;
 using EvmeRen.Services.Data;
-using EvmeRen.Services.GenerationPartner;
-using EvmeRen.Services.Media;
 using EvmeRen.Services.Platform;
-using EvmeRen.Services.Hardware;
-using EvmeRen.Services.Video;
 using WF = System.Windows.Forms;
 using System.Windows.Shapes;
 using Application = System.Windows.Application;
-using EvmeRen.Models.Football;
-using EvmeRen.Models.Battlefield;
 using EvmeRen.Models.Pulse;
-using EvmeRen.Models.LoL;
-using EvmeRen.Models.Rendering;
-using EvmeRen.Models.League;
-using EvmeRen.Models.Cloud;
-using EvmeRen.Models.Games;
-using EvmeRen.Models.Lifecycle;
-using EvmeRen.Models.Discord;
 using EvmeRen.Models.Career;
-using EvmeRen.Models.Webview;
 using EvmeRen.Models.Video;
 using EvmeRen.Helpers;
 using EvmeRen.Helpers.Animations;
 using EvmeRen.Helpers.Localization;
-using EvmeRen.Services.Dlc;
-using EvmeRen.Services.Credits;
-using EvmeRen.Services.Billing;
 using EvmeRen.Services.Economy;
-using EvmeRen.Views.Dialogs.Fable5;
-using EvmeRen.Services.Overwolf;
 using EvmeRen.Services.Server;
 using EvmeRen.Services.Data;
-using EvmeRen.Controls.Dashboard;
-using EvmeRen.Controls.Dashboard.CelebrationCards;
-using EvmeRen.Services.Xbox.Models;
-using EvmeRen.Services.Xbox.Constants;
-using EvmeRen.Services.Xbox.Auth;
-using EvmeRen.Services.Xbox.Clients;
-using EvmeRen.Services.Xbox.Media;
-using EvmeRen.Helpers.Logic;
 using EvmeRen.Services.Data;
-using EvmeRen.Services.Xbox.Legacy;
 using EvmeRen.Controls;
-using EvmeRen.Controls.Dashboard;
 using EvmeRen.Controls.Games;
 using EvmeRen.Controls.PublicProfile;
 using EvmeRen.Helpers.Imaging;
-using EvmeRen.Models.Community;
-using EvmeRen.Models.Dashboard;
-using EvmeRen.Models.Integrations;
-using EvmeRen.Models.Riot;
-using EvmeRen.Services.Lifecycle;
-using EvmeRen.Controls.Common;
-using EvmeRen.Helpers.ServiceCallback;
-using EvmeRen.Services.Riot;
-using EvmeRen.Services.Device;
-using EvmeRen.Services.FPS.Models;
-using EvmeRen.Services.Games;
 using EvmeRen.Models.Speedrun;
-using EvmeRen.Models.Achievement;
 using Microsoft.Extensions.DependencyInjection;
 using ScreenRecorderLib;
-using EvmeRen.Services.Media.Capture;
-using EvmeRen.Services.Achievement;
-using EvmeRen.Models.Achievements;
-using EvmeRen.Services.Audio;
-using EvmeRen.Services.Spotify;
-using EvmeRen.Helpers.Audio;
-using EvmeRen.Models.Spotify;                                                              
-using EvmeRen.Helpers.Network;
-using EvmeRen.Services.Cache;
 using EvmeRen.Views.Pages;
-using EvmeRen.Helpers.Api;
-using EvmeRen.Services.Api.Models;
-using EvmeRen.Helpers.Navigation;
 
 namespace EvmeRen
 {
@@ -164,7 +95,7 @@ namespace EvmeRen
                     }
                     foreach (VideoQualityOption option in options)
                     {
-                        MenuItem qualityItem = new() { Header = $"{option.Label} - {option.SizeMB} MB" };
+                        MenuItem qualityItem = new() { Header = option.Label };
                         // Each click handler captures its own copy of the option, so every item
                         // queues the quality it shows.
                         VideoQualityOption localOption = option;
@@ -372,7 +303,7 @@ namespace EvmeRen
             {
                 // The install is recorded against the entry that is actually in the library: the
                 // existing one when found, otherwise the replayed game.
-                GameHistoryEventStore.RecordInstall(existing ?? game, fresh: true);
+                GameHistoryEventStore.RecordInstall(existing ?? game, forceReinstall: true);
             }
             catch { }
 
@@ -523,7 +454,7 @@ namespace EvmeRen
         /// so the gold side button doesn't feel like a different control.
         /// </summary>
         private void InviteFriendButton_MouseEnter(object? sender, MouseEventArgs e) =>
-            AnimateNavReveal(InviteFriendButton, expand: true);
+            AnimateNavReveal(InviteFriendButton, show: true);
 
         /// <summary>
         /// This is the counterpart of MouseEnter. The label retracts unless the invite sheet is
@@ -534,7 +465,7 @@ namespace EvmeRen
             // When the overlay is open the button stays expanded so the
             // user keeps a clear anchor point while sharing a code.
             if (_inviteModalOpen) return;
-            AnimateNavReveal(InviteFriendButton, expand: false);
+            AnimateNavReveal(InviteFriendButton, show: false);
         }
 
         internal void InviteFriend_Click(object sender, RoutedEventArgs e)
@@ -595,7 +526,7 @@ namespace EvmeRen
                                 ?? new SolidColorBrush(Color.FromRgb(0xFF, 0xD5, 0x4A));
                 if (InviteFriendButton != null)
                     InviteFriendButton.Foreground = goldBrush;
-                AnimateNavReveal(InviteFriendButton, expand: true);
+                AnimateNavReveal(InviteFriendButton, show: true);
 
                 // Pulse on the icon halo: 900 ms each way, sine in/out.
                 // We animate the DropShadowEffect's BlurRadius and Opacity independently of
@@ -640,7 +571,7 @@ namespace EvmeRen
                 // When the button isn't hovered, retract back to circle form. Without this
                 // the label would stay open after the user closes the sheet.
                 if (InviteFriendButton != null && !InviteFriendButton.IsMouseOver)
-                    AnimateNavReveal(InviteFriendButton, expand: false);
+                    AnimateNavReveal(InviteFriendButton, show: false);
             }
         }
         #endregion

@@ -1,5 +1,4 @@
 using EvmeRen.Helpers.Imaging;
-using EvmeRen.Helpers.Metadata;
 using EvmeRen.Models;
 using System;
 using System.ComponentModel;
@@ -306,7 +305,7 @@ namespace EvmeRen
                 // The row thumbnail is preferred over the full cover. The loaders below are asked
                 // for both, so a blank slot fills in later through the property-change handler.
                 if (DetailActionCover != null) DetailActionCover.Source = g?.RowThumbnail ?? g?.Cover;
-                RowThumbnailLoader.Request(g);
+                if (g != null) EvmeRen.Services.Platform.ImageStorageService.LoadCoverImageForRow(g);
                 EnsureGameCoverLoaded(g);
             }
             catch { }

@@ -15,7 +15,6 @@ using EvmeRen.Controls.PublicProfile;
 using EvmeRen.Helpers;
 using EvmeRen.Helpers.Diagnostics;
 using EvmeRen.Models;
-using EvmeRen.Services.Infrastructure;
 using EvmeRen.Services.Platform;
 using EvmeRen.Models.Profile;
 using EvmeRen.Models.Pulse;
@@ -212,7 +211,7 @@ namespace EvmeRen
                     // be reset while a load is pending.
                     if (generation != _heroReelGeneration) break;
                     BitmapImage bmp;
-                    try { bmp = await CachedImageLoader.GetCachedImageAwaitCompleteAsync(kv.Value).ConfigureAwait(false); }
+                    try { bmp = TryLoadBitmap(kv.Value, HeroReelDecodeWidth); }
                     catch { bmp = null; }
                     if (generation != _heroReelGeneration) break;
                     if (bmp == null) continue;
@@ -528,7 +527,7 @@ namespace EvmeRen
             BitmapImage picture = null;
             try
             {
-                picture = await Task.Run(() => CachedImageLoader.GetCachedImageAwaitCompleteAsync(absolutePath));
+                picture = await Task.Run(() => TryLoadBitmap(absolutePath, HeroReelDecodeWidth));
             }
             catch { picture = null; }
             if (picture == null) return;

@@ -176,7 +176,7 @@ namespace EvmeRen
             }
 
             // The server link below keys on the account id.
-            var profile = await new Services.Platform.Psn.PsnProfileClient().GetMyProfileAsync(tokens.AccessToken);
+            var profile = await new Services.Platform.Psn.PsnProfileClient().GetMyProfileAsync(tokens.AccessToken, System.Threading.CancellationToken.None);
             // Falls back to the account id the token exchange returned when the profile lookup
             // gives none. The result may still be empty, and then the server link below is skipped
             // and recorded as "NoAccountIdFromSony".
@@ -252,34 +252,6 @@ namespace EvmeRen
                 return n;
             }
             catch { return 0; }
-        }
-
-        /// <summary>
-        /// Tells the server how many games this PlayStation account has. Fire-and-forget; a failure
-        /// is only logged.
-        /// </summary>
-        private void BeginPsnLibrarySizeReport(string accountId, string accessToken, string refreshToken)
-        {
-            if (string.IsNullOrWhiteSpace(accountId) || string.IsNullOrWhiteSpace(accessToken)) return;
-            _ = Task.Run(async () =>
-            {
-                try
-                {
-                    var link = ResolvePlatformLinkClient();
-                    if (link == null) return;
-                    // Runs on a pool thread. TryReadPsnLibrarySizeAsync goes back to the
-                    // dispatcher itself when it needs to count the collection.
-                    int count = await TryReadPsnLibrarySizeAsync().ConfigureAwait(false);
-                    // Zero or failure means there is nothing to report. An empty library is never
-                    // sent.
-                    if (count <= 0) return;
-                    await link.LinkPsnAsync(accountId, accessToken, refreshToken, count).ConfigureAwait(false);
-                }
-                catch (Exception ex)
-                {
-                    try { Helpers.CrashLogger.Breadcrumb("PSN library-size report (suppressed): " + ex.Message); } catch { }
-                }
-            });
         }
 
         /// <summary>

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
@@ -7,35 +6,28 @@ using System.Windows.Interop;
 namespace EvmeRen.Helpers
 {
     /// <summary>
-    /// A verify instance (started by a script, with the marker file beside the exe that App reads)
-    /// runs its windows cloaked, so a scripted second process never shows on the user's desktop.
-    /// Call from OnSourceInitialized, once the window has a handle.
+    /// Keeps the windows of an isolated verify copy (<see cref="App.IsIsolatedVerifyInstance"/>,
+    /// the second process a verify script drives) off the user's screen: each window is cloaked
+    /// by the desktop window manager, so it still lays out and runs but is never painted. In a
+    /// normal run this does nothing.
     /// </summary>
     public static class VerifyInstanceWindowCloak
     {
-        // The same marker App.VerifyInstanceMarkerFile names.
-        private const string MarkerFile = "verify-instance.marker";
-        private const int DwmwaCloak = 13;
-
-        private static readonly Lazy<bool> IsVerifyInstance = new(() =>
-        {
-            try { return File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, MarkerFile)); }
-            catch { return false; }
-        });
+        private const int DWMWA_CLOAK = 13;
 
         [DllImport("dwmapi.dll")]
         private static extern int DwmSetWindowAttribute(IntPtr hwnd, int attribute, ref int value, int size);
 
+        /// <summary>Call once the window's handle exists (OnSourceInitialized or later).</summary>
         public static void ApplyIfVerifyInstance(Window window)
         {
-            if (window == null || !IsVerifyInstance.Value) return;
             try
             {
-                IntPtr hwnd = new WindowInteropHelper(window).Handle;
-                if (hwnd == IntPtr.Zero) return;
+                if (window == null || !App.IsIsolatedVerifyInstance) return;
+                var h = new WindowInteropHelper(window).Handle;
+                if (h == IntPtr.Zero) return;
                 int on = 1;
-                DwmSetWindowAttribute(hwnd, DwmwaCloak, ref on, sizeof(int));
-                window.ShowInTaskbar = false;
+                DwmSetWindowAttribute(h, DWMWA_CLOAK, ref on, sizeof(int));
             }
             catch { }
         }
