@@ -7,6 +7,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using EvmeRen.Helpers;
+using static EvmeRen.Helpers.RankIconResolver;
 using EvmeRen.Helpers.Localization;
 using EvmeRen.Resources.Converters;
 using EvmeRen.ViewModels;

@@ -237,7 +237,7 @@ namespace EvmeRen.Services.Career
                     var r = await new Xbox360AchievementListClient()
                         .FetchAsync(xuid, authHeader, titleId, CancellationToken.None)
                         .ConfigureAwait(false);
-                    if (r is null || r.Status != Xbox360AchievementListClient.Result.OutcomeKind.Success)
+                    if (r is null || r.Status != Xbox360AchievementListClient.FetchStatus.Ok)
                         return -1;
                     // An empty list counts as a failure, not as zero earned, so a list that loads
                     // late cannot look like an increase.
@@ -248,7 +248,7 @@ namespace EvmeRen.Services.Career
                 var res = await new XboxAchievementListClient()
                     .FetchAsync(xuid, authHeader, titleId, CancellationToken.None)
                     .ConfigureAwait(false);
-                if (res is null || res.Status != XboxAchievementListClient.Result.OutcomeKind.Success)
+                if (res is null || res.Status != XboxAchievementListClient.FetchStatus.Ok)
                     return -1;
                 if (res.Entries == null || res.Entries.Count == 0) return -1;
                 return CountEarned(res.Entries);

@@ -8,6 +8,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using EvmeRen.Helpers;
+using EvmeRen.Helpers.Dev;
 using EvmeRen.Helpers.Help;
 using EvmeRen.Helpers.Localization;
 using EvmeRen.Services.Server;
