@@ -197,7 +197,7 @@ namespace EvmeRen.Services.Completion
 
                 int? appId = ResolveSteamAppId(game, pcSource);
 
-                await GameImageFetcher.FetchAsync(game.GameTitle, appId, silent: false)
+                await GameImageFetcher.FetchAsync(game.GameTitle, appId)
                     .ConfigureAwait(false);
                 string? abs = GameImageFetcher.GetExistingPortraitPath(game.GameTitle);
                 return abs == null ? null : ToRelativeIfUnderBase(abs);

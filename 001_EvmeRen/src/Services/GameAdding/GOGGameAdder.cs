@@ -1529,7 +1529,7 @@ namespace EvmeRen.Services.GameAdding
                     // still missing after SteamGridDB.
                     if (!hasPortraitOrWide || !hasLogo)
                     {
-                        await GameImageFetcher.FetchAsync(gameDataForCheck.Name, imageCount: 0, onlyMissing: false);
+                        await GameImageFetcher.FetchAsync(gameDataForCheck.Name);
                     }
 
                     // Helper to look for any supported extension

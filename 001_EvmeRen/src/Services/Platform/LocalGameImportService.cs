@@ -884,7 +884,7 @@ namespace EvmeRen.Services.Platform
                         && string.Equals(c.SuspectedPlatform, "Steam", StringComparison.OrdinalIgnoreCase)
                         && int.TryParse(c.SuspectedAppId, out var sid) && sid > 0
                         ? sid : (int?)null;
-                    try { await GameImageFetcher.FetchAsync(game.Name, steamAppId, includeWideArt: false).ConfigureAwait(false); }
+                    try { await GameImageFetcher.FetchAsync(game.Name, steamAppId, skipHeroFetch: true).ConfigureAwait(false); }
                     catch { }
                     // Read back from storage after fetching. A failed or empty fetch leaves cover
                     // empty and no thumbnail is made.
