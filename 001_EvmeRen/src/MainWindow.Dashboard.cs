@@ -656,7 +656,7 @@ namespace EvmeRen
                         // The new position is saved before the window opens, so the window opens
                         // where the note says.
                         await stickyService.UpdateNoteAsync(note);
-                        await windowManager.OpenNoteAsync(note, isLiveEmbedded: false);
+                        await windowManager.OpenNoteAsync(note, false);
                     });
                 };
 

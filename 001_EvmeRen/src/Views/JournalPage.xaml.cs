@@ -1102,7 +1102,7 @@ namespace EvmeRen.Views
                 await SaveCurrentEntry();
 
                 // Open floating window
-                await mgr.OpenNoteAsync(note, windowed: false);
+                await mgr.OpenNoteAsync(note, false);
 
                 // Return to shelf view
                 EditorPanel.Visibility = Visibility.Collapsed;

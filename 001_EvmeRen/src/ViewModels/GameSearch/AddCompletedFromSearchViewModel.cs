@@ -286,7 +286,7 @@ namespace EvmeRen.ViewModels.GameSearch
 
                 // By this point the fee is already charged; every failure after it is handled
                 // below or lands in the general catch.
-                bool added = await _completedService.AddAsync(game, skipCommentTranslation: false);
+                bool added = await _completedService.AddAsync(game);
 
                 // AddAsync returns false when the game is already completed under a
                 // different sourceId, which IsAlreadyCompletedAsync can't see. The
@@ -305,7 +305,7 @@ namespace EvmeRen.ViewModels.GameSearch
                         try
                         {
                             await serverStore.RequestRefundAsync(
-                                externalPurchaseId: 0L,
+                                purchaseId: 0L,
                                 reason: "search-add aborted - already completed: " + Title);
                         }
                         catch (Exception rex)
