@@ -26,11 +26,11 @@ public partial class EpicLoginWindow : Window
     /// </summary>
     private const string RedirectApiUrl = $"https://www.epicgames.com/id/api/redirect?clientId={ClientId}&responseType=code";
     private const string LoginUrl = "https://www.epicgames.com/id/login?redirectUrl=https%3A%2F%2Fwww.epicgames.com%2Fid%2Fapi%2Fredirect%3FclientId%3DYOUR_EPIC_CLIENT_ID%26responseType%3Dcode";
-    private const string OAuthTokenUrl = "https://account-public-service-prod03.ol.epicgames.com/account/api/oauth/token";
+    internal const string OAuthTokenUrl = "https://account-public-service-prod03.ol.epicgames.com/account/api/oauth/token";
     private const string AccountUrl = "https://account-public-service-prod03.ol.epicgames.com/account/api/public/account/";
     private const string LibraryItemsUrl = "https://library-service.live.use1a.on.epicgames.com/library/api/public/items?includeMetadata=true&platform=Windows";
     private const string CatalogUrl = "https://catalog-public-service-prod06.ol.epicgames.com/catalog/api/shared/namespace/";
-    private const string AuthEncodedString = "YOUR_EPIC_CLIENT_CREDENTIALS_BASE64";
+    internal const string AuthEncodedString = "YOUR_EPIC_CLIENT_CREDENTIALS_BASE64";
 
     private readonly HttpClient _httpClient;
     private string? _authCode;
