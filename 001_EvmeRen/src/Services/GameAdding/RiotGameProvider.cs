@@ -86,22 +86,7 @@ public class RiotGameProvider : IPlatformGameProvider
         CrashLogger.Breadcrumb(coverStep);
         try { await GameImageFetcher.FetchAsync(gameTitle).ConfigureAwait(false); } catch { }
 
-        string safeName = string.Join("_", gameTitle.Split(Path.GetInvalidFileNameChars())).Trim();
-        string imgFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "img", safeName);
-        string? portrait = FindImagePath(imgFolder, "portrait");
-        string? wide = FindImagePath(imgFolder, "wide");
-        string? background = FindImagePath(imgFolder, "background");
-        string? logo = FindImagePath(imgFolder, "logo");
-        if (logo == null && background != null)
-        {
-            try { logo = Helpers.Imaging.FallbackLogoGenerator.Generate(background, gameTitle, imgFolder); } catch { }
-        }
-        string? rowThumbnail = null;
-        string? thumbSource = portrait ?? background ?? wide;
-        if (thumbSource != null)
-        {
-            try { rowThumbnail = ImageStorageService.GenerateAndSaveRowThumbnail(thumbSource, gameTitle); } catch { }
-        }
+        var (portrait, wide, background, logo, rowThumbnail) = LocalGameArt.Collect(gameTitle);
 
         string detailsStep = string.Format(LocalizationManager.Tr("FETCHING DETAILS FOR {0}"), gameTitle);
         OnStep?.Invoke(detailsStep);
@@ -188,15 +173,5 @@ public class RiotGameProvider : IPlatformGameProvider
             return $"{bytes / 1073741824.0:F2} GB";
         }
         catch { return ""; }
-    }
-
-    private static string? FindImagePath(string folder, string baseName)
-    {
-        foreach (var ext in new[] { ".jpg", ".png", ".webp" })
-        {
-            string path = Path.Combine(folder, baseName + ext);
-            if (File.Exists(path)) return path;
-        }
-        return null;
     }
 }

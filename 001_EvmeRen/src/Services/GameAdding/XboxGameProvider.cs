@@ -142,22 +142,7 @@ public class XboxGameProvider : IPlatformGameProvider
         await SaveArtAsync(gameTitle, "logo", title.LogoUrl).ConfigureAwait(false);
         try { await GameImageFetcher.FetchAsync(gameTitle).ConfigureAwait(false); } catch { }
 
-        string safeName = string.Join("_", gameTitle.Split(Path.GetInvalidFileNameChars())).Trim();
-        string imgFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "img", safeName);
-        string? portrait = FindImagePath(imgFolder, "portrait");
-        string? wide = FindImagePath(imgFolder, "wide");
-        string? background = FindImagePath(imgFolder, "background");
-        string? logo = FindImagePath(imgFolder, "logo");
-        if (logo == null && background != null)
-        {
-            try { logo = Helpers.Imaging.FallbackLogoGenerator.Generate(background, gameTitle, imgFolder); } catch { }
-        }
-        string? rowThumbnail = null;
-        string? thumbSource = portrait ?? background ?? wide;
-        if (thumbSource != null)
-        {
-            try { rowThumbnail = ImageStorageService.GenerateAndSaveRowThumbnail(thumbSource, gameTitle); } catch { }
-        }
+        var (portrait, wide, background, logo, rowThumbnail) = LocalGameArt.Collect(gameTitle);
 
         string detailsStep = string.Format(LocalizationManager.Tr("FETCHING DETAILS FOR {0}"), gameTitle);
         OnStep?.Invoke(detailsStep);
@@ -279,15 +264,5 @@ public class XboxGameProvider : IPlatformGameProvider
     {
         if (string.IsNullOrWhiteSpace(url)) return;
         try { await GameImageFetcher.TrySaveCatalogArtAsync(gameTitle, slot, url!).ConfigureAwait(false); } catch { }
-    }
-
-    private static string? FindImagePath(string folder, string baseName)
-    {
-        foreach (var ext in new[] { ".jpg", ".png", ".webp" })
-        {
-            string path = Path.Combine(folder, baseName + ext);
-            if (File.Exists(path)) return path;
-        }
-        return null;
     }
 }
