@@ -136,7 +136,7 @@ public partial class MainWindow : Window
                       ?? "";
                 // Credentials are replaced wholesale rather than patched, so no field from another
                 // account survives.
-                AuthViewModel.SteamCredentials = new PlatformCredentials
+                AuthViewModel.SteamCredentials = new EvmeRen.Services.GameAdding.PlatformCredentials
                 {
                     Platform = "Steam",
                     UserId = steamId,

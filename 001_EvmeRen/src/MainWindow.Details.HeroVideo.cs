@@ -262,7 +262,7 @@ public partial class MainWindow
         var videoService = EvmeRen.Services.Platform.GameVideoMetadataService.Current;
         try
         {
-            await videoService.EnsureVideosAsync(game, force: true, progress: null, cancellationToken: System.Threading.CancellationToken.None).ConfigureAwait(true);
+            await videoService.EnsureVideosAsync(game, force: true, onFound: null, ct: System.Threading.CancellationToken.None).ConfigureAwait(true);
             var saved = videoService.GetSaved(game);
             ShowNotificationText(saved.Count > 0
                 ? string.Format(LocalizationManager.Tr("New videos found for {0}"), game.Name)

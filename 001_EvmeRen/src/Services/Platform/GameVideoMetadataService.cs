@@ -360,6 +360,10 @@ namespace EvmeRen.Services.Platform
             }
         }
 
+        // The downloadable qualities of one video, best first.
+        public static Task<List<EvmeRen.Models.Video.VideoQualityOption>> GetVideoQualityOptionsAsync(string youTubeId) =>
+            VideoDownloadService.Current.GetQualitiesAsync(youTubeId, CancellationToken.None);
+
         public static string ThumbnailUrlFor(string youTubeId)
         {
             if (string.IsNullOrWhiteSpace(youTubeId)) return string.Empty;
