@@ -28,8 +28,16 @@ public static class CompletionFlowHelper
         CompletedGame seededGame,
         Window owner,
         GameData? sourceGame = null,
-        Models.Retro.RetroGame? sourceRom = null)
+        Models.Retro.RetroGame? sourceRom = null,
+        Action? refreshTab = null,
+        string? proofPath = null,
+        GameData? library = null,
+        Models.Retro.RetroGame? retroGame = null,
+        Models.Retro.RetroGame? retroSourceGame = null)
     {
+        // library, retroGame and retroSourceGame are the names some callers give the two sources.
+        sourceGame ??= library;
+        sourceRom ??= retroGame ?? retroSourceGame;
         try
         {
             var ents0 = App.Services.GetService<EvmeRen.Services.Economy.EntitlementsService>();
@@ -94,6 +102,9 @@ public static class CompletionFlowHelper
                 return null;
 
             var game = dialog.Result;
+            // A proof screenshot stands in as the record's picture when it has none.
+            if (string.IsNullOrWhiteSpace(game.CoverImagePath) && !string.IsNullOrWhiteSpace(proofPath) && System.IO.File.Exists(proofPath))
+                game.CoverImagePath = proofPath;
 
             var lookedUpGame = dialog.LookedUpGame;
 
@@ -237,6 +248,8 @@ public static class CompletionFlowHelper
             // a completion that has been stored and charged.
             ShowCompletionToast(game, owner);
             EvmeRen.Controls.GameCompletedOverlay.ShowSummary(game);
+            // The caller's tab is refreshed once the completion is stored and shown.
+            try { refreshTab?.Invoke(); } catch { }
 
             // Fire-and-forget: enrich the record (HowLongToBeat main time) and
             // push the freshly-created completed game to the server.

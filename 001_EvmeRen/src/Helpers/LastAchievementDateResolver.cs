@@ -19,7 +19,7 @@ public static class LastAchievementDateResolver
     /// Returns a local calendar date (time part dropped), or null when the game is null, nothing is
     /// earned, or no source is reachable. With allowNetwork false only the cache is consulted.
     /// </summary>
-    public static async Task<DateTime?> TryResolveAsync(GameData game, bool allowNetwork = true)
+    public static async Task<DateTime?> TryResolveAsync(GameData game, bool allowNetwork = true, bool require100 = false)
     {
         try
         {
@@ -30,7 +30,7 @@ public static class LastAchievementDateResolver
             string key = game.Platform + ":" + game.AppId;
 
             var cached = AchievementTileCacheStore.TryGet(key);
-            var fromCache = MaxUnlocked(cached);
+            var fromCache = MaxUnlocked(cached, require100);
             // A cached set with no earned, sane dates falls through to the live fetch instead of
             // returning null early.
             if (fromCache.HasValue) return fromCache;
@@ -44,7 +44,7 @@ public static class LastAchievementDateResolver
             // turns it into null.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(FetchTimeoutSeconds));
             var set = await service.GetAsync(game, cts.Token).ConfigureAwait(false);
-            var fromLive = MaxUnlocked(set);
+            var fromLive = MaxUnlocked(set, require100);
 
             // Only non-empty sets are written back, so an empty or failed response never
             // overwrites a cache entry.
@@ -97,11 +97,13 @@ public static class LastAchievementDateResolver
     /// Latest sanitized unlock date among earned entries; null for a null or empty set or when no
     /// entry qualifies.
     /// </summary>
-    private static DateTime? MaxUnlocked(GameAchievementSet? set)
+    private static DateTime? MaxUnlocked(GameAchievementSet? set, bool require100 = false)
     {
         try
         {
             if (set?.Entries == null || set.Entries.Count == 0) return null;
+            // With require100 the date only counts once every entry is earned.
+            if (require100 && set.Entries.Any(e => e == null || !e.IsEarned)) return null;
             DateTime? best = null;
             foreach (var entry in set.Entries)
             {

@@ -1171,10 +1171,10 @@ namespace EvmeRen.Views
         {
             // Only the first removed and added item get the background update, so in Extended mode
             // a multi-row change can leave other rows unpainted.
-            if (e.RemovedItems.Count > 0 && e.RemovedItems[0] is GameData prev) _hover?.SetSelectedRowBackground(prev, selected: false);
+            if (e.RemovedItems.Count > 0 && e.RemovedItems[0] is GameData prev) _hover?.SetSelectedRowBackground(prev, isSelected: false);
             if (e.AddedItems.Count > 0 && e.AddedItems[0] is GameData selectedGame)
             {
-                _hover?.SetSelectedRowBackground(selectedGame, selected: true);
+                _hover?.SetSelectedRowBackground(selectedGame, isSelected: true);
             }
             if (_bulkEditMode) UpdateBulkSelectedCount();
         }
@@ -1830,9 +1830,10 @@ namespace EvmeRen.Views
         {
             var game = GetCtxGame();
             if (game == null) return;
-            var dialog = new HistoryTagsDialog(game) { Owner = Window.GetWindow(this) };
+            var dialog = new TagEditorDialog(game.Name, game.CustomTags) { Owner = Window.GetWindow(this) };
             if (dialog.ShowDialog() == true)
             {
+                game.CustomTags = dialog.ResultTags;
                 RefreshGrid();
                 GameEdited?.Invoke(this, game);
             }

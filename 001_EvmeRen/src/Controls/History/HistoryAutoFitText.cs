@@ -124,8 +124,12 @@ public sealed class HistoryAutoFitText : Decorator
 
     public static HistoryAutoFitText Build(string text, FontFamily fontFamily, double fontSize,
         FontWeight fontWeight, Brush foreground, bool allowWrap = false,
-        TextAlignment alignment = TextAlignment.Left, double minFontSize = 9)
+        TextAlignment alignment = TextAlignment.Left, double minFontSize = 9,
+        bool autoFit = true, bool clip = false, TextAlignment? align = null)
     {
+        // Without auto-fit, or with clip on, the text never shrinks: overflow is cut with an
+        // ellipsis at full size.
+        if (!autoFit || clip) minFontSize = fontSize;
         return new HistoryAutoFitText
         {
             Text = text,
@@ -134,7 +138,7 @@ public sealed class HistoryAutoFitText : Decorator
             FontWeight = fontWeight,
             Foreground = foreground,
             AllowWrap = allowWrap,
-            TextAlignment = alignment,
+            TextAlignment = align ?? alignment,
             MinFontSize = minFontSize
         };
     }

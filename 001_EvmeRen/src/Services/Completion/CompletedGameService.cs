@@ -126,8 +126,10 @@ namespace EvmeRen.Services.Completion
         /// entry goes into the cache at once and the file write is left to a quiet background save,
         /// so a sweep adding many games doesn't wait on the disk for each.
         /// </summary>
-        public async Task<bool> AddAsync(CompletedGame game, bool awardEconomy = true, bool saveNow = true)
+        public async Task<bool> AddAsync(CompletedGame game, bool awardEconomy = true, bool saveNow = true, bool reconcile = false)
         {
+            // reconcile runs the cross-PC reconcile first, so a copy recorded on another PC is seen as a duplicate.
+            if (reconcile) await ReconcileFromServerAsync();
             await _semaphore.WaitAsync();
             try
             {

@@ -56,14 +56,14 @@ namespace EvmeRen.Services.Core
                 // Outgoing: soft fade + downscale (Accelerate easing)
                 Motion.ScaleOut(outgoingScaleTransform, outgoingContainer,
                     duration: TimeSpan.FromMilliseconds(durationMs),
-                    easing: MotionTokens.Accelerate(),
+                    ease: MotionTokens.Accelerate(),
                     toScale: toScale);
 
                 // Incoming: fade + upscale from slight downscale (Spring easing)
                 Motion.ScaleIn(incomingScaleTransform, incomingContainer,
                     duration: TimeSpan.FromMilliseconds(durationMs),
-                    easing: MotionTokens.Spring(),
-                    toScale: toScale);
+                    ease: MotionTokens.Spring(),
+                    fromScale: toScale);
             }
             catch (Exception)
             {
@@ -97,8 +97,8 @@ namespace EvmeRen.Services.Core
                 // Entrance: Spring easing from the 0.96 rest scale
                 Motion.ScaleIn(scaleTransform, window,
                     duration: TimeSpan.FromMilliseconds(durationMs),
-                    easing: MotionTokens.Spring(),
-                    toScale: 0.96);
+                    ease: MotionTokens.Spring(),
+                    fromScale: 0.96);
             }
             catch (Exception)
             {

@@ -404,7 +404,7 @@ public sealed class GsFocusService : IDisposable
             if (GsFocusCatalog.Find(custom) is not null) continue;
             // Catalog names are skipped above, so a catalog app can't be frozen under the custom
             // default.
-            if (GsFocusPreferences.IsAppEnabledForGame(gameId, custom, baseDefault: true))
+            if (GsFocusPreferences.IsAppEnabledForGame(gameId, custom, defaultOn: true))
                 yield return custom;
         }
     }

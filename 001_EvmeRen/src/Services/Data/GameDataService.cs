@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.IO;
+using System.Net.Http;
 using System.Text.Json;
 using EvmeRen.Helpers;
 using EvmeRen.Helpers.Imaging;

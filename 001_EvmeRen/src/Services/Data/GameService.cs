@@ -90,7 +90,7 @@ namespace EvmeRen.Services.Data
         {
             try
             {
-                GameLaunchRecorder.RecordLaunch(game.ID, game.Name, game.Platform, userInitiated: true);
+                GameLaunchRecorder.RecordLaunch(game.ID, game.Name, game.Platform, awardEconomy: true);
 
                 if (showLaunchOverlay)
                 {

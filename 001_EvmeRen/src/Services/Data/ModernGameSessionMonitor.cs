@@ -102,7 +102,7 @@ namespace EvmeRen.Services.Data
                         session.StartedConfirmed = true;
                         var tracker = App.Services.GetService<ActivityTracker>();
                         if (tracker != null)
-                            await tracker.Track(ActivityType.GamePlaySessionStarted, gameName, 0, session.Platform, fileCount: null);
+                            await tracker.Track(ActivityType.GamePlaySessionStarted, gameName, 0, session.Platform);
                     }
                 }
                 catch { /* don't care */ }
@@ -163,9 +163,8 @@ namespace EvmeRen.Services.Data
                                   + (string.IsNullOrWhiteSpace(session.Platform) ? "" : "|plat=" + session.Platform);
                     _ = tracker.Track(ActivityType.GamePlaySessionEnded,
                         details,
-                        bytes: 0,
-                        platform: session.Platform,
-                        fileCount: null);
+                        playtimeMinutes: 0,
+                        platform: session.Platform);
                 }
 
                 // Runs whether or not the session was confirmed, so any session of one minute or

@@ -121,7 +121,7 @@ namespace EvmeRen.Services.Data
                 }
                 // A Success outcome with a null Game is treated the same as a failed lookup:
                 // nothing is cached.
-                if (result.Outcome != PlayToAddResolveOutcome.Success || result.Game == null)
+                if (result.Outcome != PlayToAddResolveOutcome.Resolved || result.Game == null)
                 {
                     // Lookup FAILED — NOT a verdict. Do NOT cache, so the next run retries.
                     Diag($"lookup failed (not cached, will retry another run): {candidate.ExePath}");

@@ -989,15 +989,15 @@ public sealed class LeaderboardsClient
     private static LeaderboardSnapshot EmptySnapshot(
         string key, string title, string period, string scope)
         => new(
-            boardKey:         key,
-            title:            title,
-            topRows:          Array.Empty<LeaderboardRow>(),
-            yourRank:         null,
-            yourValueDisplay: null,
-            yourPercentile:   null,
-            nearbyRows:       Array.Empty<LeaderboardRow>(),
-            period:           period,
-            scope:            scope);
+            Key:              key,
+            Title:            title,
+            Top:              Array.Empty<LeaderboardRow>(),
+            YourRank:         null,
+            YourValueDisplay: null,
+            YourPercentile:   null,
+            Nearby:           Array.Empty<LeaderboardRow>(),
+            Period:           period,
+            Scope:            scope);
 
     private static string FormatValue(long v, string fmt)
     {

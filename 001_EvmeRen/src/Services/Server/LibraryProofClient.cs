@@ -94,7 +94,7 @@ public sealed class LibraryProofClient
                 string externalId = InternalIdHelper.ComputeInternalId(g);
                 if (string.IsNullOrWhiteSpace(externalId)) continue;
                 var (detail, key) = ActivityEvents.BuildGameAddedSignal(
-                    g.Name, g.Platform, sources: null, externalId: externalId, releaseDate: g.ReleaseDate);
+                    g.Name, g.Platform, appId: null, internalId: externalId, releaseDate: g.ReleaseDate);
                 // Duplicate idempotency keys are dropped within a run. For example, two library
                 // rows that map to the same key produce one event.
                 if (string.IsNullOrEmpty(key) || !seen.Add(key)) continue;

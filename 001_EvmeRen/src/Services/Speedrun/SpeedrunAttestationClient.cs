@@ -104,7 +104,7 @@ public sealed class SpeedrunAttestationClient
 
     private static async Task<StartResponse> PostStartAsync(string token, object body, CancellationToken ct)
     {
-        using var req = new HttpRequestMessage(HttpMethod.Post, ServerConfig.BaseUrl + StartPath)
+        using var req = new HttpRequestMessage(HttpMethod.Post, ServerAuthBridge.BaseUrl + StartPath)
         { Content = JsonContent.Create(body) };
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         using var resp = await Http.SendAsync(req, ct);
@@ -117,7 +117,7 @@ public sealed class SpeedrunAttestationClient
 
     private static async Task<FinishResponse> PostFinishAsync(string token, object body, CancellationToken ct)
     {
-        using var req = new HttpRequestMessage(HttpMethod.Post, ServerConfig.BaseUrl + FinishPath)
+        using var req = new HttpRequestMessage(HttpMethod.Post, ServerAuthBridge.BaseUrl + FinishPath)
         { Content = JsonContent.Create(body) };
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         using var resp = await Http.SendAsync(req, ct);

@@ -81,7 +81,7 @@ public sealed class SpeedrunBoardClient
 
     private static async Task<BoardSubmitResponse?> PostAsync(string token, object body, CancellationToken ct)
     {
-        using var req = new HttpRequestMessage(HttpMethod.Post, AppConstants.ServerBaseUrl + SubmitPath);
+        using var req = new HttpRequestMessage(HttpMethod.Post, ServerAuthBridge.BaseUrl + SubmitPath);
         req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
         req.Content = JsonContent.Create(body);
 

@@ -67,6 +67,10 @@ namespace EvmeRen.Services.Platform.Riot
             => !string.IsNullOrWhiteSpace(_lastName) ? _lastName
              : !string.IsNullOrWhiteSpace(fallback) ? fallback!.Trim() : "Riot Games";
 
+        /// <summary>False for a blank name or the "Riot Games" placeholder ResolveDisplayName falls back to.</summary>
+        public static bool IsRealName(string? name)
+            => !string.IsNullOrWhiteSpace(name) && !string.Equals(name.Trim(), "Riot Games", StringComparison.OrdinalIgnoreCase);
+
         /// <summary>userinfo: { "acct": { "game_name", "tag_line", "created_at" (ms) }, "country" }.</summary>
         public static RiotAccount ParseUserInfo(string json)
         {
