@@ -84,7 +84,7 @@ public static class HistoryStatsService
         }
 
         // Same blend as the KPI strip: 40% completion, 40% average rating, 20% library size.
-        double score = Math.Clamp(a.TotalCompleted * 100.0 / list.Count, 0, 100) * 0.4
+        double score = Math.Clamp(list.Count(g => g.IsCompleted) * 100.0 / list.Count, 0, 100) * 0.4
                      + a.AverageRating * 4.0 + Math.Min(20.0, list.Count * 0.2);
         a.HealthScore = (int)Math.Clamp(score, 0, 100);
         return a;
