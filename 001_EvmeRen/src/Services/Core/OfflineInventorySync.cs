@@ -13,7 +13,7 @@ namespace EvmeRen.Services.Core
         public static async Task<bool> RefreshWithRetryAsync(CancellationToken ct)
         {
             var proof = App.Services?.GetService<LibraryProofClient>();
-            if (proof == null) return false;
+            if (proof == null || App.Services?.GetService<ServerAuthBridge>()?.IsSignedIn != true) return false;
             for (int attempt = 1; attempt <= Attempts; attempt++)
             {
                 if (await proof.ResyncLibraryAsync(ct, force: true).ConfigureAwait(false)) return true;

@@ -44,12 +44,19 @@ namespace EvmeRen.Services.Platform
 
         private static string Tr(string key) => LocalizationManager.Tr(key);
 
-        /// <summary>The downloadable qualities, best first: one per height and frame rate.</summary>
+        /// <summary>The downloadable qualities, best first: one per height and frame rate; empty when none can be had.</summary>
         public async Task<List<VideoQualityOption>> GetQualitiesAsync(string youTubeId, CancellationToken ct)
         {
             var result = new List<VideoQualityOption>();
             if (string.IsNullOrWhiteSpace(youTubeId)) return result;
-            var manifest = await _youtube.Videos.Streams.GetManifestAsync(youTubeId, ct).ConfigureAwait(false);
+            StreamManifest manifest;
+            try { manifest = await _youtube.Videos.Streams.GetManifestAsync(youTubeId, ct).ConfigureAwait(false); }
+            catch (Exception ex)
+            {
+                // No manifest means nothing can be downloaded; callers show "no downloads".
+                Debug.WriteLine($"[VideoDownload] qualities for {youTubeId} failed: {ex.Message}");
+                return result;
+            }
             long audioBytes = manifest.GetAudioOnlyStreams().TryGetWithHighestBitrate()?.Size.Bytes ?? 0;
             foreach (var group in manifest.GetVideoStreams()
                          .GroupBy(s => (s.VideoQuality.MaxHeight, s.VideoQuality.Framerate))
