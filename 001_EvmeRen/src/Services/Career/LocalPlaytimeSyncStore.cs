@@ -4,8 +4,6 @@ using System.Text.Json;
 using EvmeRen.Helpers;
 using EvmeRen.Models;
 using EvmeRen.Services.Core;
-using EvmeRen.Services.Data;
-using EvmeRen.Services.Server;
 
 namespace EvmeRen.Services.Career
 {
