@@ -18,7 +18,7 @@ public static class LedgerReasonHumanizer
     /// Reason matching ignores case and surrounding whitespace. A blank reason reads "Activity",
     /// and a null detail is treated as empty.
     /// </summary>
-    public static string Humanize(string? reason, string? reasonDetail)
+    public static string Humanize(string? reason, string? reasonDetail = null)
     {
         if (string.IsNullOrWhiteSpace(reason)) return T("Activity");
 

@@ -27,6 +27,8 @@ namespace EvmeRen.Models
         /// </summary>
         public bool IsBatchOperation { get; set; }
         public bool Silent { get; set; }
+        /// <summary>The account's XP total after this award, which the leveling service levels from.</summary>
+        public long UpdatedTotalPoints { get; set; }
     }
 
     /// <summary>
@@ -39,5 +41,7 @@ namespace EvmeRen.Models
         public long TotalGameScore { get; set; }
         public long TotalWalletCredits { get; set; }
         public string ActivityName { get; set; } = string.Empty;
+        /// <summary>The activity that opened the batch.</summary>
+        public string OriginalSource => ActivityName;
     }
 }

@@ -223,6 +223,10 @@ namespace EvmeRen.Models
         public List<LevelReward> UnlocksGranted { get; set; } = new();
         public long XPEarned { get; set; } = 0;
         public long GameScoreAwarded { get; set; } = 0;
+        /// <summary>CR the server granted for this level.</summary>
+        public long GrantedCurrency { get; set; }
+        /// <summary>True when the level unlocked a feature reward.</summary>
+        public bool GiftUnlocked => UnlocksGranted.Count > 0;
     }
     public class LifetimeMilestoneData
     {

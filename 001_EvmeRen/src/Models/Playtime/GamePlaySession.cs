@@ -22,4 +22,6 @@ public class GamePlaySession
     public string DisplayName { get; set; } = "";
     /// <summary>The game's launch count before this session, read when it started (0 = first launch).</summary>
     public int PriorLaunchCount { get; set; }
+    /// <summary>The game's process name (its exe without the extension); the game id when no exe is known.</summary>
+    public string ProcessType => string.IsNullOrWhiteSpace(ExePath) ? GameId : System.IO.Path.GetFileNameWithoutExtension(ExePath);
 }

@@ -656,6 +656,7 @@ namespace EvmeRen.Services.Career
                 }
 
                 _achievementData.ClaimedAchievements[achievementId] = DateTime.UtcNow;
+                try { ClaimReadinessChanged?.Invoke(); } catch { }
                 // GameScore is added on every successful claim, including the path where rewards
                 // were already marked as paid.
                 _achievementData.TotalPointsClaimed += gsAwarded;

@@ -647,7 +647,10 @@ namespace EvmeRen.Services.Career
                 _dataSemaphore.Release();
             }
             if (newlyUnlocked != null)
+            {
+                NotifyClaimsUnlocked(new[] { newlyUnlocked });
                 await FireServerUnlockAndToast(newlyUnlocked);
+            }
         }
 
         /// <summary>
@@ -689,6 +692,7 @@ namespace EvmeRen.Services.Career
 
                     if (toToast != null)
                     {
+                        NotifyClaimsUnlocked(new[] { toToast });
                         // This path raises the toast directly and skips the server unlock call.
                         // The server reported these keys as newly unlocked already.
                         await RaiseUnlockToastAsync(toToast, contextCoverPath);

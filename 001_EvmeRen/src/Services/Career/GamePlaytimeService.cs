@@ -412,6 +412,16 @@ namespace EvmeRen.Services.Career
         }
 
         /// <summary>
+        /// Puts the store on disk once a session has ended, so the session the coordinator appended
+        /// survives an abrupt exit.
+        /// </summary>
+        public async System.Threading.Tasks.Task RecordSessionEndedAsync(GamePlaySession session)
+        {
+            if (session == null || string.IsNullOrEmpty(session.GameId)) return;
+            await FlushAsync();
+        }
+
+        /// <summary>
         /// Rewrites the cache as it stands. Unlike the mutators, write failures here reach the
         /// caller.
         /// </summary>

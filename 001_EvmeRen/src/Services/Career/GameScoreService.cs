@@ -16,6 +16,9 @@ namespace EvmeRen.Services.Career
 
         public event EventHandler<PointAward> PointsAwarded;
 
+        /// <summary>The instance the app built last; null before it is built.</summary>
+        public static GameScoreService? Instance { get; private set; }
+
         /// <summary>
         /// The cache is required. Counters are optional, and without them every counter-based total
         /// is 0.
@@ -24,6 +27,19 @@ namespace EvmeRen.Services.Career
         {
             _cache = cache ?? throw new ArgumentNullException(nameof(cache));
             _counters = counters;
+            Instance = this;
+        }
+
+        /// <summary>
+        /// Re-reads the account's totals from the server (the scores here read the cache it
+        /// updates). <paramref name="reason"/> only goes to the log.
+        /// </summary>
+        public void RefreshNow(string context, string reason)
+        {
+            EvmeRen.Helpers.CrashLogger.Breadcrumb($"GameScoreService.RefreshNow({context}): {reason}");
+            var fetcher = App.Services?.GetService<ServerMeFetcher>();
+            if (fetcher == null) return;
+            _ = Task.Run(async () => { try { await fetcher.FetchAsync(); } catch { } });
         }
 
         public long TotalGameScore => _cache.Current?.Gs ?? 0;
@@ -78,5 +94,11 @@ namespace EvmeRen.Services.Career
         /// Subscribers run on the calling thread. When no one subscribes, nothing happens.
         /// </summary>
         internal void RaisePointsAwarded(PointAward a) => PointsAwarded?.Invoke(this, a);
+    }
+
+    /// <summary>Scopes a score refresh can name.</summary>
+    public static class Contexts
+    {
+        public const string Global = "global";
     }
 }

@@ -26,6 +26,12 @@ public class LevelingService
     /// </summary>
     public event EventHandler<LevelUpEventArgs>? LeveledUp;
 
+    /// <summary>The instance the app built last; null before it is built.</summary>
+    public static LevelingService? Instance { get; private set; }
+
+    /// <summary>Levels from the XP total an award batch left, raising LeveledUp for each level gained.</summary>
+    public void OnSessionAwardedPoints(long updatedTotalXp) => _ = UpdateCurrentXP(updatedTotalXp);
+
     /// <summary>
     /// True when there is no server cache, or once the server snapshot has landed. Until then the cached level may be
     /// stale, and detecting level-ups from it would raise false level-up events.
@@ -66,6 +72,7 @@ public class LevelingService
         _secureFileService = secureFileService ?? throw new ArgumentNullException(nameof(secureFileService));
         _gameScoreService = gameScoreService ?? throw new ArgumentNullException(nameof(gameScoreService));
         _achievementEngine = achievementEngine;
+        Instance = this;
         // The cache is optional; if it can't be resolved, level-up detection stays ready and XP
         // comes only from the caller.
         try { _cache = App.Services?.GetService<EvmeRen.Services.Server.L6DB2Cache>(); } catch { _cache = null; }
@@ -241,7 +248,8 @@ public class LevelingService
                     NewLevel = level,
                     UnlocksGranted = rewards,
                     GameScoreAwarded = awardedCr,
-                    XPEarned = awardedGs
+                    XPEarned = awardedGs,
+                    GrantedCurrency = awardedCr
                 };
                 LeveledUp?.Invoke(this, eventArgs);
             }

@@ -164,4 +164,21 @@ public class LifetimeMilestoneAwardedEventArgs : EventArgs
 
     /// <summary>When the milestone was granted.</summary>
     public DateTime AwardedAt { get; set; } = DateTime.UtcNow;
+
+    /// <summary>What the milestone counts: the display name's part before a colon ("Pendant" in
+    /// "Pendant: 24 Hours In"), or the whole name.</summary>
+    public string Category => DisplayName.Split(':')[0].Trim();
+
+    /// <summary>The hours an hour-based milestone stands for ("24 Hours In" → 24); 0 for others.</summary>
+    public int ThresholdHours
+    {
+        get
+        {
+            var m = System.Text.RegularExpressions.Regex.Match(DisplayName, @"(\d+)\s*(?:Hours?|h)\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            return m.Success && int.TryParse(m.Groups[1].Value, out var h) ? h : 0;
+        }
+    }
+
+    /// <summary>CR and GS the milestone granted together.</summary>
+    public long GrantedPoints => CRAwarded + GSAwarded;
 }

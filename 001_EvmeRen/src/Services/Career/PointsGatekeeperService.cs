@@ -405,6 +405,7 @@ namespace EvmeRen.Services.Career
                     {
                         GameScore             = currentValues.gameScore,
                         WalletBalance   = currentValues.wallet,
+                        UpdatedTotalPoints    = currentValues.xp,
                         GameScoreAwarded      = awardedGs,
                         WalletAwarded   = awardedCr,
                         XPAwarded       = awardedXp,

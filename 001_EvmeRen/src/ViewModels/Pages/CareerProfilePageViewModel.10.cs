@@ -33,15 +33,15 @@ public sealed partial class CareerProfilePageViewModel
             ShowcaseSlotKind.Challenge => new TrophyShowcaseSlot(
                 Tr("CHALLENGE"), Tr("Pin a challenge"),
                 Tr("Choose one you are proud of"), string.Empty,
-                TrophyGreen, isFilled: false, kind, string.Empty),
+                TrophyGreen, IsFilled: false, kind, string.Empty),
             ShowcaseSlotKind.LeaderboardRank => new TrophyShowcaseSlot(
                 Tr("RANK"), Tr("Pin a rank"),
                 Tr("Choose a finish you are proud of"), string.Empty,
-                TrophyIce, isFilled: false, kind, string.Empty),
+                TrophyIce, IsFilled: false, kind, string.Empty),
             _ => new TrophyShowcaseSlot(
                 Tr("ACHIEVEMENT"), Tr("Pin an achievement"),
                 Tr("Choose one you are proud of"), string.Empty,
-                TrophyBlue, isFilled: false, kind, string.Empty),
+                TrophyBlue, IsFilled: false, kind, string.Empty),
         };
     }
 
@@ -125,7 +125,7 @@ public sealed partial class CareerProfilePageViewModel
                 pin.Detail ?? string.Empty,
                 pin.IconKey ?? string.Empty,
                 AccentFor(kind),
-                isFilled: true,
+                IsFilled: true,
                 kind,
                 pin.ItemId));
         }
@@ -328,7 +328,7 @@ public sealed partial class CareerProfilePageViewModel
         // has climbed past and the live rank has moved on.
         var rankText = "#" + rank.Value.ToString("N0");
         entries.Add(new ShowcasePickerEntry(
-            id, boardName, Tr("Currently") + " " + rankText, string.Empty, accent, detailForPin: Tr("Reached") + " " + rankText));
+            id, boardName, Tr("Currently") + " " + rankText, string.Empty, accent, PinDetail: Tr("Reached") + " " + rankText));
     }
 
     /// <summary>

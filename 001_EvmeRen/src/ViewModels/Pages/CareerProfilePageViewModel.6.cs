@@ -548,9 +548,9 @@ public sealed partial class CareerProfilePageViewModel : INotifyPropertyChanged,
             var items = await client.FetchAsync();
             var tiles = items.Select(i => new AchievementTile(
                 Key: i.Key, Name: i.Name, Description: i.Description,
-                Icon: IconFor(i.Icon), State: i.State,
+                IconGlyph: IconFor(i.Icon), State: i.State,
                 RewardCr: i.RewardCr, RewardXp: i.RewardXp, RewardGs: i.RewardGs,
-                UnlockedUtc: i.UnlockedUtc, Percent: i.GlobalUnlockPercent)).ToList();
+                UnlockedUtc: i.UnlockedUtc, GlobalUnlockPercent: i.GlobalUnlockPercent)).ToList();
             _ui.Invoke(() =>
             {
                 _allAchievements = tiles;

@@ -821,7 +821,7 @@ public sealed partial class CareerProfilePageViewModel : INotifyPropertyChanged,
                 AchievementToast.ShowPrestigeToast(
                     mw.MainContentGrid,
                     string.Format(L("Prestige {0}"), result.Prestige),
-                    L("You prestiged! Your rank reset to 1 and a new Prestige badge is yours."));
+                    L("You prestiged! Your rank reset to 1 and a new Prestige badge is yours."), 0, 0);
             }
 
             return;

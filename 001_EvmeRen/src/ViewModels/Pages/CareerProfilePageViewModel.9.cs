@@ -269,7 +269,7 @@ namespace EvmeRen.ViewModels.Pages
             HeroPlatforms.Clear();
             foreach (var card in StorePlatforms)
             {
-                if (_heroOnlyConnectedPlatforms && card.State != ConnectState.Connected) continue;
+                if (_heroOnlyConnectedPlatforms && card.State != PlatformCardState.Linked) continue;
                 HeroPlatforms.Add(card);
             }
             // The count may have reached or left zero, which flips HasHeroPlatforms.
@@ -512,11 +512,11 @@ namespace EvmeRen.ViewModels.Pages
                 bool earned = n <= reachedLevel;
                 string name = LevelNameHelper.GetName(n);
                 MasterIconSlots.Add(new MasterIconSlotItem(
-                    isPrestige: false, levelNum: n, name: name,
-                    heading: string.Format(L("Level {0}"), n),
+                    isPrestige: false, index: n, displayName: name,
+                    tierLine: string.Format(L("Level {0}"), n),
                     isEarned: earned,
-                    stateLabel: earned ? L("EARNED") : L("LOCKED"),
-                    tip: string.Format(L("Level {0} - {1}"), n, name) + "  |  " + (earned ? L("Earned") : L("Not yet earned"))));
+                    statusText: earned ? L("EARNED") : L("LOCKED"),
+                    toolTipText: string.Format(L("Level {0} - {1}"), n, name) + "  |  " + (earned ? L("Earned") : L("Not yet earned"))));
             }
 
             // The last tier on the board takes the Master heading instead of a number.
@@ -527,11 +527,11 @@ namespace EvmeRen.ViewModels.Pages
                 string name = PrestigeTitleHelper.Title(n);
                 string heading = n >= board ? L("Prestige Master") : string.Format(L("Prestige {0}"), n);
                 MasterIconSlots.Add(new MasterIconSlotItem(
-                    isPrestige: true, levelNum: n, name: name,
-                    heading: heading,
+                    isPrestige: true, index: n, displayName: name,
+                    tierLine: heading,
                     isEarned: earned,
-                    stateLabel: earned ? L("EARNED") : L("LOCKED"),
-                    tip: heading + " - " + name + "  |  " + (earned ? L("Earned") : L("Not yet earned"))));
+                    statusText: earned ? L("EARNED") : L("LOCKED"),
+                    toolTipText: heading + " - " + name + "  |  " + (earned ? L("Earned") : L("Not yet earned"))));
             }
 
             // The text, Master flag, blurb and token line all read state this rebuild just used,

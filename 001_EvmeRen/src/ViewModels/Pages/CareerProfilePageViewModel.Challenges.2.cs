@@ -51,19 +51,19 @@ public sealed partial class CareerProfilePageViewModel
                 // Destination may be null; the tile then gets null token and loc key.
                 var destination = EvmeRen.Helpers.Challenges.ChallengeDestination.Resolve(c.RequiredActivity);
                 tiles.Add(new PermanentChallengeTile(
-                    key: c.Key,
-                    title: c.Title,
-                    description: c.Description,
-                    tier: c.Tier,
-                    themeKey: c.ThemeKey,
-                    iconKey: c.IconKey,
-                    progress: progress,
-                    required: c.RequiredCount,
-                    state: state,
-                    rewardXp: c.RewardXp,
-                    rewardGs: c.RewardGs,
-                    destinationToken: destination?.PageToken,
-                    destinationLocKey: destination?.LocKey));
+                    Key: c.Key,
+                    Title: c.Title,
+                    Description: c.Description,
+                    Tier: c.Tier,
+                    ThemeKey: c.ThemeKey,
+                    IconKey: c.IconKey,
+                    Progress: progress,
+                    Target: c.RequiredCount,
+                    State: state,
+                    RewardXp: c.RewardXp,
+                    RewardGs: c.RewardGs,
+                    DestinationPage: destination?.PageToken,
+                    DestinationLocKey: destination?.LocKey));
             }
         }
         catch

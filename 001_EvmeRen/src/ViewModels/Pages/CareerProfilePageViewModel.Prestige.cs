@@ -88,10 +88,10 @@ public sealed partial class CareerProfilePageViewModel
             PrestigeSlots.Add(new PrestigeSlotItem(
                 tier: tier,
                 emblemKey: EmblemKeyForTier(tier),
-                unlocked: unlocked,
+                isUnlocked: unlocked,
                 // Badge title is the real tier title even for locked slots.
-                displayTitle: title,
-                tooltip: title + "  -  " + PrestigeNumberLabel(tier) + "  -  " + (unlocked ? L("Unlocked") : L("Locked")),
+                displayName: title,
+                toolTipText: title + "  -  " + PrestigeNumberLabel(tier) + "  -  " + (unlocked ? L("Unlocked") : L("Locked")),
                 isCurrent: current));
         }
     }

@@ -118,7 +118,7 @@ public sealed partial class CareerProfilePageViewModel
                     { match = g; break; }
                 }
             }
-            if (match != null) Services.Core.WindowManagementService.ShowGameDetailsWindow(match, w);
+            if (match != null) Services.Core.WindowManagementService.ShowGameDetailsWindow(match, w, null);
             else w.NavigateToPCGamesSplitView();
         }
         catch { }

@@ -370,7 +370,7 @@ public sealed partial class CareerProfilePageViewModel : INotifyPropertyChanged,
     {
         // RefreshAsync is not awaited, so the rebuild below reads ownership as it stands now; the
         // catch only covers a synchronous throw when starting the refresh.
-        try { ArtifactProgressService.Instance.RefreshAsync(forceRefresh: true); } catch { /* best-effort */ }
+        try { ArtifactProgressService.Instance.RefreshAsync(force: true); } catch { /* best-effort */ }
         // Dropping the cache makes the next ArmorySets read rebuild the room from the current
         // ownership state.
         _armorySets = null;

@@ -889,7 +889,7 @@ namespace EvmeRen.ViewModels.Pages
                     // dispatch and this callback.
                     if (ct.IsCancellationRequested) return;
 
-                    var topRows = snap.Top ?? System.Array.Empty<EvmeRen.Models.LeaderboardRow>();
+                    var topRows = snap.Top ?? System.Array.Empty<LeaderboardRow>();
 
                     Rows.Clear();
                     var rigBoard = IsRigBoard(board.Key);

@@ -63,7 +63,7 @@ public sealed class RankingsTabItem : INotifyPropertyChanged
         Periods = e.Periods is { Count: > 0 } ? e.Periods : new[] { "all" };
         Scopes = e.Scopes is { Count: > 0 } ? e.Scopes : new[] { "global" };
         PlatformKey = LeaderboardPlatformIcons.PlatformKeyForBoard(e.Key);
-        PlatformLogo = PlatformKey != null ? PlatformLogoCache.GetSmallButtonLogo(PlatformKey) : null;
+        PlatformLogo = PlatformKey != null ? EvmeRen.Services.Platform.PlatformLogoCache.GetSmallButtonLogo(PlatformKey) : null;
         IsSelfReported = LeaderboardTrust.IsSelfReported(e.Key);
     }
 

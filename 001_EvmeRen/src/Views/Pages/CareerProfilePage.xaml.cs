@@ -398,7 +398,7 @@ public partial class CareerProfilePage : UserControl
                     // Re-sends the current snapshot with both change flags false, so listeners
                     // pick up the new avatar source without triggering a full reload.
                     if (refreshCache?.Current is { } snap)
-                        refreshCache.Update(snap, avatarChanged: false, nonGamesChanged: false);
+                        refreshCache.Update(snap);
                 }
             }
         }
