@@ -9,7 +9,14 @@ public sealed record TimeSeriesPoint(DateTime Day, double Value);
 
 /// <summary>One day in the economy chart: coins earned that day, coins spent that day, and
 /// the wallet balance after that day's transactions.</summary>
-public sealed record EconomyDayPoint(DateTime Day, long In, long Out, long BalanceAfter);
+public sealed record EconomyDayPoint(DateTime Day, long In, long Out, long BalanceAfter)
+{
+    public long Earned => In;
+    public long Spent => Out;
+    public long Balance => BalanceAfter;
+    /// <summary>The day as the chart's axis shows it, e.g. "Mar 4".</summary>
+    public string Label => Day.ToString("MMM d", System.Globalization.CultureInfo.CurrentCulture);
+}
 
 /// <summary>One slice of the economy chart's donut: a display label, the total coins tagged to it,
 /// and its share of the overall total (0..1).</summary>
