@@ -397,7 +397,7 @@ public sealed partial class CareerProfilePageViewModel
             var conn = links.FirstOrDefault(c => string.Equals(c.Provider, key, StringComparison.OrdinalIgnoreCase));
             var (localLinked, localName) = GetLocalPlatformLink(key);
             var state = conn != null
-                ? (string.Equals(conn.Status, "needs_attention", StringComparison.OrdinalIgnoreCase) ? PlatformCardState.NeedsAttention : PlatformCardState.Linked)
+                ? (string.IsNullOrEmpty(conn.Status) || string.Equals(conn.Status, "active", StringComparison.OrdinalIgnoreCase) ? PlatformCardState.Linked : PlatformCardState.NeedsAttention)
                 : localLinked ? PlatformCardState.Linked : PlatformCardState.UnlinkedAvailable;
             Platforms.Add(BuildCard(key, meta[key], state,
                 string.IsNullOrWhiteSpace(conn?.ProviderUsername) ? localName : conn!.ProviderUsername,
