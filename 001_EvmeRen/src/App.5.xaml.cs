@@ -818,7 +818,7 @@ namespace EvmeRen
                     if (game == null) return;
                     // A progress refresh failure is ignored; the cached counts on the game decide
                     // what happens next.
-                    try { await ra.GetProgressAsync(game); } catch { }
+                    try { await ra.GetProgressAsync(game, CancellationToken.None); } catch { }
                     if (game.AchievementsTotal <= 0 || game.AchievementsEarned < game.AchievementsTotal) return;
 
                     var cg = await AutoCompletionHelper.TryAutoAddRetroHundredPercentAsync(game);

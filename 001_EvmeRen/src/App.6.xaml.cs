@@ -225,7 +225,7 @@ namespace EvmeRen
                     var saveBackup = new SaveBackupService(
                         sessionCoordinator,
                         backupSettings,
-                        () => mainWindow.ViewModel?.Games ?? Array.Empty<GameData>(),
+                        () => (IReadOnlyList<GameData>?)mainWindow.ViewModel?.Games ?? Array.Empty<GameData>(),
                         App.Services.GetService<EvmeRen.Services.Server.SaveLocationClient>());
                     // Initialize runs before registration, so any code resolving SaveBackupService
                     // only gets an initialized instance; if it throws, nothing is registered.

@@ -2527,8 +2527,13 @@ namespace EvmeRen.Controls
 
         // ----- Public entry points -----
 
-        public static AchievementToast? ShowAchievementToast(Panel parentPanel, string icon, string name, string description, string rarityColor, int pointsAwarded, int creditsAwarded, string headerText = "ACHIEVEMENT UNLOCKED!", int xpAwarded = 0, string achievementKey = "", string iconKey = "", string thumbnailPath = "")
+        public static AchievementToast? ShowAchievementToast(Panel parentPanel, string icon, string name, string description, string rarityColor, int pointsAwarded = 0, int creditsAwarded = 0, string headerText = "ACHIEVEMENT UNLOCKED!", int xpAwarded = 0, string achievementKey = "", string iconKey = "", string thumbnailPath = "",
+            string? header = null, string? iconImageSource = null, string? cover = null, string kind = "", string? rewardImagePath = null, string? accentColor = null, int autoDismissSeconds = 0)
         {
+            // header and the three image names are other names of headerText and thumbnailPath.
+            if (!string.IsNullOrEmpty(header)) headerText = header;
+            if (string.IsNullOrWhiteSpace(thumbnailPath))
+                thumbnailPath = new[] { iconImageSource, cover, rewardImagePath }.FirstOrDefault(p => !string.IsNullOrWhiteSpace(p)) ?? string.Empty;
             // Suppression is checked first. Failures in the gate are ignored, so they never block
             // a toast.
             try
@@ -2541,7 +2546,8 @@ namespace EvmeRen.Controls
             {
                 // While another popup is busy, the whole call is retried later. None of the checks
                 // below it have run yet; they run again on the retry.
-                Services.Core.PopupTrafficController.RunWhenClear(() => ShowAchievementToast(parentPanel, icon, name, description, rarityColor, pointsAwarded, creditsAwarded, headerText, xpAwarded, achievementKey, iconKey, thumbnailPath));
+                Services.Core.PopupTrafficController.RunWhenClear(() => ShowAchievementToast(parentPanel, icon, name, description, rarityColor, pointsAwarded, creditsAwarded, headerText, xpAwarded, achievementKey, iconKey, thumbnailPath,
+                    kind: kind, accentColor: accentColor, autoDismissSeconds: autoDismissSeconds));
                 return null;
             }
 
@@ -2581,8 +2587,11 @@ namespace EvmeRen.Controls
                         HeaderText = headerText,
                         ThumbnailPath = thumbnailPath ?? string.Empty,
                         QueuedAt = DateTime.UtcNow,
-                        Category = "Achievements"
+                        Category = "Achievements",
+                        KindLabel = kind ?? string.Empty,
+                        AutoDismissSeconds = autoDismissSeconds
                     };
+                    if (!string.IsNullOrWhiteSpace(accentColor)) data.AccentColor = accentColor;
                     return PushToastData(parentPanel, data);
                 }
                 catch (Exception ex)

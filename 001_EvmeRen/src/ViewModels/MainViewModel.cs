@@ -797,6 +797,35 @@ namespace EvmeRen.ViewModels
             UpdateChangelogText = changelogText;
         }
 
+        /// <summary>
+        /// Handles a message from the server (JSON of <see cref="EvmeRen.Services.Server.ServerMessage"/>).
+        /// "check-updates": when a newer version is out, it is downloaded and the update-ready window opens.
+        /// Other contents are ignored.
+        /// </summary>
+        public void ProcessServerMessage(string json)
+        {
+            EvmeRen.Services.Server.ServerMessage? message = null;
+            try { message = JsonSerializer.Deserialize<EvmeRen.Services.Server.ServerMessage>(json, EvmeRen.Services.Security.EncryptionService.JsonOptions); }
+            catch { }
+            if (string.Equals(message?.Content?.Trim(), "check-updates", StringComparison.OrdinalIgnoreCase))
+                _ = CheckForUpdateAsync();
+        }
+
+        private static async Task CheckForUpdateAsync()
+        {
+            try
+            {
+                var updates = new EvmeRen.Services.Core.UpdateService();
+                string version = await updates.FetchRemoteVersionAsync(TimeSpan.FromSeconds(5));
+                if (string.IsNullOrEmpty(version) || !updates.IsNewerVersion(version)) return;
+                string path = await updates.DownloadUpdateAsync(null, CancellationToken.None);
+                if (string.IsNullOrEmpty(path)) return;
+                await Application.Current.Dispatcher.InvokeAsync(() =>
+                    (Application.Current.MainWindow as MainWindow)?.ShowUpdateReadyWindow(path, version));
+            }
+            catch (Exception ex) { EvmeRen.Helpers.CrashLogger.Breadcrumb("check-updates (suppressed): " + ex.Message); }
+        }
+
         // Public properties piped from App.xaml.cs OnStartup - PlatformAccountLibraryManager
         public string EaProfileName { get => _eaProfileName; set { if (_eaProfileName != value) { _eaProfileName = value; OnPropertyChanged(nameof(EaProfileName)); } } }
         public string EaMemberSince { get => _eaMemberSince; set { if (_eaMemberSince != value) { _eaMemberSince = value; OnPropertyChanged(nameof(EaMemberSince)); } } }

@@ -267,7 +267,8 @@ public sealed class PcAchievementLiveMonitor
                 NewlyEarnedCount = newlyCount,
                 EarnedCount = set.EarnedCount,
                 TotalCount = set.TotalCount,
-                LatestAchievementName = ms.LastNewName
+                LatestAchievementName = ms.LastNewName,
+                Source = new PcAchievementSource(set.Platform)
             });
         }
         catch
@@ -283,4 +284,12 @@ public class PcAchievementUnlockedEventArgs : EventArgs
     public int EarnedCount { get; init; }
     public int TotalCount { get; init; }
     public string LatestAchievementName { get; init; } = string.Empty;
+    /// <summary>The library id of the game.</summary>
+    public string AppId => Game?.ID ?? string.Empty;
+    /// <summary>Where the achievement set came from; null when not known.</summary>
+    public PcAchievementSource? Source { get; init; }
+    public string AchievementName => LatestAchievementName;
 }
+
+/// <summary>The kind of source (the platform) an achievement set was read from.</summary>
+public sealed record PcAchievementSource(string SourceKind);

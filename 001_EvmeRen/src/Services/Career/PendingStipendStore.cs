@@ -40,6 +40,33 @@ namespace EvmeRen.Services.Career
             finally { _gate.Release(); }
         }
 
+        /// <summary>The stipends still owed, oldest first.</summary>
+        public static async Task<List<PendingStipendCelebration>> GetOwedAsync()
+        {
+            await _gate.WaitAsync().ConfigureAwait(false);
+            try { return await Task.Run(Read).ConfigureAwait(false); }
+            catch { return new List<PendingStipendCelebration>(); }
+            finally { _gate.Release(); }
+        }
+
+        /// <summary>Forgets one owed stipend once its card was shown; the file goes with the last one.</summary>
+        public static async Task RemoveAsync(string id)
+        {
+            await _gate.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                await Task.Run(() =>
+                {
+                    var owed = Read();
+                    if (owed.RemoveAll(p => p.Id == id) == 0) return;
+                    if (owed.Count == 0) { File.Delete(Path_); return; }
+                    SecureFileService.AtomicWriteAllText(Path_, EvmeRen.Services.Security.EncryptionService.EncryptString(JsonSerializer.Serialize(owed)));
+                }).ConfigureAwait(false);
+            }
+            catch { }
+            finally { _gate.Release(); }
+        }
+
         /// <summary>Forgets every owed stipend (sign-out: they must not carry to the next account).</summary>
         public static void ClearAll()
         {

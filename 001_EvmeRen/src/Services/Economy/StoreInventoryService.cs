@@ -179,6 +179,9 @@ namespace EvmeRen.Services.Economy
             return summary;
         }
 
+        /// <summary>Loads the catalog ahead of the store page, so the server's discounted prices are in place.</summary>
+        public Task LoadDiscountsAsync() => LoadCatalogAsync();
+
         public async Task RefreshCatalogAsync()
         {
             await LoadCatalogCoreAsync();

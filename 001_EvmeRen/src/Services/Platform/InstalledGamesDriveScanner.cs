@@ -104,6 +104,9 @@ namespace EvmeRen.Services.Platform
             return _scanTask;
         }
 
+        /// <summary>Start-up warmup: the one shared scan, which fills the per-folder caches.</summary>
+        public Task WarmCacheAsync() => EnsureScannedAsync();
+
         /// <summary>
         /// Forces a full rescan. A dedicated gate serializes rescans among themselves;
         /// errors are swallowed.

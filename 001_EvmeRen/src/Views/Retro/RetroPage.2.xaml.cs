@@ -680,7 +680,7 @@ namespace EvmeRen.Views.Retro
                     try { await svc.RunAsync(platformId); }
                     catch (Exception ex)
                     {
-                        EvmeRen.App.Log($"[Retro] metadata refresh failed (platform={platformId ?? "all"}): {ex.Message}");
+                        EvmeRen.Helpers.Log.Warning($"[Retro] metadata refresh failed (platform={platformId ?? "all"}): {ex.Message}");
                     }
                 });
             }
