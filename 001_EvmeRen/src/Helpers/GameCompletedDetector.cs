@@ -11,10 +11,10 @@ namespace EvmeRen.Helpers
     /// </summary>
     public static class GameCompletedDetector
     {
-        // The session's process identity is matched by its text, whatever type carries it.
-        public static void HandleSessionEnded(object? processType)
+        /// <summary>processType: the session's executable name without extension, else its game id.</summary>
+        public static void HandleSessionEnded(string? processType)
         {
-            string key = processType?.ToString()?.Trim() ?? string.Empty;
+            string key = processType?.Trim() ?? string.Empty;
             var dispatcher = Application.Current?.Dispatcher;
             if (key.Length == 0 || dispatcher == null) return;
             _ = dispatcher.InvokeAsync(async () =>
@@ -34,7 +34,7 @@ namespace EvmeRen.Helpers
         {
             if (string.Equals(game.ID, key, StringComparison.OrdinalIgnoreCase)) return true;
             string exe = Path.GetFileNameWithoutExtension(key);
-            return exe.Length > 0 && new[] { game.ExecutablePath, game.PrimaryExecutablePath }
+            return exe.Length > 0 && new[] { game.ExecutablePath, game.PrimaryExecutablePath }.Concat(game.ExecutablePaths ?? new List<string>())
                 .Any(p => string.Equals(Path.GetFileNameWithoutExtension(p), exe, StringComparison.OrdinalIgnoreCase));
         }
     }
