@@ -641,7 +641,7 @@ namespace EvmeRen
 
         private void ManuallyAddGames_Click(object sender, RoutedEventArgs e)
         {
-            var settingsWindow = new EvmeRen.Views.Windows.SettingsWindow(ignoreInitialLoadChecks: false, fromWelcomeScreen: false, fromInitialSetup: false)
+            var settingsWindow = new EvmeRen.Views.Windows.SettingsWindow(false, false, false)
             {
                 Owner = this,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner

@@ -11,7 +11,7 @@ using System.Text.Json;
 
 namespace EvmeRen.Services.Career;
 
-public class ActivityTracker : IDisposable
+public partial class ActivityTracker : IDisposable
 {
     private readonly GameScoreService _gameScoreService;
     private readonly WalletService _walletService;

@@ -101,6 +101,7 @@ public sealed class PlatformLinkClient
                         ProviderUsername = Str(c, "providerUsername"),
                         ProviderAvatarUrl = Str(c, "providerAvatarUrl"),
                         Status = Str(c, "status"),
+                        LinkedUtc = DateTime.TryParse(Str(c, "linkedUtc"), null, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out var linked) ? linked : default,
                     });
                 }
             return new ListResult(true, list);
@@ -165,5 +166,6 @@ public sealed class PlatformLinkClient
         public string ProviderUsername { get; init; } = "";
         public string ProviderAvatarUrl { get; init; } = "";
         public string Status { get; init; } = "";
+        public DateTime LinkedUtc { get; init; }
     }
 }

@@ -199,7 +199,7 @@ namespace EvmeRen.Views.Windows
             // choice remains saved.
             CustomColorPersistence.SaveSelectedBackgroundColor(color);
             ThemeSettings.ClearSelectedGradient();
-            ThemeSettings.SaveBackgroundModeFlags(useSolidColorBackground: true, useGradientBackground: false);
+            ThemeSettings.SaveBackgroundModeFlags(useSolidColor: true, useAppBackground: false);
         }
 
         private void ApplyGradientBackground(List<Color> stops, string direction, string spread)
@@ -222,7 +222,7 @@ namespace EvmeRen.Views.Windows
             }
             catch { }
             // The same flags are stored here as for a solid colour.
-            ThemeSettings.SaveBackgroundModeFlags(useSolidColorBackground: true, useGradientBackground: false);
+            ThemeSettings.SaveBackgroundModeFlags(useSolidColor: true, useAppBackground: false);
         }
 
         private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)

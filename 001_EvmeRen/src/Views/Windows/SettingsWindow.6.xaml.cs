@@ -232,7 +232,7 @@ public partial class SettingsWindow
         if (string.Equals(code, englishEquivalence, StringComparison.OrdinalIgnoreCase)) return;
 
         // Live runtime swap — no restart; the choice is saved to settings.
-        LocalizationManager.Instance.SetLanguage(code, saveToSettings: true);
+        LocalizationManager.Instance.SetLanguage(code, persist: true);
         LocalizationManager.Trace($"Picker: live-switched to '{code}' (no restart, no translation)");
         Services.Career.SettingsChangeReporter.Report("Language");
         // Only the borders are recoloured here; the list is not rebuilt after a switch.
@@ -290,12 +290,12 @@ public partial class SettingsWindow
                 // The flag is set only once a cache exists, so a later visit can still hook up if
                 // the service was missing the first time.
                 _membershipLiveHooked = true;
-                cache.SnapshotChanged += MembershipSnapshot_Changed;
+                cache.SnapshotChanged += OnMembershipCacheChanged;
                 // Unsubscribing when the window closes stops the cache from calling into a closed
                 // window.
                 Closed += (s2, e2) =>
                 {
-                    try { cache.SnapshotChanged -= MembershipSnapshot_Changed; } catch { }
+                    try { cache.SnapshotChanged -= OnMembershipCacheChanged; } catch { }
                 };
             }
         }

@@ -95,7 +95,7 @@ public partial class SettingsWindow
             {
                 // The library refresh is skipped because the directories are the same as before,
                 // so a rescan would change nothing.
-                ApplyDirectoriesFromSource(directories.ToArray(), skipLibraryRefresh: true);
+                ApplyDirectoriesFromSource(directories.ToArray(), updateInitialDirectories: false);
             }
             // Stored as the new baseline so that the freshly reset values do not count as unsaved
             // edits.
@@ -103,7 +103,7 @@ public partial class SettingsWindow
             // Re-applying the saved directories must not count as a directory change.
             _vm.DirectoriesChanged = false;
             EvmeRen.Services.Core.ThemeSettings.ApplyBackgroundsToOpenWindows(
-                "GEAR", "GEAR", animate: false, solid: null, persist: true);
+                "GEAR", "GEAR", useSolidColor: true, solidColor: null, useAppBackground: false);
 
             var complete = new EvmeRen.Views.Dialogs.ConfirmationDialog(
                 "SETTINGS RESET COMPLETE",
@@ -193,7 +193,7 @@ public partial class SettingsWindow
 
         // All directories are cleared at this point. ResetSettingsToDefault_Click restores the
         // saved list straight afterwards.
-        ApplyDirectoriesFromSource(Array.Empty<string>(), skipLibraryRefresh: true);
+        ApplyDirectoriesFromSource(Array.Empty<string>(), updateInitialDirectories: false);
         SelectComboBoxItemByText(LoadingBackgroundComboBox, "GEAR");
 
         AppBackgroundComboBox.SelectedItem = null;

@@ -167,29 +167,29 @@ public partial class SettingsWindow : Window
     {
         try
         {
-            ReportChangedSetting((SkipExitConfirmationCheckBox.IsChecked ?? false) != _vm.InitialSkipExitConfirmation, "SkipExitConfirmation");
+            ReportSettingChange((SkipExitConfirmationCheckBox.IsChecked ?? false) != _vm.InitialSkipExitConfirmation, "SkipExitConfirmation");
             
             string currentDefaultWindow = (DefaultWindowComboBox.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "PCGAMES";
-            ReportChangedSetting(!string.Equals(currentDefaultWindow, _vm.InitialDefaultWindow, StringComparison.OrdinalIgnoreCase), "DefaultWindow");
+            ReportSettingChange(!string.Equals(currentDefaultWindow, _vm.InitialDefaultWindow, StringComparison.OrdinalIgnoreCase), "DefaultWindow");
             
             var currentTimezone = TimezoneComboBox.SelectedItem is TimeZoneInfo tzi ? tzi.Id : TimeZoneInfo.Local.Id;
-            ReportChangedSetting(!string.Equals(currentTimezone, _vm.InitialTimezone, StringComparison.Ordinal), "Timezone");
+            ReportSettingChange(!string.Equals(currentTimezone, _vm.InitialTimezone, StringComparison.Ordinal), "Timezone");
             
-            ReportChangedSetting((ShowSystemTrayIconCheckBox.IsChecked ?? true) != _vm.InitialShowSystemTrayIcon, "ShowSystemTrayIcon");
-            ReportChangedSetting((LaunchWithWindowsCheckBox.IsChecked ?? true) != _vm.InitialLaunchWithWindows, "LaunchWithWindows");
-            ReportChangedSetting((MinimizeToTaskiconOnCloseCheckBox.IsChecked ?? false) != _vm.InitialMinimizeToTaskiconOnClose, "MinimizeToTaskiconOnClose");
-            ReportChangedSetting((MinimizeToTaskiconCheckBox.IsChecked ?? false) != _vm.InitialMinimizeToTaskicon, "MinimizeToTaskicon");
-            ReportChangedSetting((StartMinimizedToTaskiconCheckBox.IsChecked ?? false) != _vm.InitialStartMinimizedToTaskicon, "StartMinimizedToTaskicon");
-            ReportChangedSetting((UseAppBackgroundCheckBox.IsChecked ?? false) != _vm.InitialUseAppBackground, "UseAppBackground");
-            ReportChangedSetting((UseSolidColorCheckBox.IsChecked ?? true) != _vm.InitialUseSolidColor, "UseSolidColor");
+            ReportSettingChange((ShowSystemTrayIconCheckBox.IsChecked ?? true) != _vm.InitialShowSystemTrayIcon, "ShowSystemTrayIcon");
+            ReportSettingChange((LaunchWithWindowsCheckBox.IsChecked ?? true) != _vm.InitialLaunchWithWindows, "LaunchWithWindows");
+            ReportSettingChange((MinimizeToTaskiconOnCloseCheckBox.IsChecked ?? false) != _vm.InitialMinimizeToTaskiconOnClose, "MinimizeToTaskiconOnClose");
+            ReportSettingChange((MinimizeToTaskiconCheckBox.IsChecked ?? false) != _vm.InitialMinimizeToTaskicon, "MinimizeToTaskicon");
+            ReportSettingChange((StartMinimizedToTaskiconCheckBox.IsChecked ?? false) != _vm.InitialStartMinimizedToTaskicon, "StartMinimizedToTaskicon");
+            ReportSettingChange((UseAppBackgroundCheckBox.IsChecked ?? false) != _vm.InitialUseAppBackground, "UseAppBackground");
+            ReportSettingChange((UseSolidColorCheckBox.IsChecked ?? true) != _vm.InitialUseSolidColor, "UseSolidColor");
             
             var currentAppBackground = AppBackgroundComboBox.SelectedItem?.ToString() ?? "GEAR";
-            ReportChangedSetting(!string.Equals(currentAppBackground, _vm.InitialAppBackground, StringComparison.Ordinal), "AppBackground");
+            ReportSettingChange(!string.Equals(currentAppBackground, _vm.InitialAppBackground, StringComparison.Ordinal), "AppBackground");
             
             var currentLoadingBackground = LoadingBackgroundComboBox.SelectedItem?.ToString() ?? "GEAR";
-            ReportChangedSetting(!string.Equals(currentLoadingBackground, _vm.InitialLoadingBackground, StringComparison.Ordinal), "LoadingBackground");
+            ReportSettingChange(!string.Equals(currentLoadingBackground, _vm.InitialLoadingBackground, StringComparison.Ordinal), "LoadingBackground");
             
-            ReportChangedSetting(_vm.AreDirectoriesDifferentFromInitial(), "Directories");
+            ReportSettingChange(_vm.AreDirectoriesDifferentFromInitial(), "Directories");
         }
         catch { }
     }

@@ -196,7 +196,7 @@ namespace EvmeRen.Views.Windows
                         var bitmap = GatedBitmap.FromUri(backgroundPath, 0, 0);
                         if (bitmap != null)
                         {
-                            EvmeRen.Source = bitmap;
+                            LoadingBackgroundThumbnail.Source = bitmap;
                             LoadingBackgroundPreviewBorder.Visibility = Visibility.Visible;
                         }
                     }
@@ -324,7 +324,7 @@ namespace EvmeRen.Views.Windows
                     var loadingBitmap = GatedBitmap.FromUri(loadingBackgroundPath, 0, 0);
                     if (loadingBitmap != null)
                     {
-                        EvmeRen.Source = loadingBitmap;
+                        LoadingBackgroundThumbnail.Source = loadingBitmap;
                         LoadingBackgroundPreviewBorder.Visibility = Visibility.Visible;
                     }
                 }

@@ -35,10 +35,7 @@ namespace EvmeRen.Views.Pages.CareerTabs
         {
             var owner = Window.GetWindow(this);
             // A modal settings window owned by this tab's window and centred on it.
-            var win = new SettingsWindow(
-                embeddedInCareerMain: false,
-                skipUpdateCheck: false,
-                openAccessibilityTabOnly: false)
+            var win = new SettingsWindow(false, false, false)
             {
                 Owner = owner,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner
