@@ -79,9 +79,26 @@ namespace EvmeRen.Views.Windows
             try { InitKeyboardLock(); } catch { }
             try { InitGsFocusLock(); } catch { }
 
+            try { UpdatesCurrentVersionText.Text = LocalizationManager.Tr("Version ") + _vm.UpdateService.GetCurrentVersion(); } catch { }
             if (_openToGsFocusOnLoad) GsFocus_Click(this, new RoutedEventArgs());
-            else if (_openToUpdatesOnLoad) NavigateToUpdates();
+            else if (_openToUpdatesOnLoad) { NavigateToUpdates(); CheckForUpdates_Click(this, new RoutedEventArgs()); }
             else GeneralButton.Tag = "active";
+        }
+
+        // Asks the update server for its version; a newer one is installed at the next start.
+        private async void CheckForUpdates_Click(object sender, RoutedEventArgs e)
+        {
+            UpdatesStatusText.Text = LocalizationManager.Tr("Checking for updates...");
+            try
+            {
+                var remote = await _vm.UpdateService.FetchRemoteVersionAsync(TimeSpan.FromSeconds(10));
+                _vm.LatestRemoteVersion = remote;
+                UpdatesStatusText.Text = string.IsNullOrEmpty(remote) ? LocalizationManager.Tr("Couldn't reach the update server.")
+                    : _vm.UpdateService.IsNewerVersion(remote)
+                        ? string.Format(LocalizationManager.Tr("Version {0} is available. It is installed the next time EvmeRen starts."), remote)
+                        : LocalizationManager.Tr("You're up to date.");
+            }
+            catch (Exception ex) { UpdatesStatusText.Text = FriendlyError.For(ex); }
         }
 
         /// <summary>Opens the speedrun section and scrolls its streaming block into view once shown.</summary>
