@@ -647,6 +647,7 @@ namespace EvmeRen
         public MainWindow()
         {
             InitializeComponent();
+            Instance = this;
             // The shared scroll service needs the canvas before any other initializer runs, so
             // this comes right after InitializeComponent.
             EvmeRen.Services.Core.AppShellScrollService.Canvas = RootCanvas;

@@ -100,7 +100,7 @@ public partial class MainWindow : Window
                 // Steam login is modeless, so completion is awaited through the Closed event
                 // rather than ShowDialog; TrySetResult guards against a second completion.
                 var steamTcs = new TaskCompletionSource<bool>();
-                steam.Closed += (_, _) => steamTcs.TrySetResult(steam.LoginSuccess);
+                steam.Closed += (_, _) => steamTcs.TrySetResult(!string.IsNullOrEmpty(steam.SteamId));
                 steam.Show();
                 if (!await steamTcs.Task) return false;
                 var prevSteam = AuthViewModel.SteamCredentials;

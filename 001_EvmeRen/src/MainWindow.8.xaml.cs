@@ -285,7 +285,7 @@ namespace EvmeRen
                     () => Dispatcher.Invoke(
                         () => (IReadOnlyList<GameData>)new System.Collections.Generic.List<GameData>(ViewModel.LibraryGames),
                         System.Windows.Threading.DispatcherPriority.Background),
-                    skipReplicaMarked: 0).ConfigureAwait(false);
+                    deferMs: 0).ConfigureAwait(false);
 
                 LocalPlaytimeDiag("push: reported");
             }

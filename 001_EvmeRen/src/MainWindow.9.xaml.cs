@@ -81,7 +81,7 @@ namespace EvmeRen
             {
                 var steamPlaytimeSync = App.Services?.GetService<EvmeRen.Services.Completion.SteamPlaytimeSyncService>();
                 if (steamPlaytimeSync != null)
-                    steamPlaytimeSync.TriggerAsync(GamesSnapshot, () => SaveGamesAsync(), forceRescan: true);
+                    steamPlaytimeSync.TriggerAsync(GamesSnapshot, () => SaveGamesAsync(), force: true);
             }
             catch { }
 
@@ -99,7 +99,7 @@ namespace EvmeRen
                 if (xboxAchievementSync != null)
                 {
                     xboxAchievementSync.TriggerAsync(GamesSnapshot, () => SaveGamesAsync(),
-                        getCreds: () => Dispatcher.Invoke(() =>
+                        getAuth: () => Dispatcher.Invoke(() =>
                         {
                             var x = AuthViewModel.XboxCredentials;
                             string uhs = x?.UserId ?? string.Empty;
@@ -134,7 +134,7 @@ namespace EvmeRen
             try
             {
                 PsnTrophySyncService.Instance.TriggerAsync(GamesSnapshot, () => SaveGamesAsync(),
-                    getToken: () => Dispatcher.Invoke(() => AuthViewModel.PsnCredentials?.AccessToken ?? string.Empty), forceRescan: false);
+                    getAccessToken: () => Dispatcher.Invoke(() => AuthViewModel.PsnCredentials?.AccessToken ?? string.Empty), periodic: true);
             }
             catch { }
 
@@ -143,7 +143,7 @@ namespace EvmeRen
             {
                 var retroSync = App.Services?.GetService<EvmeRen.Services.Completion.RetroAchievementSyncService>();
                 if (retroSync != null)
-                    retroSync.TriggerAsync(forceRescan: false);
+                    retroSync.TriggerAsync(periodic: true);
             }
             catch { }
 
@@ -229,7 +229,7 @@ namespace EvmeRen
                     {
                         var __rep = App.Services?.GetService<EvmeRen.Services.Server.PlatformAchievementReporter>();
                         if (__rep != null)
-                            __rep.TriggerAsync(GamesSnapshot, delayMs: 20000);
+                            __rep.TriggerAsync(GamesSnapshot, deferMs: 20000);
                     }
                     catch { }
 
@@ -237,7 +237,7 @@ namespace EvmeRen
                     {
                         var __ptr = App.Services?.GetService<EvmeRen.Services.Server.PlaytimeReportClient>();
                         if (__ptr != null)
-                            __ptr.TriggerAsync(GamesSnapshot, delayMs: 25000);
+                            __ptr.TriggerAsync(GamesSnapshot, deferMs: 25000);
                     }
                     catch { }
                 });
@@ -520,7 +520,7 @@ namespace EvmeRen
         {
             try
             {
-                var win = new EpicLoginWindow(isReauth: false);
+                var win = new EpicLoginWindow(silent: false);
                 try { win.Owner = this; } catch { }
                 win.WindowStartupLocation = WindowStartupLocation.CenterOwner;
                 win.ShowDialog();
@@ -590,7 +590,7 @@ namespace EvmeRen
         {
             try
             {
-                var win = new XboxLoginWindow(isReauth: false);
+                var win = new XboxLoginWindow(clearSession: false);
                 try { win.Owner = this; } catch { }
                 win.WindowStartupLocation = WindowStartupLocation.CenterOwner;
                 win.ShowDialog();
@@ -623,7 +623,7 @@ namespace EvmeRen
         {
             try
             {
-                var win = new EaLoginWindow(isReauth: false);
+                var win = new EaLoginWindow(clearSession: false);
                 try { win.Owner = this; } catch { }
                 win.WindowStartupLocation = WindowStartupLocation.CenterOwner;
                 win.ShowDialog();

@@ -90,21 +90,21 @@ namespace EvmeRen
         private EvmeRen.Views.Pages.StreamPage? _prebuiltStreamPage;
 
         // ---- Services the constructor creates ----
-        private EvmeRen.Services.Core.AIAgentService aiAgent;
-        private EvmeRen.Services.Core.UpdateService updateService;
-        private EvmeRen.Services.Platform.SteamManager _steamManager;
+        internal EvmeRen.Services.Core.AIAgentService aiAgent;
+        internal EvmeRen.Services.Core.UpdateService updateService;
+        internal EvmeRen.Services.Platform.SteamManager _steamManager;
         private EvmeRen.Services.Social.NotificationService _notificationService;
         private EvmeRen.Services.Platform.MetadataService _metadataService;
         private EvmeRen.Services.Career.ActivityTracker _activityTracker;
         private EvmeRen.Services.Economy.ViewAsService? _viewAsService;
         private EvmeRen.Services.Server.L6DB2Cache? _paywallAutoClearCache;
         private EvmeRen.Helpers.GlobalHotkeyService? _globalHotkeyService;
-        private readonly CancellationTokenSource _shutdownCancellationTokenSource = new();
+        internal CancellationTokenSource _shutdownCancellationTokenSource = new();
         private CancellationTokenSource? _activationCts;
 
         // ---- Start-up, welcome and account lock ----
-        private volatile bool _isInitialLoadingComplete;
-        private bool _bulkGamesLoad;
+        internal volatile bool _isInitialLoadingComplete;
+        internal bool _bulkGamesLoad;
         private bool _welcomeShownThisSession;
         private bool _featureSpotlightShownThisSession;
         private bool _accountLockSubscribed;
@@ -117,11 +117,12 @@ namespace EvmeRen
         private CancellationTokenSource? _libraryRefreshCts;
         private int _libraryRefreshPlateOwned;
         private EvmeRen.Helpers.RefreshProgressPlan? _refreshStagePlan;
+        internal EvmeRen.Services.Data.LibraryDuplicateSweeper? _libraryDuplicateSweeper;
         private List<GameData>? _deferredAnnounceAdds;
         private List<NewPlatformCopy>? _deferredNewCopyAdds;
         private bool shouldStopAdding;
         internal TimeZoneInfo selectedTimezone = TimeZoneInfo.Local;
-        private CancellationTokenSource? _gameAddingCts;
+        internal CancellationTokenSource? _gameAddingCts;
         internal bool _gameAddingPaused;
         private DispatcherTimer? _pausedFlashTimer;
         private bool _pausedFlashShowingPaused;
@@ -136,7 +137,7 @@ namespace EvmeRen
         private string? _lastHoveredHomeLibraryPlatform;
 
         // ---- Selection and detail panel ----
-        private GameData? _lastSelectedGameInListView;
+        internal GameData? _lastSelectedGameInListView;
         private GameData? _lastDetailPanelGame;
         private GameData? _pendingDetailGame;
         private DispatcherTimer? _detailBuildTimer;

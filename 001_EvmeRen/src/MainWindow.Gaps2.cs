@@ -594,7 +594,7 @@ namespace EvmeRen
         }
 
         /// <summary>Opens the speedrun page with the target selected and armed.</summary>
-        private async void SpeedrunThisTarget(string targetId)
+        internal async void SpeedrunThisTarget(string targetId)
         {
             try
             {

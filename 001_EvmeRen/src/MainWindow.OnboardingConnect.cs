@@ -212,7 +212,7 @@ namespace EvmeRen
 
         // Removes only the games owned by `account`; with a single (or unknown) account the whole
         // platform's games are removed.
-        private void RemoveGamesForAccount(string platform, EvmeRen.Services.GameAdding.PlatformCredentials account)
+        internal void RemoveGamesForAccount(string platform, EvmeRen.Services.GameAdding.PlatformCredentials account)
         {
             var accounts = AuthViewModel?.GetAccounts(platform);
             // With no account, no account list, or only one account, games cannot be told apart by

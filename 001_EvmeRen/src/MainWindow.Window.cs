@@ -266,7 +266,7 @@ namespace EvmeRen
                         if (__szw is not null)
                         {
                             int __sizeChanged = await System.Threading.Tasks.Task.Run(
-                                () => __szw.HealInstalledSizesAsync(forceAll: false));
+                                () => __szw.HealInstalledSizesAsync(force: false));
                             // Refresh the open detail panel only when some size actually changed,
                             // and on the UI thread.
                             if (__sizeChanged > 0 && _lastSelectedGameInListView != null)

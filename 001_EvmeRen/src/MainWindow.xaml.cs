@@ -98,7 +98,7 @@ public partial class MainWindow : Window
                 // When no proof client is registered, this step is a no-op and still logs as ok.
                 var proof = App.Services?.GetService<EvmeRen.Services.Server.LibraryProofClient>();
                 if (proof != null)
-                    await proof.ResyncLibraryAsync(CancellationToken.None, useDelta: false)
+                    await proof.ResyncLibraryAsync(CancellationToken.None)
                                .ConfigureAwait(false);
             });
 

@@ -243,7 +243,7 @@ public static class PlaytimeDisplayResolver
     ///
     /// <para>Returns minutes per bucket; the UI formats them via <see cref="FormatSmart"/>.</para>
     /// </summary>
-    public static (double week, double month, double year, double total) GameIntervalBreakdown(GameData? game)
+    public static (double Week, double Month, double Year, double GameTotal) GameIntervalBreakdown(GameData? game)
     {
         double totalMinutes = EffectiveGameMinutes(game);
         if (game == null) return (0, 0, 0, totalMinutes);

@@ -749,8 +749,9 @@ namespace EvmeRen.Services.Core
                                         mainWindow.ViewModel.XboxProfileName = platformData.ProfileName;
                                         mainWindow.ViewModel.XboxAvatarUrl = platformData.AvatarUrl;
 
+                                        int savedGs = 0;
                                         bool hasFullXboxProfile = !string.IsNullOrEmpty(platformData.MemberSince)
-                                            && int.TryParse(platformData.MemberSince.Replace(",", ""), out int savedGs) && savedGs > 0;
+                                            && int.TryParse(platformData.MemberSince.Replace(",", ""), out savedGs) && savedGs > 0;
                                         if (hasFullXboxProfile)
                                             mainWindow.ViewModel.XboxGamerscore = savedGs;
 
@@ -1055,7 +1056,7 @@ namespace EvmeRen.Services.Core
                                                         state.AccessToken, state.UserId,
                                                         preSetInfo,
                                                         forceInstalled: true,
-                                                        suppressNotifications: true);
+                                                        suppressResults: true);
 
                                                     gamesAdded += addedInstalled;
                                                     gamesInstalled += addedInstalled;
@@ -1102,7 +1103,7 @@ namespace EvmeRen.Services.Core
                                             state.AccessToken, state.UserId,
                                             null,
                                             forceInstalled: true,
-                                            suppressNotifications: true);
+                                            suppressResults: true);
 
                                         gamesAdded += addedOwned;
                                         // Games added from the owned list are counted as not
@@ -1178,10 +1179,10 @@ namespace EvmeRen.Services.Core
             }
 
             var theme = ThemeSettings.LoadBackgroundSettings();
-            var bgColor = theme.backgroundColor;
-            var bgImage = theme.backgroundImage;
-            var bgHasImage = theme.hasBackgroundImage;
-            var useCustomColor = theme.useCustomColor;
+            var bgColor = theme.LoadingBackground;
+            var bgImage = theme.AppBackground;
+            var bgHasImage = theme.UseAppBackground;
+            var useCustomColor = theme.UseSolidColor;
 
             if (useCustomColor)
             {

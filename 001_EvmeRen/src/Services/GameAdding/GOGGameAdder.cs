@@ -1341,7 +1341,7 @@ namespace EvmeRen.Services.GameAdding
         /// <summary>
         /// Adds the imported GOG games to My Library in PC GAMES view
         /// </summary>
-        public async Task<int> AddGameToMyLibrary(List<long> importedGameIds, string accessToken, string userId, Dictionary<long, (bool isInstalled, string? exePath)>? preSetGameData = null, bool skipSetup = false, bool suppressResults = false)
+        public async Task<int> AddGameToMyLibrary(List<long> importedGameIds, string accessToken, string userId, Dictionary<long, (bool isInstalled, string? exePath)>? preSetGameData = null, bool skipSetup = false, bool suppressResults = false, bool forceInstalled = false)
         {
             try
             {
@@ -1491,7 +1491,7 @@ namespace EvmeRen.Services.GameAdding
                     await Task.Yield();
 
                     // Create game data
-                    var gameDataForCheck = await CreateGameDataFromGogApi(gameId, accessToken, userId, false, null, preSetGameData);
+                    var gameDataForCheck = await CreateGameDataFromGogApi(gameId, accessToken, userId, forceInstalled, null, preSetGameData);
                     if (gameDataForCheck == null)
                     {
                         continue;

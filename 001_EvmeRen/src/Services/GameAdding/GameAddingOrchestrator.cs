@@ -674,13 +674,13 @@ namespace EvmeRen.Services.GameAdding
                             () => _mainWindow.Dispatcher.Invoke(() => new System.Collections.Generic.List<Models.GameData>(_mainWindow.ViewModel.Games)),
                             () => _mainWindow.SaveGamesAsync(),
                             _mainWindow.Dispatcher.Invoke(() => _mainWindow.ViewModel.Steam64Id),
-                            8000, isBackground: false);
+                            8000, periodic: false);
 
                         var steamPlaytimeSync = App.Services.GetService<Completion.SteamPlaytimeSyncService>();
                         steamPlaytimeSync?.TriggerAsync(
                             () => _mainWindow.Dispatcher.Invoke(() => new System.Collections.Generic.List<Models.GameData>(_mainWindow.ViewModel.Games)),
                             () => _mainWindow.SaveGamesAsync(),
-                            8000, isBackground: true);
+                            8000, force: false);
                     }
                     if (providers.Any(p => p.PlatformName == "GOG"))
                     {
@@ -689,14 +689,14 @@ namespace EvmeRen.Services.GameAdding
                             () => _mainWindow.Dispatcher.Invoke(() => new System.Collections.Generic.List<Models.GameData>(_mainWindow.ViewModel.Games)),
                             () => _mainWindow.SaveGamesAsync(),
                             () => _mainWindow.GetFreshGogGalaxyCredsAsync(),
-                            8000, isBackground: true);
+                            8000, force: false);
 
                         var gogPlaytimeSync = App.Services.GetService<Completion.GogPlaytimeSyncService>();
                         gogPlaytimeSync?.TriggerAsync(
                             () => _mainWindow.Dispatcher.Invoke(() => new System.Collections.Generic.List<Models.GameData>(_mainWindow.ViewModel.Games)),
                             () => _mainWindow.SaveGamesAsync(),
                             () => _mainWindow.GetFreshGogGalaxyCredsAsync(),
-                            8000, isBackground: true);
+                            8000, force: false);
                     }
                     // Epic playtime — background, credentials closure captures the live AuthViewModel at fire time
                     if (providers.Any(p => p.PlatformName == "Epic"))
@@ -712,7 +712,7 @@ namespace EvmeRen.Services.GameAdding
                                     AccountId: creds?.AccountId ?? string.Empty,
                                     AccessToken: creds?.AccessToken ?? string.Empty));
                             }),
-                            8000, isBackground: true);
+                            8000, force: false);
                     }
                     // Xbox achievements + playtime
                     if (providers.Any(p => p.PlatformName == "Xbox"))
@@ -813,7 +813,7 @@ namespace EvmeRen.Services.GameAdding
                             () => _mainWindow.SaveGamesAsync(),
                             () => _mainWindow.Dispatcher.Invoke(() => _mainWindow.AuthViewModel.PsnCredentials?.AccessToken ?? string.Empty),
                             8000,
-                            isBackground: false
+                            periodic: false
                         );
                     }
                 }
