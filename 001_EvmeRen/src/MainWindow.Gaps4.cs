@@ -28,7 +28,6 @@ namespace EvmeRen
             }
         }
 
-        private static Window? _pendingStartupLauncher;
         private bool _explicitShutdownHooked;
 
         /// <summary>True for an evmeren:// link, which the main window handles itself.</summary>
@@ -36,8 +35,8 @@ namespace EvmeRen
             !string.IsNullOrWhiteSpace(uri) && uri.TrimStart().StartsWith("evmeren://", StringComparison.OrdinalIgnoreCase);
 
         /// <summary>
-        /// Ends the program when this window really closes, even while another top-level window
-        /// (the start-up launcher) is still open.
+        /// Ends the program when this window really closes (not to the tray), even while other
+        /// top-level windows are still open.
         /// </summary>
         internal void OnExplicitShutdown()
         {
@@ -50,17 +49,12 @@ namespace EvmeRen
         }
 
         /// <summary>
-        /// Keeps the start-up launcher in front of the main window (which activates itself once
-        /// loaded) until the launcher closes.
+        /// Keeps the start-up launcher, shown before the main window has loaded, in front of the
+        /// main window (which activates itself once loaded).
         /// </summary>
         internal static void RegisterPendingStartupLauncher(Window launcher)
         {
             if (launcher == null) return;
-            _pendingStartupLauncher = launcher;
-            launcher.Closed += (_, _) =>
-            {
-                if (ReferenceEquals(_pendingStartupLauncher, launcher)) _pendingStartupLauncher = null;
-            };
             try
             {
                 if (Instance is { IsVisible: true } main && !ReferenceEquals(main, launcher)) launcher.Owner = main;
@@ -139,11 +133,16 @@ namespace EvmeRen
         {
             var game = await new EvmeRen.Services.Completion.CompletedGamePromotionService().BuildPromotionAsync(completion, lookedUpGame);
             if (game == null) return null;
-            if (string.IsNullOrWhiteSpace(game.ID)) game.ID = Guid.NewGuid().ToString("N");
             if (!TryAddGameDeduped(game)) return null;
-            completion.SourceGameId = game.ID;
+            // Linked the way LibraryGameToCompletedMapper links library games; a card with no id
+            // stays matched by title.
+            string sourceId = !string.IsNullOrWhiteSpace(game.ID) ? game.ID : game.AppId;
             var completed = App.Services?.GetService<EvmeRen.Services.Completion.CompletedGameService>();
-            if (completed != null) await completed.UpdateAsync(completion);
+            if (!string.IsNullOrWhiteSpace(sourceId) && completed != null)
+            {
+                completion.SourceGameId = sourceId;
+                await completed.UpdateAsync(completion);
+            }
             await SaveGamesAsync();
             return game;
         }
