@@ -83,6 +83,26 @@ namespace EvmeRen
             await Dispatcher.InvokeAsync(() => { SyncAccountElements(); TryFloatXpDelta(); });
         }
 
+        /// <summary>
+        /// Removes the games of one linked account of a platform, named by its provider user id
+        /// (the account's group key, as GroupKeyForGame reads it off each row); returns how many.
+        /// </summary>
+        internal int RemoveGamesForAccount(string platform, string providerUserId)
+        {
+            string id = (providerUserId ?? string.Empty).Trim().ToLowerInvariant();
+            if (id.Length == 0 || string.IsNullOrWhiteSpace(platform)) return 0;
+            var selector = AccountIdSelector(platform);
+            var mine = ViewModel.Games.Where(g => g != null && string.Equals(g.Platform, platform, StringComparison.OrdinalIgnoreCase)
+                && GroupKeyForGame(g, selector) is var key && (key == "id:" + id || key == "name:" + id)).ToList();
+            if (mine.Count == 0) return 0;
+            foreach (var g in mine) ViewModel.Games.Remove(g);
+            _ = SaveGamesAsync();
+            int total = ViewModel.LibraryGameCount;
+            ViewModel.SearchPlaceholderText = total > 0 ? string.Format(EvmeRen.Helpers.Localization.LocalizationManager.Tr("SEARCH {0} GAMES..."), total) : "";
+            UpdateSearchPlaceholders();
+            return mine.Count;
+        }
+
         /// <summary>Shows another player's profile; its Back returns to <paramref name="returnPage"/>.</summary>
         internal void OpenPlayerProfile(EvmeRen.ViewModels.Pages.PublicProfile profile, string returnPage)
         {
