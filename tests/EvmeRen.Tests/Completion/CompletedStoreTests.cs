@@ -1,6 +1,3 @@
-#if COMPLETED_GAME_SERVICE_BUILDS
-// CompletedGameService builds once App.Services and the server client it pushes to do (issue 17);
-// define COMPLETED_GAME_SERVICE_BUILDS then.
 using EvmeRen.Models;
 using EvmeRen.Services.Completion;
 using EvmeRen.Services.Core;
@@ -13,7 +10,7 @@ namespace EvmeRen.Tests.Completion;
 [Collection(DataFolderCollection.Name)]
 public class CompletedStoreTests
 {
-    [Fact]
+    [WindowsFact] // AddAsync hands the completion to App.Services, a WPF class
     public async Task A_completion_is_kept_once_survives_a_restart_and_can_be_removed()
     {
         using var data = new TempDataFolder();
@@ -39,4 +36,3 @@ public class CompletedStoreTests
         Assert.Single(await new CompletedGameService(new SecureFileService()).GetAllAsync());
     }
 }
-#endif

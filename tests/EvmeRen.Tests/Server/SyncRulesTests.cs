@@ -1,7 +1,3 @@
-// These tests use ServerAuthBridge, which builds once App.Services and the SignInService chain
-// build (see README, "Server clients"); until then they stay out of the test build. Remove the
-// #if and #endif lines when src/Services/Server/ServerAuthBridge.cs is off Excluded.props.
-#if SERVER_AUTH_BRIDGE_BUILDS
 using System.Text.Json;
 using EvmeRen.Services.Security;
 using EvmeRen.Services.Server;
@@ -114,4 +110,3 @@ public class SyncRulesTests
         Assert.Null(m[3]);
     }
 }
-#endif

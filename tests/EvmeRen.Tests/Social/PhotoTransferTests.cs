@@ -1,8 +1,3 @@
-// These tests use P2pImageTransferService, which builds with MediaRelayClient once
-// ServerAuthBridge builds (see README, "Server clients"); until then they stay out of the test
-// build. Remove the #if and #endif lines when src/Services/Social/P2pImageTransferService.cs is off
-// Excluded.props.
-#if SERVER_AUTH_BRIDGE_BUILDS
 using EvmeRen.Helpers.Social;
 using EvmeRen.Services.Social;
 using EvmeRen.Tests.Services;
@@ -63,4 +58,3 @@ public class PhotoTransferTests
         Assert.Null(ImageMessageProtocol.TryParse("GSIMG1:{\"Token\":\"\"}"));
     }
 }
-#endif
