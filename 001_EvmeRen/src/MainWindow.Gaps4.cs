@@ -178,6 +178,35 @@ namespace EvmeRen
                 ?? (title.Length == 0 ? null : games.FirstOrDefault(g => g != null && string.Equals((g.Name ?? string.Empty).Trim(), title, StringComparison.OrdinalIgnoreCase)));
         }
 
+        // Picking a row of a chip's account menu narrows the list to that account (the "All" row
+        // ends the narrowing) or, for PSN and Xbox, to that console.
+        private void PlatformAccountOption_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        {
+            if (sender is not System.Windows.Controls.ListBox list || list.SelectedItem is not EvmeRen.Models.Platform.PlatformAccountFilterOption option) return;
+            list.SelectedItem = null;
+            ClearAccountFilter(applyChange: false);
+            if (!option.IsAllRow) { _activeAccountOption = option; option.IsActive = true; }
+            ApplyAccountNarrowing();
+        }
+
+        private void PsnConsoleOption_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        {
+            if (sender is not System.Windows.Controls.ListBox list || list.SelectedItem is not EvmeRen.Models.Platform.PsnConsoleFilterOption option) return;
+            list.SelectedItem = null;
+            if (!option.IsEnabled) return;
+            ClearAccountFilter(applyChange: false);
+            _activeConsoleOption = option;
+            option.IsActive = true;
+            ApplyAccountNarrowing();
+        }
+
+        private void ApplyAccountNarrowing()
+        {
+            if (PlatformAccountFilterPopup != null) PlatformAccountFilterPopup.IsOpen = false;
+            RefreshActiveAccountFilterReminderText();
+            try { ApplyGamesFilter(); } catch { }
+        }
+
         /// <summary>
         /// Puts the library game of a completion back on the backlog (through the usual add flow).
         /// False when the completion has no library game.
