@@ -40,9 +40,12 @@ public class HelpCenterTests
     }
 
     [Fact]
-    public void HelpCenter_AnUnknownArticleOpensTheDefault_AndAnUnknownContextTheHomeList()
+    public void HelpCenter_OpensTheArticleAsked_AnUnknownArticleTheDefault_AndAnUnknownContextTheHomeList()
     {
         using var vm = new HelpCenterViewModel();
+        // The article F1 opens on Home.
+        vm.OpenArticle("feature.add-a-game");
+        Assert.Equal("Adding games", vm.CurrentTitle);
         vm.OpenArticle("no.such.article");
         Assert.Equal(HelpPageMap.DefaultArticleId, vm.CurrentArticle?.Id);
         Assert.Contains(vm.Sections, s => s.Text == "What EvmeRen does");

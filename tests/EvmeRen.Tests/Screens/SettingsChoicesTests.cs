@@ -5,7 +5,7 @@ using Xunit;
 
 namespace EvmeRen.Tests.Screens;
 
-/// <summary>What the Settings window's Friends page stores: its choices survive a restart and read back only as allowed values.</summary>
+/// <summary>What the Settings window's pages store: their choices survive a restart and read back only as allowed values.</summary>
 [Collection(DataFolderCollection.Name)]
 public class SettingsChoicesTests
 {
@@ -45,5 +45,31 @@ public class SettingsChoicesTests
         {
             SocialPreferences.Changed -= onChanged;
         }
+    }
+
+    [WindowsFact] // the first read offers the store to the sync bridge, which reaches App.Services (WPF)
+    public void NotificationsPageChoices_MuteAllSilencesEveryCategory_ACategoryTurnedOnLiftsTheMute_AndSurviveARestart()
+    {
+        using var data = new TempDataFolder();
+        Assert.True(ToastPreferences.IsEnabled("Library"));
+        ToastPreferences.SetCategory("Social", false);
+        Assert.False(ToastPreferences.IsEnabled("Social"));
+        Assert.True(ToastPreferences.IsEnabled("Desktop"));
+
+        ToastPreferences.MuteAll = true;
+        Assert.All(ToastCategory.All, c => Assert.False(ToastPreferences.IsCategoryOn(c)));
+        Assert.False(ToastPreferences.IsEnabled(""));
+        // The achievement toasts' own switch follows the mute.
+        Assert.False(AccountPreferences.AchievementToastsEnabled);
+
+        ToastPreferences.SetCategory("Library", true);
+        Assert.False(ToastPreferences.MuteAll);
+        Assert.True(ToastPreferences.IsEnabled("Library"));
+        Assert.False(ToastPreferences.IsEnabled("Desktop"));
+
+        SettingsService.SetCurrentAccount(1);
+        SettingsService.SetCurrentAccount(null);
+        Assert.True(ToastPreferences.IsEnabled("Library"));
+        Assert.False(ToastPreferences.IsEnabled("Achievements"));
     }
 }
