@@ -49,6 +49,8 @@ namespace EvmeRen
             // and VC++ runtime is missing, extract the bundled redist in-process.
             RedistributableInstaller.EnsureInstalled();
             EvmeRen.Helpers.LogConfig.Initialize();
+            // The saved language (else the system's) before any window shows text.
+            LocalizationManager.Instance.Initialize();
             Log.Information("EvmeRen launches");
             OwnerProcessWatchdog.WatchParentProcess();
             WireInvisibleProcessWatchdog();
@@ -715,6 +717,8 @@ namespace EvmeRen
             if (EvmeRen.Helpers.Input.UiRenderDiagnostics.IsActive())
                 EvmeRen.Helpers.Input.UiRenderDiagnostics.Capture(EvmeRen.Helpers.Input.UiRenderDiagnostics.State.ShellWindow());
             mainWindow = new MainWindow();
+            // The saved library (R4GM5.sysdat) fills the games list before the window first shows.
+            mainWindow.LoadGamesSynchronously();
             startMinimizedToTaskicon = WindowStartupPreferences.StartMinimizedToTaskicon;
             mainWindow.Loaded += MainWindow_Loaded;
             mainWindow.Activated += (_, _) => RaiseMainWindowActivated();
@@ -884,6 +888,9 @@ namespace EvmeRen
                 Services.GetService<EvmeRen.Services.Banners.AccountBlockedModalService>(),
                 Services.GetService<EvmeRen.Services.Monetization.LocalSuspensionStateService>()));
             Services!.RegisterService<EvmeRen.Services.PatchNotesCoverSyncService>(new EvmeRen.Services.PatchNotesCoverSyncService());
+            Services!.RegisterService<EvmeRen.Services.Personalization.KeyActionService>(new EvmeRen.Services.Personalization.KeyActionService());
+            Services!.RegisterService<PlatformTokenRefreshService>(new PlatformTokenRefreshService());
+            Services!.RegisterService<CompendiumService>(new CompendiumService());
             Services!.RegisterService<EvmeRen.Services.Announcements.GsAiAnnouncementCache>(new EvmeRen.Services.Announcements.GsAiAnnouncementCache());
             Services!.RegisterService<EvmeRen.Services.Announcements.GsAiAnnouncementPopupService>(new EvmeRen.Services.Announcements.GsAiAnnouncementPopupService(
                 Services.GetService<EvmeRen.Services.Personalization.KeyActionService>() ?? throw new InvalidOperationException("KeyActionService not registered"),

@@ -12,8 +12,7 @@ namespace EvmeRen.Tests.Services;
 [Collection(DataFolderCollection.Name)]
 public class LibraryStoreTests
 {
-    // The reading half of DataLoadService.ParseGamesFile (left out of the build until its
-    // deduplicator's platform helpers build): decrypt the file's text, then deserialize.
+    // Decrypt the file's text, then deserialize: how DataLoadService.ParseGamesFile reads it.
     private static List<T>? Load<T>(string path)
         => JsonSerializer.Deserialize<List<T>>(EncryptionService.DecryptStableLocal(File.ReadAllText(path))!);
 
@@ -37,10 +36,15 @@ public class LibraryStoreTests
         });
 
         Assert.DoesNotContain("Portal 2", File.ReadAllText(path));
-        var loaded = Load<GameData>(path)!;
+        // Read back as the main window loads it at start.
+        var loaded = DataLoadService.ParseGamesFile(path)!;
         Assert.Equal(new[] { "Halo", "Portal 2" }, loaded.Select(g => g.Name));
         Assert.Equal(new[] { "Xbox", "Steam" }, loaded.Select(g => g.Platform));
         Assert.Equal("620", loaded[1].AppId);
+        // A torn primary file falls back to the .bak copy of the previous save.
+        await SettingsService.SaveHistoricalGamesAsync(new ObservableCollection<GameData> { new GameData { ID = "id2", Name = "Myst", Platform = "GOG" } });
+        File.WriteAllText(path, "");
+        Assert.Equal(new[] { "Halo", "Portal 2" }, DataLoadService.ParseGamesFile(path)!.Select(g => g.Name));
         // Signed out, the global folder holds no library of that account.
         SettingsService.SetCurrentAccount(null);
         Assert.False(File.Exists(data.DataPath("R4GM5.sysdat")));
