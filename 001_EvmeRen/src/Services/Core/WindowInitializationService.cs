@@ -575,6 +575,10 @@ namespace EvmeRen.Services.Core
             // window as ready.
             mainWindow._isInitializationComplete = true;
 
+            // The start page chosen in settings; the window opens on Home otherwise.
+            if (string.Equals(SettingsService.GetDefaultWindow(), "PCGAMES", StringComparison.OrdinalIgnoreCase))
+                try { mainWindow.Installed_Click(null, null); } catch { }
+
             try { mainWindow.ReflectRestoredPlatformLinksOnHome(); } catch { }
 
             try { EvmeRen.Services.Platform.LocalGameRestampMigrator.RunOnceIfEnabledAsync(mainWindow); } catch { }
