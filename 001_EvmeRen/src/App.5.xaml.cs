@@ -785,7 +785,7 @@ namespace EvmeRen
             Services!.RegisterService<DirectStoreHandler>(handler);
             Services!.RegisterService<RomLibraryService>((RomLibraryService)Services!.GetService<IRomLibraryService>()!);
             Services!.RegisterService<GeminiRomMetadataService>(new GeminiRomMetadataService());
-            var retroImportActivity = new RetroImportActivity();
+            var retroImportActivity = Services!.GetService<RetroImportActivity>() ?? new RetroImportActivity();
             Services!.RegisterService<RetroImportActivity>(retroImportActivity);
             Services!.RegisterService<ScreenScraperAuthService>((ScreenScraperAuthService)Services!.GetService<IScreenScraperAuthService>()!);
             Services!.RegisterService<RetroAchievementsService>(

@@ -1,3 +1,4 @@
+using EvmeRen.Helpers;
 using EvmeRen.Models.Retro;
 using EvmeRen.Services.Retro;
 using EvmeRen.ViewModels.Retro;
@@ -92,5 +93,43 @@ public class ChangeEmulatorTests
         Assert.Equal("dolphin", known.DefaultCoresByPlatform["gc"]);
         Assert.Equal(("mednafen", EmulatorType.Standalone, "\"{rom}\""), (unknown.Name, unknown.Type, unknown.ArgsTemplate));
         Assert.True(unknown.DefaultCoresByPlatform.ContainsKey("pcfx"));
+    }
+}
+
+/// <summary>
+/// The command line a launch runs, built from the emulator's config. The launch hands the core it
+/// chose; a console's default core is looked up through App.Services, which needs Windows.
+/// </summary>
+public class LaunchCommandTests
+{
+    private static readonly string Dir = Path.Combine(Path.GetTempPath(), "RA");
+    private static readonly RetroGame Game = new() { Title = "Contra", PlatformId = "nes", RomPath = Path.Combine(Dir, "Contra (USA).nes") };
+
+    [Fact]
+    public void RetroArch_LoadsTheCoreFromItsCoresFolder_BeforeTheQuotedRom()
+    {
+        var ra = new EmulatorConfig { Type = EmulatorType.RetroArch, ExecutablePath = Path.Combine(Dir, "retroarch.exe") };
+
+        var cmd = LaunchCommandBuilder.Build(Game, ra, coreOverride: "mesen")!;
+        Assert.Equal($"-L \"{Path.Combine(Dir, "cores", "mesen_libretro.dll")}\" \"{Game.RomPath}\"", cmd.Arguments);
+        Assert.Equal((ra.ExecutablePath, Dir), (cmd.ExecutablePath, cmd.WorkingDirectory));
+
+        ra.RetroArchCoresDir = Path.Combine(Dir, "mycores");
+        ra.ArgsTemplate = "-f -L {core} {rom}";
+        Assert.Equal($"-f -L {Path.Combine(Dir, "mycores", "fceumm_libretro.dll")} \"{Game.RomPath}\"",
+            LaunchCommandBuilder.Build(Game, ra, coreOverride: "fceumm")!.Arguments);
+    }
+
+    [Fact]
+    public void AStandaloneTakesTheQuotedRom_AnOverrideWins_AndNoExeOrRomBuildsNothing()
+    {
+        var standalone = new EmulatorConfig { Type = EmulatorType.Standalone, ExecutablePath = Path.Combine(Dir, "mesen.exe"), WorkingDirectory = "W" };
+
+        var cmd = LaunchCommandBuilder.Build(Game, standalone)!;
+        Assert.Equal(($"\"{Game.RomPath}\"", "W"), (cmd.Arguments, cmd.WorkingDirectory));
+        standalone.ArgsTemplate = "--fullscreen {rom}";
+        Assert.Equal($"-b \"{Game.RomPath}\"", LaunchCommandBuilder.Build(Game, standalone, argsOverride: "-b {rom}")!.Arguments);
+        Assert.Null(LaunchCommandBuilder.Build(Game, new EmulatorConfig()));
+        Assert.Null(LaunchCommandBuilder.Build(new RetroGame(), standalone));
     }
 }

@@ -59,6 +59,30 @@ public class RetroStoreTests
     }
 
     [Fact]
+    public async Task Playlists_AreWrittenToTheLibraryFile_AndADeletedOneLeavesIt()
+    {
+        using var data = new TempDataFolder();
+        var file = Path.Combine(RetroPaths.GetBasePath(), "RL5MK.sysdat");
+        var library = new RomLibraryService(new SecureFileService(), new RetroPlatformCatalog());
+        await library.LoadAsync();
+        var coop = new RetroPlaylist { Name = "Co-op night", GameIds = { "g1", "g2" } };
+        await library.AddOrUpdatePlaylistAsync(coop);
+        await library.AddOrUpdatePlaylistAsync(new RetroPlaylist { Name = "Shmups" });
+        coop.Name = "Couch co-op";
+        await library.AddOrUpdatePlaylistAsync(coop);
+        await library.FlushAsync();
+
+        var saved = (await new SecureFileService().ReadSecure<RetroLibrarySnapshot>(file))!;
+        Assert.Equal(new[] { "Couch co-op", "Shmups" }, saved.Playlists.Select(p => p.Name));
+        Assert.Equal(new[] { "g1", "g2" }, saved.Playlists[0].GameIds);
+
+        await library.DeletePlaylistAsync(coop.Id);
+        await library.FlushAsync();
+        saved = (await new SecureFileService().ReadSecure<RetroLibrarySnapshot>(file))!;
+        Assert.Equal("Shmups", Assert.Single(saved.Playlists).Name);
+    }
+
+    [Fact]
     public async Task ARemovedRom_StaysBlocklistedAfterARestart_ByPathAndByHash()
     {
         using var data = new TempDataFolder();
