@@ -72,6 +72,11 @@ namespace EvmeRen
 
                 EvmeRen.Services.Core.Services.RegisterService(new InstallStateWatcher());
 
+                // Points for platform connections, the SteamGridDB covers play-to-add reads, and the token renewal App.5 starts.
+                EvmeRen.Services.Core.Services.RegisterService(new EvmeRen.Services.GameAdding.GameAddingPointsService());
+                EvmeRen.Services.Core.Services.RegisterService(new GameImageManager());
+                EvmeRen.Services.Core.Services.RegisterService(new EvmeRen.Services.Core.PlatformTokenRefreshService());
+
                 // How Long To Beat client + backfill.
                 EvmeRen.Services.Core.Services.RegisterService(new EvmeRen.Services.Data.HltbService());
 
@@ -1094,6 +1099,8 @@ namespace EvmeRen
                             : global::EvmeRen.Services.Platform.TokenRenewalOutcome.Revoked;
                 };
 
+                EvmeRen.Services.Core.Services.RegisterService(new EvmeRen.Services.Platform.Xbox.XboxLiveAchievementsClient(
+                    () => PlatformCredentialStore.TryLoad("Xbox")));
                 var xboxPresenceService = new EvmeRen.Services.Platform.Xbox.XboxPresenceService(
                     xboxAuthProvider, xboxTokenRepair);
                 EvmeRen.Services.Core.Services.RegisterService(xboxPresenceService);

@@ -69,7 +69,7 @@ namespace EvmeRen.Models
         public string WhyUninstalled { get; set => Set(ref field, value); }
         public List<string> ExecutablePaths { get; set => Set(ref field, value); } = new List<string>();
         public bool ExeConfirmed { get; set => Set(ref field, value); }
-        public bool WatchEnabled { get; set => Set(ref field, value); }
+        public bool WatchEnabled { get; set => Set(ref field, value); } = true;
         public bool RunAsAdmin { get; set => Set(ref field, value); }
         public long SizeBytes { get; set => Set(ref field, value); }
         public bool IsRemovedFromLibrary { get; set => Set(ref field, value); }

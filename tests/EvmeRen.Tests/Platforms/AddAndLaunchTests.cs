@@ -1,12 +1,15 @@
+using System.Diagnostics;
 using System.Net;
 using EvmeRen.Models;
+using EvmeRen.Models.Platform;
 using EvmeRen.Services.GameAdding.Search;
+using EvmeRen.Services.Platform;
 using EvmeRen.Services.Platform.Executables;
 using Xunit;
 
 namespace EvmeRen.Tests.Platforms;
 
-/// <summary>Adding a game by search, and finding what to launch for an installed game.</summary>
+/// <summary>Adding a game by search, launching it and tracking its process, and uninstalling it.</summary>
 public class AddAndLaunchTests
 {
     [Fact]
@@ -45,6 +48,81 @@ public class AddAndLaunchTests
             Assert.True(resolved.Confident);
         }
         finally { Directory.Delete(root, true); }
+    }
+
+    [Fact]
+    public async Task A_running_game_executable_is_tracked_from_start_to_stop()
+    {
+        string root = StoreLibraryTests.TempDir();
+        Process? proc = null;
+        var watcher = new ProcessWatcherService();
+        try
+        {
+            var (source, args) = OperatingSystem.IsWindows()
+                ? (Path.Combine(Environment.SystemDirectory, "cmd.exe"), "/c ping -n 30 localhost")
+                : ("/bin/sleep", "30");
+            string exe = Path.Combine(root, "platformstestgame.exe");
+            File.Copy(source, exe);
+            if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(exe, File.GetUnixFileMode(source));
+            // An installed game known by its executable alone (the folder rules compare Windows paths).
+            var game = new GameData { ID = "tracked", Name = "Tracked Game", Platform = "Custom", Status = "INSTALLED", PrimaryExecutablePath = exe, ExecutablePaths = { exe } };
+            var started = new TaskCompletionSource<ProcessWatchInfo>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var stopped = new TaskCompletionSource<ProcessWatchInfo>(TaskCreationOptions.RunContinuationsAsynchronously);
+            watcher.ProcessStarted += i => started.TrySetResult(i);
+            watcher.ProcessStopped += i => stopped.TrySetResult(i);
+            watcher.SetGamesProvider(() => new[] { game });
+            watcher.Start();
+
+            proc = Process.Start(exe, args);
+            watcher.PollNow();
+            var info = await started.Task.WaitAsync(TimeSpan.FromSeconds(20));
+            Assert.Equal(proc.Id, info.Pid);
+            Assert.Equal(EvmeRen.Services.Economy.InternalIdHelper.ComputeInternalId(game), info.GameId);
+
+            proc.Kill(true);
+            Assert.Equal(proc.Id, (await stopped.Task.WaitAsync(TimeSpan.FromSeconds(20))).Pid);
+        }
+        finally
+        {
+            watcher.Stop();
+            try { proc?.Kill(true); proc?.WaitForExit(5000); } catch { }
+            Directory.Delete(root, true);
+        }
+    }
+
+    [Fact]
+    public async Task Uninstall_picks_the_store_or_the_folders_uninstaller_else_asks_and_deletes_the_folder()
+    {
+        string root = StoreLibraryTests.TempDir();
+        try
+        {
+            string exe = Path.Combine(root, "game.exe");
+            File.WriteAllBytes(exe, new byte[16]);
+            var service = new UninstallService();
+            var steam = new GameData { Name = "Portal", Platform = "Steam", AppId = "400", Status = "INSTALLED", Path = root };
+            Assert.Equal("steam://uninstall/400", service.ResolveMethod(steam).LauncherUri);
+
+            var game = new GameData { Name = "Local Game", Status = "INSTALLED", Path = root, PrimaryExecutablePath = exe, ExecutablePaths = { exe } };
+            string uninstaller = Path.Combine(root, "unins000.exe");
+            File.WriteAllBytes(uninstaller, new byte[16]);
+            var method = service.ResolveMethod(game);
+            Assert.Equal(UninstallMethodKind.LocalUninstallerExe, method.Kind);
+            Assert.Equal(uninstaller, method.UninstallerExePath);
+
+            File.Delete(uninstaller);
+            method = service.ResolveMethod(game);
+            Assert.Equal(UninstallMethodKind.LocalNoUninstaller, method.Kind);
+            Assert.False(await service.ExecuteAsync(game, method, UninstallChoice.Cancel, () => Task.CompletedTask));
+            Assert.Equal("INSTALLED", game.Status);
+
+            bool saved = false;
+            Assert.True(await service.ExecuteAsync(game, method, UninstallChoice.DeleteFiles, () => { saved = true; return Task.CompletedTask; }));
+            Assert.False(Directory.Exists(root));
+            Assert.Equal("NOT INSTALLED", game.Status);
+            Assert.True(saved);
+            Assert.Equal(UninstallMethodKind.AlreadyNotInstalled, service.ResolveMethod(game).Kind);
+        }
+        finally { if (Directory.Exists(root)) Directory.Delete(root, true); }
     }
 
     /// <summary>Answers the store's search and details requests from the sample files; anything else is a 404.</summary>

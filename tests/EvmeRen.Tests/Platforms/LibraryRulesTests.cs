@@ -1,6 +1,7 @@
 using EvmeRen.Models;
 using EvmeRen.Models.Platform;
 using EvmeRen.Services.Data;
+using EvmeRen.Services.GameAdding;
 using EvmeRen.Services.Platform;
 using Xunit;
 
@@ -28,6 +29,37 @@ public class LibraryRulesTests
         Assert.Equal(5, kept.Count);
         Assert.Contains(kept, g => g.Platform == "Steam" && g.AppId == "401");
         Assert.Contains(kept, g => g.PlatformEdition == "Xbox 360");
+    }
+
+    [Fact]
+    public void A_candidate_is_the_same_game_by_app_id_epic_pair_name_or_an_uninstalled_rows_folder()
+    {
+        var portal = new GameData { Name = "Portal", Platform = "Steam", AppId = "400", Status = "INSTALLED" };
+        var hl2 = new GameData { Name = "Half-Life 2", Platform = "Steam", AppId = "" };
+        var fortnite = new GameData { Name = "Fortnite", Platform = "Epic", AppId = "x", EpicNamespace = "ns", EpicCatalogItemId = "cat" };
+        var witcher = new GameData { Name = "The Witcher 3", Platform = "Steam", AppId = "292030", Status = "NOT INSTALLED", Path = "/games/witcher3" };
+        var list = new List<GameData> { portal, hl2, fortnite, witcher };
+
+        // The plain scan and the indexed lookup of an observed collection give the same answers.
+        foreach (IEnumerable<GameData> library in new IEnumerable<GameData>[] { list, new System.Collections.ObjectModel.ObservableCollection<GameData>(list) })
+        {
+            Assert.Same(portal, LibraryDuplicateIndex.FindSameGame(library, " steam ", "400", "Other name", null));
+            Assert.Same(hl2, LibraryDuplicateIndex.FindSameGame(library, "Steam", "220", "Half-Life 2", null));
+            Assert.Null(LibraryDuplicateIndex.FindSameGame(library, "Steam", "401", "Portal", null));
+            Assert.Null(LibraryDuplicateIndex.FindSameGame(library, "GOG", "400", "Portal", null));
+            Assert.Same(fortnite, LibraryDuplicateIndex.FindSameGame(library, "Epic", "y", "Renamed", null, null, "ns", "cat"));
+            Assert.Same(witcher, LibraryDuplicateIndex.FindSameGame(library, "Steam", null, "Witcher III", "/games/witcher3/"));
+            Assert.Null(LibraryDuplicateIndex.FindSameGame(library, "", "400", "Portal", null));
+        }
+
+        var index = new LibraryDuplicateIndex();
+        index.Record("Steam", "400", "Portal");
+        index.Record("Steam", "", "Half-Life 2");
+        Assert.True(index.IsDuplicate("steam", "400", "Anything"));
+        Assert.False(index.IsDuplicate("Steam", "401", "Portal"));
+        Assert.True(index.IsDuplicate("Steam", "220", "Half-Life 2"));
+        Assert.True(index.IsDuplicate("Steam", null, "PORTAL"));
+        Assert.False(index.IsDuplicate("", "400", "Portal"));
     }
 
     [Fact]

@@ -1,14 +1,44 @@
 using System.Runtime.CompilerServices;
+using EvmeRen.Services.GameAdding;
+using EvmeRen.Services.Platform;
 using EvmeRen.Services.Platform.Battlenet;
 using EvmeRen.Services.Platform.Riot;
 using EvmeRen.Services.Platform.Steam;
+using EvmeRen.Tests.Services;
+using EvmeRen.ViewModels;
 using Xunit;
 
 namespace EvmeRen.Tests.Platforms;
 
 /// <summary>Store accounts and their libraries, read from the stores' own files and answers.</summary>
+[Collection(DataFolderCollection.Name)]
 public class StoreLibraryTests
 {
+    [Fact]
+    public void Connected_store_accounts_are_kept_encrypted_and_signed_back_in_at_the_next_start()
+    {
+        using var data = new TempDataFolder();
+        var vm = new MultiPlatformAuthViewModel();
+        vm.AddOrUpdateAccount("Steam", new PlatformCredentials { Platform = "Steam", UserId = "76561190000000001", AccessToken = "steam-token-one" });
+        vm.AddOrUpdateAccount("Steam", new PlatformCredentials { Platform = "Steam", UserId = "76561190000000002" });
+        vm.RiotCredentials = new PlatformCredentials { Platform = "Riot", AccountId = "riot-puuid" };
+        PlatformCredentialStore.Save(vm);
+        Assert.DoesNotContain("steam-token-one", File.ReadAllText(data.DataPath("PlatformAccounts.sysdat")));
+
+        var next = new MultiPlatformAuthViewModel();
+        PlatformCredentialStore.RestoreInto(next);
+        Assert.True(next.IsSteamAuthenticated);
+        Assert.Equal(new[] { "76561190000000001", "76561190000000002" }, next.GetAccounts("Steam").Select(c => c.UserId));
+        Assert.Equal("steam-token-one", next.GetAccounts("Steam")[0].AccessToken);
+        Assert.Equal("riot-puuid", next.RiotCredentials?.AccountId);
+        Assert.False(next.IsEpicAuthenticated);
+
+        PlatformCredentialStore.Remove("steam", "76561190000000001");
+        Assert.Equal("76561190000000002", PlatformCredentialStore.TryLoad("Steam")?.UserId);
+        PlatformCredentialStore.Remove("Riot");
+        Assert.Null(PlatformCredentialStore.TryLoad("Riot"));
+    }
+
     [Fact]
     public void Steam_libraries_on_this_pc_give_owned_games_with_names_and_playtime()
     {
