@@ -889,7 +889,6 @@ namespace EvmeRen
                 Services.GetService<EvmeRen.Services.Monetization.LocalSuspensionStateService>()));
             Services!.RegisterService<EvmeRen.Services.PatchNotesCoverSyncService>(new EvmeRen.Services.PatchNotesCoverSyncService());
             Services!.RegisterService<EvmeRen.Services.Personalization.KeyActionService>(new EvmeRen.Services.Personalization.KeyActionService());
-            Services!.RegisterService<PlatformTokenRefreshService>(new PlatformTokenRefreshService());
             Services!.RegisterService<CompendiumService>(new CompendiumService());
             Services!.RegisterService<EvmeRen.Services.Announcements.GsAiAnnouncementCache>(new EvmeRen.Services.Announcements.GsAiAnnouncementCache());
             Services!.RegisterService<EvmeRen.Services.Announcements.GsAiAnnouncementPopupService>(new EvmeRen.Services.Announcements.GsAiAnnouncementPopupService(
