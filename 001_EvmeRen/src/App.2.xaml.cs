@@ -942,6 +942,8 @@ namespace EvmeRen
                 var gameAchievementService = new EvmeRen.Services.Achievements.GameAchievementService();
                 gameAchievementService.Register(new EvmeRen.Services.Achievements.SteamGameAchievementSource(null));
                 EvmeRen.Services.Core.Services.RegisterService(gameAchievementService);
+                // Live PC achievement toasts (App subscribes once services are up; the live monitor reports to it).
+                EvmeRen.Services.Core.Services.RegisterService(new EvmeRen.Services.Achievements.PcAchievementWatcher());
                 // Post completions of platform-catalog games.
                 var platformAchievementReporter = new EvmeRen.Services.Server.PlatformAchievementReporter(
                     serverAuthBridge, gameAchievementService);

@@ -223,6 +223,7 @@ public sealed class PcAchievementLiveMonitor
         // first usable result.
         if (set == null || set.Status != GameAchievementStatus.Ok || set.Entries == null || set.TotalCount <= 0)
             return;
+        App.Services?.GetService<PcAchievementWatcher>()?.Report(ms.Game, set.EarnedCount, set.TotalCount);
 
         int newlyCount = 0;
         lock (ms.Gate)
