@@ -1,6 +1,8 @@
 using EvmeRen.Helpers.Social;
 using EvmeRen.Models.Social;
 using EvmeRen.Services.Social;
+using EvmeRen.Tests.Services;
+using EvmeRen.ViewModels.Social;
 using Xunit;
 
 namespace EvmeRen.Tests.Social;
@@ -25,6 +27,23 @@ public class SharePlatformTests
         // Discord has no compose page; the card is posted through the program instead.
         Assert.Null(SharePlatformUrlBuilder.BuildComposeUrl(SharePlatform.Discord, caption));
         Assert.Equal("https://twitter.com/intent/tweet?text=", SharePlatformUrlBuilder.BuildComposeUrl(SharePlatform.X, null!));
+    }
+}
+
+/// <summary>
+/// The share card's caption: the page's caption text filled with its values, then the site.
+/// </summary>
+public class ShareCaptionTests
+{
+    [WindowsFact]
+    public void Caption_FillsThePagesValuesAndEndsWithTheSite()
+    {
+        var card = new ShareContent { Title = "Rankings", CaptionKey = "I'm {0} on my {1} board!", CaptionArgs = new() { "#4", "friends" } };
+        Assert.Equal("I'm #4 on my friends board! playdeck.example", new ShareDialogViewModel(card).Caption);
+
+        // Too few values for the text: only the site is offered.
+        var broken = new ShareContent { CaptionKey = "{0} and {1}", CaptionArgs = new() { "one" } };
+        Assert.Equal("playdeck.example", new ShareDialogViewModel(broken).Caption);
     }
 }
 
