@@ -17,6 +17,8 @@ public sealed class SpeedrunRunController
     private SpeedrunCategory? _category;
     private bool _armed;
     private bool _recordingStartedByRun;
+    private SpeedrunAttestationClient? _attestationClient;
+    private Task<SpeedrunAttestationClient.StartResult>? _attestation;
 
     /// <summary>Raised when a reset hotkey hits a live run; the host answers with <see cref="ResolveReset"/>.</summary>
     public event Action? ResetRequested;
@@ -89,6 +91,9 @@ public sealed class SpeedrunRunController
         var target = _target;
         var category = _category;
         if (target is null || category is null) return;
+        // The server brackets the run: a nonce now, the provenance when it ends.
+        _attestationClient = App.Services?.GetService<SpeedrunAttestationClient>();
+        _attestation = _attestationClient?.StartAsync(target, category);
         var recording = App.Services?.GetService<SpeedrunRecordingService>();
         if (recording is null || recording.IsRecording || !recording.Config.AutoRecord) return;
         _ = StartRecordingAsync(recording, target, category);
@@ -102,6 +107,7 @@ public sealed class SpeedrunRunController
 
     private void OnRunDiscarded()
     {
+        _attestation = null;
         if (!_recordingStartedByRun) return;
         _recordingStartedByRun = false;
         var recording = App.Services?.GetService<SpeedrunRecordingService>();
@@ -115,10 +121,13 @@ public sealed class SpeedrunRunController
         if (attempt is null || target is null || category is null) return;
         bool bindRecording = _recordingStartedByRun;
         _recordingStartedByRun = false;
-        _ = FinishAttemptAsync(attempt, target, category, bindRecording);
+        var attestation = _attestation;
+        _attestation = null;
+        _ = FinishAttemptAsync(attempt, target, category, bindRecording, attestation);
     }
 
-    private async Task FinishAttemptAsync(SpeedrunAttempt attempt, SpeedrunTarget target, SpeedrunCategory category, bool bindRecording)
+    private async Task FinishAttemptAsync(SpeedrunAttempt attempt, SpeedrunTarget target, SpeedrunCategory category, bool bindRecording,
+        Task<SpeedrunAttestationClient.StartResult>? attestation)
     {
         try
         {
@@ -131,6 +140,15 @@ public sealed class SpeedrunRunController
             var integrity = App.Services?.GetService<SpeedrunIntegrityService>();
             if (integrity is null) return;
             var outcome = await integrity.EvaluateAndRegisterAsync(attempt, target, category).ConfigureAwait(false);
+            // A clean finished run is attested with its provenance; its run id gives the verify link.
+            if (!outcome.IsFlagged && attempt.Completed && attestation is not null && outcome.Provenance is not null
+                && await attestation.ConfigureAwait(false) is { } started
+                && !string.IsNullOrEmpty(await _attestationClient!.FinishAsync(started.RunId, started.ServerNonce, outcome.Provenance).ConfigureAwait(false)))
+            {
+                attempt.AttestationRunId = started.RunId;
+                var store = App.Services?.GetService<SpeedrunDataStore>();
+                if (store is not null) await store.UpdateAttemptAsync(attempt).ConfigureAwait(false);
+            }
             if (outcome.IsFlagged)
             {
                 IntegrityNoticeRequested?.Invoke(

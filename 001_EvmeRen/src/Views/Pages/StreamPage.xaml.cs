@@ -147,6 +147,12 @@ namespace EvmeRen.Views.Pages
             // The timer only ticks while the preview is showing; UpdateDock stops it otherwise.
             _previewSyncTimer.Tick += (_, __) => UpdateDock();
             InitRecordHotkey();
+
+            // The connected channels' follows, subs, raids and super chats show on the page's alert toast.
+            var alerts = new StreamAlertService();
+            alerts.AlertRaised += info => Dispatcher.BeginInvoke((Action)(() => AlertPreviewToast?.Enqueue(info)));
+            Loaded += async delegate { try { await alerts.StartAsync(); } catch { } };
+            Unloaded += delegate { alerts.Stop(); };
         }
 
         /// <summary>
