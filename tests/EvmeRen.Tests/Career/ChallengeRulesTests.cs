@@ -36,4 +36,21 @@ public class ChallengeRulesTests
         }
         Assert.All(all.Where(c => c.Tier == "confidential"), c => Assert.True(c.IsConfidential, c.Key));
     }
+
+    [Fact]
+    public void Each_day_draws_the_same_three_challenges_paid_by_difficulty_and_a_holiday_takes_the_hard_ones_place()
+    {
+        int year = DateTime.Now.Year;
+        var day = ChallengeCatalogGenerator.GetChallengesForDate(new DateTime(year, 8, 20, 18, 30, 0));
+        var again = ChallengeCatalogGenerator.GetChallengesForDate(new DateTime(year, 8, 20));
+        Assert.Equal(day.Select(c => (c.Id, c.Title)), again.Select(c => (c.Id, c.Title)));
+        Assert.Equal(new[] { ChallengeDifficulty.Easy, ChallengeDifficulty.Medium, ChallengeDifficulty.Hard }, day.Select(c => c.Difficulty));
+        Assert.True(day[0].LevelXPReward < day[1].LevelXPReward && day[1].LevelXPReward < day[2].LevelXPReward);
+        Assert.All(day, c => Assert.True(c.RequiredCount > 0 && !c.IsHolidaySpecial, c.Id));
+
+        var christmas = ChallengeCatalogGenerator.GetChallengesForDate(new DateTime(year, 12, 25));
+        Assert.Equal(3, christmas.Count);
+        Assert.Equal(("Christmas", $"{year}-12-25-H"), (christmas[0].HolidayName, christmas[0].Id));
+        Assert.Equal(new[] { ChallengeDifficulty.Easy, ChallengeDifficulty.Medium }, christmas.Skip(1).Select(c => c.Difficulty));
+    }
 }

@@ -25,7 +25,7 @@ public class TimerEngineTests
         {
             List<SpeedrunAttempt> attempts;
             try { attempts = await new SecureFileService().ReadSecure<List<SpeedrunAttempt>>(data.DataPath("SP4AT.sysdat")) ?? new(); }
-            catch (IOException) { attempts = new(); }
+            catch (Exception) { attempts = new(); } // read while the store writes it
             if (attempts.Count >= expected || i == 50) return attempts;
             await Task.Delay(100);
         }
