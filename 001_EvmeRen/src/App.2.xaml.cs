@@ -145,6 +145,7 @@ namespace EvmeRen
                 // resolves it by that same interface.
                 EvmeRen.Services.Core.Services.RegisterService<EvmeRen.Services.Server.IRemoteConfigProvider>(
                     remoteConfigProvider);
+                EvmeRen.Services.Core.Services.RegisterService(remoteConfigProvider);
 
                 // Remote-flag gate.
                 var remoteFeatureGate = new EvmeRen.Services.Server.RemoteFeatureGate(remoteConfigProvider);
@@ -732,6 +733,7 @@ namespace EvmeRen
 
                 var saveLocationClient = new EvmeRen.Services.Server.SaveLocationClient();
                 EvmeRen.Services.Core.Services.RegisterService(saveLocationClient);
+                EvmeRen.Services.Core.Services.RegisterService(new EvmeRen.Services.Server.SaveLocationReporter(serverAuthBridge));
 
                 // Remote help content.
                 var helpContentRemoteClient = new EvmeRen.Services.Server.HelpContentRemoteClient(
@@ -1119,6 +1121,7 @@ namespace EvmeRen
                 // Journal entries.
                 var journalService = new EvmeRen.Services.Career.JournalService(serverSealedFile);
                 EvmeRen.Services.Core.Services.RegisterService(journalService);
+                EvmeRen.Services.Core.Services.RegisterService(new EvmeRen.Services.Career.LoadoutService());
 
                 // Sticky Notes.
                 var stickyNoteService = new EvmeRen.Services.Social.StickyNoteService(secureFileService);

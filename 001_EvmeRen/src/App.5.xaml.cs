@@ -868,6 +868,7 @@ namespace EvmeRen
             Services!.RegisterService<EvmeRen.Services.Banners.AccountBlockedModalService>(new EvmeRen.Services.Banners.AccountBlockedModalService());
             Services!.RegisterService<EvmeRen.Services.Banners.PulseAdStoreCache>(new EvmeRen.Services.Banners.PulseAdStoreCache());
             Services!.RegisterService<EvmeRen.Services.Banners.S3ImageService>(new EvmeRen.Services.Banners.S3ImageService());
+            Services!.RegisterService<EvmeRen.Services.Economy.MilestoneService>(new EvmeRen.Services.Economy.MilestoneService());
             Services!.RegisterService<EvmeRen.Services.Banners.PulseImageService>(new EvmeRen.Services.Banners.PulseImageService(
                 Services.GetService<EvmeRen.Services.Banners.PulseAdStoreCache>()!,
                 Services.GetService<EvmeRen.Services.Banners.S3ImageService>()!,
@@ -986,6 +987,7 @@ namespace EvmeRen
                 // Downloads list: every download the app initiates is tracked here so it shows
                 // up even when the launcher window is closed.
                 Services!.RegisterService<EvmeRen.Services.Downloads.DownloadListService>(new EvmeRen.Services.Downloads.DownloadListService());
+                Services!.RegisterService<EvmeRen.Services.BackgroundTasks.DownloadManager>(new EvmeRen.Services.BackgroundTasks.DownloadManager());
                 EvmeRen.Services.Downloads.DownloadCoordinator.Instance.PauseAll += (services) =>
                 {
                     var manager = services.GetService<EvmeRen.Services.BackgroundTasks.DownloadManager>();
