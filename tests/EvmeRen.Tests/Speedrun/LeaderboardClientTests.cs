@@ -12,7 +12,7 @@ namespace EvmeRen.Tests.Speedrun;
 /// </summary>
 public class LeaderboardClientTests
 {
-    private sealed class FileServer : IDisposable
+    internal sealed class FileServer : IDisposable
     {
         private readonly HttpListener _listener = new();
         private readonly Dictionary<string, string> _routes;
