@@ -39,15 +39,7 @@ public sealed class AccountSyncNoticeOverlay : UserControl
         _dismiss = new Button { Content = LocalizationManager.Tr("GOT IT"), HorizontalAlignment = HorizontalAlignment.Center, Padding = new Thickness(18, 6, 18, 6) };
         _dismiss.Click += (_, _) => Dismissed?.Invoke(this, EventArgs.Empty);
         card.Children.Add(_dismiss);
-        Content = new Border
-        {
-            Background = new SolidColorBrush(Color.FromRgb(0x14, 0x14, 0x14)),
-            CornerRadius = new CornerRadius(10),
-            Padding = new Thickness(28),
-            HorizontalAlignment = HorizontalAlignment.Center,
-            VerticalAlignment = VerticalAlignment.Center,
-            Child = card
-        };
+        Content = OverlayCard.Frame(card);
     }
 
     // Locked while the sync is still filling the games page.

@@ -46,15 +46,7 @@ public sealed class GameCompletedOverlay : UserControl
         card.Children.Add(_title);
         card.Children.Add(_subtitle);
         card.Children.Add(_detail);
-        Content = new Border
-        {
-            Background = new SolidColorBrush(Color.FromRgb(0x14, 0x14, 0x14)),
-            CornerRadius = new CornerRadius(10),
-            Padding = new Thickness(28),
-            HorizontalAlignment = HorizontalAlignment.Center,
-            VerticalAlignment = VerticalAlignment.Center,
-            Child = card
-        };
+        Content = OverlayCard.Frame(card);
         _timer = new DispatcherTimer { Interval = ShowTime };
         _timer.Tick += (_, _) => Dismiss();
         MouseLeftButtonUp += (_, _) => Dismiss();

@@ -46,15 +46,7 @@ public sealed class RestoreProgressOverlay : UserControl
         card.Children.Add(new Border { Height = 8, Background = new SolidColorBrush(Color.FromRgb(0x2A, 0x2A, 0x2A)), Child = _bar });
         _percent = new TextBlock { Text = "0%", Foreground = Brushes.White, TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 8, 0, 0) };
         card.Children.Add(_percent);
-        Content = new Border
-        {
-            Background = new SolidColorBrush(Color.FromRgb(0x14, 0x14, 0x14)),
-            CornerRadius = new CornerRadius(10),
-            Padding = new Thickness(28),
-            HorizontalAlignment = HorizontalAlignment.Center,
-            VerticalAlignment = VerticalAlignment.Center,
-            Child = card
-        };
+        Content = OverlayCard.Frame(card);
     }
 
     /// <summary>Puts a new card over the host window's content; an earlier card is replaced.</summary>
