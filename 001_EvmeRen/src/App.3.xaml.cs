@@ -62,6 +62,15 @@ namespace EvmeRen
                     // After a batch completes, the global score is refreshed once, tagged with the
                     // batch's source for the log.
                     pointsGatekeeper.BatchCompleted += (_, e) => GameScoreService.Instance?.RefreshNow(Contexts.Global, $"PointsBatchCompleted: {e.OriginalSource}");
+                    // Each announced award shows the points-earned popup; a finished batch shows one
+                    // summary instead, as PointsEarnedPopup.EndBatch would.
+                    pointsGatekeeper.PointsAwarded += (_, e) => { if (!e.Silent) Views.PointsEarnedPopup.ShowPointsEarned(e); };
+                    pointsGatekeeper.BatchCompleted += (_, e) =>
+                    {
+                        if (e.Count == 0) return;
+                        var (gameScore, wallet) = pointsGatekeeper.GetCurrentValues();
+                        Views.PointsEarnedPopup.ShowBatchSummary(e.ActivityName, e.TotalGameScore, e.TotalWalletCredits, 0, gameScore, wallet, e.Count);
+                    };
                 }
                 if (achievementEngine != null)
                 {

@@ -513,6 +513,13 @@ namespace EvmeRen
             else
             {
                 loadingDispatcher?.Invoke(() => loadingWindow?.ShowStarting());
+                // No gate ran: reopen the account folder from the pointer the last launch wrote,
+                // else resolve it with the saved token (the resolver releases the latch either way).
+                var savedUserId = new AccountPointerStore().Read();
+                if (savedUserId > 0) SettingsService.SetCurrentAccount(savedUserId);
+                else
+                    try { Task.Run(() => new AccountFolderResolver().EnsureAccountResolvedAsync(new ServerAuthBridge().AccessToken)).GetAwaiter().GetResult(); }
+                    catch { }
             }
 
             WireStartupParts();
@@ -728,6 +735,12 @@ namespace EvmeRen
             // Called before Show.
             mainWindow.OnExplicitShutdown();
             mainWindow.Show();
+
+            // A secure store that failed its integrity check while the services loaded is reported
+            // here; the flag stays set (only ResetTamperDetection clears it), so later checks still see it.
+            var secureFiles = Services?.GetService<SecureFileService>();
+            if (secureFiles?.TamperDetected == true)
+                new EvmeRen.Views.TamperDetectionWindow("A data file failed its integrity check and was not loaded: " + Path.GetFileName(secureFiles.TamperedFilePath)) { Owner = mainWindow }.Show();
 
             // Only show launcher if user explicitly requested it
             if (_showLauncherWindowOnStartup)

@@ -79,6 +79,8 @@ public partial class MainWindow
             // flags are set on the dispatcher.
             Dispatcher.Invoke(() =>
             {
+                // Reading the overlay creates and mounts it when the idle warm-up has not yet.
+                _ = ShareDialogOverlay;
                 var vm = new ShareDialogViewModel(content);
                 vm.CloseRequested += CloseShareDialog;
                 ViewModel.ActiveShareDialog = vm;

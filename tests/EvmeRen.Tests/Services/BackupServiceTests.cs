@@ -33,6 +33,7 @@ public class BackupServiceTests
     public async Task Backup_RestoresTheLibraryAndSettings_ButNotServerOwnedFiles()
     {
         using var data = new TempDataFolder();
+        SettingsService.SetCurrentAccount(7); // the library and settings live in the account's folder
         await SaveLibrary(data, "Steam", "Xbox", "Steam");
         SettingsService.SetSetting("SelectedTheme", "Midnight");
         WriteWallet(data, 500);

@@ -198,9 +198,10 @@ namespace EvmeRen.Services.Data
                 {
                     ReportProgress(progressCallback, "PREPARING BACKUP...", 2);
 
-                    string dataFolder = GetDataFolderPath();
+                    // The library and settings live in the account's folder; thumbnails stay in Data/img.
+                    string dataFolder = EvmeRen.Services.Core.SettingsService.GetDataFolderPath();
                     string bgFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "img", "bg");
-                    string thumbsFolder = Path.Combine(dataFolder, "img");
+                    string thumbsFolder = Path.Combine(GetDataFolderPath(), "img");
 
                     var dataFiles = new List<(string EntryName, string FilePath)>();
                     var thumbnailFiles = new List<(string EntryName, string FilePath)>();
@@ -472,8 +473,8 @@ namespace EvmeRen.Services.Data
 
                     ReportProgress(progressCallback, "EXTRACTING DATA...", 25);
 
-                    string dataFolder = GetDataFolderPath();
-                    string thumbsFolder = Path.Combine(dataFolder, "img");
+                    string dataFolder = EvmeRen.Services.Core.SettingsService.GetDataFolderPath();
+                    string thumbsFolder = Path.Combine(GetDataFolderPath(), "img");
                     string bgFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "img", "bg");
 
                     using (var fs = new FileStream(tempDecPath!, FileMode.Open, FileAccess.Read))
