@@ -100,12 +100,20 @@ namespace EvmeRen
                     {
                         try
                         {
-                            // Every card handler reads the last active game window at the moment
-                            // the event fires, so the card can be placed against the game being
-                            // played.
+                            // The handler reads the last active game window at the moment the
+                            // event fires, for the log.
                             var hwnd = EvmeRen.Controls.GameCompletedOverlay.LastActiveGameHwndPublic;
                             CrashLogger.Breadcrumb($"LeveledUp -> {e.NewLevel} walletGrant={e.GrantedCurrency} giftUnlocked={e.GiftUnlocked} hwnd={hwnd}");
-                            EvmeRen.Controls.GameCompletedOverlay.MaybeQueueLevelUpCard(e, hwnd);
+                            // Queued, saved and shown like a restored one (LevelUpOverlay); the
+                            // level set drops a level already queued or shown. The ledger's GS
+                            // amount comes in XPEarned.
+                            lock (_levelUpToastLock)
+                            {
+                                if (_shownLevelUpLevels.Add(e.NewLevel))
+                                    _levelUpToastQueue.Enqueue(new EvmeRen.Models.PendingLevelUpCelebration { NewLevel = e.NewLevel, CreditsAwarded = e.GrantedCurrency, GameScoreAwarded = e.XPEarned });
+                            }
+                            PersistPendingLevelUps();
+                            ProcessNextLevelUpToast();
                         }
                         catch (Exception ex) { CrashLogger.Breadcrumb("LeveledUp card (suppressed): " + ex.Message); }
                     };

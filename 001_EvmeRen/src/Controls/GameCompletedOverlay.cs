@@ -12,7 +12,7 @@ namespace EvmeRen.Controls;
 
 /// <summary>
 /// The celebration card shown over the main content when a game is completed, and the queue of
-/// reward cards (level-up, retro reward, achievement, session mastered, lifetime milestone) that
+/// reward cards (retro reward, achievement, session mastered, lifetime milestone) that
 /// share it. Cards show one at a time; each is dismissed by a click or after a timeout. Cards not
 /// yet shown are kept on disk so that a later run can replay them.
 /// </summary>
@@ -74,14 +74,6 @@ public sealed class GameCompletedOverlay : UserControl
         var detail = game.HundredPercent ? LocalizationManager.Tr("100% complete") : LocalizationManager.Tr("Completed");
         if (!string.IsNullOrEmpty(game.System)) detail += " · " + game.System;
         Queue(new Card("completed:" + game.Id, LocalizationManager.Tr("GAME COMPLETED"), game.GameTitle, detail));
-    }
-
-    public static void MaybeQueueLevelUpCard(LevelUpEventArgs e, IntPtr hwnd)
-    {
-        if (e == null) return;
-        Queue(new Card("level:" + e.NewLevel, LocalizationManager.Tr("LEVEL UP"),
-            string.Format(LocalizationManager.Tr("Level {0}"), e.NewLevel),
-            e.XPEarned > 0 ? string.Format(LocalizationManager.Tr("+{0} XP"), e.XPEarned) : string.Empty));
     }
 
     // A fallback for a retro reward whose live card may have been missed.
