@@ -375,13 +375,14 @@ namespace EvmeRen
         private void CloseAddGamesOverlay_Click(object sender, RoutedEventArgs e) => ViewModel?.SetAddGamesOverlay(false);
 
         // Games already on this PC that no store reports: picked in the local-games dialog and
-        // added through the same de-duplicating path as every other add.
+        // added and saved through the same path as the local import.
         private void AddLocalGamesButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {
+                var persistence = new EvmeRen.Services.GameAdding.GamePersistenceService(this);
                 var vm = new EvmeRen.ViewModels.Dialogs.AddLocalGamesDialogViewModel(
-                    ViewModel.Games.ToList(), game => Task.FromResult(TryAddGameDeduped(game)));
+                    ViewModel.Games.ToList(), game => persistence.AddGameAsync(game, navigateToInstalled: false));
                 new EvmeRen.Views.Dialogs.AddLocalGamesDialog(vm) { Owner = this }.ShowDialog();
             }
             catch (Exception ex)

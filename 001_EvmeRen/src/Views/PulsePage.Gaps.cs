@@ -162,7 +162,6 @@ public partial class PulsePage
         DealStrip.TitleText = page.DealsTitle;
         DealStrip.SavedThisYearText = page.SavedThisYearText;
         UpdateCollapsedDealsLabel();
-        FillDealRow();
         RefreshFreeGamesCountLine();
         ApplyPersonalizationLabels();
         _initialFeedRenderDone = true;

@@ -255,13 +255,13 @@ public class RomImportWizardViewModel : INotifyPropertyChanged
     /// </summary>
     /// <summary>
     /// Runs the import through the import services: the files picked in the wizard, or else the
-    /// interrupted import left to resume.
+    /// interrupted import left to resume. onGameReady hears of each game as it is added.
     /// </summary>
-    public Task RunImportWithNewServicesAsync()
+    public Task RunImportWithNewServicesAsync(Action<RetroGame>? onGameReady = null)
     {
-        if (SelectedCount > 0) return ImportSelectedAsync(null);
+        if (SelectedCount > 0) return ImportSelectedAsync(onGameReady);
         var pending = RomImportResumeService.LoadState();
-        return pending != null ? ResumeImportAsync(pending, null) : Task.CompletedTask;
+        return pending != null ? ResumeImportAsync(pending, onGameReady) : Task.CompletedTask;
     }
 
     public async Task ImportSelectedAsync(Action<RetroGame>? onGameReady)

@@ -104,7 +104,12 @@ namespace EvmeRen.Views.Retro
                 // continues on the UI thread because it touches controls.
                 await System.Threading.Tasks.Task.Run(async () =>
                 {
-                    await wizardVm.RunImportWithNewServicesAsync();
+                    await wizardVm.RunImportWithNewServicesAsync(game =>
+                    {
+                        importedGames.Add(game);
+                        aggJob.AddGame(game);
+                        aggJob.ReportProgress(baseImportedBeforeResume + importedGames.Count);
+                    });
                 });
             }
             finally
@@ -256,7 +261,12 @@ namespace EvmeRen.Views.Retro
             {
                 await System.Threading.Tasks.Task.Run(async () =>
                 {
-                    await vm.RunImportWithNewServicesAsync();
+                    await vm.RunImportWithNewServicesAsync(game =>
+                    {
+                        importedGames.Add(game);
+                        aggJob.AddGame(game);
+                        aggJob.ReportProgress(importedGames.Count);
+                    });
                 });
             }
             finally

@@ -334,16 +334,29 @@ public partial class RetroSettingsView : UserControl
         UpdateRaStatus();
     }
 
-    private void CreateSmartPlaylist_Click(object sender, RoutedEventArgs e)
+    private async void CreateSmartPlaylist_Click(object sender, RoutedEventArgs e)
     {
-
+        try
+        {
         var engine = App.Services.GetService<EvmeRen.Services.Retro.ISmartPlaylistEngine>();
         var lib = App.Services.GetService<EvmeRen.Services.Retro.IRomLibraryService>();
         if (engine == null || lib == null) return;
         // A null third argument opens the editor with no existing playlist to edit.
         var vm = new EvmeRen.ViewModels.Retro.SmartPlaylistEditorViewModel(engine, lib, null);
         var dlg = new SmartPlaylistEditDialog(vm) { Owner = Window.GetWindow(this) };
-        dlg.ShowDialog();
+        // Saved like the sidebar's "+"; the sidebar is the hosting RetroPage's, whose view model
+        // this view inherits as its DataContext.
+        if (dlg.ShowDialog() == true && dlg.ResultPlaylist != null)
+        {
+            await lib.AddOrUpdatePlaylistAsync(dlg.ResultPlaylist);
+            (DataContext as RetroPageViewModel)?.Sidebar.ReloadPlaylists();
+        }
+        }
+        catch (Exception ex)
+        {
+            EvmeRen.Helpers.CrashLogger.Breadcrumb(
+                $"CreateSmartPlaylist_Click (suppressed): {ex.Message}");
+        }
     }
 
     private void DownloadBezels_Click(object sender, RoutedEventArgs e)

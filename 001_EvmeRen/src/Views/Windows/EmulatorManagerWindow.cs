@@ -10,7 +10,7 @@ namespace EvmeRen.Views.Windows;
 
 /// <summary>
 /// The emulator manager: the emulators of the library, the portable RetroArch setup with its
-/// progress, and the actions on the selected emulator (make default, remove), plus the
+/// progress, and the actions on the selected emulator (make default, remove, check BIOS), plus the
 /// controllers found.
 /// </summary>
 public class EmulatorManagerWindow : Window
@@ -51,6 +51,11 @@ public class EmulatorManagerWindow : Window
         buttons.Children.Add(Action("Set Up RetroArch", () => _vm.SetupRetroArchAsync()));
         buttons.Children.Add(Action("Make Default", () => _vm.SelectedEmulator is { } e ? _vm.SetDefaultAsync(e) : Task.CompletedTask));
         buttons.Children.Add(Action("Remove", () => _vm.SelectedEmulator is { } e ? _vm.DeleteEmulatorAsync(e.Id) : Task.CompletedTask));
+        buttons.Children.Add(Action("Check BIOS", () =>
+        {
+            if (_vm.SelectedEmulator is { } e) new EvmeRen.Views.Dialogs.BiosCheckDialog(e) { Owner = this }.ShowDialog();
+            return Task.CompletedTask;
+        }));
         buttons.Children.Add(Action("Update Controller Profiles", () => _vm.UpdateControllerProfilesAsync()));
         buttons.Children.Add(Action("Refresh Controllers", () => { _vm.RefreshControllers(); return Task.CompletedTask; }));
 

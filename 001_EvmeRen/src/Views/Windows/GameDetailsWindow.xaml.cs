@@ -185,7 +185,7 @@ namespace EvmeRen.Views.Windows
                         {
                         // Show and animate the progress border
                         Storyboard showProgressStoryboard = (Storyboard)FindResource("ShowProgressStoryboard");
-                        showProgressStoryboard.Begin();
+                        showProgressStoryboard.Begin(this);
 
                         // Start monitoring Steam installation progress
                         StartInstallationMonitoring();
@@ -369,7 +369,7 @@ namespace EvmeRen.Views.Windows
 
                     // Hide the progress border
                     Storyboard hideStoryboard = (Storyboard)FindResource("HideProgressStoryboard");
-                    hideStoryboard.Begin();
+                    hideStoryboard.Begin(this);
                 };
                 closeTimer.Start();
             }

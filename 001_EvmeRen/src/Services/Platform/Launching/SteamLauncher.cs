@@ -72,6 +72,10 @@ public static class PlatformLauncherFactory
             "ea" => new EaLauncher(),
             "battlenet" => new BattlenetLauncher(),
             "valdemex" => new ValdemexLauncher(),
+            "gog" => new GogLauncher(),
+            "riot" => new RiotLauncher(),
+            "itch" => new ItchLauncher(),
+            "psn" => new PsnLauncher(),
             _ => null,
         };
     }
