@@ -5,6 +5,7 @@ using EvmeRen.Models.Platform;
 using EvmeRen.Services.GameAdding.Search;
 using EvmeRen.Services.Platform;
 using EvmeRen.Services.Platform.Executables;
+using EvmeRen.Services.Platform.Launching;
 using Xunit;
 
 namespace EvmeRen.Tests.Platforms;
@@ -46,6 +47,38 @@ public class AddAndLaunchTests
 
             Assert.Equal(Path.Combine(bin, "VALORANT-Win64-Shipping.exe"), resolved.PrimaryPath);
             Assert.True(resolved.Confident);
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
+    [Fact]
+    public async Task GOG_Riot_itch_and_PSN_games_get_their_store_launcher_which_starts_the_games_executable()
+    {
+        string root = StoreLibraryTests.TempDir();
+        try
+        {
+            string source = OperatingSystem.IsWindows() ? Path.Combine(Environment.SystemDirectory, "hostname.exe") : "/bin/true";
+            string exe = Path.Combine(root, "game.exe");
+            File.Copy(source, exe);
+            if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(exe, File.GetUnixFileMode(source));
+            var stores = new[]
+            {
+                ("GOG", "GOG Galaxy", "https://www.gog.com/en/games?query=Hades"),
+                ("Riot", "Riot Client", "https://www.riotgames.com/en/games"),
+                ("itch", "itch", "https://itch.io/search?q=Hades"),
+                ("PSN", "PS Remote Play", "https://store.playstation.com/en-us/search/Hades"),
+            };
+            foreach (var (platform, label, storePage) in stores)
+            {
+                var game = new GameData { Name = "Hades", Platform = platform, ExecutablePath = exe };
+                var launcher = PlatformLauncherFactory.Get(game);
+                Assert.NotNull(launcher);
+                Assert.Equal(label, launcher.LauncherName);
+                Assert.Equal(storePage, launcher.BuildStoreFallbackUrl(game));
+                // With no store id the PC stores start the game's executable; a PSN game runs on
+                // the console, so without PS Remote Play it goes on to its store page.
+                Assert.Equal(platform != "PSN", await launcher.TryLaunchAsync(game));
+            }
         }
         finally { Directory.Delete(root, true); }
     }
