@@ -198,7 +198,7 @@ public sealed class SpeedrunDashboardViewModel : INotifyPropertyChanged
 
         // Wired to LaunchOrCloseGameAsync, which picks launch vs close.
         LaunchAndArmCommand = new AsyncRelayCommand(_ => LaunchOrCloseGameAsync(), _ => _target is not null);
-        StartOverlayCommand = new AsyncRelayCommand(_ => StartOverlayAsync(), _ => _target is not null);
+        StartOverlayCommand = new AsyncRelayCommand(p => StartOverlayAsync(p), _ => _target is not null);
         NewSplitsCommand = new RelayCommand(_ => NewSplitsRequested?.Invoke(), _ => _target is not null);
         ManualRecordCommand = new AsyncRelayCommand(_ => ManualRecordToggleAsync(),
             _ => _target is not null || _recording?.IsRecording == true);  // kept enabled while recording so the user can stop mid-run
@@ -1098,9 +1098,16 @@ public sealed class SpeedrunDashboardViewModel : INotifyPropertyChanged
         }
     }
 
-    private async System.Threading.Tasks.Task StartOverlayAsync()
+    private async System.Threading.Tasks.Task StartOverlayAsync(object? mode)
     {
         if (_target is null) return;
+        // "Overlay" toggles the floating splits overlay window; no parameter keeps the stage path.
+        if (mode as string == "Overlay")
+        {
+            if (_overlayController is not null && _selectedCategory is not null)
+                await _overlayController.ToggleAsync(_target, _selectedCategory);
+            return;
+        }
         bool isRetro = _target.Source is RetroGame;
         if (isRetro)
         {
