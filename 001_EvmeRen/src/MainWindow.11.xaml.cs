@@ -90,8 +90,8 @@ namespace EvmeRen
                 ViewModel.ActivePage = "Store";
                 AnimatePageIn(StorePageContainer, PageMotion.Direction.Forward);
                 // The flush runs from the page load because StorePageContent may only exist once
-                // loading has built it.
-                BeginPageLoad(() => FlushStoreDeepLink());
+                // loading has built it; the tour loads the page, flushes the link and runs the tour.
+                BeginPageLoad(() => EnterStoreCoachTour());
             }
             catch (Exception ex)
             {
