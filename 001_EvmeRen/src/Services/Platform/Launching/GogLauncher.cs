@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
 using EvmeRen.Models;
@@ -23,7 +22,7 @@ public class GogLauncher : IPlatformLauncher
         if (game == null || string.IsNullOrWhiteSpace(game.AppId)) return Task.FromResult(false);
         if (!IsLauncherInstalled()) return Task.FromResult(false);
         // Galaxy opens the game's page; the install itself is started there.
-        return Task.FromResult(TryStart($"goggalaxy://openGameView/{game.AppId.Trim()}", string.Empty));
+        return Task.FromResult(LauncherProcess.TryStart($"goggalaxy://openGameView/{game.AppId.Trim()}"));
     }
 
     public Task<bool> TryLaunchAsync(GameData game)
@@ -35,11 +34,11 @@ public class GogLauncher : IPlatformLauncher
         {
             var args = $"/command=runGame /gameId={game.AppId.Trim()}";
             if (!string.IsNullOrWhiteSpace(game.Path)) args += $" /path=\"{game.Path}\"";
-            if (TryStart(client, args)) return Task.FromResult(true);
+            if (LauncherProcess.TryStart(client, args)) return Task.FromResult(true);
         }
 
         if (!string.IsNullOrWhiteSpace(game.ExecutablePath))
-            return Task.FromResult(TryStartExecutable(game.ExecutablePath));
+            return Task.FromResult(LauncherProcess.TryStartExecutable(game.ExecutablePath));
 
         return Task.FromResult(false);
     }
@@ -62,31 +61,5 @@ public class GogLauncher : IPlatformLauncher
         }
         catch { }
         return null;
-    }
-
-    private static bool TryStart(string fileName, string arguments)
-    {
-        try
-        {
-            Process.Start(new ProcessStartInfo(fileName, arguments) { UseShellExecute = true });
-            return true;
-        }
-        catch { return false; }
-    }
-
-    private static bool TryStartExecutable(string exePath)
-    {
-        try
-        {
-            if (string.IsNullOrWhiteSpace(exePath) || !File.Exists(exePath)) return false;
-            var psi = new ProcessStartInfo(exePath)
-            {
-                UseShellExecute = true,
-                WorkingDirectory = Path.GetDirectoryName(exePath) ?? string.Empty
-            };
-            Process.Start(psi);
-            return true;
-        }
-        catch { return false; }
     }
 }

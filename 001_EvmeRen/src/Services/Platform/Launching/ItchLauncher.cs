@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
 using EvmeRen.Models;
@@ -22,13 +21,13 @@ public class ItchLauncher : IPlatformLauncher
     {
         if (game == null || string.IsNullOrWhiteSpace(game.AppId)) return Task.FromResult(false);
         if (!IsItchAppInstalled()) return Task.FromResult(false);
-        return Task.FromResult(TryStartUri($"itch://games/{game.AppId.Trim()}"));
+        return Task.FromResult(LauncherProcess.TryStart($"itch://games/{game.AppId.Trim()}"));
     }
 
     public Task<bool> TryLaunchAsync(GameData game)
     {
         if (game == null || string.IsNullOrWhiteSpace(game.ExecutablePath)) return Task.FromResult(false);
-        return Task.FromResult(TryStartExecutable(game.ExecutablePath));
+        return Task.FromResult(LauncherProcess.TryStartExecutable(game.ExecutablePath));
     }
 
     /// <summary>The game's own itch.io page when it is known, else a search for its name.</summary>
@@ -48,31 +47,5 @@ public class ItchLauncher : IPlatformLauncher
         }
         catch { }
         return false;
-    }
-
-    private static bool TryStartUri(string uri)
-    {
-        try
-        {
-            Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true });
-            return true;
-        }
-        catch { return false; }
-    }
-
-    private static bool TryStartExecutable(string exePath)
-    {
-        try
-        {
-            if (string.IsNullOrWhiteSpace(exePath) || !File.Exists(exePath)) return false;
-            var psi = new ProcessStartInfo(exePath)
-            {
-                UseShellExecute = true,
-                WorkingDirectory = Path.GetDirectoryName(exePath) ?? string.Empty
-            };
-            Process.Start(psi);
-            return true;
-        }
-        catch { return false; }
     }
 }

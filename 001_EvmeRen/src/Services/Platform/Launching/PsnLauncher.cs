@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
 using EvmeRen.Models;
@@ -19,25 +18,12 @@ public class PsnLauncher : IPlatformLauncher
     public bool IsLauncherInstalled() => true;
 
     public Task<bool> TryInstallAsync(GameData game)
-    {
-        try
-        {
-            Process.Start(new ProcessStartInfo(BuildStoreFallbackUrl(game)) { UseShellExecute = true });
-            return Task.FromResult(true);
-        }
-        catch { return Task.FromResult(false); }
-    }
+        => Task.FromResult(LauncherProcess.TryStart(BuildStoreFallbackUrl(game)));
 
     public Task<bool> TryLaunchAsync(GameData game)
     {
         var exe = GetRemotePlayPath();
-        if (exe == null) return Task.FromResult(false);
-        try
-        {
-            Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(exe) ?? string.Empty });
-            return Task.FromResult(true);
-        }
-        catch { return Task.FromResult(false); }
+        return Task.FromResult(exe != null && LauncherProcess.TryStartExecutable(exe));
     }
 
     public string BuildStoreFallbackUrl(GameData game)

@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Threading.Tasks;
 using EvmeRen.Models;
 using EvmeRen.Services.Platform.Riot;
@@ -30,7 +28,7 @@ public class RiotLauncher : IPlatformLauncher
         if (TryStartClient(game)) return Task.FromResult(true);
 
         if (!string.IsNullOrWhiteSpace(game.ExecutablePath))
-            return Task.FromResult(TryStartExecutable(game.ExecutablePath));
+            return Task.FromResult(LauncherProcess.TryStartExecutable(game.ExecutablePath));
 
         return Task.FromResult(false);
     }
@@ -46,28 +44,7 @@ public class RiotLauncher : IPlatformLauncher
         string product = string.IsNullOrWhiteSpace(game.RiotProductId) ? game.AppId : game.RiotProductId;
         if (string.IsNullOrWhiteSpace(product) || !RiotLocalLibraryReader.IsRiotClientInstalled()) return false;
         string patchline = string.IsNullOrWhiteSpace(game.RiotPatchline) ? "live" : game.RiotPatchline;
-        try
-        {
-            Process.Start(new ProcessStartInfo(RiotLocalLibraryReader.GetRiotClientPath()!,
-                $"--launch-product={product.Trim()} --launch-patchline={patchline.Trim()}") { UseShellExecute = true });
-            return true;
-        }
-        catch { return false; }
-    }
-
-    private static bool TryStartExecutable(string exePath)
-    {
-        try
-        {
-            if (string.IsNullOrWhiteSpace(exePath) || !File.Exists(exePath)) return false;
-            var psi = new ProcessStartInfo(exePath)
-            {
-                UseShellExecute = true,
-                WorkingDirectory = Path.GetDirectoryName(exePath) ?? string.Empty
-            };
-            Process.Start(psi);
-            return true;
-        }
-        catch { return false; }
+        return LauncherProcess.TryStart(RiotLocalLibraryReader.GetRiotClientPath()!,
+            $"--launch-product={product.Trim()} --launch-patchline={patchline.Trim()}");
     }
 }
