@@ -149,6 +149,10 @@ namespace EvmeRen
                             {
                                 CrashLogger.Breadcrumb($"RewardTelemetry trigger=post-session-boundary game={session.ProcessType}");
                                 EvmeRen.Helpers.GameCompletedDetector.HandleSessionEnded(session.ProcessType);
+                                // The ended session has already left RunningCount, so a level-up
+                                // card held back during play shows now (on the UI thread) once no
+                                // other game runs.
+                                Dispatcher.BeginInvoke((Action)(() => ProcessNextLevelUpToast()));
                             }
                             catch (Exception ex) { CrashLogger.Breadcrumb("level-up SessionEnded wiring (suppressed): " + ex.Message); }
                         };

@@ -49,6 +49,12 @@ namespace EvmeRen
             // and VC++ runtime is missing, extract the bundled redist in-process.
             RedistributableInstaller.EnsureInstalled();
             EvmeRen.Helpers.LogConfig.Initialize();
+            // With a saved session, reopen the account folder from the pointer the last launch
+            // wrote, so the language saved in that account loads below.
+            var signIn = new SignInService();
+            bool hasSavedSession = signIn.HasSavedSession();
+            var savedUserId = hasSavedSession ? new AccountPointerStore().Read() : null;
+            if (savedUserId > 0) SettingsService.SetCurrentAccount(savedUserId);
             // The saved language (else the system's) before any window shows text.
             LocalizationManager.Instance.Initialize();
             Log.Information("EvmeRen launches");
@@ -363,12 +369,11 @@ namespace EvmeRen
             }
 
             // ── Sign-in gate: an account is required before the library loads ──
-            var signIn = new SignInService();
             var gateState = new SignInGateState();
             bool signInCompleted = false;
             // The gate is skipped when the splash never published itself within 5 s, or when a
             // saved session exists. In both cases startup goes straight to ShowStarting.
-            if (loadingWindow != null && !signIn.HasSavedSession())
+            if (loadingWindow != null && !hasSavedSession)
             {
                 signIn.TryGetSavedLogin(out string ph, out string pp, out bool dsl);
                 // Blocks the main thread until the gate either completes or is aborted. There is
@@ -513,11 +518,10 @@ namespace EvmeRen
             else
             {
                 loadingDispatcher?.Invoke(() => loadingWindow?.ShowStarting());
-                // No gate ran: reopen the account folder from the pointer the last launch wrote,
-                // else resolve it with the saved token (the resolver releases the latch either way).
-                var savedUserId = new AccountPointerStore().Read();
-                if (savedUserId > 0) SettingsService.SetCurrentAccount(savedUserId);
-                else
+                // No gate ran: the account folder was reopened from the pointer before the
+                // language loaded; else resolve it with the saved token (the resolver releases
+                // the latch either way).
+                if (!(savedUserId > 0))
                     try { Task.Run(() => new AccountFolderResolver().EnsureAccountResolvedAsync(new ServerAuthBridge().AccessToken)).GetAwaiter().GetResult(); }
                     catch { }
             }
