@@ -269,6 +269,7 @@ namespace EvmeRen.ViewModels.Pages
             EnsureLeaderboardsLoadedAsync();
             LoadLegacyAsync();
             LoadChallengesAsync();
+            ReloadPermanentChallengesAsync();
 
             var challengeService = App.Services?.GetService<ChallengeService>();
             // This lambda is never removed, so the service keeps this view model reachable.
