@@ -25,6 +25,15 @@ namespace EvmeRen.Views.Windows
             _vm = new SpeedrunOverlayViewModel(engine, store);
             DataContext = _vm;
             StagePanel.DataContext = _vm;
+
+            // The panel menu's Close closes the strip; the stage controller's Closed handler then
+            // forgets the window and gives the game its own bounds back.
+            _vm.CloseRequested += OnCloseRequested;
+        }
+
+        private void OnCloseRequested()
+        {
+            try { Close(); } catch { }
         }
 
         public async System.Threading.Tasks.Task LoadForStripAsync(
