@@ -255,12 +255,13 @@ public class RomImportWizardViewModel : INotifyPropertyChanged
     /// </summary>
     /// <summary>
     /// Runs the import through the import services: the files picked in the wizard, or else the
-    /// interrupted import left to resume. onGameReady hears of each game as it is added.
+    /// interrupted import left to resume: the session handed in, else the first pending one.
+    /// onGameReady hears of each game as it is added.
     /// </summary>
-    public Task RunImportWithNewServicesAsync(Action<RetroGame>? onGameReady = null)
+    public Task RunImportWithNewServicesAsync(Action<RetroGame>? onGameReady = null, RomImportResumeState? resumeState = null)
     {
         if (SelectedCount > 0) return ImportSelectedAsync(onGameReady);
-        var pending = RomImportResumeService.LoadState();
+        var pending = resumeState ?? RomImportResumeService.LoadState();
         return pending != null ? ResumeImportAsync(pending, onGameReady) : Task.CompletedTask;
     }
 

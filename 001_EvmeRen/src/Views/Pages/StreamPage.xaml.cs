@@ -288,6 +288,13 @@ namespace EvmeRen.Views.Pages
             if (rendered > 1) _vm.SourceDropdownWidth = rendered * 2;
         }
 
+        // Console header rows carry no ROM and are disabled in the list, so only a ROM row is picked.
+        private void RomPickerCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (sender is ComboBox cb && cb.SelectedItem is StreamRomItem item && item.Rom != null)
+                _vm.SetRom(item.Rom);
+        }
+
         private void SearchResult_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             if (sender is FrameworkElement fe && fe.Tag is StreamSearchResult sr)

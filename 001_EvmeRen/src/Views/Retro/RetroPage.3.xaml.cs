@@ -109,7 +109,7 @@ namespace EvmeRen.Views.Retro
                         importedGames.Add(game);
                         aggJob.AddGame(game);
                         aggJob.ReportProgress(baseImportedBeforeResume + importedGames.Count);
-                    });
+                    }, pendingState);
                 });
             }
             finally
