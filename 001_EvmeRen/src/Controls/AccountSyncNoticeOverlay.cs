@@ -19,14 +19,7 @@ public sealed class AccountSyncNoticeOverlay : UserControl
     {
         Background = new SolidColorBrush(Color.FromArgb(204, 0, 0, 0));
         var card = new StackPanel { Width = 420, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-        card.Children.Add(new TextBlock
-        {
-            Text = LocalizationManager.Tr("YOUR LIBRARY IS ON ITS WAY"),
-            FontSize = 20,
-            FontWeight = FontWeights.Bold,
-            Foreground = Brushes.White,
-            TextAlignment = TextAlignment.Center
-        });
+        card.Children.Add(OverlayCard.Title(LocalizationManager.Tr("YOUR LIBRARY IS ON ITS WAY")));
         card.Children.Add(new TextBlock
         {
             Text = LocalizationManager.Tr("EvmeRen is bringing the games saved to your account onto this PC. They appear on the games page as they arrive."),

@@ -16,4 +16,14 @@ internal static class OverlayCard
         VerticalAlignment = VerticalAlignment.Center,
         Child = content
     };
+
+    /// <summary>The card's heading: large, bold, white and centred.</summary>
+    public static TextBlock Title(string text) => new TextBlock
+    {
+        Text = text,
+        FontSize = 20,
+        FontWeight = FontWeights.Bold,
+        Foreground = Brushes.White,
+        TextAlignment = TextAlignment.Center
+    };
 }

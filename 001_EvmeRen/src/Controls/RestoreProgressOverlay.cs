@@ -25,14 +25,7 @@ public sealed class RestoreProgressOverlay : UserControl
     {
         Background = new SolidColorBrush(Color.FromArgb(204, 0, 0, 0));
         var card = new StackPanel { Width = BarWidth };
-        card.Children.Add(new TextBlock
-        {
-            Text = LocalizationManager.Tr("RESTORING BACKUP"),
-            FontSize = 20,
-            FontWeight = FontWeights.Bold,
-            Foreground = Brushes.White,
-            TextAlignment = TextAlignment.Center
-        });
+        card.Children.Add(OverlayCard.Title(LocalizationManager.Tr("RESTORING BACKUP")));
         _status = new TextBlock
         {
             Text = LocalizationManager.Tr("Preparing..."),
