@@ -151,6 +151,9 @@ namespace EvmeRen.Views.Pages
             // The connected channels' follows, subs, raids and super chats show on the page's alert toast.
             var alerts = new StreamAlertService();
             alerts.AlertRaised += info => Dispatcher.BeginInvoke((Action)(() => AlertPreviewToast?.Enqueue(info)));
+            // Twitch refused the token even after a refresh: Twitch alerts have stopped until the user signs in again.
+            alerts.TwitchReconnectSuggested += () => Dispatcher.BeginInvoke((Action)(() => OnNotificationRequested(Tr("Reconnect Twitch"),
+                Tr("Twitch refused the saved sign-in, so Twitch alerts have stopped. Open Settings, go to Speedrun, and sign in to Twitch again."))));
             Loaded += async delegate { try { await alerts.StartAsync(); } catch { } };
             Unloaded += delegate { alerts.Stop(); };
         }

@@ -45,6 +45,8 @@ namespace EvmeRen.Views.Windows
                 App.Services.GetService<SpeedrunTimerEngine>(),
                 App.Services.GetService<SpeedrunOverlayStore>());
             SplitsPanel.DataContext = _overlay;
+            // The panel menu's Close closes the container; OnClosed then releases the game.
+            _overlay.CloseRequested += () => { try { Close(); } catch { } };
             // Webcam and chat are the shared pipelines, so the stage editor and this window show the same feed.
             WebcamView.UseSharedViewModel(StreamMediaHub.Instance.Webcam);
             TwitchChat.UseSharedViewModel(StreamMediaHub.Instance.TwitchChat);
