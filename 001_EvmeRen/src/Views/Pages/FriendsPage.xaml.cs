@@ -67,6 +67,16 @@ namespace EvmeRen.Views.Pages
                 cvm.ReportScrollDistanceFromBottom(scroll.ScrollableHeight - scroll.VerticalOffset);
         }
 
+        // The thread's DataContext is the shown conversation; a jump unpins it, so the older pages it loads stay put.
+        private void MessageThread_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+            => MessageJumpScroller.Follow(e, OnScrollToMessageRequested);
+
+        private void OnScrollToMessageRequested(long messageId)
+        {
+            _stickToBottom = false;
+            MessageJumpScroller.BringIntoView(MessageThreadItems, messageId);
+        }
+
         // Enter sends; Shift+Enter is a newline.
         private async void Composer_PreviewKeyDown(object sender, KeyEventArgs e)
             => await ComposerKeyHandler.HandleAsync(sender, e);

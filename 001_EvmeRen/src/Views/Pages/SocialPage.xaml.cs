@@ -75,6 +75,17 @@ namespace EvmeRen.Views.Pages
             }
         }
 
+        // The thread's DataContext is the shown conversation; its jump requests follow it.
+        private void SocialThreadScroll_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+            => MessageJumpScroller.Follow(e, OnScrollToMessageRequested);
+
+        // Unpin first, so the older pages the jump loaded don't snap the thread back to the bottom.
+        private void OnScrollToMessageRequested(long messageId)
+        {
+            _stickToBottom = false;
+            MessageJumpScroller.BringIntoView(SocialThreadItems, messageId);
+        }
+
         // Enter sends; Shift+Enter is newline.
         private async void SocialComposer_PreviewKeyDown(object sender, KeyEventArgs e)
             => await ComposerKeyHandler.HandleAsync(sender, e);

@@ -30,6 +30,8 @@ namespace EvmeRen.Views.Windows
             Title = conversation.DisplayName;
             _messaging.NewMessageReceived += OnNewMessage;
             _messaging.ReceiptUpdated += OnReceiptUpdated;
+            // A jump unpins the thread, so the older pages it loads don't snap it back to the bottom.
+            conversation.ScrollToMessageRequested += id => { _stickToBottom = false; MessageJumpScroller.BringIntoView(ThreadItems, id); };
             Closed += (_, _) =>
             {
                 _messaging.NewMessageReceived -= OnNewMessage;
