@@ -1,6 +1,8 @@
 using EvmeRen.Helpers;
 using EvmeRen.Helpers.Diagnostics;
 using EvmeRen.Helpers.Localization;
+using EvmeRen.Helpers.Messaging;
+using EvmeRen.Models.Messaging;
 using EvmeRen.Services.Core;
 using EvmeRen.Services.Security;
 using Xunit;
@@ -26,6 +28,19 @@ public class LocalizationTests
         Assert.Equal("pt-BR", LocalizationManager.PersistLanguage("pt-BR"));
         // An unsupported code reads back as nothing saved.
         Assert.Null(LocalizationManager.PersistLanguage("xx"));
+    }
+
+    [Fact]
+    public void KeyedText_ReadsAsEnglishWithItsValue()
+    {
+        // Start-up loads the embedded English table; off Windows its last step, pushing the text
+        // direction to open windows, finds no WPF once the table is in place.
+        LocalizationManager.PersistLanguage("en");
+        try { LocalizationManager.Instance.Initialize(); }
+        catch (FileNotFoundException) when (!OperatingSystem.IsWindows()) { }
+
+        Assert.True(AdminMessageEnvelope.TryParse("{\"t\":\"admin_cr_subj\",\"value\":1500}", out var subject));
+        Assert.Equal("You received 1,500 CR", AdminMessageLocalizer.BuildSubject(subject));
     }
 }
 
