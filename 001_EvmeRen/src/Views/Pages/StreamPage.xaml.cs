@@ -17,6 +17,7 @@ using EvmeRen.Models;
 using EvmeRen.Models.Speedrun;
 using EvmeRen.Services.Speedrun;
 using EvmeRen.Views.Dialogs;
+using EvmeRen.ViewModels.Speedrun;
 using EvmeRen.ViewModels.Stream;
 
 namespace EvmeRen.Views.Pages
@@ -130,6 +131,14 @@ namespace EvmeRen.Views.Pages
             _vm.ConnectStreamRequested += OnConnectStreamRequested;
             _vm.PropertyChanged += OnVmPropertyChanged;
             DataContext = _vm;
+            // The camera and mic controls are the stage editor's media, whose mic callbacks carry
+            // changes to a running stream or recording.
+            try
+            {
+                CameraMicPanel.DataContext = new StageLayoutEditorViewModel(App.Services.GetService<StageThemeService>()!,
+                    App.Services.GetService<SpeedrunDataStore>()!, App.Services.GetService<SpeedrunOverlayStore>()!).Media;
+            }
+            catch { }
 
             // IsVisibleChanged also covers the page being shown again or hidden after it was loaded.
             Loaded += async delegate { try { await _vm.OnShownAsync(); } catch { } UpdateDock(); };
