@@ -76,6 +76,7 @@ public partial class InviteFriendOverlay : UserControl
         // CanCopyLink until it finishes.
         _vm = new ViewModels.Dialogs.InviteFriendViewModel();
         Card.DataContext = _vm;
+        _vm.PropertyChanged += Vm_PropertyChanged;
         _vm.LoadAsync();
 
         Visibility = Visibility.Visible;
@@ -199,6 +200,22 @@ public partial class InviteFriendOverlay : UserControl
     // ───────── Buttons ─────────
 
     private void Close_Click(object sender, RoutedEventArgs e) => Hide();
+
+    // The load fills the fraction after Show, and an empty name means every property changed.
+    private void Vm_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (string.IsNullOrEmpty(e.PropertyName) || e.PropertyName == nameof(_vm.CrProgressFraction))
+            SizeCrFill();
+    }
+
+    private void CrTrack_SizeChanged(object sender, SizeChangedEventArgs e) => SizeCrFill();
+
+    /// <summary>Sizes the CR fill to the track's width times the progress fraction, kept within the track.</summary>
+    private void SizeCrFill()
+    {
+        if (_vm == null) return;
+        CrFill.Width = Math.Max(0, Math.Min(CrTrack.ActualWidth, CrTrack.ActualWidth * _vm.CrProgressFraction));
+    }
 
     // ───────── Copy invite link ─────────
 

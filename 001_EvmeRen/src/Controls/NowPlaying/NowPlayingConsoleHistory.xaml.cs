@@ -6,8 +6,8 @@ namespace EvmeRen.Controls.NowPlaying;
 public partial class NowPlayingConsoleHistory : UserControl
 {
     /// <summary>
-    /// The XAML for this control declares no content, so it renders empty unless children are added
-    /// elsewhere.
+    /// Lists the finished console sessions of the Now Playing view model it inherits as its data
+    /// context.
     /// </summary>
     public NowPlayingConsoleHistory()
     {
