@@ -47,6 +47,12 @@ public class EmulatorManagerWindow : Window
         var progress = new ProgressBar { Height = 6, Maximum = 100, Margin = new Thickness(0, 4, 0, 0) };
         progress.SetBinding(System.Windows.Controls.Primitives.RangeBase.ValueProperty, new Binding(nameof(EmulatorManagerViewModel.InstallProgress)));
 
+        // The selected RetroArch's core for each platform; a missing core has a download button.
+        var cores = new ItemsControl { ItemTemplate = CoreRowTemplate() };
+        cores.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(EmulatorManagerViewModel.PlatformCoreMap)));
+        var coreMap = new ScrollViewer { Content = cores, Width = 280, Margin = new Thickness(8, 0, 0, 0), VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        coreMap.SetBinding(VisibilityProperty, new Binding(nameof(EmulatorManagerViewModel.IsRetroArchSelected)) { Converter = new BooleanToVisibilityConverter() });
+
         var buttons = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
         buttons.Children.Add(Action("Set Up RetroArch", () => _vm.SetupRetroArchAsync()));
         buttons.Children.Add(Action("Make Default", () => _vm.SelectedEmulator is { } e ? _vm.SetDefaultAsync(e) : Task.CompletedTask));
@@ -67,6 +73,8 @@ public class EmulatorManagerWindow : Window
         bottom.Children.Add(pads);
         DockPanel.SetDock(bottom, Dock.Bottom);
         panel.Children.Add(bottom);
+        DockPanel.SetDock(coreMap, Dock.Right);
+        panel.Children.Add(coreMap);
         panel.Children.Add(list);
         Content = panel;
         Loaded += async (_, _) =>
@@ -74,6 +82,45 @@ public class EmulatorManagerWindow : Window
             try { await _vm.LoadAsync(); }
             catch (Exception ex) { Helpers.CrashLogger.Breadcrumb("EmulatorManagerWindow.Load (suppressed): " + ex.Message); }
         };
+    }
+
+    /// <summary>
+    /// A row of the core map: platform and core name, then Installed, or a button that downloads
+    /// the missing core.
+    /// </summary>
+    private DataTemplate CoreRowTemplate()
+    {
+        var row = new FrameworkElementFactory(typeof(DockPanel));
+        row.SetValue(MarginProperty, new Thickness(0, 0, 0, 4));
+        var installed = new FrameworkElementFactory(typeof(TextBlock));
+        installed.SetValue(DockPanel.DockProperty, Dock.Right);
+        installed.SetValue(TextBlock.TextProperty, LocalizationManager.Tr("Installed"));
+        installed.SetBinding(VisibilityProperty, new Binding(nameof(PlatformCoreMapItem.IsInstalled)) { Converter = new BooleanToVisibilityConverter() });
+        var download = new FrameworkElementFactory(typeof(Button));
+        download.SetValue(DockPanel.DockProperty, Dock.Right);
+        download.SetValue(ContentProperty, LocalizationManager.Tr("Download Core"));
+        download.SetValue(PaddingProperty, new Thickness(8, 2, 8, 2));
+        download.SetBinding(VisibilityProperty, new Binding(nameof(PlatformCoreMapItem.IsInstalled)) { Converter = EvmeRen.ViewModels.Pages.BoolToVisibilityInverseConverter.Instance });
+        download.AddHandler(System.Windows.Controls.Primitives.ButtonBase.ClickEvent, new RoutedEventHandler(DownloadCore_Click));
+        var names = new FrameworkElementFactory(typeof(StackPanel));
+        var platform = new FrameworkElementFactory(typeof(TextBlock));
+        platform.SetBinding(TextBlock.TextProperty, new Binding(nameof(PlatformCoreMapItem.PlatformName)));
+        var core = new FrameworkElementFactory(typeof(TextBlock));
+        core.SetValue(TextBlock.ForegroundProperty, System.Windows.Media.Brushes.Gray);
+        core.SetBinding(TextBlock.TextProperty, new Binding(nameof(PlatformCoreMapItem.CoreDisplayName)));
+        names.AppendChild(platform);
+        names.AppendChild(core);
+        row.AppendChild(installed);
+        row.AppendChild(download);
+        row.AppendChild(names);
+        return new DataTemplate { VisualTree = row };
+    }
+
+    private async void DownloadCore_Click(object sender, RoutedEventArgs e)
+    {
+        if (_vm == null || (sender as FrameworkElement)?.DataContext is not PlatformCoreMapItem item) return;
+        try { await _vm.EnsureCoreForPlatformAsync(item.PlatformId); }
+        catch (Exception ex) { Helpers.CrashLogger.Breadcrumb("EmulatorManagerWindow.DownloadCore (suppressed): " + ex.Message); }
     }
 
     private static Button Action(string label, Func<Task> run)
