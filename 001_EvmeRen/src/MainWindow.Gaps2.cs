@@ -525,6 +525,8 @@ namespace EvmeRen
             svc.Changed += (_, _) => Dispatcher.BeginInvoke(new Action(() =>
             {
                 if (BacklogBoardWishlistList != null) BacklogBoardWishlistList.ItemsSource = svc.Snapshot();
+                // An entry added from the open overlay shows in its list too.
+                if (WishlistOverlay?.Visibility == Visibility.Visible) _ = _wishlistViewModel?.LoadAsync();
             }));
         }
 

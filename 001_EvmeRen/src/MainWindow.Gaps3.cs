@@ -470,10 +470,25 @@ namespace EvmeRen
         private void PlatformChips_MouseLeave(object sender, System.Windows.Input.MouseEventArgs e) => CancelChipLongPress();
 
         // ---- Wishlist ----
-        private void BacklogWishlistOpen_Click(object sender, RoutedEventArgs e)
+        // The overlay lists the wishlist through its view model, loaded each time the overlay opens.
+        private EvmeRen.ViewModels.WishlistViewModel? _wishlistViewModel;
+
+        private async void BacklogWishlistOpen_Click(object sender, RoutedEventArgs e)
         {
             EnsureWishlistBound();
             WishlistOverlay.Visibility = Visibility.Visible;
+            var svc = App.Services?.GetService<EvmeRen.Services.Data.WishlistService>();
+            if (svc == null) return;
+            WishlistOverlay.DataContext = _wishlistViewModel ??= new EvmeRen.ViewModels.WishlistViewModel(svc);
+            try { await _wishlistViewModel.LoadAsync(); }
+            catch (Exception ex) { CrashLogger.Breadcrumb("BacklogWishlistOpen_Click (suppressed): " + ex.Message); }
+        }
+
+        private async void WishlistRemove_Click(object sender, RoutedEventArgs e)
+        {
+            if ((sender as FrameworkElement)?.Tag is not string id || _wishlistViewModel == null) return;
+            try { await _wishlistViewModel.RemoveAsync(id); }
+            catch (Exception ex) { CrashLogger.Breadcrumb("WishlistRemove_Click (suppressed): " + ex.Message); }
         }
 
         /// <summary>The pulse page's wishlist card opens the same overlay as the backlog's wishlist button.</summary>

@@ -716,10 +716,9 @@ namespace EvmeRen
             SizeDetailHeroVideoStage();
             if (GameDetailPanel != null) GameDetailPanel.LayoutUpdated += OnDetailHeroVideoLayoutUpdated;
 
-            // Stop can be raised off the UI thread, so cleanup is marshalled back at Background
-            // priority.
-            player.Stopped += () => Dispatcher.BeginInvoke(DispatcherPriority.Background,
-                                                          new Action(StopDetailHeroVideoPlayback));
+            // A stopped player is torn down by HeroVideoScope.OnPlayerStopped, which unhooks it,
+            // clears the stage's Tag and restores the hero around it.
+            player.Stopped += new HeroVideoScope { player = player, owner = this }.OnPlayerStopped;
 
             UiStallProbe.Mark("HeroVideo.Play id=" + video.YouTubeId + " stageVis=" + DetailHeroVideoStage.Visibility
                               + " stageH=" + DetailHeroVideoStage.Height

@@ -54,6 +54,9 @@ namespace EvmeRen.Models
         public bool IsHallOfFame { get; set => Set(ref field, value); }
         public int JournalEntryCount { get; set => Set(ref field, value); }
         public int PlaytimeMinutes { get; set => Set(ref field, value); }
+        /// <summary>PlaytimeMinutes in whole hours: the Mark Complete dialog's Hours Played box.</summary>
+        [System.Text.Json.Serialization.JsonIgnore]
+        public int TotalHoursPlayed { get => PlaytimeMinutes / 60; set => PlaytimeMinutes = value * 60; }
         public double? HltbMainHours { get; set => Set(ref field, value); }
 
         [System.Text.Json.Serialization.JsonIgnore]
@@ -84,6 +87,7 @@ namespace EvmeRen.Models
             field = value;
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
             if (name == nameof(ReleaseDate)) PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(HasKnownReleaseDate)));
+            if (name == nameof(PlaytimeMinutes)) PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(TotalHoursPlayed)));
         }
     }
 
