@@ -65,6 +65,8 @@ public sealed class FriendsPageViewModel : SocialObservableObject, IDisposable
         _presence.OwnStatusChanged  += OnOwnStatusChanged;
         _messaging.NewMessageReceived += OnNewMessage;
         _messaging.ReceiptUpdated     += OnReceiptUpdated;
+        // A pin from a row's menu moves the row between PinnedFriends and the other lists.
+        ConversationStateRegistry.Changed += RebuildLists;
 
         // Routes message-action pushes with access to the open
         // conversation; disposed with this view model.
@@ -91,6 +93,7 @@ public sealed class FriendsPageViewModel : SocialObservableObject, IDisposable
             _presence.OwnStatusChanged      -= OnOwnStatusChanged;
             _messaging.NewMessageReceived   -= OnNewMessage;
             _messaging.ReceiptUpdated       -= OnReceiptUpdated;
+            ConversationStateRegistry.Changed -= RebuildLists;
             // Everything here is wrapped in a catch-all, so a throwing row dispose stops the
             // remaining collections from being disposed.
             _actionPushes?.Dispose();

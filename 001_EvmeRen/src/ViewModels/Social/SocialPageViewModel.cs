@@ -334,6 +334,8 @@ namespace EvmeRen.ViewModels.Social
             _presence.FriendPresenceChanged += OnFriendPresenceChanged;
             _presence.OwnStatusChanged += OnOwnStatusChanged;
             _messaging.NewMessageReceived += OnNewMessage;
+            // A pin from a row's menu moves the row between PinnedFriends and FriendsList.
+            ConversationStateRegistry.Changed += RebuildLists;
             // The router gets a getter rather than a snapshot, so it always sees the conversation
             // that is docked now.
             _actionPushes = new EvmeRen.Helpers.Social.MessageActionPushRouter(
@@ -349,6 +351,7 @@ namespace EvmeRen.ViewModels.Social
                 _presence.FriendPresenceChanged -= OnFriendPresenceChanged;
                 _presence.OwnStatusChanged -= OnOwnStatusChanged;
                 _messaging.NewMessageReceived -= OnNewMessage;
+                ConversationStateRegistry.Changed -= RebuildLists;
                 _actionPushes?.Dispose();
                 _actionPushes = null;
                 // Rows hold their own subscriptions, so they are released along with the
