@@ -852,15 +852,22 @@ public sealed class StageLayoutEditorViewModel : INotifyPropertyChanged
         get
         {
             // Created lazily, with the mic callbacks wired up before initialization starts.
-            if (_media is null)
-            {
-                _media = new EvmeRen.ViewModels.Stream.StreamMediaViewModel();
-                _media.MicLiveToggleRequested = OnStageMicLiveToggle;
-                _media.MicVolumeLiveRequested = OnStageMicVolumeLive;
-                _media.InitializeAsync();
-            }
+            if (_media is null) _media = CreateMedia();
             return _media;
         }
+    }
+
+    /// <summary>
+    /// A camera and mic view model whose mic changes reach a live stream or recording; the Stream
+    /// page takes one without building a whole editor.
+    /// </summary>
+    internal static EvmeRen.ViewModels.Stream.StreamMediaViewModel CreateMedia()
+    {
+        var media = new EvmeRen.ViewModels.Stream.StreamMediaViewModel();
+        media.MicLiveToggleRequested = OnStageMicLiveToggle;
+        media.MicVolumeLiveRequested = OnStageMicVolumeLive;
+        media.InitializeAsync();
+        return media;
     }
 
     private static void OnStageMicLiveToggle(bool on)

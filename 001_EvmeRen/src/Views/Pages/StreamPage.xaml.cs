@@ -131,12 +131,11 @@ namespace EvmeRen.Views.Pages
             _vm.ConnectStreamRequested += OnConnectStreamRequested;
             _vm.PropertyChanged += OnVmPropertyChanged;
             DataContext = _vm;
-            // The camera and mic controls are the stage editor's media, whose mic callbacks carry
-            // changes to a running stream or recording.
+            // The camera and mic controls are the stage editor's kind of media, whose mic callbacks
+            // carry changes to a running stream or recording.
             try
             {
-                CameraMicPanel.DataContext = new StageLayoutEditorViewModel(App.Services.GetService<StageThemeService>()!,
-                    App.Services.GetService<SpeedrunDataStore>()!, App.Services.GetService<SpeedrunOverlayStore>()!).Media;
+                CameraMicPanel.DataContext = StageLayoutEditorViewModel.CreateMedia();
             }
             catch { }
 
