@@ -518,9 +518,14 @@ namespace EvmeRen
             else
             {
                 loadingDispatcher?.Invoke(() => loadingWindow?.ShowStarting());
-                // No gate ran: the account folder was reopened from the pointer before the
-                // language loaded; else resolve it with the saved token (the resolver releases
-                // the latch either way).
+                // No gate ran: reopen the account folder from the pointer the last launch wrote
+                // (with a saved session that was done before the language loaded), else resolve
+                // it with the saved token (the resolver releases the latch either way).
+                if (!hasSavedSession)
+                {
+                    savedUserId = new AccountPointerStore().Read();
+                    if (savedUserId > 0) SettingsService.SetCurrentAccount(savedUserId);
+                }
                 if (!(savedUserId > 0))
                     try { Task.Run(() => new AccountFolderResolver().EnsureAccountResolvedAsync(new ServerAuthBridge().AccessToken)).GetAwaiter().GetResult(); }
                     catch { }
