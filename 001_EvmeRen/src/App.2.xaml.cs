@@ -1488,9 +1488,10 @@ namespace EvmeRen
             }
             catch (Exception ex)
             {
-                // Only the message is written, and only to debug output. A failure here leaves
-                // startup partly wired without any visible error.
+                // The failure is recorded in the crash trace, so a start left partly wired shows
+                // why.
                 Debug.WriteLine($"Service initialization failed: {ex.Message}");
+                CrashLogger.Breadcrumb("Service initialization failed: " + ex);
             }
         }
     }
