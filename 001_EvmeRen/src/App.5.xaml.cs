@@ -338,11 +338,14 @@ namespace EvmeRen
                                 // the main window closes, and startup stops here.
                                 TabShutdownCoordinator.QueueAfterMainWindowClose(new LauncherWindow());
                             }
-                            // Reached when the Velopack deferred update did not succeed, or after
-                            // queuing the launcher. Neither sign-in nor service init runs
-                            // afterward.
-                            closeLoadingForUpdate();
-                            return;
+                            // Reached after queuing the launcher, in which case neither sign-in
+                            // nor service init runs afterward. When the Velopack deferred update
+                            // did not succeed, startup continues so the app window comes up.
+                            if (resumeMode != "Velopack")
+                            {
+                                closeLoadingForUpdate();
+                                return;
+                            }
                         }
                         else
                         {
