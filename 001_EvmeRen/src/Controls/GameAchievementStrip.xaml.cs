@@ -195,7 +195,7 @@ namespace EvmeRen.Controls
                 {
                     break;
                 }
-                node = VisualTreeHelper.GetParent(node);
+                node = (node is Visual || node is System.Windows.Media.Media3D.Visual3D) ? VisualTreeHelper.GetParent(node) : LogicalTreeHelper.GetParent(node);
             }
             return found;
         }
