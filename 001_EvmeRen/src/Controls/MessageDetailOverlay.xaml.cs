@@ -219,7 +219,7 @@ namespace EvmeRen.Controls
                         "var im=document.images,d=1,i;for(i=0;i<im.length;i++){if(!im[i].complete){d=0;break;}}" +
                         "var rd=document.readyState==='complete'?1:0;" +
                         "var de=document.documentElement,b=document.body,r=w.getBoundingClientRect();" +
-                        "var h=Math.max(de?de.scrollHeight:0,b?b.scrollHeight:0,Math.ceil(r.height));" +
+                        "var h=Math.max(b?b.scrollHeight:0,Math.ceil(r.height));" +
                         "return Math.ceil(r.width)+'x'+h+'x'+((d&&rd)?1:0);})()")) ?.Trim('"') ?? "";
                     var parts = res.Split('x');
                     if (parts.Length == 3)
