@@ -55,9 +55,9 @@ public partial class NavAddingIndicator : UserControl
 
         var anim = new DoubleAnimation(1, new Duration(TimeSpan.FromSeconds(0.25)))
         {
-            // With FillBehavior.Stop, Opacity falls back to its base value when the animation
-            // ends; FadeOut reads this to know the next fade starts from that value.
-            FillBehavior = FillBehavior.Stop
+            // With FillBehavior.HoldEnd, Opacity stays at 1 when the animation ends; FadeOut
+            // starts its fade from that held value.
+            FillBehavior = FillBehavior.HoldEnd
         };
         BeginAnimation(OpacityProperty, anim);
     }
