@@ -19,6 +19,9 @@ namespace EvmeRen.Controls.PublicProfile
         private const double CellSize = 9;
         private const double CellGap = 2;
 
+        /// <summary>The range in months the current grid was drawn for.</summary>
+        private int _drawnMonths = -1;
+
         /// <summary>Heat cells come from a preset static palette, frozen once and shared.</summary>
         private static readonly Brush[] Steps = CreateSteps();
 
@@ -81,12 +84,12 @@ namespace EvmeRen.Controls.PublicProfile
 
         // ── Heatmap ───────────────────────────────────────────────────────────────────────────────
 
-        /// <summary>Builds the heatmap on the first load only.</summary>
+        /// <summary>Builds the heatmap on load unless it is already drawn for the current range.</summary>
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
-            // Loaded can fire again after the control is re-attached; an existing grid means the
-            // heatmap is already drawn.
-            if (HeatmapHost.Items.Count > 0) return;
+            // Loaded can fire again after the control is re-attached; an existing grid for the
+            // same range means the heatmap is already drawn.
+            if (HeatmapHost.Items.Count > 0 && _drawnMonths == PublicProfileCustomization.Current.ActivityRangeMonths) return;
             BuildHeatmap();
         }
 
@@ -100,6 +103,7 @@ namespace EvmeRen.Controls.PublicProfile
             // of appending a second one.
             HeatmapHost.Items.Clear();
 
+            _drawnMonths = PublicProfileCustomization.Current.ActivityRangeMonths;
             int weeks = Weeks;
             // Any range other than 3 or 6 is labeled as 12 months, even though Weeks still uses
             // the real value.
