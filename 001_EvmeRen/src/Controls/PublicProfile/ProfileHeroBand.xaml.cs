@@ -89,6 +89,7 @@ public partial class ProfileHeroBand : UserControl
 
     private bool _meterFitsWidth = true;
     private double _nameWidthFactor = 1.0;
+    private AccountDisplayViewModel? _subscribedAccount;
 
     /// <summary>
     /// A new player changes who owns the page, so read-only state is applied before identity and
@@ -118,6 +119,7 @@ public partial class ProfileHeroBand : UserControl
         Design.PropertyChanged += OnDesignChanged;
         var account = Account;
         if (account != null) account.PropertyChanged += OnAccountChanged;
+        _subscribedAccount = account;
         ApplyReadOnly();
         ApplyIdentity();
         ApplyRank();
@@ -128,7 +130,8 @@ public partial class ProfileHeroBand : UserControl
     private void OnUnloaded(object sender, RoutedEventArgs e)
     {
         Design.PropertyChanged -= OnDesignChanged;
-        var account = Account;
+        var account = _subscribedAccount;
+        _subscribedAccount = null;
         if (account != null) account.PropertyChanged -= OnAccountChanged;
     }
 
