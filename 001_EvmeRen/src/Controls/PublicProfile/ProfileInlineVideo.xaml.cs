@@ -70,6 +70,7 @@ public partial class ProfileInlineVideo : UserControl
             var previous = _playing;
             if (previous != null && !ReferenceEquals(previous, this)) previous.Stop();
             _playing = this;
+            UnwatchAnchor();
             _anchor = anchor;
             WatchAnchor();
             WatchScrollers();
