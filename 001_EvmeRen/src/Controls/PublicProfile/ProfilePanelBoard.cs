@@ -132,7 +132,7 @@ namespace EvmeRen.Controls.PublicProfile
         /// clamps the heights, packs them into the slot rects (and, while a
         /// drag is live, the frozen drop-zone rects), then re-measures each
         /// card at its slot height. An unbounded or degenerate width falls back
-        /// to 1280.
+        /// to the last packed width, or 1280 before any pack.
         /// </summary>
         protected override Size MeasureOverride(Size availableSize)
         {
@@ -143,9 +143,10 @@ namespace EvmeRen.Controls.PublicProfile
             if (n == 0) return new Size(0, 0);
 
             _columnCount = Columns < 1 ? 1 : Columns;
-            // INFINITY (or any degenerate probe) borrows the profile's canonical
-            // width.
-            double width = double.IsInfinity(availableSize.Width) || availableSize.Width <= 1 ? 1280.0 : availableSize.Width;
+            // INFINITY (or any degenerate probe) borrows the last packed width,
+            // or the profile's canonical width before any pack.
+            double width = double.IsInfinity(availableSize.Width) || availableSize.Width <= 1
+                ? (_packedForWidth > 1 ? _packedForWidth : 1280.0) : availableSize.Width;
 
             _cellWidth = width / _columnCount;
             // Each card measures at its natural height inside its column width.
