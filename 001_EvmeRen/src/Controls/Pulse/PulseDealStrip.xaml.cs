@@ -250,7 +250,14 @@ public partial class PulseDealStrip : UserControl
     {
         if (d is not PulseDealStrip strip) return;
         var newList = e.NewValue as IReadOnlyList<PulseDealTile>;
-        var visible = newList;
+        var cap = strip.IsExpanded ? ExpandedTileCap : strip.CollapsedRowCapacity;
+        IReadOnlyList<PulseDealTile>? visible = newList;
+        if (newList != null && newList.Count > cap)
+        {
+            var trimmed = new List<PulseDealTile>(cap);
+            for (int i = 0; i < cap; i++) trimmed.Add(newList[i]);
+            visible = trimmed;
+        }
         // A null list is published as-is; both null and empty hide the tile row and show the empty
         // line.
         strip.TilesHost.ItemsSource = visible;
