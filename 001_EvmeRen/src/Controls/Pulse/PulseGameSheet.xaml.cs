@@ -143,6 +143,13 @@ namespace EvmeRen.Controls.Pulse
             catch
             {
                 // Network is best-effort: the card keeps what local data supplied.
+                if (ticket == _detailsTicket && ReferenceEquals(CurrentGame, result)
+                    && ((FrameworkElement)SheetRoot).DataContext is PulseGameSheetState failed)
+                {
+                    _lastLookupPending = false;
+                    failed.Facts = _facts.Build(result, pending: false);
+                    FactsHost.ItemsSource = failed.Facts;
+                }
             }
         }
 
@@ -626,8 +633,8 @@ namespace EvmeRen.Controls.Pulse
                 StoreUrl = StoreUrlFor(result),
                 IsFreeNow = result.IsFreeNow,
             };
-            state.HasDescription = !string.IsNullOrWhiteSpace(state.Description);
-            state.HasStoreUrl = !string.IsNullOrWhiteSpace(state.StoreUrl);
+            ApplyDescription(state, state.Description);
+            ApplyStoreButton(state, state.StoreUrl);
             ApplyWishlistLabel(state, title);
             // The context is replaced, not mutated, on each Show. This new instance is also what a
             // stale details fill checks against.
