@@ -123,8 +123,12 @@ namespace EvmeRen.Controls.Pulse
         {
             // Stopping the previous storyboard first keeps two fades from fighting over Opacity
             // and the Drift offset.
+            double currentOpacity = Opacity;
+            double currentY = Drift.Y;
             _running?.Stop(this);
             _running = null;
+            Opacity = currentOpacity;
+            Drift.Y = currentY;
 
             CubicEase ease = new CubicEase { EasingMode = EasingMode.EaseOut };
             DoubleAnimation opacity = new DoubleAnimation
