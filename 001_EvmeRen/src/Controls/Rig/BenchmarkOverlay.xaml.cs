@@ -22,6 +22,7 @@ public partial class BenchmarkOverlay : UserControl
 
     private bool _previousTopmost;
     private bool _closing;
+    private int _dissolveGen;
 
     // the dissolve: the panel breaks up into small tiles that scatter one by one
     private const int TileStaggerMs = 380;
@@ -147,6 +148,7 @@ public partial class BenchmarkOverlay : UserControl
     // scrim fades out behind it. If no tiles could be built, the panel slides away instead.
     private async Task DissolveAndCloseAsync()
     {
+        int gen = _dissolveGen;
         try
         {
             if (BuildDissolveTiles() > 0)
@@ -155,12 +157,15 @@ public partial class BenchmarkOverlay : UserControl
                 // The 470 ms wait lets the content fade and most tiles cover the card before its
                 // real background is removed. The last tile is fully opaque at 380 + 60 ms.
                 await Task.Delay(470);
+                if (gen != _dissolveGen) return;
                 // the real card gives way to the tiles
                 Card.Background = Brushes.Transparent;
                 Card.BorderThickness = new Thickness(0);
                 await Task.Delay(60);
+                if (gen != _dissolveGen) return;
                 Animate(Scrim, UIElement.OpacityProperty, 1, 0, 340);
                 await Task.Delay(360);
+                if (gen != _dissolveGen) return;
             }
             else
             {
@@ -170,6 +175,7 @@ public partial class BenchmarkOverlay : UserControl
         }
         catch { }
         // This also runs when a tile step throws, so Closed is always raised on the tile path.
+        if (gen != _dissolveGen) return;
         FinishClose();
     }
 
@@ -306,6 +312,7 @@ public partial class BenchmarkOverlay : UserControl
         // The flag is cleared before Closed is raised, so a handler that reopens the panel is not
         // blocked.
         _closing = false;
+        _dissolveGen++;
         try { Closed?.Invoke(this, EventArgs.Empty); } catch { }
     }
 
@@ -746,6 +753,8 @@ public partial class BenchmarkOverlay : UserControl
                 _specs = specs;
             }
             catch { /* the countdown will have run regardless; _specs stays null */ }
+
+            if (_closing || Visibility != Visibility.Visible) return;
 
             TitleText.Text = Tr("BENCHMARKING YOUR PC");
             SubtitleText.Text = Tr("Leave the PC alone until this finishes");
