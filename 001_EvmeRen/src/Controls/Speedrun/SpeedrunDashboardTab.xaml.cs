@@ -105,12 +105,19 @@ public partial class SpeedrunDashboardTab : UserControl, IRecordHotkeySurface
         DataContextChanged += OnDataContextChanged;
         Loaded += (_, _) =>
         {
+            if (_vm == null && DataContext is SpeedrunDashboardViewModel vm)
+            {
+                _vm = vm;
+                _vm.GoldAchieved += OnGoldAchieved;
+                _vm.PropertyChanged += OnVmPropertyChanged;
+            }
             UpdateMirror();
         };
         IsVisibleChanged += (_, _) => UpdateMirror();
         Unloaded += (_, _) =>
         {
-            Detach();
+            if (!IsRecordingNow)
+                Detach();
             _mirror.Unregister();
         };
         InitRecordHotkey();
