@@ -75,12 +75,12 @@ namespace EvmeRen.Controls
             if (!searchTerms.IsEmpty)
                 notes = notes.Where(n =>
                 {
-                    // Each note gets its own match state; title, game, raw RTF and tags are fed
-                    // in, and the note is kept when the state reports a match.
+                    // Each note gets its own match state; title, game, plain body text and tags are
+                    // fed in, and the note is kept when the state reports a match.
                     var state = searchTerms.Begin();
                     state.Add(n.Title);
                     state.Add(n.GameName);
-                    state.Add(n.ContentRtf);
+                    state.Add(RtfToSearchText(n.ContentRtf));
                     state.AddRange(n.Tags);
                     return state.Matched;
                 });
@@ -470,6 +470,23 @@ namespace EvmeRen.Controls
                 // it is a rough cleanup, so some markup can remain.
                 string decoded = System.Text.RegularExpressions.Regex.Replace(rtf, @"\{[^}]*\}|\\[a-z]+\d*\s?", "");
                 return decoded.Length > 120 ? decoded.Substring(0, 120) + "..." : decoded;
+            }
+        }
+
+        private static string RtfToSearchText(string rtf)
+        {
+            if (string.IsNullOrEmpty(rtf)) return string.Empty;
+            try
+            {
+                var flowDoc = new FlowDocument();
+                using var ms = new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(rtf));
+                var range = new System.Windows.Documents.TextRange(flowDoc.ContentStart, flowDoc.ContentEnd);
+                range.Load(ms, System.Windows.DataFormats.Rtf);
+                return range.Text;
+            }
+            catch
+            {
+                return System.Text.RegularExpressions.Regex.Replace(rtf, @"\{[^}]*\}|\\[a-z]+\d*\s?", "");
             }
         }
 
