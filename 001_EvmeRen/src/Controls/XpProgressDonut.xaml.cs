@@ -120,10 +120,12 @@ public partial class XpProgressDonut : UserControl
         // 21.84 and Size 30 gives 9.
         PercentLabel.FontSize = System.Math.Max(9, dSize * 0.21);
 
-        // This is the radius of the stroke centreline. For example, Size 104 and Thickness 11 give
-        // a radius of 46.5, a circumference of about 292.2, and about 26.6 dash units.
-        double radius = (dSize - dThick) / 2;
-        // Thickness at or above Size leaves no ring, so geometry stays not-ready.
+        // This is the radius of the stroke centreline. The Ellipse already insets its stroke by
+        // half the Thickness inside the Margin, so the centreline sits a full Thickness in from
+        // the edge. For example, Size 104 and Thickness 11 give a radius of 41, a circumference
+        // of about 257.6, and about 23.4 dash units.
+        double radius = (dSize - 2 * dThick) / 2;
+        // Thickness at or above half of Size leaves no ring, so geometry stays not-ready.
         if (radius <= 0) return;
         // StrokeDashArray values are multiples of StrokeThickness, so the circumference is divided
         // by Thickness to get dash units.
@@ -170,8 +172,8 @@ public partial class XpProgressDonut : UserControl
             }
             else
             {
-                // For example, with 26.6 units at 50%, the arc is 13.3 units, the dash 12.3 and
-                // the gap 14.3, so dash plus gap equals one full turn.
+                // For example, with 23.4 units at 50%, the arc is 11.7 units, the dash 10.7 and
+                // the gap 12.7, so dash plus gap equals one full turn.
                 double arcUnits = _totalUnits * (p / 100.0);
                 // Slightly shorter dash than the arc length so the dash never
                 // overlaps its own start at the 12 o'clock anchor.
