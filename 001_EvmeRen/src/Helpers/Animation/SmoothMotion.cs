@@ -161,8 +161,9 @@ public static class SmoothMotion
     /// cache released (and <paramref name="onRelease"/> invoked) when the
     /// storyboard completes.
     ///
-    /// The pending subscriber is dropped when it fires, when the element is
-    /// unloaded, or when another transition claims the element.
+    /// The pending subscriber is dropped when it fires or when another
+    /// transition claims the element. It is paused while the element is
+    /// unloaded and resumes when the element is loaded again.
     /// </summary>
     public static void PlayEntrance(
         FrameworkElement element,
@@ -205,9 +206,11 @@ public static class SmoothMotion
             // replaced entry is ignored even if a stale tick still arrives.
             pending.Tick = (_, _) => OnEntranceFrame(element);
 
-            // Also unsubscribe if the element gets unloaded mid-settle.
-            pending.Unloaded = (_, _) => CancelPendingEntrance(element);
+            // Pause the settle if the element gets unloaded mid-settle, and resume it when loaded again.
+            pending.Unloaded = (_, _) => { CompositionTarget.Rendering -= pending.Tick; pending.FramesLeft = 2; };
             element.Unloaded += pending.Unloaded;
+            pending.Loaded = (_, _) => { CompositionTarget.Rendering -= pending.Tick; CompositionTarget.Rendering += pending.Tick; };
+            element.Loaded += pending.Loaded;
 
             // Rendering is a static event, so this subscription keeps the element alive until
             // CancelPendingEntrance removes it.
@@ -245,6 +248,7 @@ public static class SmoothMotion
         public int FramesLeft;
         public EventHandler? Tick;
         public RoutedEventHandler? Unloaded;
+        public RoutedEventHandler? Loaded;
     }
 
     public static void CancelPendingEntrance(FrameworkElement element)
@@ -259,6 +263,8 @@ public static class SmoothMotion
                 { try { CompositionTarget.Rendering -= pending.Tick; } catch { /* */ } }
             if (pending.Unloaded != null)
                 { try { element.Unloaded -= pending.Unloaded; } catch { /* */ } }
+            if (pending.Loaded != null)
+                { try { element.Loaded -= pending.Loaded; } catch { /* */ } }
         }
         catch { /* */ }
     }
