@@ -175,12 +175,16 @@ public static class GlobalClickBounce
 
     private static void EnsureScaleTransform(UIElement el)
     {
+        // Any other render transform, such as a TranslateTransform or a TransformGroup, is
+        // left in place, and that element gets no bounce.
+        if (el.RenderTransform is not null && el.RenderTransform is not ScaleTransform &&
+            el.RenderTransform != Transform.Identity)
+            return;
+
         // Set the render transform origin to the element's centre so the
         // scale radiates outward from the middle.
         el.RenderTransformOrigin = new System.Windows.Point(0.5, 0.5);
 
-        // Any other render transform, such as a TranslateTransform or a TransformGroup, is
-        // replaced by a fresh ScaleTransform. Its earlier offset is lost.
         if (el.RenderTransform is not ScaleTransform ||
             el.RenderTransform == Transform.Identity)
         {
