@@ -43,7 +43,7 @@ public sealed class KeySplineEase : EasingFunctionBase
     {
         X1 = 0.05, Y1 = 0.7,
         X2 = 0.1,  Y2 = 1.0,
-        EasingMode = EasingMode.EaseOut
+        EasingMode = EasingMode.EaseIn
     };
 
     /// <summary>Material "standard accelerate" curve — recommended for exits.</summary>
@@ -133,4 +133,37 @@ public sealed class KeySplineEase : EasingFunctionBase
     /// dependency properties.
     /// </summary>
     protected override Freezable CreateInstanceCore() => new KeySplineEase();
+
+    protected override void CloneCore(Freezable sourceFreezable)
+    {
+        base.CloneCore(sourceFreezable);
+        CopyPoints(sourceFreezable);
+    }
+
+    protected override void CloneCurrentValueCore(Freezable sourceFreezable)
+    {
+        base.CloneCurrentValueCore(sourceFreezable);
+        CopyPoints(sourceFreezable);
+    }
+
+    protected override void GetAsFrozenCore(Freezable sourceFreezable)
+    {
+        base.GetAsFrozenCore(sourceFreezable);
+        CopyPoints(sourceFreezable);
+    }
+
+    protected override void GetCurrentValueAsFrozenCore(Freezable sourceFreezable)
+    {
+        base.GetCurrentValueAsFrozenCore(sourceFreezable);
+        CopyPoints(sourceFreezable);
+    }
+
+    private void CopyPoints(Freezable sourceFreezable)
+    {
+        var source = (KeySplineEase)sourceFreezable;
+        X1 = source.X1;
+        Y1 = source.Y1;
+        X2 = source.X2;
+        Y2 = source.Y2;
+    }
 }
