@@ -330,6 +330,7 @@ public static class Motion
                 element.Opacity = finalTo;
                 onComplete?.Invoke();
             };
+            element.Opacity = from;
             element.BeginAnimation(UIElement.OpacityProperty, animation);
         }
         catch (Exception ex)
