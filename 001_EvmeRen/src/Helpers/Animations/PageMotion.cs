@@ -46,6 +46,7 @@ namespace EvmeRen.Helpers.Animations
                 // The snap path must undo whatever an animated Navigate left behind: zero opacity,
                 // 0.96 scale or a slide offset.
                 incoming.Visibility = Visibility.Visible;
+                incoming.IsEnabled = true;
                 incoming.Opacity = 1.0;
                 incoming.IsHitTestVisible = true;
                 scale.ScaleX = 1.0; scale.ScaleY = 1.0;
