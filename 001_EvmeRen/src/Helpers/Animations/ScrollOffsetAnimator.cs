@@ -64,8 +64,8 @@ namespace EvmeRen.Helpers.Animations
         {
             if (scroller is null) return;
             // Removing the animation stops scrolling at wherever the scroller currently is; the
-            // offset is not written again.
-            try { scroller.BeginAnimation(OffsetProperty, null); } catch { }
+            // base value is first set to the current animated offset so it is not reverted.
+            try { SetOffset(scroller, GetOffset(scroller)); scroller.BeginAnimation(OffsetProperty, null); } catch { }
         }
     }
 }
