@@ -51,8 +51,8 @@ namespace EvmeRen.Helpers.Animations
         protected override Freezable CreateInstanceCore()
         {
             // A Freezable subclass has to return its own type here; Damping and Stiffness are
-            // plain CLR properties, so a clone starts with the default values.
-            return new SpringEase();
+            // plain CLR properties, so they are copied onto the new instance explicitly.
+            return new SpringEase { Damping = Damping, Stiffness = Stiffness };
         }
     }
 }
