@@ -200,6 +200,13 @@ namespace EvmeRen.Helpers.Animations
             }
 
             border.IsVisibleChanged += (_, _) => UpdateAnimation();
+            // Restores the static subscription and the sparks when the border returns to the tree.
+            border.Loaded += (_, _) =>
+            {
+                PerformanceSettings.Changed -= onPerfChanged;
+                PerformanceSettings.Changed += onPerfChanged;
+                UpdateAnimation();
+            };
             // Stops the sparks and drops the static subscription when the border leaves the tree.
             border.Unloaded += (_, _) =>
             {
