@@ -160,7 +160,7 @@ namespace EvmeRen.Helpers.Animations
                 {
                     window.SetValue(IsClosingProperty, false);
                     // Unsubscribes before closing so the final close is not cancelled and animated
-                    // again. After this the window no longer animates on close.
+                    // again. If another handler vetoes that close, the window is restored below.
                     window.Closing -= OnWindowClosing;
                     var result = (bool?)window.GetValue(SavedDialogResultProperty);
                     try
@@ -176,6 +176,16 @@ namespace EvmeRen.Helpers.Animations
                     catch
                     {
                         try { window.Close(); } catch { }
+                    }
+
+                    // The window is still shown when the close was vetoed: make the content
+                    // visible again and animate the next close.
+                    if (PresentationSource.FromVisual(window) != null)
+                    {
+                        root.Opacity = 1;
+                        scale.ScaleX = 1;
+                        scale.ScaleY = 1;
+                        window.Closing += OnWindowClosing;
                     }
                 },
                 DispatcherPriority.Send);
