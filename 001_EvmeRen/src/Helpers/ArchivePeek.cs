@@ -48,9 +48,8 @@ namespace EvmeRen.Helpers
                 // Needs at least 3 entries in total because of the final check.
                 if (zip.Entries.Count < 2) return false;
 
-                // True if any entry has one of these extensions or none, despite the "all" in the
-                // name.
-                bool allShortGameChipLikeNames = zip.Entries.Any(e =>
+                // True if every entry has one of these extensions or none.
+                bool allShortGameChipLikeNames = zip.Entries.All(e =>
                 {
                     string name = e.FullName;
                     string ext2 = Path.GetExtension(name).ToLowerInvariant();
