@@ -54,10 +54,19 @@ public static class AvatarDownloadCache
 
             await using Stream srcStream = await resp.Content.ReadAsStreamAsync(ct);
             // File.Create truncates an existing zero-length file. If the copy fails after this
-            // point, a partial file can be left behind and, if non-empty, is served from cache
-            // later.
-            await using FileStream fs = File.Create(dest);
-            await srcStream.CopyToAsync(fs, ct);
+            // point, the partial file is deleted so it is not served from cache later.
+            try
+            {
+                await using (FileStream fs = File.Create(dest))
+                {
+                    await srcStream.CopyToAsync(fs, ct);
+                }
+            }
+            catch
+            {
+                try { File.Delete(dest); } catch { }
+                throw;
+            }
 
             return dest;
         }
