@@ -144,13 +144,19 @@ namespace EvmeRen.Helpers
         private static bool IsOverOwnScrollBar(ScrollViewer scrollViewer, DependencyObject? originalSource)
             => ReferenceEquals(OwningScrollViewerOfHoveredScrollBar(originalSource), scrollViewer);
 
+        // Visual nodes use the visual parent; content elements such as a Run use the logical parent.
+        private static DependencyObject? ParentOf(DependencyObject node)
+            => node is Visual || node is System.Windows.Media.Media3D.Visual3D
+                ? VisualTreeHelper.GetParent(node)
+                : LogicalTreeHelper.GetParent(node);
+
         // Walks up from the hovered element to the nearest ScrollViewer. Returns that viewer
         // only if the walk passed through a ScrollBar on the way, i.e. the wheel is over the
         // viewer's own scrollbar; otherwise null.
         private static ScrollViewer? OwningScrollViewerOfHoveredScrollBar(DependencyObject? originalSource)
         {
             bool passedScrollBar = false;
-            for (var node = originalSource; node is not null; node = VisualTreeHelper.GetParent(node))
+            for (var node = originalSource; node is not null; node = ParentOf(node))
             {
                 if (node is ScrollBar) passedScrollBar = true;
                 // The first ScrollViewer found ends the walk, so a scrollbar belonging to an outer
