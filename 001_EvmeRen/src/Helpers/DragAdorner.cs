@@ -30,6 +30,7 @@ namespace EvmeRen.Helpers
                 Opacity = 0.78,
                 Fill = new VisualBrush(dragVisual),
             };
+            AddVisualChild(_ghost);
         }
 
         /// <summary>Moves the ghost to the given position and refreshes the layer.</summary>
