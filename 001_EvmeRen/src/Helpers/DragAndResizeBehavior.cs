@@ -111,6 +111,12 @@ namespace EvmeRen.Helpers
                 if ((bool)e.NewValue)
                 {
                     element.Loaded += Element_Loaded;
+                    if (element.IsLoaded)
+                    {
+                        AddAdorner(element);
+                        element.Unloaded -= Element_Unloaded;
+                        element.Unloaded += Element_Unloaded;
+                    }
                 }
                 else
                 {
