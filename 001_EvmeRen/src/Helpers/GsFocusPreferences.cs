@@ -60,6 +60,14 @@ namespace EvmeRen.Helpers
                             _cache = JsonSerializer.Deserialize<Dictionary<string, string>>(json);
                     }
                 }
+                catch (System.Exception ex) when (ex is IOException || ex is System.UnauthorizedAccessException)
+                {
+                    // The file is there but could not be read right now: hand back a temporary
+                    // dictionary and leave the cache unset, so nothing is written over the file
+                    // and the next access reads it again.
+                    _cache = null;
+                    return new Dictionary<string, string>(System.StringComparer.Ordinal);
+                }
                 catch { _cache = null; }
                 // The deserialized dictionary uses the default comparer, and the fresh one is
                 // built with Ordinal, so keys are case-sensitive on both paths.
