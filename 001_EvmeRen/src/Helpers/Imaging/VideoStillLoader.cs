@@ -155,14 +155,14 @@ namespace EvmeRen.Helpers.Imaging
                     return bmp;
                 });
             }
-            catch { return null; }
+            catch { TryDelete(file); return null; }
 
             // Null or a non-bitmap result from the gate counts as a failure.
-            if (decoded is not BitmapSource bitmap) return null;
+            if (decoded is not BitmapSource bitmap) { TryDelete(file); return null; }
 
             // A body can decode and still be a tiny placeholder, so the decoded
             // frame is measured too.
-            if (bitmap.PixelWidth < MinimumRealWidthPx) return null;
+            if (bitmap.PixelWidth < MinimumRealWidthPx) { TryDelete(file); return null; }
 
             return decoded;
         }
@@ -177,6 +177,11 @@ namespace EvmeRen.Helpers.Imaging
                 return Convert.ToHexString(h, 0, 12) + ".jpg";
             }
             catch { return Math.Abs(url.GetHashCode()) + ".jpg"; }
+        }
+
+        private static void TryDelete(string file)
+        {
+            try { File.Delete(file); } catch { }
         }
     }
 }
