@@ -37,9 +37,11 @@ public sealed class IsolatedSettingsStore
 
             if (File.Exists(FilePath))
             {
-                // A file that exists but cannot be read or parsed gives an empty store rather than
-                // falling back to migration.
-                _cache = ReadFromDisk(FilePath) ?? new Dictionary<string, object?>(StringComparer.Ordinal);
+                // A file that exists but cannot be read or parsed gives an empty, uncached view rather
+                // than falling back to migration; the next call reads the file again.
+                var loaded = ReadFromDisk(FilePath);
+                if (loaded == null) return new Dictionary<string, object?>(StringComparer.Ordinal);
+                _cache = loaded;
                 return _cache;
             }
 
@@ -87,9 +89,9 @@ public sealed class IsolatedSettingsStore
                     case JsonValueKind.Number: dict[prop.Name] = prop.Value.GetDouble(); break;
                     case JsonValueKind.Array:
                         var lst = new List<string>();
-                        // Each array item is read as a string; a non-string item throws and makes
-                        // the whole read return null.
-                        foreach (var item in prop.Value.EnumerateArray()) lst.Add(item.GetString() ?? "");
+                        // Each array item is read as a string; a non-string item is kept as its raw
+                        // JSON text.
+                        foreach (var item in prop.Value.EnumerateArray()) lst.Add(item.ValueKind == JsonValueKind.String ? item.GetString() ?? "" : item.GetRawText());
                         dict[prop.Name] = lst;
                         break;
                     case JsonValueKind.Null: dict[prop.Name] = null; break;
@@ -145,13 +147,15 @@ public sealed class IsolatedSettingsStore
         {
             var dict = Load();
             dict[key] = value;
-            Persist(dict);
+            // Nothing is written while an existing file could not be read.
+            if (_cache != null) Persist(dict);
         }
     }
 
     public void SetMany(IEnumerable<KeyValuePair<string, object?>> values)
     {
-        // Entries with an empty key are skipped, and nothing is written when no entry was applied.
+        // Entries with an empty key are skipped, and nothing is written when no entry was applied
+        // or an existing file could not be read.
         if (values is null) return;
         lock (_lock)
         {
@@ -163,7 +167,7 @@ public sealed class IsolatedSettingsStore
                 dict[kv.Key] = kv.Value;
                 touched = true;
             }
-            if (touched) Persist(dict);
+            if (touched && _cache != null) Persist(dict);
         }
     }
 
