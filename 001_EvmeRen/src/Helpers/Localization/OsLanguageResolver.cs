@@ -27,8 +27,12 @@ namespace EvmeRen.Helpers.Localization
                 var ui = uiCulture ?? CultureInfo.CurrentUICulture;
                 var fmt = formatCulture ?? CultureInfo.CurrentCulture;
 
-                // 1. Exact full code, UI first then format.
-                var exact = ExactMatch(ui.Name) ?? ExactMatch(fmt.Name);
+                // 1. Exact full code, UI first, then format when it shares the UI language
+                //    or the UI language has no supported match.
+                var exact = ExactMatch(ui.Name)
+                            ?? (string.Equals(fmt.TwoLetterISOLanguageName, ui.TwoLetterISOLanguageName, StringComparison.OrdinalIgnoreCase)
+                                || (ResolveRegionVariant(ui, fmt) == null && ExactMatch(ui.TwoLetterISOLanguageName) == null)
+                                ? ExactMatch(fmt.Name) : null);
                 if (exact != null)
                     return exact;
 
