@@ -31,8 +31,8 @@ namespace EvmeRen.Helpers.Retro
             if (service == null || _attached) return;
             _attached = true;
 
-            service.AddsDetected += (_, r) => OnAdds(r.Items);
-            service.MissingDetected += (_, r) => OnMissing(r.Items);
+            service.AddsDetected += (_, r) => Application.Current?.Dispatcher.InvokeAsync(() => OnAdds(r.Items));
+            service.MissingDetected += (_, r) => Application.Current?.Dispatcher.InvokeAsync(() => OnMissing(r.Items));
             service.RenamesDetected += (_, r) => OpenModal(RomReconcileKind.Renamed, r.Items);
         }
 
