@@ -105,8 +105,9 @@ public static class RomNameParser
 
     public static string GetMultiDiscGroupKey(ParsedRomName parsed)
     {
-        // Disc tags are already gone from CleanTitle, so every disc of one game shares this key.
-        return parsed.CleanTitle.ToLowerInvariant().Trim();
+        // Disc tags are already gone from CleanTitle and Subtitle, so every disc of one release
+        // (same title, subtitle and region) shares this key.
+        return $"{parsed.CleanTitle}|{parsed.Subtitle}|{parsed.Region}".ToLowerInvariant().Trim();
     }
 
     public static List<List<string>> GroupMultiDiscFiles(IEnumerable<string> filePaths)
