@@ -123,10 +123,9 @@ namespace EvmeRen.Helpers
             if (sender is Rectangle handle)
             {
                 _isResizing = true;
-                // The start point is taken relative to the element itself. The element moves while
-                // dragging from the top or left, so later points are measured against the moving
-                // element.
-                _startPoint = e.GetPosition(_adornedElement);
+                // The start point is taken relative to the element's container, which stays put
+                // while the element moves during a drag from the top or left.
+                _startPoint = e.GetPosition(_adornedElement.Parent as IInputElement);
                 _originalWidth = double.IsNaN(_adornedElement.Width) ? _adornedElement.ActualWidth : _adornedElement.Width;
                 _originalHeight = double.IsNaN(_adornedElement.Height) ? _adornedElement.ActualHeight : _adornedElement.Height;
                 // An element with no Canvas.Left or Canvas.Top is treated as sitting at 0.
@@ -169,7 +168,7 @@ namespace EvmeRen.Helpers
         {
             if (_isResizing && sender is Rectangle handle)
             {
-                var currentPoint = e.GetPosition(_adornedElement);
+                var currentPoint = e.GetPosition(_adornedElement.Parent as IInputElement);
                 double deltaX = currentPoint.X - _startPoint.X;
                 double deltaY = currentPoint.Y - _startPoint.Y;
 
@@ -297,16 +296,16 @@ namespace EvmeRen.Helpers
             double width = _adornedElement.ActualWidth;
             double height = _adornedElement.ActualHeight;
 
-            // All handles are collapsed before being placed, so none of them draw or take clicks.
+            // All handles are made visible before being placed, so they draw and take clicks.
             // A drag can only start on a handle that is visible.
-            _topLeftHandle.Visibility = Visibility.Collapsed;
-            _topRightHandle.Visibility = Visibility.Collapsed;
-            _topHandle.Visibility = Visibility.Collapsed;
-            _bottomLeftHandle.Visibility = Visibility.Collapsed;
-            _bottomRightHandle.Visibility = Visibility.Collapsed;
-            _bottomHandle.Visibility = Visibility.Collapsed;
-            _leftHandle.Visibility = Visibility.Collapsed;
-            _rightHandle.Visibility = Visibility.Collapsed;
+            _topLeftHandle.Visibility = Visibility.Visible;
+            _topRightHandle.Visibility = Visibility.Visible;
+            _topHandle.Visibility = Visibility.Visible;
+            _bottomLeftHandle.Visibility = Visibility.Visible;
+            _bottomRightHandle.Visibility = Visibility.Visible;
+            _bottomHandle.Visibility = Visibility.Visible;
+            _leftHandle.Visibility = Visibility.Visible;
+            _rightHandle.Visibility = Visibility.Visible;
 
             // Each handle is centred on its corner or edge midpoint, half outside the element.
             // Example: on a 100-wide element, the top handle sits at (100-8)/2 = 46.
