@@ -129,10 +129,9 @@ public static class ConversationContextMenuBuilder
     private static void AddMuteDuration(MenuItem parent, FriendListItemViewModel row, string label, TimeSpan? span)
     {
         var item = new MenuItem { Header = label };
-        // The expiry is computed when the menu is built, not when clicked, so a menu left open an
-        // hour before clicking mutes for an hour less. Forever uses DateTime.MaxValue.
-        var until = span == null ? DateTime.MaxValue : DateTime.UtcNow + span.Value;
-        item.Click += (_, _) => Apply(row, mutedUntilUtc: until);
+        // The expiry is computed when the item is clicked. Forever uses DateTime.MaxValue.
+        item.Click += (_, _) => Apply(row,
+            mutedUntilUtc: span == null ? DateTime.MaxValue : DateTime.UtcNow + span.Value);
         parent.Items.Add(item);
     }
 
