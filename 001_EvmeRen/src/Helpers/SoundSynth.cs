@@ -191,6 +191,7 @@ public static class SoundSynth
     public static void LaserZap(double[] buf, double startSec, double dur, double amp)
     {
         int start = Samples(startSec), n = Samples(dur);
+        double phase = 0.0;
         for (int i = 0; i < n && start + i < buf.Length; i++)
         {
             double t = i / (double)SampleRate;
@@ -198,7 +199,7 @@ public static class SoundSynth
             double f0 = 2400, f1 = 600;
             double rt = t / dur;
             double freq = f0 + (f1 - f0) * rt * rt;
-            double phase = 2 * System.Math.PI * freq * t;
+            phase += 2 * System.Math.PI * freq / SampleRate;
             buf[start + i] += amp * env * System.Math.Sin(phase);
         }
     }
