@@ -71,13 +71,13 @@ public static class StreamCanvasGeometry
         const double MinGame = 2.0;
         // Both sides shrink by the same factor k, keeping their ratio. With W 100 and desired 80 +
         // 40, k = 98/120, giving about 65.3 + 32.7 and a 2 px game.
-        if (desiredL + desiredR > W - MinGame)
+        if (desiredL + desiredR > 0 && desiredL + desiredR > W - MinGame)
         {
             double k = (W - MinGame) / (desiredL + desiredR);
             desiredL *= k; desiredR *= k;
         }
         // Same proportional shrink on the vertical axis; it is independent of the horizontal one.
-        if (desiredT + desiredB > H - MinGame)
+        if (desiredT + desiredB > 0 && desiredT + desiredB > H - MinGame)
         {
             double k = (H - MinGame) / (desiredT + desiredB);
             desiredT *= k; desiredB *= k;
