@@ -13,6 +13,7 @@ namespace EvmeRen.Helpers;
 public static class SpeedrunContainerLayoutStore
 {
     private static readonly object _lock = new();
+    private static volatile bool _pullPending;
 
     // Backup-only settings keys, read once when migrating to the file layout.
     private const string LegacySplitsX = "Speedrun.ContainerSplitsX";
@@ -114,8 +115,8 @@ public static class SpeedrunContainerLayoutStore
             return Normalize(new State());
         }
 
-        // There is no file yet, so the old settings keys are read once. The Write below creates
-        // the file, and later reads take the file branch and never return here.
+        // There is no file yet, so the old settings keys are read. Unless a server pull is still
+        // pending, the Write below creates the file, and later reads take the file branch.
         var migrated = new State();
         try
         {
@@ -134,6 +135,7 @@ public static class SpeedrunContainerLayoutStore
         migrated.ShowRightSide = true;
         migrated.ShowTopSide = false;
         migrated.ShowBottomSide = false;
+        if (_pullPending) return Normalize(migrated);
         Write(migrated);
         return Normalize(migrated);
     }
@@ -281,6 +283,7 @@ public static class SpeedrunContainerLayoutStore
             });
             return;
         }
+        _pullPending = true;
         _ = System.Threading.Tasks.Task.Run(async () =>
         {
             try
@@ -302,6 +305,7 @@ public static class SpeedrunContainerLayoutStore
                 }
             }
             catch { }
+            finally { _pullPending = false; }
         });
     }
 
