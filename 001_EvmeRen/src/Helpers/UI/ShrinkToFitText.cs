@@ -120,9 +120,16 @@ namespace EvmeRen.Helpers.UI
                     tb.SetValue(BaseFontSizeProperty, baseSize);
                 }
 
-                // Prefer the source text; fall back to the live text if we haven't seen one yet.
+                // Use the live text and store it as the source text, unless the live text is the
+                // fallback we wrote; then keep the stored source text.
                 string source = (string)tb.GetValue(SourceTextProperty);
-                if (string.IsNullOrEmpty(source)) source = tb.Text ?? string.Empty;
+                string live = tb.Text ?? string.Empty;
+                string currentFallback = GetFallbackText(tb) ?? string.Empty;
+                if (string.IsNullOrEmpty(source) || currentFallback.Length == 0 || !string.Equals(live, currentFallback, StringComparison.Ordinal))
+                {
+                    source = live;
+                    tb.SetValue(SourceTextProperty, source);
+                }
                 if (string.IsNullOrEmpty(source))
                 {
                     tb.FontSize = baseSize;
@@ -191,7 +198,7 @@ namespace EvmeRen.Helpers.UI
             // SelfWrite stays set across the write so that a TargetUpdated raised during it is
             // ignored.
             tb.SetValue(SelfWriteProperty, true);
-            try { tb.Text = text; }
+            try { tb.SetCurrentValue(TextBlock.TextProperty, text); }
             finally { tb.SetValue(SelfWriteProperty, false); }
         }
     }
