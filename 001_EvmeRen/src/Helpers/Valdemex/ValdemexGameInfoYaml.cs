@@ -84,7 +84,7 @@ namespace EvmeRen.Helpers.Valdemex
         private static string FindFirstScalar(string yaml, string key)
         {
             // Tolerates "- name:" index entries; idx `name: {}` / `sort_string: ""` yield "".
-            var rx = new Regex("(?m)^\\s*(?:-\\s+)?" + Regex.Escape(key) + "\\s*:\\s*(.*?)\\s*$");
+            var rx = new Regex("(?m)^\\s*(?:-\\s+)?" + Regex.Escape(key) + "\\s*:[ \\t]*(.*?)\\s*$");
             for (var m = rx.Match(yaml); m.Success; m = m.NextMatch())
             {
                 string raw = m.Groups[1].Value;
