@@ -68,9 +68,10 @@ namespace EvmeRen.Helpers.Win32
                 // The style is set to WS_CHILD before SetParent so the window becomes a real
                 // child, with coordinates relative to the parent.
                 SetWindowLong(child, GWL_STYLE, newStyle);
-                // SetParent returns the previous parent, or zero on failure; in both cases that
-                // value is stored.
+                // SetParent returns the previous parent, or zero on failure; a zero result is told
+                // apart from a top-level original by checking the parent actually changed.
                 IntPtr prev = SetParent(child, parent);
+                if (prev == IntPtr.Zero && GetParent(child) != parent) { SetWindowLong(child, GWL_STYLE, oldStyle); return null; }
                 state.OriginalParent = prev;
                 // FRAMECHANGED so the new styles actually take effect.
                 SetWindowPos(child, HWND_TOP, 0, 0, 0, 0, SWP_NOSIZE | SWP_NOMOVE | SWP_NOZORDER | SWP_NOACTIVATE | SWP_FRAMECHANGED);
@@ -180,7 +181,7 @@ namespace EvmeRen.Helpers.Win32
                 SetWindowLong(child, GWL_STYLE, newStyle);
                 // SetParent is called only for a true child, since SetParent(zero) on a top-level
                 // window would gain nothing.
-                if (GetParent(child) != IntPtr.Zero)
+                if ((oldStyle & WS_CHILD) != 0)
                     SetParent(child, IntPtr.Zero);
                 // The owner is set after detaching; doing it while the window is still a child
                 // would set its parent instead.
