@@ -687,6 +687,7 @@ namespace EvmeRen
                     // next show starts from a known state.
                     fadeOutSb.Completed += (_, _) =>
                     {
+                        if (!ReferenceEquals(NotificationTimerService.FullscreenNotificationTextTimer, timer)) return;
                         ViewModel.IsNotificationVisible = false;
                         NotificationText.Visibility = Visibility.Collapsed;
                         NotificationText.Opacity = 1;
