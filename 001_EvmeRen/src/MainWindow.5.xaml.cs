@@ -284,10 +284,11 @@ namespace EvmeRen
         private void DataGrid_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) {
             if (!(sender is DataGrid grid) || e == null) return;
             DependencyObject source = e.OriginalSource as DependencyObject;
-            // A click on any Image or Border between the hit element and the root leaves selection
-            // alone, so thumbnails and framed parts of a row keep their own click handling.
-            for (DependencyObject node = source; node != null; node = VisualTreeHelper.GetParent(node)) {
-                if (node is Image || node is Border) return;
+            // A click on any Image or Border between the hit element and its row, other than the
+            // row's and cells' own template borders, leaves selection alone, so thumbnails and
+            // framed parts of a row keep their own click handling.
+            for (DependencyObject node = source; node != null && !(node is DataGridRow); node = VisualTreeHelper.GetParent(node)) {
+                if (node is Image || (node is Border border && !(border.TemplatedParent is DataGridCell) && !(border.TemplatedParent is DataGridRow))) return;
             }
             // Only the nearest enclosing DataGridRow counts; the method returns on the first one
             // found whether or not it deselects.
