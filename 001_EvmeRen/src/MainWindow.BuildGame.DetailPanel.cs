@@ -134,7 +134,13 @@ namespace EvmeRen
                 // ID is preferred and AppId is the fallback; the same key is used for the removal
                 // fee lookup below.
                 string gameId = game.ID ?? game.AppId;
-                completedSvc.LoadAsync();
+                // Not waited on here (the load finishes on this thread, so blocking would hang):
+                // before the first load ends, the button is set again once it has.
+                var load = completedSvc.LoadAsync();
+                if (!load.IsCompleted)
+                    _ = load.ContinueWith(_ => Dispatcher.BeginInvoke(new Action(() =>
+                        { if (ReferenceEquals(_lastDetailPanelGame, game)) UpdateMarkCompleteButtonState(game); })),
+                        TaskContinuationOptions.OnlyOnRanToCompletion);
                 alreadyCompleted = completedSvc.IsAlreadyCompleted(gameId);
             }
 
