@@ -100,9 +100,13 @@ public partial class MainWindow
         var walletSvc = App.Services.GetService<WalletService>();
         if (completedSvc == null) return;
 
-        // The returned task is neither awaited nor stored, so the completed-state check below may
-        // run before this load finishes.
-        completedSvc.LoadAsync();
+        // Not waited on here (the load finishes on this thread, so blocking would hang): before
+        // the first load ends, the menu is filled again once it has, if it is still open.
+        var load = completedSvc.LoadAsync();
+        if (!load.IsCompleted)
+            _ = load.ContinueWith(_ => Dispatcher.BeginInvoke(new Action(() =>
+                { if (ctx.IsOpen) PcGamesCtxMenu_Opened(ctx, e); })),
+                TaskContinuationOptions.OnlyOnRanToCompletion);
         // key comes from ID or else AppId and is passed on with the null-forgiving operator; if
         // both are null, a null key reaches the service.
         var alreadyComp    = completedSvc.IsAlreadyCompleted(key!);
@@ -591,9 +595,9 @@ public partial class MainWindow
         }
         catch
         {
-            // If the snapshot fails, a direct copy is tried next, and if that also fails an empty
-            // list is returned. The write then goes ahead with whatever the list holds.
-            try { return SnapshotPersistable(collection); } catch { return new List<GameData>(); }
+            // If the snapshot fails, a direct copy is tried next, and if that also fails the
+            // exception propagates and no write is made, so the saved file is kept.
+            return SnapshotPersistable(collection);
         }
     }
 
