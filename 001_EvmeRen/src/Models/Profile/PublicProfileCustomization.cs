@@ -546,7 +546,7 @@ public sealed class PublicProfileCustomization : INotifyPropertyChanged
     {
         if (visibleOrder == null || visibleOrder.Count == 0) return;
 
-        var queue = new Queue<ProfilePanelKind>(visibleOrder);
+        var queue = new Queue<ProfilePanelKind>(visibleOrder.Where(k => k != ProfilePanelKind.Identity));
         var visibleSet = new HashSet<ProfilePanelKind>(visibleOrder);
         var desired = new List<ProfilePanelKind>(PanelOrder.Count);
 
