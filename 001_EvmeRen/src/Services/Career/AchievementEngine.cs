@@ -22,6 +22,7 @@ namespace EvmeRen.Services.Career
         private PointsGatekeeperService? _pointsGatekeeperService;
         private readonly List<Achievement> _achievementCatalog;
         private AchievementData _achievementData;
+        private bool _loadFailed;
 
         private string _achievementDataPath => Path.Combine(
             SettingsService.GetDataFolderPath(),
@@ -134,6 +135,10 @@ namespace EvmeRen.Services.Career
             {
                 var data = await _secureFileService.ReadSecure<AchievementData>(_achievementDataPath);
                 _achievementData = data ?? new AchievementData();
+                // A file that is there but could not be read (locked, not flagged as tampered) keeps
+                // its contents: saves are blocked until a later load succeeds.
+                _loadFailed = data == null && File.Exists(_achievementDataPath)
+                    && _secureFileService.TamperedFilePath != _achievementDataPath;
                 
                 // A history shorter than the unlocked map means some unlocks have no history
                 // record. They are backfilled from the catalog using the stored unlock time. Ids
@@ -170,6 +175,7 @@ namespace EvmeRen.Services.Career
             {
                 // An unreadable or corrupt file is replaced by empty data in memory only. The next
                 // save then overwrites the file with that empty state.
+                _loadFailed = false;
                 _achievementData = new AchievementData();
             }
         }
@@ -182,6 +188,7 @@ namespace EvmeRen.Services.Career
         {
             try
             {
+                if (_loadFailed) return;
                 _achievementData.LastUpdated = DateTime.UtcNow;
                 await _secureFileService.WriteSecure(_achievementDataPath, _achievementData);
             }
