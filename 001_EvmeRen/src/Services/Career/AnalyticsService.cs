@@ -13,6 +13,8 @@ public class AnalyticsService
 {
     private readonly SecureFileService _secureFileService;
     private List<AnalyticsEvent> _eventBuffer;
+    private readonly object _bufferLock = new object();
+    private readonly SemaphoreSlim _flushLock = new SemaphoreSlim(1, 1);
     /// <summary>
     /// Reaching this many buffered events forces an immediate flush from TrackEventAsync, without
     /// waiting for the timer.
@@ -69,9 +71,14 @@ public class AnalyticsService
 
             // The event only sits in memory until a flush writes it, so it is lost if the process
             // dies before then.
-            _eventBuffer.Add(analyticsEvent);
+            bool shouldFlush;
+            lock (_bufferLock)
+            {
+                _eventBuffer.Add(analyticsEvent);
+                shouldFlush = _eventBuffer.Count >= BufferFlushThreshold;
+            }
 
-            if (_eventBuffer.Count >= BufferFlushThreshold)
+            if (shouldFlush)
             {
                 // With a threshold of 50, the 50th tracked event writes all 50 buffered events at
                 // once.
@@ -86,16 +93,22 @@ public class AnalyticsService
     /// <summary>Flushes buffered events to the encrypted log.</summary>
     public async Task FlushBufferAsync()
     {
+        await _flushLock.WaitAsync();
         try
         {
             // An empty buffer skips the read-modify-write on the log file entirely.
-            if (_eventBuffer.Count == 0)
-                return;
+            List<AnalyticsEvent> pending;
+            lock (_bufferLock)
+            {
+                if (_eventBuffer.Count == 0)
+                    return;
+                pending = new List<AnalyticsEvent>(_eventBuffer);
+            }
 
             // The whole log is rewritten on each flush: the stored events are read, the buffered
             // ones appended, and the result written back.
             var existingEvents = await LoadAnalyticsEventsAsync();
-            existingEvents.AddRange(_eventBuffer);
+            existingEvents.AddRange(pending);
 
             // Cap the local analytics log at the last 1000 events so a long-running install
             // can't grow it without bound. Trim is applied before the write so the on-disk
@@ -104,12 +117,19 @@ public class AnalyticsService
                 existingEvents = existingEvents.Skip(existingEvents.Count - 1000).ToList();
 
             await _secureFileService.WriteSecure(_analyticsLogPath, existingEvents);
-            // The buffer is cleared only after a successful write. If the write throws, the events
+            // Written events leave the buffer only after a successful write. If the write throws, the events
             // stay buffered and the next flush retries them.
-            _eventBuffer.Clear();
+            lock (_bufferLock)
+            {
+                _eventBuffer.RemoveRange(0, pending.Count);
+            }
         }
         catch (Exception)
         {
+        }
+        finally
+        {
+            _flushLock.Release();
         }
     }
 
