@@ -15,6 +15,9 @@ namespace EvmeRen.Services.Career
     public static class CareerStatsService
     {
         public static string CareerStatsFilePath => Path.Combine(SettingsService.GetDataFolderPath(), "TJ4FS.sysdat");
+
+        /// <summary>A stats file that exists but could not be read this session; saves leave it as it is.</summary>
+        internal static string? UnreadablePath;
         
         /// <summary>
         /// Raises change notifications for every stats property so bindings refresh after a whole
@@ -48,6 +51,7 @@ namespace EvmeRen.Services.Career
         /// </summary>
         public static async Task<int> SaveCareerStatsAsync(CareerStats careerStats, string filePath, object saveLock = null, int pendingSaveOperations = 0)
         {
+            if (string.Equals(filePath, UnreadablePath, System.StringComparison.OrdinalIgnoreCase)) return pendingSaveOperations;
             string encryptedJson;
             
             if (saveLock != null)
@@ -130,6 +134,12 @@ namespace EvmeRen.Services.Career
                     return loadedStats;
                 }
                 return null; // No existing stats
+            }
+            catch (System.Exception ex) when (ex is IOException || ex is System.UnauthorizedAccessException)
+            {
+                // The file is there but could not be read: saves to it are skipped, so it is kept.
+                UnreadablePath = filePath;
+                return null;
             }
             catch (System.Exception)
             {
