@@ -254,6 +254,7 @@ public class ChallengeService
             if (challenge == null) return;
 
             if (await IsChallengeCompletedAsync(challengeId)) return;
+            if (!_historyLoaded) return;
 
             var completionRecord = new ChallengeCompletionRecord
             {
@@ -550,15 +551,24 @@ public class ChallengeService
         try
         {
             var data = await _secureFileService.ReadSecure<ChallengeCompletionHistory>(_historyPath);
+            // ReadSecure returns null for a file it could not read; one not flagged as tampered
+            // (locked, for example) is an I/O failure.
+            if (data == null && File.Exists(_historyPath) && _secureFileService.TamperedFilePath != _historyPath)
+                throw new IOException("Completion history could not be read: " + _historyPath);
             _completionHistory = data ?? new ChallengeCompletionHistory();
+        }
+        catch (IOException ex)
+        {
+            System.Diagnostics.Debug.WriteLine($"Error loading completion history: {ex.Message}");
+            return;
         }
         catch (Exception ex)
         {
             System.Diagnostics.Debug.WriteLine($"Error loading completion history: {ex.Message}");
             _completionHistory = new ChallengeCompletionHistory();
         }
-        // Set even after a failed load, so a corrupt file is not retried and a later save
-        // overwrites it with the in-memory list.
+        // Set even after a failed decode, so a corrupt file is not retried and a later save
+        // overwrites it with the in-memory list. An I/O failure leaves it unset so the load is retried.
         _historyLoaded = true;
     }
 
