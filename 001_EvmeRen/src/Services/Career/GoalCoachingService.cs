@@ -24,6 +24,7 @@ namespace EvmeRen.Services.Career
         private readonly GamePlaytimeService _playtime;
         private EvmeRen.Models.Playtime.GoalCoachingData? _cached;
         private bool _initialized;
+        private bool _goalsPullFailed;
 
         public event EventHandler? GoalsChanged;
 
@@ -84,6 +85,9 @@ namespace EvmeRen.Services.Career
                     // Pull them when connected (one atomic doc, so no list is ever merged);
                     // otherwise stay empty.
                     var pulled = await TryPullGoalsFromServerAsync().ConfigureAwait(false);
+                    // A fetch that brings nothing back (offline, or no goals yet) leaves the week
+                    // unstamped, so no empty list replaces the account's goals on the server.
+                    _goalsPullFailed = pulled == null;
                     // An empty server list is treated as "nothing to adopt". The new empty local
                     // data is not saved here and stays unwritten until a later save, such as the
                     // week-key stamp.
@@ -166,7 +170,8 @@ namespace EvmeRen.Services.Career
 
         /// <summary>
         /// Stamps the current ISO week on the data and saves it the first time a load happens in a
-        /// new week. After that, loads in the same week write nothing.
+        /// new week, unless the goal fetch on a fresh device brought nothing back. After that, loads
+        /// in the same week write nothing.
         /// </summary>
         private async Task AdvanceWeekIfNeededAsync()
         {
@@ -177,7 +182,7 @@ namespace EvmeRen.Services.Career
                 // If _cached is still null, the new object is saved and becomes the cache through
                 // SaveAsync.
                 var data = _cached ?? new EvmeRen.Models.Playtime.GoalCoachingData();
-                if (!string.Equals(data.LastWeekKey, week, StringComparison.Ordinal))
+                if (!_goalsPullFailed && !string.Equals(data.LastWeekKey, week, StringComparison.Ordinal))
                 {
                     data.LastWeekKey = week;
                     await SaveAsync(data);
