@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
 using EvmeRen.Models;
 using EvmeRen.Services.Core;
 using EvmeRen.Services.Server;
@@ -44,6 +45,7 @@ public class JournalService
     // Async because the sealed-file reads/writes hit disk; the call sites all already
     // owned a Task chain so awaiting was free.
     private readonly SemaphoreSlim _lock = new(1, 1);
+    private readonly ConditionalWeakTable<JournalData, object> _failedLoads = new();
 
     public JournalService(ServerSealedFile? sealedFile = null)
     {
@@ -145,9 +147,12 @@ public class JournalService
         }
         catch
         {
-            // The returned object is not the cache; edits made to it and then saved will overwrite
-            // the file with only those entries.
-            return new JournalData();
+            // The returned object is not the cache; SaveAsync refuses to write it, so the file on
+            // disk is not replaced with only those entries.
+            IsLocked = true;
+            var empty = new JournalData();
+            _failedLoads.Add(empty, empty);
+            return empty;
         }
         finally
         {
@@ -280,6 +285,11 @@ Every gamer has hundreds of moments that fade from memory. The boss you finally 
             // Stamped before the locked check so the in-memory object carries the new time even
             // when the write is skipped.
             data.LastModifiedAt = DateTime.UtcNow;
+            if (_failedLoads.TryGetValue(data, out _))
+            {
+                IsLocked = true;
+                return;
+            }
             var sealedFile = Sealed;
             if (sealedFile == null)
             {
