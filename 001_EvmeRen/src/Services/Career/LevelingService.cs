@@ -17,6 +17,8 @@ public class LevelingService
     private readonly GameScoreService _gameScoreService;
     private readonly SecureFileService _secureFileService;
     private readonly AchievementEngine _achievementEngine;
+    // Set when the level file is there but could not be read; SaveAsync then leaves it alone.
+    private bool _loadFailed;
 
     // the file that holds your level, xp, and history
     private string _levelDataPath => Path.Combine(EvmeRen.Services.Core.SettingsService.GetDataFolderPath(), "LM9QR.sysdat");
@@ -86,7 +88,11 @@ public class LevelingService
         LevelData local;
         try
         {
-            local = await _secureFileService.ReadSecure<LevelData>(_levelDataPath) ?? new LevelData();
+            var read = await _secureFileService.ReadSecure<LevelData>(_levelDataPath);
+            // ReadSecure returns null for a file it could not read; one not flagged as tampered
+            // (locked, for example) is an I/O failure.
+            _loadFailed = read == null && File.Exists(_levelDataPath) && _secureFileService.TamperedFilePath != _levelDataPath;
+            local = read ?? new LevelData();
         }
         catch
         {
@@ -123,6 +129,7 @@ public class LevelingService
     /// </summary>
     public async Task SaveAsync(LevelData data)
     {
+        if (_loadFailed) return;
         try
         {
             await _secureFileService.WriteSecure(_levelDataPath, data);
