@@ -51,6 +51,17 @@ public class LifetimeMilestoneService
     }
 
     /// <summary>
+    /// Load milestone data for an update. Returns null if an existing file could not be read.
+    /// </summary>
+    private async Task<Models.LifetimeMilestoneData?> LoadForUpdateAsync()
+    {
+        // ReadSecure returns null both for a missing file and for one it could not read.
+        var data = await _secureFileService.ReadSecure<Models.LifetimeMilestoneData>(_dataPath);
+        if (data == null && File.Exists(_dataPath)) return null;
+        return data ?? new Models.LifetimeMilestoneData();
+    }
+
+    /// <summary>
     /// Save lifetime milestone data to disk.
     /// </summary>
     public async Task SaveAsync(Models.LifetimeMilestoneData data)
@@ -93,7 +104,9 @@ public class LifetimeMilestoneService
         // At least one currency must be positive; otherwise nothing is sent to the server.
         if (crAmount <= 0 && gsAmount <= 0) return 0;
 
-        var data = await LoadAsync();
+        var data = await LoadForUpdateAsync();
+        if (data == null)
+            return 0;
         // The local record is checked first, so a milestone that has already been awarded never
         // reaches the server again.
         if (data.AwardedMilestones.Contains(milestoneId))
