@@ -27,6 +27,8 @@ public class LoadoutService
     /// </summary>
     private const int MaxSyncDocBytes = 200000;
 
+    private bool _diskUnreadable;
+
     private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions
     {
         WriteIndented = true,
@@ -98,6 +100,7 @@ public class LoadoutService
     private async Task<List<GameLoadout>> LoadAllFromDiskAsync()
     {
         var filePath = GetLoadoutFilePath();
+        _diskUnreadable = false;
 
         // The server is read only when no file exists; once a file is present, the disk copy
         // always takes precedence.
@@ -138,6 +141,7 @@ public class LoadoutService
         }
         catch (IOException)
         {
+            _diskUnreadable = true;
             return new List<GameLoadout>();
         }
     }
@@ -148,6 +152,8 @@ public class LoadoutService
     /// </summary>
     private async Task SaveAllToDiskAsync(List<GameLoadout> loadouts)
     {
+        if (_diskUnreadable)
+            throw new IOException("The loadout file could not be read, so it was not overwritten.");
         await WriteLoadoutsFileAsync(loadouts).ConfigureAwait(false);
         // This is not awaited. Overlapping saves can reach the server out of order, so the last
         // write there may not match the disk.
