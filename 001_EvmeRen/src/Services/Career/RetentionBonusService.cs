@@ -24,7 +24,7 @@ namespace EvmeRen.Services.Career
         {
             try
             {
-                var data = await LoadAsync();
+                var data = await LoadForUpdateAsync();
                 var today = DateTime.UtcNow.Date;
                 var todayKey = today.ToString("yyyy-MM-dd");
 
@@ -154,6 +154,17 @@ namespace EvmeRen.Services.Career
             {
                 return new RetentionBonusData();
             }
+        }
+
+        private async Task<RetentionBonusData> LoadForUpdateAsync()
+        {
+            if (!System.IO.File.Exists(_dataPath)) return new RetentionBonusData();
+            var data = await _secureFileService.ReadSecure<RetentionBonusData>(_dataPath);
+            // ReadSecure returns null for a file it could not read; one not flagged as tampered
+            // (locked, for example) is an I/O failure, and the update stops without saving.
+            if (data == null && _secureFileService.TamperedFilePath != _dataPath)
+                throw new System.IO.IOException("Retention data could not be read: " + _dataPath);
+            return data ?? new RetentionBonusData();
         }
 
         public async Task SaveAsync(RetentionBonusData data)
