@@ -101,10 +101,15 @@ namespace EvmeRen.Services.Career
                 if (stored.PinnedAtUtc == default) stored.PinnedAtUtc = DateTime.UtcNow;
                 slots.Add(stored);
                 pinned = true;
-                // The snapshot is taken before the write. If the write throws, the catch clears it
+                // The snapshot is taken before the write. If the write fails, it is cleared
                 // and no event is raised.
                 snapshot = Clone(current);
-                await WriteUnlockedAsync(current).ConfigureAwait(false);
+                if (!await WriteUnlockedAsync(current).ConfigureAwait(false))
+                {
+                    slots.Remove(stored);
+                    pinned = false;
+                    snapshot = null;
+                }
             }
             catch
             {
