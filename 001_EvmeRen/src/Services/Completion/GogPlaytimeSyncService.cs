@@ -30,6 +30,7 @@ namespace EvmeRen.Services.Completion
         private bool _startupStarted;
         private int _running;
         private bool _pendingRerun;
+        private bool _pendingForce;
         private readonly object _gate = new();
         /// <summary>
         /// Keyed by AppId, ignoring case. Read and written under _gate, since the lookups in target
@@ -93,15 +94,16 @@ namespace EvmeRen.Services.Completion
         {
             if (Interlocked.CompareExchange(ref _running, 1, 0) != 0)
             {
-                lock (_gate) { _pendingRerun = true; }
+                lock (_gate) { _pendingRerun = true; _pendingForce |= force; }
                 return;
             }
             try
             {
                 do
                 {
-                    lock (_gate) { _pendingRerun = false; }
+                    lock (_gate) { _pendingRerun = false; force |= _pendingForce; _pendingForce = false; }
                     await SweepAsync(getGogGames, saveAsync, getCreds, force).ConfigureAwait(false);
+                    force = false;
                 } while (ConsumePendingRerun());
             }
             finally
