@@ -64,9 +64,9 @@ internal static class YouTubeVideoScoring
                 present++;
             }
         }
-        // Empty token arrays divide by zero here; 0/0 gives NaN, which fails both the threshold
+        // Empty token arrays score 0, which fails both the threshold
         // and the positive-score check.
-        return (double)present / gameTokens.Length;
+        return gameTokens.Length == 0 ? 0.0 : (double)present / gameTokens.Length;
     }
 
     private static bool IsAllDigits(string token)
