@@ -89,7 +89,14 @@ public static class AccountSignOutService
         // Inline delete; a locked file leaves the rest to the startup sweep.
         try
         {
-            if (!string.IsNullOrEmpty(folder) && Directory.Exists(folder))
+            // The global data root (session never switched to an account folder) is never deleted.
+            var globalFolder = SettingsService.GetGlobalDataFolderPath();
+            if (!string.IsNullOrEmpty(folder) && Directory.Exists(folder)
+                && !string.IsNullOrEmpty(globalFolder)
+                && !string.Equals(
+                    Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar),
+                    Path.GetFullPath(globalFolder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar),
+                    StringComparison.OrdinalIgnoreCase))
             {
                 // A partial recursive delete throws on the first locked file; whatever remains is
                 // left to the queued sweep.
