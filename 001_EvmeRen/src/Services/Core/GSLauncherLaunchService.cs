@@ -129,8 +129,10 @@ public sealed class GSLauncherLaunchService
         try
         {
             if (string.IsNullOrWhiteSpace(folder) || !Directory.Exists(folder)) return null;
-            var exes = Directory.GetFiles(folder, "*.exe");
-            return exes.Length > 0 ? exes[0] : null;
+            // Uninstallers, setups and other tools are left out; with more than one exe left the
+            // game is not guessed, and the platform launcher is tried instead.
+            var exes = Directory.GetFiles(folder, "*.exe").Where(e => !ExecutableScanHeuristics.IsExcluded(e)).ToArray();
+            return exes.Length == 1 ? exes[0] : null;
         }
         catch { return null; }
     }
