@@ -347,7 +347,9 @@ public static class ResolutionScalingService
         try
         {
             _monitorChangeTimer?.Stop();
+            bool hiddenByPhaseOne = _finalizeTimer?.IsEnabled == true;
             _finalizeTimer?.Stop();
+            if (hiddenByPhaseOne && _trackedWindow != null) _trackedWindow.Opacity = 1;
             _suppressSizeChangedScaling = false;
             var hwnd = new System.Windows.Interop.WindowInteropHelper(window).Handle;
             if (hwnd == IntPtr.Zero) return;
