@@ -639,11 +639,12 @@ public static class ThemeSettings
         {
             var settingsFilePath = ThemeConfigPath();
 
-            // Unlike SaveBackgroundSelections, nothing is written when the store does not exist
-            // yet, so gradient colours are dropped until some other save has created the file.
-            if (File.Exists(settingsFilePath))
+            // When the store does not exist yet, an empty object is used, so the gradient colours
+            // still create the file.
             {
-                var existingContent = SecureFileService.ReadDecryptedWithBackup(settingsFilePath);
+                var existingContent = File.Exists(settingsFilePath)
+                    ? SecureFileService.ReadDecryptedWithBackup(settingsFilePath)
+                    : "{}";
 
                 if (existingContent != null)
                 {
@@ -725,10 +726,11 @@ public static class ThemeSettings
         {
             var settingsFilePath = ThemeConfigPath();
 
-            // As with gradients, nothing is saved until the theme file exists.
-            if (File.Exists(settingsFilePath))
+            // As with gradients, a missing theme file starts from an empty object.
             {
-                var existingContent = SecureFileService.ReadDecryptedWithBackup(settingsFilePath);
+                var existingContent = File.Exists(settingsFilePath)
+                    ? SecureFileService.ReadDecryptedWithBackup(settingsFilePath)
+                    : "{}";
 
                 if (existingContent != null)
                 {
@@ -762,9 +764,10 @@ public static class ThemeSettings
         {
             var settingsFilePath = ThemeConfigPath();
 
-            if (File.Exists(settingsFilePath))
             {
-                var existingContent = SecureFileService.ReadDecryptedWithBackup(settingsFilePath);
+                var existingContent = File.Exists(settingsFilePath)
+                    ? SecureFileService.ReadDecryptedWithBackup(settingsFilePath)
+                    : "{}";
 
                 if (existingContent != null)
                 {
