@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Globalization;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using EvmeRen.Helpers.Sync;
@@ -31,6 +32,10 @@ public sealed class UiScaleService : INotifyPropertyChanged
 
     // One pull per process lifetime, fired from Initialize().
     private static bool _pullAttempted;
+
+    // Serialises background writes; only the most recently requested value is written.
+    private static readonly object PersistLock = new object();
+    private static int _persistSeq;
 
     private static string ScaleFilePath => Path.Combine(SettingsService.GetDataFolderPath(), "ZW6TP.sysdat");
 
@@ -162,8 +167,12 @@ public sealed class UiScaleService : INotifyPropertyChanged
         // Local encrypted write off the caller's thread; the cloud push is
         // fire-and-forget here too.
         string payload = percent.ToString(CultureInfo.InvariantCulture);
+        int seq = Interlocked.Increment(ref _persistSeq);
         Task.Run(() =>
         {
+            lock (PersistLock)
+            {
+            if (seq != Volatile.Read(ref _persistSeq)) return;
             // Encrypted so the value can't simply be edited on disk. ReadPersistedPercent
             // below is the symmetric read path.
             try
@@ -182,6 +191,7 @@ public sealed class UiScaleService : INotifyPropertyChanged
                     ["percent"] = (double)percent,
                 };
                 SyncedStoreBridge.Push(SyncDocKey, SyncedStoreBridge.ToJson(values));
+            }
             }
         });
     }
