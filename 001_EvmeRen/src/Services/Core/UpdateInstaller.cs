@@ -28,6 +28,7 @@ namespace EvmeRen.Services.Core
 
             string batScript =
                 "@echo off\r\n" +
+                "chcp 65001 >NUL\r\n" +
                 ":wait\r\n" +
                 $"tasklist /FI \"PID eq {pid}\" 2>NUL | find /I \"{pid}\" >NUL\r\n" +
                 "if not errorlevel 1 (\r\n" +
