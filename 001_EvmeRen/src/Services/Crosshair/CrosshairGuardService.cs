@@ -35,6 +35,7 @@ namespace EvmeRen.Services.Crosshair
         /// </summary>
         private volatile GuardVerdict _current;
         private bool _started;
+        private volatile bool _forceEmit;
 
         public event Action<GuardVerdict> VerdictChanged;
 
@@ -81,6 +82,7 @@ namespace EvmeRen.Services.Crosshair
         /// </summary>
         public void ReevaluateNow()
         {
+            _forceEmit = true;
             var app = Application.Current;
             if (app is null) { Evaluate(); return; }
             // Evaluate touches _current and raises VerdictChanged, so it runs only on the UI
@@ -135,9 +137,11 @@ namespace EvmeRen.Services.Crosshair
                 next = new GuardVerdict { Tier = GuardTier.Tier1, Title = null };
             }
 
-            // Titles are compared by Name, ordinally; a change only in the override state does not
-            // count as a change.
-            if (next.Tier == _current.Tier &&
+            // Titles are compared by Name, ordinally; a change only in the override state counts
+            // only on a pass requested through ReevaluateNow.
+            var force = _forceEmit;
+            _forceEmit = false;
+            if (!force && next.Tier == _current.Tier &&
                 string.Equals(next.Title?.Name, _current.Title?.Name, StringComparison.Ordinal))
                 return;
 
