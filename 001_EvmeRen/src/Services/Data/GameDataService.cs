@@ -106,78 +106,78 @@ namespace EvmeRen.Services.Data
             // First, we'll try to parse in various formats and convert to standard format
             
             // Try MM/dd/yyyy format
-            if (DateTime.TryParseExact(inputDate, "MM/dd/yyyy", null, System.Globalization.DateTimeStyles.None, out DateTime parsedDate1))
+            if (DateTime.TryParseExact(inputDate, "MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime parsedDate1))
             {
-                return parsedDate1.ToString("MM/dd/yyyy");
+                return parsedDate1.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             }
             
             // Try MMM dd, yyyy e.g. "Jan 01, 2023"
-            if (DateTime.TryParseExact(inputDate, "MMM dd, yyyy", null, System.Globalization.DateTimeStyles.None, out DateTime parsedDate2))
+            if (DateTime.TryParseExact(inputDate, "MMM dd, yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime parsedDate2))
             {
-                return parsedDate2.ToString("MM/dd/yyyy");
+                return parsedDate2.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             }
             
             // Try MMM d, yyyy e.g. "Jan 1, 2023"
-            if (DateTime.TryParseExact(inputDate, "MMM d, yyyy", null, System.Globalization.DateTimeStyles.None, out DateTime parsedDate3))
+            if (DateTime.TryParseExact(inputDate, "MMM d, yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime parsedDate3))
             {
-                return parsedDate3.ToString("MM/dd/yyyy");
+                return parsedDate3.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             }
             
             // Try yyyy-MM-dd e.g. "2023-01-01"
-            if (DateTime.TryParseExact(inputDate, "yyyy-MM-dd", null, System.Globalization.DateTimeStyles.None, out DateTime parsedDate4))
+            if (DateTime.TryParseExact(inputDate, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime parsedDate4))
             {
-                return parsedDate4.ToString("MM/dd/yyyy");
+                return parsedDate4.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             }
             
             // Try dd MMM yyyy e.g. "25 Jul 2025"
-            if (DateTime.TryParseExact(inputDate, "d MMM yyyy", null, System.Globalization.DateTimeStyles.None, out DateTime parsedDate5))
+            if (DateTime.TryParseExact(inputDate, "d MMM yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime parsedDate5))
             {
-                return parsedDate5.ToString("MM/dd/yyyy");
+                return parsedDate5.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             }
             
             // Try dd MMM yyyy with two-digit day e.g. "25 Jul 2025"
-            if (DateTime.TryParseExact(inputDate, "dd MMM yyyy", null, System.Globalization.DateTimeStyles.None, out DateTime parsedDate6))
+            if (DateTime.TryParseExact(inputDate, "dd MMM yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime parsedDate6))
             {
-                return parsedDate6.ToString("MM/dd/yyyy");
+                return parsedDate6.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             }
             
             // Try MMMM d, yyyy e.g. "July 25, 2025"
-            if (DateTime.TryParseExact(inputDate, "MMMM d, yyyy", null, System.Globalization.DateTimeStyles.None, out DateTime parsedDate7))
+            if (DateTime.TryParseExact(inputDate, "MMMM d, yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime parsedDate7))
             {
-                return parsedDate7.ToString("MM/dd/yyyy");
+                return parsedDate7.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             }
             
             // Try MMMM dd, yyyy e.g. "July 25, 2025"
-            if (DateTime.TryParseExact(inputDate, "MMMM dd, yyyy", null, System.Globalization.DateTimeStyles.None, out DateTime parsedDate8))
+            if (DateTime.TryParseExact(inputDate, "MMMM dd, yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime parsedDate8))
             {
-                return parsedDate8.ToString("MM/dd/yyyy");
+                return parsedDate8.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             }
             
             // Try cleaned date with ordinal suffixes removed as a final attempt
             if (cleanedDate != inputDate)
             {
-                if (DateTime.TryParseExact(cleanedDate, "MMM d, yyyy", null, System.Globalization.DateTimeStyles.None, out DateTime parsedDate9))
+                if (DateTime.TryParseExact(cleanedDate, "MMM d, yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime parsedDate9))
                 {
-                    return parsedDate9.ToString("MM/dd/yyyy");
+                    return parsedDate9.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
                 }
-                if (DateTime.TryParseExact(cleanedDate, "MMM dd, yyyy", null, System.Globalization.DateTimeStyles.None, out DateTime parsedDate10))
+                if (DateTime.TryParseExact(cleanedDate, "MMM dd, yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime parsedDate10))
                 {
-                    return parsedDate10.ToString("MM/dd/yyyy");
+                    return parsedDate10.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
                 }
-                if (DateTime.TryParseExact(cleanedDate, "MMMM d, yyyy", null, System.Globalization.DateTimeStyles.None, out DateTime parsedDate11))
+                if (DateTime.TryParseExact(cleanedDate, "MMMM d, yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime parsedDate11))
                 {
-                    return parsedDate11.ToString("MM/dd/yyyy");
+                    return parsedDate11.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
                 }
-                if (DateTime.TryParseExact(cleanedDate, "MMMM dd, yyyy", null, System.Globalization.DateTimeStyles.None, out DateTime parsedDate12))
+                if (DateTime.TryParseExact(cleanedDate, "MMMM dd, yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime parsedDate12))
                 {
-                    return parsedDate12.ToString("MM/dd/yyyy");
+                    return parsedDate12.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
                 }
             }
             
             // Try general parsing as a last resort
             if (DateTime.TryParse(inputDate, out DateTime parsedDate13))
             {
-                return parsedDate13.ToString("MM/dd/yyyy");
+                return parsedDate13.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             }
             
             return "N/A";
