@@ -39,10 +39,17 @@ public static class GameHistoryEventStore
                         {
                             _cache = JsonSerializer.Deserialize<List<GameHistoryEvent>>(decrypted);
                         }
+                        // An undecryptable file is kept as .bak, as in the catch below, before
+                        // the next save replaces it.
+                        else File.Copy(_filePath, _filePath + ".bak", true);
                     }
                 }
             }
-            catch { }
+            catch
+            {
+                try { File.Copy(_filePath, _filePath + ".bak", true); }
+                catch { return new List<GameHistoryEvent>(); }
+            }
             return _cache ?? (_cache = new List<GameHistoryEvent>());
         }
     }
