@@ -43,10 +43,13 @@ public static class HistoryDataService
         await _mutateLock.WaitAsync().ConfigureAwait(false);
         try
         {
-            var collections = await LoadCollectionsAsync().ConfigureAwait(false);
+            var sealedFile = App.Services?.GetService(typeof(ServerSealedFile)) as ServerSealedFile;
+            if (sealedFile == null) return new CreateCollectionResult(false, false, null);
+            var r = await sealedFile.ReadSealedAsync<List<HistoryCollection>>(CollectionsFilePath, FeatureKey).ConfigureAwait(false);
             // Saving now would replace the stored collections with an empty list plus this one, so
             // creation is refused while locked.
-            if (LastLoadLocked) return new CreateCollectionResult(false, false, null);
+            if (r.IsLocked) return new CreateCollectionResult(false, false, null);
+            var collections = r.Value ?? GetDefaultCollections();
             var existing = collections.FirstOrDefault(c => string.Equals(c.Name?.Trim(), name.Trim(), StringComparison.OrdinalIgnoreCase));
             if (existing != null)
                 return new CreateCollectionResult(false, true, existing);
