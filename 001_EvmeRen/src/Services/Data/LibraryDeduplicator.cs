@@ -691,8 +691,8 @@ return games;
 private static string? RealNameFromInstallFolder(GameData g)
 {
 var dir = g.Path;
-// A Path with an extension is treated as a file, and its parent folder is used.
-if (!string.IsNullOrWhiteSpace(dir) && Path.HasExtension(dir))
+// A Path with an extension that is not an existing folder is treated as a file, and its parent folder is used.
+if (!string.IsNullOrWhiteSpace(dir) && Path.HasExtension(dir) && !Directory.Exists(dir))
 {
 try { dir = Path.GetDirectoryName(dir); } catch { dir = null; }
 }
