@@ -105,7 +105,7 @@ public static class PlaceholderSeedRowCleanup
 
             // NEVER remove the entire library. If the match set is everything, the signature (or the snapshot)
             // is wrong and cannot be trusted to remove any of it.
-            if (snapshot.Count > 0 && matches.Count >= snapshot.Count)
+            if (snapshot.Count > 0 && matches.Count >= snapshot.Count(g => g != null && !g.IsRemovedFromLibrary))
             {
                 Log($"REFUSED -- {matches.Count} of {snapshot.Count} row(s) matched, which is the ENTIRE " +
                     "library. Removing them would leave the user with nothing, so NOTHING was removed and the " +
