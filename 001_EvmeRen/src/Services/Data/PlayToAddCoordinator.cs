@@ -315,12 +315,14 @@ namespace EvmeRen.Services.Data
         {
             lock (_accrualLock)
             {
-                // Done is set only when the key matches, but the timer is always disposed, so
-                // stopping any key also halts a different game's ticking.
+                // Done is set and the timer disposed only when the key matches, so stopping
+                // another key leaves a different game's ticking alone.
                 if (_accrual != null && string.Equals(_accrual.GameKey, gameKey, StringComparison.Ordinal))
+                {
                     _accrual.Done = true;
-                _accrualTimer?.Dispose();
-                _accrualTimer = null;
+                    _accrualTimer?.Dispose();
+                    _accrualTimer = null;
+                }
             }
         }
 
@@ -468,7 +470,7 @@ namespace EvmeRen.Services.Data
                     // A session for another game is not used; the pot is then only read, not
                     // refreshed.
                     AccrualSession? s; lock (_accrualLock) { s = _accrual; }
-                    if (s != null && string.Equals(s.GameKey, gameKey, StringComparison.Ordinal))
+                    if (s != null && !s.Done && string.Equals(s.GameKey, gameKey, StringComparison.Ordinal))
                         pending = await client.AccrueAsync(gameKey, s.DisplayName, s.CumulativeSeconds).ConfigureAwait(false);
                     // A null result from the refresh falls back to a plain read of the pending
                     // totals.
