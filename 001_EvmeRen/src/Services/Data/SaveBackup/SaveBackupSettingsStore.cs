@@ -26,6 +26,12 @@ namespace EvmeRen.Services.Data.SaveBackup
         /// </summary>
         private static readonly object _lock = new object();
 
+        /// <summary>
+        /// True when the last read hit an existing file that could not be read, so a
+        /// read-modify-write must not replace it with defaults.
+        /// </summary>
+        private static Boolean _lastReadFailed;
+
         public SaveBackupConfig Load()
         {
             lock (_lock)
@@ -39,6 +45,7 @@ namespace EvmeRen.Services.Data.SaveBackup
         {
             lock (_lock)
             {
+                _lastReadFailed = false;
                 Write(config ?? new SaveBackupConfig());
             }
         }
@@ -222,6 +229,7 @@ namespace EvmeRen.Services.Data.SaveBackup
 
         private static SaveBackupConfig Read()
         {
+            _lastReadFailed = false;
             try
             {
                 if (File.Exists(FilePath))
@@ -242,6 +250,8 @@ namespace EvmeRen.Services.Data.SaveBackup
                     }
                 }
             }
+            catch (IOException) { _lastReadFailed = true; }
+            catch (UnauthorizedAccessException) { _lastReadFailed = true; }
             catch { }
             return new SaveBackupConfig();
         }
@@ -250,6 +260,7 @@ namespace EvmeRen.Services.Data.SaveBackup
         {
             try
             {
+                if (_lastReadFailed) return;
                 String? dir = Path.GetDirectoryName(FilePath);
                 if (!String.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                     Directory.CreateDirectory(dir);
