@@ -30,10 +30,17 @@ namespace EvmeRen.Services.Data
         private readonly string _filePath;
         private List<WishlistGame>? _cache;
         /// <summary>
-        /// Limits the server pull to one try per service instance, even if it fails or comes back
-        /// empty.
+        /// Limits the server pull to one try per service instance, unless it comes back with
+        /// nothing (see _pullPending).
         /// </summary>
         private bool _pullAttempted;
+        /// <summary>
+        /// Set while the pull has given nothing, which can't tell an empty server from an
+        /// unreachable one: each load pulls again, and a push pulls first, so a short local list
+        /// never replaces the server's.
+        /// </summary>
+        private bool _pullPending;
+        private bool _loadFailed;
         private readonly object _lock = new();
 
         public WishlistService()
@@ -50,10 +57,14 @@ namespace EvmeRen.Services.Data
             lock (_lock) { fileExistedBefore = File.Exists(_filePath); }
             var list = Load();
 
-            if (!fileExistedBefore && !_pullAttempted)
+            if ((!fileExistedBefore && !_pullAttempted) || _pullPending)
             {
                 _pullAttempted = true;
                 var pulled = await TryPullFromServerAsync().ConfigureAwait(false);
+                _pullPending = pulled is not { Count: > 0 };
+                // Entries added locally meanwhile are kept beside the pulled ones.
+                if (pulled is { Count: > 0 })
+                    lock (_lock) { pulled.AddRange(list.Where(g => g != null && !pulled.Exists(p => p != null && p.Id == g.Id))); }
                 // An empty or null pull is ignored, so a server with no data never overwrites the
                 // local empty list.
                 if (pulled is { Count: > 0 })
@@ -107,12 +118,13 @@ namespace EvmeRen.Services.Data
                                 RepairStoredKeys(_cache);
                                 DeduplicateEntries(_cache);
                             }
+                            else _loadFailed = true;
                         }
                     }
                 }
-                catch { /* treat an unreadable file as an empty wishlist */ }
-                // If decryption or parsing fails, the result is an empty cache. The next save then
-                // writes that empty list over the unreadable file.
+                catch { /* treat an unreadable file as an empty wishlist */ _cache = null; _loadFailed = true; }
+                // If decryption or parsing fails, the result is an empty cache. Saves are then
+                // skipped for this session, so the unreadable file is left in place.
                 return _cache ??= new List<WishlistGame>();
             }
         }
@@ -130,6 +142,7 @@ namespace EvmeRen.Services.Data
             string? payload = null;
             lock (_lock)
             {
+                if (_loadFailed) return Task.CompletedTask;
                 try
                 {
                     var list = _cache ?? new List<WishlistGame>();
@@ -155,20 +168,30 @@ namespace EvmeRen.Services.Data
             }
             // Cloud sync, off the lock and fire-and-forget so a slow
             // or offline network never blocks the local save.
-            if (payload is not null) _ = PushToServerAsync(payload);
+            if (payload is not null) _ = _pullPending ? PullThenPushAsync(payload) : PushToServerAsync(payload);
             return Task.CompletedTask;
         }
 
-        private static async Task PushToServerAsync(string json)
+        /// <summary>
+        /// Pulls again first (a pulled list is merged, saved and pushed by LoadAsync); pushes this
+        /// payload only when the server still gives nothing, and stops pulling once it is stored.
+        /// </summary>
+        private async Task PullThenPushAsync(string payload)
+        {
+            await LoadAsync().ConfigureAwait(false);
+            if (_pullPending) _pullPending = !await PushToServerAsync(payload).ConfigureAwait(false);
+        }
+
+        private static async Task<bool> PushToServerAsync(string json)
         {
             try
             {
                 // The size check counts UTF-8 bytes, not characters. For example, 100,000 two-byte
                 // characters come to exactly 200,000 bytes and are still pushed.
-                if (System.Text.Encoding.UTF8.GetByteCount(json) > MaxSyncDocBytes) return;
-                await EvmeRen.Services.Server.UserSyncClient.PutDocAsync(SyncDocKey, json).ConfigureAwait(false);
+                if (System.Text.Encoding.UTF8.GetByteCount(json) > MaxSyncDocBytes) return false;
+                return await EvmeRen.Services.Server.UserSyncClient.PutDocAsync(SyncDocKey, json).ConfigureAwait(false);
             }
-            catch { /* sync is best-effort; the local file already saved */ }
+            catch { return false; /* sync is best-effort; the local file already saved */ }
         }
 
         private static async Task<List<WishlistGame>?> TryPullFromServerAsync()
