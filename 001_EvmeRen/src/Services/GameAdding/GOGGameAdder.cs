@@ -174,10 +174,10 @@ namespace EvmeRen.Services.GameAdding
                             if (sgdbGameDoc?.data != null)
                             {
                                 // Download artwork from SteamGridDB
-                                await DownloadImageFromSgdb(sgdbGameId, "grid", "portrait.jpg");
-                                await DownloadImageFromSgdb(sgdbGameId, "hero", "wide.jpg");
-                                await DownloadImageFromSgdb(sgdbGameId, "banner", "background.jpg");
-                                await DownloadImageFromSgdb(sgdbGameId, "logo", "logo.png");
+                                await DownloadImageFromSgdb(sgdbGameId, "grids", "portrait.jpg");
+                                await DownloadImageFromSgdb(sgdbGameId, "heroes", "wide.jpg");
+                                await DownloadImageFromSgdb(sgdbGameId, "heroes", "background.jpg");
+                                await DownloadImageFromSgdb(sgdbGameId, "logos", "logo.png");
                             }
                         }
                     }
@@ -321,7 +321,6 @@ namespace EvmeRen.Services.GameAdding
                     // Look for game folder matching the name
                     string[] commonPaths = new[]
                     {
-                        System.IO.Path.Combine(directory, "Games"),
                         System.IO.Path.Combine(directory, "Games", gameName),
                         System.IO.Path.Combine(directory, gameName)
                     };
