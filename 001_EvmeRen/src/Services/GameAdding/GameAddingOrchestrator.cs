@@ -600,6 +600,9 @@ namespace EvmeRen.Services.GameAdding
                 }
             }
 
+            if (anyProviderHasMore && cancellationToken.IsCancellationRequested)
+                wasStopped = true;
+
             // Persist any games whose saves are still pending
             try { await _mainWindow.FlushPendingSavesAsync(); } catch { }
             // The final save runs before ClearState further down. It only matters if something
