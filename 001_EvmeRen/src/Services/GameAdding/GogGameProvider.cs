@@ -189,7 +189,13 @@ namespace EvmeRen.Services.GameAdding
 
             // Probes the token once before paging. If the probe fails, a refresh is tried, but the
             // paging below runs with whichever token is current either way.
-            await EnsureValidTokenAsync();
+            try
+            {
+                await EnsureValidTokenAsync();
+            }
+            catch (Exception)
+            {
+            }
 
             try
             {
