@@ -179,6 +179,10 @@ namespace EvmeRen.Services.GameAdding
                 // The reported count comes from the saved state, not from the size of the ID set.
                 alreadyAdded = resumeState.AddedCount;
             }
+            else
+            {
+                _alreadyAddedIds = new HashSet<string>();
+            }
 
             _currentIndex = 0;
 
