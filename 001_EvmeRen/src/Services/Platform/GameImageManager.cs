@@ -1236,7 +1236,8 @@ namespace EvmeRen.Services.Platform
             for (int i = 0; i < titleArray.Length; i++)
             {
                 string gameName = titleArray[i];
-                string gameImgFolder = Path.Combine(baseDirectory, "data", "img", gameName);
+                string gameImgFolder = Path.Combine(baseDirectory, "data", "img", Path.GetInvalidFileNameChars()
+                    .Aggregate(gameName, (current, c) => current.Replace(c.ToString(), "_")));
                 
                 if (!Directory.Exists(gameImgFolder))
                 {
