@@ -68,14 +68,17 @@ namespace EvmeRen.Services.Platform
             if (game?.Videos == null) return list;
 
             var matching = new List<GameVideoLink>();
-            foreach (var link in game.Videos)
+            lock (_lock)
             {
-                if (link == null || string.IsNullOrWhiteSpace(link.Id)) continue;
-                if (link.Kind != (int)kind) continue;
-                matching.Add(link);
-            }
+                foreach (var link in game.Videos)
+                {
+                    if (link == null || string.IsNullOrWhiteSpace(link.Id)) continue;
+                    if (link.Kind != (int)kind) continue;
+                    matching.Add(link);
+                }
 
-            matching.Sort((a, b) => a.Order.CompareTo(b.Order));
+                matching.Sort((a, b) => a.Order.CompareTo(b.Order));
+            }
 
             foreach (var link in matching)
             {
@@ -95,9 +98,12 @@ namespace EvmeRen.Services.Platform
         public bool HasVideosForKind(GameData? game, PulseVideoKind kind)
         {
             if (game?.Videos == null) return false;
-            foreach (var link in game.Videos)
+            lock (_lock)
             {
-                if (link != null && link.Kind == (int)kind && !string.IsNullOrWhiteSpace(link.Id)) return true;
+                foreach (var link in game.Videos)
+                {
+                    if (link != null && link.Kind == (int)kind && !string.IsNullOrWhiteSpace(link.Id)) return true;
+                }
             }
             return false;
         }
@@ -406,9 +412,12 @@ namespace EvmeRen.Services.Platform
         {
             if (game?.Videos == null) return 0;
             int n = 0;
-            foreach (var link in game.Videos)
+            lock (_lock)
             {
-                if (link != null && link.Kind == (int)kind && !string.IsNullOrWhiteSpace(link.Id)) n++;
+                foreach (var link in game.Videos)
+                {
+                    if (link != null && link.Kind == (int)kind && !string.IsNullOrWhiteSpace(link.Id)) n++;
+                }
             }
             return n;
         }
