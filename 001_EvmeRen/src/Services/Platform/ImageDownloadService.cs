@@ -266,6 +266,8 @@ public static class ImageDownloadService
         // Each character that is invalid in a file name becomes an underscore. For example,
         // "Half:Life" becomes "Half_Life". This name is used for both the folder and the file.
         string gameFolderName = System.Linq.Enumerable.Aggregate(System.IO.Path.GetInvalidFileNameChars(), game.Name, (current, c) => current.Replace(c.ToString(), "_"));
+        bool customCoverLoaded = false;
+        bool usingPlaceholder = false;
 
         // Check for custom cover first (highest priority)
         if (!string.IsNullOrEmpty(game.CustomCoverImagePath))
@@ -282,6 +284,7 @@ public static class ImageDownloadService
                     string cacheKey = "cover_custom_" + game.CustomCoverImagePath;
                     game.Cover = ImageCacheService.GetOrLoad(cacheKey, () => GatedBitmap.FromFile(fullPath, decodeWidth: 150), 150);
                     ImageStorageService.LoadCoverImageForRow(game);
+                    customCoverLoaded = true;
                 }
             }
             catch (System.Exception) { }
@@ -314,9 +317,9 @@ public static class ImageDownloadService
             catch (System.Exception) { }
         }
 
-        // This runs only when no cover path is stored. After it sets a path or the placeholder
-        // URI, later calls skip this block.
-        if (string.IsNullOrEmpty(game.CoverImagePath))
+        // This runs only when no cover path is stored and no custom cover was loaded. After it
+        // sets a path or the placeholder URI, later calls skip this block.
+        if (string.IsNullOrEmpty(game.CoverImagePath) && !customCoverLoaded)
         {
             try
             {
@@ -347,6 +350,7 @@ public static class ImageDownloadService
                         // placeholder is decoded once.
                         string cacheKey = "cover_placeholder";
                         game.Cover = ImageCacheService.GetOrLoad(cacheKey, () => GatedBitmap.FromUri(placeholderUri, decodeWidth: 150), 150);
+                        usingPlaceholder = true;
 
                         // Don't generate a new thumbnail for the placeholder, just use it directly
                         game.CoverImagePath = placeholderUri;
@@ -361,7 +365,7 @@ public static class ImageDownloadService
         }
 
         // Only use header/capsule as fallback if cover wasn't loaded
-        if (game.Cover == null && !string.IsNullOrEmpty(game.HeaderImagePath))
+        if ((game.Cover == null || usingPlaceholder) && !string.IsNullOrEmpty(game.HeaderImagePath))
         {
             try
             {
@@ -371,13 +375,14 @@ public static class ImageDownloadService
                     string cacheKey = "cover_header_" + game.HeaderImagePath;
                     game.Cover = ImageCacheService.GetOrLoad(cacheKey, () => GatedBitmap.FromFile(headerPath, decodeWidth: 150), 150);
                     ImageStorageService.LoadCoverImageForRow(game);
+                    usingPlaceholder = false;
                 }
             }
             catch (System.Exception) { }
         }
 
         // The capsule is tried only if the header also produced no cover.
-        if (game.Cover == null && !string.IsNullOrEmpty(game.CapsuleImagePath))
+        if ((game.Cover == null || usingPlaceholder) && !string.IsNullOrEmpty(game.CapsuleImagePath))
         {
             try
             {
