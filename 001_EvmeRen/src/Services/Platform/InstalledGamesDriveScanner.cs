@@ -200,6 +200,8 @@ namespace EvmeRen.Services.Platform
             // Only forced scans run twice. A second unforced call returns at once even if the
             // first scan is still running, so callers wanting the results should await
             // EnsureScannedAsync instead.
+            if (force)
+                await EnsureScannedAsync().ConfigureAwait(false);
             if (_scanned && !force) return;
             _scanned = true;
 
