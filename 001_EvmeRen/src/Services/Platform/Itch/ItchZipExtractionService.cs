@@ -84,7 +84,15 @@ public static class ItchZipExtractionService
                 Directory.CreateDirectory(target);
                 // overwriteFiles guards against files left in a target that was created by hand or
                 // partly cleaned.
-                ZipFile.ExtractToDirectory(zipPath, target, overwriteFiles: true);
+                try
+                {
+                    ZipFile.ExtractToDirectory(zipPath, target, overwriteFiles: true);
+                }
+                catch
+                {
+                    try { Directory.Delete(target, recursive: true); } catch { }
+                    throw;
+                }
             }
 
             // Exe may live in the extraction target or under the install dir.
