@@ -101,9 +101,9 @@ namespace EvmeRen.Services.Platform.Psn
             bool renewalTried = false;
             for (int page = 0; page < MaxPages; page++)
             {
-                // Offset advances by the number of rows actually added, not by PageSize. Rows
-                // skipped for a missing id or name therefore shift the next offset back, and the
-                // next page starts earlier.
+                // Offset advances by the number of rows the page held, not by PageSize. Rows
+                // skipped for a missing id or name still count, so the next page starts after
+                // them.
                 var url = $"{BaseUrl}?limit={PageSize}&offset={offset}";
                 HttpResponseMessage res;
                 try
@@ -229,7 +229,7 @@ namespace EvmeRen.Services.Platform.Psn
         }
 
         /// <summary>
-        /// Adds the page's usable rows to library and returns how many were added. Zero covers an
+        /// Adds the page's usable rows to library and returns how many rows the page held. Zero covers an
         /// empty body, malformed JSON, a non-object root and a missing titles array.
         /// </summary>
         private static int ParsePage(string body, PsnLibrary library)
@@ -260,8 +260,8 @@ namespace EvmeRen.Services.Platform.Psn
                     if (title.ValueKind != JsonValueKind.Object) continue;
 
                     var titleId = ReadString(title, "titleId");
-                    // Rows without a titleId or any name are dropped. They also do not count
-                    // toward added, which feeds the offset.
+                    // Rows without a titleId or any name are dropped. They still count toward
+                    // the page's row count, which feeds the offset.
                     if (string.IsNullOrWhiteSpace(titleId)) continue;
 
                     var name = ReadString(title, "localizedName");
@@ -287,7 +287,7 @@ namespace EvmeRen.Services.Platform.Psn
                     });
                     added++;
                 }
-                return added;
+                return titles.GetArrayLength();
             }
             catch
             {
