@@ -61,9 +61,12 @@ public sealed class SingleGameMetadataRefresher
         {
         }
 
-        // An early cancel here returns with the descriptions still blank and nothing restored.
+        // An early cancel here puts the captured descriptions back before returning.
         if (token.IsCancellationRequested)
+        {
+            ApplyBestDescription(game, descriptionCandidates, result);
             return result;
+        }
 
         Report(LocalizationManager.Tr("Loading metadata..."));
         try
