@@ -23,6 +23,7 @@ namespace EvmeRen.Services.Profile
         private const string FileName = "PFL9K.sysdat";
         private static readonly object Gate = new();
         private static bool _loaded;
+        private static int _saveVersion;
 
         private static string FilePath
             => Path.Combine(SettingsService.GetDataFolderPath(), FileName);
@@ -42,10 +43,12 @@ namespace EvmeRen.Services.Profile
         }
 
         // Fire-and-forget: pull the account copy and apply it only if
-        // still nothing is on disk (so a local change made while the fetch
+        // no Save has run since it started (so a local change made while the fetch
         // was in flight is never overwritten).
         private static void BeginRestoreFromServer()
         {
+            int startVersion;
+            lock (Gate) { startVersion = _saveVersion; }
             _ = Task.Run(async () =>
             {
                 try
@@ -65,7 +68,7 @@ namespace EvmeRen.Services.Profile
                             // Checked on the UI thread right before applying: if a Save wrote the
                             // file while the fetch was running, the local design wins and the
                             // server copy is dropped.
-                            if (File.Exists(FilePath)) return;
+                            lock (Gate) { if (_saveVersion != startVersion) return; }
                             var design = PublicProfileCustomization.Current;
                             design.ApplyState(state);
                             Save();
@@ -135,7 +138,7 @@ namespace EvmeRen.Services.Profile
                 if (string.IsNullOrEmpty(encrypted)) return false;
                 // Gate keeps the write apart from Delete; the atomic write keeps the old file
                 // intact if the write fails.
-                lock (Gate) { SecureFileService.AtomicWriteAllText(FilePath, encrypted); }
+                lock (Gate) { SecureFileService.AtomicWriteAllText(FilePath, encrypted); _saveVersion++; }
                 return true;
             }
             catch { return false; }
