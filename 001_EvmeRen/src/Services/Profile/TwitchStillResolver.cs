@@ -50,8 +50,10 @@ public static class TwitchStillResolver
         }
 
         // ResolveUncachedAsync catches its own exceptions and returns an empty list. Any result
-        // that comes back, empty or not, is cached below.
+        // that comes back, empty or not, is cached below unless the caller cancelled.
         var result = await ResolveUncachedAsync(embed, ct).ConfigureAwait(false);
+        if (ct.IsCancellationRequested)
+            return result;
         lock (Gate)
         {
             Cache[cacheKey] = result;
