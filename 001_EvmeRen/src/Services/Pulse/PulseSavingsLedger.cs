@@ -42,7 +42,7 @@ namespace EvmeRen.Services.Pulse
             lock (_lock)
             {
                 Load();
-                _entries ??= new List<Entry>();
+                if (_entries == null) return;
                 if (_entries.Any(e => PulseTitleKey.Normalize(e.Title) == key))
                     return;
                 _entries.Add(new Entry
@@ -95,23 +95,22 @@ namespace EvmeRen.Services.Pulse
         }
 
         /// <summary>
-        /// Runs once: _entries is set before reading, so an unreadable or corrupt file leaves an
-        /// empty ledger and is never retried.
+        /// Runs until it succeeds: an unreadable or corrupt file leaves _entries null, so the ledger
+        /// is retried on the next call and nothing is written over the file meanwhile.
         /// </summary>
         private void Load()
         {
             if (_entries != null) return;
-            _entries = new List<Entry>();
             try
             {
                 var p = Path_;
-                if (!File.Exists(p)) return;
+                if (!File.Exists(p)) { _entries = new List<Entry>(); return; }
                 var b64 = File.ReadAllText(p);
-                if (string.IsNullOrWhiteSpace(b64)) return;
+                if (string.IsNullOrWhiteSpace(b64)) { _entries = new List<Entry>(); return; }
                 var json = EvmeRen.Services.Security.EncryptionService.DecryptString(b64);
                 if (string.IsNullOrWhiteSpace(json)) return;
                 var arr = JsonSerializer.Deserialize<List<Entry>>(json);
-                if (arr != null) _entries = arr;
+                _entries = arr ?? new List<Entry>();
             }
             catch { }
         }
