@@ -259,8 +259,8 @@ namespace EvmeRen.Services.Retro
                 // Empty / truncated responses are treated as missing.
                 return string.IsNullOrWhiteSpace(text) || text.Length < 20 ? null : text;
             }
-            catch (OperationCanceledException) { return null; }
-            catch { return null; }
+            catch (OperationCanceledException) { throw; }
+            catch { throw; }
         }
     }
 }
