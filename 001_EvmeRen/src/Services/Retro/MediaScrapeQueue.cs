@@ -153,8 +153,11 @@ namespace EvmeRen.Services.Retro
                     try
                     {
                         await ProcessJobAsync(job, ct);
-                        job.Status = ScrapeJobStatus.Completed;
-                        _completed++;
+                        if (job.Status != ScrapeJobStatus.Cancelled)
+                        {
+                            job.Status = ScrapeJobStatus.Completed;
+                            _completed++;
+                        }
                     }
                     catch (OperationCanceledException)
                     {
