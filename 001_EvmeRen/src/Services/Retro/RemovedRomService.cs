@@ -78,7 +78,7 @@ public class RemovedRomService : IRemovedRomService
         // Contains is synchronous. The first call may block on the semaphore and on a blocking
         // file read.
         EnsureLoadedSync();
-        return _cache!.Contains(Normalize(romPath));
+        return _cache?.Contains(Normalize(romPath)) == true;
     }
 
     public async Task AddHashesAsync(IEnumerable<string> hashes)
@@ -129,7 +129,7 @@ public class RemovedRomService : IRemovedRomService
         var normalized = NormalizeHash(hash);
         if (normalized == null) return false;
         EnsureLoadedSync();
-        return _hashCache!.Contains(normalized);
+        return _hashCache?.Contains(normalized) == true;
     }
 
     // --- Carregamento/persistência ---
@@ -141,6 +141,8 @@ public class RemovedRomService : IRemovedRomService
         if (_cache != null) return;
 
         var data = await _secureFileService.ReadSecure<RemovedRomData>(_dataPath);
+        // ReadSecure gives null for a file it cannot read; that file is not replaced by empty sets.
+        if (data == null && File.Exists(_dataPath)) throw new IOException("The removed-ROM list could not be read.");
         (_cache, _hashCache) = BuildSets(data);
     }
 
@@ -177,14 +179,14 @@ public class RemovedRomService : IRemovedRomService
         {
             // Blocks on the async read, since Contains and ContainsHash cannot await.
             var data = _secureFileService.ReadSecure<RemovedRomData>(_dataPath).GetAwaiter().GetResult();
+            if (data == null && File.Exists(_dataPath)) throw new IOException("The removed-ROM list could not be read.");
             return BuildSets(data);
         }
         catch
         {
-            // On failure the sets start empty and stay cached. The next persist writes only the
-            // entries added after that point.
-            return (new HashSet<string>(StringComparer.OrdinalIgnoreCase),
-                    new HashSet<string>(StringComparer.OrdinalIgnoreCase));
+            // On failure nothing is cached, so lookups report no match and a later load tries
+            // the file again.
+            return (null!, null!);
         }
     }
 
