@@ -315,14 +315,12 @@ public class RetroAchievementsService : IRetroAchievementsService
             if (doc.RootElement.ValueKind != JsonValueKind.Array)
                 return null;
 
-            var cleanTitle = game.Title.Trim().ToLowerInvariant();
-
             foreach (var entry in doc.RootElement.EnumerateArray())
             {
-                if (entry.TryGetProperty("Title", out var titleProp))
+                if (entry.TryGetProperty("Hashes", out var hashesProp) && hashesProp.ValueKind == JsonValueKind.Array)
                 {
-                    var raTitle = titleProp.GetString()?.Trim().ToLowerInvariant() ?? "";
-                    if (raTitle == cleanTitle || raTitle.Contains(cleanTitle) || cleanTitle.Contains(raTitle))
+                    var hashMatch = hashesProp.EnumerateArray().Any(h => h.ValueKind == JsonValueKind.String && string.Equals(h.GetString()?.Trim(), hash.Trim(), StringComparison.OrdinalIgnoreCase));
+                    if (hashMatch)
                     {
                         if (entry.TryGetProperty("ID", out var idProp))
                         {
