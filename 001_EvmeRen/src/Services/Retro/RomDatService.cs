@@ -10,7 +10,7 @@ namespace EvmeRen.Services.Retro
 {
     /// <summary>
     /// Indexes catalogue entries by CRC32, MD5 and SHA-1, with lowercase keys compared
-    /// case-insensitively; dictionaries are filled under the load lock but read without it.
+    /// case-insensitively; dictionaries are filled and looked up under the load lock.
     /// </summary>
     public class RomDatService
     {
@@ -24,7 +24,7 @@ namespace EvmeRen.Services.Retro
         public bool HasDats {
             get {
                 EnsureLoaded();
-                return _loaded && (_crcIndex.Count > 0 || _md5Index.Count > 0 || _sha1Index.Count > 0);
+                lock (_loadLock) return _loaded && (_crcIndex.Count > 0 || _md5Index.Count > 0 || _sha1Index.Count > 0);
             }
         }
 
@@ -77,12 +77,15 @@ namespace EvmeRen.Services.Retro
         {
             EnsureLoaded();
             if (!_loaded) return null;
-            // Stronger hashes are tried first; when several entries share a hash, the first
-            // indexed wins.
-            if (!string.IsNullOrEmpty(sha1) && _sha1Index.TryGetValue(sha1, out var bySha1)) return bySha1[0];
-            if (!string.IsNullOrEmpty(md5) && _md5Index.TryGetValue(md5, out var byMd5)) return byMd5[0];
-            if (!string.IsNullOrEmpty(crc32) && _crcIndex.TryGetValue(crc32, out var byCrc)) return byCrc[0];
-            return null;
+            lock (_loadLock)
+            {
+                // Stronger hashes are tried first; when several entries share a hash, the first
+                // indexed wins.
+                if (!string.IsNullOrEmpty(sha1) && _sha1Index.TryGetValue(sha1, out var bySha1)) return bySha1[0];
+                if (!string.IsNullOrEmpty(md5) && _md5Index.TryGetValue(md5, out var byMd5)) return byMd5[0];
+                if (!string.IsNullOrEmpty(crc32) && _crcIndex.TryGetValue(crc32, out var byCrc)) return byCrc[0];
+                return null;
+            }
         }
 
         private void ParseDatFile(string path)
