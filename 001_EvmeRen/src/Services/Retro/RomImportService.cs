@@ -107,7 +107,6 @@ public class RomImportService : IRomImportService
         KickOffCoreSetup(new[] { platformId });
 
         var parsed = RomNameParser.Parse(Path.GetFileName(file));
-        var fileInfo = new FileInfo(file);
 
         var romPath = file;
         if (options.FileHandling != FileHandling.InPlace)
@@ -128,7 +127,7 @@ public class RomImportService : IRomImportService
             Title = parsed.CleanTitle, SortTitle = parsed.SortTitle,
             RawFileName = Path.GetFileName(file), PlatformId = platformId, RomPath = romPath,
             Region = parsed.Region, Version = parsed.Version,
-            FileSizeBytes = fileInfo.Length, DateAdded = DateTime.UtcNow
+            FileSizeBytes = new FileInfo(romPath).Length, DateAdded = DateTime.UtcNow
         };
 
         if (await TryDatMatchAsync(game, romPath))
@@ -144,7 +143,7 @@ public class RomImportService : IRomImportService
         }
 
         // Platform resolved; now fetch media and metadata with the confirmed platform
-        var platform = _catalog.GetById(platformId);
+        var platform = _catalog.GetById(game.PlatformId);
         if (options.ScrapeMedia && platform != null)
             await FetchAllMediaAsync(game, platform);
         if (options.ScrapeMetadata && platform != null)
@@ -208,6 +207,7 @@ public class RomImportService : IRomImportService
             // Build paths
             var romPath = primaryFile;
             string? m3uPath = null;
+            var discPaths = discFiles;
 
             if (options.FileHandling != FileHandling.InPlace)
             {
@@ -228,6 +228,7 @@ public class RomImportService : IRomImportService
                 }
 
                 romPath = destPaths[0];
+                discPaths = destPaths;
                 if (destPaths.Count > 1)
                 {
                     m3uPath = Path.ChangeExtension(destPaths[0], ".m3u");
@@ -250,10 +251,10 @@ public class RomImportService : IRomImportService
                 RomPath = romPath,
                 M3uPath = m3uPath,
                 IsMultiDisc = discFiles.Count > 1,
-                AdditionalRomPaths = discFiles.Count > 1 ? discFiles : new List<string>(),
+                AdditionalRomPaths = discPaths.Count > 1 ? discPaths : new List<string>(),
                 Region = parsed.Region,
                 Version = parsed.Version,
-                FileSizeBytes = new FileInfo(primaryFile).Length,
+                FileSizeBytes = new FileInfo(discPaths[0]).Length,
                 DateAdded = DateTime.UtcNow
             };
 
@@ -261,7 +262,7 @@ public class RomImportService : IRomImportService
             // Per-game breadcrumb BEFORE the maybe-hanging DAT hash
             CrashLogger.Breadcrumb($"[import] DAT-match '{game.Title}' platform='{platformId}' size={game.FileSizeBytes}");
             // If a DAT hash shows this ROM is one the user removed, drop it quietly.
-            if (await TryDatMatchAsync(game, primaryFile, options.PlatformLocked))
+            if (await TryDatMatchAsync(game, discPaths[0], options.PlatformLocked))
             {
                 CrashLogger.Breadcrumb($"[import] SKIP hash-blocklisted group primary='{primaryFile}'");
                 doneGroups++;
@@ -275,7 +276,7 @@ public class RomImportService : IRomImportService
             });
 
             // Platform resolved; now fetch media and metadata with the confirmed platform
-            var platform = _catalog.GetById(platformId);
+            var platform = _catalog.GetById(game.PlatformId);
             if (options.ScrapeMedia && platform != null)
             {
                 progress?.Report(new ScrapeProgress {
