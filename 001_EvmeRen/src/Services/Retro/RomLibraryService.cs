@@ -134,7 +134,8 @@ public class RomLibraryService : IRomLibraryService
             EnsureRetroDirectories();
 
             // Flush a dirty in-memory snapshot before the reload replaces it.
-            if (_snapshot != null && _dirty)
+            if (_snapshot != null && _dirty &&
+                (_loadedFromPath == null || string.Equals(_loadedFromPath, LibraryPath, StringComparison.OrdinalIgnoreCase)))
             {
                 try { await SaveSnapshotToDiskAsync(); } catch { }
             }
@@ -982,9 +983,15 @@ public class RomLibraryService : IRomLibraryService
     private async Task LoadAsyncInternal()
     {
         EnsureRetroDirectories();
+        _libraryReadFailedNoSave = false;
         _snapshot = await _secureFileService.ReadSecure<RetroLibrarySnapshot>(LibraryPath);
+        if (_snapshot == null && File.Exists(BackupPath))
+        {
+            _snapshot = await _secureFileService.ReadSecure<RetroLibrarySnapshot>(BackupPath);
+        }
         if (_snapshot == null)
         {
+            _libraryReadFailedNoSave = File.Exists(LibraryPath);
             _snapshot = new RetroLibrarySnapshot { RetroBasePath = GetRetroBasePath() };
         }
         if (_snapshot.Platforms.Count == 0)
