@@ -254,7 +254,7 @@ public class SaveStateService : ISaveStateService
     /// <summary>
     /// Every occurrence of romName is removed, not just the prefix. ".state" is 6 characters, so
     /// suffix[6..] is the text after it. Examples: "Zelda.state3" gives 3, "Zelda.state.7" gives 7,
-    /// "Zelda.state" and "Zelda.state.auto" give 0, "Zelda.stateX" gives -1.
+    /// "Zelda.state" gives 0, "Zelda.state.auto" and "Zelda.stateX" give -1.
     /// </summary>
     private static int ParseSlotNumber(string fileName, string romName)
     {
@@ -262,7 +262,7 @@ public class SaveStateService : ISaveStateService
         // e.g., "game.state0" -> 0, "game.state1" -> 1, "game.state" -> 0
         var suffix = fileName.Replace(romName, "", StringComparison.OrdinalIgnoreCase);
 
-        if (suffix == ".state" || suffix == ".state.auto")
+        if (suffix == ".state")
             return 0;
 
         if (suffix.StartsWith(".state") && suffix.Length > 6)
