@@ -14,12 +14,14 @@ namespace EvmeRen.Services.Retro
     public class WatchedFolderStore
     {
         private readonly object _lock = new();
+        private bool _loadFailed;
         private string _filePath => Path.Combine(SettingsService.GetDataFolderPath(), "WF7KD.sysdat");
 
         public List<WatchedFolderRecord> Load()
         {
             lock (_lock)
             {
+                _loadFailed = false;
                 try
                 {
                     // Any missing, blank, undecryptable or malformed file yields an empty list
@@ -30,13 +32,18 @@ namespace EvmeRen.Services.Retro
                     if (string.IsNullOrWhiteSpace(encryptedContent))
                         return new List<WatchedFolderRecord>();
                     string json = EncryptionService.DecryptString(encryptedContent);
+                    // DecryptString gives null for a file it cannot decrypt: a failed load.
                     if (string.IsNullOrWhiteSpace(json))
+                    {
+                        _loadFailed = true;
                         return new List<WatchedFolderRecord>();
+                    }
                     var list = JsonSerializer.Deserialize<List<WatchedFolderRecord>>(json);
                     return list ?? new List<WatchedFolderRecord>();
                 }
                 catch (Exception)
                 {
+                    _loadFailed = true;
                     return new List<WatchedFolderRecord>();
                 }
             }
@@ -70,6 +77,7 @@ namespace EvmeRen.Services.Retro
             lock (_lock)
             {
                 var records = Load();
+                if (_loadFailed) return;
                 // Folder paths are unique ignoring case: an existing record for the same path is
                 // replaced, not duplicated.
                 records.RemoveAll(r => string.Equals(r.FolderPath, record.FolderPath, StringComparison.OrdinalIgnoreCase));
