@@ -71,6 +71,8 @@ public static class RigBenchmarkRun
         // Measurement runs off the calling thread because every stage blocks for seconds.
         RigBenchmark measured = await Task.Run(() => Measure(fingerprint, progress, ct), ct).ConfigureAwait(false);
 
+        ct.ThrowIfCancellationRequested();
+
         // Without a fingerprint a result can't be tied to hardware, so it is returned but never
         // stored.
         if (specs != null && fingerprint.Length > 0)
