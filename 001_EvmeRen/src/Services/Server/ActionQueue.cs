@@ -258,6 +258,13 @@ public sealed class ActionQueue
                 item.Attempts++;
                 if (item.Attempts < 8) requeued.Add(item);
             }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                // A cancelled pass charges no attempt; this item and the rest stay queued.
+                if (!requeued.Contains(item)) requeued.Add(item);
+                while (_mem.TryDequeue(out var rest)) requeued.Add(rest);
+                break;
+            }
             catch
             {
                 item.Attempts++;
