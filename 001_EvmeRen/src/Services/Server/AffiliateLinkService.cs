@@ -202,10 +202,11 @@ public static class AffiliateLinkService
     private static string? BuildRewrittenUrl(string strippedUrl, Uri strippedUri, AffiliateRule rule)
     {
         // A template takes priority over param/value. The whole stripped URL, fragment included,
-        // is escaped into {url}. Any {aff} placeholder is left as written.
+        // is escaped into {url}. Any {aff} placeholder is replaced with the escaped rule value.
         if (!string.IsNullOrWhiteSpace(rule.Template) && rule.Template.Contains("{url}"))
         {
-            return rule.Template.Replace("{url}", Uri.EscapeDataString(strippedUrl));
+            return rule.Template.Replace("{aff}", Uri.EscapeDataString(rule.Value))
+                                .Replace("{url}", Uri.EscapeDataString(strippedUrl));
         }
 
         // Without a template, both param and value are required. Returning null makes Rewrite keep
