@@ -27,7 +27,10 @@ public sealed class ChangeEmailClient
 
     /// <summary>Request email change to <paramref name="newEmail"/>. Auto-refreshes
     /// the access token on 401 and retries.</summary>
-    public async Task<Result> RequestAsync(string newEmail, CancellationToken ct = default)
+    public Task<Result> RequestAsync(string newEmail, CancellationToken ct = default)
+        => RequestAsync(newEmail, ct, allowRefresh: true);
+
+    private async Task<Result> RequestAsync(string newEmail, CancellationToken ct, bool allowRefresh)
     {
         var token = _auth.AccessToken;
         // Without a token, the call returns before any network use. The server never sees a
@@ -52,9 +55,9 @@ public sealed class ChangeEmailClient
             using var resp = await Http.SendAsync(req, ct);
             if (resp.StatusCode == System.Net.HttpStatusCode.Unauthorized)
             {
-                // After a successful refresh, the whole call runs again with the new token. A
+                // After a successful refresh, the whole call runs once more with the new token. A
                 // failed refresh reports the user as signed out.
-                if (await _auth.RefreshAsync(ct)) return await RequestAsync(newEmail, ct);
+                if (allowRefresh && await _auth.RefreshAsync(ct)) return await RequestAsync(newEmail, ct, allowRefresh: false);
                 return new Result(false, "not_signed_in", null);
             }
             var body = await resp.Content.ReadAsStringAsync(ct);
