@@ -117,7 +117,7 @@ public sealed class CompletedGamesClient
         completedWith = g.CompletedWith,
         format = g.Format,
         completedOnDevice = g.CompletedOnDevice,
-        releaseDate = g.ReleaseDate != default ? g.ReleaseDate.ToString("yyyy-MM-dd") : "",
+        releaseDate = g.ReleaseDate != default ? g.ReleaseDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) : "",
         rating = g.Rating,
         personalReview = g.PersonalReview ?? "",
         tags = g.Tags ?? "",
