@@ -66,8 +66,8 @@ namespace EvmeRen.Services.Server
                 // GetString throws when "error" is neither a string nor null. That surfaces as the
                 // network kind, not the server's error.
                 string? err = root.TryGetProperty("error", out JsonElement errEl) ? errEl.GetString() : null;
-                long cr = root.TryGetProperty("cr", out JsonElement crEl) && crEl.TryGetInt64(out long c) ? c : 0;
-                long fee = root.TryGetProperty("fee", out JsonElement feeEl) && feeEl.TryGetInt64(out long f) ? f : 0;
+                long cr = root.TryGetProperty("cr", out JsonElement crEl) && crEl.ValueKind == JsonValueKind.Number && crEl.TryGetInt64(out long c) ? c : 0;
+                long fee = root.TryGetProperty("fee", out JsonElement feeEl) && feeEl.ValueKind == JsonValueKind.Number && feeEl.TryGetInt64(out long f) ? f : 0;
                 if (!ok)
                     return new TranslateResult(false, null, err ?? "translation_failed", cr, fee);
                 string? translated = root.TryGetProperty("text", out JsonElement tEl) ? tEl.GetString() : null;
