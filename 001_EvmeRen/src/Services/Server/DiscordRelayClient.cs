@@ -108,7 +108,7 @@ public sealed class DiscordRelayClient
                 {
                     created = parsed.ToUniversalTime();
                 }
-                else if (cuEl.TryGetDateTime(out var dt))
+                else if (cuEl.ValueKind == JsonValueKind.String && cuEl.TryGetDateTime(out var dt))
                 {
                     created = dt.ToUniversalTime();
                 }
