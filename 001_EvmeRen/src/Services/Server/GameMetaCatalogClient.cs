@@ -189,7 +189,7 @@ public sealed class GameMetaCatalogClient
                 if (!g.TryGetProperty(prop, out var v) || v.ValueKind != JsonValueKind.String) return null;
                 // Timestamps without an offset are kept as given and then labelled UTC; timestamps
                 // with an offset are converted to UTC first.
-                if (DateTime.TryParse(v.GetString(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind | DateTimeStyles.AdjustToUniversal, out var dt))
+                if (DateTime.TryParse(v.GetString(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var dt))
                     return DateTime.SpecifyKind(dt, DateTimeKind.Utc);
                 return null;
             }
