@@ -100,10 +100,10 @@ public sealed class PlatformPlaytimeMineClient
                 if (g.TryGetProperty("reportedUtc", out JsonElement rv) &&
                     rv.ValueKind == JsonValueKind.String &&
                     DateTime.TryParse(rv.GetString(), CultureInfo.InvariantCulture,
-                        DateTimeStyles.AdjustToUniversal | DateTimeStyles.RoundtripKind, out DateTime parsed))
+                        DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out DateTime parsed))
                 {
-                    // RoundtripKind plus AdjustToUniversal can still leave a string without an
-                    // offset as Unspecified; the kind is forced to Utc so callers always see UTC.
+                    // AssumeUniversal plus AdjustToUniversal reads a string without an offset as
+                    // UTC; the kind is forced to Utc so callers always see UTC.
                     reportedUtc = DateTime.SpecifyKind(parsed, DateTimeKind.Utc);
                 }
                 list.Add(new PlatformPlaytimeMineEntry
