@@ -91,7 +91,10 @@ namespace EvmeRen.Services.Server
         /// Runs one cloud pass over the user's connected PSN accounts. Safe to call
         /// on demand.
         /// </summary>
-        public async Task<PsnTrophySyncResult> SyncAsync(CancellationToken ct = default)
+        public Task<PsnTrophySyncResult> SyncAsync(CancellationToken ct = default)
+            => SyncAsync(ct, retried: false);
+
+        private async Task<PsnTrophySyncResult> SyncAsync(CancellationToken ct, bool retried)
         {
             var token = _auth.AccessToken;
             if (string.IsNullOrEmpty(token))
@@ -110,10 +113,10 @@ namespace EvmeRen.Services.Server
                 using var resp = await Http.SendAsync(req, ct).ConfigureAwait(false);
                 if (resp.StatusCode == HttpStatusCode.Unauthorized)
                 {
-                    // After a successful refresh the whole pass is repeated, so the retry reads
+                    // After a successful refresh the whole pass is repeated once, so the retry reads
                     // the new AccessToken rather than reusing the old one.
-                    if (await _auth.RefreshAsync(ct).ConfigureAwait(false))
-                        return await SyncAsync(ct).ConfigureAwait(false);
+                    if (!retried && await _auth.RefreshAsync(ct).ConfigureAwait(false))
+                        return await SyncAsync(ct, retried: true).ConfigureAwait(false);
                     return new PsnTrophySyncResult(false, "unauthorized", 0, 0, 0, 0, 0);
                 }
 
