@@ -31,6 +31,7 @@ public sealed class PulseWishlistClient
     private readonly WishlistService _store;
     private readonly SemaphoreSlim _gate = new(1, 1);
     private DateTime? _lastSyncUtc;
+    private int _changeVersion;
     /// <summary>Changes recorded while offline; retried by <see cref="SyncAsync"/>.</summary>
     private readonly System.Collections.Generic.List<PendingChange> _queue = new();
     /// <summary>Marker for local changes waiting on the next successful sync.</summary>
@@ -40,7 +41,7 @@ public sealed class PulseWishlistClient
         _auth = auth; _store = store; Current = this;
         // Every store change fires a push that nothing awaits, so the push has to swallow its own
         // failures.
-        if (_store is not null) _store.Changed += (_, _) => _ = PushSnapshotAsync();
+        if (_store is not null) _store.Changed += (_, _) => { Interlocked.Increment(ref _changeVersion); _ = PushSnapshotAsync(); };
     }
     public async Task SyncAsync()
     {
@@ -56,6 +57,7 @@ public sealed class PulseWishlistClient
             // Checked again inside the gate because a sync that finished meanwhile may have just
             // set _lastSyncUtc.
             if (!IsDueForSync()) return;
+            var version = Volatile.Read(ref _changeVersion);
             var local = _store.Snapshot();
             var body = BuildSyncBody(local);
             using var req = new HttpRequestMessage(HttpMethod.Post, "https://server.example/api/pulse/wishlist/sync");
@@ -68,7 +70,7 @@ public sealed class PulseWishlistClient
             if (!resp.IsSuccessStatusCode) return;
             var text = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
             var merged = ParseItems(text, local);
-            if (merged is not null)
+            if (merged is not null && Volatile.Read(ref _changeVersion) == version)
             {
                 await _store.ReplaceAllAsync(merged).ConfigureAwait(false);
                 // The queue is cleared only after the merged set replaces the local list, so a
