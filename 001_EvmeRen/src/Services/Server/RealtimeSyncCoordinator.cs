@@ -58,7 +58,8 @@ internal static class RealtimeSyncCoordinator
             var client = new PlatformPlaytimeMineClient(auth);
             var entries = await client.FetchAsync().ConfigureAwait(false);
             if (entries.Count == 0) return;
-            var mw = System.Windows.Application.Current?.MainWindow as MainWindow;
+            var mw = System.Windows.Application.Current?.Dispatcher.Invoke(
+                () => System.Windows.Application.Current?.MainWindow as MainWindow);
             if (mw is null) return;
             var anyChanged = false;
             // Library rows are read and changed only on the UI thread, since they are bound to the
@@ -125,7 +126,8 @@ internal static class RealtimeSyncCoordinator
         try
         {
             if (!TryEnter("library_updated")) return;
-            var mw = System.Windows.Application.Current?.MainWindow as MainWindow;
+            var mw = System.Windows.Application.Current?.Dispatcher.Invoke(
+                () => System.Windows.Application.Current?.MainWindow as MainWindow);
             if (mw is null) return;
             await mw.SeedLibraryFromServerAsync().ConfigureAwait(false);
             // The metadata fill is not awaited, so this handler finishes, and the realtime loop
@@ -148,7 +150,8 @@ internal static class RealtimeSyncCoordinator
         try
         {
             if (!TryEnter("usergameprefs_updated")) return;
-            var mw = System.Windows.Application.Current?.MainWindow as MainWindow;
+            var mw = System.Windows.Application.Current?.Dispatcher.Invoke(
+                () => System.Windows.Application.Current?.MainWindow as MainWindow);
             if (mw is null) return;
             await mw.PullUserGamePrefsAsync().ConfigureAwait(false);
         }
