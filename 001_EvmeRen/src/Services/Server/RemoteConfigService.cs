@@ -335,7 +335,7 @@ namespace EvmeRen.Services.Server
         public bool IsChallengesEnabled { get => _challenges; set => Set(ref _challenges, value); }
         public bool IsDailyRewardsEnabled { get => _dailyRewards; set => Set(ref _dailyRewards, value); }
         public bool IsAchievementsEnabled { get => _achievements; set => Set(ref _achievements, value); }
-        public bool IsLeaderboardsEnabled { get => true; set => Set(ref _leaderboards, value); }
+        public bool IsLeaderboardsEnabled { get => _leaderboards; set => Set(ref _leaderboards, value); }
         public bool IsJournalEnabled { get => _journal; set => Set(ref _journal, value); }
         public bool IsSpotlightEnabled { get => _spotlight; set => Set(ref _spotlight, value); }
         public bool IsCompletedEnabled { get => _completed; set => Set(ref _completed, value); }
