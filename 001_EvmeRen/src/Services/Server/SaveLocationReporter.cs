@@ -98,11 +98,14 @@ public sealed class SaveLocationReporter
         rest = rest.Replace('\\', '/');
         // Swap the OS user name for a token, case-insensitively.
         var username = Environment.UserName ?? "";
-        // Every occurrence is replaced, including inside longer folder names that merely contain
-        // the user name.
+        // Only whole folder names equal to the user name are replaced, not longer names that
+        // merely contain it.
         if (!string.IsNullOrEmpty(username))
         {
-            rest = ReplaceCaseInsensitive(rest, username, "<osUserName>");
+            var parts = rest.Split('/');
+            for (var i = 0; i < parts.Length; i++)
+                if (string.Equals(parts[i], username, StringComparison.OrdinalIgnoreCase)) parts[i] = "<osUserName>";
+            rest = string.Join("/", parts);
         }
 
         return string.IsNullOrEmpty(rest) ? bestToken : $"{bestToken}/{rest}";
