@@ -470,7 +470,7 @@ public sealed class ServerEconomyClient
     /// Sends a form POST to the given path on the economy host and maps the outcome into exactly
     /// one of these: parsed result, queued, not_signed_in, or unauthorized.
     /// </summary>
-    private async Task<ActionResult> ExecuteAsync(string path, Dictionary<string, string> form, string? idempotencyKey, CancellationToken ct)
+    private async Task<ActionResult> ExecuteAsync(string path, Dictionary<string, string> form, string? idempotencyKey, CancellationToken ct, bool allowRefresh = true)
     {
         // One idempotency key is fixed here and written into the form, so the recursive retry
         // after a token refresh and any queued replay carry the same key as the first attempt.
@@ -503,9 +503,9 @@ public sealed class ServerEconomyClient
             {
                 // A successful refresh re-enters with the same form and key, so the server sees a
                 // repeat of the same request rather than a new action.
-                if (await _auth.RefreshAsync(ct))
-                    return await ExecuteAsync(path, form, idempotencyKey, ct);
-                // Refresh failed — queue for retry when auth recovers
+                if (allowRefresh && await _auth.RefreshAsync(ct))
+                    return await ExecuteAsync(path, form, idempotencyKey, ct, allowRefresh: false);
+                // Refresh failed or was already tried — queue for retry when auth recovers
                 if (!string.IsNullOrEmpty(_auth.RefreshToken))
                 {
                     _queue.Enqueue(path, form);
