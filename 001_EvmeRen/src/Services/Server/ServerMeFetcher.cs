@@ -30,7 +30,10 @@ public sealed class ServerMeFetcher
     /// <summary>
     /// Returns true if the fetch succeeded. Caller decides cadence.
     /// </summary>
-    public async Task<bool> FetchAsync(CancellationToken ct = default)
+    public Task<bool> FetchAsync(CancellationToken ct = default)
+        => FetchAsync(ct, allowRefresh: true);
+
+    private async Task<bool> FetchAsync(CancellationToken ct, bool allowRefresh)
     {
         // v0.6.7: diag trace of every /me decision -- when the account bar
         // shows stale numbers the log must say whether a /me ran at all and
@@ -59,11 +62,10 @@ public sealed class ServerMeFetcher
             if (resp.StatusCode == HttpStatusCode.Unauthorized)
             {
                 // Access silently expired — refresh and retry once
-                if (!await _auth.RefreshAsync(ct)) return false;
+                if (!allowRefresh || !await _auth.RefreshAsync(ct)) return false;
                 // The recursive call always re-reads AccessToken and captures a fresh money epoch;
-                // a second 401 can loop again only as long as RefreshAsync keeps returning true,
-                // so retry is bounded by refresh failing, not by a counter here.
-                return await FetchAsync(ct);          // single bonus retry
+                // a second 401 inside that retry returns false instead of refreshing again.
+                return await FetchAsync(ct, allowRefresh: false);          // single bonus retry
             }
             if (!resp.IsSuccessStatusCode)
             {
