@@ -166,10 +166,10 @@ public sealed class SseClient
                 // Stream ended (server-side close, EOF, read timeout or Stop).
                 // Loop reconnects right away.
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 // The connect-watchdog timeout also throws OperationCanceledException; if it fires
-                // before ct is cancelled, this break still ends the whole loop.
+                // before ct is cancelled, it falls through to the backoff below instead.
                 break; // shutdown
             }
             catch
