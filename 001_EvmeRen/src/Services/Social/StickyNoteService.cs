@@ -19,6 +19,7 @@ public class StickyNoteService
     private const int MaxSyncDocBytes = 200_000;
     private string _dataPath => Path.Combine(Core.SettingsService.GetDataFolderPath(), "STK9N.sysdat");
     private StickyNoteData? _cachedData;
+    private StickyNoteData? _unreadStore;
     private readonly SemaphoreSlim _lock = new(1, 1);
     private static readonly Random _rng = new();
 
@@ -76,10 +77,11 @@ public class StickyNoteService
         }
         catch
         {
-            // Any load failure leaves an empty store in the cache, so later calls return it
-            // without retrying the read until InvalidateCache is called.
-            _cachedData = new StickyNoteData();
-            return _cachedData;
+            // A load failure returns an empty store that is not cached and is never written over
+            // the file, so later calls retry the read.
+            _cachedData = null;
+            _unreadStore = new StickyNoteData();
+            return _unreadStore;
         }
         finally
         {
@@ -94,6 +96,7 @@ public class StickyNoteService
         {
             // The timestamp and cache are only updated after taking the lock, so concurrent saves
             // write whole documents one at a time.
+            if (ReferenceEquals(data, _unreadStore)) return;
             data.LastModifiedAt = DateTime.UtcNow;
             await _secureFileService.WriteSecure(_dataPath, data);
             // The cache is replaced only after a successful write; if WriteSecure throws, the
