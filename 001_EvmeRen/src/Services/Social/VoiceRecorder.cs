@@ -210,6 +210,7 @@ public sealed class VoiceRecorder : IDisposable
             _stopping = true;   // stop feeding resampled data into _writer before flushing/closing it
             IsRecording = false;
             path = _path!;
+            _path = null;
         }
         // StopRecording is called outside the lock, since a capture callback still running may
         // need the lock to finish.
