@@ -25,7 +25,7 @@ public sealed class AudioLoopbackPipe : IDisposable
     private Timer? _silenceTimer;
     private byte[]? _silenceChunk;
     /// <summary>
-    /// Tick time of the last successful write, read from the timer thread, so it is accessed
+    /// Tick time of the last successful capture write, read from the timer thread, so it is accessed
     /// through Interlocked.
     /// </summary>
     private long _lastWriteTicks;
@@ -65,7 +65,7 @@ public sealed class AudioLoopbackPipe : IDisposable
             _capture.StartRecording();
 
             // Keep the pipe fed while the endpoint is quiet: every 20 ms, write
-            // 20 ms of float32 silence if nothing went out in the last 40 ms.
+            // 20 ms of float32 silence if no captured audio went out in the last 40 ms.
             int frames = Math.Max(1, SampleRate / 50);
             _silenceChunk = new byte[frames * Math.Max(1, Channels) * 4];
             _lastWriteTicks = Environment.TickCount64;
@@ -107,7 +107,7 @@ public sealed class AudioLoopbackPipe : IDisposable
             try
             {
                 pipe.Write(buffer, 0, count);
-                Interlocked.Exchange(ref _lastWriteTicks, Environment.TickCount64);
+                if (!ReferenceEquals(buffer, _silenceChunk)) Interlocked.Exchange(ref _lastWriteTicks, Environment.TickCount64);
             }
             catch { _connected = false; }
         }
