@@ -256,10 +256,9 @@ namespace EvmeRen.Services.Speedrun.Compositor
                         try { if (File.Exists(tmpOut)) File.Delete(tmpOut); } catch { }
                         return false;
                     }
-                    // The original is deleted first because File.Move without overwrite throws if
-                    // the target exists; that throw lands in the catch.
-                    try { File.Delete(videoPath); } catch { }
-                    File.Move(tmpOut, videoPath);
+                    // The original is swapped for the muxed file in one step; if that throws, the
+                    // original stays and the catch removes the side file.
+                    File.Replace(tmpOut, videoPath, null);
                     return true;
                 }
             }
