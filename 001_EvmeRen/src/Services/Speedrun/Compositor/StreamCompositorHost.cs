@@ -43,6 +43,7 @@ namespace EvmeRen.Services.Speedrun.Compositor
         private MicCapturePipe? _mic;
         // Game-process audio pipe for the FFmpeg path, captured live in StartEncode.
         private ProcessLoopbackPipe? _gameAudioPipe;
+        private int _encodeGen; // bumped by StopEncode so a pending start can see it was stopped
 
         [System.Runtime.InteropServices.DllImport("user32.dll")]
         private static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint lpdwProcessId);
@@ -73,6 +74,9 @@ namespace EvmeRen.Services.Speedrun.Compositor
         /// </summary>
         public bool StartDesign(SpeedrunStreamLayout layout)
         {
+            // Reference size for the layout: the primary screen in WPF DIPs, falling back to
+            // 1920×1080 when no screen can be read. Read before taking the lock.
+            var (refWidth, refHeight) = ReadPreviewReference();
             lock (_sync)
             {
                 // Reuse branch: a stack kept alive by DetachGame is reused, with layout and the
@@ -91,10 +95,6 @@ namespace EvmeRen.Services.Speedrun.Compositor
                     _capturer = new GameFrameCapturer();
                     // Device + shader + pool only — no capture item yet.
                     if (!_capturer.StartDeviceOnly()) { StopLocked(); return false; }
-
-                    // Reference size for the layout: the primary screen in WPF DIPs, falling back to
-                    // 1920×1080 when no screen can be read.
-                    var (refWidth, refHeight) = ReadPreviewReference();
 
                     _compositor = new StreamCompositor();
                     if (!_compositor.Start(_capturer, layout, refWidth, refHeight))
@@ -266,7 +266,8 @@ namespace EvmeRen.Services.Speedrun.Compositor
         public async Task<bool> StartEncodeAsync(string target, bool isRtmp, int bitrateBitsPerSecond)
         {
             StreamCompositor? comp;
-            lock (_sync) { comp = _compositor; }
+            int gen;
+            lock (_sync) { comp = _compositor; gen = _encodeGen; }
             if (comp == null) return false;
 
             // A file target tries the GPU path first; only if StartGpuFileRecording returns false
@@ -311,8 +312,14 @@ namespace EvmeRen.Services.Speedrun.Compositor
                     // No stable measure — use the last observed rate (0 if none was seen).
                     return lastGpu;
                 }).ConfigureAwait(false);
-                if (comp.StartGpuFileRecording(target, CompositorConstants.Fps, bitrateBitsPerSecond,
-                        measuredFps, CompositorConstants.VariableFrameRate))
+                bool gpuStarted;
+                lock (_sync)
+                {
+                    if (_compositor != comp || _encodeGen != gen) return false;
+                    gpuStarted = comp.StartGpuFileRecording(target, CompositorConstants.Fps, bitrateBitsPerSecond,
+                        measuredFps, CompositorConstants.VariableFrameRate);
+                }
+                if (gpuStarted)
                 {
                     // The composited file is video-only, so also start the captured-app audio recorder. It
                     // captures the tracked game's process (plus the mic when enabled); StopEncode muxes the
@@ -416,6 +423,7 @@ namespace EvmeRen.Services.Speedrun.Compositor
             string? target;
             CompositorAudioRecorder? audioRec;
             Task finalizeTask = Task.CompletedTask;
+            lock (_sync) { _encodeGen++; }
             // Finish the GPU recording first so the captured game audio can be muxed into the finished file.
             try { finalizeTask = _compositor?.StopGpuFileRecording() ?? Task.CompletedTask; } catch { }
             lock (_sync)
