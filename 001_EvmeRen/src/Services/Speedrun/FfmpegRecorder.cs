@@ -114,12 +114,13 @@ public sealed class FfmpegRecorder : ISpeedrunRecorder
         // The flag is cleared under the lock so only one caller proceeds to stop the process.
         lock (_sync)
         {
-            if (!_recording)
+            if (_process == null)
                 return null;
 
             proc = _process;
             path = _outputPath;
             _recording = false;
+            _process = null;
         }
 
         if (proc != null)
