@@ -197,6 +197,7 @@ namespace EvmeRen.Services.Speedrun
         {
             var buf = new byte[16 * 1024];
             var sb = new StringBuilder();
+            TaskCompletionSource<bool>? identified = _identified;
             try
             {
                 while (_ws != null && _ws.State == WebSocketState.Open && !ct.IsCancellationRequested)
@@ -222,10 +223,12 @@ namespace EvmeRen.Services.Speedrun
             }
             finally
             {
-                // Whatever ends the loop (a close frame, an error or cancellation), the client is
-                // marked disconnected and a pending handshake fails.
-                IsConnected = false;
-                _identified?.TrySetResult(false);
+                // Whatever ends the loop (a close frame, an error or cancellation), its own pending
+                // handshake fails, and the client is marked disconnected if no newer connection
+                // has replaced this one.
+                if (ReferenceEquals(identified, _identified))
+                    IsConnected = false;
+                identified?.TrySetResult(false);
             }
         }
 
