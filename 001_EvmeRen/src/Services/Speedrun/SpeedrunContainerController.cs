@@ -330,8 +330,8 @@ public sealed class SpeedrunContainerController
                     long newArea = GameWindowResolver.WindowArea(better);
                     if (newArea > currArea * UpgradeMinAreaRatio)
                     {
-                        _gameHwnd = better;
-                        window.EmbedGame(better);
+                        // A failed swap leaves nothing embedded, so the next tick searches again.
+                        _gameHwnd = window.EmbedGame(better) ? better : IntPtr.Zero;
                         // Returning here skips containment on the tick when the window is swapped.
                         return;
                     }
@@ -357,6 +357,10 @@ public sealed class SpeedrunContainerController
             {
                 _everEmbedded = true;
                 RegisterHostedGame();
+            }
+            else
+            {
+                _gameHwnd = IntPtr.Zero;
             }
         }
         else if (_everEmbedded)
