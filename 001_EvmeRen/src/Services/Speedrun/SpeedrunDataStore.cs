@@ -193,30 +193,39 @@ public sealed class SpeedrunDataStore
     }
 
     // ── Queries ──────────────────────────────────────────────────────────────────────────────
+    // The lists are copied under the gate, so a save or hydration running on another thread
+    // cannot change them during the copy.
+    private T Locked<T>(Func<T> query)
+    {
+        _gate.Wait();
+        try { return query(); }
+        finally { _gate.Release(); }
+    }
+
     public IReadOnlyList<SpeedrunCategory> GetCategories(string targetId) =>
-        _categories.Where(c => c.TargetId == targetId).ToList();
+        Locked(() => _categories.Where(c => c.TargetId == targetId).ToList());
 
     /// <summary>True once any speedrun categories exist locally.</summary>
     public bool HasAnyCategories() => _categories.Count > 0;
 
     /// <summary>Returns every category across all games.</summary>
-    public IReadOnlyList<SpeedrunCategory> GetAllCategories() => _categories.ToList();
+    public IReadOnlyList<SpeedrunCategory> GetAllCategories() => Locked(() => _categories.ToList());
 
     /// <summary>
     /// Results are sorted by Order, so callers get splits in run sequence whatever order they were
     /// saved in.
     /// </summary>
     public IReadOnlyList<SpeedrunSplit> GetSplits(string categoryId) =>
-        _splits.Where(s => s.CategoryId == categoryId).OrderBy(s => s.Order).ToList();
+        Locked(() => _splits.Where(s => s.CategoryId == categoryId).OrderBy(s => s.Order).ToList());
 
     public IReadOnlyList<SpeedrunAttempt> GetAttempts(string targetId, string categoryId) =>
-        _attempts.Where(a => a.TargetId == targetId && a.CategoryId == categoryId).ToList();
+        Locked(() => _attempts.Where(a => a.TargetId == targetId && a.CategoryId == categoryId).ToList());
 
     /// <summary>All attempts for a given target, across every category.</summary>
     public IReadOnlyList<SpeedrunAttempt> GetAttemptsForTarget(string targetId) =>
-        _attempts.Where(a => a.TargetId == targetId).ToList();
+        Locked(() => _attempts.Where(a => a.TargetId == targetId).ToList());
 
-    public IReadOnlyList<SpeedrunAttempt> GetAllAttempts() => _attempts.ToList();
+    public IReadOnlyList<SpeedrunAttempt> GetAllAttempts() => Locked(() => _attempts.ToList());
 
     // ── Mutations ──
     public async Task SaveCategoryAsync(SpeedrunCategory category)
