@@ -135,7 +135,7 @@ namespace EvmeRen.Services.Speedrun
 			await _gate.WaitAsync().ConfigureAwait(false);
 			try
 			{
-				_byTarget[targetId] = config;
+				lock (_byTarget) _byTarget[targetId] = config;
 				await _secure.WriteSecure(_path, _byTarget).ConfigureAwait(false);
 				SpeedrunSyncHelper.PushFireAndForget("speedrun.overlaylayouts", _byTarget);
 			}
