@@ -100,6 +100,7 @@ namespace EvmeRen.Services.Speedrun
 					{
 						// A pulled config replaces the whole local config, unlike layouts, which
 						// only merge missing keys. The pull runs only when no local file existed.
+						if (File.Exists(_path)) return;
 						_config = Sanitize(pulled);
 						await _secure.WriteSecure(_path, _config).ConfigureAwait(false);
 					}
