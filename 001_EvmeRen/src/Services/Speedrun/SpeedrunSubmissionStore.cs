@@ -45,9 +45,13 @@ public sealed class SpeedrunSubmissionStore
             try
             {
                 var saved = await _secure.ReadSecure<SpeedrunSubmissionState>(_path).ConfigureAwait(false);
+                // ReadSecure returns null for a file it could not read; one not flagged as tampered
+                // (locked, for example) is rethrown as an I/O failure and the store stays unloaded.
+                if (saved is null && File.Exists(_path) && _secure.TamperedFilePath != _path)
+                    throw new IOException("Submission state could not be read: " + _path);
                 if (saved is not null) _state = saved;
             }
-            catch
+            catch (Exception ex) when (ex is not IOException)
             {
                 // A failed read leaves the empty state in place and still marks the store loaded,
                 // so the next write replaces the unreadable file.
