@@ -46,6 +46,7 @@ public sealed class SpeedrunTargetService
     /// </summary>
     private readonly ConcurrentDictionary<string, string> _romIdentityCache = new();
     private readonly SemaphoreSlim _favGate = new(1, 1);
+    private readonly SemaphoreSlim _loadGate = new(1, 1);
     private readonly ConcurrentDictionary<string, RomIdentityEntry> _identityByPath = new(StringComparer.OrdinalIgnoreCase);
     private readonly SemaphoreSlim _identitySaveGate = new(1, 1);
     private readonly ConcurrentDictionary<string, long> _pbByTargetId = new(StringComparer.OrdinalIgnoreCase);
@@ -78,34 +79,43 @@ public sealed class SpeedrunTargetService
 
     public async Task EnsureLoadedAsync()
     {
-        // The flag is set before the first await, so a second caller returns at once, possibly
-        // before loading has finished.
+        // The flag is set only after loading completes; concurrent callers wait on the gate, and a
+        // failed load is retried by the next caller.
         if (_loaded) return;
-        _loaded = true;
-        await _dataStore.EnsureLoadedAsync().ConfigureAwait(false);
-
-        // Checked before reading, because a missing local file means this device has never saved
-        // favourites and should pull them from the server.
-        bool favoritesExisted = File.Exists(_favoritesPath);
-        var saved = await _secure.ReadSecure<List<string>>(_favoritesPath).ConfigureAwait(false);
-        if (saved != null) foreach (var id in saved) _favorites.Add(id);
-
-        // Hydrate favorites from the server. Fire-and-forget so load isn't blocked.
-        if (!favoritesExisted) HydrateFavoritesFromServerFireAndForget();
-        else SyncedStoreBridge.PushIfNeverPushed("speedrun.favorites", () => JsonSerializer.Serialize(_favorites.ToList(), JsonOptionsProvider.Compact));
-
-        // A corrupt or unreadable identity cache is ignored. Identities are then recomputed by
-        // hashing.
+        await _loadGate.WaitAsync().ConfigureAwait(false);
         try
         {
-            var savedIdentities = await _secure.ReadSecure<List<RomIdentityEntry>>(_identityCachePath).ConfigureAwait(false);
-            if (savedIdentities != null)
-                foreach (var e in savedIdentities)
-                    if (e != null && !string.IsNullOrEmpty(e.Path) && !string.IsNullOrEmpty(e.Identity))
-                        _identityByPath[e.Path] = e;
+            if (_loaded) return;
+            await _dataStore.EnsureLoadedAsync().ConfigureAwait(false);
+
+            // Checked before reading, because a missing local file means this device has never saved
+            // favourites and should pull them from the server.
+            bool favoritesExisted = File.Exists(_favoritesPath);
+            var saved = await _secure.ReadSecure<List<string>>(_favoritesPath).ConfigureAwait(false);
+            if (saved != null) foreach (var id in saved) _favorites.Add(id);
+
+            // Hydrate favorites from the server. Fire-and-forget so load isn't blocked.
+            if (!favoritesExisted) HydrateFavoritesFromServerFireAndForget();
+            else SyncedStoreBridge.PushIfNeverPushed("speedrun.favorites", () => JsonSerializer.Serialize(_favorites.ToList(), JsonOptionsProvider.Compact));
+
+            // A corrupt or unreadable identity cache is ignored. Identities are then recomputed by
+            // hashing.
+            try
+            {
+                var savedIdentities = await _secure.ReadSecure<List<RomIdentityEntry>>(_identityCachePath).ConfigureAwait(false);
+                if (savedIdentities != null)
+                    foreach (var e in savedIdentities)
+                        if (e != null && !string.IsNullOrEmpty(e.Path) && !string.IsNullOrEmpty(e.Identity))
+                            _identityByPath[e.Path] = e;
+            }
+            catch
+            {
+            }
+            _loaded = true;
         }
-        catch
+        finally
         {
+            _loadGate.Release();
         }
     }
 
