@@ -22,6 +22,7 @@ public sealed class StageLayoutStore
 
     private StageLayoutTheme _theme = new();
     private bool _loaded;
+    private bool _savedLocally;
 
     public StageLayoutStore(EvmeRen.Services.Core.SecureFileService secure)
     {
@@ -73,7 +74,7 @@ public sealed class StageLayoutStore
                 var pulled = await SpeedrunSyncHelper.TryPullAsync<StageLayoutTheme>("speedrun.stagetheme").ConfigureAwait(false);
                 if (pulled is null) return;
                 await _gate.WaitAsync().ConfigureAwait(false);
-                try { _theme = pulled; await _secure.WriteSecure(_path, _theme).ConfigureAwait(false); }
+                try { if (_savedLocally) return; _theme = pulled; await _secure.WriteSecure(_path, _theme).ConfigureAwait(false); }
                 finally { _gate.Release(); }
             }
             catch { /* hydration is best-effort */ }
@@ -91,6 +92,7 @@ public sealed class StageLayoutStore
         try
         {
             _theme = theme;
+            _savedLocally = true;
             await _secure.WriteSecure(_path, _theme).ConfigureAwait(false);
             // The push happens after the local write and while holding the gate.
             SpeedrunSyncHelper.PushFireAndForget("speedrun.stagetheme", _theme);
