@@ -98,13 +98,43 @@ public sealed class WebcamCaptureService : IDisposable
 
             // Fields are published only after the reader has started, so Stop never sees a
             // half-built session.
+            MediaFrameReader? oldReader;
+            MediaCapture? oldCap;
+            bool disposedNow;
             lock (_sync)
             {
-                _capture = newCap;
-                _reader = newReader;
-                _consumerBusy = false;
-                // A null or empty id means the default camera, reported as an empty string.
-                ActiveDeviceId = deviceId ?? string.Empty;
+                disposedNow = _disposed;
+                oldReader = _reader;
+                oldCap = _capture;
+                if (!disposedNow)
+                {
+                    _capture = newCap;
+                    _reader = newReader;
+                    _consumerBusy = false;
+                    // A null or empty id means the default camera, reported as an empty string.
+                    ActiveDeviceId = deviceId ?? string.Empty;
+                }
+            }
+            // A session replaced by this one, or this one if disposal came first, is released here.
+            if (disposedNow)
+            {
+                oldReader = newReader;
+                oldCap = newCap;
+            }
+            if (oldReader != null)
+            {
+                try { oldReader.FrameArrived -= OnFrameArrived; } catch { }
+                try { oldReader.StopAsync(); } catch { }
+                try { oldReader.Dispose(); } catch { }
+            }
+            if (oldCap != null)
+            {
+                try { oldCap.Dispose(); } catch { }
+            }
+            if (disposedNow)
+            {
+                LastResult = WebcamStartResult.Failed;
+                return LastResult;
             }
             LastResult = WebcamStartResult.Started;
             return LastResult;
