@@ -191,19 +191,21 @@ public class MarkCompleteDialogViewModel : INotifyPropertyChanged
 
     private void WireGamePropertyChanged()
     {
-        // The lambda captures whichever game is current when it is attached. Replacing Game
-        // through the setter does not move this subscription to the new instance.
-        _game.PropertyChanged += (_, e) =>
-        {
-            if (e.PropertyName == nameof(CompletedGame.YearsLate))
-                ComputedYearsLate = _game.YearsLate;
+        // The handler is attached to whichever game is current. Replacing Game through the
+        // setter detaches it from the old instance and attaches it to the new one.
+        _game.PropertyChanged += OnGamePropertyChanged;
+    }
 
-            // Re-run auto-lookup when the user edits the title, but only in Add
-            // mode (Edit mode games already have full metadata) and only if the
-            // entry isn't title-locked to a cataloged unsorted game.
-            if (e.PropertyName == nameof(CompletedGame.GameTitle))
-                RestartAutoLookupDebounce();
-        };
+    private void OnGamePropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(CompletedGame.YearsLate))
+            ComputedYearsLate = _game.YearsLate;
+
+        // Re-run auto-lookup when the user edits the title, but only in Add
+        // mode (Edit mode games already have full metadata) and only if the
+        // entry isn't title-locked to a cataloged unsorted game.
+        if (e.PropertyName == nameof(CompletedGame.GameTitle))
+            RestartAutoLookupDebounce();
     }
 
     // =========================================================================
@@ -215,7 +217,10 @@ public class MarkCompleteDialogViewModel : INotifyPropertyChanged
         get => _game;
         set 
         { 
+            _game.PropertyChanged -= OnGamePropertyChanged;
             _game = value;
+            WireGamePropertyChanged();
+            InitializeReleaseDateOptions();
             OnPropertyChanged(nameof(Game));
             OnPropertyChanged(nameof(IsTitleLocked));
             // Refreshes the four money texts so the TextBoxes show the new game's prices instead
