@@ -266,7 +266,8 @@ public class CrosshairPageViewModel : INotifyPropertyChanged
 		OnPropertyChanged(nameof(IsEmpty));
 
 		var active = _library.Active;
-		if (active?.Spec != null)
+		// While a gallery pick is on screen the buffer holds that pick, so it is not replaced here.
+		if (active?.Spec != null && !_galleryEquipped)
 		{
 			// The flag must be set before EditingSpec and the knob notifications, because a
 			// two-way binding that writes back during RaiseAllKnobs would otherwise reach Nudge
