@@ -668,7 +668,7 @@ namespace EvmeRen.ViewModels.Pages
                                 // time it was read, so it sorts as the most recent unlock.
                                 DateTime unlockedUtc = DateTime.UtcNow;
                                 if (row.TryGetProperty("unlockedUtc", out JsonElement uEl) && uEl.ValueKind == JsonValueKind.String
-                                    && DateTime.TryParse(uEl.GetString(), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.RoundtripKind, out DateTime parsed))
+                                    && DateTime.TryParse(uEl.GetString(), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal, out DateTime parsed))
                                 {
                                     // AdjustToUniversal already converts an offset to UTC.
                                     // SpecifyKind also marks a value with no offset as UTC instead
