@@ -41,6 +41,7 @@ public sealed class MilestonesPageViewModel : INotifyPropertyChanged
             // view nor reports activity again.
             if (_searchText == value) return;
             _searchText = value;
+            _searchTerms = SearchTerms.Parse(value);
             Raise();
             GamesView.Refresh();
             SearchActivityReporter.Report("milestones", _searchText);
