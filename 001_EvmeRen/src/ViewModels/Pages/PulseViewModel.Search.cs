@@ -501,10 +501,8 @@ namespace EvmeRen.ViewModels.Pages
 
         public bool ActivateTopResult()
         {
-            // If nothing matched yet because the debounce is pending, the search is run at once
-            // and the submit is tried again.
-            if (SubmitSearch()) return true;
-            
+            // A search still waiting on the debounce is run at once, so the submit sees the
+            // current query.
             FlushPendingSearch();
             return SubmitSearch();
         }
@@ -525,7 +523,13 @@ namespace EvmeRen.ViewModels.Pages
             // address.
             if (Helpers.Pulse.PulseAddressDetector.IsWebAddress(query)) return false;
 
-            IsSearchDropdownOpen = false;
+            // The online search keeps running so the results page can receive its results.
+            if (_isSearchDropdownOpen)
+            {
+                _isSearchDropdownOpen = false;
+                OnPropertyChanged(nameof(IsSearchDropdownOpen));
+            }
+            CancelPendingSearch();
             OpenAllResultsFor(query);
             return true;
         }
