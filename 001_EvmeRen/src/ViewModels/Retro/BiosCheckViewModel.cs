@@ -141,8 +141,8 @@ public class BiosCheckViewModel : INotifyPropertyChanged
         var systemDir = emulator.RetroArchSystemDir;
         if (string.IsNullOrEmpty(systemDir))
         {
-            // For EXE-based emulators, look for a 'system' subfolder next to executable
-            systemDir = emulator.Type == EmulatorType.Standalone && !string.IsNullOrEmpty(emulator.ExecutablePath)
+            // Fall back to a 'system' subfolder next to the executable for any emulator type
+            systemDir = !string.IsNullOrEmpty(emulator.ExecutablePath)
                 ? Path.Combine(Path.GetDirectoryName(emulator.ExecutablePath) ?? string.Empty, "system")
                 : string.Empty;
         }
@@ -159,7 +159,7 @@ public class BiosCheckViewModel : INotifyPropertyChanged
         var dir = emulator.RetroArchSystemDir;
         if (string.IsNullOrEmpty(dir) && !string.IsNullOrEmpty(emulator.ExecutablePath))
         {
-            // Unlike AddBiosFileAsync, this falls back to a 'system' folder next to the executable
+            // Like AddBiosFileAsync, this falls back to a 'system' folder next to the executable
             // for any emulator type.
             dir = Path.Combine(Path.GetDirectoryName(emulator.ExecutablePath) ?? string.Empty, "system");
         }
