@@ -321,9 +321,9 @@ public sealed class ConversationViewModel : SocialObservableObject
         IsLoadingOlder = true;
         try
         {
-            // Uses Min rather than the first item because optimistic bubbles have Id 0. If one is
-            // present, this cursor becomes 0.
-            long oldestId = System.Linq.Enumerable.Min(Messages, m => m.Id);
+            // Uses the smallest confirmed id, skipping optimistic bubbles that still have Id 0.
+            long oldestId = Messages.Where(m => m.Id > 0).Select(m => m.Id).DefaultIfEmpty(0).Min();
+            if (oldestId <= 0) return;
             var (messages, hasMore) = await _messaging.GetHistoryAsync(PublicId, oldestId, PageSize);
             LatchConversationId(messages);
             OnUi(() =>
