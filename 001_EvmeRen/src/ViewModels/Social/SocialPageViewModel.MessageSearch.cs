@@ -110,6 +110,7 @@ namespace EvmeRen.ViewModels.Social
             // Too-short queries clear old results right away and send no request.
             if (query.Length < MessageSearchMinLength)
             {
+                IsMessageSearching = false;
                 ClearMessageSearchResults();
                 return;
             }
