@@ -191,6 +191,7 @@ namespace EvmeRen.ViewModels.Speedrun
                 // echoes and the connected line.
                 _selfName = string.IsNullOrWhiteSpace(cfg.YouTubeChannelTitle) ? "YouTube" : cfg.YouTubeChannelTitle!;
                 SetStatusState(ChatConnectionStatus.Connecting);
+                if (_disposed) return;
                 var yt = new YouTubeChatClient();
                 AttachClient(yt);
                 yt.Start(cfg.YouTubeAccessToken!);
@@ -208,6 +209,7 @@ namespace EvmeRen.ViewModels.Speedrun
             ShowConnectButton = false;
             _selfName = tcfg!.TwitchLogin!;
             SetStatusState(ChatConnectionStatus.Connecting);
+            if (_disposed) return;
             var tw = new TwitchChatClient();
             AttachClient(tw);
             tw.Start(tcfg.TwitchAccessToken!, tcfg.TwitchLogin!, null);
