@@ -1152,8 +1152,7 @@ public sealed class SpeedrunDashboardViewModel : INotifyPropertyChanged
         latest ??= attempts
             .Where(a => a.Completed && !a.Reset)
             .OrderByDescending(a => a.StartedUtc)
-            .FirstOrDefault()
-            ?? attempts.OrderByDescending(a => a.StartedUtc).FirstOrDefault();
+            .FirstOrDefault();
         if (latest is null)
         {
             NotificationRequested?.Invoke(L("Speedrun_SubmitRun"), L("Speedrun_Submit_NoRun"));
