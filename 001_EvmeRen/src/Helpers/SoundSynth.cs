@@ -175,6 +175,7 @@ public static class SoundSynth
     public static void SpringBoing(double[] buf, double startSec, double dur, double amp)
     {
         int start = Samples(startSec), n = Samples(dur);
+        double phase = 0.0;
         for (int i = 0; i < n && start + i < buf.Length; i++)
         {
             double t = i / (double)SampleRate;
@@ -182,7 +183,7 @@ public static class SoundSynth
             double f0 = 450, f1 = 180;
             double rt = t / dur;
             double freq = f0 + (f1 - f0) * rt;
-            double phase = 2 * System.Math.PI * freq * t;
+            phase += 2 * System.Math.PI * freq / SampleRate;
             buf[start + i] += amp * env * System.Math.Sin(phase);
         }
     }
