@@ -63,10 +63,18 @@ namespace EvmeRen.Helpers
                             _cache = JsonSerializer.Deserialize<Dictionary<string, string>>(json);
                     }
                 }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                {
+                    // The file is there but could not be read right now: hand back a temporary
+                    // dictionary and leave the cache unset, so nothing is written over the file
+                    // and the next access reads it again.
+                    _cache = null;
+                    return new Dictionary<string, string>(StringComparer.Ordinal);
+                }
                 catch { _cache = null; }
-                // Unlike GsFocusPreferences, a missing or unreadable file is refilled from the old
-                // settings store and written back right away. So a file that cannot be decrypted
-                // is overwritten.
+                // Unlike GsFocusPreferences, a missing file, or one that cannot be decrypted or
+                // parsed, is refilled from the old settings store and written back right away. So
+                // a file that cannot be decrypted is overwritten.
                 if (_cache == null)
                 {
                     _cache = new Dictionary<string, string>(StringComparer.Ordinal);
