@@ -169,9 +169,17 @@ namespace EvmeRen.Helpers
                                 .Deserialize<Dictionary<string, string>>(json);
                     }
                 }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                {
+                    // The file is there but could not be read right now: hand back a temporary
+                    // dictionary and leave the cache unset, so nothing is written over the file
+                    // and the next access reads it again.
+                    _cache = null;
+                    return new Dictionary<string, string>(StringComparer.Ordinal);
+                }
                 catch { _cache = null; }
 
-                // An unreadable or undecryptable file produces an empty store; the next write then
+                // An undecryptable or unparsable file produces an empty store; the next write then
                 // overwrites the file.
                 if (_cache == null)
                     _cache = new Dictionary<string, string>(StringComparer.Ordinal);
