@@ -36,6 +36,13 @@ namespace EvmeRen.Helpers
                             _cache = JsonSerializer.Deserialize<Dictionary<string, bool>>(json);
                     }
                 }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                {
+                    // The file is there but could not be read right now: hand back a temporary
+                    // dictionary and leave the cache unset, so the next access reads it again.
+                    _cache = null;
+                    return new Dictionary<string, bool>(StringComparer.Ordinal);
+                }
                 catch { _cache = null; }
                 if (_cache == null)
                     _cache = new Dictionary<string, bool>(StringComparer.Ordinal);
@@ -63,6 +70,8 @@ namespace EvmeRen.Helpers
                 // re-entrant.
                 var d = Load();
                 d[key] = value;
+                // Nothing is written over a file that could not be read.
+                if (_cache == null) return;
                 try
                 {
                     string json = JsonSerializer.Serialize(d);
