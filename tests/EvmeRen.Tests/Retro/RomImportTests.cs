@@ -77,4 +77,17 @@ public class RomImportTests : IDisposable
         Assert.Empty(_detector.Detect(Rom("notes.xyz")));
         Assert.Empty(_detector.Detect(Rom("noextension")));
     }
+
+    [Fact]
+    public void MultiDiscGames_AreGroupedPerRelease()
+    {
+        var groups = EvmeRen.Helpers.RomNameParser.GroupMultiDiscFiles(new[]
+        {
+            "Final Fantasy VII (USA) (Disc 1).cue", "Final Fantasy VII (USA) (Disc 2).cue",
+            "Final Fantasy VII (Europe) (Disc 1).cue", "Final Fantasy VII (Europe) (Disc 2).cue",
+        });
+
+        Assert.Equal(2, groups.Count);
+        Assert.All(groups, g => Assert.Equal(2, g.Count));
+    }
 }
