@@ -31,6 +31,14 @@ public class LocalizationTests
     }
 
     [Fact]
+    public void SystemLanguage_FollowsTheDisplayLanguage_NotTheFormatLanguage()
+    {
+        // Austrian German display language with US formats: German, not US English.
+        Assert.Equal("de", OsLanguageResolver.Resolve(
+            System.Globalization.CultureInfo.GetCultureInfo("de-AT"), System.Globalization.CultureInfo.GetCultureInfo("en-US")));
+    }
+
+    [Fact]
     public void KeyedText_ReadsAsEnglishWithItsValue()
     {
         // Start-up loads the embedded English table; off Windows its last step, pushing the text
