@@ -56,6 +56,20 @@ public class SettingsEncryptionTests
     }
 
     [Fact]
+    public void Store_WithAListOfNumbers_KeepsItsOtherSettingsOnTheNextSet()
+    {
+        var store = FreshStore("TST1C.sysdat");
+        File.WriteAllText(StorePath("TST1C.sysdat"),
+            EncryptionService.EncryptString("{\"Theme\":\"Midnight\",\"Recent\":[3,7]}"));
+
+        store.Set("Volume", 0.5);
+        store.InvalidateCache();
+
+        Assert.Equal("Midnight", store.Get<string>("Theme"));
+        Assert.Equal(0.5, store.Get<double>("Volume"));
+    }
+
+    [Fact]
     public async Task SecureFile_FlagsTamperedAndForeignFiles()
     {
         string dir = Directory.CreateTempSubdirectory("evmeren-secure").FullName;
