@@ -1166,6 +1166,11 @@ namespace EvmeRen.Services.Core
                     careerStats.OnPropertyChanged("LastLaunchDate");
                 }
             }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                // The file is there but could not be read: saves to it are skipped, so it is kept.
+                EvmeRen.Services.Career.CareerStatsService.UnreadablePath = careerStatsFilePath;
+            }
             catch (Exception)
             {
             }
