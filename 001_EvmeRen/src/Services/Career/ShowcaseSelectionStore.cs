@@ -31,7 +31,7 @@ namespace EvmeRen.Services.Career
 
         /// <summary>
         /// Single in-memory copy, filled on first use under _gate. Pin and Unpin change it in place
-        /// before the disk write, so it can run ahead of the file if that write fails.
+        /// before the disk write and undo the change if that write fails.
         /// </summary>
         private static ShowcaseSelection? _cache;
         public static event Action<ShowcaseSelection>? Changed;
@@ -134,14 +134,20 @@ namespace EvmeRen.Services.Career
             {
                 var current = await EnsureLoadedUnlockedAsync().ConfigureAwait(false);
                 var slots = SlotsFor(current, kind);
-                int before = slots.Count;
+                var kept = new List<ShowcasePin>(slots);
                 // Ids are matched ignoring case, the same rule ContainsId uses, so a pin added as
                 // "abc" is removed by "ABC".
                 slots.RemoveAll(p => p != null && string.Equals(p.ItemId, itemId, StringComparison.OrdinalIgnoreCase));
-                if (slots.Count == before) return false;
+                if (slots.Count == kept.Count) return false;
                 removed = true;
                 snapshot = Clone(current);
-                await WriteUnlockedAsync(current).ConfigureAwait(false);
+                if (!await WriteUnlockedAsync(current).ConfigureAwait(false))
+                {
+                    slots.Clear();
+                    slots.AddRange(kept);
+                    removed = false;
+                    snapshot = null;
+                }
             }
             catch
             {
