@@ -60,4 +60,20 @@ public class SettingsServiceTests
         Assert.Equal(global, SettingsService.GetDataFolderPath());
         Assert.Equal("Global", SettingsService.GetSetting<string>("SelectedTheme"));
     }
+
+    [Fact]
+    public async Task CareerStats_ThatCannotBeReadAtStart_AreKeptByTheNextSave()
+    {
+        using var data = new TempDataFolder();
+        string path = data.DataPath("TJ4FS.sysdat");
+        File.WriteAllText(path, "saved stats");
+        var stats = new EvmeRen.ViewModels.CareerStats();
+
+        // Another program holds the file while the stats load, then lets go before the next save.
+        using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            await SettingsService.LoadCareerStatsAsync(stats, path, s => EncryptionService.DecryptString(s)!);
+        await EvmeRen.Services.Career.CareerStatsService.SaveCareerStatsAsync(stats, path);
+
+        Assert.Equal("saved stats", File.ReadAllText(path));
+    }
 }
