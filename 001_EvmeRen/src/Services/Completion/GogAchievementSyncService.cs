@@ -47,6 +47,7 @@ namespace EvmeRen.Services.Completion
         private bool _startupStarted;
         private int _running;
         private bool _pendingRerun;
+        private bool _pendingForce;
         private readonly object _gate = new();
 
         public static event Action<GameData>? GameAchievementsChanged;
@@ -123,7 +124,7 @@ namespace EvmeRen.Services.Completion
         {
             if (Interlocked.CompareExchange(ref _running, 1, 0) != 0)
             {
-                lock (_gate) { _pendingRerun = true; }
+                lock (_gate) { _pendingRerun = true; _pendingForce |= force; }
                 return;
             }
             try
@@ -132,8 +133,9 @@ namespace EvmeRen.Services.Completion
                 {
                     // The flag is cleared before sweeping, so a trigger that arrives during this
                     // sweep still causes one further pass.
-                    lock (_gate) { _pendingRerun = false; }
+                    lock (_gate) { _pendingRerun = false; force |= _pendingForce; _pendingForce = false; }
                     await SweepAsync(getGogGames, saveAsync, getCreds, force).ConfigureAwait(false);
+                    force = false;
                 } while (ConsumePendingRerun());
             }
             finally
