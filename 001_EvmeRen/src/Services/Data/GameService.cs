@@ -164,10 +164,10 @@ namespace EvmeRen.Services.Data
                     {
                         if (!string.IsNullOrEmpty(game.Path) && Directory.Exists(game.Path))
                         {
-                            // Only the top level of the folder is searched, and the first match in
-                            // whatever order the file system returns is taken, so a folder with
-                            // several EXEs may launch a helper rather than the game.
-                            var exes = Directory.GetFiles(game.Path, "*.exe");
+                            // Only the top level of the folder is searched, uninstallers, setups
+                            // and other tools left out, and the first remaining match in whatever
+                            // order the file system returns is taken.
+                            var exes = Directory.GetFiles(game.Path, "*.exe").Where(e => !Platform.Executables.ExecutableScanHeuristics.IsExcluded(e)).ToArray();
                             if (exes.Length > 0)
                                 return exes[0];
                         }
