@@ -82,6 +82,7 @@ public static class StartupRecovery
             // deletes itself.
             string script =
                 "@echo off\n" +
+                "chcp 65001 >NUL\n" +
                 ":wait\n" +
                 $"tasklist /FI \"PID eq {pid}\" 2>NUL | find /I \"{pid}\" >NUL\n" +
                 "if not errorlevel 1 (\n" +
