@@ -136,6 +136,7 @@ public sealed class UninstallService
 
             string script =
                 "@echo off\r\n" +
+                "chcp 65001 >NUL\r\n" +
                 ":waitloop\r\n" +
                 "tasklist /FI \"PID eq " + pid + "\" 2>NUL | find \"" + pid + "\" >NUL\r\n" +
                 "if not errorlevel 1 (\r\n" +
