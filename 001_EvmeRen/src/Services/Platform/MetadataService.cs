@@ -750,29 +750,29 @@ public class MetadataService
         if (string.IsNullOrWhiteSpace(inputDate))
             return "N/A";
 
-        // A null provider means the current culture. Month names in the MMM patterns are matched
-        // in that culture, and the "/" in the output is its date separator.
-        if (DateTime.TryParseExact(inputDate, "MM/dd/yyyy", null, System.Globalization.DateTimeStyles.None, out var parsedDate))
-            return parsedDate.ToString("MM/dd/yyyy");
+        // Parsed and written in the invariant culture, so English month names match and the
+        // output always has "/" separators, whatever the user's culture.
+        if (DateTime.TryParseExact(inputDate, "MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var parsedDate))
+            return parsedDate.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
 
         // "Nov 10, 2015" matches here. "Nov 1, 2015" misses this pattern and is caught by the MMM
         // d, yyyy pattern below.
-        if (DateTime.TryParseExact(inputDate, "MMM dd, yyyy", null, System.Globalization.DateTimeStyles.None, out var monthDayYear))
-            return monthDayYear.ToString("MM/dd/yyyy");
+        if (DateTime.TryParseExact(inputDate, "MMM dd, yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var monthDayYear))
+            return monthDayYear.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
 
-        if (DateTime.TryParseExact(inputDate, "yyyy-MM-dd", null, System.Globalization.DateTimeStyles.None, out var isoDate))
-            return isoDate.ToString("MM/dd/yyyy");
+        if (DateTime.TryParseExact(inputDate, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var isoDate))
+            return isoDate.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
 
         // "5 Nov 2015" matches d MMM yyyy, while "05 Nov 2015" is left for the dd MMM yyyy
         // pattern.
-        if (DateTime.TryParseExact(inputDate, "d MMM yyyy", null, System.Globalization.DateTimeStyles.None, out var dayMonthYear))
-            return dayMonthYear.ToString("MM/dd/yyyy");
+        if (DateTime.TryParseExact(inputDate, "d MMM yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var dayMonthYear))
+            return dayMonthYear.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
 
-        if (DateTime.TryParseExact(inputDate, "dd MMM yyyy", null, System.Globalization.DateTimeStyles.None, out var ddMonthYear))
-            return ddMonthYear.ToString("MM/dd/yyyy");
+        if (DateTime.TryParseExact(inputDate, "dd MMM yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var ddMonthYear))
+            return ddMonthYear.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
 
-        if (DateTime.TryParseExact(inputDate, "MMM d, yyyy", null, System.Globalization.DateTimeStyles.None, out var monthDYear))
-            return monthDYear.ToString("MM/dd/yyyy");
+        if (DateTime.TryParseExact(inputDate, "MMM d, yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var monthDYear))
+            return monthDYear.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
 
         return inputDate;
     }
