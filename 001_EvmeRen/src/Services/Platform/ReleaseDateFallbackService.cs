@@ -108,17 +108,17 @@ public static class ReleaseDateFallbackService
 
     /// <summary>
     /// Accepts exact MM/dd/yyyy first, then any format DateTime.TryParse understands under the
-    /// current culture; empty and "N/A" always fail.
+    /// invariant culture, as the stores' English dates are written; empty and "N/A" always fail.
     /// </summary>
     private static bool IsValidDateFormat(string date)
     {
         if (string.IsNullOrWhiteSpace(date) || date == "N/A")
             return false;
         
-        if (DateTime.TryParseExact(date, "MM/dd/yyyy", null, System.Globalization.DateTimeStyles.None, out var parsed))
+        if (DateTime.TryParseExact(date, "MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var parsed))
             return true;
         
-        if (DateTime.TryParse(date, out parsed))
+        if (DateTime.TryParse(date, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out parsed))
             return true;
         
         return false;
