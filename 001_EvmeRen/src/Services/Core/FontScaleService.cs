@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Globalization;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using EvmeRen.Helpers.Sync;
@@ -33,6 +34,10 @@ namespace EvmeRen.Services.Core
         /// runs again.
         /// </summary>
         private static bool _pullAttempted;
+
+        // Serialises background writes; only the most recently requested value is written.
+        private static readonly object PersistLock = new object();
+        private static int _persistSeq;
 
         /// <summary>The text size whose scale caps the <see cref="CappedBase12Key"/> resource.</summary>
         public const int CappedTextSize = 10;
@@ -238,28 +243,33 @@ namespace EvmeRen.Services.Core
         private static void PersistScale(double scale)
         {
             string payload = scale.ToString(CultureInfo.InvariantCulture);
-            // File and sync work run on the thread pool to keep the UI thread free; there is no
-            // ordering between overlapping calls, so rapid changes can land in either order.
+            // File and sync work run on the thread pool to keep the UI thread free; overlapping
+            // calls run one at a time, and one overtaken by a newer call writes nothing.
+            int seq = Interlocked.Increment(ref _persistSeq);
             _ = Task.Run(() =>
             {
-                try
+                lock (PersistLock)
                 {
-                    var dir = Path.GetDirectoryName(ScaleFilePath);
-                    if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
-                    File.WriteAllText(ScaleFilePath, EncryptionService.EncryptString(payload));
-                }
-                catch
-                {
-                    // silent-suppress: never crash UI
-                }
+                    if (seq != Volatile.Read(ref _persistSeq)) return;
+                    try
+                    {
+                        var dir = Path.GetDirectoryName(ScaleFilePath);
+                        if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
+                        File.WriteAllText(ScaleFilePath, EncryptionService.EncryptString(payload));
+                    }
+                    catch
+                    {
+                        // silent-suppress: never crash UI
+                    }
 
-                var d = new System.Collections.Generic.Dictionary<string, object>(StringComparer.Ordinal)
-                {
-                    ["scale"] = scale,
-                };
-                // Pushed even when the local write failed, so the synced value can differ from the
-                // file on disk.
-                SyncedStoreBridge.Push(SyncDocKey, SyncedStoreBridge.ToJson(d));
+                    var d = new System.Collections.Generic.Dictionary<string, object>(StringComparer.Ordinal)
+                    {
+                        ["scale"] = scale,
+                    };
+                    // Pushed even when the local write failed, so the synced value can differ from the
+                    // file on disk.
+                    SyncedStoreBridge.Push(SyncDocKey, SyncedStoreBridge.ToJson(d));
+                }
             });
         }
 
