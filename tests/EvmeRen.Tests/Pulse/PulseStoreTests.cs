@@ -1,5 +1,6 @@
 using EvmeRen.Models;
 using EvmeRen.Models.Pulse;
+using EvmeRen.Services.Data;
 using EvmeRen.Services.Pulse;
 using EvmeRen.Services.Security;
 using EvmeRen.Services.Server;
@@ -37,6 +38,21 @@ public class PulseStoreTests
         await second.WarmAsync();
         Assert.Null(second.Snapshot);
         Assert.False(second.IsShowingSavedCopy);
+    }
+
+    [Fact]
+    public async Task A_wishlist_file_that_cannot_be_read_is_left_in_place_by_the_next_add()
+    {
+        using var data = new TempDataFolder();
+        string path = data.DataPath("WL3QZ.sysdat");
+        // A damaged file: only the first half of it is left, so it no longer decrypts.
+        string whole = EncryptionService.EncryptString("[{\"Title\":\"Hades II\"},{\"Title\":\"Hollow Knight\"}]");
+        string torn = whole.Substring(0, whole.Length / 2);
+        File.WriteAllText(path, torn);
+
+        await new WishlistService().AddAsync(new WishlistGame { Title = "Celeste" });
+
+        Assert.Equal(torn, File.ReadAllText(path));
     }
 
     private static GameData Game(string name, string genre, string developer = "") => new() { Name = name, Genre = genre, Developer = developer };
