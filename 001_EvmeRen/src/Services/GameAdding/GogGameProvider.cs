@@ -781,10 +781,10 @@ namespace EvmeRen.Services.GameAdding
                         // Fixed file names are written over on each import, so the newest
                         // SteamGridDB image always wins. Each download fails on its own without
                         // stopping the others.
-                        await DownloadImageFromSgdb(sgdbGameId, "grid", "portrait.jpg", gameName);
-                        await DownloadImageFromSgdb(sgdbGameId, "hero", "wide.jpg", gameName);
-                        await DownloadImageFromSgdb(sgdbGameId, "banner", "background.jpg", gameName);
-                        await DownloadImageFromSgdb(sgdbGameId, "logo", "logo.png", gameName);
+                        await DownloadImageFromSgdb(sgdbGameId, "grids", "portrait.jpg", gameName);
+                        await DownloadImageFromSgdb(sgdbGameId, "heroes", "wide.jpg", gameName);
+                        await DownloadImageFromSgdb(sgdbGameId, "heroes", "background.jpg", gameName);
+                        await DownloadImageFromSgdb(sgdbGameId, "logos", "logo.png", gameName);
                     }
                 }
             }
