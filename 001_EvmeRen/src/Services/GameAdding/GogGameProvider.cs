@@ -960,7 +960,6 @@ namespace EvmeRen.Services.GameAdding
                     // Check common GOG paths first (no wildcard matching, fast)
                     string[] commonPaths =
                     {
-                        Path.Combine(directory, "Games"),
                         Path.Combine(directory, "Games", gameName),
                         Path.Combine(directory, gameName)
                     };
