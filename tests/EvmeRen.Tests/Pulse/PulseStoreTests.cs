@@ -86,6 +86,18 @@ public class PulseStoreTests
         // An empty library never wipes a profile that has games, even on a forced rebuild.
         Assert.Equal(4, restarted.Refresh(Array.Empty<GameData>(), null, force: true).TotalGames);
     }
+
+    [Fact]
+    public void A_savings_ledger_that_cannot_be_read_is_not_written_over_by_the_next_saving()
+    {
+        using var data = new TempDataFolder();
+        var file = data.DataPath("WS5VG.sysdat");
+        File.WriteAllText(file, "not a ledger");
+
+        new PulseSavingsLedger().Record("Hades", 1500, "Steam");
+
+        Assert.Equal("not a ledger", File.ReadAllText(file));
+    }
 }
 
 public class PulseLocalSearchTests
