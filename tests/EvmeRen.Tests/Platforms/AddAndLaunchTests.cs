@@ -5,6 +5,7 @@ using EvmeRen.Models.Platform;
 using EvmeRen.Services.GameAdding.Search;
 using EvmeRen.Services.Platform;
 using EvmeRen.Services.Platform.Executables;
+using EvmeRen.Services.Platform.Itch;
 using EvmeRen.Services.Platform.Launching;
 using Xunit;
 
@@ -79,6 +80,28 @@ public class AddAndLaunchTests
                 // the console, so without PS Remote Play it goes on to its store page.
                 Assert.Equal(platform != "PSN", await launcher.TryLaunchAsync(game));
             }
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
+    [Fact]
+    public async Task An_itch_archive_that_failed_to_unpack_is_unpacked_again_once_it_is_whole()
+    {
+        string root = StoreLibraryTests.TempDir();
+        try
+        {
+            string zip = Path.Combine(root, "game.zip");
+            File.WriteAllText(zip, "an unfinished download");
+            var game = new GameData { Name = "Ember", Platform = "itch", Status = "INSTALLED", Path = root };
+            Assert.Null(await ItchZipExtractionService.ExtractAndResolveExeAsync(game));
+
+            File.Delete(zip);
+            using (var archive = System.IO.Compression.ZipFile.Open(zip, System.IO.Compression.ZipArchiveMode.Create))
+            using (var entry = archive.CreateEntry("Ember.exe").Open())
+                entry.Write(new byte[16]);
+
+            string? exe = await ItchZipExtractionService.ExtractAndResolveExeAsync(game);
+            Assert.Equal(Path.Combine(root, "_gs_game", "Ember.exe"), exe);
         }
         finally { Directory.Delete(root, true); }
     }
