@@ -331,13 +331,13 @@ public sealed class CompletedGamesClient
         // offset comes back as the same instant in UTC; SpecifyKind then marks it Utc. If parsing
         // fails, CompletedUtc keeps whatever the CompletedGame constructor set.
         if (System.DateTime.TryParse(d.completedUtc, System.Globalization.CultureInfo.InvariantCulture,
-            System.Globalization.DateTimeStyles.RoundtripKind | System.Globalization.DateTimeStyles.AdjustToUniversal, out var cu))
+            System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out var cu))
             g.CompletedUtc = System.DateTime.SpecifyKind(cu, System.DateTimeKind.Utc);
         // An empty or unparsable startedUtc leaves StartedUtc unset. ToDto writes "" when there is
         // no start time.
         if (!string.IsNullOrEmpty(d.startedUtc)
             && System.DateTime.TryParse(d.startedUtc, System.Globalization.CultureInfo.InvariantCulture,
-                System.Globalization.DateTimeStyles.RoundtripKind | System.Globalization.DateTimeStyles.AdjustToUniversal, out var su))
+                System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out var su))
             g.StartedUtc = System.DateTime.SpecifyKind(su, System.DateTimeKind.Utc);
         // An empty or unparsable release date leaves ReleaseDate at its default. ToDto writes ""
         // for a default date, so a default date survives a round trip.
