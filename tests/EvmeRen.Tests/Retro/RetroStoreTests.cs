@@ -83,6 +83,22 @@ public class RetroStoreTests
     }
 
     [Fact]
+    public async Task ADamagedLibraryFile_IsReadFromItsBackup_AndNotReplacedByAnEmptyLibrary()
+    {
+        using var data = new TempDataFolder();
+        var file = Path.Combine(RetroPaths.GetBasePath(), "RL5MK.sysdat");
+        Directory.CreateDirectory(RetroPaths.GetBasePath());
+        await new SecureFileService().WriteSecure(file + ".bak", new RetroLibrarySnapshot { Games = { new RetroGame { Title = "Contra", PlatformId = "nes" } } });
+        File.WriteAllText(file, "cut short");
+
+        var library = new RomLibraryService(new SecureFileService(), new RetroPlatformCatalog());
+        await library.AddOrUpdateEmulatorAsync(new EmulatorConfig { Name = "RetroArch" });
+
+        var saved = (await new SecureFileService().ReadSecure<RetroLibrarySnapshot>(file))!;
+        Assert.Equal("Contra", Assert.Single(saved.Games).Title);
+    }
+
+    [Fact]
     public async Task ARemovedRom_StaysBlocklistedAfterARestart_ByPathAndByHash()
     {
         using var data = new TempDataFolder();
