@@ -89,6 +89,21 @@ public class SyncRulesTests
     }
 
     [Fact]
+    public async Task Action_queue_keeps_its_actions_through_cancelled_drains()
+    {
+        using var data = new TempDataFolder();
+        var (auth, cache) = SignedIn(42);
+        var queue = new ActionQueue(auth, cache);
+        queue.Enqueue("/api/event", new() { ["eventType"] = "search", ["eventDetail"] = "zelda" });
+
+        // The app stops its live connection, which cancels the drain in flight, more often than
+        // an action's eight tries.
+        for (int i = 0; i < 8; i++) await queue.DrainAsync(new CancellationToken(canceled: true));
+
+        Assert.Equal(1, queue.Count);
+    }
+
+    [Fact]
     public void Pushed_relay_message_is_read_tolerantly_and_an_empty_one_dropped()
     {
         using var doc = JsonDocument.Parse("""
