@@ -104,9 +104,9 @@ namespace EvmeRen.Services.Speedrun.Compositor
                 try
                 {
                     pipe.Write(buffer, 0, count);
-                    // Updated only after a successful write, so failed writes do not suppress
-                    // silence padding.
-                    Interlocked.Exchange(ref _lastWriteTicks, Environment.TickCount64);
+                    // Updated only after a successful write of captured audio, so failed writes
+                    // and the padding itself do not suppress silence padding.
+                    if (!ReferenceEquals(buffer, _silenceChunk)) Interlocked.Exchange(ref _lastWriteTicks, Environment.TickCount64);
                 }
                 catch { _connected = false; }
             }
