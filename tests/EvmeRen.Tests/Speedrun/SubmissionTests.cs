@@ -50,6 +50,21 @@ public class SubmissionTests
         Assert.Equal("run9", Assert.Single(service.GetForTarget("game")).ExternalRunId);
     }
 
+    [Fact]
+    public async Task A_stored_key_survives_a_first_read_while_another_program_holds_the_file()
+    {
+        using var data = new TempDataFolder();
+        var secure = new SecureFileService();
+        await new SpeedrunSubmissionStore(secure).SetSpeedrunComAsync("key", "runner");
+        var store = new SpeedrunSubmissionStore(secure);
+
+        using (new FileStream(data.DataPath("SPASB.sysdat"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            await Assert.ThrowsAsync<IOException>(() => store.SetMappedGameAsync("game", "g1"));
+        await store.SetMappedGameAsync("game", "g1");
+
+        Assert.Equal(("key", "g1"), (store.SpeedrunComApiKey, store.GetMappedGame("game")));
+    }
+
     [WindowsFact]
     public async Task A_flagged_run_is_refused_by_the_program_board()
     {
