@@ -452,27 +452,13 @@ namespace EvmeRen.Controls
 
         private static string ExtractPlainText(string rtf)
         {
-            if (string.IsNullOrEmpty(rtf)) return string.Empty;
-            try
-            {
-                var flowDoc = new FlowDocument();
-                using var ms = new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(rtf));
-                var range = new System.Windows.Documents.TextRange(flowDoc.ContentStart, flowDoc.ContentEnd);
-                range.Load(ms, System.Windows.DataFormats.Rtf);
-                string text = range.Text.Trim();
-                // Previews are capped at 120 characters plus "...", e.g. 200 characters of text
-                // become 123.
-                return text.Length > 120 ? text.Substring(0, 120) + "..." : text;
-            }
-            catch
-            {
-                // Fallback when RTF parsing fails: strips brace groups and control words by regex;
-                // it is a rough cleanup, so some markup can remain.
-                string decoded = System.Text.RegularExpressions.Regex.Replace(rtf, @"\{[^}]*\}|\\[a-z]+\d*\s?", "");
-                return decoded.Length > 120 ? decoded.Substring(0, 120) + "..." : decoded;
-            }
+            string text = RtfToSearchText(rtf);
+            // Previews are capped at 120 characters plus "...", e.g. 200 characters of text
+            // become 123.
+            return text.Length > 120 ? text.Substring(0, 120) + "..." : text;
         }
 
+        /// <summary>The note's whole plain text, for the preview and the search.</summary>
         private static string RtfToSearchText(string rtf)
         {
             if (string.IsNullOrEmpty(rtf)) return string.Empty;
@@ -482,10 +468,12 @@ namespace EvmeRen.Controls
                 using var ms = new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(rtf));
                 var range = new System.Windows.Documents.TextRange(flowDoc.ContentStart, flowDoc.ContentEnd);
                 range.Load(ms, System.Windows.DataFormats.Rtf);
-                return range.Text;
+                return range.Text.Trim();
             }
             catch
             {
+                // Fallback when RTF parsing fails: strips brace groups and control words by regex;
+                // it is a rough cleanup, so some markup can remain.
                 return System.Text.RegularExpressions.Regex.Replace(rtf, @"\{[^}]*\}|\\[a-z]+\d*\s?", "");
             }
         }
