@@ -137,8 +137,7 @@ namespace EvmeRen.Services.Career
                 _achievementData = data ?? new AchievementData();
                 // A file that is there but could not be read (locked, not flagged as tampered) keeps
                 // its contents: saves are blocked until a later load succeeds.
-                _loadFailed = data == null && File.Exists(_achievementDataPath)
-                    && _secureFileService.TamperedFilePath != _achievementDataPath;
+                _loadFailed = data == null && _secureFileService.CouldNotRead(_achievementDataPath);
                 
                 // A history shorter than the unlocked map means some unlocks have no history
                 // record. They are backfilled from the catalog using the stored unlock time. Ids

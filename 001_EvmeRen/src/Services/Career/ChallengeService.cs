@@ -551,9 +551,7 @@ public class ChallengeService
         try
         {
             var data = await _secureFileService.ReadSecure<ChallengeCompletionHistory>(_historyPath);
-            // ReadSecure returns null for a file it could not read; one not flagged as tampered
-            // (locked, for example) is an I/O failure.
-            if (data == null && File.Exists(_historyPath) && _secureFileService.TamperedFilePath != _historyPath)
+            if (data == null && _secureFileService.CouldNotRead(_historyPath))
                 throw new IOException("Completion history could not be read: " + _historyPath);
             _completionHistory = data ?? new ChallengeCompletionHistory();
         }

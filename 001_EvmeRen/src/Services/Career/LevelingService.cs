@@ -89,9 +89,7 @@ public class LevelingService
         try
         {
             var read = await _secureFileService.ReadSecure<LevelData>(_levelDataPath);
-            // ReadSecure returns null for a file it could not read; one not flagged as tampered
-            // (locked, for example) is an I/O failure.
-            _loadFailed = read == null && File.Exists(_levelDataPath) && _secureFileService.TamperedFilePath != _levelDataPath;
+            _loadFailed = read == null && _secureFileService.CouldNotRead(_levelDataPath);
             local = read ?? new LevelData();
         }
         catch

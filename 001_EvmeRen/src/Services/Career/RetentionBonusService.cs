@@ -160,9 +160,8 @@ namespace EvmeRen.Services.Career
         {
             if (!System.IO.File.Exists(_dataPath)) return new RetentionBonusData();
             var data = await _secureFileService.ReadSecure<RetentionBonusData>(_dataPath);
-            // ReadSecure returns null for a file it could not read; one not flagged as tampered
-            // (locked, for example) is an I/O failure, and the update stops without saving.
-            if (data == null && _secureFileService.TamperedFilePath != _dataPath)
+            // A file that could not be read stops the update without saving.
+            if (data == null && _secureFileService.CouldNotRead(_dataPath))
                 throw new System.IO.IOException("Retention data could not be read: " + _dataPath);
             return data ?? new RetentionBonusData();
         }

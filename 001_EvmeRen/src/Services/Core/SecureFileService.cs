@@ -102,6 +102,12 @@ public class SecureFileService
         }
     }
 
+    /// <summary>
+    /// After ReadSecure returned null: true when the file is there and was not flagged as tampered,
+    /// that is, it could not be read (locked, for example).
+    /// </summary>
+    public bool CouldNotRead(string path) => File.Exists(path) && _tamperedFilePath != path;
+
     public bool VerifyFile(string path)
     {
         try

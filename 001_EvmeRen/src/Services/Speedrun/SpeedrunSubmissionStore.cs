@@ -45,9 +45,8 @@ public sealed class SpeedrunSubmissionStore
             try
             {
                 var saved = await _secure.ReadSecure<SpeedrunSubmissionState>(_path).ConfigureAwait(false);
-                // ReadSecure returns null for a file it could not read; one not flagged as tampered
-                // (locked, for example) is rethrown as an I/O failure and the store stays unloaded.
-                if (saved is null && File.Exists(_path) && _secure.TamperedFilePath != _path)
+                // A file that could not be read is an I/O failure, and the store stays unloaded.
+                if (saved is null && _secure.CouldNotRead(_path))
                     throw new IOException("Submission state could not be read: " + _path);
                 if (saved is not null) _state = saved;
             }
