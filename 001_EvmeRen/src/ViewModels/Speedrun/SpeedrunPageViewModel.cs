@@ -292,8 +292,11 @@ namespace EvmeRen.ViewModels.Speedrun
             // These loads run one after another because Leaderboards needs
             // Dashboard.CurrentCategory, which is only settled once Dashboard has loaded.
             await Dashboard.LoadAsync(target);
+            if (_loadedTargetId != target.Id) return;
             await SplitsEditor.LoadAsync(target);
+            if (_loadedTargetId != target.Id) return;
             await History.LoadAsync(target);
+            if (_loadedTargetId != target.Id) return;
             // Pass the current category so the leaderboard's "flag my local run" matches the right rows.
             await Leaderboards.LoadAsync(target, Dashboard.CurrentCategory);
             // Targets/categories may have changed (e.g. a new category from the wizard) — keep My Runs fresh.
