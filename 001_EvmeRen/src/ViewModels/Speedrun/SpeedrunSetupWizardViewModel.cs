@@ -92,6 +92,7 @@ public sealed class SpeedrunSetupWizardViewModel : INotifyPropertyChanged
     {
         CurrentStep = 1;
         GameSearch = string.Empty;
+        SelectedGame = null;
         RunName = "Any%";
         Splits.Clear();
         // Every open starts from a fixed draft: step 1, an empty search, run name "Any%" and three
