@@ -232,10 +232,10 @@ namespace EvmeRen.Views.Dialogs
             parent.Children.Add(this);
             Grid.SetRow(this, 0);
             Grid.SetColumn(this, 0);
-            // The overlay copies the parent's own span, falling back to 1 when it reads 0 or less.
-            // This assumes the overlay should cover the parent's cells.
-            int rowSpan = Grid.GetRowSpan(parent);
-            int columnSpan = Grid.GetColumnSpan(parent);
+            // The overlay spans all rows and columns defined by the host grid, falling back to 1
+            // when it defines none. This assumes the overlay should cover the parent's cells.
+            int rowSpan = parent is Grid rowGrid ? rowGrid.RowDefinitions.Count : 1;
+            int columnSpan = parent is Grid columnGrid ? columnGrid.ColumnDefinitions.Count : 1;
             Grid.SetRowSpan(this, rowSpan > 0 ? rowSpan : 1);
             Grid.SetColumnSpan(this, columnSpan > 0 ? columnSpan : 1);
 
