@@ -39,6 +39,7 @@ namespace EvmeRen.Views
         };
         private int _spineColorIndex = 0;
         private bool _suppressToolbarUpdate = false;
+        private bool _suppressGameComboSync = false;
 
         public JournalPageViewModel ViewModel => _viewModel;
 
@@ -795,7 +796,9 @@ namespace EvmeRen.Views
             UpdateRatingDisplay(entry.Rating);
             UpdateFavoriteButton(entry.IsFavorite);
 
-            SelectGameInCombo(entry.GameName);
+            _suppressGameComboSync = true;
+            try { SelectGameInCombo(entry.GameName); }
+            finally { _suppressGameComboSync = false; }
             UpdateEditorGameThumb(entry.CoverImagePath);
 
             if (!string.IsNullOrEmpty(entry.SpineColor))
@@ -921,9 +924,10 @@ namespace EvmeRen.Views
 
                 if (EditorGameCombo.SelectedItem is ComboBoxItem journalGameItem && journalGameItem.Tag is GameData gameData)
                 {
-                    entry.GameName = gameData.Name;
-                    if (!string.IsNullOrEmpty(gameData.CoverImagePath))
+                    // The game's cover is taken only when the game changed, so an uploaded cover stays.
+                    if (!string.IsNullOrEmpty(gameData.CoverImagePath) && !string.Equals(entry.GameName, gameData.Name, StringComparison.OrdinalIgnoreCase))
                         entry.CoverImagePath = gameData.CoverImagePath;
+                    entry.GameName = gameData.Name;
                 }
 
                 await _viewModel.UpdateEntryAsync(entry);
@@ -961,7 +965,11 @@ namespace EvmeRen.Views
                         EvmeRen.Helpers.Achievements.AchievementIconMapper.FirstUsableCover(entry.CoverImagePath));
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                CrashLogger.Breadcrumb("SaveCurrentEntry failed: " + ex.Message);
+                throw;
+            }
         }
 
         private async void DeleteEntry_Click(object sender, RoutedEventArgs e)
@@ -1098,8 +1106,9 @@ namespace EvmeRen.Views
                     "Popped out sticky note"))
                     return;
 
-                // Save current changes first
-                await SaveCurrentEntry();
+                // Save current changes first. The fee is already paid, so a failed save still
+                // opens the note, with the edits it holds in memory.
+                try { await SaveCurrentEntry(); } catch { }
 
                 // Open floating window
                 await mgr.OpenNoteAsync(note, false);
@@ -1141,6 +1150,7 @@ namespace EvmeRen.Views
 
         private void EditorGameCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            if (_suppressGameComboSync) return;
             if (EditorGameCombo.SelectedItem is ComboBoxItem item && item.Tag is GameData g)
             {
                 UpdateEditorGameThumb(g.CoverImagePath);
