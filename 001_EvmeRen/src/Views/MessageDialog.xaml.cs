@@ -11,6 +11,7 @@ namespace EvmeRen.Views
     public partial class MessageDialog : Window
     {
         private bool _isDisposed;
+        private MessageBoxButton _buttons;
 
         /// <summary>
         /// Stays None when the window closes by any route other than the four button handlers, so
@@ -78,6 +79,7 @@ namespace EvmeRen.Views
 
         private void SetButtons(MessageBoxButton buttons)
         {
+            _buttons = buttons;
             // A value without a case here leaves all three buttons visible, as declared in the
             // XAML.
             switch (buttons)
@@ -116,7 +118,7 @@ namespace EvmeRen.Views
 
         private void OKButton_Click(object sender, RoutedEventArgs e)
         {
-            Result = MessageBoxResult.OK;
+            Result = _buttons == MessageBoxButton.YesNoCancel ? MessageBoxResult.Cancel : MessageBoxResult.OK;
             CleanupAndClose();
         }
 
@@ -128,7 +130,7 @@ namespace EvmeRen.Views
 
         private void NoButton_Click(object sender, RoutedEventArgs e)
         {
-            Result = MessageBoxResult.No;
+            Result = _buttons == MessageBoxButton.OKCancel ? MessageBoxResult.Cancel : MessageBoxResult.No;
             CleanupAndClose();
         }
 
