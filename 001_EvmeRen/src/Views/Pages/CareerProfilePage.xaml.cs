@@ -451,6 +451,7 @@ public partial class CareerProfilePage : UserControl
         // re-enters this handler once for Overview, which then collapses the gated panel.
         if (gate != null &&
             ((tag == "Achievements" && !gate.State.IsAchievementsEnabled) ||
+             (tag == "Rankings" && !gate.State.IsLeaderboardsEnabled) ||
              (tag == "BacklogStats" && !gate.State.IsGameplayStatsBacklogIntelEnabled) ||
              (tag == "Milestones" && !gate.State.IsGameplayStatsMilestonesEnabled)))
         {
