@@ -706,7 +706,11 @@ public partial class PulsePage : UserControl
             icon.Foreground = item.IsBookmarked ? BrushGold : BrushWhite;
         };
 
-        button.MouseLeftButtonUp += (s, e) => ToggleBookmarkForItem(item);
+        button.MouseLeftButtonUp += (s, e) =>
+        {
+            e.Handled = true;
+            ToggleBookmarkForItem(item);
+        };
         return button;
     }
 
