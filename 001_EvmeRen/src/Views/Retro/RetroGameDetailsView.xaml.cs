@@ -41,6 +41,9 @@ namespace EvmeRen.Views.Retro
         /// </summary>
         private int _lastRaTotal = -1;
 
+        // Incremented on every achievements load so a superseded load drops its late results.
+        private int _raLoadVersion;
+
         public event EventHandler? CloseRequested;
         public event EventHandler<RetroGame>? EditRequested;
         public event EventHandler<RetroGame>? MediaManagerRequested;
@@ -657,6 +660,7 @@ namespace EvmeRen.Views.Retro
         /// </summary>
         private async Task LoadRaAchievementsAsync(RetroGame? game)
         {
+            var version = ++_raLoadVersion;
             if (game == null)
             {
                 RaAchievementsPanel.Visibility = Visibility.Collapsed;
@@ -695,6 +699,7 @@ namespace EvmeRen.Views.Retro
             RaAchievementsPanel.Visibility = Visibility.Visible;
 
             var progress = await ra.GetProgressAsync(game, System.Threading.CancellationToken.None);
+            if (version != _raLoadVersion) return;
             if (progress != null)
             {
                 _lastRaEarned = progress.AchievementsEarned;
@@ -715,7 +720,7 @@ namespace EvmeRen.Views.Retro
                 {
                     // The fill stays at its previous width when the track has no size or the total
                     // is zero.
-                    if (RaProgressFill.Parent is Border track && track.ActualWidth > 0 && progress.AchievementsTotal > 0)
+                    if (version == _raLoadVersion && RaProgressFill.Parent is Border track && track.ActualWidth > 0 && progress.AchievementsTotal > 0)
                     {
                         var fraction = (double)progress.AchievementsEarned / progress.AchievementsTotal;
                         // E.g. a 400-pixel track with 7 of 30 earned gives a fill about 93 pixels
@@ -727,6 +732,7 @@ namespace EvmeRen.Views.Retro
 
             // List every achievement from the service.
             var achievements = await ra.GetAchievementsAsync(game, System.Threading.CancellationToken.None);
+            if (version != _raLoadVersion) return;
             RaAchievementsList.ItemsSource = achievements;
         }
 
