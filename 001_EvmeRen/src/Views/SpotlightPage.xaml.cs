@@ -48,6 +48,7 @@ namespace EvmeRen.Views
         private int _previewLoadToken;
         private bool _usingWebPlayer;
         private Window? _fullscreenWindow;
+        private int _fullscreenStartIndex = -1;
         private int _displayLimit = 120;
 
         private static readonly SolidColorBrush _comboItemGrayBrush = CreateFrozenBrush(Colors.Gray);
@@ -316,7 +317,12 @@ namespace EvmeRen.Views
                     }
                 }
             }
-            catch { HideScanningState(); }
+            catch
+            {
+                HideScanningState();
+                CaptureNowButton.IsEnabled = true;
+                ScanButton.IsEnabled = true;
+            }
         }
 
         private async Task PerformScanAsync(bool rediscover = true)
@@ -400,7 +406,8 @@ namespace EvmeRen.Views
         private void PopulateGameFilterCombo()
         {
             // Unhooked while rebuilding so Clear and SelectedIndex = 0 do not each trigger a full
-            // refilter. The selection resets to All Games, but _gameFilter is not cleared here.
+            // refilter. The selection keeps the active game when it is still listed; otherwise it
+            // resets to All Games and _gameFilter is cleared.
             GameFilterCombo.SelectionChanged -= GameFilterCombo_SelectionChanged;
             GameFilterCombo.Items.Clear();
 
@@ -424,6 +431,17 @@ namespace EvmeRen.Views
             }
 
             GameFilterCombo.SelectedIndex = 0;
+            for (int i = 1; i < GameFilterCombo.Items.Count && !string.IsNullOrEmpty(_gameFilter); i++)
+            {
+                if (GameFilterCombo.Items[i] is ComboBoxItem gi &&
+                    string.Equals(gi.Tag as string, _gameFilter, StringComparison.OrdinalIgnoreCase))
+                {
+                    GameFilterCombo.SelectedIndex = i;
+                    break;
+                }
+            }
+            if (GameFilterCombo.SelectedIndex == 0)
+                _gameFilter = "";
             GameFilterCombo.SelectionChanged += GameFilterCombo_SelectionChanged;
         }
 
@@ -809,6 +827,7 @@ namespace EvmeRen.Views
             // move it and mirror it into _selectedIndex so the inline preview follows when
             // fullscreen exits.
             int fsIndex = _selectedIndex;
+            _fullscreenStartIndex = _selectedIndex;
             _fullscreenWindow = new Window
             {
                 WindowStyle = WindowStyle.None,
@@ -832,6 +851,7 @@ namespace EvmeRen.Views
 
             // Transport overlay matching the production layout
             bool fsPlaying = true;
+            bool fsResumePending = true;
             bool fsDragging = false;
             bool fsUpdatingSlider = false;
             DispatcherTimer? clickTimer = null;
@@ -975,7 +995,7 @@ namespace EvmeRen.Views
                 else
                 {
                     int prevIdx = -1;
-                    for (int i = fsIndex - 1; i >= 0; i--)
+                    for (int i = Math.Min(fsIndex, _filteredItems.Count) - 1; i >= 0; i--)
                     {
                         if (_filteredItems[i].MediaType == SpotlightMediaType.Video)
                         { prevIdx = i; break; }
@@ -1166,9 +1186,10 @@ namespace EvmeRen.Views
                     // Carries the inline preview's position into the fullscreen player so playback
                     // resumes where the user was. This is skipped when the WebView2 fallback is
                     // active, because PreviewVideo then holds no media.
-                    if (!_usingWebPlayer && PreviewVideo.NaturalDuration.HasTimeSpan)
+                    if (fsResumePending && !_usingWebPlayer && PreviewVideo.NaturalDuration.HasTimeSpan)
                         videoElement.Position = PreviewVideo.Position;
                 }
+                fsResumePending = false;
             };
 
             videoElement.MediaEnded += (s, ev) =>
@@ -1268,6 +1289,7 @@ namespace EvmeRen.Views
             _isFullscreen = true;
 
             int fsIdx = _selectedIndex;
+            _fullscreenStartIndex = _selectedIndex;
             _fullscreenWindow = new Window
             {
                 WindowStyle = WindowStyle.None,
@@ -1407,6 +1429,7 @@ namespace EvmeRen.Views
 
         private void ExitVideoFullscreen()
         {
+            bool selectionMoved = _fullscreenWindow != null && _selectedIndex != _fullscreenStartIndex;
             if (_fullscreenWindow != null)
             {
                 try { _fullscreenWindow.Close(); }
@@ -1414,6 +1437,13 @@ namespace EvmeRen.Views
                 _fullscreenWindow = null;
             }
             _isFullscreen = false;
+
+            // A selection moved by fullscreen navigation is loaded into the inline preview.
+            if (selectionMoved && _selectedIndex >= 0 && _selectedIndex < _filteredItems.Count)
+            {
+                SelectItem(_selectedIndex);
+                return;
+            }
 
             // Resumes the inline preview only if it was playing before fullscreen.
             // StopVideoPlayback clears _isPlaying first, so when it calls this method nothing is
