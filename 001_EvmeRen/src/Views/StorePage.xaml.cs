@@ -73,6 +73,16 @@ namespace EvmeRen.Views
             _privacyChangedHandler = () => Dispatcher.Invoke(ApplyWalletPrivacy);
             AccountPreferences.Changed += _privacyChangedHandler;
             Unloaded += StorePage_Unloaded;
+            // Re-attach after a reload. Removing first keeps the first load from doubling them.
+            Loaded += (_, _) =>
+            {
+                MainWindow.WalletDisplayTextChanged -= _walletDisplayHandler;
+                MainWindow.WalletDisplayTextChanged += _walletDisplayHandler;
+                MainWindow.GameScoreDisplayTextChanged -= _gameScoreDisplayHandler;
+                MainWindow.GameScoreDisplayTextChanged += _gameScoreDisplayHandler;
+                AccountPreferences.Changed -= _privacyChangedHandler;
+                AccountPreferences.Changed += _privacyChangedHandler;
+            };
         }
 
         // Last text pushed by MainWindow's display update, so the privacy
