@@ -315,7 +315,9 @@ public partial class CrosshairOverlayWindow : Window
             if (probed.Width >= 50 && probed.Height >= 50) return probed;
         }
         catch { /* best effort */ }
-        return new Rect(0, 0, SystemParameters.PrimaryScreenWidth, SystemParameters.PrimaryScreenHeight);
+        var screen = new Rect(0, 0, SystemParameters.PrimaryScreenWidth, SystemParameters.PrimaryScreenHeight);
+        var toDevice = PresentationSource.FromVisual(this)?.CompositionTarget?.TransformToDevice;
+        return toDevice is null ? screen : Rect.Transform(screen, toDevice.Value);
     }
 
     private void Reposition()
