@@ -984,9 +984,9 @@ public partial class FloatingStickyNoteWindow : Window
             if (System.Windows.Clipboard.ContainsText())
             {
                 var text = System.Windows.Clipboard.GetText();
-                // Used only when no image was pasted. The text is inserted at the RichTextBox
-                // caret.
-                NoteContent.CaretPosition.InsertTextInRun(text);
+                // Used only when no image was pasted. The text is added as a new canvas text
+                // element.
+                AddTextElement(text, 20, 20, 200, 100);
                 _contentDirty = true;
                 _saveTimer.Change(800, Timeout.Infinite);
             }
@@ -1285,6 +1285,7 @@ public partial class FloatingStickyNoteWindow : Window
     {
         // Disposing stops future timer callbacks once the window is gone.
         _saveTimer.Dispose();
+        if (_positionDirty || _contentDirty) DebouncedSave();
         base.OnClosed(e);
     }
 
