@@ -36,6 +36,7 @@ namespace EvmeRen.Views.Windows
             // Only the play button and install status are set from code with a translation key, so
             // those two keys are kept and re-translated when the language changes.
             EvmeRen.Helpers.Localization.LocalizationRefresh.OnLanguageChanged(this, RebuildLiveLocalizedText);
+            Closed += (s, e) => _installationMonitorTimer?.Stop();
         }
 
         private string? _playButtonEnglishKey;
@@ -259,6 +260,7 @@ namespace EvmeRen.Views.Windows
             if (GameData == null || string.IsNullOrEmpty(GameData.AppId)) return;
 
             // Create a timer to check installation progress every 3 seconds
+            _installationMonitorTimer?.Stop();
             _installationMonitorTimer = new DispatcherTimer();
             // Every 3 seconds the manifests are read again from disk, so each check costs a read
             // of every library folder's manifest.
