@@ -197,8 +197,9 @@ namespace EvmeRen.Views.Windows
 
             // Scale multiplier that makes the region fit the viewport on its tighter axis. A
             // 100x50 region in a 400x300 viewport gives min(4, 6) = 4. Since this multiplies the
-            // current scale, ClampMatrix caps the product at MaxScale.
+            // current scale, it is capped so the product stays within MaxScale.
             double fitScale = Math.Min(vw / region.Width, vh / region.Height);
+            fitScale = Math.Min(fitScale, MaxScale / ZoomTransform.Matrix.M11);
             Point regionCenter = new Point(region.X + region.Width / 2.0, region.Y + region.Height / 2.0);
 
             // Order matters: move the region centre to the origin, scale it, then move it to the
