@@ -128,7 +128,7 @@ public partial class OverlayLaunchToastWindow : Window
             OverlayWindowInterop.MakeTopmostNoActivate(this);
             PositionToFreeCorner();
             BeginIn();
-            StartDismissTimer(TimeSpan.FromSeconds(5));
+            if (!_persistent) StartDismissTimer(TimeSpan.FromSeconds(5));
             StartOcclusionCheck();
         }
         catch { }
