@@ -71,7 +71,7 @@ namespace EvmeRen.Views.Windows
         {
             // Bounds are only remembered while the window is on screen, so calling this twice does
             // not overwrite them with the off-screen position.
-            if (Left > SystemParameters.VirtualScreenLeft - 1000)
+            if (Left > SystemParameters.VirtualScreenLeft - Width - 100)
                 _onscreenBounds = new Rect(Left, Top, Width, Height);
             // Parks the window 200 DIP beyond the left edge of the virtual screen rather than
             // hiding it.
