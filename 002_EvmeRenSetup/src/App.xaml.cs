@@ -28,8 +28,9 @@ public partial class App : Application
             if (silent)
             {
                 // Headless uninstall: wipe and exit without UI.
-                try { new UninstallService().WipeEverything(null); } catch { }
-                Shutdown(0);
+                int uninstallCode = 0;
+                try { new UninstallService().WipeEverything(null); } catch (System.Exception ex) { uninstallCode = InstallExitCodes.FromException(ex); }
+                Shutdown(uninstallCode);
                 return;
             }
 
