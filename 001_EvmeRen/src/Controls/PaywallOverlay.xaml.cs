@@ -358,9 +358,9 @@ namespace EvmeRen.Controls
 
                     Grid.SetRow(paywall, 0);
                     Grid.SetColumn(paywall, 0);
-                    // The span is copied from the parent's own attached span, falling back to 1.
-                    Grid.SetRowSpan(paywall, Grid.GetRowSpan(parent) > 0 ? Grid.GetRowSpan(parent) : 1);
-                    Grid.SetColumnSpan(paywall, Grid.GetColumnSpan(parent) > 0 ? Grid.GetColumnSpan(parent) : 1);
+                    // The overlay spans every row and column of the host grid, falling back to 1.
+                    Grid.SetRowSpan(paywall, Math.Max(1, (parent as Grid)?.RowDefinitions.Count ?? 1));
+                    Grid.SetColumnSpan(paywall, Math.Max(1, (parent as Grid)?.ColumnDefinitions.Count ?? 1));
 
                     return paywall;
                 }
@@ -400,8 +400,8 @@ namespace EvmeRen.Controls
 
                     Grid.SetRow(paywall, 0);
                     Grid.SetColumn(paywall, 0);
-                    Grid.SetRowSpan(paywall, Grid.GetRowSpan(parent) > 0 ? Grid.GetRowSpan(parent) : 1);
-                    Grid.SetColumnSpan(paywall, Grid.GetColumnSpan(parent) > 0 ? Grid.GetColumnSpan(parent) : 1);
+                    Grid.SetRowSpan(paywall, Math.Max(1, (parent as Grid)?.RowDefinitions.Count ?? 1));
+                    Grid.SetColumnSpan(paywall, Math.Max(1, (parent as Grid)?.ColumnDefinitions.Count ?? 1));
 
                     // Either a completed purchase or an unlock request resolves the task to true.
                     // TrySetResult keeps only the first outcome.
