@@ -94,7 +94,9 @@ public partial class HistoryJournalDialog : Window
             string plainContent = ContentBox.Text.Trim();
             // Backslashes must be escaped before braces, or the escapes added for braces would be
             // doubled. CRLF is turned into LF first, so each line break becomes exactly one \par.
-            entry.Content = "{\\rtf1\\ansi\\deff0{\\fonttbl{\\f0 Segoe UI;}}{\\colortbl;\\red221\\green221\\blue221;}\\f0\\fs22\\cf1 " + plainContent.Replace("\\", "\\\\").Replace("{", "\\{").Replace("}", "\\}").Replace("\r\n", "\n").Replace("\n", "\\par\r\n") + "}";
+            // Non-ASCII characters go out as \uN? escapes, since the document is ANSI.
+            entry.Content = "{\\rtf1\\ansi\\deff0{\\fonttbl{\\f0 Segoe UI;}}{\\colortbl;\\red221\\green221\\blue221;}\\f0\\fs22\\cf1 " + string.Concat(plainContent.Replace("\\", "\\\\").Replace("{", "\\{").Replace("}", "\\}").Replace("\r\n", "\n").Replace("\n", "\\par\r\n")
+                .Select(c => c > 127 ? "\\u" + ((short)c).ToString(System.Globalization.CultureInfo.InvariantCulture) + "?" : c.ToString())) + "}";
             // This uses the same word rule as the live counter, applied to the trimmed text.
             entry.WordCount = plainContent.Split(new[] { ' ', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).Length;
             await journalService.UpdateEntryAsync(entry);
