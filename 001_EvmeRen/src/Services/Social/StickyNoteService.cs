@@ -281,7 +281,7 @@ public class StickyNoteService
 
     // Escapes text into RTF: backslash/brace get a leading backslash, other ASCII passes through (keeps
     // translation text verbatim except the RTF specials), and other chars use the short `\uN?` Unicode escape.
-    private static string RtfEscape(string? s)
+    internal static string RtfEscape(string? s)
     {
         if (string.IsNullOrEmpty(s)) return string.Empty;
         var sb = new System.Text.StringBuilder(s.Length + 16);

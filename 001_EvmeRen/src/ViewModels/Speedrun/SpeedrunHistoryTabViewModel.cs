@@ -603,17 +603,8 @@ public sealed class SpeedrunHistoryTabViewModel : System.ComponentModel.INotifyP
     {
         // Null or empty input becomes an empty string, so optional values such as the IGT or gold
         // text never append "null".
-        if (string.IsNullOrEmpty(s)) return string.Empty;
-        var escaped = s.Replace("\\", "\\\\").Replace("{", "\\{").Replace("}", "\\}");
-        var sb = new StringBuilder(escaped.Length);
-        foreach (var c in escaped)
-        {
-            if (c > 127)
-                sb.Append(@"\u").Append(((short)c).ToString(CultureInfo.InvariantCulture)).Append('?');
-            else
-                sb.Append(c);
-        }
-        return sb.ToString();
+        // Non-ASCII characters go out as \uN? escapes, since the document is ANSI.
+        return EvmeRen.Services.Social.StickyNoteService.RtfEscape(s);
     }
 
     private static string L(string key) => LocalizationManager.Instance[key];

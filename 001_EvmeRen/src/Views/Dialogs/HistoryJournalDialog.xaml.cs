@@ -92,11 +92,10 @@ public partial class HistoryJournalDialog : Window
             var entry = await journalService.AddEntryAsync(_game.Name, coverPath);
             entry.Title = string.IsNullOrWhiteSpace(TitleBox.Text) ? _game.Name + " — " + DateDisplayHelper.Date(DateTime.Now) : TitleBox.Text.Trim();
             string plainContent = ContentBox.Text.Trim();
-            // Backslashes must be escaped before braces, or the escapes added for braces would be
-            // doubled. CRLF is turned into LF first, so each line break becomes exactly one \par.
-            // Non-ASCII characters go out as \uN? escapes, since the document is ANSI.
-            entry.Content = "{\\rtf1\\ansi\\deff0{\\fonttbl{\\f0 Segoe UI;}}{\\colortbl;\\red221\\green221\\blue221;}\\f0\\fs22\\cf1 " + string.Concat(plainContent.Replace("\\", "\\\\").Replace("{", "\\{").Replace("}", "\\}").Replace("\r\n", "\n").Replace("\n", "\\par\r\n")
-                .Select(c => c > 127 ? "\\u" + ((short)c).ToString(System.Globalization.CultureInfo.InvariantCulture) + "?" : c.ToString())) + "}";
+            // RtfEscape escapes backslashes and braces, and writes non-ASCII characters as \uN?
+            // escapes, since the document is ANSI. CRLF is turned into LF first, so each line
+            // break becomes exactly one \par.
+            entry.Content = "{\\rtf1\\ansi\\deff0{\\fonttbl{\\f0 Segoe UI;}}{\\colortbl;\\red221\\green221\\blue221;}\\f0\\fs22\\cf1 " + EvmeRen.Services.Social.StickyNoteService.RtfEscape(plainContent).Replace("\r\n", "\n").Replace("\n", "\\par\r\n") + "}";
             // This uses the same word rule as the live counter, applied to the trimmed text.
             entry.WordCount = plainContent.Split(new[] { ' ', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).Length;
             await journalService.UpdateEntryAsync(entry);
