@@ -28,7 +28,7 @@ namespace EvmeRen
     // use and no piece declares, each written from its callers.
     public partial class MainWindow
     {
-        // ---- Closure shapes from compiled code (MainWindow.28): the locals that a local
+        // ---- Closure shapes from compiled code (MainWindow.LocalFunctions): the locals that a local
         // function shares with its caller, passed by ref ----
 
         // The beat track and its easing (StartBeat).
@@ -119,7 +119,7 @@ namespace EvmeRen
             public bool changed;
         }
 
-        // ---- Static values the static constructor (MainWindow.5) sets ----
+        // ---- Static values the static constructor (MainWindow.StaticsAndListHandlers) sets ----
         private static readonly IntPtr HWND_TOPMOST;
         private static readonly IntPtr HWND_NOTOPMOST;
         private static readonly Guid CLSID_TaskbarList;
@@ -277,7 +277,7 @@ namespace EvmeRen
         private bool _groupRefilterQueued;
         private int _localOfferBusy;
 
-        // Overlays, mounted on first use (MainWindow.7).
+        // Overlays, mounted on first use (MainWindow.CommandsAndOverlays).
         private EvmeRen.Controls.Social.ShareOverlay _shareDialogOverlay;
         private EvmeRen.Controls.AchievementDetailOverlay _achievementDetailOverlay;
         private EvmeRen.Controls.MessageDetailOverlay _messageDetailOverlay;
@@ -297,7 +297,7 @@ namespace EvmeRen
         private EvmeRen.Controls.ShortcutCheatsheetOverlay _shortcutCheatsheetHost;
         private EvmeRen.Controls.PublicProfile.ProfileVideoOverlay _profileVideoOverlay;
 
-        // ---- Page tours: one add helper for each tour builder (MainWindow.4) ----
+        // ---- Page tours: one add helper for each tour builder (MainWindow.TourStepsAndCompactMode) ----
         private string LocalizeCoachText(string key) => Tr(key);
 
         private void AddHomeStep(FrameworkElement? target, string titleKey, string bodyKey, List<CoachMarkStep> steps) => AddCoachStep(steps, target, titleKey, bodyKey);
@@ -660,7 +660,7 @@ namespace EvmeRen
             try { CrashLogger.Breadcrumb("LocalDetect: " + message); } catch { }
         }
 
-        // ---- The Valdemex sync closure and its state machine (MainWindow.31): the session is
+        // ---- The Valdemex sync closure and its state machine (MainWindow.Closures): the session is
         // renewed, then the achievement and playtime syncs run with the account's credentials ----
         private sealed partial class qw
         {
@@ -693,7 +693,7 @@ namespace EvmeRen
             }
         }
 
-        // ---- The async state machine of ur.oze (MainWindow.31): runs the transparent-logo sweep
+        // ---- The async state machine of ur.oze (MainWindow.Closures): runs the transparent-logo sweep
         // over the closure's games and hands it the closure's callback ----
         private struct hqe : IAsyncStateMachine
         {
