@@ -7,8 +7,7 @@ using EvmeRen.Models;
 
 namespace EvmeRen
 {
-    // MainWindow members that App, the pages and the helpers call and no piece declares; each
-    // written from its callers.
+    // MainWindow members that App, the pages and the helpers call; each written from its callers.
     public partial class MainWindow
     {
         /// <summary>The program's main window once it has been built; null before that.</summary>

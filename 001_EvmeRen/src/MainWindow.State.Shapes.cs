@@ -23,9 +23,7 @@ using EvmeRen.Services.Platform;
 
 namespace EvmeRen
 {
-    // MainWindow members that the first commit's pieces of group 2 (MainWindow.25 to .35, .3, .4,
-    // .5 to .9, BacklogManagement, BuildGame.DetailPanel, Dashboard, DescriptionTranslation, Detail)
-    // use and no piece declares, each written from its callers.
+    // MainWindow members that the window's other partial files use, each written from its callers.
     public partial class MainWindow
     {
         // ---- Closure shapes from compiled code (MainWindow.LocalFunctions): the locals that a local

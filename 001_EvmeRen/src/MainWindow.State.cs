@@ -17,9 +17,8 @@ using EvmeRen.Services.Platform;
 
 namespace EvmeRen
 {
-    // MainWindow members that the first commit's pieces (App.8 and MainWindow.10 to .24, .2) use
-    // and no piece declares: fields, constants, dependency properties, page slots and the methods
-    // below, each written from its callers.
+    // MainWindow members that App and the window's other partial files use: fields, constants,
+    // dependency properties, page slots and the methods below, each written from its callers.
     public partial class MainWindow
     {
         // ---- Layout and timing constants ----

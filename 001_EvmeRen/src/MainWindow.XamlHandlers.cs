@@ -15,9 +15,8 @@ using EvmeRen.Models.Platform;
 
 namespace EvmeRen
 {
-    // MainWindow members that group 3's pieces (MainWindow.cs, .g.cs, .xaml.*, .Details*, .Pages*,
-    // .Onboarding*, ...) use and no piece declares, and the handlers MainWindow.xaml wires that no
-    // piece declares; each written from its callers.
+    // MainWindow members that the window's other partial files use, and the handlers MainWindow.xaml
+    // wires; each written from its callers.
     public partial class MainWindow
     {
         // ---- Layout and motion constants ----
