@@ -302,7 +302,7 @@ namespace EvmeRen
             /// <summary>
             /// This is a reference comparison, so an equal but distinct GameData does not match.
             /// </summary>
-            internal bool IsSameGame(GameData g) => (object)g == (object)game;
+            internal bool IsSameGame(GameData g) => ReferenceEquals(g, game);
         }
 
         private sealed class TitleLookupScope

@@ -240,7 +240,7 @@ namespace EvmeRen
                         var __sizeChanged = await __szw.HealInstalledSizesAsync(force: true);
                         // A heal that changed sizes refreshes the selected game's detail page.
                         if (__sizeChanged > 0 && _lastSelectedGameInListView != null)
-                            await ((DispatcherObject)this).Dispatcher.InvokeAsync(() =>
+                            await Dispatcher.InvokeAsync(() =>
                             {
                                 try { PopulateDetailPanel(_lastSelectedGameInListView); } catch { }
                             });
@@ -334,7 +334,7 @@ namespace EvmeRen
 
                     // Keep the on-screen card + detail page coherent with the new values
                     // without a full library rebuild.
-                    await ((DispatcherObject)this).Dispatcher.InvokeAsync(() =>
+                    await Dispatcher.InvokeAsync(() =>
                     {
                         try
                         {
@@ -366,7 +366,7 @@ namespace EvmeRen
                 try { await SaveHistoricalGamesAsync(); }
                 catch { }
                 // Repaint the library grid once with the healed images.
-                await ((DispatcherObject)this).Dispatcher.InvokeAsync(() =>
+                await Dispatcher.InvokeAsync(() =>
                 {
                     try { RefreshListItems(); } catch { }
                 });
@@ -445,7 +445,7 @@ namespace EvmeRen
                     // Repaint the detail page and the list once the fields have landed.
                     try
                     {
-                        await ((DispatcherObject)this).Dispatcher.InvokeAsync(() =>
+                        await Dispatcher.InvokeAsync(() =>
                         {
                             try { if (ReferenceEquals(_lastSelectedGameInListView, game)) PopulateDetailPanel(game); RefreshListItems(); } catch { }
                         });

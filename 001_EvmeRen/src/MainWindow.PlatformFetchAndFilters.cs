@@ -35,7 +35,7 @@ namespace EvmeRen
             try
             {
                 // Buttons whose content is not a panel are left as they are.
-                if (((ContentControl)button)?.Content is not Panel panel) return;
+                if (button?.Content is not Panel panel) return;
 
                 // Walking from the end finds the text label, which follows the icon in the panel.
                 for (var i = panel.Children.Count - 1; i >= 0; i--)

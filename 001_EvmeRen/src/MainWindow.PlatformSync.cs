@@ -419,7 +419,7 @@ namespace EvmeRen
                 // The step counter is never reset here. Example: the fourth platform gives 4 / 10
                 // = 0.4 of ProviderBuildRingShare, and from the tenth on the share stays at 1.0.
                 int step = ++_providerBuildStep;
-                double fraction = (step >= 10) ? 1.0 : ((double)step / 10.0);
+                double fraction = (step >= 10) ? 1.0 : (step / 10.0);
                 if (OwnedSyncMayNarrate) ReportRefreshStage(1, ProviderBuildRingShare * fraction);
             }
             catch { }

@@ -149,8 +149,7 @@ namespace EvmeRen
             AddGsLauncherGlyphRect(canvas, 9, 9);
             AddGsLauncherGlyphRect(canvas, 17, 9);
             AddGsLauncherGlyphRect(canvas, 9, 17);
-            var viewbox = new Viewbox { Width = 16, Height = 16, Child = canvas };
-            return viewbox;
+            return new Viewbox { Width = 16, Height = 16, Child = canvas };
         }
 
         private void ExitApplication()
