@@ -72,7 +72,7 @@ namespace EvmeRen
 
                 EvmeRen.Services.Core.Services.RegisterService(new InstallStateWatcher());
 
-                // Points for platform connections, the SteamGridDB covers play-to-add reads, and the token renewal App.5 starts.
+                // Points for platform connections, the SteamGridDB covers play-to-add reads, and the token renewal InitializeServicesAsync starts.
                 EvmeRen.Services.Core.Services.RegisterService(new EvmeRen.Services.GameAdding.GameAddingPointsService());
                 EvmeRen.Services.Core.Services.RegisterService(new GameImageManager());
                 EvmeRen.Services.Core.Services.RegisterService(new EvmeRen.Services.Core.PlatformTokenRefreshService());
