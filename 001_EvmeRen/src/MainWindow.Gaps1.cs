@@ -17,7 +17,7 @@ using EvmeRen.Services.Platform;
 
 namespace EvmeRen
 {
-    // MainWindow members that the first commit's pieces (App.8 and MainWindow.10 to .24, .2) use
+    // MainWindow members that the first commit's pieces (MainWindow.LifecycleAndAccountLock and MainWindow.10 to .24, .2) use
     // and no piece declares: fields, constants, dependency properties, page slots and the methods
     // below, each written from its callers.
     public partial class MainWindow
