@@ -3,7 +3,7 @@ using EvmeRen.Helpers.Localization;
 
 namespace EvmeRen;
 
-/// <summary>App members that its pieces call and no piece declares.</summary>
+/// <summary>The refresh of the shown key state after store locks change, and the toast for newly claimable rewards.</summary>
 public partial class App
 {
     /// <summary>

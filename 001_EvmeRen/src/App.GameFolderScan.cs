@@ -143,7 +143,7 @@ public partial class App : Application
             int totalCandidates = candidates.Count(c => c != null && c.IsConfirmedGame);
             int processedCount = 0;
 
-            // #7 de-dup: each candidate (one game-folder) is processed at most once per
+            // De-dup: each candidate (one game-folder) is processed at most once per
             // pass. Multi-exe installers (Origin/Valdemex's setup manager + real game exe,
             // Steam's gse_loader.exe etc.) can otherwise surface the same folder twice and
             // spawn duplicate library entries.

@@ -16,7 +16,7 @@ using EvmeRen.Services.Core;
 namespace EvmeRen.Views;
 
 /// <summary>
-/// The page's own parts its other files call: the classic (saved) list and its helpers, the
+/// The classic (saved) list and its helpers, the
 /// render of the front page's sections, the header filters, the reader's airspace and the deal
 /// row's follow-ups.
 /// </summary>
