@@ -804,14 +804,12 @@ namespace EvmeRen.Views
 
         private static SolidColorBrush From(byte r, byte g, byte b)
         {
-            var brush = new SolidColorBrush(Color.FromRgb(r, g, b));
-            return brush;
+            return new SolidColorBrush(Color.FromRgb(r, g, b));
         }
 
         private static SolidColorBrush FromArgb(byte a, byte r, byte g, byte b)
         {
-            var brush = new SolidColorBrush(Color.FromArgb(a, r, g, b));
-            return brush;
+            return new SolidColorBrush(Color.FromArgb(a, r, g, b));
         }
     }
 }

@@ -548,24 +548,21 @@ public partial class RetroPage : UserControl
                                  LoadBoxFace(game.Media?.BoxBack, BoxBackDecodeWidth),
                                  LoadBoxFace(game.Media?.BoxSpine, 0, BoxSpineDecodeHeight));
                 flip.SetAngle(game.Box3DAngle ?? EvmeRen.Controls.Box3DView.DefaultAngle);
-                // The game is copied into a local variable, so the handlers below keep this slot's
-                // game after `game` changes.
-                var boxGame = game;
                 // The angle is saved only when a rotation is committed, not on every frame of the
                 // drag.
-                flip.RotationCommitted += (_, angle) => PersistBoxAngle(boxGame, angle);
+                flip.RotationCommitted += (_, angle) => PersistBoxAngle(game, angle);
                 flip.Clicked += (_, _) =>
                 {
                     if (_viewModel.IsBulkMode)
                     {
                         // The centred cover renders as a Box3DView — its click must still toggle
                         // bulk selection and repaint the carousel's selection borders.
-                        boxGame.IsBulkSelected = !boxGame.IsBulkSelected;
+                        game.IsBulkSelected = !game.IsBulkSelected;
                         // A full rebuild repaints the selection borders, which are set only when
                         // each Border is built.
                         RenderCoverflow();
                     }
-                    else _viewModel.SelectedGame = boxGame;
+                    else _viewModel.SelectedGame = game;
                 };
                 border.Children.Add(flip);
             }

@@ -127,9 +127,7 @@ namespace EvmeRen.Views.Windows
                     VerticalAlignment = VerticalAlignment.Center,
                     Margin = new Thickness(12, 0, 0, 0)
                 };
-                // Each row's click handler captures the device of that row.
-                var captured = d;
-                remove.Click += async (_, __) => await RemoveDeviceAsync(captured);
+                remove.Click += async (_, __) => await RemoveDeviceAsync(d);
                 Grid.SetColumn(remove, 1);
                 grid.Children.Add(remove);
             }
