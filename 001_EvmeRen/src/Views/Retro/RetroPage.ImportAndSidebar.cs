@@ -408,8 +408,8 @@ namespace EvmeRen.Views.Retro
                     ? "ScreenScraper: " + session!.Username
                     : LocalizationManager.Tr("Connect ScreenScraper");
                 ScreenScraperStatusText.Foreground = new SolidColorBrush(signedIn
-                    ? Color.FromRgb((byte)0xFF, (byte)0xFF, (byte)0xFF)
-                    : Color.FromRgb((byte)0xAA, (byte)0xAA, (byte)0xAA));
+                    ? Color.FromRgb(0xFF, 0xFF, 0xFF)
+                    : Color.FromRgb(0xAA, 0xAA, 0xAA));
             }
 
             // Refresh welcome-panel CTA copy in lockstep with the status

@@ -611,7 +611,7 @@ namespace EvmeRen.Views.Windows
                 // Only the auto-managed keys are locked; the accent row stays editable.
                 if (!AutoManagedSwatchKeys.Contains(row.SettingKey)) continue;
                 // When no enclosing Border is found, the host panel itself is locked.
-                var target = RowContainerFor(row.Host) ?? (FrameworkElement)row.Host!;
+                var target = RowContainerFor(row.Host) ?? row.Host!;
                 if (target == null) continue;
 
                 target.IsEnabled = !locked;
