@@ -690,7 +690,7 @@ namespace EvmeRen.Views.Windows
                 Width = SwatchSize,
                 Height = SwatchSize,
                 CornerRadius = new CornerRadius(8),
-                Margin = new Thickness(6),
+                Margin = new Thickness(SwatchMargin),
                 Background = new SolidColorBrush(color),
                 BorderBrush = Brushes.Transparent,
                 BorderThickness = new Thickness(2),

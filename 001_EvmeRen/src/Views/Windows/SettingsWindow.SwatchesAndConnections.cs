@@ -46,7 +46,7 @@ namespace EvmeRen.Views.Windows
                 Width = CustomButtonWidth,
                 Height = SwatchSize,
                 CornerRadius = new System.Windows.CornerRadius(8),
-                Margin = new System.Windows.Thickness(6),
+                Margin = new System.Windows.Thickness(SwatchMargin),
                 Background = new SolidColorBrush(ParseHex("#1C1C1C", Colors.Black)),
                 BorderBrush = new SolidColorBrush(ParseHex("#2E2E2E", Colors.Gray)),
                 BorderThickness = new System.Windows.Thickness(1),
