@@ -8,7 +8,7 @@ public static class HelpDiagramCatalog {
             return;
         _registered = true;
         HelpDiagramsPages.RegisterAll();
-        HelpDiagramsGapPages.RegisterAll();
+        HelpDiagramsPagesMore.RegisterAll();
         HelpDiagramsFeatures.RegisterAll();
         HelpDiagramsGlossary.RegisterAll();
         HelpDiagramsSettings.RegisterAll();

@@ -5,10 +5,10 @@ using EvmeRen.Helpers.Localization;
 namespace EvmeRen.Controls.Help.Diagrams;
 
 /// <summary>
-/// Schematic layouts for pages that had no diagram - Completed, Journal, Spotlight and
+/// Schematic layouts for more pages - Completed, Journal, Spotlight and
 /// Pulse and its sections. Drawn to suggest where things sit.
 /// </summary>
-public static class HelpDiagramsGapPages
+public static class HelpDiagramsPagesMore
 {
     public static void RegisterAll()
     {
