@@ -25,7 +25,7 @@ public partial class AchievementEngine
     // pass is actually writing to the read-modify-write at a time.
     private static readonly SemaphoreSlim _thresholdFireGate = new(1, 1);
 
-    // See ProcessUnlocks: live Xbox/PSN console achievements are announced by
+    // Live Xbox/PSN console achievements are announced by
     // LiveAchievementOverlayService ("just happened now"), so these moments are
     // excluded from the backfill celebration queue to avoid a duplicate.
     private static readonly string[] LiveConsoleMomentKeys = { "XBOX_LIVE_ACHIEVEMENT", "PSN_LIVE_TROPHY" };

@@ -95,7 +95,7 @@ public sealed partial class CareerProfilePageViewModel
         OnChanged(nameof(HasTopGames));
     }
 
-    // ---- Playtime Journal bindings --- Slice 1 ---
+    // ---- Playtime Journal bindings --- Growth and achievement velocity ---
     // Every chart holds a full ISeries[] (not just one series) so the view
     // binds a single Series="{Binding ...Series}" / XAxes / YAxes trio per
     // chart, regardless of whether that chart has one line or two.
@@ -243,7 +243,7 @@ public sealed partial class CareerProfilePageViewModel
         DowRhythmYAxes = [CareerChartTheme.CategoryAxis()];
     }
 
-    // ---- Playtime Journal bindings --- Slice 1: completion gauges ---
+    // ---- Playtime Journal bindings --- Completion gauges ---
     public ISeries[] AchGaugeSeries
     {
         get => _achGaugeSeries;
@@ -375,7 +375,7 @@ public sealed partial class CareerProfilePageViewModel
         ];
     }
 
-    // ---- Playtime Journal bindings --- Slice 3: Activity ---
+    // ---- Playtime Journal bindings --- Activity ---
     public ISeries[] ActivityCalendarSeries
     {
         get => _activityCalendarSeries;

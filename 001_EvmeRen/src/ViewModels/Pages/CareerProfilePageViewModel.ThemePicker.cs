@@ -8,8 +8,6 @@ using EvmeRen.Services.Profile;
 namespace EvmeRen.ViewModels.Pages;
 
 /// <summary>
-/// Profile Theme System, phase 3.
-///
 /// Everything theme-related on the career profile, in one place:
 /// the gallery picker (open, close, equip) and the brushes built from the
 /// equipped theme's accent.
