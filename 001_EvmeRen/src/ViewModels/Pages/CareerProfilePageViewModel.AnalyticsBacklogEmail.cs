@@ -235,7 +235,6 @@ namespace EvmeRen.ViewModels.Pages
 
                 // Owned vs Played donut — played games against what is
                 // owned but still untouched.
-                int played  = ins.PlayedCount;
                 // The value is clamped at zero, so a played count above the owned count cannot
                 // give the donut a negative slice. For example, owned 40 and played 12 gives 28 in
                 // the backlog.
@@ -245,7 +244,7 @@ namespace EvmeRen.ViewModels.Pages
                     new PieSeries<double>
                     {
                         Name   = EvmeRen.Helpers.Localization.LocalizationManager.Instance["CareerBacklogStatsTab_Played"],
-                        Values = new[] { (double)played },
+                        Values = new[] { (double)ins.PlayedCount },
                         Fill   = new SolidColorPaint(BacklogAccent),
                     },
                     new PieSeries<double>
@@ -330,8 +329,7 @@ namespace EvmeRen.ViewModels.Pages
         }
         private void OnResetTick()
         {
-            var svc = EvmeRen.Services.Core.ResetTimeService.Instance;
-            PullFromResetService(svc);
+            PullFromResetService(EvmeRen.Services.Core.ResetTimeService.Instance);
         }
         private void PullFromResetService(EvmeRen.Services.Core.ResetTimeService svc)
         {

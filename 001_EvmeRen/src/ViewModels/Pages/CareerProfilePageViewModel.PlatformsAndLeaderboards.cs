@@ -383,8 +383,7 @@ public sealed partial class CareerProfilePageViewModel : INotifyPropertyChanged,
                 var snap = _cache.Current;
                 // A cached score of 0 or null is treated as absent, so only a positive snapshot
                 // score wins over the fetched row; if both are missing the score shows 0.
-                var leaderboardScore = snap?.LeaderboardScore is { } s && s > 0 ? s : (gs.YourLeaderboardScore ?? 0L);
-                LeaderboardScore       = leaderboardScore;
+                LeaderboardScore       = snap?.LeaderboardScore is { } s && s > 0 ? s : (gs.YourLeaderboardScore ?? 0L);
                 LeaderboardRankValue   = snap?.LeaderboardRank;
                 YourPercentile         = gs.YourPercentile;
                 OnChanged(nameof(LeaderboardScore));

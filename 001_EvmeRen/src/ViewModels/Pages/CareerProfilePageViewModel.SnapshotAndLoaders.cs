@@ -295,8 +295,7 @@ public sealed partial class CareerProfilePageViewModel : INotifyPropertyChanged,
 
             // Otherwise resolve the avatar URL through AvatarDownloadCache
             // and load the downloaded file.
-            var dl = await AvatarDownloadCache.ResolveAsync(url);
-            var fn = dl;
+            var fn = await AvatarDownloadCache.ResolveAsync(url);
             _ui.Invoke(() =>
             {
                 try

@@ -179,13 +179,12 @@ public sealed partial class CareerProfilePageViewModel : INotifyPropertyChanged,
         // Only cards in the Linked state count. Any other state contributes nothing.
         int platformsLinked = 0;
         foreach (var card in ConnectionPlatforms) if (card.State == PlatformCardState.Linked) platformsLinked++;
-        var rank = GlobalRank;
         // The argument order must match the TrophyEarnSnapshot constructor. TimeInAppMinutes /
         // 60.0 passes fractional hours, so 90 minutes becomes 1.5.
         return new TrophyEarnSnapshot(
             Level, PrestigeTier, TotalGamesAdded, GamesLaunched, BacklogCompleted,
             TotalPlaytimeHours, TimeInAppMinutes / 60.0, LifetimeCrEarned, LifetimeCrSpent, Cr, AllTimeGameScore,
-            platformsLinked, LifetimeGameAchievements, rank);
+            platformsLinked, LifetimeGameAchievements, GlobalRank);
     }
 
     /// <summary>
