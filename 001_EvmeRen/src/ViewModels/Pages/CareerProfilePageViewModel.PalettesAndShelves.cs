@@ -149,7 +149,7 @@ public sealed class MasterIconSlotItem
     /// the number, e.g. index 3 gives "prestige_emblem_3". Non-prestige slots have no emblem key.
     /// </summary>
     public string EmblemKeyForBadge => IsPrestige
-        ? Index >= 11 ? "prestige_emblem_master"
+        ? Index >= PrestigeEmblemVisual.MasterTier ? "prestige_emblem_master"
             : "prestige_emblem_" + Index
         : string.Empty;
     public MasterIconSlotItem(
@@ -214,10 +214,10 @@ public sealed class PrestigeSlotItem
     public double SlotOpacity => IsUnlocked ? 1.0 : 0.22;
 
     /// <summary>
-    /// The "M" threshold of 11 matches the master emblem cutoff in MasterIconSlotItem. Change both
-    /// together. Lower tiers are formatted in the current culture.
+    /// The "M" threshold is the master emblem cutoff, the same as in MasterIconSlotItem. Lower
+    /// tiers are formatted in the current culture.
     /// </summary>
-    public string TierLabel => Tier >= 11 ? "M" : Tier.ToString(System.Globalization.CultureInfo.CurrentCulture);
+    public string TierLabel => Tier >= PrestigeEmblemVisual.MasterTier ? "M" : Tier.ToString(System.Globalization.CultureInfo.CurrentCulture);
 
     public PrestigeSlotItem(int tier, string emblemKey, bool isUnlocked, string displayName, string toolTipText, bool isCurrent = false)
     {
