@@ -151,7 +151,7 @@ public static class SoundSynth
             double env = System.Math.Exp(-t / 0.035);
             double tone = System.Math.Sin(2 * System.Math.PI * 210 * t);
             s ^= s << 13; s ^= s >> 17; s ^= s << 5;
-            double noise = (double)(s >> 8 & 0xFF) / 128.0 - 1.0;
+            double noise = (s >> 8 & 0xFF) / 128.0 - 1.0;
             double noiseEnv = System.Math.Exp(-t / 0.015);
             buf[start + i] += amp * env * (tone * 0.5 + noise * noiseEnv * 0.5);
         }

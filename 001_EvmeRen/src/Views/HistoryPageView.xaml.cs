@@ -1004,7 +1004,7 @@ namespace EvmeRen.Views
         {
             var playtimeService = App.Services?.GetService<GamePlaytimeService>();
             IReadOnlyList<GamePlaySession> sessions = playtimeService?.GetAllSessions()
-                ?? (IReadOnlyList<GamePlaySession>)new List<GamePlaySession>();
+                ?? new List<GamePlaySession>();
 
             var years = new SortedSet<int>();
             foreach (var s in sessions)
@@ -1048,7 +1048,7 @@ namespace EvmeRen.Views
         {
             var playtimeService = App.Services?.GetService<GamePlaytimeService>();
             IReadOnlyList<GamePlaySession> sessions = playtimeService?.GetAllSessions()
-                ?? (IReadOnlyList<GamePlaySession>)new List<GamePlaySession>();
+                ?? new List<GamePlaySession>();
 
             // Without a selection, the current calendar year is used.
             int year = (HeatmapYearCombo.SelectedItem as ComboBoxItem)?.Tag is int y ? y : DateTime.Now.Year;

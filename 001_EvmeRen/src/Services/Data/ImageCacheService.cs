@@ -34,7 +34,7 @@ namespace EvmeRen.Services.Data
             lock (Gate)
             {
                 if (Map.TryGetValue(full, out var existing)) Order.Remove(existing);
-                Map[full] = Order.AddFirst((full, (object)value));
+                Map[full] = Order.AddFirst((full, value));
                 while (Map.Count > Capacity && Order.Last != null)
                 {
                     Map.Remove(Order.Last.Value.Key);

@@ -401,7 +401,7 @@ public sealed class SpeedrunTimerEngine : IDisposable
             // The stopwatch was stopped above, so this elapsed value equals the rtaMs passed in.
             var existing = _persistedFinishedAttempt;
             var currentElapsed = (long)_watch.Elapsed.TotalMilliseconds;
-            var igt = (long)Math.Max(0, currentElapsed - _loadMs);
+            var igt = Math.Max(0, currentElapsed - _loadMs);
             var pbNow = SpeedrunStatsCalculator.PersonalBestMs(
                 _history.Where(a => !ReferenceEquals(a, existing) && a.Id != existing.Id).ToList());
             existing.EndedUtc = DateTime.UtcNow;
@@ -435,7 +435,7 @@ public sealed class SpeedrunTimerEngine : IDisposable
     private SpeedrunAttempt BuildAttemptLocked(bool completed)
     {
         var rtaMs = (long)_watch.Elapsed.TotalMilliseconds;
-        var igt = (long)Math.Max(0, rtaMs - _loadMs);
+        var igt = Math.Max(0, rtaMs - _loadMs);
         var pb = SpeedrunStatsCalculator.PersonalBestMs(_history);
         // Only completed runs can be PB. With no earlier PB, any completed run is one.
         var isPb = completed && (!pb.HasValue || rtaMs < pb.Value);
@@ -472,7 +472,7 @@ public sealed class SpeedrunTimerEngine : IDisposable
     private SpeedrunEngineState BuildStateLocked()
     {
         var rtaMs = (long)_watch.Elapsed.TotalMilliseconds;
-        var igt = (long)Math.Max(0, rtaMs - _loadMs);
+        var igt = Math.Max(0, rtaMs - _loadMs);
         var count = _splits.Count;
 
         // Live delta against the comparison cumulative of the current split.

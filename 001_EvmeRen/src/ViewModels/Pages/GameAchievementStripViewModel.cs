@@ -227,7 +227,7 @@ namespace EvmeRen.ViewModels.Pages
             // 100%.
             if (earned < 0) { earned = 0; }
             if (earned > total) { earned = total; }
-            Percent = (double)earned * 100.0 / total;
+            Percent = earned * 100.0 / total;
             IsComplete = allowComplete && earned == total;
         }
 

@@ -79,7 +79,7 @@ namespace EvmeRen.Views.Windows
         }
 
         public void SetExpectedExecutables(IReadOnlyList<string> executables) =>
-            _expectedExe = executables ?? (IReadOnlyList<string>)Array.Empty<string>();
+            _expectedExe = executables ?? Array.Empty<string>();
 
         /// <summary>Shows the side panes, their sizes, backgrounds and components as the layout says.</summary>
         public void ApplyLiveLayoutSnapshot(SpeedrunStreamLayout layout)

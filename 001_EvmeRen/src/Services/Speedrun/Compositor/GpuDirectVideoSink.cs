@@ -117,7 +117,7 @@ namespace EvmeRen.Services.Speedrun.Compositor
                     outType.Set(MF_MT_SUBTYPE, MFVideoFormat_H264);
                     // A bitrate of zero or less falls back to 12,000,000 bps.
                     outType.Set(MF_MT_AVG_BITRATE, (uint)(bitrate > 0 ? bitrate : 12_000_000));
-                    outType.Set(MF_MT_INTERLACE_MODE, (uint)MFVideoInterlace_Progressive);
+                    outType.Set(MF_MT_INTERLACE_MODE, MFVideoInterlace_Progressive);
                     outType.Set(MF_MT_MPEG2_PROFILE, eAVEncH264VProfile_High);
                     // 高于 240fps 时显式指定 H.264 Level 6.2，其余情况交给编码器自行选择。
                     if (_fps > 240)
@@ -137,7 +137,7 @@ namespace EvmeRen.Services.Speedrun.Compositor
                 {
                     inType.Set(MF_MT_MAJOR_TYPE, MediaTypeGuids.Video);
                     inType.Set(MF_MT_SUBTYPE, VideoFormatGuids.Rgb32);
-                    inType.Set(MF_MT_INTERLACE_MODE, (uint)MFVideoInterlace_Progressive);
+                    inType.Set(MF_MT_INTERLACE_MODE, MFVideoInterlace_Progressive);
                     inType.Set(MF_MT_ALL_SAMPLES_INDEPENDENT, 1u);
                     inType.Set(MF_MT_FRAME_SIZE, PackU64((uint)_w, (uint)_h));
                     inType.Set(MF_MT_FRAME_RATE, PackU64((uint)_fps, 1u));
