@@ -903,9 +903,9 @@ namespace EvmeRen
             Services!.RegisterService<EvmeRen.Services.Personalization.PersonalizationStoreService>(new EvmeRen.Services.Personalization.PersonalizationStoreService(
                 Services.GetService<EvmeRen.Services.Economy.GameEarningsService>()!,
                 Services.GetService<EvmeRen.Services.Banners.PulseImageService>()!));
-            Services!.RegisterService<EvmeRen.Services.L7.ExgStoreService>(new EvmeRen.Services.L7.ExgStoreService(
+            Services!.RegisterService<EvmeRen.Services.Store.ExgStoreService>(new EvmeRen.Services.Store.ExgStoreService(
                 Services.GetService<EvmeRen.Services.Economy.GameEarningsService>()!));
-            Services!.RegisterService<EvmeRen.Services.L8.L8StatusService>(new EvmeRen.Services.L8.L8StatusService());
+            Services!.RegisterService<EvmeRen.Services.Core.StatusService>(new EvmeRen.Services.Core.StatusService());
             Services!.RegisterService<EvmeRen.Services.Banners.PulseBannerService>(new EvmeRen.Services.Banners.PulseBannerService(
                 Services.GetService<EvmeRen.Services.Banners.BannerStoreCache>()!,
                 Services.GetService<EvmeRen.Services.Banners.S3ImageService>()!,

@@ -1,8 +1,8 @@
-namespace EvmeRen.Services.L8;
+namespace EvmeRen.Services.Core;
 
 /// <summary>
-/// The status service of the eighth layer; registered at start-up.
+/// The status service; registered at start-up.
 /// </summary>
-public sealed class L8StatusService
+public sealed class StatusService
 {
 }

@@ -1,4 +1,4 @@
-namespace EvmeRen.Services.L7;
+namespace EvmeRen.Services.Store;
 
 /// <summary>
 /// The exchange store, paid from the game earnings ledger; registered at start-up.
