@@ -742,8 +742,8 @@ namespace EvmeRen
             mainWindow.Loaded += MainWindow_Loaded;
             mainWindow.Activated += (_, _) => RaiseMainWindowActivated();
             // The start-up continuation (library seed, watchers, deferred syncs) runs once the window is up.
-            var continuation = new gk { mainWindow = mainWindow };
-            mainWindow.Loaded += (_, _) => _ = Task.Run(continuation.mqc);
+            var continuation = new StartupContinuation { mainWindow = mainWindow };
+            mainWindow.Loaded += (_, _) => _ = Task.Run(continuation.RunAsync);
             // Called before Show.
             mainWindow.OnExplicitShutdown();
             mainWindow.Show();

@@ -13,7 +13,7 @@ namespace EvmeRen
 {
     public partial class App : Application
     {
-        private sealed partial class gk
+        private sealed partial class StartupContinuation
         {
             /// <summary>
             /// Startup continuation: registers achievement sources, loads credentials and
@@ -21,7 +21,7 @@ namespace EvmeRen
             /// Each step has its own empty catch, so one failing service never stops the steps
             /// after it.
             /// </summary>
-            internal async Task mqc()
+            internal async Task RunAsync()
             {
                 // Sources are registered before any sync job below starts. GOG needs both the
                 // achievement service and the progress client; the other stores need only the
@@ -33,13 +33,13 @@ namespace EvmeRen
                     var __gachEarly = App.Services.GetService<EvmeRen.Services.Achievements.GameAchievementService>();
                     var __gogClientEarly = App.Services.GetService<EvmeRen.Services.Platform.GOG.GogAchievementProgressClient>();
                     if (__gachEarly != null && __gogClientEarly != null)
-                        __gachEarly.Register(new EvmeRen.Services.Achievements.GogGameAchievementSource(__gogClientEarly, mmh ?? (mmh = GetFreshGogCredsAsync)));
+                        __gachEarly.Register(new EvmeRen.Services.Achievements.GogGameAchievementSource(__gogClientEarly, getFreshGogCredsAsyncDelegate ?? (getFreshGogCredsAsyncDelegate = GetFreshGogCredsAsync)));
                     if (__gachEarly != null)
-                        __gachEarly.Register(new EvmeRen.Services.Achievements.XboxGameAchievementSource(mmj ?? (mmj = ReadXboxCreds), null));
+                        __gachEarly.Register(new EvmeRen.Services.Achievements.XboxGameAchievementSource(readXboxCredsDelegate ?? (readXboxCredsDelegate = ReadXboxCreds), null));
                     if (__gachEarly != null)
-                        __gachEarly.Register(new EvmeRen.Services.Achievements.ValdemexGameAchievementSource(mml ?? (mml = ReadValdemexCreds)));
+                        __gachEarly.Register(new EvmeRen.Services.Achievements.ValdemexGameAchievementSource(readValdemexCredsDelegate ?? (readValdemexCredsDelegate = ReadValdemexCreds)));
                     if (__gachEarly != null)
-                        __gachEarly.Register(new EvmeRen.Services.Achievements.EaGameAchievementSource(mmn ?? (mmn = ReadEaCreds)));
+                        __gachEarly.Register(new EvmeRen.Services.Achievements.EaGameAchievementSource(readEaCredsDelegate ?? (readEaCredsDelegate = ReadEaCreds)));
                     if (__gachEarly != null) __gachEarly.Register(new EvmeRen.Services.Achievements.BattlenetGameAchievementSource());
                     if (__gachEarly != null) __gachEarly.Register(new EvmeRen.Services.Achievements.PsnGameAchievementSource());
                 }
@@ -51,7 +51,7 @@ namespace EvmeRen
                     // await waits for the dispatcher to start the call, and the inner await waits
                     // for the credential pull itself. Credentials are loaded before seeding so the
                     // seed can use them.
-                    await await mainWindow.Dispatcher.InvokeAsync(mmo ?? (mmo = PullServerPlatformCredentialsSafeAsync));
+                    await await mainWindow.Dispatcher.InvokeAsync(pullServerPlatformCredentialsSafeAsyncDelegate ?? (pullServerPlatformCredentialsSafeAsyncDelegate = PullServerPlatformCredentialsSafeAsync));
                     // The games page is shown first so the user sees the library while the account
                     // sync is still running.
                     try { mainWindow.ShowGamesPageWhileAccountSyncsIfSignedIn(); } catch { }
@@ -60,14 +60,14 @@ namespace EvmeRen
                     try { await mainWindow.SeedLibraryFromServerAsync(0); } catch { }
                     // These Task.Run calls are fire-and-forget. Each wrapped method catches its
                     // own errors, so an unobserved fault cannot escape from them.
-                    Task.Run(mmp ?? (mmp = CleanupPlaceholderSeedRowsAsync));
-                    Task.Run(mmq ?? (mmq = PullLocalGamePlaytimeSafeAsync));
+                    Task.Run(cleanupPlaceholderSeedRowsAsyncDelegate ?? (cleanupPlaceholderSeedRowsAsyncDelegate = CleanupPlaceholderSeedRowsAsync));
+                    Task.Run(pullLocalGamePlaytimeSafeAsyncDelegate ?? (pullLocalGamePlaytimeSafeAsyncDelegate = PullLocalGamePlaytimeSafeAsync));
                     // Preferences are pulled before the push starts, so the push sends state that
                     // already includes what the server returned.
                     try { await mainWindow.PullUserGamePrefsAsync(); } catch { }
-                    Task.Run(mmr ?? (mmr = PushUserGamePrefsSafeAsync));
-                    Task.Run(mms ?? (mms = RunSeedMetadataFillDelayedAsync));
-                    Task.Run(mmt ?? (mmt = RunLaunchNewGamesCheckSafeAsync));
+                    Task.Run(pushUserGamePrefsSafeAsyncDelegate ?? (pushUserGamePrefsSafeAsyncDelegate = PushUserGamePrefsSafeAsync));
+                    Task.Run(runSeedMetadataFillDelayedAsyncDelegate ?? (runSeedMetadataFillDelayedAsyncDelegate = RunSeedMetadataFillDelayedAsync));
+                    Task.Run(runLaunchNewGamesCheckSafeAsyncDelegate ?? (runLaunchNewGamesCheckSafeAsyncDelegate = RunLaunchNewGamesCheckSafeAsync));
                 }
                 catch { }
 
@@ -79,7 +79,7 @@ namespace EvmeRen
                     if (__warmSvc != null)
                         EvmeRen.Services.Achievements.AchievementTileCacheWarmer.Start(
                             __warmSvc,
-                            mmv ?? (mmv = SnapshotLibraryForWarmer));
+                            snapshotLibraryForWarmerDelegate ?? (snapshotLibraryForWarmerDelegate = SnapshotLibraryForWarmer));
                 }
                 catch { }
 
@@ -88,7 +88,7 @@ namespace EvmeRen
 
                 try
                 {
-                    Task.Run(mmw ?? (mmw = EnsureValdemexSessionAsync));
+                    Task.Run(ensureValdemexSessionAsyncDelegate ?? (ensureValdemexSessionAsyncDelegate = EnsureValdemexSessionAsync));
                 }
                 catch { }
 
@@ -103,7 +103,7 @@ namespace EvmeRen
                     // finished layout and input work.
                     mainWindow.Dispatcher.BeginInvoke(
                         System.Windows.Threading.DispatcherPriority.Background,
-                        mmx ?? (mmx = new Action(StartOwnedGamesPoll)));
+                        startOwnedGamesPollDelegate ?? (startOwnedGamesPollDelegate = new Action(StartOwnedGamesPoll)));
                 }
                 catch { }
 
@@ -142,7 +142,7 @@ namespace EvmeRen
                         {
                             var installedCountsReporterStartup = App.Services?.GetService<EvmeRen.Services.Server.InstalledCountsReporter>();
                             if (installedCountsReporterStartup != null)
-                                installedCountsReporterStartup.TriggerAsync(mmz ?? (mmz = SnapshotLibraryForInstalledCounts), 5000);
+                                installedCountsReporterStartup.TriggerAsync(snapshotLibraryForInstalledCountsDelegate ?? (snapshotLibraryForInstalledCountsDelegate = SnapshotLibraryForInstalledCounts), 5000);
                         }
                         catch { }
                     }
@@ -159,13 +159,13 @@ namespace EvmeRen
                 {
                     var __cbf = App.Services.GetService<EvmeRen.Services.Completion.CompletedHistoryBackfillService>();
                     if (__cbf != null)
-                        __cbf.RunOnceDeferredAsync(mnb ?? (mnb = SnapshotLibraryList), mnd ?? (mnd = SnapshotHistoricalList));
+                        __cbf.RunOnceDeferredAsync(snapshotLibraryListDelegate ?? (snapshotLibraryListDelegate = SnapshotLibraryList), snapshotHistoricalListDelegate ?? (snapshotHistoricalListDelegate = SnapshotHistoricalList));
                 }
                 catch { }
 
                 try
                 {
-                    EvmeRen.Services.Platform.Steam.SteamPrivacyWatchdog.Start(mnf ?? (mnf = ReadBaseDir), mainWindow);
+                    EvmeRen.Services.Platform.Steam.SteamPrivacyWatchdog.Start(readBaseDirDelegate ?? (readBaseDirDelegate = ReadBaseDir), mainWindow);
                 }
                 catch { }
 
@@ -173,7 +173,7 @@ namespace EvmeRen
                 {
                     var __cdh = App.Services.GetService<EvmeRen.Services.Completion.CompletedDateHealService>();
                     if (__cdh != null)
-                        __cdh.RunOnceDeferredAsync(mnh ?? (mnh = mrc), mnj ?? (mnj = mre));
+                        __cdh.RunOnceDeferredAsync(snapshotLibraryForDateHealDelegate ?? (snapshotLibraryForDateHealDelegate = SnapshotLibraryForDateHeal), snapshotHistoricalForDateHealDelegate ?? (snapshotHistoricalForDateHealDelegate = SnapshotHistoricalForDateHeal));
                 }
                 catch { }
 
@@ -187,66 +187,66 @@ namespace EvmeRen
                 try
                 {
                     var __sas = App.Services.GetService<EvmeRen.Services.Completion.SteamAchievementSyncService>();
-                    // mainWindow.Dispatcher.Invoke here runs mrj once, right now, on the UI
+                    // mainWindow.Dispatcher.Invoke here runs ReadSteam64Id once, right now, on the UI
                     // thread, and passes its result. The other arguments are passed as delegates,
                     // so the service calls them later itself.
-                    if (__sas != null) __sas.RunOnceDeferredAsync(mnl ?? (mnl = mrg), mnm ?? (mnm = mri), mainWindow.Dispatcher.Invoke(mnn ?? (mnn = mrj)));
+                    if (__sas != null) __sas.RunOnceDeferredAsync(snapshotLibraryForSteamAchievementsDelegate ?? (snapshotLibraryForSteamAchievementsDelegate = SnapshotLibraryForSteamAchievements), saveAfterSteamAchievementsDelegate ?? (saveAfterSteamAchievementsDelegate = SaveAfterSteamAchievements), mainWindow.Dispatcher.Invoke(readSteam64IdDelegate ?? (readSteam64IdDelegate = ReadSteam64Id)));
                 }
                 catch { }
 
                 try
                 {
                     var __gas = App.Services.GetService<EvmeRen.Services.Completion.GogAchievementSyncService>();
-                    if (__gas != null) __gas.RunOnceDeferredAsync(mnp ?? (mnp = mrk), mnq ?? (mnq = mrm), mnr ?? (mnr = mrn));
+                    if (__gas != null) __gas.RunOnceDeferredAsync(snapshotLibraryForGogAchievementsDelegate ?? (snapshotLibraryForGogAchievementsDelegate = SnapshotLibraryForGogAchievements), saveAfterGogAchievementsDelegate ?? (saveAfterGogAchievementsDelegate = SaveAfterGogAchievements), getGogCredsForAchievementsAsyncDelegate ?? (getGogCredsForAchievementsAsyncDelegate = GetGogCredsForAchievementsAsync));
                 }
                 catch { }
 
                 try
                 {
                     var __gps = App.Services.GetService<EvmeRen.Services.Completion.GogPlaytimeSyncService>();
-                    if (__gps != null) __gps.RunOnceDeferredAsync(mnt ?? (mnt = mro), mnu ?? (mnu = mrq), mnv ?? (mnv = mrr));
+                    if (__gps != null) __gps.RunOnceDeferredAsync(snapshotLibraryForGogPlaytimeDelegate ?? (snapshotLibraryForGogPlaytimeDelegate = SnapshotLibraryForGogPlaytime), saveAfterGogPlaytimeDelegate ?? (saveAfterGogPlaytimeDelegate = SaveAfterGogPlaytime), getGogCredsForPlaytimeAsyncDelegate ?? (getGogCredsForPlaytimeAsyncDelegate = GetGogCredsForPlaytimeAsync));
                 }
                 catch { }
 
                 try
                 {
                     var __eps = App.Services.GetService<EvmeRen.Services.Completion.EpicPlaytimeSyncService>();
-                    if (__eps != null) __eps.RunOnceDeferredAsync(mnx ?? (mnx = mrs), mny ?? (mny = mru), moa ?? (moa = mrv));
+                    if (__eps != null) __eps.RunOnceDeferredAsync(snapshotLibraryForEpicPlaytimeDelegate ?? (snapshotLibraryForEpicPlaytimeDelegate = SnapshotLibraryForEpicPlaytime), saveAfterEpicPlaytimeDelegate ?? (saveAfterEpicPlaytimeDelegate = SaveAfterEpicPlaytime), readEpicCredsDelegate ?? (readEpicCredsDelegate = ReadEpicCreds));
                 }
                 catch { }
 
                 try
                 {
                     var __sps = App.Services.GetService<EvmeRen.Services.Completion.SteamPlaytimeSyncService>();
-                    if (__sps != null) __sps.RunOnceDeferredAsync(moc ?? (moc = mrx), moe ?? (moe = mrz));
+                    if (__sps != null) __sps.RunOnceDeferredAsync(snapshotLibraryForSteamPlaytimeDelegate ?? (snapshotLibraryForSteamPlaytimeDelegate = SnapshotLibraryForSteamPlaytime), saveAfterSteamPlaytimeDelegate ?? (saveAfterSteamPlaytimeDelegate = SaveAfterSteamPlaytime));
                 }
                 catch { }
 
                 try
                 {
                     var __xas = App.Services.GetService<EvmeRen.Services.Completion.XboxAchievementSyncService>();
-                    if (__xas != null) __xas.RunOnceDeferredAsync(mog ?? (mog = msa), moh ?? (moh = msc), moj ?? (moj = msd));
+                    if (__xas != null) __xas.RunOnceDeferredAsync(snapshotLibraryForXboxAchievementsDelegate ?? (snapshotLibraryForXboxAchievementsDelegate = SnapshotLibraryForXboxAchievements), saveAfterXboxAchievementsDelegate ?? (saveAfterXboxAchievementsDelegate = SaveAfterXboxAchievements), readXboxCredsForAchievementsDelegate ?? (readXboxCredsForAchievementsDelegate = ReadXboxCredsForAchievements));
                 }
                 catch { }
 
                 try
                 {
                     var __xps = App.Services.GetService<EvmeRen.Services.Completion.XboxPlaytimeSyncService>();
-                    if (__xps != null) __xps.RunOnceDeferredAsync(mol ?? (mol = msf), mom ?? (mom = msi), moo ?? (moo = msj));
+                    if (__xps != null) __xps.RunOnceDeferredAsync(snapshotLibraryForXboxPlaytimeDelegate ?? (snapshotLibraryForXboxPlaytimeDelegate = SnapshotLibraryForXboxPlaytime), saveAfterXboxPlaytimeDelegate ?? (saveAfterXboxPlaytimeDelegate = SaveAfterXboxPlaytime), readXboxCredsForPlaytimeDelegate ?? (readXboxCredsForPlaytimeDelegate = ReadXboxCredsForPlaytime));
                 }
                 catch { }
 
                 try
                 {
                     var __eas = App.Services.GetService<EvmeRen.Services.Completion.EaAchievementSyncService>();
-                    if (__eas != null) __eas.RunOnceDeferredAsync(moq ?? (moq = msl), mor ?? (mor = msn), mot ?? (mot = mso));
+                    if (__eas != null) __eas.RunOnceDeferredAsync(snapshotLibraryForEaAchievementsDelegate ?? (snapshotLibraryForEaAchievementsDelegate = SnapshotLibraryForEaAchievements), saveAfterEaAchievementsDelegate ?? (saveAfterEaAchievementsDelegate = SaveAfterEaAchievements), readEaCredsForAchievementsDelegate ?? (readEaCredsForAchievementsDelegate = ReadEaCredsForAchievements));
                 }
                 catch { }
 
                 try
                 {
                     var __uas = App.Services.GetService<EvmeRen.Services.Completion.ValdemexAchievementSyncService>();
-                    if (__uas != null) __uas.RunOnceDeferredAsync(mov ?? (mov = msq), mow ?? (mow = mss), moy ?? (moy = mst));
+                    if (__uas != null) __uas.RunOnceDeferredAsync(snapshotLibraryForValdemexAchievementsDelegate ?? (snapshotLibraryForValdemexAchievementsDelegate = SnapshotLibraryForValdemexAchievements), saveAfterValdemexAchievementsDelegate ?? (saveAfterValdemexAchievementsDelegate = SaveAfterValdemexAchievements), readValdemexCredsForAchievementsDelegate ?? (readValdemexCredsForAchievementsDelegate = ReadValdemexCredsForAchievements));
                 }
                 catch { }
 
@@ -255,7 +255,7 @@ namespace EvmeRen
                     var __rep = App.Services.GetService<EvmeRen.Services.Server.PlatformAchievementReporter>();
                     // The achievement report is triggered about 120 s after startup and the
                     // playtime report at 150 s, so the two uploads do not start together.
-                    __rep?.TriggerAsync(mpa ?? (mpa = msv), 120_000);
+                    __rep?.TriggerAsync(snapshotLibraryForAchievementReportDelegate ?? (snapshotLibraryForAchievementReportDelegate = SnapshotLibraryForAchievementReport), 120_000);
                 }
                 catch { }
 
@@ -263,7 +263,7 @@ namespace EvmeRen
                 try
                 {
                     var __ptr = App.Services.GetService<EvmeRen.Services.Server.PlaytimeReportClient>();
-                    __ptr?.TriggerAsync(mpc ?? (mpc = msx), 150_000);
+                    __ptr?.TriggerAsync(snapshotLibraryForPlaytimeReportDelegate ?? (snapshotLibraryForPlaytimeReportDelegate = SnapshotLibraryForPlaytimeReport), 150_000);
                 }
                 catch { }
 
@@ -275,9 +275,9 @@ namespace EvmeRen
                     var __eps = App.Services.GetService<EvmeRen.Services.Completion.EaPlaytimeSyncService>();
                     if (__eps != null)
                         __eps.RunOnceDeferredAsync(
-                            mpe ?? (mpe = msz),
-                            mpf ?? (mpf = mtb),
-                            mph ?? (mph = mtc));
+                            snapshotLibraryForEaPlaytimeDelegate ?? (snapshotLibraryForEaPlaytimeDelegate = SnapshotLibraryForEaPlaytime),
+                            saveAfterEaPlaytimeDelegate ?? (saveAfterEaPlaytimeDelegate = SaveAfterEaPlaytime),
+                            readEaTokenForPlaytimeDelegate ?? (readEaTokenForPlaytimeDelegate = ReadEaTokenForPlaytime));
                 }
                 catch { }
 
@@ -287,33 +287,34 @@ namespace EvmeRen
                     var __ups = App.Services.GetService<EvmeRen.Services.Completion.ValdemexPlaytimeSyncService>();
                     if (__ups != null)
                         __ups.RunOnceDeferredAsync(
-                            mpj ?? (mpj = mte),
-                            mpk ?? (mpk = mtg),
-                            mpm ?? (mpm = mth));
+                            snapshotLibraryForValdemexPlaytimeDelegate ?? (snapshotLibraryForValdemexPlaytimeDelegate = SnapshotLibraryForValdemexPlaytime),
+                            saveAfterValdemexPlaytimeDelegate ?? (saveAfterValdemexPlaytimeDelegate = SaveAfterValdemexPlaytime),
+                            readValdemexCredsForPlaytimeDelegate ?? (readValdemexCredsForPlaytimeDelegate = ReadValdemexCredsForPlaytime));
                 }
                 catch { }
 
                 {
                     try
                     {
-                        // gp and gq hold the resolved services, and the Task.Run bodies (mty, mtz)
-                        // read them from there.
-                        var completedGameScope = new App.gp();
+                        // CompletedGamesWarmUp and CompletedValueHistoryCapture hold the resolved
+                        // services, and the Task.Run bodies (WarmUpAsync, CaptureTodayAsync) read
+                        // them from there.
+                        var completedGameScope = new App.CompletedGamesWarmUp();
                         completedGameScope.__cgr = App.Services.GetService<EvmeRen.Services.Completion.CompletedGameService>();
                         if (completedGameScope.__cgr != null)
-                            _ = Task.Run(new Func<Task>(completedGameScope.mty));
+                            _ = Task.Run(new Func<Task>(completedGameScope.WarmUpAsync));
                     }
                     catch { }
 
                     try
                     {
-                        var valueHistoryScope = new App.gq();
+                        var valueHistoryScope = new App.CompletedValueHistoryCapture();
                         valueHistoryScope.__cvh = App.Services.GetService<EvmeRen.Services.Data.CompletedValueHistoryService>();
                         valueHistoryScope.__cgs = App.Services.GetService<EvmeRen.Services.Completion.CompletedGameService>();
                         // Value history needs both services. If either is missing, the job does
                         // not start.
                         if (valueHistoryScope.__cvh != null && valueHistoryScope.__cgs != null)
-                            _ = System.Threading.Tasks.Task.Run(new Func<Task>(valueHistoryScope.mtz));
+                            _ = System.Threading.Tasks.Task.Run(new Func<Task>(valueHistoryScope.CaptureTodayAsync));
                     }
                     catch { }
                 }
@@ -323,20 +324,20 @@ namespace EvmeRen
             /// The Read* methods marshal onto the UI thread because AuthViewModel is owned by the
             /// dispatcher. The sources call them from background work.
             /// </summary>
-            internal (string userId, string authHeader) ReadXboxCreds() => mainWindow.Dispatcher.Invoke(mmi ?? (mmi = BuildXboxCreds));
+            internal (string userId, string authHeader) ReadXboxCreds() => mainWindow.Dispatcher.Invoke(buildXboxCredsDelegate ?? (buildXboxCredsDelegate = BuildXboxCreds));
             /// <summary>
             /// The auth header is built only when both the user hash and the XSTS token are
             /// non-empty; otherwise it is empty. A missing Xbox credential gives ("", ""), not
             /// null.
             /// </summary>
             internal (string userId, string authHeader) BuildXboxCreds() { var xc = mainWindow.AuthViewModel.XboxCredentials; var id = xc?.UserId ?? string.Empty; var hdr = (xc != null && !string.IsNullOrEmpty(xc.XblUserHash) && !string.IsNullOrEmpty(xc.XstsToken)) ? EvmeRen.Helpers.XboxAuthHelper.BuildAuthHeader(xc.XblUserHash, xc.XstsToken) : string.Empty; return (id, hdr); }
-            internal (string ticket, string sessionId) ReadValdemexCreds() => mainWindow.Dispatcher.Invoke(mmk ?? (mmk = BuildValdemexCreds));
+            internal (string ticket, string sessionId) ReadValdemexCreds() => mainWindow.Dispatcher.Invoke(buildValdemexCredsDelegate ?? (buildValdemexCredsDelegate = BuildValdemexCreds));
             /// <summary>
             /// Missing Valdemex or EA credentials give empty strings, never nulls, so callers can
             /// test with IsNullOrEmpty.
             /// </summary>
             internal (string ticket, string sessionId) BuildValdemexCreds() { var uc = mainWindow.AuthViewModel.ValdemexCredentials; return (uc?.Ticket ?? string.Empty, uc?.SessionId ?? string.Empty); }
-            internal (string accessToken, string personaId) ReadEaCreds() => mainWindow.Dispatcher.Invoke(mmm ?? (mmm = BuildEaCreds));
+            internal (string accessToken, string personaId) ReadEaCreds() => mainWindow.Dispatcher.Invoke(buildEaCredsDelegate ?? (buildEaCredsDelegate = BuildEaCreds));
             internal (string accessToken, string personaId) BuildEaCreds() { var ec = mainWindow.AuthViewModel.EaCredentials; return (ec?.AccessToken ?? string.Empty, ec?.PersonaId ?? string.Empty); }
             /// <summary>
             /// The call is wrapped so a failed pull completes normally. The nested await at the
@@ -384,7 +385,7 @@ namespace EvmeRen
                 try { await mainWindow.RunLaunchNewGamesCheckAsync(LaunchSweepDelay).ConfigureAwait(false); }
                 catch { }
             }
-            internal IReadOnlyList<GameData> SnapshotLibraryForWarmer() => mainWindow.Dispatcher.Invoke(mmu ?? (mmu = CopyLibraryForWarmer));
+            internal IReadOnlyList<GameData> SnapshotLibraryForWarmer() => mainWindow.Dispatcher.Invoke(copyLibraryForWarmerDelegate ?? (copyLibraryForWarmerDelegate = CopyLibraryForWarmer));
             /// <summary>
             /// A copy is taken on the UI thread. Background readers get a stable list that later
             /// collection changes cannot invalidate while they iterate.
@@ -396,17 +397,17 @@ namespace EvmeRen
                 catch { }
             }
             internal void StartOwnedGamesPoll() => mainWindow.StartOwnedGamesPoll();
-            internal IReadOnlyList<GameData> SnapshotLibraryForInstalledCounts() => mainWindow.Dispatcher.Invoke(mmy ?? (mmy = CopyLibraryForInstalledCounts));
+            internal IReadOnlyList<GameData> SnapshotLibraryForInstalledCounts() => mainWindow.Dispatcher.Invoke(copyLibraryForInstalledCountsDelegate ?? (copyLibraryForInstalledCountsDelegate = CopyLibraryForInstalledCounts));
             internal IReadOnlyList<GameData> CopyLibraryForInstalledCounts() => new List<GameData>(mainWindow.ViewModel.LibraryGames);
-            internal List<GameData> SnapshotLibraryList() => mainWindow.Dispatcher.Invoke(mna ?? (mna = CopyLibraryList));
+            internal List<GameData> SnapshotLibraryList() => mainWindow.Dispatcher.Invoke(copyLibraryListDelegate ?? (copyLibraryListDelegate = CopyLibraryList));
             internal List<GameData> CopyLibraryList() => new List<GameData>(mainWindow.ViewModel.LibraryGames);
             /// <summary>
             /// Historical games are copied separately from the library list. The backfill takes
             /// both lists as separate snapshots.
             /// </summary>
-            internal List<GameData> SnapshotHistoricalList() => mainWindow.Dispatcher.Invoke(mnc ?? (mnc = CopyHistoricalList));
+            internal List<GameData> SnapshotHistoricalList() => mainWindow.Dispatcher.Invoke(copyHistoricalListDelegate ?? (copyHistoricalListDelegate = CopyHistoricalList));
             internal List<GameData> CopyHistoricalList() => new List<GameData>(mainWindow.ViewModel.HistoricalGames);
-            internal string ReadBaseDir() => mainWindow.Dispatcher.Invoke(mne ?? (mne = mrb));
+            internal string ReadBaseDir() => mainWindow.Dispatcher.Invoke(firstSteamLibraryRootDelegate ?? (firstSteamLibraryRootDelegate = FirstSteamLibraryRoot));
         }
     }
 }
