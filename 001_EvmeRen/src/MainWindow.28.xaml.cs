@@ -31,7 +31,7 @@ namespace EvmeRen
         /// Adds one eased key to the beat track at an absolute time; callers supply times in the
         /// order they want them played.
         /// </summary>
-        private static void StartBeat(double value, int ms, ref MainWindow.vb a) => a.beat.KeyFrames.Add(
+        private static void StartBeat(double value, int ms, ref MainWindow.BeatTrack a) => a.beat.KeyFrames.Add(
             new EasingDoubleKeyFrame(value, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(ms)))
                 { EasingFunction = a.ease });
 
@@ -42,7 +42,7 @@ namespace EvmeRen
         /// 1000, 1100 and 1500 ms. Integer division truncates, so lengths under 5 ms put the peak
         /// at startMs.
         /// </summary>
-        private static void PulseFade(int startMs, int lengthMs, double peak, ref MainWindow.vd a)
+        private static void PulseFade(int startMs, int lengthMs, double peak, ref MainWindow.PulseTracks a)
         {
             // Discrete key snaps to the start value so a pulse never eases in from where the
             // previous pulse left off.
@@ -57,7 +57,7 @@ namespace EvmeRen
                 { EasingFunction = a.ease });
         }
 
-        private static void PrependIfPresent(string p, ref MainWindow.lf a)
+        private static void PrependIfPresent(string p, ref MainWindow.PrependedPaths a)
         {
             if (!string.IsNullOrWhiteSpace(p))
                 a.list.Add(p);
@@ -295,7 +295,7 @@ namespace EvmeRen
         /// Null list is treated as empty and null entries are skipped; duplicates are not filtered
         /// here.
         /// </summary>
-        private static void AppendDistinctGames(IEnumerable<GameData>? list, ref MainWindow.vx a)
+        private static void AppendDistinctGames(IEnumerable<GameData>? list, ref MainWindow.KeptGames a)
         {
             if (list == null) return;
             foreach (var v in list)
@@ -340,7 +340,7 @@ namespace EvmeRen
             ShowPageTourIfNeeded("STORE", BuildStoreSteps);
         }
 
-        private static void TryAdd(FrameworkElement? fe, ref MainWindow.mj a)
+        private static void TryAdd(FrameworkElement? fe, ref MainWindow.CollectedElements a)
         {
             if (fe != null) a.list.Add(fe);
         }
@@ -362,7 +362,7 @@ namespace EvmeRen
         /// Adds a path only if the file exists now and is not already listed ignoring case, so
         /// "C:\A.sav" and "c:\a.sav" count once.
         /// </summary>
-        private static void AddCandidateIfExists(string full, ref MainWindow.os a)
+        private static void AddCandidateIfExists(string full, ref MainWindow.SaveFileCandidates a)
         {
             if (string.IsNullOrWhiteSpace(full)) return;
             if (File.Exists(full) && !a.candidates.Contains(full, StringComparer.OrdinalIgnoreCase))
@@ -376,7 +376,7 @@ namespace EvmeRen
         /// Returns the first non-blank value a.selector yields for a game on a.platform, in source
         /// order; null source, no match or only blank values give an empty string, never null.
         /// </summary>
-        private static string FirstProfileValue(IEnumerable<GameData>? src, ref MainWindow.ov a)
+        private static string FirstProfileValue(IEnumerable<GameData>? src, ref MainWindow.ProfileValueQuery a)
         {
             if (src == null) return string.Empty;
             foreach (var g in src)
@@ -392,7 +392,7 @@ namespace EvmeRen
         /// Same scan as FirstProfileValue, but limited to games whose trimmed id equals a.myId
         /// ignoring case. A null id becomes empty and so only matches an empty myId.
         /// </summary>
-        private static string FirstProfileValueForId(IEnumerable<GameData>? src, ref MainWindow.ow a)
+        private static string FirstProfileValueForId(IEnumerable<GameData>? src, ref MainWindow.ProfileValueForIdQuery a)
         {
             if (src == null) return string.Empty;
             foreach (var g in src)
@@ -412,7 +412,7 @@ namespace EvmeRen
         /// already holds text is never overwritten, so running it twice changes nothing the second
         /// time.
         /// </summary>
-        private static void StampContextualAccount(IEnumerable<GameData>? src, ref MainWindow.oy a)
+        private static void StampContextualAccount(IEnumerable<GameData>? src, ref MainWindow.ContextualAccountStamp a)
         {
             if (src == null) return;
             foreach (var g in src)

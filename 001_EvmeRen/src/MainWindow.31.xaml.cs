@@ -42,19 +42,19 @@ namespace EvmeRen
 {
     public partial class MainWindow : Window
     {
-        private sealed partial class qw
+        private sealed partial class ValdemexSyncScope
         {
-            internal sealed partial class hpr : global::System.Runtime.CompilerServices.IAsyncStateMachine
+            internal sealed partial class SyncStateMachine : global::System.Runtime.CompilerServices.IAsyncStateMachine
             {
                 void global::System.Runtime.CompilerServices.IAsyncStateMachine.MoveNext()
                 {
-                    // buwc holds the resume point: -1 while running, 0, 1 or 2 for the await it is
-                    // parked on, and -2 once finished.
-                    int state = this.buwc;
+                    // resumePoint is -1 while running, 0, 1 or 2 for the await it is parked on, and
+                    // -2 once finished.
+                    int state = this.resumePoint;
                     try
                     {
                         global::System.Runtime.CompilerServices.TaskAwaiter awaiter;
-                        MainWindow.qw.hpr stateMachine;
+                        MainWindow.ValdemexSyncScope.SyncStateMachine stateMachine;
 
                         // A resume at point 1 or 2 skips the session step, so the order is always
                         // session, then achievements, then playtime.
@@ -67,22 +67,22 @@ namespace EvmeRen
                                     // Resuming at point 0 takes the parked awaiter and clears the
                                     // field before reading the result, so the awaiter is not held
                                     // after the await.
-                                    awaiter = this.buwi;
-                                    this.buwi = default(global::System.Runtime.CompilerServices.TaskAwaiter);
-                                    state = (this.buwc = -1);
+                                    awaiter = this.pendingAwaiter;
+                                    this.pendingAwaiter = default(global::System.Runtime.CompilerServices.TaskAwaiter);
+                                    state = (this.resumePoint = -1);
                                 }
                                 else
                                 {
                                     // The session is ensured first so both syncs use the applied
                                     // session. A failure here is swallowed and the syncs still
                                     // run.
-                                    awaiter = EvmeRen.Services.Platform.Valdemex.ValdemexSessionKeeper.EnsureAndApplyAsync(this.buwe.oqn).GetAwaiter();
+                                    awaiter = EvmeRen.Services.Platform.Valdemex.ValdemexSessionKeeper.EnsureAndApplyAsync(this.scope.owner).GetAwaiter();
                                     if (!awaiter.IsCompleted)
                                     {
-                                        state = (this.buwc = 0);
-                                        this.buwi = awaiter;
+                                        state = (this.resumePoint = 0);
+                                        this.pendingAwaiter = awaiter;
                                         stateMachine = this;
-                                        this.buwd.AwaitUnsafeOnCompleted(ref awaiter, ref stateMachine);
+                                        this.builder.AwaitUnsafeOnCompleted(ref awaiter, ref stateMachine);
                                         return;
                                     }
                                 }
@@ -91,10 +91,10 @@ namespace EvmeRen
                             catch
                             {
                             }
-                            // buwf is built once, after the session step, and the same delegate is
-                            // handed to both syncs. The oqv cache on buwe means repeat runs reuse
-                            // one instance.
-                            this.buwf = (this.buwe.oqv ?? (this.buwe.oqv = new global::System.Func<global::System.ValueTuple<string, string>>(this.buwe.orx)));
+                            // readCredentials is built once, after the session step, and the same
+                            // delegate is handed to both syncs. The readValdemexCredsDelegate cache on
+                            // scope means repeat runs reuse one instance.
+                            this.readCredentials = (this.scope.readValdemexCredsDelegate ?? (this.scope.readValdemexCredsDelegate = new global::System.Func<global::System.ValueTuple<string, string>>(this.scope.ReadValdemexCreds)));
                         }
 
                         if (state != 2)
@@ -103,37 +103,38 @@ namespace EvmeRen
                             {
                                 if (state == 1)
                                 {
-                                    awaiter = this.buwi;
-                                    this.buwi = default(global::System.Runtime.CompilerServices.TaskAwaiter);
-                                    state = (this.buwc = -1);
+                                    awaiter = this.pendingAwaiter;
+                                    this.pendingAwaiter = default(global::System.Runtime.CompilerServices.TaskAwaiter);
+                                    state = (this.resumePoint = -1);
                                     awaiter.GetResult();
                                 }
                                 else
                                 {
                                     // If the achievement service is not registered, this step is
                                     // skipped and playtime still runs.
-                                    this.buwg = global::EvmeRen.App.Services.GetService<EvmeRen.Services.Completion.ValdemexAchievementSyncService>();
-                                    if (this.buwg != null)
+                                    this.achievementSyncService = global::EvmeRen.App.Services.GetService<EvmeRen.Services.Completion.ValdemexAchievementSyncService>();
+                                    if (this.achievementSyncService != null)
                                     {
-                                        EvmeRen.Services.Completion.ValdemexAchievementSyncService achievementSync = this.buwg;
-                                        global::System.Func<global::System.Collections.Generic.IReadOnlyList<EvmeRen.Models.GameData>> gamesSnapshot = this.buwe.gamesSnapshot;
-                                        // The counter callback is cached on buwe in oqw, so each
-                                        // run passes the same delegate instance.
-                                        global::System.Func<global::System.Threading.Tasks.Task> updateCounter = this.buwe.oqw ?? (this.buwe.oqw = new global::System.Func<global::System.Threading.Tasks.Task>(this.buwe.orz));
-                                        awaiter = achievementSync.TriggerAsync(gamesSnapshot, updateCounter, this.buwf, 0).GetAwaiter();
+                                        EvmeRen.Services.Completion.ValdemexAchievementSyncService achievementSync = this.achievementSyncService;
+                                        global::System.Func<global::System.Collections.Generic.IReadOnlyList<EvmeRen.Models.GameData>> gamesSnapshot = this.scope.gamesSnapshot;
+                                        // The counter callback is cached on scope in
+                                        // saveAfterAchievementsDelegate, so each run passes the
+                                        // same delegate instance.
+                                        global::System.Func<global::System.Threading.Tasks.Task> updateCounter = this.scope.saveAfterAchievementsDelegate ?? (this.scope.saveAfterAchievementsDelegate = new global::System.Func<global::System.Threading.Tasks.Task>(this.scope.SaveAfterAchievements));
+                                        awaiter = achievementSync.TriggerAsync(gamesSnapshot, updateCounter, this.readCredentials, 0).GetAwaiter();
                                         if (!awaiter.IsCompleted)
                                         {
-                                            state = (this.buwc = 1);
-                                            this.buwi = awaiter;
+                                            state = (this.resumePoint = 1);
+                                            this.pendingAwaiter = awaiter;
                                             stateMachine = this;
-                                            this.buwd.AwaitUnsafeOnCompleted(ref awaiter, ref stateMachine);
+                                            this.builder.AwaitUnsafeOnCompleted(ref awaiter, ref stateMachine);
                                             return;
                                         }
                                         awaiter.GetResult();
                                     }
                                 }
                                 // The service reference is dropped once its step is done.
-                                this.buwg = null;
+                                this.achievementSyncService = null;
                             }
                             catch
                             {
@@ -144,37 +145,38 @@ namespace EvmeRen
                         {
                             if (state == 2)
                             {
-                                awaiter = this.buwi;
-                                this.buwi = default(global::System.Runtime.CompilerServices.TaskAwaiter);
-                                state = (this.buwc = -1);
+                                awaiter = this.pendingAwaiter;
+                                this.pendingAwaiter = default(global::System.Runtime.CompilerServices.TaskAwaiter);
+                                state = (this.resumePoint = -1);
                                 awaiter.GetResult();
                             }
                             else
                             {
                                 // The playtime service is looked up on its own, so a missing
                                 // achievement service does not block it.
-                                this.buwh = global::EvmeRen.App.Services.GetService<EvmeRen.Services.Completion.ValdemexPlaytimeSyncService>();
-                                if (this.buwh != null)
+                                this.playtimeSyncService = global::EvmeRen.App.Services.GetService<EvmeRen.Services.Completion.ValdemexPlaytimeSyncService>();
+                                if (this.playtimeSyncService != null)
                                 {
-                                    EvmeRen.Services.Completion.ValdemexPlaytimeSyncService playtimeSync = this.buwh;
-                                    global::System.Func<global::System.Collections.Generic.IReadOnlyList<EvmeRen.Models.GameData>> gamesSnapshot = this.buwe.gamesSnapshot;
-                                    // The playtime counter callback is cached separately in oqx,
-                                    // so it does not reuse the achievement one.
-                                    global::System.Func<global::System.Threading.Tasks.Task> updateCounter = this.buwe.oqx ?? (this.buwe.oqx = new global::System.Func<global::System.Threading.Tasks.Task>(this.buwe.osa));
-                                    awaiter = playtimeSync.TriggerAsync(gamesSnapshot, updateCounter, this.buwf, 0).GetAwaiter();
+                                    EvmeRen.Services.Completion.ValdemexPlaytimeSyncService playtimeSync = this.playtimeSyncService;
+                                    global::System.Func<global::System.Collections.Generic.IReadOnlyList<EvmeRen.Models.GameData>> gamesSnapshot = this.scope.gamesSnapshot;
+                                    // The playtime counter callback is cached separately in
+                                    // saveAfterPlaytimeDelegate, so it does not reuse the
+                                    // achievement one.
+                                    global::System.Func<global::System.Threading.Tasks.Task> updateCounter = this.scope.saveAfterPlaytimeDelegate ?? (this.scope.saveAfterPlaytimeDelegate = new global::System.Func<global::System.Threading.Tasks.Task>(this.scope.SaveAfterPlaytime));
+                                    awaiter = playtimeSync.TriggerAsync(gamesSnapshot, updateCounter, this.readCredentials, 0).GetAwaiter();
                                     if (!awaiter.IsCompleted)
                                     {
-                                        state = (this.buwc = 2);
-                                        this.buwi = awaiter;
+                                        state = (this.resumePoint = 2);
+                                        this.pendingAwaiter = awaiter;
                                         stateMachine = this;
-                                        this.buwd.AwaitUnsafeOnCompleted(ref awaiter, ref stateMachine);
+                                        this.builder.AwaitUnsafeOnCompleted(ref awaiter, ref stateMachine);
                                         return;
                                     }
                                     awaiter.GetResult();
                                 }
                             }
                             // The service reference is dropped once its step is done.
-                            this.buwh = null;
+                            this.playtimeSyncService = null;
                         }
                         catch
                         {
@@ -183,16 +185,16 @@ namespace EvmeRen
                     catch (global::System.Exception ex)
                     {
                         // Each step swallows its own errors, so only a failure outside them ends
-                        // here. buwf is cleared on both exit paths.
-                        this.buwc = -2;
-                        this.buwf = null;
-                        this.buwd.SetException(ex);
+                        // here. readCredentials is cleared on both exit paths.
+                        this.resumePoint = -2;
+                        this.readCredentials = null;
+                        this.builder.SetException(ex);
                         return;
                     }
-                    // On success, buwf is also cleared so the finished machine holds no delegate.
-                    this.buwc = -2;
-                    this.buwf = null;
-                    this.buwd.SetResult();
+                    // On success, readCredentials is also cleared so the finished machine holds no delegate.
+                    this.resumePoint = -2;
+                    this.readCredentials = null;
+                    this.builder.SetResult();
                 }
 
                 [global::System.Diagnostics.DebuggerHidden]
@@ -704,44 +706,44 @@ namespace EvmeRen
             internal void OnMouseLeave(object _, System.Windows.Input.MouseEventArgs __) => Stop();
         }
 
-        private sealed partial class ur
+        private sealed partial class LogoSweepScope
         {
             public List<EvmeRen.Models.GameData> logoSweepGames;
-            public MainWindow oza;
-            public Action ozb;
-            public Func<Task> ozc;
+            public MainWindow owner;
+            public Action onLogosChanged;
+            public Func<Task> sweepAsyncDelegate;
 
             /// <summary>
-            /// Task.Run starts oze on the thread pool and the returned task is not awaited here.
-            /// The ozc cache keeps one delegate.
+            /// Task.Run starts SweepAsync on the thread pool and the returned task is not awaited
+            /// here. The sweepAsyncDelegate cache keeps one delegate.
             /// </summary>
-            internal void ozd() => Task.Run(ozc ?? (ozc = oze));
+            internal void StartSweep() => Task.Run(sweepAsyncDelegate ?? (sweepAsyncDelegate = SweepAsync));
 
-            [System.Runtime.CompilerServices.AsyncStateMachine(typeof(hqe))]
+            [System.Runtime.CompilerServices.AsyncStateMachine(typeof(LogoSweepStateMachine))]
             [System.Diagnostics.DebuggerStepThrough]
-            internal Task oze()
+            internal Task SweepAsync()
             {
-                // buyx starts at -1, meaning not yet started.
-                hqe stateMachine = new hqe();
-                stateMachine.buyy = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-                stateMachine.buyz = this;
-                stateMachine.buyx = -1;
-                stateMachine.buyy.Start(ref stateMachine);
-                return stateMachine.buyy.Task;
+                // resumePoint starts at -1, meaning not yet started.
+                LogoSweepStateMachine stateMachine = new LogoSweepStateMachine();
+                stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
+                stateMachine.scope = this;
+                stateMachine.resumePoint = -1;
+                stateMachine.builder.Start(ref stateMachine);
+                return stateMachine.builder.Task;
             }
 
-            internal void ozf()
+            internal void SaveGames()
             {
                 // The returned value is not kept or awaited.
-                this.oza.SaveGamesAsync();
+                this.owner.SaveGamesAsync();
             }
 
-            internal void ozg()
+            internal void SaveTitleArray()
             {
                 // A failure to save the title array is swallowed.
                 try
                 {
-                    oza.SaveTitleArray();
+                    owner.SaveTitleArray();
                 }
                 catch { }
             }

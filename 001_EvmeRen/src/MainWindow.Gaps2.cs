@@ -32,14 +32,14 @@ namespace EvmeRen
         // function shares with its caller, passed by ref ----
 
         // The beat track and its easing (StartBeat).
-        private struct vb
+        private struct BeatTrack
         {
             public DoubleAnimationUsingKeyFrames beat;
             public IEasingFunction ease;
         }
 
         // The fade and grow tracks of a pulse and their easing (PulseFade).
-        private struct vd
+        private struct PulseTracks
         {
             public DoubleAnimationUsingKeyFrames fade;
             public DoubleAnimationUsingKeyFrames grow;
@@ -47,7 +47,7 @@ namespace EvmeRen
         }
 
         // The path list PrependIfPresent adds to.
-        private struct lf
+        private struct PrependedPaths
         {
             public List<string> list;
         }
@@ -71,32 +71,32 @@ namespace EvmeRen
         private struct qd { public List<CoachMarkStep> list; }
 
         // The games kept by AppendDistinctGames (SweepKeepCandidates).
-        private struct vx
+        private struct KeptGames
         {
             public HashSet<object> keep;
         }
 
         // The elements TryAdd collects.
-        private struct mj
+        private struct CollectedElements
         {
             public List<FrameworkElement> list;
         }
 
         // The save-file candidates AddCandidateIfExists collects.
-        private struct os
+        private struct SaveFileCandidates
         {
             public List<string> candidates;
         }
 
         // The platform and the value read from its games (FirstProfileValue).
-        private struct ov
+        private struct ProfileValueQuery
         {
             public string platform;
             public Func<GameData, string> selector;
         }
 
-        // As ov, limited to the games of one account id (FirstProfileValueForId).
-        private struct ow
+        // As ProfileValueQuery, limited to the games of one account id (FirstProfileValueForId).
+        private struct ProfileValueForIdQuery
         {
             public string platform;
             public Func<GameData, string?> idSel;
@@ -106,7 +106,7 @@ namespace EvmeRen
 
         // The account fields StampContextualAccount writes into blank game fields, and whether it
         // wrote any.
-        private struct oy
+        private struct ContextualAccountStamp
         {
             public string platform;
             public Func<GameData, string?>? backfillIdSelector;
@@ -339,7 +339,7 @@ namespace EvmeRen
         // History art sweep: every game of the list goes into the keep set.
         private static void SweepKeepCandidates(IEnumerable<GameData>? list, HashSet<object> keep)
         {
-            var a = new vx { keep = keep };
+            var a = new KeptGames { keep = keep };
             AppendDistinctGames(list, ref a);
         }
 
@@ -662,83 +662,83 @@ namespace EvmeRen
 
         // ---- The Valdemex sync closure and its state machine (MainWindow.31): the session is
         // renewed, then the achievement and playtime syncs run with the account's credentials ----
-        private sealed partial class qw
+        private sealed partial class ValdemexSyncScope
         {
-            public MainWindow oqn;
+            public MainWindow owner;
             public Func<IReadOnlyList<GameData>> gamesSnapshot;
-            public Func<(string, string)> oqv;
-            public Func<Task> oqw;
-            public Func<Task> oqx;
+            public Func<(string, string)> readValdemexCredsDelegate;
+            public Func<Task> saveAfterAchievementsDelegate;
+            public Func<Task> saveAfterPlaytimeDelegate;
 
             // The Valdemex ticket and session, read on the UI thread.
-            internal (string, string) orx() => oqn.Dispatcher.Invoke(() =>
+            internal (string, string) ReadValdemexCreds() => owner.Dispatcher.Invoke(() =>
             {
-                var u = oqn.AuthViewModel.ValdemexCredentials;
+                var u = owner.AuthViewModel.ValdemexCredentials;
                 return (u?.Ticket ?? string.Empty, u?.SessionId ?? string.Empty);
             });
 
             // Both syncs save the library when they changed it.
-            internal Task orz() => oqn.SaveGamesAsync();
-            internal Task osa() => oqn.SaveGamesAsync();
+            internal Task SaveAfterAchievements() => owner.SaveGamesAsync();
+            internal Task SaveAfterPlaytime() => owner.SaveGamesAsync();
 
-            internal sealed partial class hpr
+            internal sealed partial class SyncStateMachine
             {
-                public int buwc;
-                public AsyncTaskMethodBuilder buwd;
-                public qw buwe;
-                public Func<(string, string)> buwf;
-                public EvmeRen.Services.Completion.ValdemexAchievementSyncService buwg;
-                public EvmeRen.Services.Completion.ValdemexPlaytimeSyncService buwh;
-                public TaskAwaiter buwi;
+                public int resumePoint;
+                public AsyncTaskMethodBuilder builder;
+                public ValdemexSyncScope scope;
+                public Func<(string, string)> readCredentials;
+                public EvmeRen.Services.Completion.ValdemexAchievementSyncService achievementSyncService;
+                public EvmeRen.Services.Completion.ValdemexPlaytimeSyncService playtimeSyncService;
+                public TaskAwaiter pendingAwaiter;
             }
         }
 
-        // ---- The async state machine of ur.oze (MainWindow.31): runs the transparent-logo sweep
-        // over the closure's games and hands it the closure's callback ----
-        private struct hqe : IAsyncStateMachine
+        // ---- The async state machine of LogoSweepScope.SweepAsync (MainWindow.31): runs the
+        // transparent-logo sweep over the closure's games and hands it the closure's callback ----
+        private struct LogoSweepStateMachine : IAsyncStateMachine
         {
             // State: -1 running or not started, 0 waiting on the sweep, -2 done.
-            public int buyx;
-            public AsyncTaskMethodBuilder buyy;
-            public ur buyz;
-            private TaskAwaiter buza;
+            public int resumePoint;
+            public AsyncTaskMethodBuilder builder;
+            public LogoSweepScope scope;
+            private TaskAwaiter pendingAwaiter;
 
             void IAsyncStateMachine.MoveNext()
             {
-                int state = buyx;
+                int state = resumePoint;
                 try
                 {
                     TaskAwaiter awaiter;
                     if (state != 0)
                     {
-                        awaiter = buyz.oza.SweepTransparentLogosAsync(buyz.logoSweepGames, buyz.ozb).GetAwaiter();
+                        awaiter = scope.owner.SweepTransparentLogosAsync(scope.logoSweepGames, scope.onLogosChanged).GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
-                            buyx = 0;
-                            buza = awaiter;
-                            buyy.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                            resumePoint = 0;
+                            pendingAwaiter = awaiter;
+                            builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                             return;
                         }
                     }
                     else
                     {
-                        awaiter = buza;
-                        buza = default;
-                        buyx = -1;
+                        awaiter = pendingAwaiter;
+                        pendingAwaiter = default;
+                        resumePoint = -1;
                     }
                     awaiter.GetResult();
                 }
                 catch (Exception ex)
                 {
-                    buyx = -2;
-                    buyy.SetException(ex);
+                    resumePoint = -2;
+                    builder.SetException(ex);
                     return;
                 }
-                buyx = -2;
-                buyy.SetResult();
+                resumePoint = -2;
+                builder.SetResult();
             }
 
-            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine) => buyy.SetStateMachine(stateMachine);
+            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine) => builder.SetStateMachine(stateMachine);
         }
     }
 }

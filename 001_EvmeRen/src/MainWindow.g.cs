@@ -296,9 +296,9 @@ namespace EvmeRen {
             EvmeRen.Services.Data.BogusReleaseDateCleanup.Run(ViewModel.Games, ViewModel.HistoricalGames, this.Dispatcher, new System.Func<System.Threading.Tasks.Task>(this.SaveGamesAsync), new System.Func<System.Threading.Tasks.Task>(this.SaveHistoricalGamesAsync));
             // Logo sweep over the whole library, deferred until the app has settled.
             System.Collections.Generic.List<EvmeRen.Models.GameData> logoSweepGames = loadedGames.ToList();
-            ur logoSweep = new ur { logoSweepGames = logoSweepGames, oza = this };
-            logoSweep.ozb = logoSweep.ozf;
-            this.RunWhenAppSettled(logoSweep.ozd);
+            LogoSweepScope logoSweep = new LogoSweepScope { logoSweepGames = logoSweepGames, owner = this };
+            logoSweep.onLogosChanged = logoSweep.SaveGames;
+            this.RunWhenAppSettled(logoSweep.StartSweep);
             System.ComponentModel.ICollectionView view = System.Windows.Data.CollectionViewSource.GetDefaultView(ViewModel.Games);
             // Restore saved Games page sort before attaching the source.
             this.ApplyPcGamesSort();
