@@ -138,8 +138,6 @@ namespace EvmeRen
         private bool _updateReadyDeferHooked;
         private bool _updateReadyClosedHooked;
 
-        private static string isb(string key) => LocalizationManager.Tr(key);
-
         // ---- Pop-up blockers: an overlay blocks while it is built and shown. The peeks never build one. ----
         private static bool IsShown(object? overlay) => overlay is UIElement { Visibility: Visibility.Visible };
         private bool IsLevelUpOverlayBlocking() => IsShown(LevelUpOverlayPeek);

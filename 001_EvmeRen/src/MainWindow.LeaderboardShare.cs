@@ -121,7 +121,7 @@ public partial class MainWindow
                 {
                     Kind = ShareCardKind.LeaderboardRank,
                     Title = rankText,
-                    Subtitle = isb("Share_Subtitle_LeaderboardRank"),
+                    Subtitle = Tr("Share_Subtitle_LeaderboardRank"),
                     ImagePath = ShareAvatarResolver.ResolveSelfAvatar(null, vm.AvatarPath),
                     PlayerName = string.IsNullOrWhiteSpace(vm.DisplayName) ? null : vm.DisplayName,
                     AccentColorHex = "#00C853",
@@ -130,10 +130,10 @@ public partial class MainWindow
                 // Caption arguments are positional: {0} is the rank text and {1} is the localized
                 // board title, in that order.
                 content.CaptionArgs.Add(rankText);
-                content.CaptionArgs.Add(isb(best.Title));
+                content.CaptionArgs.Add(Tr(best.Title));
 
                 foreach (var rank in vm.TopRanks)
-                    content.Stats.Add(new ShareStatLine(isb(rank.Title), "#" + rank.Rank.ToString("N0", culture)));
+                    content.Stats.Add(new ShareStatLine(Tr(rank.Title), "#" + rank.Rank.ToString("N0", culture)));
 
                 App.Services?.GetService<ShareService>()?.RequestShare(content);
             }

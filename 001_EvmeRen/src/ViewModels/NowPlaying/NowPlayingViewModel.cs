@@ -117,14 +117,14 @@ public sealed class NowPlayingViewModel : System.ComponentModel.INotifyPropertyC
         {
             Kind = Models.Social.ShareCardKind.Session,
             Title = g.Name ?? string.Empty,
-            Subtitle = krp("Share_Subtitle_NowPlaying"),
+            Subtitle = LocShare("Share_Subtitle_NowPlaying"),
             ImagePath = string.IsNullOrWhiteSpace(g.CoverImagePath) ? null : g.CoverImagePath,
             AccentColorHex = "#00C853",
             CaptionKey = "Share_Caption_Session",
         };
         card.CaptionArgs.Add(g.Name ?? string.Empty);
         card.CaptionArgs.Add(SessionEarningsCr.ToString("N0", ci));
-        card.Stats.Add(new Models.Social.ShareStatLine(krp("NowPlayingOverlay_Playtime"), ElapsedTotalText));
+        card.Stats.Add(new Models.Social.ShareStatLine(LocShare("NowPlayingOverlay_Playtime"), ElapsedTotalText));
         card.Stats.Add(new Models.Social.ShareStatLine("CR", SessionEarningsCr.ToString("N0", ci)));
         card.Stats.Add(new Models.Social.ShareStatLine("GS", SessionEarningsGs.ToString("N0", ci)));
         card.Stats.Add(new Models.Social.ShareStatLine("XP", SessionEarningsXp.ToString("N0", ci)));
@@ -1170,5 +1170,5 @@ public sealed class NowPlayingViewModel : System.ComponentModel.INotifyPropertyC
     private static string LocXbox(string englishText) =>
         Helpers.Localization.LocalizationManager.Tr(englishText);
 
-    internal static string krp(string k) => Helpers.Localization.LocalizationManager.Tr(k);
+    internal static string LocShare(string k) => Helpers.Localization.LocalizationManager.Tr(k);
 }
