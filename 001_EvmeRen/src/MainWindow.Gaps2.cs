@@ -486,7 +486,7 @@ namespace EvmeRen
             foreach (var tag in new[] { string.Empty }.Concat(tags))
             {
                 bool active = string.Equals(tag, _boardTagFilter, StringComparison.OrdinalIgnoreCase);
-                var chip = new ToggleButton_Chip(tag.Length == 0 ? LocalizationManager.Tr("All") : tag, active);
+                var chip = new BoardTagChip(tag.Length == 0 ? LocalizationManager.Tr("All") : tag, active);
                 string chosen = tag;
                 chip.Click += (_, _) =>
                 {
@@ -499,9 +499,9 @@ namespace EvmeRen
         }
 
         // A tag chip of the board: a plain button that shows whether its tag is the filter.
-        private sealed class ToggleButton_Chip : Button
+        private sealed class BoardTagChip : Button
         {
-            public ToggleButton_Chip(string label, bool active)
+            public BoardTagChip(string label, bool active)
             {
                 Content = label;
                 Margin = new Thickness(0, 0, 6, 0);
