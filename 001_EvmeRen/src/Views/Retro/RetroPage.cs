@@ -23,7 +23,7 @@ namespace EvmeRen.Views.Retro
     public partial class RetroPage : System.Windows.Controls.UserControl
     {
         private const int BulkRemoveNamePreview = 12;
-        private bool _part3Initialized = false;
+        private bool _overlaysWired = false;
         private RetroViewMode? _viewBeforeGrouping = null;
         private RetroPageViewModel _viewModel;
         private int _coverflowIndex;
@@ -368,17 +368,17 @@ namespace EvmeRen.Views.Retro
         }
 
         // ── Game details overlay OPEN glue ──────────────────────────────────
-        // Part 3 wires the retro overlays together (Details > Edit, Details >
+        // Wires the retro overlays together (Details > Edit, Details >
         // Media Manager, the Remove-from-Library flow).
         // Called lazily on first overlay open.
 
-        private void InitializePart3()
+        private void WireOverlays()
         {
             // The overlay handlers are attached only once. Calling this again on later opens would
             // stack duplicate subscriptions, and each event would then fire its action several
             // times.
-            if (_part3Initialized) return;
-            _part3Initialized = true;
+            if (_overlaysWired) return;
+            _overlaysWired = true;
 
             GameDetailsOverlay.EditRequested        += (s, game) => OpenEditMetadata(game);
             GameDetailsOverlay.MediaManagerRequested += (s, game) => OpenMediaManager(game);
@@ -547,7 +547,7 @@ namespace EvmeRen.Views.Retro
         {
             // The overlay wiring must exist before the details overlay can raise edit, media or
             // remove events, so it is set up here on first open.
-            InitializePart3();
+            WireOverlays();
             // SelectedGame is set before opening, because the Saved and CloseRequested handlers
             // reopen the details overlay from SelectedGame.
             _viewModel.SelectedGame = game;

@@ -170,7 +170,7 @@ namespace EvmeRen.Views.Retro
                 _viewModel.StartRetroArchAutoSetup();
                 UpdateScreenScraperStatusDot();
                 UpdateRaStatusDot();
-                InitializePart3();
+                WireOverlays();
                 WireAdvancedFiltersGate();
 
                 // _viewReady is set only after the import resume and welcome check, so hide and
@@ -473,9 +473,9 @@ namespace EvmeRen.Views.Retro
             var removeItem = new MenuItem { Header = "✖  " + CtxTr("RetroPage_CtxRemoveFromLibrary") };
             removeItem.Click += (s, e) =>
             {
-                // The remove overlay is set up lazily, so InitializePart3 must run before Open is
+                // The remove overlay is set up lazily, so WireOverlays must run before Open is
                 // called on it.
-                InitializePart3();
+                WireOverlays();
                 RemoveFromLibraryOverlay.Open(game);
             };
 
