@@ -28,7 +28,7 @@ namespace EvmeRen.Services.Data
         private readonly object _lock = new();
 
         /// <summary>
-        /// PlayToAdd phase 2 — the live earning state for the running unowned/unlinked game.
+        /// The live earning state for the running unowned/unlinked game.
         /// While the game is the foreground process, a single tick accrues 30s of play time and
         /// every ~60s sends the running total to the server to REFRESH the (idempotent) escrow
         /// pot — one live session, never a per-minute add. On exit, or once the game has been

@@ -6,7 +6,7 @@ using EvmeRen.Services.Social;
 namespace EvmeRen.ViewModels.Pages;
 
 /// <summary>
-/// Share-card commands for the career profile (SOCIAL-SHARING Phase 5).
+/// Share-card commands for the career profile.
 /// Kept in their own partial so the main view model stays focused on
 /// tabs / sync / themes, and so sharing can be reasoned about on its own.
 /// </summary>
