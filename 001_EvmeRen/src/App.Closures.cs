@@ -130,12 +130,12 @@ namespace EvmeRen
         /// <summary>Closure of the completed-games warm-up job.</summary>
         private sealed class CompletedGamesWarmUp
         {
-            internal EvmeRen.Services.Completion.CompletedGameService? __cgr;
+            internal EvmeRen.Services.Completion.CompletedGameService? completedGames;
 
             // Loads the completed list once so its cached count is ready for the pages.
             internal async Task WarmUpAsync()
             {
-                try { if (__cgr != null) await __cgr.GetAllAsync().ConfigureAwait(false); }
+                try { if (completedGames != null) await completedGames.GetAllAsync().ConfigureAwait(false); }
                 catch { }
             }
         }
@@ -143,17 +143,17 @@ namespace EvmeRen
         /// <summary>Closure of the completed-value history job.</summary>
         private sealed class CompletedValueHistoryCapture
         {
-            internal EvmeRen.Services.Data.CompletedValueHistoryService? __cvh;
-            internal EvmeRen.Services.Completion.CompletedGameService? __cgs;
+            internal EvmeRen.Services.Data.CompletedValueHistoryService? valueHistory;
+            internal EvmeRen.Services.Completion.CompletedGameService? completedGames;
 
             // Records today's value snapshot of the completed list.
             internal async Task CaptureTodayAsync()
             {
                 try
                 {
-                    if (__cvh == null || __cgs == null) return;
-                    var all = await __cgs.GetAllAsync().ConfigureAwait(false);
-                    await __cvh.CaptureSnapshotAsync(all).ConfigureAwait(false);
+                    if (valueHistory == null || completedGames == null) return;
+                    var all = await completedGames.GetAllAsync().ConfigureAwait(false);
+                    await valueHistory.CaptureSnapshotAsync(all).ConfigureAwait(false);
                 }
                 catch { }
             }

@@ -300,8 +300,8 @@ namespace EvmeRen
                         // services, and the Task.Run bodies (WarmUpAsync, CaptureTodayAsync) read
                         // them from there.
                         var completedGameScope = new App.CompletedGamesWarmUp();
-                        completedGameScope.__cgr = App.Services.GetService<EvmeRen.Services.Completion.CompletedGameService>();
-                        if (completedGameScope.__cgr != null)
+                        completedGameScope.completedGames = App.Services.GetService<EvmeRen.Services.Completion.CompletedGameService>();
+                        if (completedGameScope.completedGames != null)
                             _ = Task.Run(new Func<Task>(completedGameScope.WarmUpAsync));
                     }
                     catch { }
@@ -309,11 +309,11 @@ namespace EvmeRen
                     try
                     {
                         var valueHistoryScope = new App.CompletedValueHistoryCapture();
-                        valueHistoryScope.__cvh = App.Services.GetService<EvmeRen.Services.Data.CompletedValueHistoryService>();
-                        valueHistoryScope.__cgs = App.Services.GetService<EvmeRen.Services.Completion.CompletedGameService>();
+                        valueHistoryScope.valueHistory = App.Services.GetService<EvmeRen.Services.Data.CompletedValueHistoryService>();
+                        valueHistoryScope.completedGames = App.Services.GetService<EvmeRen.Services.Completion.CompletedGameService>();
                         // Value history needs both services. If either is missing, the job does
                         // not start.
-                        if (valueHistoryScope.__cvh != null && valueHistoryScope.__cgs != null)
+                        if (valueHistoryScope.valueHistory != null && valueHistoryScope.completedGames != null)
                             _ = System.Threading.Tasks.Task.Run(new Func<Task>(valueHistoryScope.CaptureTodayAsync));
                     }
                     catch { }
