@@ -30,18 +30,18 @@ namespace EvmeRen
                 {
                     // GetService can return null. Every use below is guarded, so a missing
                     // registration skips that step instead of throwing.
-                    var __gachEarly = App.Services.GetService<EvmeRen.Services.Achievements.GameAchievementService>();
-                    var __gogClientEarly = App.Services.GetService<EvmeRen.Services.Platform.GOG.GogAchievementProgressClient>();
-                    if (__gachEarly != null && __gogClientEarly != null)
-                        __gachEarly.Register(new EvmeRen.Services.Achievements.GogGameAchievementSource(__gogClientEarly, getFreshGogCredsAsyncDelegate ?? (getFreshGogCredsAsyncDelegate = GetFreshGogCredsAsync)));
-                    if (__gachEarly != null)
-                        __gachEarly.Register(new EvmeRen.Services.Achievements.XboxGameAchievementSource(readXboxCredsDelegate ?? (readXboxCredsDelegate = ReadXboxCreds), null));
-                    if (__gachEarly != null)
-                        __gachEarly.Register(new EvmeRen.Services.Achievements.ValdemexGameAchievementSource(readValdemexCredsDelegate ?? (readValdemexCredsDelegate = ReadValdemexCreds)));
-                    if (__gachEarly != null)
-                        __gachEarly.Register(new EvmeRen.Services.Achievements.EaGameAchievementSource(readEaCredsDelegate ?? (readEaCredsDelegate = ReadEaCreds)));
-                    if (__gachEarly != null) __gachEarly.Register(new EvmeRen.Services.Achievements.BattlenetGameAchievementSource());
-                    if (__gachEarly != null) __gachEarly.Register(new EvmeRen.Services.Achievements.PsnGameAchievementSource());
+                    var gameAchievements = App.Services.GetService<EvmeRen.Services.Achievements.GameAchievementService>();
+                    var gogProgressClient = App.Services.GetService<EvmeRen.Services.Platform.GOG.GogAchievementProgressClient>();
+                    if (gameAchievements != null && gogProgressClient != null)
+                        gameAchievements.Register(new EvmeRen.Services.Achievements.GogGameAchievementSource(gogProgressClient, getFreshGogCredsAsyncDelegate ?? (getFreshGogCredsAsyncDelegate = GetFreshGogCredsAsync)));
+                    if (gameAchievements != null)
+                        gameAchievements.Register(new EvmeRen.Services.Achievements.XboxGameAchievementSource(readXboxCredsDelegate ?? (readXboxCredsDelegate = ReadXboxCreds), null));
+                    if (gameAchievements != null)
+                        gameAchievements.Register(new EvmeRen.Services.Achievements.ValdemexGameAchievementSource(readValdemexCredsDelegate ?? (readValdemexCredsDelegate = ReadValdemexCreds)));
+                    if (gameAchievements != null)
+                        gameAchievements.Register(new EvmeRen.Services.Achievements.EaGameAchievementSource(readEaCredsDelegate ?? (readEaCredsDelegate = ReadEaCreds)));
+                    if (gameAchievements != null) gameAchievements.Register(new EvmeRen.Services.Achievements.BattlenetGameAchievementSource());
+                    if (gameAchievements != null) gameAchievements.Register(new EvmeRen.Services.Achievements.PsnGameAchievementSource());
                 }
                 catch { }
 
@@ -75,10 +75,10 @@ namespace EvmeRen
                 {
                     // The warmer reads the library through a dispatcher snapshot, so its
                     // background work never touches the live UI collection.
-                    var __warmSvc = App.Services.GetService<EvmeRen.Services.Achievements.GameAchievementService>();
-                    if (__warmSvc != null)
+                    var gameAchievements = App.Services.GetService<EvmeRen.Services.Achievements.GameAchievementService>();
+                    if (gameAchievements != null)
                         EvmeRen.Services.Achievements.AchievementTileCacheWarmer.Start(
-                            __warmSvc,
+                            gameAchievements,
                             snapshotLibraryForWarmerDelegate ?? (snapshotLibraryForWarmerDelegate = SnapshotLibraryForWarmer));
                 }
                 catch { }
@@ -118,26 +118,26 @@ namespace EvmeRen
                 //     returns to the window.
                 try
                 {
-                    var __probe = App.Services.GetService<EvmeRen.Services.Platform.InstallStateProbe>();
-                    var __uninstall = App.Services.GetService<EvmeRen.Services.Platform.UninstallService>();
-                    var __watcher = App.Services.GetService<EvmeRen.Services.Platform.InstallStateWatcher>();
+                    var installStateProbe = App.Services.GetService<EvmeRen.Services.Platform.InstallStateProbe>();
+                    var uninstallService = App.Services.GetService<EvmeRen.Services.Platform.UninstallService>();
+                    var installStateWatcher = App.Services.GetService<EvmeRen.Services.Platform.InstallStateWatcher>();
                     // All three install services must resolve. If any one is missing, the whole
                     // install-state block is skipped, including the subscriptions.
-                    if (__watcher != null && __probe != null && __uninstall != null)
+                    if (installStateWatcher != null && installStateProbe != null && uninstallService != null)
                     {
-                        __watcher.Configure(mainWindow, __probe, __uninstall);
-                        __watcher.Start();
+                        installStateWatcher.Configure(mainWindow, installStateProbe, uninstallService);
+                        installStateWatcher.Start();
                         // Subscribing after Start() means transitions raised during Start are not
                         // routed to the sort.
-                        __watcher.LibraryInstallStateChanged += mainWindow.ApplyPcGamesSort;
-                        MainWindowActivated += __watcher.NotifyAppActivatedReconcile;
+                        installStateWatcher.LibraryInstallStateChanged += mainWindow.ApplyPcGamesSort;
+                        MainWindowActivated += installStateWatcher.NotifyAppActivatedReconcile;
                         // Await the startup reconcile before the deferred passes.
-                        await __watcher.ReconcileAllAsync();
-                        __watcher.StartDeepReconcileSchedule();
+                        await installStateWatcher.ReconcileAllAsync();
+                        installStateWatcher.StartDeepReconcileSchedule();
                         // These deferred runs and TriggerAsync are not awaited, so startup
                         // continues while they run.
-                        __watcher.RunInitialDeepReconcileDeferredAsync();
-                        __watcher.RunInitialSizeHealDeferredAsync();
+                        installStateWatcher.RunInitialDeepReconcileDeferredAsync();
+                        installStateWatcher.RunInitialSizeHealDeferredAsync();
                         try
                         {
                             var installedCountsReporterStartup = App.Services?.GetService<EvmeRen.Services.Server.InstalledCountsReporter>();
@@ -157,9 +157,9 @@ namespace EvmeRen
                 // Completed-history backfill.
                 try
                 {
-                    var __cbf = App.Services.GetService<EvmeRen.Services.Completion.CompletedHistoryBackfillService>();
-                    if (__cbf != null)
-                        __cbf.RunOnceDeferredAsync(snapshotLibraryListDelegate ?? (snapshotLibraryListDelegate = SnapshotLibraryList), snapshotHistoricalListDelegate ?? (snapshotHistoricalListDelegate = SnapshotHistoricalList));
+                    var completedHistoryBackfill = App.Services.GetService<EvmeRen.Services.Completion.CompletedHistoryBackfillService>();
+                    if (completedHistoryBackfill != null)
+                        completedHistoryBackfill.RunOnceDeferredAsync(snapshotLibraryListDelegate ?? (snapshotLibraryListDelegate = SnapshotLibraryList), snapshotHistoricalListDelegate ?? (snapshotHistoricalListDelegate = SnapshotHistoricalList));
                 }
                 catch { }
 
@@ -171,110 +171,108 @@ namespace EvmeRen
 
                 try
                 {
-                    var __cdh = App.Services.GetService<EvmeRen.Services.Completion.CompletedDateHealService>();
-                    if (__cdh != null)
-                        __cdh.RunOnceDeferredAsync(snapshotLibraryForDateHealDelegate ?? (snapshotLibraryForDateHealDelegate = SnapshotLibraryForDateHeal), snapshotHistoricalForDateHealDelegate ?? (snapshotHistoricalForDateHealDelegate = SnapshotHistoricalForDateHeal));
+                    var completedDateHeal = App.Services.GetService<EvmeRen.Services.Completion.CompletedDateHealService>();
+                    if (completedDateHeal != null)
+                        completedDateHeal.RunOnceDeferredAsync(snapshotLibraryForDateHealDelegate ?? (snapshotLibraryForDateHealDelegate = SnapshotLibraryForDateHeal), snapshotHistoricalForDateHealDelegate ?? (snapshotHistoricalForDateHealDelegate = SnapshotHistoricalForDateHeal));
                 }
                 catch { }
 
                 try
                 {
-                    var __csh = App.Services.GetService<EvmeRen.Services.Completion.CompletedSystemHealService>();
-                    __csh?.RunOnceDeferredAsync();
+                    var completedSystemHeal = App.Services.GetService<EvmeRen.Services.Completion.CompletedSystemHealService>();
+                    completedSystemHeal?.RunOnceDeferredAsync();
                 }
                 catch { }
 
                 try
                 {
-                    var __sas = App.Services.GetService<EvmeRen.Services.Completion.SteamAchievementSyncService>();
+                    var steamAchievementSync = App.Services.GetService<EvmeRen.Services.Completion.SteamAchievementSyncService>();
                     // mainWindow.Dispatcher.Invoke here runs ReadSteam64Id once, right now, on the UI
                     // thread, and passes its result. The other arguments are passed as delegates,
                     // so the service calls them later itself.
-                    if (__sas != null) __sas.RunOnceDeferredAsync(snapshotLibraryForSteamAchievementsDelegate ?? (snapshotLibraryForSteamAchievementsDelegate = SnapshotLibraryForSteamAchievements), saveAfterSteamAchievementsDelegate ?? (saveAfterSteamAchievementsDelegate = SaveAfterSteamAchievements), mainWindow.Dispatcher.Invoke(readSteam64IdDelegate ?? (readSteam64IdDelegate = ReadSteam64Id)));
+                    if (steamAchievementSync != null) steamAchievementSync.RunOnceDeferredAsync(snapshotLibraryForSteamAchievementsDelegate ?? (snapshotLibraryForSteamAchievementsDelegate = SnapshotLibraryForSteamAchievements), saveAfterSteamAchievementsDelegate ?? (saveAfterSteamAchievementsDelegate = SaveAfterSteamAchievements), mainWindow.Dispatcher.Invoke(readSteam64IdDelegate ?? (readSteam64IdDelegate = ReadSteam64Id)));
                 }
                 catch { }
 
                 try
                 {
-                    var __gas = App.Services.GetService<EvmeRen.Services.Completion.GogAchievementSyncService>();
-                    if (__gas != null) __gas.RunOnceDeferredAsync(snapshotLibraryForGogAchievementsDelegate ?? (snapshotLibraryForGogAchievementsDelegate = SnapshotLibraryForGogAchievements), saveAfterGogAchievementsDelegate ?? (saveAfterGogAchievementsDelegate = SaveAfterGogAchievements), getGogCredsForAchievementsAsyncDelegate ?? (getGogCredsForAchievementsAsyncDelegate = GetGogCredsForAchievementsAsync));
+                    var gogAchievementSync = App.Services.GetService<EvmeRen.Services.Completion.GogAchievementSyncService>();
+                    if (gogAchievementSync != null) gogAchievementSync.RunOnceDeferredAsync(snapshotLibraryForGogAchievementsDelegate ?? (snapshotLibraryForGogAchievementsDelegate = SnapshotLibraryForGogAchievements), saveAfterGogAchievementsDelegate ?? (saveAfterGogAchievementsDelegate = SaveAfterGogAchievements), getGogCredsForAchievementsAsyncDelegate ?? (getGogCredsForAchievementsAsyncDelegate = GetGogCredsForAchievementsAsync));
                 }
                 catch { }
 
                 try
                 {
-                    var __gps = App.Services.GetService<EvmeRen.Services.Completion.GogPlaytimeSyncService>();
-                    if (__gps != null) __gps.RunOnceDeferredAsync(snapshotLibraryForGogPlaytimeDelegate ?? (snapshotLibraryForGogPlaytimeDelegate = SnapshotLibraryForGogPlaytime), saveAfterGogPlaytimeDelegate ?? (saveAfterGogPlaytimeDelegate = SaveAfterGogPlaytime), getGogCredsForPlaytimeAsyncDelegate ?? (getGogCredsForPlaytimeAsyncDelegate = GetGogCredsForPlaytimeAsync));
+                    var gogPlaytimeSync = App.Services.GetService<EvmeRen.Services.Completion.GogPlaytimeSyncService>();
+                    if (gogPlaytimeSync != null) gogPlaytimeSync.RunOnceDeferredAsync(snapshotLibraryForGogPlaytimeDelegate ?? (snapshotLibraryForGogPlaytimeDelegate = SnapshotLibraryForGogPlaytime), saveAfterGogPlaytimeDelegate ?? (saveAfterGogPlaytimeDelegate = SaveAfterGogPlaytime), getGogCredsForPlaytimeAsyncDelegate ?? (getGogCredsForPlaytimeAsyncDelegate = GetGogCredsForPlaytimeAsync));
                 }
                 catch { }
 
                 try
                 {
-                    var __eps = App.Services.GetService<EvmeRen.Services.Completion.EpicPlaytimeSyncService>();
-                    if (__eps != null) __eps.RunOnceDeferredAsync(snapshotLibraryForEpicPlaytimeDelegate ?? (snapshotLibraryForEpicPlaytimeDelegate = SnapshotLibraryForEpicPlaytime), saveAfterEpicPlaytimeDelegate ?? (saveAfterEpicPlaytimeDelegate = SaveAfterEpicPlaytime), readEpicCredsDelegate ?? (readEpicCredsDelegate = ReadEpicCreds));
+                    var epicPlaytimeSync = App.Services.GetService<EvmeRen.Services.Completion.EpicPlaytimeSyncService>();
+                    if (epicPlaytimeSync != null) epicPlaytimeSync.RunOnceDeferredAsync(snapshotLibraryForEpicPlaytimeDelegate ?? (snapshotLibraryForEpicPlaytimeDelegate = SnapshotLibraryForEpicPlaytime), saveAfterEpicPlaytimeDelegate ?? (saveAfterEpicPlaytimeDelegate = SaveAfterEpicPlaytime), readEpicCredsDelegate ?? (readEpicCredsDelegate = ReadEpicCreds));
                 }
                 catch { }
 
                 try
                 {
-                    var __sps = App.Services.GetService<EvmeRen.Services.Completion.SteamPlaytimeSyncService>();
-                    if (__sps != null) __sps.RunOnceDeferredAsync(snapshotLibraryForSteamPlaytimeDelegate ?? (snapshotLibraryForSteamPlaytimeDelegate = SnapshotLibraryForSteamPlaytime), saveAfterSteamPlaytimeDelegate ?? (saveAfterSteamPlaytimeDelegate = SaveAfterSteamPlaytime));
+                    var steamPlaytimeSync = App.Services.GetService<EvmeRen.Services.Completion.SteamPlaytimeSyncService>();
+                    if (steamPlaytimeSync != null) steamPlaytimeSync.RunOnceDeferredAsync(snapshotLibraryForSteamPlaytimeDelegate ?? (snapshotLibraryForSteamPlaytimeDelegate = SnapshotLibraryForSteamPlaytime), saveAfterSteamPlaytimeDelegate ?? (saveAfterSteamPlaytimeDelegate = SaveAfterSteamPlaytime));
                 }
                 catch { }
 
                 try
                 {
-                    var __xas = App.Services.GetService<EvmeRen.Services.Completion.XboxAchievementSyncService>();
-                    if (__xas != null) __xas.RunOnceDeferredAsync(snapshotLibraryForXboxAchievementsDelegate ?? (snapshotLibraryForXboxAchievementsDelegate = SnapshotLibraryForXboxAchievements), saveAfterXboxAchievementsDelegate ?? (saveAfterXboxAchievementsDelegate = SaveAfterXboxAchievements), readXboxCredsForAchievementsDelegate ?? (readXboxCredsForAchievementsDelegate = ReadXboxCredsForAchievements));
+                    var xboxAchievementSync = App.Services.GetService<EvmeRen.Services.Completion.XboxAchievementSyncService>();
+                    if (xboxAchievementSync != null) xboxAchievementSync.RunOnceDeferredAsync(snapshotLibraryForXboxAchievementsDelegate ?? (snapshotLibraryForXboxAchievementsDelegate = SnapshotLibraryForXboxAchievements), saveAfterXboxAchievementsDelegate ?? (saveAfterXboxAchievementsDelegate = SaveAfterXboxAchievements), readXboxCredsForAchievementsDelegate ?? (readXboxCredsForAchievementsDelegate = ReadXboxCredsForAchievements));
                 }
                 catch { }
 
                 try
                 {
-                    var __xps = App.Services.GetService<EvmeRen.Services.Completion.XboxPlaytimeSyncService>();
-                    if (__xps != null) __xps.RunOnceDeferredAsync(snapshotLibraryForXboxPlaytimeDelegate ?? (snapshotLibraryForXboxPlaytimeDelegate = SnapshotLibraryForXboxPlaytime), saveAfterXboxPlaytimeDelegate ?? (saveAfterXboxPlaytimeDelegate = SaveAfterXboxPlaytime), readXboxCredsForPlaytimeDelegate ?? (readXboxCredsForPlaytimeDelegate = ReadXboxCredsForPlaytime));
+                    var xboxPlaytimeSync = App.Services.GetService<EvmeRen.Services.Completion.XboxPlaytimeSyncService>();
+                    if (xboxPlaytimeSync != null) xboxPlaytimeSync.RunOnceDeferredAsync(snapshotLibraryForXboxPlaytimeDelegate ?? (snapshotLibraryForXboxPlaytimeDelegate = SnapshotLibraryForXboxPlaytime), saveAfterXboxPlaytimeDelegate ?? (saveAfterXboxPlaytimeDelegate = SaveAfterXboxPlaytime), readXboxCredsForPlaytimeDelegate ?? (readXboxCredsForPlaytimeDelegate = ReadXboxCredsForPlaytime));
                 }
                 catch { }
 
                 try
                 {
-                    var __eas = App.Services.GetService<EvmeRen.Services.Completion.EaAchievementSyncService>();
-                    if (__eas != null) __eas.RunOnceDeferredAsync(snapshotLibraryForEaAchievementsDelegate ?? (snapshotLibraryForEaAchievementsDelegate = SnapshotLibraryForEaAchievements), saveAfterEaAchievementsDelegate ?? (saveAfterEaAchievementsDelegate = SaveAfterEaAchievements), readEaCredsForAchievementsDelegate ?? (readEaCredsForAchievementsDelegate = ReadEaCredsForAchievements));
+                    var eaAchievementSync = App.Services.GetService<EvmeRen.Services.Completion.EaAchievementSyncService>();
+                    if (eaAchievementSync != null) eaAchievementSync.RunOnceDeferredAsync(snapshotLibraryForEaAchievementsDelegate ?? (snapshotLibraryForEaAchievementsDelegate = SnapshotLibraryForEaAchievements), saveAfterEaAchievementsDelegate ?? (saveAfterEaAchievementsDelegate = SaveAfterEaAchievements), readEaCredsForAchievementsDelegate ?? (readEaCredsForAchievementsDelegate = ReadEaCredsForAchievements));
                 }
                 catch { }
 
                 try
                 {
-                    var __uas = App.Services.GetService<EvmeRen.Services.Completion.ValdemexAchievementSyncService>();
-                    if (__uas != null) __uas.RunOnceDeferredAsync(snapshotLibraryForValdemexAchievementsDelegate ?? (snapshotLibraryForValdemexAchievementsDelegate = SnapshotLibraryForValdemexAchievements), saveAfterValdemexAchievementsDelegate ?? (saveAfterValdemexAchievementsDelegate = SaveAfterValdemexAchievements), readValdemexCredsForAchievementsDelegate ?? (readValdemexCredsForAchievementsDelegate = ReadValdemexCredsForAchievements));
+                    var valdemexAchievementSync = App.Services.GetService<EvmeRen.Services.Completion.ValdemexAchievementSyncService>();
+                    if (valdemexAchievementSync != null) valdemexAchievementSync.RunOnceDeferredAsync(snapshotLibraryForValdemexAchievementsDelegate ?? (snapshotLibraryForValdemexAchievementsDelegate = SnapshotLibraryForValdemexAchievements), saveAfterValdemexAchievementsDelegate ?? (saveAfterValdemexAchievementsDelegate = SaveAfterValdemexAchievements), readValdemexCredsForAchievementsDelegate ?? (readValdemexCredsForAchievementsDelegate = ReadValdemexCredsForAchievements));
                 }
                 catch { }
 
                 try
                 {
-                    var __rep = App.Services.GetService<EvmeRen.Services.Server.PlatformAchievementReporter>();
+                    var achievementReporter = App.Services.GetService<EvmeRen.Services.Server.PlatformAchievementReporter>();
                     // The achievement report is triggered about 120 s after startup and the
                     // playtime report at 150 s, so the two uploads do not start together.
-                    __rep?.TriggerAsync(snapshotLibraryForAchievementReportDelegate ?? (snapshotLibraryForAchievementReportDelegate = SnapshotLibraryForAchievementReport), 120_000);
+                    achievementReporter?.TriggerAsync(snapshotLibraryForAchievementReportDelegate ?? (snapshotLibraryForAchievementReportDelegate = SnapshotLibraryForAchievementReport), 120_000);
                 }
                 catch { }
 
                 // Playtime report.
                 try
                 {
-                    var __ptr = App.Services.GetService<EvmeRen.Services.Server.PlaytimeReportClient>();
-                    __ptr?.TriggerAsync(snapshotLibraryForPlaytimeReportDelegate ?? (snapshotLibraryForPlaytimeReportDelegate = SnapshotLibraryForPlaytimeReport), 150_000);
+                    var playtimeReportClient = App.Services.GetService<EvmeRen.Services.Server.PlaytimeReportClient>();
+                    playtimeReportClient?.TriggerAsync(snapshotLibraryForPlaytimeReportDelegate ?? (snapshotLibraryForPlaytimeReportDelegate = SnapshotLibraryForPlaytimeReport), 150_000);
                 }
                 catch { }
 
                 // EA playtime.
                 try
                 {
-                    // This block declares its own `__eps`, separate from the Epic one above. Both
-                    // are scoped to their own try blocks.
-                    var __eps = App.Services.GetService<EvmeRen.Services.Completion.EaPlaytimeSyncService>();
-                    if (__eps != null)
-                        __eps.RunOnceDeferredAsync(
+                    var eaPlaytimeSync = App.Services.GetService<EvmeRen.Services.Completion.EaPlaytimeSyncService>();
+                    if (eaPlaytimeSync != null)
+                        eaPlaytimeSync.RunOnceDeferredAsync(
                             snapshotLibraryForEaPlaytimeDelegate ?? (snapshotLibraryForEaPlaytimeDelegate = SnapshotLibraryForEaPlaytime),
                             saveAfterEaPlaytimeDelegate ?? (saveAfterEaPlaytimeDelegate = SaveAfterEaPlaytime),
                             readEaTokenForPlaytimeDelegate ?? (readEaTokenForPlaytimeDelegate = ReadEaTokenForPlaytime));
@@ -284,9 +282,9 @@ namespace EvmeRen
                 // Valdemex playtime.
                 try
                 {
-                    var __ups = App.Services.GetService<EvmeRen.Services.Completion.ValdemexPlaytimeSyncService>();
-                    if (__ups != null)
-                        __ups.RunOnceDeferredAsync(
+                    var valdemexPlaytimeSync = App.Services.GetService<EvmeRen.Services.Completion.ValdemexPlaytimeSyncService>();
+                    if (valdemexPlaytimeSync != null)
+                        valdemexPlaytimeSync.RunOnceDeferredAsync(
                             snapshotLibraryForValdemexPlaytimeDelegate ?? (snapshotLibraryForValdemexPlaytimeDelegate = SnapshotLibraryForValdemexPlaytime),
                             saveAfterValdemexPlaytimeDelegate ?? (saveAfterValdemexPlaytimeDelegate = SaveAfterValdemexPlaytime),
                             readValdemexCredsForPlaytimeDelegate ?? (readValdemexCredsForPlaytimeDelegate = ReadValdemexCredsForPlaytime));
