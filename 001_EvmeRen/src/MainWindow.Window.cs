@@ -189,15 +189,15 @@ namespace EvmeRen
                     // Skips a tick while any refresh is running, so slow ticks never overlap. The
                     // run scope below marks this tick as active until the handler exits.
                     if (ViewModel == null || ViewModel.IsLibraryRefreshing || IsLibraryRefreshRunActive) return;
-                    using var __pollRun = BeginLibraryRefreshRun(false);
+                    using var pollRun = BeginLibraryRefreshRun(false);
 
                     // Snapshot Games once so every closure below can capture it.
-                    var __pollSnapshot = ViewModel?.Games != null
+                    var pollSnapshot = ViewModel?.Games != null
                         ? new List<GameData>(ViewModel.Games)
                         : new List<GameData>();
                     // Every sync gets the same snapshot, so later changes to Games during the tick
                     // do not affect them.
-                    Func<IReadOnlyList<GameData>> __pollGames = () => __pollSnapshot;
+                    Func<IReadOnlyList<GameData>> pollGames = () => pollSnapshot;
 
                     try { await SyncAccountEverythingAsync("poll", false); } catch { }
 
@@ -217,13 +217,13 @@ namespace EvmeRen
                     // Stop everything after the account pull when the run was stopped.
                     if (IsLibraryRefreshStopped) return;
 
-                    System.Threading.Tasks.Task<IReadOnlyList<EvmeRen.Models.Platform.LocalScanCandidate>>? __pollLocalScan = null;
+                    System.Threading.Tasks.Task<IReadOnlyList<EvmeRen.Models.Platform.LocalScanCandidate>>? pollLocalScan = null;
                     try
                     {
                         // Folder scan starts now and runs alongside the owned-games sync. Its task
                         // is handed to the offer step below.
                         if (EvmeRen.Services.Core.SettingsService.GetLocalGamesAutoAddEnabled())
-                            __pollLocalScan = ScanLocalCandidatesAsync(new System.Collections.Generic.List<EvmeRen.Models.GameData>(ViewModel!.Games));
+                            pollLocalScan = ScanLocalCandidatesAsync(new System.Collections.Generic.List<EvmeRen.Models.GameData>(ViewModel!.Games));
                         else
                             EvmeRen.Helpers.Diagnostics.SessionLifecycleLogger.RecordBreadcrumb(
                                 "poll: watched-folder scan SKIPPED (Settings > Directories > detect new games is off)");
@@ -240,7 +240,7 @@ namespace EvmeRen
                     // Silent offer: no feedback is shown during a background poll.
                     try { await OfferNewLocalGamesIfEnabledAsync(
                         showFeedback: false,
-                        preloadedLocalCandidates: __pollLocalScan,
+                        preloadedLocalCandidates: pollLocalScan,
                         crossAccountAdds: TakeDeferredAnnounceAdds(),
                         newPlatformCopies: TakeDeferredNewCopyAdds()); } catch { }
                     if (IsLibraryRefreshStopped) return;
@@ -248,28 +248,28 @@ namespace EvmeRen
                     if (IsLibraryRefreshStopped) return;
                     try
                     {
-                        var __isw = App.Services.GetService<EvmeRen.Services.Platform.InstallStateWatcher>();
-                        if (__isw is not null) await System.Threading.Tasks.Task.Run(() => __isw.ReconcileAllAsync());
+                        var installStateWatcher = App.Services.GetService<EvmeRen.Services.Platform.InstallStateWatcher>();
+                        if (installStateWatcher is not null) await System.Threading.Tasks.Task.Run(() => installStateWatcher.ReconcileAllAsync());
                     }
                     catch { }
                     if (IsLibraryRefreshStopped) return;
                     try
                     {
-                        var __icr = App.Services.GetService<EvmeRen.Services.Server.InstalledCountsReporter>();
+                        var installedCountsReporter = App.Services.GetService<EvmeRen.Services.Server.InstalledCountsReporter>();
                         // Not awaited. 5000 is passed through unchanged to the reporter.
-                        __icr?.TriggerAsync(__pollGames, 5000);
+                        installedCountsReporter?.TriggerAsync(pollGames, 5000);
                     }
                     catch { }
                     try
                     {
-                        var __szw = App.Services.GetService<EvmeRen.Services.Platform.InstallStateWatcher>();
-                        if (__szw is not null)
+                        var installStateWatcher = App.Services.GetService<EvmeRen.Services.Platform.InstallStateWatcher>();
+                        if (installStateWatcher is not null)
                         {
-                            int __sizeChanged = await System.Threading.Tasks.Task.Run(
-                                () => __szw.HealInstalledSizesAsync(force: false));
+                            int sizeChanged = await System.Threading.Tasks.Task.Run(
+                                () => installStateWatcher.HealInstalledSizesAsync(force: false));
                             // Refresh the open detail panel only when some size actually changed,
                             // and on the UI thread.
-                            if (__sizeChanged > 0 && _lastSelectedGameInListView != null)
+                            if (sizeChanged > 0 && _lastSelectedGameInListView != null)
                                 await Dispatcher.InvokeAsync(() =>
                                 {
                                     try { PopulateDetailPanel(_lastSelectedGameInListView); }
@@ -283,43 +283,43 @@ namespace EvmeRen
                     // Achievement and playtime syncs, fire-and-forget.
                     try
                     {
-                        var __sas = App.Services.GetService<EvmeRen.Services.Completion.SteamAchievementSyncService>();
+                        var steamAchievementSync = App.Services.GetService<EvmeRen.Services.Completion.SteamAchievementSyncService>();
                         // The achievement and playtime triggers below are not awaited. Each
                         // receives the snapshot getter and a save callback so it can persist its
                         // own results.
-                        __sas?.TriggerAsync(__pollGames, () => SaveGamesAsync(), ViewModel.Steam64Id, 0, true);
+                        steamAchievementSync?.TriggerAsync(pollGames, () => SaveGamesAsync(), ViewModel.Steam64Id, 0, true);
                     }
                     catch { }
                     try
                     {
-                        var __ras = App.Services.GetService<EvmeRen.Services.Completion.RetroAchievementSyncService>();
-                        __ras?.TriggerAsync(0, true);
+                        var retroAchievementSync = App.Services.GetService<EvmeRen.Services.Completion.RetroAchievementSyncService>();
+                        retroAchievementSync?.TriggerAsync(0, true);
                     }
                     catch { }
                     try
                     {
-                        EvmeRen.Services.Completion.PsnTrophySyncService.Instance.TriggerAsync(__pollGames, () => SaveGamesAsync(),
+                        EvmeRen.Services.Completion.PsnTrophySyncService.Instance.TriggerAsync(pollGames, () => SaveGamesAsync(),
                             () => Dispatcher.Invoke(() => AuthViewModel.PsnCredentials?.AccessToken ?? string.Empty), 0, true);
                     }
                     catch { }
                     try
                     {
-                        var __gas = App.Services.GetService<EvmeRen.Services.Completion.GogAchievementSyncService>();
+                        var gogAchievementSync = App.Services.GetService<EvmeRen.Services.Completion.GogAchievementSyncService>();
                         // GOG syncs share the gated token cache, so concurrent services cause at
                         // most one refresh.
-                        __gas?.TriggerAsync(__pollGames, () => SaveGamesAsync(), () => GetFreshGogGalaxyCredsAsync(), 0, false);
+                        gogAchievementSync?.TriggerAsync(pollGames, () => SaveGamesAsync(), () => GetFreshGogGalaxyCredsAsync(), 0, false);
                     }
                     catch { }
                     try
                     {
-                        var __gps = App.Services.GetService<EvmeRen.Services.Completion.GogPlaytimeSyncService>();
-                        __gps?.TriggerAsync(__pollGames, () => SaveGamesAsync(), () => GetFreshGogGalaxyCredsAsync(), 0, false);
+                        var gogPlaytimeSync = App.Services.GetService<EvmeRen.Services.Completion.GogPlaytimeSyncService>();
+                        gogPlaytimeSync?.TriggerAsync(pollGames, () => SaveGamesAsync(), () => GetFreshGogGalaxyCredsAsync(), 0, false);
                     }
                     catch { }
                     try
                     {
-                        var __eps = App.Services.GetService<EvmeRen.Services.Completion.EpicPlaytimeSyncService>();
-                        __eps?.TriggerAsync(__pollGames, () => SaveGamesAsync(),
+                        var epicPlaytimeSync = App.Services.GetService<EvmeRen.Services.Completion.EpicPlaytimeSyncService>();
+                        epicPlaytimeSync?.TriggerAsync(pollGames, () => SaveGamesAsync(),
                             () => Dispatcher.Invoke(() =>
                             {
                                 var p = AuthViewModel.EpicCredentials;
@@ -331,14 +331,14 @@ namespace EvmeRen
                     catch { }
                     try
                     {
-                        var __sps = App.Services.GetService<EvmeRen.Services.Completion.SteamPlaytimeSyncService>();
-                        __sps?.TriggerAsync(__pollGames, () => SaveGamesAsync(), 0, false);
+                        var steamPlaytimeSync = App.Services.GetService<EvmeRen.Services.Completion.SteamPlaytimeSyncService>();
+                        steamPlaytimeSync?.TriggerAsync(pollGames, () => SaveGamesAsync(), 0, false);
                     }
                     catch { }
                     try
                     {
-                        var __xas = App.Services.GetService<EvmeRen.Services.Completion.XboxAchievementSyncService>();
-                        __xas?.TriggerAsync(__pollGames, () => SaveGamesAsync(),
+                        var xboxAchievementSync = App.Services.GetService<EvmeRen.Services.Completion.XboxAchievementSyncService>();
+                        xboxAchievementSync?.TriggerAsync(pollGames, () => SaveGamesAsync(),
                             () => Dispatcher.Invoke(() =>
                             {
                                 var p = AuthViewModel.XboxCredentials;
@@ -353,8 +353,8 @@ namespace EvmeRen
                     catch { }
                     try
                     {
-                        var __xps = App.Services.GetService<EvmeRen.Services.Completion.XboxPlaytimeSyncService>();
-                        __xps?.TriggerAsync(__pollGames, () => SaveGamesAsync(),
+                        var xboxPlaytimeSync = App.Services.GetService<EvmeRen.Services.Completion.XboxPlaytimeSyncService>();
+                        xboxPlaytimeSync?.TriggerAsync(pollGames, () => SaveGamesAsync(),
                             () => Dispatcher.Invoke(() =>
                             {
                                 var p = AuthViewModel.XboxCredentials;
@@ -368,14 +368,14 @@ namespace EvmeRen
                     // EA: one trigger per account so each account's token is used for its own games.
                     try
                     {
-                        var __eas = App.Services.GetService<EvmeRen.Services.Completion.EaAchievementSyncService>();
-                        if (__eas != null)
+                        var eaAchievementSync = App.Services.GetService<EvmeRen.Services.Completion.EaAchievementSyncService>();
+                        if (eaAchievementSync != null)
                         {
                             // Each lambda captures its own loop variable, so every account's sync
                             // uses that account's token and persona id.
                             foreach (var acct in AuthViewModel.GetAccounts("EA"))
                             {
-                                __eas.TriggerAsync(__pollGames, () => SaveGamesAsync(),
+                                eaAchievementSync.TriggerAsync(pollGames, () => SaveGamesAsync(),
                                     () => (acct.AccessToken ?? string.Empty, acct.PersonaId ?? string.Empty), 0);
                             }
                         }
@@ -383,12 +383,12 @@ namespace EvmeRen
                     catch { }
                     try
                     {
-                        var __eaps = App.Services.GetService<EvmeRen.Services.Completion.EaPlaytimeSyncService>();
-                        if (__eaps != null)
+                        var eaPlaytimeSync = App.Services.GetService<EvmeRen.Services.Completion.EaPlaytimeSyncService>();
+                        if (eaPlaytimeSync != null)
                         {
                             foreach (var acct in AuthViewModel.GetAccounts("EA"))
                             {
-                                __eaps.TriggerAsync(__pollGames, () => SaveGamesAsync(),
+                                eaPlaytimeSync.TriggerAsync(pollGames, () => SaveGamesAsync(),
                                     () => acct.AccessToken ?? string.Empty, 0);
                             }
                         }
@@ -399,8 +399,8 @@ namespace EvmeRen
                     try { await System.Threading.Tasks.Task.Run(() => EvmeRen.Services.Platform.Valdemex.ValdemexSessionKeeper.EnsureAndApplyAsync(this)); } catch { }
                     try
                     {
-                        var __ups = App.Services.GetService<EvmeRen.Services.Completion.ValdemexPlaytimeSyncService>();
-                        __ups?.TriggerAsync(__pollGames, () => SaveGamesAsync(),
+                        var valdemexPlaytimeSync = App.Services.GetService<EvmeRen.Services.Completion.ValdemexPlaytimeSyncService>();
+                        valdemexPlaytimeSync?.TriggerAsync(pollGames, () => SaveGamesAsync(),
                             () => Dispatcher.Invoke(() =>
                             {
                                 var p = AuthViewModel.ValdemexCredentials;
@@ -410,8 +410,8 @@ namespace EvmeRen
                     catch { }
                     try
                     {
-                        var __uas = App.Services.GetService<EvmeRen.Services.Completion.ValdemexAchievementSyncService>();
-                        __uas?.TriggerAsync(__pollGames, () => SaveGamesAsync(),
+                        var valdemexAchievementSync = App.Services.GetService<EvmeRen.Services.Completion.ValdemexAchievementSyncService>();
+                        valdemexAchievementSync?.TriggerAsync(pollGames, () => SaveGamesAsync(),
                             () => Dispatcher.Invoke(() =>
                             {
                                 var p = AuthViewModel.ValdemexCredentials;
@@ -443,7 +443,7 @@ namespace EvmeRen
                         // so the sweep can stop early if the user leaves.
                         if (IsOnGamesPageForVideoSweep())
                             await EvmeRen.Services.Platform.GameVideoMetadataService.Current.RunBackfillSweepAsync(
-                                __pollSnapshot, 60, System.Threading.CancellationToken.None, null,
+                                pollSnapshot, 60, System.Threading.CancellationToken.None, null,
                                 System.TimeSpan.Zero, System.TimeSpan.FromMinutes(2.5), IsOnGamesPageForVideoSweep);
                     }
                     catch { }
