@@ -146,7 +146,7 @@ namespace EvmeRen
             // Only one refresh runs at a time: the IsLibraryRefreshing check returns at once, and
             // the run scope is disposed on every exit path, including the early returns after
             // IsLibraryRefreshStopped.
-            using var __run = BeginLibraryRefreshRun(true, RefreshStageWeights);
+            using var refreshRun = BeginLibraryRefreshRun(true, RefreshStageWeights);
             try
             {
                 // Start the serverside reads NOW, behind the local disk scan, so their round
@@ -234,12 +234,12 @@ namespace EvmeRen
                 {
                     ViewModel.RefreshStatusText = LocalizationManager.Tr("Calculating game sizes");
                     ReportRefreshStage(5);
-                    var __szw = App.Services.GetService<Services.Platform.InstallStateWatcher>();
-                    if (__szw != null)
+                    var installStateWatcher = App.Services.GetService<Services.Platform.InstallStateWatcher>();
+                    if (installStateWatcher != null)
                     {
-                        var __sizeChanged = await __szw.HealInstalledSizesAsync(force: true);
+                        var sizeChanged = await installStateWatcher.HealInstalledSizesAsync(force: true);
                         // A heal that changed sizes refreshes the selected game's detail page.
-                        if (__sizeChanged > 0 && _lastSelectedGameInListView != null)
+                        if (sizeChanged > 0 && _lastSelectedGameInListView != null)
                             await Dispatcher.InvokeAsync(() =>
                             {
                                 try { PopulateDetailPanel(_lastSelectedGameInListView); } catch { }
