@@ -195,10 +195,10 @@ namespace EvmeRen
                     // Valdemex playtime
                     try
                     {
-                        var __ups = App.Services?.GetService<EvmeRen.Services.Completion.ValdemexPlaytimeSyncService>();
-                        if (__ups != null)
+                        var valdemexPlaytimeSync = App.Services?.GetService<EvmeRen.Services.Completion.ValdemexPlaytimeSyncService>();
+                        if (valdemexPlaytimeSync != null)
                         {
-                            await __ups.TriggerAsync(GamesSnapshot, () => SaveGamesAsync(),
+                            await valdemexPlaytimeSync.TriggerAsync(GamesSnapshot, () => SaveGamesAsync(),
                                 getCreds: () => Dispatcher.Invoke(() =>
                                 {
                                     var u = AuthViewModel.ValdemexCredentials;
@@ -211,10 +211,10 @@ namespace EvmeRen
                     // Valdemex achievements
                     try
                     {
-                        var __uas = App.Services?.GetService<EvmeRen.Services.Completion.ValdemexAchievementSyncService>();
-                        if (__uas != null)
+                        var valdemexAchievementSync = App.Services?.GetService<EvmeRen.Services.Completion.ValdemexAchievementSyncService>();
+                        if (valdemexAchievementSync != null)
                         {
-                            await __uas.TriggerAsync(GamesSnapshot, () => SaveGamesAsync(),
+                            await valdemexAchievementSync.TriggerAsync(GamesSnapshot, () => SaveGamesAsync(),
                                 getCreds: () => Dispatcher.Invoke(() =>
                                 {
                                     var u = AuthViewModel.ValdemexCredentials;
@@ -227,17 +227,17 @@ namespace EvmeRen
                     // Achievement and playtime reports to the server, delayed.
                     try
                     {
-                        var __rep = App.Services?.GetService<EvmeRen.Services.Server.PlatformAchievementReporter>();
-                        if (__rep != null)
-                            __rep.TriggerAsync(GamesSnapshot, deferMs: 20000);
+                        var achievementReporter = App.Services?.GetService<EvmeRen.Services.Server.PlatformAchievementReporter>();
+                        if (achievementReporter != null)
+                            achievementReporter.TriggerAsync(GamesSnapshot, deferMs: 20000);
                     }
                     catch { }
 
                     try
                     {
-                        var __ptr = App.Services?.GetService<EvmeRen.Services.Server.PlaytimeReportClient>();
-                        if (__ptr != null)
-                            __ptr.TriggerAsync(GamesSnapshot, deferMs: 25000);
+                        var playtimeReportClient = App.Services?.GetService<EvmeRen.Services.Server.PlaytimeReportClient>();
+                        if (playtimeReportClient != null)
+                            playtimeReportClient.TriggerAsync(GamesSnapshot, deferMs: 25000);
                     }
                     catch { }
                 });
