@@ -82,14 +82,14 @@ public partial class App : Application
             // at its source — all library writes ride the dispatcher, so this wait is the write barrier).
             try
             {
-                var __gate = Services.GetService<EvmeRen.Services.GameAdding.OwnedGamesReadinessGate>();
-                if (__gate != null && !__gate.IsIdle)
+                var readinessGate = Services.GetService<EvmeRen.Services.GameAdding.OwnedGamesReadinessGate>();
+                if (readinessGate != null && !readinessGate.IsIdle)
                 {
                     EvmeRen.Helpers.Diagnostics.SessionLifecycleLogger.RecordBreadcrumb("foldin: waiting for owned-add to finish");
                     // The wait is capped at 90 seconds. After a timeout the pass goes on anyway,
                     // so a concurrent owned-add is still possible in that case.
-                    bool __wentIdle = await __gate.WaitUntilIdleAsync(TimeSpan.FromSeconds(90));
-                    EvmeRen.Helpers.Diagnostics.SessionLifecycleLogger.RecordBreadcrumb(__wentIdle ? "foldin: owned-add complete, proceeding" : "foldin: barrier wait TIMED OUT, proceeding anyway");
+                    bool wentIdle = await readinessGate.WaitUntilIdleAsync(TimeSpan.FromSeconds(90));
+                    EvmeRen.Helpers.Diagnostics.SessionLifecycleLogger.RecordBreadcrumb(wentIdle ? "foldin: owned-add complete, proceeding" : "foldin: barrier wait TIMED OUT, proceeding anyway");
                 }
             }
             catch { }
@@ -97,8 +97,8 @@ public partial class App : Application
             // Remove any duplicate library entries (same game, different folder/dev-branch) BEFORE the
             // candidate flip/add paths run — so a twice-added game (e.g. "Code of Princess V3" + "V3 DEV BRANCH")
             // can't materialize as two GUI entries again. Only-if-actual-dupes; non-dupes untouched.
-            bool __earlyDedupRemoved = DeduplicateLibrary(mainWindow);
-            if (__earlyDedupRemoved)
+            bool earlyDedupRemoved = DeduplicateLibrary(mainWindow);
+            if (earlyDedupRemoved)
             {
                 // The early dedup is saved at once, so the removals persist even if a later step
                 // of this pass returns early or throws.
@@ -117,8 +117,8 @@ public partial class App : Application
             // caller is reused.
             if (forceRescan) await scanner.RescanAsync(); else await scanner.EnsureScannedAsync();
             var candidates = scanner.Candidates;
-            int __n = candidates?.Count ?? 0;
-            EvmeRen.Helpers.Diagnostics.SessionLifecycleLogger.RecordBreadcrumb("foldin: scan done, candidates=" + __n);
+            int candidateCount = candidates?.Count ?? 0;
+            EvmeRen.Helpers.Diagnostics.SessionLifecycleLogger.RecordBreadcrumb("foldin: scan done, candidates=" + candidateCount);
             if (candidates == null || candidates.Count == 0)
             {
                 return addedCount;
@@ -275,9 +275,9 @@ public partial class App : Application
                     }
 
                     // Generate the required cover/hero art up front, before the game is added.
-                    bool __artOk = false;
-                    try { __artOk = EvmeRen.Services.Platform.GeneratedGameArtService.EnsureRequiredArt(outcome.Game); } catch { }
-                    if (!__artOk) EvmeRen.Helpers.Diagnostics.SessionLifecycleLogger.RecordBreadcrumb($"foldin: art incomplete after generation '{outcome.Game.Name}'");
+                    bool artOk = false;
+                    try { artOk = EvmeRen.Services.Platform.GeneratedGameArtService.EnsureRequiredArt(outcome.Game); } catch { }
+                    if (!artOk) EvmeRen.Helpers.Diagnostics.SessionLifecycleLogger.RecordBreadcrumb($"foldin: art incomplete after generation '{outcome.Game.Name}'");
 
                     // Art failure does not block the add. The game is added even when
                     // EnsureRequiredArt returns false or throws.
@@ -303,8 +303,8 @@ public partial class App : Application
 
             // Post-pass de-dup: a flipped INSTALL can expose a duplicate game entry, so RE-RUN the
             // de-dup AFTER the flip pass using the SAME DeduplicateLibrary path as the early pass.
-            bool __finalDedupRemoved = DeduplicateLibrary(mainWindow);
-            if (__finalDedupRemoved) anyFlipChanged = true;
+            bool finalDedupRemoved = DeduplicateLibrary(mainWindow);
+            if (finalDedupRemoved) anyFlipChanged = true;
 
             // One save + list refresh for the whole pass (flips / de-dup). Added games already batch-saved above.
             if (anyFlipChanged || addedCount > 0)
@@ -320,10 +320,10 @@ public partial class App : Application
             // candidates this pass saw.
             try
             {
-                EvmeRen.Services.Platform.InstallStateWatcher __isw = Services.GetService<EvmeRen.Services.Platform.InstallStateWatcher>();
+                EvmeRen.Services.Platform.InstallStateWatcher installStateWatcher = Services.GetService<EvmeRen.Services.Platform.InstallStateWatcher>();
                 // Runs after the save, so reconciliation reads the library that was just
                 // persisted.
-                if (__isw != null) await __isw.ReconcileAllAsync();
+                if (installStateWatcher != null) await installStateWatcher.ReconcileAllAsync();
             }
             catch { }
             return addedCount;
