@@ -193,11 +193,11 @@ namespace EvmeRen.Services.GameAdding
             // Counts providers per platform. Two accounts on one platform means ids already in the
             // library may belong to the other account, so the provider is not told to skip them.
             var providerCountByPlatform = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-            foreach (var __p in providers)
+            foreach (var provider in providers)
             {
-                if (__p == null || string.IsNullOrWhiteSpace(__p.PlatformName)) continue;
-                providerCountByPlatform.TryGetValue(__p.PlatformName, out var __c);
-                providerCountByPlatform[__p.PlatformName] = __c + 1;
+                if (provider == null || string.IsNullOrWhiteSpace(provider.PlatformName)) continue;
+                providerCountByPlatform.TryGetValue(provider.PlatformName, out var count);
+                providerCountByPlatform[provider.PlatformName] = count + 1;
             }
             log?.Invoke("seed policy: " + string.Join(", ", providerCountByPlatform.Select(kv =>
                 kv.Key + "=" + kv.Value + (kv.Value > 1 ? " provider(s) -> UNSEEDED (multi-account merge)" : " provider -> seeded (skips known games)"))));
@@ -214,7 +214,7 @@ namespace EvmeRen.Services.GameAdding
                     bool platformHasMultipleAccounts = false;
                     try
                     {
-                        platformHasMultipleAccounts = providerCountByPlatform.TryGetValue(provider.PlatformName, out var __providerCount) && __providerCount > 1;
+                        platformHasMultipleAccounts = providerCountByPlatform.TryGetValue(provider.PlatformName, out var providerCount) && providerCount > 1;
                     }
                     catch { }
 
