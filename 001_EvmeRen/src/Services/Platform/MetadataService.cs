@@ -200,9 +200,9 @@ public class MetadataService
                 var resultsStart = response.IndexOf("[");
                 if (resultsStart >= 0)
                 {
-                    string? __resolvedDescription = null;
-                    string? __resolvedGenre = null;
-                    string? __resolvedCoverUrl = null;
+                    string? resolvedDescription = null;
+                    string? resolvedGenre = null;
+                    string? resolvedCoverUrl = null;
                     var descStart = response.IndexOf("\"summary\":\"", resultsStart);
                     if (descStart >= 0)
                     {
@@ -220,7 +220,7 @@ public class MetadataService
                             gameData.Notes = description;
                             gameData.LongDescription = description;
                             gameData.BlurbDescription = description;
-                            __resolvedDescription = description;
+                            resolvedDescription = description;
                         }
                     }
 
@@ -236,7 +236,7 @@ public class MetadataService
                             {
                                 var genre = response.Substring(genreStart, genreEnd - genreStart);
                                 gameData.Genre = genre;
-                                __resolvedGenre = gameData.Genre;
+                                resolvedGenre = gameData.Genre;
                             }
                         }
                     }
@@ -301,7 +301,7 @@ public class MetadataService
                                 var coverUrl = response.Substring(coverStart, coverEnd - coverStart)
                                                       .Replace("//", "https://")
                                                       .Replace("t_thumb", "t_cover_big");
-                                __resolvedCoverUrl = coverUrl;
+                                resolvedCoverUrl = coverUrl;
 
                                 var savedPath = await FetchAndSaveImageAsync(coverUrl, gameData.Name, "cover", "jpg");
                                 if (!string.IsNullOrEmpty(savedPath))
@@ -318,7 +318,7 @@ public class MetadataService
 
                     // Contribute whatever IGDB returned (fire-and-forget), so the next user querying
                     // the same game gets a catalog hit.
-                    _ = TryContributeCatalogMetadataAsync(gameData, __resolvedDescription, __resolvedGenre, __resolvedCoverUrl);
+                    _ = TryContributeCatalogMetadataAsync(gameData, resolvedDescription, resolvedGenre, resolvedCoverUrl);
                 }
             }
         }
