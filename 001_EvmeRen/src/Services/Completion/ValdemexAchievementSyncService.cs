@@ -239,7 +239,7 @@ namespace EvmeRen.Services.Completion
 
                     // An app id that is not a number gives a null product id, and the fetch is
                     // made with the space id alone.
-                    int? productId = int.TryParse(game.AppId, out var __pid) ? (int?)__pid : null;
+                    int? productId = int.TryParse(game.AppId, out var parsedProductId) ? (int?)parsedProductId : null;
                     var ach = await ValdemexAchievementFetcher.FetchAsync(ticket, sessionId, game.ValdemexSpaceId, productId)
                         .ConfigureAwait(false);
                     // The pause comes after each real call only; skipped games add no delay. With
