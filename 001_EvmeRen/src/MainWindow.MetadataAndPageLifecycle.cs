@@ -222,8 +222,8 @@ namespace EvmeRen
                 try { TriggerAllPlatformSyncsNow(); } catch { }
                 try
                 {
-                    var gogDeep = App.Services.GetService<Services.Platform.InstallStateWatcher>();
-                    if (gogDeep != null) await gogDeep.DeepReconcileAsync();
+                    var installStateWatcher = App.Services.GetService<Services.Platform.InstallStateWatcher>();
+                    if (installStateWatcher != null) await installStateWatcher.DeepReconcileAsync();
                 }
                 catch { }
                 ReportRefreshStage(4, 1d);
