@@ -52,6 +52,9 @@ namespace EvmeRen.Controls
             {
                 // The storyboard is read once and reused, so reloading keeps the same instance.
                 if (_drift is null) _drift = Resources["DriftStoryboard"] as Storyboard;
+                // Begun controllable on this control, so UpdateAnimationState can pause and
+                // resume it; Unloaded stops it and the next load begins it again.
+                if (_drift is not null && !_started) { _drift.Begin(this, true); _started = true; }
             }
             catch { }
 
