@@ -258,16 +258,16 @@ namespace EvmeRen.ViewModels.Dialogs
                 }
                 else
                 {
-                    // Setting ErrorText directly skips RaiseCanAdd, so the message stays until the
-                    // next field edit.
-                    ErrorText = LocalizationManager.Tr("A game with this name is already in your library. Try a different name.");
+                    // Set after IsBusy, whose RaiseCanAdd clears any error; setting ErrorText directly
+                    // skips RaiseCanAdd, so the message stays until the next field edit.
                     IsBusy = false;
+                    ErrorText = LocalizationManager.Tr("A game with this name is already in your library. Try a different name.");
                 }
             }
             catch
             {
-                ErrorText = LocalizationManager.Tr("Something went wrong adding this game. Please try again.");
                 IsBusy = false;
+                ErrorText = LocalizationManager.Tr("Something went wrong adding this game. Please try again.");
             }
         }
 
