@@ -16,6 +16,8 @@ namespace EvmeRen.ViewModels
     {
         private readonly string _featureId;
         private bool _dontShowAgain;
+        // The catalogue that the live refresh fetched; null until it lands, so tiles show fallback prices.
+        private List<Models.StoreItem>? _liveCatalog;
 
         public FeatureSpotlightViewModel(string featureId)
         {
@@ -64,11 +66,12 @@ namespace EvmeRen.ViewModels
                     // The payout depends only on the tier, so every artifact of one tier shows the
                     // same payback.
                     var payout = ArtifactRewardTable.For(artifact.Tier);
+                    var live = _liveCatalog?.Find(i => i.Id == artifact.StoreItemId);
                     tiles.Add(new SpotlightStoreTile(
                         artifact.StoreItemId,
                         artifact.Name,
                         ArtifactRewardTable.DisplayName(artifact.Tier),
-                        $"{artifact.FallbackPrice:N0}{crSuffix}",
+                        $"{(live != null ? live.PriceCredits : artifact.FallbackPrice):N0}{crSuffix}",
                         string.Format(LocalizationManager.Instance["Pays back {0}"], $"{payout.Cr:N0}{crSuffix}"),
                         AccentFor(artifact.Tier),
                         BorderFor(artifact.Tier),
@@ -150,9 +153,8 @@ namespace EvmeRen.ViewModels
                 // A missing service container or store service skips the catalogue refresh;
                 // ownership is still refreshed.
                 var store = App.Services?.GetService<StoreInventoryService>();
-                // The result is discarded; StoreTiles reads the catalogue again when it is
-                // re-raised.
-                if (store != null) await store.GetCatalogAsync();
+                // Kept for StoreTiles, which prices each tile from it when it is re-raised.
+                if (store != null) _liveCatalog = await store.GetCatalogAsync();
             }
             catch { }
 
