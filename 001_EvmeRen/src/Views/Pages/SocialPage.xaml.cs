@@ -14,10 +14,12 @@ namespace EvmeRen.Views.Pages
     public partial class SocialPage : UserControl
     {
         /// <summary>
-        /// Stays null when any of the four social services cannot be resolved; every handler below
-        /// then does nothing.
+        /// Stays null when any of the four social services cannot be resolved, and is null while the
+        /// page is unloaded; every handler below then does nothing.
         /// </summary>
         private SocialPageViewModel? _viewModel;
+        // Builds a fresh view model on the same services when an unloaded page is loaded again.
+        private Func<SocialPageViewModel>? _newViewModel;
         private System.Windows.Threading.DispatcherTimer? _ageTimer;
         private bool _stickToBottom = true;
 
@@ -33,7 +35,8 @@ namespace EvmeRen.Views.Pages
 
             if (friendService != null && presenceService != null && messagingService != null && apiClient != null)
             {
-                _viewModel = new SocialPageViewModel(friendService, presenceService, messagingService, apiClient);
+                _newViewModel = () => new SocialPageViewModel(friendService, presenceService, messagingService, apiClient);
+                _viewModel = _newViewModel();
                 DataContext = _viewModel;
                 _viewModel.ViewAllBoardsRequested += OnViewAllBoardsRequested;
             }
@@ -126,6 +129,14 @@ namespace EvmeRen.Views.Pages
 
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
+            // Unloaded disposed the last view model, so a page that is loaded again gets a new one.
+            if (_viewModel == null && _newViewModel != null)
+            {
+                _viewModel = _newViewModel();
+                DataContext = _viewModel;
+                _viewModel.ViewAllBoardsRequested += OnViewAllBoardsRequested;
+            }
+
             if (_viewModel == null)
             {
                 return;
@@ -168,6 +179,7 @@ namespace EvmeRen.Views.Pages
             // page.
             _viewModel.ViewAllBoardsRequested -= OnViewAllBoardsRequested;
             _viewModel.Dispose();
+            _viewModel = null;
         }
 
         /// <summary>
