@@ -66,7 +66,8 @@ namespace EvmeRen.ViewModels.Pages
             InitQuestHint();
             // Ownership changes can be raised off the UI thread, so the armory refresh is queued
             // onto the dispatcher.
-            ArtifactOwnershipService.Instance.OwnershipChanged += (_, _) => _ui.BeginInvoke(new Action(RefreshArmoryFromServer));
+            _ownershipChangedHandler = (_, _) => _ui.BeginInvoke(new Action(RefreshArmoryFromServer));
+            ArtifactOwnershipService.Instance.OwnershipChanged += _ownershipChangedHandler;
 
             EvmeRen.Helpers.Localization.LanguageChangeListener.Attach(this, () =>
             {
@@ -272,8 +273,9 @@ namespace EvmeRen.ViewModels.Pages
             ReloadPermanentChallengesAsync();
 
             var challengeService = App.Services?.GetService<ChallengeService>();
-            // This lambda is never removed, so the service keeps this view model reachable.
-            if (challengeService != null) challengeService.ProgressChanged += () => LoadChallengesAsync();
+            // The handler is kept in a field so Dispose can remove it.
+            _challengeProgressChangedHandler = () => LoadChallengesAsync();
+            if (challengeService != null) challengeService.ProgressChanged += _challengeProgressChangedHandler;
 
             SubscribePermanentChallengeProgress();
 
@@ -282,9 +284,10 @@ namespace EvmeRen.ViewModels.Pages
                 var mainWin = System.Windows.Application.Current?.MainWindow as MainWindow;
                 if (mainWin?.ViewModel?.CareerStats != null)
                 {
-                    // The main window's career stats update the live counters. This handler is an
-                    // anonymous lambda, so it can never be unsubscribed.
-                    mainWin.ViewModel.CareerStats.PropertyChanged += (s, e) =>
+                    // The main window's career stats update the live counters. The handler and
+                    // the stats object are kept so Dispose can unsubscribe it.
+                    _careerStatsForLive = mainWin.ViewModel.CareerStats;
+                    _careerStatsChangedHandler = (s, e) =>
                     {
                         if (e.PropertyName == "TimeSpentInAppSeconds")
                         {
@@ -302,6 +305,7 @@ namespace EvmeRen.ViewModels.Pages
                             });
                         }
                     };
+                    _careerStatsForLive.PropertyChanged += _careerStatsChangedHandler;
                 }
             }
             catch

@@ -26,6 +26,9 @@ public sealed partial class CareerProfilePageViewModel
         try { if (_raServiceForCard != null && _raSessionChangedHandler != null) _raServiceForCard.SessionChanged -= _raSessionChangedHandler; } catch { }
         try { if (_accountAvatarChangedHandler != null) EvmeRen.Helpers.Imaging.EvmeRenAccountAvatar.Changed -= _accountAvatarChangedHandler; } catch { }
         try { if (_playtimeServiceForStats != null && _playtimeUpdatedHandler != null) _playtimeServiceForStats.PlaytimeUpdated -= _playtimeUpdatedHandler; } catch { }
+        try { if (_ownershipChangedHandler != null) EvmeRen.Services.Career.ArtifactOwnershipService.Instance.OwnershipChanged -= _ownershipChangedHandler; } catch { }
+        try { var challenges = App.Services?.GetService<EvmeRen.Services.Career.ChallengeService>(); if (challenges != null && _challengeProgressChangedHandler != null) challenges.ProgressChanged -= _challengeProgressChangedHandler; } catch { }
+        try { if (_careerStatsForLive != null && _careerStatsChangedHandler != null) _careerStatsForLive.PropertyChanged -= _careerStatsChangedHandler; } catch { }
         try
         {
             if (_questHintSubscribed)

@@ -169,6 +169,10 @@ public sealed partial class CareerProfilePageViewModel
     private EvmeRen.Services.Career.GamePlaytimeService? _playtimeServiceForStats;
     private EventHandler<GamePlaytimeRecord>? _playtimeUpdatedHandler;
     private Action? _permanentProgressChangedHandler;
+    private Action? _challengeProgressChangedHandler;
+    private EventHandler? _ownershipChangedHandler;
+    private CareerStats? _careerStatsForLive;
+    private System.ComponentModel.PropertyChangedEventHandler? _careerStatsChangedHandler;
 
     public string AchievementFilter
     {
