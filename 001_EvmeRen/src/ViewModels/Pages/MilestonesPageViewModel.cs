@@ -93,20 +93,6 @@ public sealed class MilestonesPageViewModel : INotifyPropertyChanged
                 try { await playtime.LoadAsync(); } catch { }
             }
 
-            int playtimeUnlocked = 0;
-            var engine = App.Services?.GetService<AchievementEngine>();
-            if (engine != null)
-            {
-                try
-                {
-                    var cp = await engine.GetCategoryProgress();
-                    // Only Item2 of the "Playtime" category entry is read, and every card gets
-                    // this same value.
-                    if (cp != null && cp.TryGetValue("Playtime", out var pr)) playtimeUnlocked = pr.Item2;
-                }
-                catch { }
-            }
-
             var games = SnapshotGames();
             var cards = new List<GameMilestoneCard>();
             foreach (var g in games)
@@ -121,7 +107,7 @@ public sealed class MilestonesPageViewModel : INotifyPropertyChanged
                     GameId = id,
                     Name = g.Name ?? string.Empty,
                     Platform = g.Platform ?? string.Empty,
-                    AchievementsUnlockedForGame = playtimeUnlocked
+                    AchievementsUnlockedForGame = g.UnlockedAchievements
                 };
                 // Record present -> its real counters. No record = no in-app sessions yet -> library playtime.
                 // The cover comes from the row thumbnail cache, like My Games/Recent.
