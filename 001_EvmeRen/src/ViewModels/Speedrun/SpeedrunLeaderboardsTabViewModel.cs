@@ -44,6 +44,7 @@ public sealed class SpeedrunLeaderboardsTabViewModel : INotifyPropertyChanged
 
     private bool _isLoading;
     private bool _suppressReload;
+    private int _reloadGeneration;
 
     public SpeedrunLeaderboardsTabViewModel()
     {
@@ -242,6 +243,7 @@ public sealed class SpeedrunLeaderboardsTabViewModel : INotifyPropertyChanged
 
     private async Task ReloadAsync()
     {
+        var generation = ++_reloadGeneration;
         Rows.Clear();
         SetYourRank(null, null);
         OnPropertyChanged(nameof(HasRows));
@@ -270,6 +272,8 @@ public sealed class SpeedrunLeaderboardsTabViewModel : INotifyPropertyChanged
                 snap = await _client.FetchSpeedrunRunnerBoardAsync(metric, scopeKind, scopeValue, 50).ConfigureAwait(true);
             }
 
+            // A later reload (board or scope changed meanwhile) owns the rows now.
+            if (generation != _reloadGeneration) return;
             foreach (var r in snap.Top) Rows.Add(r);
             if (snap.YourRank is not null) SetYourRank(snap.YourRank.Value, snap.YourValueDisplay);
         }
@@ -279,7 +283,7 @@ public sealed class SpeedrunLeaderboardsTabViewModel : INotifyPropertyChanged
         }
         finally
         {
-            IsLoading = false;
+            if (generation == _reloadGeneration) IsLoading = false;
             OnPropertyChanged(nameof(HasRows));
             OnPropertyChanged(nameof(HasNoRows));
         }
