@@ -2070,7 +2070,7 @@ namespace EvmeRen.Controls.Pulse
         private void RegisterKnownVideoKind(PulseGameVideo video, bool makeActive)
         {
             EnsureVideoTypeButtonsBuilt();
-            if (!_knownVideoKinds.ContainsKey(video.Kind))
+            if (makeActive || !_knownVideoKinds.ContainsKey(video.Kind))
                 _knownVideoKinds[video.Kind] = video;
             if (_videoTypeButtons.TryGetValue(video.Kind, out Button button))
             {
