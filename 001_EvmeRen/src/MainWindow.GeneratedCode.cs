@@ -887,10 +887,12 @@ public partial class MainWindow : Window
         DpiChanged += Window_DpiChanged;
         LocationChanged += MainWindow_LocationChanged;
 
-        var toggleFullscreenBinding = new CommandBinding();
+        Resources["ToggleFullscreenCommand"] = new RoutedUICommand("Toggle fullscreen", "ToggleFullscreenCommand", typeof(MainWindow));
+        Resources["OpenHelpCommand"] = new RoutedUICommand("Help", "OpenHelpCommand", typeof(MainWindow));
+        var toggleFullscreenBinding = new CommandBinding((ICommand)Resources["ToggleFullscreenCommand"]);
         toggleFullscreenBinding.Executed += ToggleFullscreen_Executed;
         CommandBindings.Add(toggleFullscreenBinding);
-        var openHelpBinding = new CommandBinding();
+        var openHelpBinding = new CommandBinding((ICommand)Resources["OpenHelpCommand"]);
         openHelpBinding.Executed += OpenHelp_Executed;
         CommandBindings.Add(openHelpBinding);
 
