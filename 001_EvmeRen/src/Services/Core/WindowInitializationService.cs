@@ -1007,6 +1007,9 @@ namespace EvmeRen.Services.Core
                                     mainWindow.ShowNotificationText(
                                         EvmeRen.Helpers.Localization.LocalizationManager.Tr("Steam resume is handled automatically on the next add — please re-add your Steam library if games are missing."),
                                         false);
+                                    mainWindow.ViewModel.IsAddingGames = false;
+                                    mainWindow.ViewModel.SearchPlaceholderText = null;
+                                    mainWindow.UpdateSearchPlaceholders();
                                 }
                                 else if (platform == EvmeRen.Services.GameAdding.ResumePlatform.GOG && !string.IsNullOrEmpty(state.AccessToken))
                                 {
@@ -1106,13 +1109,12 @@ namespace EvmeRen.Services.Core
                                             new List<long> { ownedGameId },
                                             state.AccessToken, state.UserId,
                                             null,
-                                            forceInstalled: true,
+                                            forceInstalled: false,
                                             suppressResults: true);
 
                                         gamesAdded += addedOwned;
                                         // Games added from the owned list are counted as not
-                                        // installed for the results window, even though they are
-                                        // added with forceInstalled set.
+                                        // installed for the results window.
                                         gamesNotInstalled += addedOwned;
                                         state.AddedCount = gamesAdded;
                                         state.InstalledCount = gamesInstalled;
@@ -1158,12 +1160,18 @@ namespace EvmeRen.Services.Core
                                     EvmeRen.Services.GameAdding.GameAddingResumeService.ClearState(EvmeRen.Services.GameAdding.ResumePlatform.GOG);
                                     mainWindow.ShowNotificationText(
                                         EvmeRen.Helpers.Localization.LocalizationManager.Tr("GOG resume failed — please re-add your GOG library."), false);
+                                    mainWindow.ViewModel.IsAddingGames = false;
+                                    mainWindow.ViewModel.SearchPlaceholderText = null;
+                                    mainWindow.UpdateSearchPlaceholders();
                                 }
                                 else if (platform == EvmeRen.Services.GameAdding.ResumePlatform.Epic)
                                 {
                                     EvmeRen.Services.GameAdding.GameAddingResumeService.ClearState(EvmeRen.Services.GameAdding.ResumePlatform.Epic);
                                     mainWindow.ShowNotificationText(
                                         EvmeRen.Helpers.Localization.LocalizationManager.Tr("Epic Games resume failed — please re-add your Epic library."), false);
+                                    mainWindow.ViewModel.IsAddingGames = false;
+                                    mainWindow.ViewModel.SearchPlaceholderText = null;
+                                    mainWindow.UpdateSearchPlaceholders();
                                 }
                             }
                             catch (Exception ex)
