@@ -68,4 +68,18 @@ public class WalletTests
         Assert.Empty(await ledger.LoadAsync());
         Assert.True(secure.TamperDetected);
     }
+
+    [Fact]
+    public async Task A_ledger_file_that_cannot_be_read_for_a_moment_keeps_its_entries()
+    {
+        using var data = new TempDataFolder();
+        var ledger = new PointsHistoryService(new SecureFileService());
+        await ledger.AddEntryAsync(new PointsHistory { Amount = 10, Type = "Wallet" });
+        await ledger.AddEntryAsync(new PointsHistory { Amount = 20, Type = "Wallet" });
+        // Held open by another reader: the entry added meanwhile must not replace the file.
+        using (File.Open(data.DataPath("PH7XR.sysdat"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            await ledger.AddEntryAsync(new PointsHistory { Amount = 30, Type = "Wallet" });
+
+        Assert.Equal(new[] { 10, 20 }, (await ledger.LoadAsync()).Select(h => h.Amount).OrderBy(a => a));
+    }
 }

@@ -50,8 +50,11 @@ namespace EvmeRen.Services.Economy
             await _saveLock.WaitAsync();
             try
             {
-                // If the load fails, this writes a one-entry list, replacing the file's contents.
-                var history = await LoadAsync();
+                // A file that is there but could not be read (held open elsewhere, for example) is
+                // left as it is: writing now would replace every entry it holds with this one.
+                var read = await _secureFileService.ReadSecure<PointsHistoryData>(_historyPath);
+                if (read == null && _secureFileService.CouldNotRead(_historyPath)) return;
+                var history = read?.History ?? new List<PointsHistory>();
                 history.Add(entry);
                 
                 // Keep only the latest 1000 entries
