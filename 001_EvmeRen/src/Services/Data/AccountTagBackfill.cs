@@ -94,7 +94,8 @@ namespace EvmeRen.Services.Data
         /// <summary>
         /// Fills the account id, <paramref name="username"/>, <paramref name="avatar"/> and
         /// the country / member-since fields on every library game of the platform where
-        /// they are still empty. Returns the number of rows changed.
+        /// they are still empty; the username only on rows that carry the linked id. Returns
+        /// the number of rows changed.
         /// </summary>
         private static int Stamp(IEnumerable<GameData>[] collections, string platform, string id,
             Action<GameData, string>? writeId, string username, string avatar,
@@ -118,7 +119,11 @@ namespace EvmeRen.Services.Data
                     // left for ReconcileSplitIds to judge.
                     if (writeId != null && id.Length > 0 && string.IsNullOrWhiteSpace(ReadId(g, platform)))
                     { writeId(g, id); dirty = true; }
-                    if (username.Length > 0 && string.IsNullOrWhiteSpace(g.PlatformUsername))
+                    // The name goes only on rows that carry the linked id (or, with no id to
+                    // write, on any row): ReconcileSplitIds reads a row's name as proof of whose
+                    // row it is, so a row under another id keeps its empty name.
+                    if (username.Length > 0 && string.IsNullOrWhiteSpace(g.PlatformUsername)
+                        && (writeId == null || id.Length == 0 || string.Equals(ReadId(g, platform).Trim(), id, StringComparison.OrdinalIgnoreCase)))
                     { g.PlatformUsername = username; dirty = true; }
                     if (avatar.Length > 0 && string.IsNullOrWhiteSpace(g.PlatformAvatar))
                     { g.PlatformAvatar = avatar; dirty = true; }
