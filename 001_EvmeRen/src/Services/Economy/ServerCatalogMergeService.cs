@@ -45,17 +45,17 @@ public class ServerCatalogMergeService
         foreach (var serverItem in serverItems)
         {
             serverKeys.Add(serverItem.Key);
-            // An unmapped server key is used directly as the item id. It is not added to
-            // processedLocalIds, so a local item with that same id still gets a sold-out copy.
+            // An unmapped server key is used directly as the item id.
             string localId = serverItem.Key;
 
             if (_keyMap.TryToLocalId(serverItem.Key, out var mappedId))
             {
                 localId = mappedId;
-                // Only mapped ids are recorded here. The second loop treats every unrecorded local
-                // id as missing from the server.
-                processedLocalIds.Add(localId);
             }
+            // Every id is recorded, mapped or not, so a local item with that same id gets no
+            // sold-out copy beside the server's. The second loop treats every unrecorded local id
+            // as missing from the server.
+            processedLocalIds.Add(localId);
 
             var category = MapCategory(serverItem.Category);
             
@@ -106,7 +106,7 @@ public class ServerCatalogMergeService
         // Now, iterate over LOCAL_MASTER and add any items that weren't returned by the server as explicitly sold-out placeholders
         foreach (var localItem in localMaster)
         {
-            // Each local item not matched by a mapped server key is copied with SoldOut forced to
+            // Each local item not matched by a server item is copied with SoldOut forced to
             // true and ComingSoon forced to false. The nag paywall is turned off and its interval
             // reset to 300.
             if (!processedLocalIds.Contains(localItem.Id))
