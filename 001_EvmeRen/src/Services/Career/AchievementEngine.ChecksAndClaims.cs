@@ -580,8 +580,6 @@ namespace EvmeRen.Services.Career
                 // id, the claim is still recorded below without paying again.
                 if (!_achievementData.PointsAwarded.ContainsKey(achievementId))
                 {
-                    _achievementData.PointsAwarded[achievementId] = DateTime.UtcNow;
-
                     // Claim the reward through the PointsGatekeeperService when it is
                     // wired (see AwardAchievementClaimAsync). If no gatekeeper is wired,
                     // fall back to a direct server claim so a claim never no-ops.
@@ -620,6 +618,9 @@ namespace EvmeRen.Services.Career
                             }
                         }
                     }
+
+                    // Marked paid only once the reward was applied, so a refused claim stays payable.
+                    _achievementData.PointsAwarded[achievementId] = DateTime.UtcNow;
 
                     if (_pointsHistoryService != null)
                     {
