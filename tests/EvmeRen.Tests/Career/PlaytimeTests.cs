@@ -68,4 +68,20 @@ public class PlaytimeTests
         Assert.Empty(service.GetAllRecords());
         Assert.Empty(service.GetAllSessions());
     }
+
+    [Fact]
+    public async Task A_reward_file_that_cannot_be_read_is_kept_and_the_call_stops()
+    {
+        using var data = new TempDataFolder();
+        var service = new PlaytimeRewardService(new SecureFileService());
+        await service.SaveAsync(new PlaytimeRewardData { LifetimeMinutesByGame = { ["g1"] = 600 } });
+
+        // Another handle holds the file, so the read fails for a moment.
+        using (new FileStream(data.DataPath("PT7VK.sysdat"), FileMode.Open, FileAccess.Read, FileShare.None))
+            await Assert.ThrowsAsync<IOException>(() => service.StartSessionAsync("g2"));
+
+        var loaded = await service.LoadAsync();
+        Assert.Equal(600, loaded.LifetimeMinutesByGame["g1"]);
+        Assert.Empty(loaded.OpenSessions);
+    }
 }

@@ -284,11 +284,14 @@ public class PlaytimeRewardService
         try
         {
             var data = await _secureFileService.ReadSecure<PlaytimeRewardData>(_dataPath);
+            // A file that is there but could not be read (locked) stops the call without saving.
+            if (data == null && _secureFileService.CouldNotRead(_dataPath))
+                throw new IOException("Playtime data could not be read: " + _dataPath);
             return data ?? new PlaytimeRewardData();
         }
-        catch (Exception)
+        catch (Exception ex) when (ex is not IOException)
         {
-            // Any read failure starts from empty data, which resets lifetime totals on the next
+            // Any other failure starts from empty data, which resets lifetime totals on the next
             // save.
             return new PlaytimeRewardData();
         }
