@@ -84,4 +84,15 @@ public class PlaytimeTests
         Assert.Equal(600, loaded.LifetimeMinutesByGame["g1"]);
         Assert.Empty(loaded.OpenSessions);
     }
+
+    [Fact]
+    public async Task Sessions_started_at_the_same_time_are_all_kept()
+    {
+        using var data = new TempDataFolder();
+        var service = new PlaytimeRewardService(new SecureFileService());
+
+        await Task.WhenAll(Enumerable.Range(0, 8).Select(i => service.StartSessionAsync("g" + i)));
+
+        Assert.Equal(8, (await service.LoadAsync()).OpenSessions.Count);
+    }
 }

@@ -40,6 +40,8 @@ public class PlaytimeRewardService
     private readonly SecureFileService _secureFileService;
     private string _dataPath => Path.Combine(SettingsService.GetDataFolderPath(), "PT7VK.sysdat");
     private readonly SemaphoreSlim _saveLock = new(1, 1);
+    /// <summary>Held by each update from its load to its last save, so concurrent updates run one after another.</summary>
+    private readonly SemaphoreSlim _updateLock = new(1, 1);
 
     private const int MinSessionMinutesForStartAward = 5;
     private const int MinutesPerHourTick = 60;
@@ -63,9 +65,17 @@ public class PlaytimeRewardService
 
     public async Task StartSessionAsync(string gameId)
     {
-        var data = await LoadAsync();
-        data.OpenSessions[gameId] = DateTime.UtcNow;
-        await SaveAsync(data);
+        await _updateLock.WaitAsync();
+        try
+        {
+            var data = await LoadAsync();
+            data.OpenSessions[gameId] = DateTime.UtcNow;
+            await SaveAsync(data);
+        }
+        finally
+        {
+            _updateLock.Release();
+        }
     }
 
     /// <summary>
@@ -81,95 +91,111 @@ public class PlaytimeRewardService
 
     public async Task EndSessionAsync(string gameId)
     {
-        var data = await LoadAsync();
-        // An end without a recorded start is treated as not real and fires no event.
-        DateTime? startedUtc = data.OpenSessions.TryGetValue(gameId, out var startTs) ? startTs : null;
-        data.OpenSessions.Remove(gameId);
-        await SaveAsync(data);
+        await _updateLock.WaitAsync();
+        try
+        {
+            var data = await LoadAsync();
+            // An end without a recorded start is treated as not real and fires no event.
+            DateTime? startedUtc = data.OpenSessions.TryGetValue(gameId, out var startTs) ? startTs : null;
+            data.OpenSessions.Remove(gameId);
+            await SaveAsync(data);
 
-        // Sessions shorter than 5 minutes by wall clock end quietly without GamePlaySessionEnded.
-        bool sessionWasReal = startedUtc is { } ts && (DateTime.UtcNow - ts).TotalMinutes >= MinSessionMinutesForStartAward;
+            // Sessions shorter than 5 minutes by wall clock end quietly without GamePlaySessionEnded.
+            bool sessionWasReal = startedUtc is { } ts && (DateTime.UtcNow - ts).TotalMinutes >= MinSessionMinutesForStartAward;
 
-        var tracker = App.Services.GetService<ActivityTracker>();
-        if (tracker != null && sessionWasReal)
-            await tracker.Track(ActivityType.GamePlaySessionEnded, gameId);
+            var tracker = App.Services.GetService<ActivityTracker>();
+            if (tracker != null && sessionWasReal)
+                await tracker.Track(ActivityType.GamePlaySessionEnded, gameId);
+        }
+        finally
+        {
+            _updateLock.Release();
+        }
     }
 
     public async Task AccumulatePlaytimeAsync(string gameId, int minutes, string? displayName = null)
     {
         if (minutes <= 0 || string.IsNullOrEmpty(gameId)) return;
 
-        var data = await LoadAsync();
-        var today = DateTime.UtcNow.Date.ToString("yyyy-MM-dd");
-        // The day rolls over on the UTC date, resetting all daily counters together.
-        if (data.TodayDate != today)
+        await _updateLock.WaitAsync();
+        try
         {
-            data.TodayDate = today;
-            data.MinutesPlayedToday = 0;
-            data.HoursTickedToday = 0;
-            data.ActiveMinutesPlayedToday = 0;
-            data.ActiveHoursTickedToday = 0;
-            data.ActiveChunksTickedToday = 0;
-            data.ActiveChunks10TickedToday = 0;
-        }
-
-        long previousLifetime = data.LifetimeMinutesByGame.GetValueOrDefault(gameId, 0);
-        long newLifetime = previousLifetime + minutes;
-        data.LifetimeMinutesByGame[gameId] = newLifetime;
-        data.MinutesPlayedToday += minutes;
-
-        // Ticks owed are whole hours today minus hours already ticked, e.g. 130 minutes with 1
-        // ticked owes 1.
-        int owedTicks = (int)(data.MinutesPlayedToday / MinutesPerHourTick) - data.HoursTickedToday;
-        if (owedTicks < 0) owedTicks = 0;
-
-        long prevHours = previousLifetime / MinutesPerHourTick;
-        long newHours = newLifetime / MinutesPerHourTick;
-        var crossedTiers = new List<int>();
-        foreach (var tier in LifetimePlaytimeMilestoneHours)
-        {
-            // Every tier crossed by one large accrual fires, e.g. 0 to 720 minutes crosses 1h and
-            // 10h.
-            if (prevHours < tier && newHours >= tier) crossedTiers.Add(tier);
-        }
-
-        // Saved before awards are tracked; HoursTickedToday is updated only after tracking, below.
-        await SaveAsync(data);
-
-        var tracker = App.Services.GetService<ActivityTracker>();
-        if (tracker != null)
-        {
-            for (int i = 0; i < owedTicks; i++)
+            var data = await LoadAsync();
+            var today = DateTime.UtcNow.Date.ToString("yyyy-MM-dd");
+            // The day rolls over on the UTC date, resetting all daily counters together.
+            if (data.TodayDate != today)
             {
-                await tracker.Track(ActivityType.GamePlaytimeTickHour, gameId, playtimeMinutes: MinutesPerHourTick, displayName: displayName);
+                data.TodayDate = today;
+                data.MinutesPlayedToday = 0;
+                data.HoursTickedToday = 0;
+                data.ActiveMinutesPlayedToday = 0;
+                data.ActiveHoursTickedToday = 0;
+                data.ActiveChunksTickedToday = 0;
+                data.ActiveChunks10TickedToday = 0;
             }
 
-            if (previousLifetime < MinutesPerHourTick && newLifetime >= MinutesPerHourTick)
+            long previousLifetime = data.LifetimeMinutesByGame.GetValueOrDefault(gameId, 0);
+            long newLifetime = previousLifetime + minutes;
+            data.LifetimeMinutesByGame[gameId] = newLifetime;
+            data.MinutesPlayedToday += minutes;
+
+            // Ticks owed are whole hours today minus hours already ticked, e.g. 130 minutes with 1
+            // ticked owes 1.
+            int owedTicks = (int)(data.MinutesPlayedToday / MinutesPerHourTick) - data.HoursTickedToday;
+            if (owedTicks < 0) owedTicks = 0;
+
+            long prevHours = previousLifetime / MinutesPerHourTick;
+            long newHours = newLifetime / MinutesPerHourTick;
+            var crossedTiers = new List<int>();
+            foreach (var tier in LifetimePlaytimeMilestoneHours)
             {
-                await tracker.Track(ActivityType.FirstHourPlayedNewGame, gameId, playtimeMinutes: MinutesPerHourTick, displayName: displayName);
+                // Every tier crossed by one large accrual fires, e.g. 0 to 720 minutes crosses 1h and
+                // 10h.
+                if (prevHours < tier && newHours >= tier) crossedTiers.Add(tier);
             }
 
-            foreach (var tier in crossedTiers)
+            // Saved before awards are tracked; HoursTickedToday is updated only after tracking, below.
+            await SaveAsync(data);
+
+            var tracker = App.Services.GetService<ActivityTracker>();
+            if (tracker != null)
             {
-                // The milestone key holds only tier and game, so each tier fires at most once per
-                // game.
-                await tracker.TrackWithIdempotencyAsync(
-                    ActivityType.GamePlaytimeMilestone,
-                    gameId,
-                    idempotencyKey: $"playtime:{tier}:{gameId}",
-                    displayName: displayName);
+                for (int i = 0; i < owedTicks; i++)
+                {
+                    await tracker.Track(ActivityType.GamePlaytimeTickHour, gameId, playtimeMinutes: MinutesPerHourTick, displayName: displayName);
+                }
+
+                if (previousLifetime < MinutesPerHourTick && newLifetime >= MinutesPerHourTick)
+                {
+                    await tracker.Track(ActivityType.FirstHourPlayedNewGame, gameId, playtimeMinutes: MinutesPerHourTick, displayName: displayName);
+                }
+
+                foreach (var tier in crossedTiers)
+                {
+                    // The milestone key holds only tier and game, so each tier fires at most once per
+                    // game.
+                    await tracker.TrackWithIdempotencyAsync(
+                        ActivityType.GamePlaytimeMilestone,
+                        gameId,
+                        idempotencyKey: $"playtime:{tier}:{gameId}",
+                        displayName: displayName);
+                }
+            }
+
+            // Fresh-load+atomic-delta: the snapshot above + a later save could
+            // stomp a concurrent update. Re-load fresh and only mutate when
+            // TodayDate still matches.
+            var fresh = await LoadAsync();
+            // If the UTC day changed meanwhile, the owed ticks are not added to the new day.
+            if (fresh.TodayDate == today)
+            {
+                fresh.HoursTickedToday += owedTicks;
+                await SaveAsync(fresh);
             }
         }
-
-        // Fresh-load+atomic-delta: the snapshot above + a later save could
-        // stomp a concurrent update. Re-load fresh and only mutate when
-        // TodayDate still matches.
-        var fresh = await LoadAsync();
-        // If the UTC day changed meanwhile, the owed ticks are not added to the new day.
-        if (fresh.TodayDate == today)
+        finally
         {
-            fresh.HoursTickedToday += owedTicks;
-            await SaveAsync(fresh);
+            _updateLock.Release();
         }
     }
 
@@ -189,79 +215,87 @@ public class PlaytimeRewardService
         // Provider derived from the internal id's prefix ({provider}:{key}).
         var store = ProviderOf(gameId);
 
-        var data = await LoadAsync();
-        var today = DateTime.UtcNow.Date.ToString("yyyy-MM-dd");
-        if (data.TodayDate != today)
+        await _updateLock.WaitAsync();
+        try
         {
-            data.TodayDate = today;
-            data.MinutesPlayedToday = 0;
-            data.HoursTickedToday = 0;
-            data.ActiveMinutesPlayedToday = 0;
-            data.ActiveHoursTickedToday = 0;
-            data.ActiveChunksTickedToday = 0;
-            data.ActiveChunks10TickedToday = 0;
-        }
-
-        data.ActiveMinutesPlayedToday += activeMinutes;
-
-        // ActiveChunksTickedToday is the count of chunks ALREADY fired today,
-        // so loop i fires the chunk at index (already + i) -- deterministic
-        // chunk identity, no clock dependency.
-        int owedChunks = (int)(data.ActiveMinutesPlayedToday / MinutesPerActiveChunk) - data.ActiveChunksTickedToday;
-        if (owedChunks < 0) owedChunks = 0;
-        int remainingCap = MaxActiveChunksPerDay - data.ActiveChunksTickedToday;
-        if (remainingCap < 0) remainingCap = 0;
-        // At most 48 five-minute chunks per UTC day, i.e. 240 active minutes.
-        if (owedChunks > remainingCap) owedChunks = remainingCap;
-
-        await SaveAsync(data);
-
-        var tracker = App.Services.GetService<ActivityTracker>();
-        if (tracker != null)
-        {
-            for (int i = 0; i < owedChunks; i++)
+            var data = await LoadAsync();
+            var today = DateTime.UtcNow.Date.ToString("yyyy-MM-dd");
+            if (data.TodayDate != today)
             {
-                int chunkIndex = data.ActiveChunksTickedToday + i;
-                await tracker.TrackWithIdempotencyAsync(
-                    ActivityType.GameActivePlayTick5Min,
-                    spoken,
-                    idempotencyKey: $"activeplay5:{gameId}:{today}:{chunkIndex}",
-                    playtimeMinutes: MinutesPerActiveChunk,
-                    platform: store);
+                data.TodayDate = today;
+                data.MinutesPlayedToday = 0;
+                data.HoursTickedToday = 0;
+                data.ActiveMinutesPlayedToday = 0;
+                data.ActiveHoursTickedToday = 0;
+                data.ActiveChunksTickedToday = 0;
+                data.ActiveChunks10TickedToday = 0;
+            }
+
+            data.ActiveMinutesPlayedToday += activeMinutes;
+
+            // ActiveChunksTickedToday is the count of chunks ALREADY fired today,
+            // so loop i fires the chunk at index (already + i) -- deterministic
+            // chunk identity, no clock dependency.
+            int owedChunks = (int)(data.ActiveMinutesPlayedToday / MinutesPerActiveChunk) - data.ActiveChunksTickedToday;
+            if (owedChunks < 0) owedChunks = 0;
+            int remainingCap = MaxActiveChunksPerDay - data.ActiveChunksTickedToday;
+            if (remainingCap < 0) remainingCap = 0;
+            // At most 48 five-minute chunks per UTC day, i.e. 240 active minutes.
+            if (owedChunks > remainingCap) owedChunks = remainingCap;
+
+            await SaveAsync(data);
+
+            var tracker = App.Services.GetService<ActivityTracker>();
+            if (tracker != null)
+            {
+                for (int i = 0; i < owedChunks; i++)
+                {
+                    int chunkIndex = data.ActiveChunksTickedToday + i;
+                    await tracker.TrackWithIdempotencyAsync(
+                        ActivityType.GameActivePlayTick5Min,
+                        spoken,
+                        idempotencyKey: $"activeplay5:{gameId}:{today}:{chunkIndex}",
+                        playtimeMinutes: MinutesPerActiveChunk,
+                        platform: store);
+                }
+            }
+
+            // Computed from the same snapshot, capped at 24 ten-minute chunks, also 240 minutes.
+            int owedChunks10 = (int)(data.ActiveMinutesPlayedToday / MinutesPerActiveChunk10) - data.ActiveChunks10TickedToday;
+            if (owedChunks10 < 0) owedChunks10 = 0;
+            int remainingCap10 = MaxActiveChunks10PerDay - data.ActiveChunks10TickedToday;
+            if (remainingCap10 < 0) remainingCap10 = 0;
+            if (owedChunks10 > remainingCap10) owedChunks10 = remainingCap10;
+            if (tracker != null)
+            {
+                for (int i = 0; i < owedChunks10; i++)
+                {
+                    int chunkIndex10 = data.ActiveChunks10TickedToday + i;
+                    await tracker.TrackWithIdempotencyAsync(
+                        ActivityType.GameActivePlayTick10Min,
+                        spoken,
+                        idempotencyKey: $"activeplay10:{gameId}:{today}:{chunkIndex10}",
+                        playtimeMinutes: MinutesPerActiveChunk10,
+                        platform: store);
+                }
+            }
+
+            // Fresh-load+atomic-delta: re-load at save time and mutate ONLY the
+            // counters the awards above were derived from, so concurrent updates
+            // of the same day survive.
+            var fresh = await LoadAsync();
+            if (fresh.TodayDate == today)
+            {
+                // Only these deltas are applied to fresh data, so minute totals saved by concurrent
+                // calls are kept.
+                fresh.ActiveChunksTickedToday += owedChunks;
+                fresh.ActiveChunks10TickedToday += owedChunks10;
+                await SaveAsync(fresh);
             }
         }
-
-        // Computed from the same snapshot, capped at 24 ten-minute chunks, also 240 minutes.
-        int owedChunks10 = (int)(data.ActiveMinutesPlayedToday / MinutesPerActiveChunk10) - data.ActiveChunks10TickedToday;
-        if (owedChunks10 < 0) owedChunks10 = 0;
-        int remainingCap10 = MaxActiveChunks10PerDay - data.ActiveChunks10TickedToday;
-        if (remainingCap10 < 0) remainingCap10 = 0;
-        if (owedChunks10 > remainingCap10) owedChunks10 = remainingCap10;
-        if (tracker != null)
+        finally
         {
-            for (int i = 0; i < owedChunks10; i++)
-            {
-                int chunkIndex10 = data.ActiveChunks10TickedToday + i;
-                await tracker.TrackWithIdempotencyAsync(
-                    ActivityType.GameActivePlayTick10Min,
-                    spoken,
-                    idempotencyKey: $"activeplay10:{gameId}:{today}:{chunkIndex10}",
-                    playtimeMinutes: MinutesPerActiveChunk10,
-                    platform: store);
-            }
-        }
-
-        // Fresh-load+atomic-delta: re-load at save time and mutate ONLY the
-        // counters the awards above were derived from, so concurrent updates
-        // of the same day survive.
-        var fresh = await LoadAsync();
-        if (fresh.TodayDate == today)
-        {
-            // Only these deltas are applied to fresh data, so minute totals saved by concurrent
-            // calls are kept.
-            fresh.ActiveChunksTickedToday += owedChunks;
-            fresh.ActiveChunks10TickedToday += owedChunks10;
-            await SaveAsync(fresh);
+            _updateLock.Release();
         }
     }
 
@@ -299,7 +333,8 @@ public class PlaytimeRewardService
 
     public async Task SaveAsync(PlaytimeRewardData data)
     {
-        // The lock serialises writes only; load-modify-save sequences can still interleave.
+        // The lock serialises writes; the update methods above hold _updateLock for their whole
+        // load-modify-save.
         await _saveLock.WaitAsync();
         try
         {
