@@ -36,13 +36,18 @@ namespace EvmeRen.Views.Pages
             if (friendService != null && presenceService != null && messagingService != null && apiClient != null)
             {
                 _newViewModel = () => new SocialPageViewModel(friendService, presenceService, messagingService, apiClient);
-                _viewModel = _newViewModel();
-                DataContext = _viewModel;
-                _viewModel.ViewAllBoardsRequested += OnViewAllBoardsRequested;
+                AttachNewViewModel();
             }
 
             Loaded += OnLoaded;
             Unloaded += OnUnloaded;
+        }
+
+        private void AttachNewViewModel()
+        {
+            _viewModel = _newViewModel!();
+            DataContext = _viewModel;
+            _viewModel.ViewAllBoardsRequested += OnViewAllBoardsRequested;
         }
 
         // v0.5.31: auto-stick the thread to the newest message while stuck to the bottom.
@@ -130,12 +135,7 @@ namespace EvmeRen.Views.Pages
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
             // Unloaded disposed the last view model, so a page that is loaded again gets a new one.
-            if (_viewModel == null && _newViewModel != null)
-            {
-                _viewModel = _newViewModel();
-                DataContext = _viewModel;
-                _viewModel.ViewAllBoardsRequested += OnViewAllBoardsRequested;
-            }
+            if (_viewModel == null && _newViewModel != null) AttachNewViewModel();
 
             if (_viewModel == null)
             {
