@@ -182,8 +182,7 @@ public class PlaytimeRewardService
                 }
             }
 
-            // Fresh-load+atomic-delta: the snapshot above + a later save could
-            // stomp a concurrent update. Re-load fresh and only mutate when
+            // Fresh-load+atomic-delta: re-load fresh and only mutate when
             // TodayDate still matches.
             var fresh = await LoadAsync();
             // If the UTC day changed meanwhile, the owed ticks are not added to the new day.
@@ -281,13 +280,11 @@ public class PlaytimeRewardService
             }
 
             // Fresh-load+atomic-delta: re-load at save time and mutate ONLY the
-            // counters the awards above were derived from, so concurrent updates
-            // of the same day survive.
+            // counters the awards above were derived from.
             var fresh = await LoadAsync();
             if (fresh.TodayDate == today)
             {
-                // Only these deltas are applied to fresh data, so minute totals saved by concurrent
-                // calls are kept.
+                // Only these deltas are applied to fresh data.
                 fresh.ActiveChunksTickedToday += owedChunks;
                 fresh.ActiveChunks10TickedToday += owedChunks10;
                 await SaveAsync(fresh);
