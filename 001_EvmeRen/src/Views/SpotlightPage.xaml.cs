@@ -817,6 +817,10 @@ namespace EvmeRen.Views
                 return;
             }
 
+            // The web player stands in for a file that the MediaElement failed to play, so a
+            // fullscreen MediaElement would stay blank while the web player kept playing.
+            if (_usingWebPlayer) return;
+
             // Set before the window is built so re-entry through a key or double-click during
             // setup returns early.
             _isFullscreen = true;

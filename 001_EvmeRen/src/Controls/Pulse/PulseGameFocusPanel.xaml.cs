@@ -185,6 +185,15 @@ namespace EvmeRen.Controls.Pulse
             if (!IsOpen) return;
             IsOpen = false;
             CloseVideoList();
+            StopVideoPlayback();
+            _videoTicket++;
+            try
+            {
+                _videoCts?.Cancel();
+            }
+            catch
+            {
+            }
             CollapseToZero();
         }
 
